@@ -1,0 +1,60 @@
+using System;
+
+namespace MelmeTro.BeldeVio {
+
+	public class VerifyScript : MIRORELOperation {
+
+	  string data, file;
+	  MIRORELContext ctx = null;
+	
+	  public string Info() {
+		string info = "<mirorel:info desc='Verifies a digital signature of an MIRORELScript.' treatas='list'>" +
+	  MelmeTro.Support.InfoHelper.P +
+		"<input name=certificate desc='The file containing the certificate to be used for the verification.'/>" +
+		"<input name=file desc='The filename of the script. If data is specified the filename is ignored.'/>" +
+		"<input name=data desc='The data to be verified.'/>" +
+		"<output name=other desc='Other data (like time stamp etc.) included in the signature.'/>" +
+		"<output name=result desc='Returns SUCCESS if the signature could be matched or returns FAILURE.'/>" +
+		"<output name=hash desc='The computed hash of the script.'/>" +
+		"<output name=reason desc='The reason that caused the verification to fail. On success this attribute has no relevance and should be ignored.'/>" +
+		"</mirorel:info>";
+		return info;
+	  }
+
+	  public void Exec(MIRORELContext ctx) {
+		this.ctx = ctx;
+		string rc = "SUCCESS";
+		string re = "";
+		data = ctx.GetInput("data");
+		file = ctx.GetInput("file");
+		string cert = ctx.GetInput("certificate");
+
+		// When data is given, file is ignored. Supplying neither is an error.
+		if (data == null && file == null) {
+			throw new MIRORELException("mirorelVerifyScript", "Either data or file must be specified to verify a script.");
+		}
+
+		if (data == null && file != null) {
+			data = MelmeTro.Support.FeedHelper.n(ctx, file);
+		}
+
+		MelmeTro.Support.ScriptLoader psp = new MelmeTro.Support.ScriptLoader(null);
+		psp.l(null, null, data, null, null);
+
+		// Any exception from the check becomes FAILURE with a formatted reason instead of
+		// propagating. "other" is set only on success.
+		try {
+			string other = psp.PW(cert, null);
+			ctx.SetOutput("other", other);
+		} catch (Exception e) {
+			rc = "FAILURE";
+			re = MelmeTro.Support.ErrorFormatter.Pc(e);
+		}
+		// Both are always output, and reason stays empty on success.
+		ctx.SetOutput("result", rc);
+		ctx.SetOutput("reason", re);
+
+		ctx.PushItem();
+	  }
+	}
+}

@@ -1,0 +1,67 @@
+using System;
+
+namespace MelmeTro.BeldeVio {
+
+	public class WriteItem : MIRORELOperation {
+	 
+	  public string Info() {
+		string info = "<mirorel:info desc='Reads an mirorel item from a file.'>" +
+	  MelmeTro.Support.InfoHelper.P +
+		"<input name=file desc='The path of the file to write the item to.' required='true'/>" +
+		"<input name=overwrite desc='Determines whether to overwrite the file if exists.' def='true' />" +
+	    	"<input name=format desc='The format of the file to output.' values='XML,JSON,RSS,ATOM,VCARD' def='XML'/>" +
+	    	"<input name=prefix desc='The prefix used to filter the attributes.' def='*'/>" +
+	    	"<input name=cardpropertyonly desc='Indicates whether to output vCard pre-defined properties only.' def='false'/>" +
+	    	"<output name=file desc='The path of the file.'/>" +
+		"</mirorel:info>";
+		return info;
+	  }
+
+	  public void Exec(MIRORELContext ctx) {
+		string file = ctx.GetInput("file");
+
+		if (MelmeTro.Support.FeedHelper.B(file)) {
+			throw new MIRORELException("mirorel:read", "The file name cannot be null.");
+		}
+
+		bool overwrite = MIRORELUtils.GetAsBool(ctx.GetInput("overwrite"));
+
+		// check whether the file exists
+		MelmeTro.Support.LocalFile f = new MelmeTro.Support.LocalFile(file);
+		// Refuses before a formatter is created or the file opened, so an existing file is never
+		// touched when overwrite is false.
+		if (f.PY() && !overwrite) {
+			throw new MIRORELException("mirorel:write", "File exists and overwrite is set to false.");
+		}
+
+		// Get formatter
+		MelmeTro.Support.ItemFormat fItem = MelmeTro.Support.ItemFormat.CreateFormat(ctx);
+
+		MelmeTro.Support.SafeFileStream fin = null;
+		System.IO.StreamWriter sw = null;
+		// Any failure while opening or writing, formatter errors included, is rethrown as this one
+		// message. The original exception is dropped.
+		try {
+			// Open output file
+			fin = new MelmeTro.Support.SafeFileStream(file, false);
+			sw = new System.IO.StreamWriter(fin, System.Text.Encoding.UTF8);
+			fItem.WriteTo(sw);
+			sw.Flush();
+		} catch (Exception) {
+					throw new MIRORELException("mirorel:read", "Unable to open the file.");
+		} finally {
+		// The writer closes before the stream. Cleanup errors are swallowed so they never replace
+		// an exception already in flight.
+		try {
+		if (sw != null) {
+		sw.Close();
+		}
+		 
+		if (fin != null) {
+			fin.Pn();
+		}
+		} catch (Exception) { }
+		}
+	  }
+	}
+}

@@ -1,0 +1,105 @@
+using System;
+
+using MelmeTro;
+
+namespace MelmeTro.FeedOps
+{
+	public class Sort: FeedOp, MIRORELOperation, MIRORELCallback
+	{
+		private MelmeTro.Support.ObjectList itemsList = new MelmeTro.Support.ObjectList();
+		
+		public String Info()
+		{
+			return @"<mirorel:info desc='Sort the items of a feed based on a particular item element.'>"
+				+ Core.FEEDNS
+				+ HTTP_INFO
+				+ PROXY_INFO
+				+ NO_LOCAL
+				+ @"<input name=feed desc='The url of a feed to call and sort.' required='true' default=''/>"
+				+ @"<input name=sort desc='List of attributes to sort by, use the prefix + for ascending sort and - for descending. for e.g (+rss:pubdate, -rss:title) would sort by pudate ascending and title descending.' required='true' default='rss:title'/>"
+				+ @"<input name=type desc='The type of the sort:  text, date, textnocase, or numeric for e.g. date, text.' values='date, text, numeric' default='text'/>"
+				+ @"<output name='*:*' desc='Attributes from the feeds specified.'/>"
+				+ @"</mirorel:info>";
+		}
+		
+		public void Exec(MIRORELContext ctx)
+		{
+			#region FaaS
+			if (MelmeTro.Support.FeedHelper.PB())
+            {
+				MelmeTro.Support.FeedHelper.A(ctx, null);
+			} 
+			#endregion
+
+			this.ctx = ctx;
+			HttpProxySettings httpProxySettings = null;			
+			try
+			{
+				String[] feeds = new String[] { ctx.GetInput("feed") };
+				if ("true".Equals(ctx.GetInput("nolocal")))
+				{
+					CheckLocalAccess(feeds);
+				}
+				ProcessFeedAuthParamInput(ctx);
+				httpProxySettings = ProcessProxyParamInput(ctx);
+				
+				ctx.Call(ctx.GetInput("feed"), ctx.CreateItem(), this);
+				MelmeTro.Support.StringList sortList = MelmeTro.Support.FeedHelper.i(ctx.GetInput("sort"), " ,");
+				
+				MelmeTro.Support.StringList typesList = MelmeTro.Support.FeedHelper.i(ctx.GetInput("type"), " ,");
+				String[] compareElems = new String[sortList.Pc()];
+				bool[] sortAscending = new bool[sortList.Pc()];
+				int[] types = new int[sortList.Pc()];
+				for (int i = 0; i < sortList.Pc(); i++)
+				{
+					bool asc = true;
+					int type = MIRORELItemSorter.TEXT_CASE_SENSITIVE;
+					String f = (String) sortList.Ps(i);
+					if (f[0] == '-')
+					{
+						asc = false;
+						f = MelmeTro.Support.StringUtil.PK(f, 1);
+					}
+					else if (f[0] == '+')
+					{
+						asc = true;
+						f = MelmeTro.Support.StringUtil.PK(f, 1);
+					}
+					if (typesList.Pc() > i)
+					{
+						String currtype = (String) typesList.Ps(i);
+						if (currtype.ToLower().Equals("date"))
+							type = MIRORELItemSorter.DATE;
+						else if (currtype.ToLower().Equals("numeric"))
+							type = MIRORELItemSorter.NUMBER;
+						else if (currtype.ToLower().Equals("textnocase"))
+							type = MIRORELItemSorter.TEXT_CASE_INSENSITIVE;
+					}
+					compareElems[i] = f;
+					sortAscending[i] = asc;
+					types[i] = type;
+				}
+
+				MIRORELItemSorter sorter = new MIRORELItemSorter(compareElems, sortAscending, types);
+				itemsList.Sort(sorter);
+				for (int i = 0; i < itemsList.PY(); i++)
+				{
+					MIRORELItem item = (MIRORELItem) itemsList.Pi(i);
+					ctx.GetOutputItem().CopyFrom(item);
+					ctx.PushItem();
+				}
+			}
+			finally
+			{
+				RestoreProxySettings(ctx, httpProxySettings);
+			}
+		}
+		
+		public void FireItem(MIRORELItem item)
+		{
+			MIRORELItem cloned = ctx.CreateItem();
+			cloned.CopyFrom(item);
+			itemsList.Add(cloned);
+		}
+	}
+}

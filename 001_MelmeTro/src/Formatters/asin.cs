@@ -1,0 +1,34 @@
+using System;
+using RSSBus;
+using MelmeTro.Support;
+
+namespace MelmeTro.Formatters
+{
+	public class asin: function, MIRORELFormatter
+	{
+		public string Info()
+		{
+			string s="<mirorel:info title='ASIN ( float_expression )' desc='Returns the angle, in radians, whose sine is the specified float expression. This is also called arcsine.'>"
+				+ FSQLMATH 
+				+ "<input name='float_expression' desc='An expression of a float number with a value from -1 to 1. Values outside this range return NULL.' required='true' />"
+				+ "<output desc='The angle in radians.' xs:type='double'/>"
+				+ "</mirorel:info>";
+			return s;
+		}
+
+		public override string Format(string[] param)
+		{
+			if(param.Length!=1)
+				throw new MIRORELException("ASIN", "Formatter accepts 1 valued parameter.");
+
+			double[] formatValue = new double[1];
+			// No range check is made, so inputs outside -1 to 1 give NaN as text rather than null.
+			if(!NumericArguments.TryParseDouble(param[0], formatValue))
+				NumericArguments.ThrowInvalidDouble("ASIN", param[0]);
+
+			string s=Math.Asin(formatValue[0]).ToString();
+			
+			return s;
+		}
+	}
+}

@@ -1,0 +1,34 @@
+using System;
+using RSSBus;
+using MelmeTro.Support;
+
+namespace MelmeTro.Formatters
+{
+	public class atan: function, MIRORELFormatter
+	{
+		public string Info()
+		{
+			string s="<mirorel:info title='ATAN ( float_expression )' desc='Returns the angle in radians whose tangent is a specified float expression. This is also called arctangent.'>"
+				+ FSQLMATH 
+				+ "<input name='float_expression' desc='An expression of a float.' required='true' />"
+				+ "<output desc='The angle in radians.' xs:type='double'/>"
+				+ "</mirorel:info>";
+			return s;
+		}
+
+		public override string Format(string[] param)
+		{
+			if(param.Length!=1)
+				throw new MIRORELException("ATAN", "Formatter accepts 1 valued parameter.");
+
+			double[] formatValue = new double[1];
+			if(!NumericArguments.TryParseDouble(param[0], formatValue))
+				NumericArguments.ThrowInvalidDouble("ATAN", param[0]);
+
+			// Any finite input is valid; the result lies between -pi/2 and pi/2.
+			string s=Math.Atan(formatValue[0]).ToString();
+			
+			return s;
+		}
+	}
+}

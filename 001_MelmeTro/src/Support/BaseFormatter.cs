@@ -1,0 +1,25 @@
+namespace MelmeTro.Support {
+    public abstract class BaseFormatter {
+        public string Name;
+        public string ReturnType;
+        public int MaxArguments;
+        public int MinArguments;
+        public abstract string Format(MelmeTro.MIRORELItem item, IdentityFunction function, string[] arguments, string[] extraArguments);
+        protected internal BaseFormatter(string name) {
+            this.Name = name;
+        }
+        /// <summary>
+        /// Limits of 0 or less are not stored, so they keep the default of 0.
+        /// </summary>
+        protected internal BaseFormatter(string name, string returnType, int maxArguments, int minArguments) {
+            this.Name = name;
+            ReturnType = returnType;
+            if(maxArguments > 0) {
+                MaxArguments = maxArguments;
+            }
+            if(minArguments > 0) {
+                MinArguments = minArguments;
+            }
+        }
+    }
+}

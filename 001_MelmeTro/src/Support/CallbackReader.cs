@@ -1,0 +1,75 @@
+using System;
+using MelmeTro;
+using System.Data.Common;
+using System.Collections.Generic;
+using System.Data;
+
+namespace MelmeTro.Support
+{
+    /// <summary>
+    /// Passes every call to the inner reader, calling a callback after each successful read and
+    /// another before close.
+    /// </summary>
+    internal sealed class CallbackReader : DataReader
+    {
+        private DataReader inner;
+        private Action<ReaderObserver> rowCallback;
+        private Action<bool> closeCallback;
+
+        internal CallbackReader(DataReader right, Action<ReaderObserver> action, Action<bool> action1)
+        {
+            inner = right;
+            rowCallback = action;
+            closeCallback = action1;
+        }
+
+        public override List<MIRORELItem> GetItems()
+        {
+            return inner.GetItems();
+        }
+
+        public override object ReadValue(int index)
+        {
+            return inner.ReadValue(index);
+        }
+
+        public override bool HasCurrentRow()
+        {
+            return inner.HasCurrentRow();
+        }
+
+        public override bool ReadNext()
+        {
+            bool flag;
+            flag = inner.ReadNext();
+            if (flag && rowCallback != null)
+            {
+                // The inner reader must also be a ReaderObserver, or this cast throws on the first
+                // row read.
+                rowCallback((ReaderObserver)inner);
+            }
+            return flag;
+        }
+
+        public override void Close()
+        {
+            if (closeCallback != null)
+            {
+                // The close callback runs before the inner reader is closed, so it can still read
+                // the reader's state.
+                closeCallback(true);
+            }
+            inner.Close();
+        }
+
+        public override DataTable GetSchemaTable()
+        {
+            return inner.GetSchemaTable();
+        }
+
+        public override bool HasRows()
+        {
+            return inner.HasRows();
+        }
+    }
+}

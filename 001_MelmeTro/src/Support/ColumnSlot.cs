@@ -1,0 +1,9 @@
+namespace MelmeTro.Support
+{
+    /// <summary>
+    /// Declares no members.
+    /// </summary>
+    internal class ColumnSlot
+    {
+    }
+}

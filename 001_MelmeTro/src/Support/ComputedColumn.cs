@@ -1,0 +1,73 @@
+namespace MelmeTro.Support {
+    using System;
+    /// <summary>
+    /// A function call over one item's attributes. The constructor validates the call's name and
+    /// argument count, so an instance never holds an unknown function or a wrong number of
+    /// arguments.
+    /// </summary>
+    public class ComputedColumn {
+        private IdentityFunction function;
+        private FunctionRegistry registry;
+        public ComputedColumn(IdentityFunction function, FunctionRegistry registry) {
+            registry.Validate(function);
+            this.registry = registry;
+            this.function = function;
+        }
+        public BaseFormatter GetFormatter() {
+            BaseFormatter formatter = registry.GetFunction(((Column)function).P);
+            return formatter;
+        }
+        public string Evaluate(MelmeTro.MIRORELItem item) {
+            string result = ComputedColumn.Evaluate(function, item, registry);
+            return result;
+        }
+        /// <summary>
+        /// Evaluates nested calls depth-first. Column arguments become the item's attribute values
+        /// and name tokens become literal text. A null registry or an unknown name gives null.
+        /// </summary>
+        private static string Evaluate(IdentityFunction function, MelmeTro.MIRORELItem item, FunctionRegistry registry) {
+            if(registry == null) {
+                return null;
+            }
+            BaseFormatter formatter = registry.GetFunction(((Column)function).P);
+            if(formatter == null) {
+                return null;
+            }
+            var arguments = new ItemList<string>();
+            for(int i = 0; i < function.l.Pc(); i++) {
+                var argument = function.l.Pc(i);
+                if(argument is IdentityFunction) {
+                    arguments.Add(Evaluate((IdentityFunction)argument, item, registry));
+                }
+                else if(argument is Column) {
+                    arguments.Add(item.GetAttr(((Column)argument).P));
+                }
+                else if(argument is NameToken) {
+                    // For EXPR, name tokens are dropped and only columns and nested results are
+                    // passed.
+                    if(formatter.Name.Equals("EXPR")) {
+                        continue;
+                    }
+                    arguments.Add(((NameToken)argument).Text);
+                }
+            }
+            // The formatter gets the first argument and the rest separately. For example, with
+            // args a, b and c, it gets [a] and [b, c]. With no args it gets null and an empty
+            // array. EXPR gets everything in the second array.
+            if(arguments.PV() == 0) {
+                return formatter.Format(item, function, null, new string[0]);
+            }
+            if(formatter.Name.Equals("EXPR")) {
+                return formatter.Format(item, function, null, (string[])arguments.PQ(typeof(string)));
+            }
+            if(arguments.PV() == 1) {
+                return formatter.Format(item, function, (string[])arguments.PQ(typeof(string)), new string[0]);
+            }
+            var first = new string[1];
+            first[0] = arguments.Pi(0);
+            var rest = new string[arguments.PV() - 1];
+            ArrayUtil.l((string[])arguments.PQ(typeof(string)), 1, rest, 0, rest.Length);
+            return formatter.Format(item, function, first, rest);
+        }
+    }
+}

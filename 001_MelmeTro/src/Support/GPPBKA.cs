@@ -1,0 +1,105 @@
+using System;
+
+namespace MelmeTro.Support
+{
+	/// <summary>
+	/// Statement holding only a name, written back as "METAQUERY" followed by that name quoted as a
+	/// string.
+	/// </summary>
+	public class MetaQuery : TableSpec
+	{
+        public string Name;
+
+		public MetaQuery()
+		{
+
+		}
+		public MetaQuery(ExpressionWriter parser)
+		{
+			this.Name = parser.U();
+			x(parser);
+		}
+
+		public override string ToSql()
+		{
+			string sql = "METAQUERY " + ExpressionWriter.f(new NameToken(this.Name, ValueKind.String));
+			return sql;
+		}
+
+		protected internal override TableSpec Clone()
+		{
+            TableSpec copy = new MetaQuery();
+			return copy;
+        }
+	}
+
+    /// <summary>
+    /// Statement naming a table and its source text, written as "MEMORYQUERY table source"; Clone
+    /// keeps both values.
+    /// </summary>
+    public class MemoryQuery : TableSpec
+    {
+        public string Source;
+
+        public MemoryQuery()
+        {
+
+        }
+
+        public MemoryQuery(string table, string source)
+        {
+            abj = table;
+            this.Source = source;
+        }
+
+        public MemoryQuery(ExpressionWriter parser)
+        {
+            abj = parser.J().Text;
+            this.Source = parser.U();
+            x(parser);
+        }
+
+        public override string ToSql()
+        {
+            string sql = "MEMORYQUERY " + ExpressionWriter.f(new NameToken(abj, ValueKind.Identifier)) + " " + ExpressionWriter.f(new NameToken(this.Source, ValueKind.String));
+            return sql;
+        }
+
+        protected internal override TableSpec Clone()
+        {
+            TableSpec copy = new MemoryQuery(abj, this.Source);
+            return copy;
+        }
+
+    }
+    /// <summary>
+    /// Statement holding only a name, written as "LOADMEMORYQUERY" followed by the name quoted as a
+    /// string.
+    /// </summary>
+    public class LoadMemoryQuery : TableSpec
+    {
+        public string Name;
+
+        public LoadMemoryQuery()
+        {
+
+        }
+        public LoadMemoryQuery(ExpressionWriter parser)
+        {
+            this.Name = parser.U();
+            x(parser);
+        }
+
+        public override string ToSql()
+        {
+            string sql = "LOADMEMORYQUERY " + ExpressionWriter.f(new NameToken(this.Name, ValueKind.String));
+            return sql;
+        }
+
+        protected internal override TableSpec Clone()
+        {
+            TableSpec copy = new LoadMemoryQuery();
+            return copy;
+        }
+    }
+}

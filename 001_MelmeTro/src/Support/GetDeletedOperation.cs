@@ -1,0 +1,98 @@
+using System;
+
+namespace MelmeTro.Support
+{
+
+	/// <summary>
+	/// Used to get deleted rows and remove them from the cache.
+	/// </summary>
+	internal class GetDeletedOperation
+	{
+        /// <summary>
+        /// Runs the getdeleted query, then removes each returned row from the table's cache between
+        /// begin and end markers before writing the rows out.
+        /// </summary>
+        public static void ExecuteGetDeleted(AdoAction action, MelmeTro.MIRORELContext context, string connectionId)
+        {
+            CacheConnection connection = null;
+            try
+            {
+                connection = QueryHelper.GetConnection(connectionId, context);
+                action.Run(connection);
+                // The action must run before Initialize so it can prepare the connection first.
+                connection.Initialize();
+
+                ItemList<ColumnSpec> parameters = QueryHelper.BuildParameters(context);
+                CommandResult reader = QueryHelper.ExecuteQuery(connection, "getdeleted", parameters, 4);
+
+                string table = context.GetInput("param:table");
+                connection.WriteCacheBegin(table, connection.GetTableItems(table), false);
+
+                while (reader.ReadNext())
+                {
+                    connection.WriteCacheDelete(table, (SchemaTable)reader);
+                }
+
+                connection.WriteCacheEnd(table);
+                QueryHelper.WriteRows(reader, context);
+            }
+            catch (Exception ex)
+            {
+                throw new MelmeTro.MIRORELException("getdeleted", ex.Message);
+            }
+            finally { try { if (connection != null) connection.Reset(); } catch (Exception) {;} }
+        }
+	}
+
+    public class GetTableColumnsOperation : MelmeTro.MIRORELOperation
+    {
+        public string Info()
+        {
+            string syh = 
+                "<mirorel:info desc='Gets the column descriptor for the table specified. Uses the internal cache if applicable.'>" +
+                "<ns prefix='ado' name='http://www.vendor.example/ns?AdoOps/'/>" +
+                "<input name='" + CacheConnection.ConnectionObjectOption + "' desc='The hashcode of the connection object to use.' req='true'/>" +
+                "<input name=query:table desc='The table for which to list columns.' req='true'/>" +
+                "<input name=sysresults desc='Should the listing be as exactly as it is from sys_tablecolumns scripts?' value='TRUE, FALSE' def='TRUE'/>" +
+                "<output name='*:*' desc='The data from sys_tablecolumns.'/></mirorel:info>";         
+            return syh;
+        }
+
+        /// <summary>
+        /// Mode 1 is used when sysresults is true, mode 0 otherwise. Items are pushed only after
+        /// the connection is closed.
+        /// </summary>
+        public void Exec(MelmeTro.MIRORELContext context)
+        {
+            CacheConnection ysh = new CacheConnection();
+            ItemList<MelmeTro.MIRORELItem> linq = null;
+
+            try
+            {
+                ysh.LoadSettingsFile(context.GetInput(CacheConnection.ConnectionObjectOption));
+                ysh.InitializeCache();
+
+                string s = context.GetInput("sysresults");
+                if(MelmeTro.MIRORELUtils.GetAsBool(s)) {
+					linq = ysh.GetItemsByMode(context.GetInput("query:table"), 1);
+                } else {
+					linq = ysh.GetItemsByMode(context.GetInput("query:table"), 0);
+                }
+            }
+            catch(Exception ex)
+            {
+                throw new MelmeTro.MIRORELException("adoGetTableColumns", "Unable to get table columns. " + ErrorFormatter.GetMessage(ex));
+            }
+            finally { try { ysh.Disconnect(); } catch (Exception ex) { throw new MelmeTro.MIRORELException("adoGetTableColumns", ex.Message); } }
+            
+            if (linq != null)
+            {
+                foreach (MelmeTro.MIRORELItem item in linq)
+                {
+                    context.GetOutputItem().CopyFrom(item);
+                    context.PushItem();
+                }
+            }
+        }
+    }
+}

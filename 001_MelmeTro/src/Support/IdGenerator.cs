@@ -1,0 +1,16 @@
+using System;
+
+namespace MelmeTro.Support {
+  internal class IdGenerator {
+
+    #region Methods
+
+    //Generate a "random" string(Hash code)
+    static public string NewId() {
+      // Only a 32-bit hash of a GUID, as hex, so two ids can collide.
+      string randomHashcode = System.Guid.NewGuid().GetHashCode().ToString("x");
+      return randomHashcode;
+      }
+    #endregion
+    }
+}

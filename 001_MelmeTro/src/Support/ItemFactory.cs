@@ -1,0 +1,45 @@
+using MelmeTro;
+
+namespace MelmeTro.Support {
+	//////////////////////////////////////////////////////////////////////////////////////////////////////////////////////
+	// This class creates, copies and converts items.
+	//////////////////////////////////////////////////////////////////////////////////////////////////////////////////////
+
+	internal class ItemFactory {
+        public static MIRORELItem NewItem()
+        {
+            FeedResponse data = new FeedResponse();
+
+            IItemAttributes item = new IItemAttributes(data);
+            // Both new items and copies get the same PW(true) setting.
+            item.PW(true);
+            MIRORELItem result = item;
+            return result;
+        }
+
+		public static MIRORELItem CloneItem(MIRORELItem source) {
+			FeedResponse data = new FeedResponse();
+			// The source must be an IItemAttributes; any other MIRORELItem makes this cast throw.
+			FeedResponse sourceData = ((IItemAttributes) source).Pi();
+			data.V(sourceData, true);
+
+			IItemAttributes item = new IItemAttributes(data);
+			item.PW(true);
+			MIRORELItem result = item;
+			return result;
+		}
+
+		public static ItemList<MIRORELItem> ToItemList(StringList list)
+		{
+			ItemList<MIRORELItem> items = new ItemList<MIRORELItem>();
+			for (int i = 0; i < list.Pc(); i++)
+			{
+				// Each entry in the list must already be an MIRORELItem, or the cast throws.
+				items.Add((MIRORELItem)list.Pc(i));
+			}
+
+			ItemList<MIRORELItem> result = items;
+			return result;
+		}
+	} // End of class ItemFactory.
+} // End of namespace MelmeTro.Support.

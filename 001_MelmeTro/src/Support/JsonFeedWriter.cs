@@ -1,0 +1,374 @@
+#region Imports
+
+using System;
+using System.Globalization;
+using System.IO;
+using System.Text;
+
+#endregion
+
+namespace MelmeTro.Support
+{
+    internal sealed class JsonFeedWriter : ItemFormat, IJsonContentHandler
+    {
+        #region Fields
+
+        private Exception parseError = null;
+        private static string RootElementName = "json";
+        private static string EmptyValue = "";
+        private StringAccumulator valueBuffer;
+
+        #endregion
+
+        #region Methods
+
+        public override void Initialize()
+        {
+            this.parseError = null;
+            this.valueBuffer = new StringAccumulator();
+        }
+
+        public override void ReadFrom(StreamReader reader)
+        {
+            this.EnsureContext();
+            JsonParseSession session = new JsonParseSession(this, new Object());
+
+            session.Pc(false);
+            session.PA(false);
+
+            Char[] cArr = new char[1024];
+            StringAccumulator buffer = new StringAccumulator();
+            int num = 0;
+            try
+            {
+                while ((num = reader.Read(cArr, 0, 1024)) > 0)
+                {
+                    buffer.G(cArr, 0, num);
+                }
+            }
+            catch (System.Exception )
+            {
+                throw new MelmeTro.MIRORELException("mirorel:read", "Unable to read from the file.");
+            }
+
+            session.PR(buffer.PD());
+
+            if (this.parseError != null)
+            {
+                throw new MelmeTro.MIRORELException("mirorel:read", this.parseError.Message);
+            }
+        }
+
+        public override void WriteTo(StreamWriter writer)
+        {
+            this.EnsureContext();
+            MelmeTro.MIRORELItem inputItem = this.GetContext().GetInputItem();
+
+            try
+            {
+                writer.Write("{");
+                string attr = inputItem.GetAttr("prefix");
+                String[] array = new string[0];
+                if (attr == null || attr.Equals(""))
+                {
+                    array = inputItem.ListAttrs();
+                }
+                else
+                {
+                    if (attr.IndexOf(":") == -1)
+                    {
+                        attr += ":*";
+                    }
+
+                    array = inputItem.ListAttrs(attr);
+                }
+
+                for (int i = 0; i < array.Length; i++)
+                {
+                    string text = array[i];
+                    string value = "";
+                    if (i > 0)
+                    {
+                        writer.Write(',');
+                    }
+
+                    int attrCount = inputItem.GetAttrCount(text);
+                    if (attrCount > 1)
+                    {
+                        for (int j = 0; j < attrCount; j++)
+                        {
+                            if (j > 0)
+                            {
+                                writer.Write(',');
+                            }
+
+                            string text2 = text + '#' + (j + 1);
+                            value = inputItem.GetAttr(text2);
+                            JsonFeedWriter.WritePair(writer, text2, value);
+                        }
+                    }
+                    else
+                    {
+                        value = inputItem.GetAttr(text);
+                        JsonFeedWriter.WritePair(writer, text, value);
+                    }
+                }
+
+                writer.Write("}");
+            }
+            catch (System.Exception )
+            {
+                throw new MelmeTro.MIRORELException("mirorel:write", "Unable to write to file.");
+            }
+        }
+
+        private static void WritePair(StreamWriter writer, string name, string value)
+        {
+            writer.Write('\"');
+            writer.Write(JsonFeedWriter.EscapeJson(name));
+            writer.Write('\"');
+            writer.Write(":");
+            writer.Write('\"');
+            writer.Write(JsonFeedWriter.EscapeJson(value));
+            writer.Write('\"');
+        }
+
+
+        private static string EscapeJson(string text)
+        {
+            StringAccumulator buffer = null;
+            string result;
+            if (text == null || text.Equals(""))
+            {
+                result = EmptyValue;
+            }
+            else
+            {
+                int i = 0;
+                int j = 0;
+                int k = 0;
+                while (k < text.Length)
+                {
+                    char c = text[k];
+                    if (c != '\r' && c != '\t' && c != '\"' && c != '\'' && c != '<' && c != '>' && c != '\\' && c != '\n' && c != '\b' && c != '\f' && c >= ' ')
+                    {
+                        j++;
+                    }
+                    else
+                    {
+                        if (buffer == null)
+                        {
+                            buffer = new StringAccumulator();
+                        }
+
+                        if (j > 0)
+                        {
+                            buffer.G(text.ToCharArray(), i, j);
+                        }
+
+                        i = k + 1;
+                        j = 0;
+                        switch (c)
+                        {
+                            case '\b':
+                                buffer.Pi("\\b");
+                                break;
+                            case '\t':
+                                buffer.Pi("\\t");
+                                break;
+                            case '\n':
+                                buffer.Pi("\\n");
+                                break;
+                            case '\f':
+                                buffer.Pi("\\f");
+                                break;
+                            case '\r':
+                                buffer.Pi("\\r");
+                                break;
+                            case '\"':
+                                buffer.Pi("\\");
+                                buffer.Pi('\"');
+                                break;
+                            case '<':
+                            case '>':
+                            case '\'':
+                                JsonFeedWriter.AppendUnicodeEscape(buffer, c);
+                                break;
+                            case '\\':
+                                buffer.Pi("\\\\");
+                                break;
+                            default:
+                                if (c < ' ')
+                                {
+                                    JsonFeedWriter.AppendUnicodeEscape(buffer, c);
+                                }
+                                else
+                                {
+                                    j++;
+                                }
+
+                                break;
+                        }
+                    }
+
+                    k++;
+                }
+
+                if (buffer == null)
+                {
+                    result = text;
+                }
+                else
+                {
+                    if (j > 0)
+                    {
+                        buffer.G(text.ToCharArray(), i, j);
+                    }
+
+                    result = buffer.PD();
+                }
+            }
+
+            return result;
+        }
+
+        private static string UnquoteJson(string text)
+        {
+            StringAccumulator buffer = new StringAccumulator();
+            text = StringUtils.o(text, 1, text.Length - 1);
+            bool flag = false;
+            for (int i = 0; i < text.Length; i++)
+            {
+                char c = text[i];
+                if (c == '\\')
+                {
+                    if (flag)
+                    {
+                        buffer.Pi("\\");
+                        flag = false;
+                    }
+                    else
+                    {
+                        flag = true;
+                    }
+
+                    continue;
+                }
+
+                if (flag)
+                {
+                    if (c != '\"' && c != '\'' && c != '/')
+                    {
+                        if (c == 'b')
+                        {
+                            buffer.Pi('\b');
+                        }
+                        else if (c == 'f')
+                        {
+                            buffer.Pi('\f');
+                        }
+                        else if (c == 'n')
+                        {
+                            buffer.Pi('\n');
+                        }
+                        else if (c == 'r')
+                        {
+                            buffer.Pi('\r');
+                        }
+                        else if (c == 't')
+                        {
+                            buffer.Pi('\t');
+                        }
+                        else
+                        {
+                            if (c != 'u' || i + 4 >= text.Length)
+                            {
+                                throw new MelmeTro.MIRORELException("mirorel:read", "Bad escape character.");
+                            }
+
+                            string value = StringUtils.o(text, i + 1, i + 5);
+                            buffer.Pi((Char)int.Parse(value, NumberStyles.HexNumber, CultureInfo.InvariantCulture));
+                            i += 4;
+                        }
+                    }
+                    else
+                    {
+                        buffer.Pi(c);
+                    }
+
+                    flag = false;
+                }
+                else
+                {
+                    buffer.Pi(c);
+                }
+            }
+
+            return buffer.PD();
+        }
+
+        private static void AppendUnicodeEscape(StringAccumulator buffer, char c)
+        {
+            buffer.Pi("\\u");
+            buffer.Pi(string.Format("{0:x4}", (int)c));
+        }
+
+        public void AppendCharacters(byte[] text)
+        {
+            try
+            {
+                this.valueBuffer.Pi(System.Text.Encoding.UTF8.GetString(text));
+            }
+            catch (Exception ex)
+            {
+                this.parseError = ex;
+            }
+        }
+
+        public void EndElement(string element)
+        {
+            MelmeTro.MIRORELContext context = this.GetContext();
+            try
+            {
+                if (!element.ToLower().Equals(JsonFeedWriter.RootElementName))
+                {
+                    context.SetOutput(element, JsonFeedWriter.UnquoteJson(this.valueBuffer.PD()));
+                }
+                else
+                {
+                    context.PushItem();
+                }
+            }
+            catch (Exception ex)
+            {
+                this.parseError = ex;
+            }
+        }
+
+        public void HandleError(int code, string description)
+        {
+            this.parseError = new MelmeTro.MIRORELException("mirorel:read", code + ":" + description);
+        }
+
+        public void EndPrefixMapping(string prefix)
+        {
+        }
+
+        public void StartElement(string element)
+        {
+            MelmeTro.MIRORELContext context = this.GetContext();
+            this.valueBuffer = new StringAccumulator();
+            try
+            {
+                if (element.ToLower().Equals("StartTag"))
+                {
+                    context.GetOutputItem().ClearAttrs("*");
+                }
+            }
+            catch (Exception )
+            {
+            }
+        }
+        #endregion
+    }
+}

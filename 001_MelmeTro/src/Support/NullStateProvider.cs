@@ -1,0 +1,15 @@
+using MelmeTro.oputils;
+using MelmeTro.oputils.xmlutils;
+using MelmeTro;
+
+namespace MelmeTro.Support
+{
+    static class NullStateProvider
+    {
+        public static StateHandle GetNullState()
+        {
+            StateHandle eGlobalSettings = null;
+            return eGlobalSettings;
+        }
+    }
+}

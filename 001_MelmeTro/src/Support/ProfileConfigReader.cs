@@ -1,0 +1,72 @@
+using System;
+using MelmeTro.oputils;
+using MelmeTro.oputils.xmlutils;
+using System.IO;
+using MelmeTro;
+using System.Collections;
+
+namespace MelmeTro.Support
+{
+    class ProfileConfigReader
+    {
+        internal static String ProfileNamespaceUri = "http://www.feedengine.example/ns?Profile/" + ProfileNames.B + "/";
+
+        String configPath =null;
+
+        public ProfileConfigReader(string storeDir)
+        {
+            configPath = Path.Combine(storeDir, "MelmeTro.config");
+        }
+
+        public String GetSetting(String http)
+        {
+            Hashtable profile = this.LoadSettings();
+            String value = (String) profile[http.ToLower()];
+            return value;
+        }
+
+        public Hashtable LoadSettings()
+        {
+            Hashtable profile = new Hashtable();
+            FileStream mIo = null;
+
+            try
+            {
+                if (File.Exists(this.configPath))
+                {
+                    ProfileXmlReader profileXml = new ProfileXmlReader(this,this);
+                    profileXml.PV(true);
+
+                    mIo = new FileStream(this.configPath, FileMode.Open, FileAccess.Read);
+                    byte[] bytes = new byte[mIo.Length];
+                    mIo.Read(bytes, 0, bytes.Length);
+
+                    profileXml.PT(ByteDecoder.PD(bytes));
+
+                    profileXml.PZ("/MelmeTroGlobalProfile/");
+                    for(int i = 1; i <= profileXml.cob.Ml(); i++)
+                    {
+                        profileXml.PZ("/MelmeTroGlobalProfile/[" + i + "]");
+                        String key = profileXml.Mf();
+                        String value = profileXml.MB();
+
+                        profile[key.ToLower()] = value;
+                        
+                        profileXml.PZ("/MelmeTroGlobalProfile/");
+                    }
+                }
+            }
+            catch (Exception)
+            { }
+            finally
+            {
+                if (mIo != null)
+                {
+                    mIo.Close();
+                }
+            }
+
+            return profile;
+        }
+    }
+}

@@ -1,0 +1,215 @@
+using System;
+using MelmeTro.ExcelOps.calc;
+
+namespace MelmeTro.Support
+{
+    internal sealed class RowSet
+    {
+        private object[][] m_values;
+        private string[] m_columnNames;
+        private MelmeTro.ExcelOps.calc.CellKind[] m_typeCodes;
+        internal SheetRowSource Source;
+        internal bool IsTransposed = false;
+        public RowSet(SheetRowSource cellValues, object[][] values)
+        {
+            this.m_values = values;
+            Source = cellValues;
+        }
+        public int GetRowCount()
+        {
+            if (IsTransposed)
+            {
+                return this.m_values[0].Length;
+            }
+            return this.m_values.Length;
+        }
+        public void SetHeaders(string[] sourceColumnNames)
+        {
+            m_columnNames = new string[sourceColumnNames.Length + 1];
+            m_columnNames[0] = "ID";
+            ArrayUtil.l(sourceColumnNames, 0, m_columnNames, 1,
+                sourceColumnNames.Length);
+        }
+        public string[] GetHeaders()
+        {
+            string[] columnNamesRef = m_columnNames;
+            return columnNamesRef;
+        }
+        public void SetCellKinds(MelmeTro.ExcelOps.calc.CellKind[] typeCodes)
+        {
+            m_typeCodes = new MelmeTro.ExcelOps.calc.CellKind[typeCodes.Length + 1];
+            m_typeCodes[0] = MelmeTro.ExcelOps.calc.CellKind.Number;
+            ArrayUtil.l(typeCodes, 0, m_typeCodes, 1, typeCodes.Length);
+        }
+        public MelmeTro.ExcelOps.calc.CellKind[] GetCellKinds()
+        {
+            MelmeTro.ExcelOps.calc.CellKind[] typeCodesRef = m_typeCodes;
+            return typeCodesRef;
+        }
+        public object[] GetRow(int i)
+        {
+            object[] currentValues = null;
+            if (IsTransposed)
+            {
+                bool allNull;
+                currentValues = new object[this.m_values.Length];
+                allNull = true;
+                for (int iRow = 0; iRow < this.m_values.Length; iRow++)
+                {
+                    if (this.m_values[iRow] == null)
+                    {
+                        continue;
+                    }
+                    currentValues[iRow] = this.m_values[iRow][i];
+                    allNull = false;
+                }
+                if (allNull)
+                {
+                    currentValues = null;
+                }
+            }
+            else
+            {
+                currentValues = this.m_values[i];
+            }
+
+            if (currentValues == null)
+            {
+                return currentValues;
+            }
+
+            for (int j = 0; j < currentValues.Length; j++)
+            {
+                currentValues[j] = ConvertValue(j + 1, currentValues[j]);
+            }
+
+            object[] returnValues = new object[currentValues.Length + 1];
+            CellRange table = Source.GetRange();
+            int currentTableRow = -1;
+            if (IsTransposed)
+            {
+                currentTableRow = i + table.PZ() + 1;
+            }
+            else
+            {
+                currentTableRow = i + table.Pe() + 1;
+            }
+            switch (Source.GetRangeKind())
+            {
+                case HeaderLocation.None:
+                case HeaderLocation.FirstAndSecond:
+                    currentTableRow++;
+                    break;
+                default:
+                    break;
+            }
+            returnValues[0] = currentTableRow;
+            ArrayUtil.l(currentValues, 0, returnValues, 1, currentValues.Length);
+
+            return returnValues;
+        }
+        private object ConvertValue(int colIndex, object value)
+        {
+            MelmeTro.ExcelOps.calc.CellKind typeCode = m_typeCodes[colIndex];
+            Worksheet table = Source.GetWorkbook();
+            bool allowNumericAccuracyLoss = table.GetWorkbook().Mi().Mn();
+            bool result = false;
+            if (value != null)
+            {
+                switch (typeCode)
+                {
+                    case CellKind.Number:
+                        if (CellAddress.Pe(value))
+                        {
+                            return value;
+                        }
+                        else
+                        {
+
+                            double[] converted = new double[1];
+                            result = CellAddress.l(value,
+                                    converted, allowNumericAccuracyLoss,
+                                    false, true, false, false, false);
+                            if (result)
+                            {
+                                return converted[0];
+                            }
+                            m_typeCodes[colIndex] = CellKind.Str;
+                            break;
+                        }
+                    case CellKind.DateTime:
+                        if (value is DateTime)
+                        {
+                            return value;
+                        }
+                        else
+                        {
+                            double[] tmpDouble = new double[1];
+                            DateTime[] converted = new DateTime[1];
+                            if (CellAddress.PT(value.ToString()))
+                            {
+                                CellAddress.l((object)value.ToString(), tmpDouble, allowNumericAccuracyLoss, false, true, false, false, false);
+                                result = CellAddress.x(tmpDouble[0], converted, allowNumericAccuracyLoss, false);
+                            }
+                            else
+                            {
+                                result = CellAddress.x(value.ToString(), converted, allowNumericAccuracyLoss, false);
+                            }
+                            if (result)
+                            {
+                                return converted[0];
+                            }
+                            m_typeCodes[colIndex] = CellKind.Str;
+                            break;
+                        }
+                    case CellKind.Boolean:
+                        {
+                            bool[] converted = new bool[1];
+                            result = CellAddress.l(value, converted, allowNumericAccuracyLoss, false, true, false, true);
+                            if (result)
+                            {
+                                return converted[0];
+                            }
+                            m_typeCodes[colIndex] = CellKind.Str;
+                            break;
+                        }
+                    default:
+                        break;
+                }
+            }
+            switch (m_typeCodes[colIndex])
+            {
+                case MelmeTro.ExcelOps.calc.CellKind.Str:
+                case MelmeTro.ExcelOps.calc.CellKind.SharedString:
+                case MelmeTro.ExcelOps.calc.CellKind.InlineString:
+                case MelmeTro.ExcelOps.calc.CellKind.Unkown:
+                case MelmeTro.ExcelOps.calc.CellKind.Error:
+                    switch (Source.ValueMode)
+                    {
+                        case EmptyHandling.TreatAsNull:
+                            if (value != null)
+                            {
+                                value = value.ToString().Trim();
+                                if (value.Equals(""))
+                                {
+                                    value = null;
+                                }
+                            }
+                            break;
+                        case EmptyHandling.TreatAsEmpty:
+                            if (value == null)
+                            {
+                                value = "";
+                            }
+                            break;
+                        default:
+                            break;
+                    }
+                    break;
+                default:
+                    break;
+            }
+            return value;
+        }
+    }
+}

@@ -1,0 +1,240 @@
+using System;
+using System.Data;
+using System.Data.Common;
+using System.Text.RegularExpressions;
+
+namespace MelmeTro.Support {
+
+    /// <summary>
+    /// Dialect which learns the column type names and the identifier quote
+    /// from the schema information of the connection it opens.
+    /// </summary>
+    internal sealed class SchemaDialect : SqlDialect {
+        private string tstamp;
+        private string normal;
+        private string integer;
+        private string real;
+        private string bigint;
+        private string varchar;
+        private string dcml;
+        private string quote_char;
+        private string tm;
+        private string sf_txt = "";
+        /// <summary>
+        /// Definitions are loaded once, on the first connection this dialect opens, and reused for
+        /// later connections.
+        /// </summary>
+        private Boolean initalized = false;
+        private ItemList<String> types = null;
+        public SchemaDialect(String sf_txt) {
+            this.sf_txt = sf_txt;
+        }
+
+        public override String ProviderName() {
+            String result = this.sf_txt;
+            return result;
+        }
+
+        /**
+         * Returns the timestamp definition for the datatype
+         * @return string for "TIMESTAMP"
+         */
+        public override String DateTimeType() {
+            
+            String result = tstamp;
+        
+            return result;
+        }
+
+        /**
+         * Returns the string (string) definition of the SQL Column Definition for REAL
+         * type fields in a database
+         * @return string REAL
+    	 */
+        public override String FloatType() {
+            
+            String result = real;
+        
+            return result;
+        }
+
+        /**
+         * Returns the string definition for decimal types from the database
+         * 
+         * @return string for the "DECIMAL" type
+         */
+        public override String DecimalType() {
+            
+            String result = normal;
+
+            return result;
+
+        }
+
+        /**
+         * Returns the string (string) definition of the SQL Column Definition for LONG
+         * type fields in a database
+         * @return string LONG
+         */
+        public override String BigIntType() {
+
+            String result = bigint;
+
+            return result;
+        }
+
+        public override String IntType() {
+            String result = integer;
+            return result;
+        }
+
+        public override String TinyIntType() {
+            String result = dcml;
+            return result;
+        }
+
+        /**
+         * Returns the description for a timespan type from the database.
+         * @return string for "TIME"
+         */
+        public override String TimeType() {
+            
+            String result = tm;
+        
+            return result;
+        }
+
+        public override String GetStringType(int size) {
+            // The size is appended in parentheses, e.g. varchar with size 2000 gives
+            // "varchar(2000)".
+            String result = varchar + "(" + size + ")";
+            return result;
+        }
+        
+        private String GetQuoteSymbol(DbConnection cnn) {
+            String result = "\"";
+            DataTable tbl = cnn.GetSchema("DataSourceInformation");
+            // Double quote is the result when the provider reports no pattern or the pattern
+            // matches none of the three characters checked.
+            if (tbl.Rows.Count > 0) {
+                object pat = tbl.Rows[0]["QuotedIdentifierPattern"];
+                if (pat != DBNull.Value) {
+                    Regex rxp = new Regex(pat.ToString());
+                    if (rxp.IsMatch("[")) {
+                        // Returns "[]" so QuoteIdentifier, which tests for "[", picks bracket
+                        // quoting.
+                        result = "[]";
+                    }
+                    else if (rxp.IsMatch("`")) {
+                        result = "`";
+                    }
+                    else if (rxp.IsMatch("\"")) {
+                        result = "\"";
+                    }
+                }
+
+            }
+            return result;
+        }
+        private void LoadDefinitions(DbConnection cnn) {
+            // nvarchar is preferred over varchar; with neither reported by the provider, the
+            // connection cannot be used by this dialect and loading throws.
+            if (this.HasType(cnn, "nvarchar")) {
+                varchar = "nvarchar";
+            }
+            else if (this.HasType(cnn, "varchar")) {
+                varchar = "varchar";
+            }
+            else {
+                throw new Exception("No suitable text column type can be loaded with driver: " + this.sf_txt);
+            }
+
+            if (this.HasType (cnn, "tinyint")) {
+                dcml = "tinyint";
+            } else if (this.HasType (cnn, "smallint")) {
+                dcml = "smallint";
+            } else {
+                // Falls back through tinyint and smallint to int for byte and bool columns.
+                dcml = "int";
+            }
+            if (this.HasType(cnn, "int")) {
+                integer = "int";
+            } else {
+                integer = "integer";
+            }
+
+            // bigint, decimal and time are used without checking that the provider reports them.
+            bigint = "bigint";
+            normal = "decimal";
+            tm = "time";
+            if (this.HasType(cnn, "float")) {
+                real = "float";
+            } else {
+                real = "double";
+            }
+
+            if (this.HasType(cnn, "datetime")) {
+                tstamp = "datetime";
+            } else {
+                tstamp = "timestamp";
+            }
+
+            quote_char = this.GetQuoteSymbol(cnn);
+        }
+
+        private bool HasType(DbConnection cnn, string type) {
+            // The type list is read from the schema once and cached for every later lookup.
+            if (types == null) {
+                types = this.LoadTypeNames(cnn);
+            }
+
+            type = type.ToLower();
+            using (ItemEnumerator<String> it = types.PR()) {
+                while (it.MoveNext()) {
+                    if (StringUtil.Pi(it.Current, type))
+                        return true;
+                }
+            }
+            return false;
+        }
+        private ItemList<String> LoadTypeNames(DbConnection cnn) {
+            ItemList<String> names = new ItemList<String> ();
+            // If the provider cannot return the DataTypes schema the list stays empty, so every
+            // HasType is false and LoadDefinitions throws for the text type.
+            try {
+                // get the datatypes from the database if we possibly can.
+                // failing this, the list stays empty.
+                DataTable schemaValueTable = cnn.GetSchema ("DataTypes");
+                foreach (DataRow row in schemaValueTable.Rows) {
+                    String name = row ["TypeName"].ToString ();
+                    names.Add (name.ToLower());
+                }
+            } catch (Exception) {
+            }
+            return names;
+        }
+
+        public override DbConnection CreateConnection(String conn) {
+            DbConnection cnn = base.CreateConnection(conn);
+            
+            // The connection is opened here because schema queries need an open connection;
+            // DbSession.Open checks the state before opening again.
+            cnn.Open();
+
+            if (!initalized) {
+                this.LoadDefinitions(cnn);
+                initalized = true;
+            }
+
+            return cnn;
+        }
+
+        public override String IdentifierQuote() {
+            String result = quote_char;
+            return result;
+        }
+    }
+
+
+
+}

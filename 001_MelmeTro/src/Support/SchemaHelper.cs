@@ -1,0 +1,731 @@
+using System;
+using System.Data;
+
+namespace MelmeTro.Support
+{
+	internal class SchemaHelper
+	{
+		//used to handle caching at this layer
+		public static string CacheSuffix = "#Cache";
+		public static string DeletedSuffix = "#Deleted";
+		public static string DefaultLength = "2000";
+
+		public static string TableCatalogKey = "TABLE_CAT";
+		public static string TableSchemaKey = "TABLE_SCHEM";
+		public static string TableNameKey = "TABLE_NAME";
+		public static string ColumnNameKey = "COLUMN_NAME";
+		public static string DataTypeKey = "DATA_TYPE";
+		public static string TypeNameKey = "TYPE_NAME";
+		public static string ColumnSizeKey = "COLUMN_SIZE";
+		public static string BufferLengthKey = "BUFFER_LENGTH";
+		public static string DecimalDigitsKey = "DECIMAL_DIGITS";
+		public static string NumPrecRadixKey = "NUM_PREC_RADIX";
+		public static string NullableKey = "NULLABLE";
+		public static string IsAutoIncrementKey = "IS_AUTOINCREMENT";
+		public static string RemarksKey = "REMARKS";
+		public static string ColumnDefaultKey = "COLUMN_DEF";
+		public static string SqlDataTypeKey = "SQL_DATA_TYPE";
+		public static string SqlDateTimeSubKey = "SQL_DATETIME_SUB";
+		public static string CharOctetLengthKey = "CHAR_OCTET_LENGTH";
+		public static string OrdinalPositionKey = "ORDINAL_POSITION";
+		public static string IsNullableKey = "IS_NULLABLE";
+		public static string IsKeyFlagKey = "ISKEY";
+		public static string ScopeCatalogKey = "SCOPE_CATLOG";
+		public static string ScopeSchemaKey = "SCOPE_SCHEMA";
+		public static string ScopeTableKey = "SCOPE_TABLE";
+		public static string SourceDataTypeKey = "SOURCE_DATA_TYPE";
+
+		public static string RowIdAttr = "Id";
+		public static string ColumnNameAttr = "ColumnName";
+		public static string ColumnOrdinalAttr = "ColumnOrdinal";
+		public static string OrdinalAttr = "Ordinal";
+		public static string TableNameAttr = "TableName";
+
+		public static string BaseServerNameAttr = "BaseServerName";
+		public static string BaseSchemaNameAttr = "BaseSchemaName";
+		public static string BaseCatalogNameAttr = "BaseCatalogName";
+		public static string BaseTableNameAttr = "BaseTableName";
+		public static string BaseColumnNameAttr = "BaseColumnName";
+
+		public static string IsDbGeneratedAttr = "IsDBGenerated";
+		public static string ColumnSizeAttr = "ColumnSize";
+		public static string IsLongAttr = "IsLong";
+		public static string IsKeyAttr = "IsKey";
+		public static string IsRowVersionAttr = "IsRowVersion";
+		public static string SystemDataTypeAttr = "SystemDataType";
+		public static string DataTypeAttr = "DataType";
+
+		public static string IsNullableAttr = "IsNullable";
+		public static string IsExpressionAttr = "IsExpression";
+		public static string IsHiddenAttr = "IsHidden";
+		public static string IsReadOnlyAttr = "IsReadOnly";
+		public static string DescriptionAttr = "Description";
+		public static string IsAutoIncrementAttr = "IsAutoIncrement";
+		public static string IsUniqueAttr = "IsUnique";
+		public static string NonVersionedProviderTypeAttr = "NonVersionedProviderType";
+		public static string AllowDbNullAttr = "AllowDBNull";
+		public static string ProviderTypeAttr = "ProviderType";
+		public static string NumericScaleAttr = "NumericScale";
+		public static string NumericPrecisionAttr = "NumericPrecision";
+
+		public static string PropertiesAttr = "Properties";
+
+		public static string MetaTableCatalogKey = "TABLE_CAT";
+		public static string MetaTableSchemaKey = "TABLE_SCHEM";
+		public static string MetaTableNameKey = "TABLE_NAME";
+		public static string MetaTableTypeKey = "TABLE_TYPE";
+		public static string MetaRemarksKey = "REMARKS";
+		public static string MetaTypeCatalogKey = "TYPE_CAT";
+		public static string MetaTypeSchemaKey = "TYPE_SCHEM";
+		public static string MetaTypeNameKey = "TYPE_NAME";
+		public static string MetaSelfReferencingColumnKey = "SELF_REFERENCING_COL_NAME";
+		public static string MetaRefGenerationKey = "REF_GENERATION";
+		public static string MetaPropertiesKey = "Properties";
+
+		public static string MetaIdAttr = "Id";
+		public static string MetaTableNameAttr = "TableName";
+		public static string MetaSchemaNameAttr = "SchemaName";
+		public static string MetaCatalogNameAttr = "CatalogName";
+		public static string MetaTypeAttr = "Type";
+
+		public static string MetaProcedureIdAttr = "Id";
+		public static string MetaProcedureNameAttr = "ProcedureName";
+		public static string MetaProcedureCatalogAttr = "CatalogName";
+		public static string MetaProcedureSchemaAttr = "SchemaName";
+
+		public static string MetaParameterIdAttr = "Id";
+		public static string ParameterProcedureNameAttr = "ProcedureName";
+		public static string ParameterNameAttr = "ParameterName";
+		public static string ParameterOrdinalAttr = "Ordinal";
+		public static string ParameterDataTypeAttr = "DataType";
+		public static string ParameterSystemDataTypeAttr = "SystemDataType";
+		public static string ParameterDescriptionAttr = "Description";
+		public static string ParameterDirectionAttr = "Direction";
+		public static string ParameterScaleAttr = "Scale";
+
+		/// <summary>
+		/// Order must match ColumnAttrTypes one for one; both arrays hold 30 entries.
+		/// </summary>
+		public static string[] ColumnAttrNames = new string[] { RowIdAttr, ColumnNameAttr, ColumnOrdinalAttr, OrdinalAttr, TableNameAttr, BaseServerNameAttr, BaseSchemaNameAttr, BaseCatalogNameAttr, BaseTableNameAttr, BaseColumnNameAttr, IsDbGeneratedAttr, ColumnSizeAttr, IsLongAttr, IsKeyAttr, IsRowVersionAttr, SystemDataTypeAttr, DataTypeAttr, IsNullableAttr, IsExpressionAttr, IsHiddenAttr, IsReadOnlyAttr, DescriptionAttr, IsAutoIncrementAttr, IsUniqueAttr, NonVersionedProviderTypeAttr, AllowDbNullAttr, ProviderTypeAttr, NumericScaleAttr, NumericPrecisionAttr, OrdinalPositionKey };
+		/// <summary>
+		/// Each entry is the type of the column name at the same position in ColumnAttrNames.
+		/// </summary>
+		public static Type[] ColumnAttrTypes = new Type[] { typeof(string), typeof(string), typeof(int), typeof(int), typeof(string), typeof(string), typeof(string), typeof(string), typeof(string), typeof(string), typeof(bool), typeof(int), typeof(bool), typeof(bool), typeof(bool), typeof(Type), typeof(Type), typeof(bool), typeof(bool), typeof(bool), typeof(bool), typeof(string), typeof(bool), typeof(bool), typeof(int), typeof(bool), typeof(int), typeof(int), typeof(int), typeof(int) };
+
+		public static string TableColumnsSysName = "sys_tablecolumns";
+		public static string ConnectSysName = "sys_connect";
+		public static string DisconnectSysName = "sys_disconnect";
+		public static string TablesSysName = "sys_tables";
+		public static string ProceduresSysName = "sys_sps";
+		public static string ViewsSysName = "sys_views";
+		public static string DataSysName = "sys_data";
+		public static string SysPrefix = "sys_";
+
+		public static char[] ListSeparators = new char[] { ';' };
+
+		public static string RsdExtension = "rsd";
+		public static string InDirectionName = "IN";
+
+		public static MIRORELItem CreateTableItem( string col_name, TableKind istable, string info )
+		{
+			// Catalog and schema are always empty; any kind other than TABLE or VIEW is reported
+			// as STORED_PROCEDURE.
+			MIRORELItem infos = ItemFactory.NewItem();
+			infos.SetAttr(MetaIdAttr, col_name);
+			infos.SetAttr(MetaTableNameAttr, col_name);
+			infos.SetAttr(MetaCatalogNameAttr, "");
+			infos.SetAttr(MetaSchemaNameAttr, "");
+			if (istable == TableKind.TABLE)
+			{
+				infos.SetAttr(MetaTypeAttr, "TABLE");
+			}
+			else if (istable == TableKind.VIEW)
+			{
+				infos.SetAttr(MetaTypeAttr, "VIEW");
+			}
+			else
+			{
+				infos.SetAttr(MetaTypeAttr, "STORED_PROCEDURE");
+			}
+			infos.SetAttr(MetaPropertiesKey, info);
+			return infos;
+		}
+
+		public static MIRORELItem CreateProcedureItem( string col_name )
+		{
+			MIRORELItem infos = ItemFactory.NewItem();
+			infos.SetAttr(MetaProcedureIdAttr, col_name);
+			infos.SetAttr(MetaProcedureNameAttr, col_name);
+			infos.SetAttr(MetaProcedureCatalogAttr, "");
+			infos.SetAttr(MetaProcedureSchemaAttr, "");
+			return infos;
+		}
+
+		public static MIRORELItem CreateColumnItem(string tn, string cn, int i, string dt, bool isKey, bool isReadOnly)
+		{
+			return BuildColumnItem(tn, cn, SchemaHelper.DefaultLength, i, dt, isKey, isReadOnly, null, "", "", "");
+		}
+
+		public static MIRORELItem CreateDescribedColumnItem(string tn, string cn, int i, string dt, bool isKey, bool isReadOnly, string sDescription)
+		{
+			return BuildColumnItem(tn, cn, SchemaHelper.DefaultLength, i, dt, isKey, isReadOnly, null, sDescription, "", "");
+		}
+
+		/// <summary>
+		/// Builds one column description record holding every name in ColumnAttrNames; numeric and
+		/// other types get different size, precision and scale values.
+		/// </summary>
+		public static MIRORELItem BuildColumnItem( string tn, string cn, string p, int i, string dt, bool isKey, bool isReadOnly, string sNullable, string sDescription, string sProperties, string sScale)
+		{
+			ItemCopy ht = new ItemCopy();
+			ColumnItem chtm = new ColumnItem(ht);
+			chtm.PW(true);
+			MIRORELItem col = chtm;
+
+			int param_prec;
+			if (p == null || p.Length <= 0)
+			{
+				p = DefaultLength;
+			}
+
+			// Throws if the length text is not an integer; an empty or null length has already
+			// been replaced by DefaultLength, "2000".
+			param_prec = int.Parse(p);
+			// An empty or missing scale falls back to 18; any other text must parse as an integer
+			// or this throws.
+			int p_scale = NameValidator.MG(sScale) ? 18 : int.Parse(sScale);
+
+			// When no nullable text is given, a non-key column is nullable and a key column is
+			// nullable only if it is read-only.
+			bool b_nullable = sNullable != null ? MelmeTro.MIRORELUtils.GetAsBool(sNullable) : (!isKey ? true : isReadOnly);
+			col.SetAttr(IsKeyAttr, NameValidator.Mf(isKey));
+			col.SetAttr(IsReadOnlyAttr, NameValidator.Mf(isReadOnly));
+			System.Data.DbType qtype = ParameterLookup.P(ParameterLookup.M(dt));
+			string start_seriesand = b_nullable ? "true" : "false";
+
+			// The row id joins table and column in brackets, e.g. table "Sheet1" and column "A"
+			// give "[Sheet1][A]".
+			col.SetAttr(RowIdAttr, string.Format("[{0}][{1}]", tn, cn));
+			col.SetAttr(ColumnNameAttr, cn);
+			col.SetAttr(ColumnOrdinalAttr, "" + i);
+			col.SetAttr(OrdinalAttr, "" + i);
+			col.SetAttr(TableNameAttr, tn);
+			col.SetAttr(BaseServerNameAttr, "");
+			col.SetAttr(BaseSchemaNameAttr, "Excel");
+			col.SetAttr(BaseCatalogNameAttr, "MelmeTro");
+			col.SetAttr(BaseTableNameAttr, tn);
+			col.SetAttr(BaseColumnNameAttr, cn);
+			col.SetAttr(IsDbGeneratedAttr, NameValidator.Mf(isKey));
+			col.SetAttr(IsLongAttr, "false");
+			col.SetAttr(IsRowVersionAttr, "false");
+			col.SetAttr(SystemDataTypeAttr, dt);
+			col.SetAttr(DataTypeAttr, dt);
+			col.SetAttr(IsNullableAttr, start_seriesand);
+			col.SetAttr(IsExpressionAttr, "false");
+			col.SetAttr(IsHiddenAttr, "false");
+			col.SetAttr(DescriptionAttr, sDescription);
+
+			col.SetAttr(IsAutoIncrementAttr, NameValidator.Mf(isKey));
+			col.SetAttr(IsUniqueAttr, NameValidator.Mf(isKey));
+			col.SetAttr(NonVersionedProviderTypeAttr, "" + ((int)ParameterLookup.P(ParameterLookup.M(dt))));
+			col.SetAttr(AllowDbNullAttr, start_seriesand);
+			col.SetAttr(ProviderTypeAttr, "" + ((int)ParameterLookup.P(ParameterLookup.M(dt))));
+
+			col.SetAttr(PropertiesAttr, sProperties);
+
+			// ORDINAL_POSITION is one-based while ColumnOrdinal and Ordinal are zero-based, so
+			// column 0 gets position 1.
+			col.SetAttr(OrdinalPositionKey, "" + (i + 1));
+
+			switch (qtype)
+			{
+				case System.Data.DbType.Int32:
+					col.SetAttr(ColumnSizeAttr, "4");
+					// Precision is capped at 18, so the default length of 2000 reports a precision
+					// of 18.
+					col.SetAttr(NumericPrecisionAttr, "" + Math.Min(18, param_prec));
+					col.SetAttr(NumericScaleAttr, "" + p_scale);
+					break;
+				case System.Data.DbType.Double:
+					col.SetAttr(ColumnSizeAttr, "8");
+					col.SetAttr(NumericPrecisionAttr, "" + Math.Min(18, param_prec));
+					col.SetAttr(NumericScaleAttr, "" + p_scale);
+					break;
+				case System.Data.DbType.Decimal:
+					col.SetAttr(ColumnSizeAttr, "8");
+					col.SetAttr(NumericPrecisionAttr, "" + Math.Min(18, param_prec));
+					col.SetAttr(NumericScaleAttr, "" + p_scale);
+					break;
+				default:
+					// Non-numeric types report the raw length text as their size and 255 for both
+					// precision and scale.
+					col.SetAttr(ColumnSizeAttr, p);
+					col.SetAttr(NumericPrecisionAttr, "" + 255);
+					col.SetAttr(NumericScaleAttr, "" + 255); 
+					break;
+			}
+			return col;
+		}
+
+
+		public static bool IsCacheName(string tn)
+		{
+			// Case-insensitive, so "Orders#CACHE" also counts as a cache name. Throws on a null
+			// name.
+			return (tn.ToLower().EndsWith(CacheSuffix.ToLower()));
+		}
+
+		public static bool IsDeletedName(string tn)
+		{
+			return (tn.ToLower().EndsWith(DeletedSuffix.ToLower()));
+		}
+
+		/// <summary>
+		/// Adds the cache suffix at most once, so calling this twice gives the same name.
+		/// </summary>
+		public static string ToCacheName(string tablename)
+		{
+			if (IsCacheName(tablename))
+			{
+				return tablename;
+			}
+			return tablename + CacheSuffix;
+		}
+
+		/// <summary>
+		/// Strips either the cache or the deleted suffix; only one is removed, and cache is checked
+		/// first.
+		/// </summary>
+		public static string FromCacheName(string tablename)
+		{
+			if (IsCacheName(tablename))
+			{
+				// Cuts by suffix length rather than by text, which works because the check above
+				// ignores case.
+				return tablename.Substring(0, tablename.Length - CacheSuffix.Length);
+			}
+			else if (IsDeletedName(tablename))
+			{
+				return tablename.Substring(0, tablename.Length - DeletedSuffix.Length);
+			}
+			return tablename;
+		}
+
+		/// <summary>
+		/// Keeps rules whose table matches the given name or is the "*" wildcard.
+		/// </summary>
+		public static ItemList<ColumnRule> FilterRulesByName( string rules, string tablename)
+		{
+			ItemList<ColumnRule> list = ParseRules(rules);
+			ItemList<ColumnRule> results = new ItemList<ColumnRule>();
+			using (ItemEnumerator<ColumnRule> e = list.PR())
+			{
+				while (e.MoveNext())
+				{
+					ColumnRule solution = e.Current;
+					if ((ByteDecoder.PD(tablename, solution.Table) || solution.Table.Equals("*")))
+					{
+						results.Add(solution);
+					}
+				}
+			}
+			return results;
+		}
+
+		/// <summary>
+		/// Parses "table=col1,col2;table2=col3". A column "*" gives full access, a column
+		/// containing "-" gives INC_UD with the dashes removed, and any other column gives
+		/// INC_ONLY.
+		/// </summary>
+		public static ItemList<ColumnRule> ParseRules(string parms)
+		{
+			ItemList<ColumnRule> list = new ItemList<ColumnRule>();
+
+			// Empty or missing rule text gives an empty list.
+			if (NameValidator.MG(parms))
+			{
+				return list;
+			}
+
+			string[] sDOT_AS_ARRAY = NameValidator.i(parms, true, new string(ListSeparators));
+
+			foreach (var s in sDOT_AS_ARRAY)
+			{
+				var s__ = StringUtil.PH(s, "=");
+
+				// A bare "*" entry means full access to every table; parsing stops here, so later
+				// entries are ignored and earlier ones are kept.
+				if (s__[0].Equals("*"))
+				{
+					var fcn = new ColumnRule(); fcn.Column = "*"; fcn.Access = RuleAccess.FULL; fcn.Table = "*";
+					list.Add(fcn);
+					return list;
+				}
+
+				// Assumes every entry other than "*" has an "=" part.
+				var columns = NameValidator.PT(s__[1], ",");
+
+				foreach (var col in columns)
+				{
+					RuleAccess cacheType;
+					if (col.Equals("*")) { cacheType = RuleAccess.FULL; }
+					else if (col.Contains("-")) { cacheType = RuleAccess.INC_UD; }
+					else { cacheType = RuleAccess.INC_ONLY; }
+
+					var fc = new ColumnRule();
+
+					fc.Column = col.IndexOf('-') > -1 ? col.Replace("-", "") : col;
+
+					fc.Access = cacheType;
+					fc.Table = s__[0];
+					list.Add(fc);
+				}
+			}
+			return list;
+		}
+
+		public static MIRORELItem FindColumnByName(ItemList<MIRORELItem> items, string colname) 
+		{
+			for (int i = 0; i < items.PV(); i++)
+			{
+				MIRORELItem col = items.Pi(i);
+				if (ByteDecoder.PD(colname, col.GetAttr(ColumnNameAttr)))
+				{
+					return col;
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// True when the query selects "*" or names every schema column; false on a special value
+		/// or when only some columns are named. An unknown column throws a 400 error.
+		/// </summary>
+		public static bool ColumnsMatchQuery(SelectQuery q_info, ItemList<MIRORELItem> schema)
+		{
+			AttributeMap ct = new AttributeMap();
+
+			using (ItemEnumerator<Column> e = q_info.abi.PR())
+			{
+				while (e.MoveNext())
+				{
+					Column v = e.Current;
+					if (v.P.Equals("*"))
+					{
+						return true;
+					}
+					else if (v.l == ValueFlag.SPECIAL_VALUE)
+					{
+						return false;
+					}
+
+					MIRORELItem col = SchemaHelper.FindColumnByName(schema, v.P);
+					if (col == null)
+					{
+						throw DataErrors.CreateErrorWithDetail(400, "Column '" + v.P + "' is invalid.");
+					}
+					// Keyed by column name, so naming one column twice counts it once toward the
+					// total.
+					ct.PH(col.GetAttr(ColumnNameAttr), col.GetAttr(ColumnNameAttr));
+				}
+			}
+
+			return ct.PY() == schema.PV();
+		}
+
+		/// <summary>
+		/// A "*" mixed with other columns is rejected with a 400 error.
+		/// </summary>
+		public static bool HasWildcardOnly(SelectQuery q_info)
+		{
+			using (ItemEnumerator<Column> e = q_info.abi.PR())
+			{
+				while (e.MoveNext())
+				{
+					Column v = e.Current;
+					if (v.P.Equals("*"))
+					{
+						if (q_info.abi.PV() > 1)
+						{
+							throw DataErrors.CreateErrorWithDetail(400, "'*' must be the only column in the query when used.");
+						}
+						return true;
+					}
+				}
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Builds string, read-only, non-key columns from the attribute names of the first schema
+		/// record, numbered from zero; an empty schema gives an empty list.
+		/// </summary>
+		public static ItemList<MIRORELItem> ExpandWildcardColumns(ItemList<MIRORELItem> schema, MIRORELItem tableinfo, SelectQuery q_info)
+		{
+			ItemList<MIRORELItem> specific_schema = new ItemList<MIRORELItem>();
+
+			if (schema.PV() < 1) { return specific_schema; }
+
+			string[] schema_names = schema.Pi(0).ListAttrs();
+
+			int col_pos = 0;
+
+			foreach (string header_name in schema_names)
+			{
+				specific_schema.Add(SchemaHelper.CreateColumnItem(q_info.abj, header_name, col_pos++, "string", false, true));
+			}
+
+			return specific_schema;
+		}
+
+		/// <summary>
+		/// Works out where a table comes from: a deleted-name local table is virtual, then a local
+		/// table wins, then the system-command file, then a data source, otherwise a user table.
+		/// </summary>
+		public static TableLocation GetTableKind(string tablename, string localtablename)
+		{
+			if (localtablename != null && localtablename.Length > 0 && IsDeletedName(localtablename))
+			{
+				return TableLocation.VIRTUAL_TABLE;
+			}
+			string info_path = TableColumnsSysName + "." + RsdExtension;
+			string info_result = NameValidator.PJ(tablename, info_path);
+
+			//if not found - check local dir (for the temp tables)
+			if (localtablename != null && localtablename.Length > 0)
+			{
+				string info_path_local = localtablename + "." + RsdExtension;
+				string info_result_local = "";
+				// A failed local lookup is ignored and left empty, so the config check below still
+				// runs.
+				try
+				{
+					info_result_local = NameValidator.PJ(tablename, info_path_local);
+				}
+				catch (Exception) { }
+				if ((info_result_local.Length > 0 && new LocalFile(info_result_local).PY()) || TableExists(info_path_local))
+				{
+					return TableLocation.USER_TABLE;
+				}
+			}
+
+			if (!NameValidator.MG(tablename))
+			{
+				if (new LocalFile(info_result).PY()) { return TableLocation.SYS_CMD; }
+				else if (HasDataSource(tablename)) { return TableLocation.VIRTUAL_TABLE; }
+				else { return TableLocation.USER_TABLE; }
+			}
+			else
+			{
+				// With no table name, the lookup falls back to configuration by upper-cased file
+				// name.
+				if (TableExists(info_path.ToUpper())) { return TableLocation.SYS_CMD; }
+				else if (HasDataSource(tablename)) { return TableLocation.VIRTUAL_TABLE; }
+				else { return TableLocation.USER_TABLE; }
+			}
+		}
+
+		/// <summary>
+		/// With a table name, checks for the data file on disk; without one, checks configuration.
+		/// </summary>
+		public static bool HasDataSource(string tablename)
+		{
+			string info_path = DataSysName + "." + RsdExtension;
+			string info_result = NameValidator.PJ(tablename, info_path);
+
+			if (tablename != null && !tablename.Equals(""))
+			{
+				if (new LocalFile(info_result).PY()) { return true; }
+				return false;
+			}
+			else
+			{
+				return TableExists(info_path.ToUpper());
+			}
+		}
+
+		/// <summary>
+		/// Empty or null names are never found; lookup is by the upper-cased name.
+		/// </summary>
+		public static bool TableExists(string s)
+		{
+			if (s == null || s.Length == 0)
+			{
+				return false;
+			}
+			return ConfigLookup.fY(s.ToUpper()) != null;
+		}
+
+		/// <summary>
+		/// Prefers SystemDataType over DataType and falls back to string when neither holds a Type
+		/// or reading fails.
+		/// </summary>
+		public static Type GetColumnType(DataRow reader)
+		{
+			Type type = null;
+			try
+			{
+				if (reader.Table.Columns.Contains(SystemDataTypeAttr))
+				{
+					type = reader[SystemDataTypeAttr] as Type;
+				}
+				else if (reader.Table.Columns.Contains(DataTypeAttr))
+				{
+					type = reader[DataTypeAttr] as Type;
+				}
+			}
+			catch (Exception)
+			{
+				type = typeof(string);
+			}
+			if (type != null)
+			{
+				return type;
+			}
+			return typeof(string);
+		}
+
+		internal static string GetTableName(MIRORELItem i)
+		{
+			return i.GetAttr(TableNameAttr);
+		}
+
+		internal static string ErrorFactory(MIRORELItem i)
+		{
+			return i.GetAttr(RowIdAttr);
+		}
+
+		internal static string GetColumnName(MIRORELItem i)
+		{
+			return i.GetAttr(ColumnNameAttr);
+		}
+
+		internal static int GetOrdinal(MIRORELItem i)
+		{
+			return NameValidator.MP(i.GetAttr(OrdinalAttr));
+		}
+
+		internal static bool IsNullable(MIRORELItem i)
+		{
+			object v = ParameterLookup.P(i.GetAttr(IsNullableAttr), typeof(bool), "");
+			return NameValidator.PR(NameValidator.MM(v), false);
+		}
+
+		internal static int GetColumnSize(MIRORELItem i)
+		{
+			return NameValidator.MP(i.GetAttr(ColumnSizeAttr));
+		}
+
+		internal static string GetSystemDataType(MIRORELItem i)
+		{
+			return i.GetAttr(SystemDataTypeAttr);
+		}
+
+		internal static Type GetDataType(MIRORELItem i)
+		{
+			object v = ParameterLookup.P(i.GetAttr(SystemDataTypeAttr), typeof(Type), "");
+			return (Type)v;
+		}
+
+		internal static bool IsDbGenerated(MIRORELItem i)
+		{
+			object v = ParameterLookup.P(i.GetAttr(IsDbGeneratedAttr), typeof(bool), "");
+			return NameValidator.PR(NameValidator.MM(v), false);
+		}
+
+		internal static bool IsKey(MIRORELItem i)
+		{
+			object v = ParameterLookup.P(i.GetAttr(IsKeyAttr), typeof(bool), "");
+			return NameValidator.PR(NameValidator.MM(v), false);
+		}
+
+		/// <summary>
+		/// True only for key columns that are also read-only.
+		/// </summary>
+		internal static bool IsEditableKey(MIRORELItem i)
+		{
+			return (IsKey(i) && IsReadOnly(i));
+		}
+		internal static string GetBaseServerName(MIRORELItem i)
+		{
+			return i.GetAttr(BaseServerNameAttr);
+		}
+		internal static string GetBaseSchemaName(MIRORELItem i)
+		{
+			return i.GetAttr(BaseSchemaNameAttr);
+		}
+		internal static string GetBaseCatalogName(MIRORELItem i)
+		{
+			return i.GetAttr(BaseCatalogNameAttr);
+		}
+		internal static string GetBaseTableName(MIRORELItem i)
+		{
+			return i.GetAttr(BaseTableNameAttr);
+		}
+		internal static string GetBaseColumnName(MIRORELItem i)
+		{
+			return i.GetAttr(BaseColumnNameAttr);
+		}
+		internal static string GetDescription(MIRORELItem i)
+		{
+			return i.GetAttr(DescriptionAttr);
+		}
+		internal static bool IsExpression(MIRORELItem i)
+		{
+			object v = ParameterLookup.P(i.GetAttr(IsExpressionAttr), typeof(bool), "");
+			return NameValidator.PR(NameValidator.MM(v), false);
+		}
+		internal static bool IsReadOnly(MIRORELItem i)
+		{
+			object v = ParameterLookup.P(i.GetAttr(IsReadOnlyAttr), typeof(bool), "");
+			return NameValidator.PR(NameValidator.MM(v), false);
+		}
+		internal static bool IsUnique(MIRORELItem i)
+		{
+			object v = ParameterLookup.P(i.GetAttr(IsUniqueAttr), typeof(bool), "");
+			return NameValidator.PR(NameValidator.MM(v), false);
+		}
+
+		/// <summary>
+		/// Matches on the item's "info:name" attribute; any rule that is not INC_UD returns true
+		/// whatever its column.
+		/// </summary>
+		public static bool MatchesRule(ItemList<ColumnRule> rules, MIRORELItem item)
+		{
+			string name = item.GetAttr("info:name");
+			using (ItemEnumerator<ColumnRule> e = rules.PR())
+			{
+				while (e.MoveNext())
+				{
+					ColumnRule rule = e.Current;
+					if (ByteDecoder.PD(rule.Column, name) || rule.Access != RuleAccess.INC_UD || rule.Access == RuleAccess.FULL)
+					{
+						return true;
+					}
+				}
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Decimal and double columns get 6; every other type gets 0.
+		/// </summary>
+		internal static int GetFixedLength(MIRORELItem i)
+		{
+			if (GetSystemDataType(i).Equals("decimal") || GetSystemDataType(i).Equals("double")) 
+			{
+				return 6;
+			}
+			return 0; 
+		}
+	}
+
+	internal class ColumnRule
+	{
+		public string Column;
+		public string Table;
+		public RuleAccess Access;
+
+		public ColumnRule() { }
+	}
+}

@@ -1,0 +1,57 @@
+using System;
+using MelmeTro;
+
+namespace MelmeTro.Support
+{
+    /// <summary>
+    /// Holds the source and target column lists for one statement, with its parameters and
+    /// connection.
+    /// </summary>
+    public class SourceBinding
+    {
+        public ExpressionFactory source;
+        public ItemList<MIRORELItem> sourceItems;
+        public ItemList<MIRORELItem> targetItems;
+        public CellKindMap<string, ItemList<MIRORELItem>> targetLookup;
+        public CellKindMap<string, ItemList<MIRORELItem>> sourceLookup;
+        public ItemList<QueryParameter> parameters;
+        public CacheConnection context;
+
+        /// <summary>
+        /// Walks every key and keeps the list of the last one; an empty map gives null.
+        /// </summary>
+        private ItemList<MIRORELItem> GetLastList(CellKindMap<string, ItemList<MIRORELItem>> lookup)
+        {
+            ItemList<MIRORELItem> result = null;
+            for (EntryEnumerator enumerator = lookup.PR(); enumerator.PA(); )
+            {
+                string key = (string)enumerator.Pc();
+                result = lookup.Pi(key);
+            }
+            return result;
+        }
+
+        public SourceBinding(ExpressionFactory statement, CellKindMap<string, ItemList<MIRORELItem>> sourceMap, CellKindMap<string, ItemList<MIRORELItem>> targetMap, ItemList<QueryParameter> queryParameters, CacheConnection connection)
+        {
+            source = statement;
+            sourceLookup = sourceMap;
+            targetLookup = targetMap;
+            // With a named table, both lists come from that table's lower-cased name. With none,
+            // they are set only when the source map has exactly one entry, and both stay null
+            // otherwise.
+            if (statement.c() != null)
+            {
+                string name = statement.c().abj.ToLower();
+                targetItems = targetMap.Pi(name);
+                sourceItems = sourceMap.Pi(name);
+            }
+            else if (sourceMap.PY() == 1)
+            {
+                sourceItems = GetLastList(sourceMap);
+                targetItems = GetLastList(targetMap);
+            }
+            parameters = queryParameters;
+            context = connection;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace MelmeTro.Support {
+  class SourceRegistry {
+    private CellKindMap<string, SourceEntry> sources = new CellKindMap<string, SourceEntry>();
+
+    public bool IsLoaded(string name) {
+      // Names are looked up in lowercase; an unknown name counts as not loaded.
+      var entry = this.sources.Pi(name.ToLower());
+      if (entry != null) {
+        return entry.PT();
+        }
+      return false;
+      }
+    }
+}

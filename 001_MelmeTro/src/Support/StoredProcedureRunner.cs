@@ -1,0 +1,30 @@
+using System;
+using MelmeTro;
+
+namespace MelmeTro.Support {
+  internal class StoredProcedureRunner {
+    public static void ExecuteProcedure(AdoAction statement, MIRORELContext context, string filename) {
+      CacheConnection connref = null;
+      try {
+        // The connection is set up before the statement runs against it and is reset in every
+        // case.
+        connref = QueryHelper.GetConnection(filename, context);
+        statement.Run(connref);
+        connref.Initialize();
+        string procedureName = context.GetInput("procedure");
+        var paramValues = QueryHelper.BuildParameters(context);
+        // Each result row is written out to the context as an item.
+        var result = QueryHelper.ExecuteQuery(connref, procedureName, paramValues, 4);
+        QueryHelper.WriteRows(result, context);
+        return;
+        } catch (Exception ex) {
+        // Any failure is reported as an "executesp" error carrying only the original message.
+        throw new MIRORELException("executesp", ex.Message);
+        } finally {
+        try {
+          if (connref != null) connref.Reset();
+          } catch (Exception) {}
+        }
+      }
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+
+namespace MelmeTro.Support
+{
+    internal struct TypeEntry
+    {
+        public string Description;
+        public string Name;
+        public string TypeName;
+        public int ShortNameLength;
+        public Type ImplementationType;
+        public string InlineInfo;
+
+        /// <summary>
+        /// Returns the inline info when present. Otherwise it creates the implementation with its
+        /// parameterless constructor and calls its Info method.
+        /// </summary>
+        public string ResolveInfoXml()
+        {
+            object d;
+            string g;
+
+            if (InlineInfo == null)
+            {
+                d = Activator.CreateInstance(ImplementationType);
+                g = (string)ImplementationType.GetMethod("Info").Invoke(d, null);
+            }
+            else
+                g = InlineInfo;
+
+            return g;
+        }
+    }
+}

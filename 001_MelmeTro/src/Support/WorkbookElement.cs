@@ -1,0 +1,57 @@
+namespace MelmeTro.Support
+{
+	using System;
+
+	/// <summary>
+	/// elementOrder lists workbook child elements in the order they must be written.
+	/// </summary>
+	internal sealed class WorkbookElement : XmlElement, IXmlNode
+	{
+		private static string[] elementOrder = new string[]{"fileVersion", "fileSharing", "workbookPr", "workbookProtection", "bookViews", "sheets", "functionGroups", "externalReferences", "definedNames", "calcPr", "oleSize", "customWorkbookViews", "pivotCaches", "smartTagPr", "smartTagTypes", "webPublishing", "fileRecoveryPr", "webPublishObjects", "extLst"};
+
+		/// <summary>
+		/// Returns the position in elementOrder, or -1 for an unknown tag.
+		/// </summary>
+		public int GetOrder()
+		{
+			int order = CreateWithAttributes(Tag);
+			return order;
+		}
+
+		/// <summary>
+		/// Hides the base factory; this variant returns a position, not an element.
+		/// </summary>
+		public static new int CreateWithAttributes(string tag)
+		{
+			for (int i = 0; i < WorkbookElement.elementOrder.Length; i++)
+			{
+				if (WorkbookElement.elementOrder[i].Equals(tag))
+				{
+					int order = i;
+					return order;
+				}
+			}
+
+			int notFound = -1;
+			return notFound;
+		}
+
+		public static new WorkbookElement CreateWithText(string tag, string text)
+		{
+			WorkbookElement element = new WorkbookElement();
+			element.Tag = tag;
+			element.Text = text;
+			WorkbookElement result = element;
+			return result;
+		}
+
+		public static WorkbookElement CreateEmptyElement(string tag)
+		{
+			WorkbookElement element = new WorkbookElement();
+			element.Tag = tag;
+			element.Attributes = new ItemList<XmlAttribute>();
+			WorkbookElement result = element;
+			return result;
+		}
+	}
+}

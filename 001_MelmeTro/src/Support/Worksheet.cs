@@ -1,0 +1,664 @@
+namespace MelmeTro.Support
+{
+	using System;
+	using System.Security.Permissions;
+	using System.Text;
+
+	using MelmeTro.ExcelOps.calc;
+
+	/// <summary>
+	/// Receives parser callbacks while reading sheet XML and keeps other top-level elements so they
+	/// can be written back in their original order.
+	/// </summary>
+	internal sealed class Worksheet : nsoftware.IPWorks.IEXMLpEvents, IWorksheet, IXmlNode
+	{
+		private static LookupMap<string, CellKind> cellKinds;
+		/// <summary>
+		/// Zero-based limits: 1048576 rows and 16384 columns.
+		/// </summary>
+		public static int MaxRowIndex = 1048575;
+		public static int MaxColumnIndex = 16383;
+		private SheetData sheetData;
+		private Workbook workbook;
+		private string name;
+		private int styleIndex;
+		private nsoftware.IPWorks.EXMLp parser = null;
+		private ItemList<XmlElement> elements = new ItemList<XmlElement>();
+		private Cell currentCell = null;
+		private Row currentRow = null;
+		private RowSourceBase changeListener;
+		private StringAccumulator textBuffer = new StringAccumulator();
+		private MyHashtable<int, SharedFormula> sharedFormulas = new MyHashtable<int, SharedFormula>();
+		private XmlPullReader reader;
+		internal bool IsParsing = true;
+		public bool TrackRowChanges = false;
+		private string relationshipId;
+		private bool collectingText;
+		private int sharedFormulaIndex;
+		public CellRange Dimension;
+		static Worksheet()
+		{
+			// Maps the cell t attribute codes to cell kinds; unlisted codes go to the lookup
+			// unmatched.
+			cellKinds = new LookupMap<string, CellKind>();
+			cellKinds.PH("b", CellKind.Boolean);
+			cellKinds.PH("d", CellKind.DateTime);
+			cellKinds.PH("e", CellKind.Error);
+			cellKinds.PH("inlineStr", CellKind.InlineString);
+			cellKinds.PH("n", CellKind.Number);
+			cellKinds.PH("s", CellKind.SharedString);
+			cellKinds.PH("str", CellKind.Str);
+		}
+
+		public Worksheet(Workbook workbook)
+		{
+			sheetData = new SheetData(this);
+			this.workbook = workbook;
+			parser = new nsoftware.IPWorks.EXMLp((nsoftware.IPWorks.IEXMLpEvents)this);
+			parser.fe("CacheContent=false");
+			parser.fY(false);
+		}
+
+		public void SetCellValue(int row, int column, object value)
+		{
+			bool valid = CellAddress.PJ(row, column);
+			if (!valid)
+			{
+				// Only coordinates rejected by the range check raise; values are stored without
+				// further checks.
+				throw new WorksheetException(ErrorCode.B, "Index out of range.");
+			}
+
+			Cell cell = sheetData.GetOrAddCell(row, column, true);
+			cell.PQ(value, true);
+		}
+
+		public void SetCellValueByRef(string reference, object value)
+		{
+			int[] row = new int[1];
+			int[] column = new int[1];
+			CellAddress.J(reference, row, column);
+			this.SetCellValue(row[0], column[0], value);
+		}
+
+		public void SetCellFormula(int row, int column, string formula)
+		{
+			if (formula != null)
+			{
+				// Formulas are trimmed before storage; a null formula is passed on unchanged.
+				formula = formula.Trim();
+			}
+
+			Cell cell = sheetData.GetOrAddCell(row, column, true);
+			cell.Ps(formula, true);
+		}
+
+		public void SetCellFormulaByRef(string reference, string formula)
+		{
+			int[] row = new int[1];
+			int[] column = new int[1];
+			CellAddress.J(reference, row, column);
+			this.SetCellFormula(row[0], column[0], formula);
+		}
+
+		public void NotifyUpdate(int row, int column)
+		{
+			workbook.MJ().U(this, row, column);
+		}
+
+		public void NotifyDelete(int row, int column)
+		{
+			workbook.MJ().H(this, row, column);
+		}
+
+		public void NotifyMove(int row, int column)
+		{
+			workbook.MJ().i(this, row, column);
+		}
+
+		public void NotifyAdd(int row, int column)
+		{
+			workbook.MJ().K(this, row, column);
+		}
+
+		public string GetName()
+		{
+			string result = name;
+			return result;
+		}
+
+		public void SetName(string name)
+		{
+			bool empty = CellAddress.MG(name);
+			if (empty)
+			{
+				throw new WorksheetException(ErrorCode.cri, "The name cannot be null or empty.");
+			}
+
+			this.name = name;
+		}
+
+		public Workbook GetWorkbook()
+		{
+			Workbook result = workbook;
+			return result;
+		}
+
+		public void ParseSheetXml(string xml)
+		{
+			// IsParsing is false while reading and is restored only if parsing completes; an
+			// exception leaves it false.
+			IsParsing = false;
+			reader = new XmlPullReader(xml);
+			while (reader.Mo())
+			{
+				parser.fZ(reader.MU());
+			}
+			IsParsing = true;
+		}
+
+		public string ToXml()
+		{
+			XmlBuilder builder = new XmlBuilder("worksheet");
+			using (ItemEnumerator<XmlElement> enumerator = elements.PR())
+			{
+				XmlElement element;
+				while (enumerator.MoveNext())
+				{
+					element = enumerator.get_Current();
+					if (element.Tag.Equals("sheetData"))
+					{
+						builder.MG("sheetData");
+						builder.Mn(sheetData.ToXml());
+						builder.Mo();
+						continue;
+					}
+
+					if (element.Tag.Equals("dimension"))
+					{
+						// The dimension is recomputed from the non-blank cells on every write
+						// instead of reusing the parsed value.
+						Dimension = new CellRange(this, this.GetMinRow(), this.GetMinColumn(), this.GetMaxRow(), this.GetMaxColumn());
+						builder.MG("dimension");
+						builder.PT("ref", Dimension.ToString());
+						builder.Mn();
+						continue;
+					}
+
+					builder.Mn(element.ToXml());
+				}
+			}
+
+			builder.Mo();
+			string xml = builder.ToString();
+			return xml;
+		}
+
+		public void RegisterSheetName()
+		{
+			workbook.Mc(name);
+		}
+
+		internal void SetChangeListener(RowSourceBase listener)
+		{
+			changeListener = listener;
+		}
+
+		internal Cell GetCell(string reference)
+		{
+			int[] row = new int[1];
+			int[] column = new int[1];
+			CellAddress.J(reference, row, column);
+			Cell cell = sheetData.GetOrAddCell(row[0], column[0], true);
+			return cell;
+		}
+
+		internal SheetData GetRowData()
+		{
+			SheetData result = sheetData;
+			return result;
+		}
+
+		internal void ResetReader()
+		{
+			reader.Mn();
+		}
+
+		internal void NotifyChanged(int row, int column)
+		{
+			if (changeListener != null)
+			{
+				changeListener.PK(row, column);
+			}
+		}
+
+		internal int GetStyleIndex()
+		{
+			int result = this.styleIndex;
+			return result;
+		}
+
+		internal void SetStyleIndex(int index)
+		{
+			this.styleIndex = index;
+		}
+
+		internal void SetRelationshipId(string id)
+		{
+			relationshipId = id;
+		}
+
+		internal string GetRelationshipId()
+		{
+			string result = relationshipId;
+			return result;
+		}
+
+		/// <summary>
+		/// Returns -1 when every cell is blank; blank cells never widen the range.
+		/// </summary>
+		public int GetMinColumn()
+		{
+			int minColumn = -1;
+			for (int i = 0; i < sheetData.RowCount(); i++)
+			{
+				Row row = sheetData.GetRow(i);
+				for (int j = 0; j < row.CellCount(); j++)
+				{
+					Cell cell = row.CellAt(j);
+					if (cell.Mi())
+					{
+						continue;
+					}
+
+					if (cell.csv < minColumn || minColumn < 0)
+					{
+						minColumn = cell.csv;
+					}
+				}
+			}
+
+			int result = minColumn;
+			return result;
+		}
+
+		public int GetMaxColumn()
+		{
+			int maxColumn = -1;
+			for (int i = 0; i < sheetData.RowCount(); i++)
+			{
+				Row row = sheetData.GetRow(i);
+				for (int j = 0; j < row.CellCount(); j++)
+				{
+					Cell cell = row.CellAt(j);
+					if (cell.Mi())
+					{
+						continue;
+					}
+
+					if (cell.csv > maxColumn)
+					{
+						maxColumn = cell.csv;
+					}
+				}
+			}
+
+			int result = maxColumn;
+			return result;
+		}
+
+		/// <summary>
+		/// Relies on rows being sorted, so the first non-blank row is the smallest index.
+		/// </summary>
+		public int GetMinRow()
+		{
+			int minRow = -1;
+			for (int i = 0; i < sheetData.RowCount(); i++)
+			{
+				Row row = sheetData.GetRow(i);
+				if (row.IsBlank())
+				{
+					continue;
+				}
+
+				minRow = row.RowIndex;
+				break;
+			}
+
+			int result = minRow;
+			return result;
+		}
+
+		public int GetMaxRow()
+		{
+			int maxRow = -1;
+			for (int i = sheetData.RowCount() - 1; i >= 0; i--)
+			{
+				Row row = sheetData.GetRow(i);
+				if (row.IsBlank())
+				{
+					continue;
+				}
+
+				maxRow = row.RowIndex;
+				break;
+			}
+
+			int result = maxRow;
+			return result;
+		}
+
+		/// <summary>
+		/// Text is kept only inside v or f elements; everything else is ignored.
+		/// </summary>
+		public void PZ(byte[] text)
+		{
+			if (collectingText)
+			{
+				textBuffer.Pi(Encoding.UTF8.GetString(text));
+			}
+		}
+
+		public void Ml(string text)
+		{
+
+		}
+
+		public void MP(string text)
+		{
+
+		}
+
+		public void Ps(int code, string description)
+		{
+
+		}
+
+		public void Pc(string text, string[] values)
+		{
+
+		}
+
+		public void MM(string text)
+		{
+
+		}
+
+		public void Mf(string text)
+		{
+
+		}
+
+		public void MB(string text)
+		{
+
+		}
+
+		public void PA(string first, string second)
+		{
+
+		}
+
+		/// <summary>
+		/// End-element handler: the finished text of a v or f element is applied to the cell opened
+		/// by the preceding start tag.
+		/// </summary>
+		public void n(string ns, string element, string qName, bool isEmpty)
+		{
+			if (element.Equals("c"))
+			{
+				reader.MH();
+				return ;
+			}
+
+			if (element.Equals("v"))
+			{
+				collectingText = false;
+				string text = textBuffer.PD();
+				switch (currentCell.MH())
+				{
+					case CellKind.Boolean:
+						currentCell.PQ("1".Equals(text), false);
+						break;
+					case CellKind.Error:
+						break;
+					case CellKind.InlineString:
+						currentCell.PQ(text, false);
+						break;
+					case CellKind.SharedString:
+						// The cell keeps the raw index text and is given the resolved shared
+						// string as its value.
+						int stringIndex = int.Parse(text);
+						currentCell.PD(text);
+						currentCell.PQ(workbook.Mi(stringIndex), false);
+						break;
+					case CellKind.Str:
+					default:
+						int formatIndex = currentCell.MK();
+						CellKind kind = currentCell.MH();
+						bool isDate = kind == CellKind.DateTime;
+						bool isNumber = kind == CellKind.Number || kind == CellKind.General;
+						CellFormat format = null;
+						if (formatIndex > -1)
+						{
+							format = workbook.Ms().MG(formatIndex);
+						}
+
+						// Cells without a date type still count as dates when their number format
+						// is marked as a date format.
+						isDate = isDate || (format != null && format.l && format.dbi != null && format.dbi.Mn());
+						bool converted = false;
+						if (isDate)
+						{
+							System.DateTime[] date = new System.DateTime[1];
+							// Numeric text is converted to a serial number and then to a date;
+							// other text is parsed as a date directly.
+							if (CellAddress.PT(text))
+							{
+								double[] number = new double[1];
+								CellAddress.l(text, number, workbook.Mi().Mn(), false, true, false, false, false);
+								converted = CellAddress.x(number[0], date, workbook.Mi().Mn(), false);
+							}
+							else
+							{
+								converted = CellAddress.x(text, date, workbook.Mi().Mn(), false);
+							}
+
+							if (converted)
+							{
+								currentCell.PQ(date[0], false);
+								currentCell.PD(text);
+								currentCell.csz = true;
+							}
+						}
+						else
+						{
+							if (isNumber || (format != null && format.l))
+							{
+								double[] number = new double[1];
+								converted = CellAddress.l(text, number, workbook.Mi().Mn(), false, true, false, false, false);
+								if (converted)
+								{
+									currentCell.PQ(number[0], false);
+									currentCell.PD(text);
+									currentCell.csy = true;
+								}
+							}
+						}
+
+						// Text that converts to neither keeps its raw string so no value is lost.
+						if (!converted)
+						{
+							currentCell.PQ(text, false);
+						}
+
+						break;
+				}
+
+				reader.MH();
+				return ;
+			}
+			else if (element.Equals("is"))
+			{
+				currentCell.PD(reader.MH());
+				return ;
+			}
+
+			if (element.Equals("f"))
+			{
+				string formula = textBuffer.PD();
+				if (formula.Length > 0)
+				{
+					// A formula that fails to load is dropped silently and the cell keeps its
+					// value.
+					try
+					{
+						currentCell.Pe(formula);
+					}
+					catch (Exception)
+					{
+					}
+				}
+
+				// The first cell of a shared group holds the formula text and registers it by si;
+				// later cells have empty text and reuse that entry.
+				if (this.sharedFormulaIndex > -1)
+				{
+					if (formula.Length > 0)
+					{
+						try
+						{
+							SharedFormula sharedFormula = currentCell.MB();
+							sharedFormulas.Put(this.sharedFormulaIndex, sharedFormula);
+						}
+						catch (Exception)
+						{
+						}
+					}
+					else
+					{
+						SharedFormula sharedFormula = sharedFormulas.Get(this.sharedFormulaIndex);
+						if (sharedFormula != null)
+						{
+							try
+							{
+								currentCell.PT(sharedFormula);
+							}
+							catch (Exception)
+							{
+							}
+						}
+					}
+				}
+
+				reader.MH();
+				return ;
+			}
+			else if (element.Equals("row"))
+			{
+				reader.MH();
+				if (TrackRowChanges && changeListener != null)
+				{
+					changeListener.PA(currentRow.RowIndex);
+				}
+
+				return ;
+			}
+
+			if (element.Equals("sheetData"))
+			{
+				reader.MH();
+				return ;
+			}
+
+			// These top-level elements are stored as raw text so ToXml can reproduce them
+			// unchanged.
+			if (element.Equals("autoFilter") || element.Equals("dimension") || element.Equals("cellWatches") || element.Equals("colBreaks") || element.Equals("cols") || element.Equals("conditionalFormatting") || element.Equals("controls") || element.Equals("customProperties") || element.Equals("customSheetViews") || element.Equals("dataConsolidate") || element.Equals("dataValidations") || element.Equals("drawing") || element.Equals("drawingHF") || element.Equals("headerFooter") || element.Equals("hyperlinks") || element.Equals("ignoredErrors") || element.Equals("legacyDrawing") || element.Equals("legacyDrawingHF") || element.Equals("mergeCells") || element.Equals("oleObjects") || element.Equals("pageMargins") || element.Equals("pageSetup") || element.Equals("phoneticPr") || element.Equals("picture") || element.Equals("printOptions") || element.Equals("protectedRanges") || element.Equals("rowBreaks") || element.Equals("scenarios") || element.Equals("sheetCalcPr") || element.Equals("sheetFormatPr") || element.Equals("sheetPr") || element.Equals("sheetProtection") || element.Equals("sheetViews") || element.Equals("sortState") || element.Equals("tableParts") || element.Equals("webPublishItems"))
+			{
+				elements.Add(XmlElement.CreateWithText(element, reader.MH()));
+			}
+		}
+
+		public void o(string ns, string element, string qName, bool isEmpty)
+		{
+			if (element.Equals("c"))
+			{
+				string reference = parser.fT("r");
+				string type = parser.fT("t");
+				string style = parser.fT("s");
+				// A cell with a malformed reference, type or style is skipped without stopping the
+				// parse.
+				try
+				{
+					currentCell = this.GetCell(reference);
+					if (type.Length > 0)
+					{
+						currentCell.PZ(Worksheet.cellKinds.Pi(type));
+					}
+
+					if (style.Length > 0)
+					{
+						currentCell.MP(int.Parse(style));
+					}
+
+					XmlElement attributes = XmlElement.CreateWithAttributes("c");
+					attributes.ReadAttributes(parser);
+					currentCell.Ml(attributes);
+				}
+				catch (Exception)
+				{
+				}
+			}
+			else if (element.Equals("v"))
+			{
+				collectingText = true;
+				textBuffer.Ps(0);
+			}
+			else if (element.Equals("f"))
+			{
+				collectingText = true;
+				textBuffer.Ps(0);
+				string type = parser.fT("t");
+				string sharedIndex = parser.fT("si");
+				// Reset for every f so a plain formula never reuses the previous shared index.
+				this.sharedFormulaIndex = -1;
+				if (type.Equals("shared") && sharedIndex.Length > 0)
+				{
+					this.sharedFormulaIndex = int.Parse(sharedIndex);
+				}
+			}
+			else if (element.Equals("worksheet"))
+			{
+				elements.Add(XmlElement.CreateWithText("worksheet", reader.MH()));
+			}
+			else if (element.Equals("sheetData"))
+			{
+				elements.Add(XmlElement.CreateWithText("sheetData", reader.MH()));
+			}
+			else if (element.Equals("dimension"))
+			{
+				try
+				{
+					Dimension = new CellRange(this, parser.fT("ref"));
+				}
+				catch (Exception)
+				{
+				}
+			}
+			else if (element.Equals("row"))
+			{
+				// The r attribute is one-based; rows are stored zero-based.
+				int rowIndex = int.Parse(parser.fT("r")) - 1;
+				currentRow = sheetData.GetOrAddRow(rowIndex, true);
+				XmlElement attributes = XmlElement.CreateWithAttributes("row");
+				attributes.ReadAttributes(parser);
+				currentRow.SetAttributes(attributes);
+			}
+		}
+
+		public void PY(string first, string second)
+		{
+
+		}
+	}
+}
