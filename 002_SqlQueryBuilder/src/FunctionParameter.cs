@@ -77,7 +77,7 @@ namespace SqlQueryBuilder
             buffer.Truncate(0);
             buffer.Append(name);
             buffer.Append("(");
-            for (int index = 0; index < arguments.Size; index++)
+            for (int index = 0; index < arguments.Size(); index++)
             {
                 if (index > 0)
                 {
@@ -125,7 +125,7 @@ namespace SqlQueryBuilder
         {
             var flatName = new TextBuffer();
             flatName.Append(call.name);
-            for (int index = 0; index < call.arguments.Size; index++)
+            for (int index = 0; index < call.arguments.Size(); index++)
             {
                 object argument = call.arguments.GetAt(index);
                 if (argument is FunctionCall)
@@ -158,7 +158,7 @@ namespace SqlQueryBuilder
                 {
                     safeName.Append(ch);
                 }
-                else if (safeName.Length <= 0 || safeName.CharAt(safeName.Length - 1) != '_')
+                else if (safeName.Length() <= 0 || safeName.CharAt(safeName.Length() - 1) != '_')
                 {
                     safeName.Append("_");
                 }

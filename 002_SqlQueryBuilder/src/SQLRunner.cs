@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Linq;
 namespace SqlQueryBuilder {
     internal class ComparisonCriterion : SqlNode {
         public Token Left;

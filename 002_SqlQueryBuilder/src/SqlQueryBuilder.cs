@@ -926,7 +926,7 @@ namespace SqlQueryBuilder
             // Where is written with its own method here, and no WHERE keyword is added.
             if(Where != null) {
                 sql.Append(" ");
-                Where.e(sql);
+                Where.AppendSql(sql);
             }
 
             String text = sql.ToString();

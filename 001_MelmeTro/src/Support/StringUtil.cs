@@ -1,0 +1,49 @@
+using System;
+using System.Text;
+
+namespace MelmeTro.Support
+{
+    public static class StringUtil
+    {
+        public static bool EqualsIgnoreCase(string a, string b)
+        {
+            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static bool H(string a, string b) { return EqualsIgnoreCase(a, b); }
+
+        public static bool Pi(string a, string b) { return EqualsIgnoreCase(a, b); }
+
+        public static string Substring(string s, int start)
+        {
+            return s.Substring(start);
+        }
+
+        public static string PK(string s, int start) { return Substring(s, start); }
+
+        /// <summary>
+        /// end is exclusive
+        /// </summary>
+        public static string Substring(string s, int start, int end)
+        {
+            return s.Substring(start, end - start);
+        }
+
+        public static string o(string s, int start, int end) { return Substring(s, start, end); }
+
+        public static string[] PH(string s, string separator)
+        {
+            return s.Split(new string[] { separator }, StringSplitOptions.None);
+        }
+
+        public static Encoding w()
+        {
+            return Encoding.UTF8;
+        }
+
+        public static byte[] H(string s)
+        {
+            return w().GetBytes(s);
+        }
+    }
+}
