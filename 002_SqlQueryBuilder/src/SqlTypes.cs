@@ -46,7 +46,7 @@ namespace SqlQueryBuilder
         Descending
     }
 
-    public class ObjectList<T> : List<T>
+    public class ObjectList<T> : MelmeTro.Support.ItemList<T>
     {
         public int q() { return Count; }
 
