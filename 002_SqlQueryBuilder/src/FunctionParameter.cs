@@ -3,7 +3,7 @@ namespace SqlQueryBuilder
     /// <summary>
     /// A column of the query result
     /// </summary>
-    internal class ResultColumn
+    public partial class ResultColumn
     {
         public string qualifier;
         public string name;
@@ -46,7 +46,7 @@ namespace SqlQueryBuilder
     /// <summary>
     /// A function call with its arguments
     /// </summary>
-    internal class FunctionCall : ResultColumn
+    public partial class FunctionCall : ResultColumn
     {
         public ValueList arguments = new ValueList();
         private TextBuffer buffer = new TextBuffer();

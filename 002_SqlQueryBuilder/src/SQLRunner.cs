@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using System.Linq;
 namespace SqlQueryBuilder {
-    internal class ComparisonCriterion : SqlNode {
+    public partial class ComparisonCriterion : SqlNode {
         public Token Left;
         public string Operator;
         public Token Right;
@@ -202,7 +202,7 @@ namespace SqlQueryBuilder {
     /// <summary>
     /// Inner node joining two criteria with AND or OR; NegateCriteria may flip Operator in place.
     /// </summary>
-    internal class LogicalCriterion : SqlNode {
+    public partial class LogicalCriterion : SqlNode {
         public LogicalOperator Operator;
         public SqlNode Left;
         public SqlNode Right;
@@ -282,14 +282,14 @@ namespace SqlQueryBuilder {
             return new LogicalCriterion(this.Operator, (SqlNode) left, (SqlNode) right);
         }
     }
-    internal class TableAlias {
+    public partial class TableAlias {
         public string Alias = "";
         public string Name = "";
         public SqlNode JoinCondition = null;
         public TableAlias() {
         }
     }
-    internal class SelectCore {
+    public partial class SelectCore {
         private string defaultQualifier;
         public TypedTable<string, string> Properties = new TypedTable<string, string>();
         public ObjectList<ResultColumn> Columns = new ObjectList<ResultColumn>();
@@ -729,7 +729,7 @@ namespace SqlQueryBuilder {
             return new ComparisonCriterion(left, op.text, right);
         }
     }
-    internal class QueryStatement {
+    public partial class QueryStatement {
         private string text;
         private SelectCore core;
         public SelectCore Statement;

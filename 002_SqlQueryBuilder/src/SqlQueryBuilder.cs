@@ -10,7 +10,7 @@ namespace SqlQueryBuilder
     /// <summary>
     /// Parsed form of a SELECT statement.
     /// </summary>
-    class SelectQuery:SelectCore
+    public partial class SelectQuery:SelectCore
     {
         /// <summary>
         /// Set by a leading DISTINCT in ParseModifiers. Only one of _LAST_, TOP or DISTINCT is read
@@ -525,7 +525,7 @@ namespace SqlQueryBuilder
         }
     }
 
-    internal class DeleteQuery:SelectCore
+    public partial class DeleteQuery:SelectCore
     {
         public DeleteQuery() {
         }
@@ -575,7 +575,7 @@ namespace SqlQueryBuilder
         }
     }
 
-    internal class InsertQuery:SelectCore
+    public partial class InsertQuery:SelectCore
     {
         public InsertQuery() {
         }
@@ -766,7 +766,7 @@ namespace SqlQueryBuilder
         }
     }
 
-    internal class UpdateQuery:SelectCore
+    public partial class UpdateQuery:SelectCore
     {
         public UpdateQuery() {
         }
@@ -887,7 +887,7 @@ namespace SqlQueryBuilder
         }
     }
 
-    internal class CacheQuery:SelectCore
+    public partial class CacheQuery:SelectCore
     {
         public bool Truncate=false;
 
@@ -964,7 +964,7 @@ namespace SqlQueryBuilder
         }
     }
 
-    internal class MetaQuery:SelectCore
+    public partial class MetaQuery:SelectCore
     {
         public String Text;
 
@@ -996,7 +996,7 @@ namespace SqlQueryBuilder
         }
     }
 
-    internal class MemoryQuery:SelectCore
+    public partial class MemoryQuery:SelectCore
     {
         public String Body;
 
@@ -1032,7 +1032,7 @@ namespace SqlQueryBuilder
         }
     }
 
-    internal class LoadMemoryQuery:SelectCore
+    public partial class LoadMemoryQuery:SelectCore
     {
         public String Body;
 
@@ -1057,7 +1057,7 @@ namespace SqlQueryBuilder
             return copy;
         }
     }
-    internal class ValueConverter
+    public partial class ValueConverter
     {
         /// <summary>
         /// Determines whether a string value is empty.
@@ -1105,7 +1105,7 @@ namespace SqlQueryBuilder
             }
         }
     }
-    internal class DbTypeMapper
+    public partial class DbTypeMapper
     {
         /// <summary>
         /// TimeSpan is checked first, because its TypeCode is Object and would otherwise map to
@@ -1198,7 +1198,7 @@ namespace SqlQueryBuilder
         }
     }
 
-    internal class QueryParameter
+    public partial class QueryParameter
     {
         public String Name;
         public Object Value;
@@ -1213,7 +1213,7 @@ namespace SqlQueryBuilder
     /// Internal string buffer class.
     /// </summary>
     [System.Reflection.DefaultMember("Item")]
-    internal class TextBuffer
+    public partial class TextBuffer
     {
         private StringBuilder buffer;
 
@@ -1395,7 +1395,7 @@ namespace SqlQueryBuilder
     /// <summary>
     /// A typed ArrayList with helper accessors.
     /// </summary>
-    class ValueList:ArrayList
+    public partial class ValueList:ArrayList
     {
         public ValueList() {
         }
@@ -1506,7 +1506,7 @@ namespace SqlQueryBuilder
         }
     }
 
-    internal class Enumerator2
+    public partial class Enumerator2
     {
         int position;
         System.Collections.ArrayList items;
@@ -1557,7 +1557,7 @@ namespace SqlQueryBuilder
     /// <summary>
     /// A Hashtable that can be cloned and can produce an enumeration of its keys.
     /// </summary>
-    class KeyedTable:System.Collections.Hashtable
+    public partial class KeyedTable:System.Collections.Hashtable
     {
         public KeyedTable() {
         }
@@ -1596,7 +1596,7 @@ namespace SqlQueryBuilder
             return copy;
         }
     }
-    class TypedTable<TKey, TValue>:System.Collections.Hashtable
+    public partial class TypedTable<TKey, TValue>:System.Collections.Hashtable
     {
         /// <summary>
         /// When there was no earlier value, returns default(TValue), which is 0 for int. A stored

@@ -276,7 +276,7 @@ namespace SqlQueryBuilder
         }
     }
 
-    internal abstract class SqlNode
+    public abstract partial class SqlNode
     {
         public abstract bool IsConstant();
 

@@ -6,7 +6,7 @@ namespace SqlQueryBuilder
     /// <summary>
     /// Represents a lexical SQL parsing tool that returns a string of tokens given an input string from SQL source code
     /// </summary>
-    internal class SqlTokenizer
+    public partial class SqlTokenizer
     {
         /// <summary>
         /// Two-character operators come first so that "&gt;=" is matched before "&gt;".

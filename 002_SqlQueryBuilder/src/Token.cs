@@ -3,7 +3,7 @@ namespace SqlQueryBuilder
     /// <summary>
     /// A single token read from SQL source text
     /// </summary>
-    internal class Token
+    public partial class Token
     {
         public TokenKind kind;
         public string text;

@@ -104,7 +104,7 @@ namespace SqlQueryBuilder
         }
     }
 
-    internal class NamedSource
+    public partial class NamedSource
     {
         public string name;
         public SortDirection source;
