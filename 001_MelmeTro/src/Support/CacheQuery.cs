@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 
-namespace MelmeTro.Support
+namespace MelmeTro.Support.Legacy
 {
 	/// <summary>
 	/// Parsed CACHE statement: a table name, an optional WITH TRUNCATE flag and an optional

@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace MelmeTro.Support
+namespace MelmeTro.Support.Legacy
 {
     /// <summary>
     /// Parsed DELETE FROM statement; only the table and optional WHERE are kept.

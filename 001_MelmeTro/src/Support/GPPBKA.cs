@@ -1,6 +1,6 @@
 using System;
 
-namespace MelmeTro.Support
+namespace MelmeTro.Support.Legacy
 {
 	/// <summary>
 	/// Statement holding only a name, written back as "METAQUERY" followed by that name quoted as a

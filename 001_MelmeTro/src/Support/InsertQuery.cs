@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 
-namespace MelmeTro.Support
+namespace MelmeTro.Support.Legacy
 {
 	/// <summary>
 	/// Parsed INSERT statement; each column entry in abi also holds its value token in aay.

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 
-namespace MelmeTro.Support
+namespace MelmeTro.Support.Legacy
 {
 	/// <summary>
 	/// Parsed form of a SELECT statement; the constructor consumes tokens in a fixed clause order,

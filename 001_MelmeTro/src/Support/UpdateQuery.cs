@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 
-namespace MelmeTro.Support
+namespace MelmeTro.Support.Legacy
 {
     /// <summary>
     /// Parsed UPDATE statement; each SET pair is stored as a column with its value token.
