@@ -1,6 +1,5 @@
 using System;
 
-using RSSBus;
 using MelmeTro.Support;
 
 namespace MelmeTro.Formatters

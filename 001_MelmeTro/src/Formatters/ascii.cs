@@ -1,4 +1,3 @@
-using RSSBus;
 
 namespace MelmeTro.Formatters
 {

@@ -1,5 +1,4 @@
 using System;
-using RSSBus;
 using MelmeTro.Support;
 
 namespace MelmeTro.Formatters

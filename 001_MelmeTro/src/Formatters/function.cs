@@ -1,4 +1,3 @@
-using RSSBus;
 using MelmeTro.Support;
 
 namespace MelmeTro.Formatters
