@@ -12,6 +12,7 @@ namespace MelmeTro.Formatters
 		public const string DATE = "yyyy-MM-dd";
 		public const string DATETIME = "yyyy-MM-dd HH:mm:ss.fff";
 		public const string DATETIME2 = "yyyy-MM-dd HH:mm:ss.fffffff";
+		public const string SMALLDATETIME = "yyyy-MM-dd HH:mm:ss";
 
 		public static bool TryParse(string s, out DateTime d)
 		{
@@ -33,10 +34,10 @@ namespace MelmeTro.Formatters
 			return d.ToString(format, CultureInfo.InvariantCulture);
 		}
 
-		/// <summary>Builds a date from parts; SQL raises an error where a part is out of range.</summary>
+		/// <summary>Builds a date from the first count parts (year, month, day, hour, minute, seconds,
+		/// milliseconds); SQL raises an error where a part is out of range.</summary>
 		public static DateTime FromParts(string name, string[] param, int count)
 		{
-			NumericArguments.Count(name, param, count, count);
 			int[] p = new int[7];
 			for(int i = 0; i < 7; i++)
 				p[i] = i < count ? NumericArguments.Int(name, param[i]) : 0;
@@ -46,8 +47,24 @@ namespace MelmeTro.Formatters
 			}
 			catch(ArgumentOutOfRangeException)
 			{
-				throw new MIRORELException(name, "Cannot construct data type " + name.Replace("FROMPARTS", "").ToLower() + ", some of the arguments have values which are not valid.");
+				throw Invalid(name);
 			}
+		}
+
+		/// <summary>Adds fractions of a second, given with precision digits, and writes the value with
+		/// that many digits.</summary>
+		public static string WriteFraction(string name, DateTime d, string fractions, string precision, string format)
+		{
+			int f = NumericArguments.Int(name, fractions);
+			int p = NumericArguments.Int(name, precision);
+			if(p < 0 || p > 7 || f < 0 || f >= Math.Pow(10, p))
+				throw Invalid(name);
+			return Write(d.AddTicks(f * (long)Math.Pow(10, 7 - p)), format + (p > 0 ? "." + new string('f', p) : ""));
+		}
+
+		private static MIRORELException Invalid(string name)
+		{
+			return new MIRORELException(name, "Cannot construct data type " + name.Replace("FROMPARTS", "").ToLower() + ", some of the arguments have values which are not valid.");
 		}
 
 		/// <summary>The datepart names and abbreviations that SQL Server accepts, as one canonical name each.</summary>

@@ -1,0 +1,31 @@
+using System;
+using System.Globalization;
+
+namespace MelmeTro.Formatters
+{
+	public class datename: function, MIRORELFormatter
+	{
+		public string Info()
+		{
+			string s="<mirorel:info title='DATENAME ( datepart , date )' desc='Returns a character string representing the specified datepart of the specified date.'>"
+				+ FSQLDATE
+				+ "<output desc='The English name of the month or weekday, else the number of the part.' xs:type='string'/>"
+				+ "</mirorel:info>";
+			return s;
+		}
+
+		public override string Format(string[] param)
+		{
+			NumericArguments.Count("DATENAME", param, 2, 2);
+			string unit = DateArguments.Unit("DATENAME", param[0]);
+			if(param[1] == null)
+				return null;
+			DateTime d = DateArguments.Date("DATENAME", param[1]);
+			if(unit == "month")
+				return d.ToString("MMMM", CultureInfo.InvariantCulture);
+			if(unit == "weekday")
+				return d.ToString("dddd", CultureInfo.InvariantCulture);
+			return DateArguments.Part(unit, d).ToString();
+		}
+	}
+}

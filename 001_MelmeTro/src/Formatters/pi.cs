@@ -1,0 +1,22 @@
+using System;
+
+namespace MelmeTro.Formatters
+{
+	public class pi: function, MIRORELFormatter
+	{
+		public string Info()
+		{
+			string s="<mirorel:info title='PI ( )' desc='Returns the constant value of PI.'>"
+				+ FSQLMATH
+				+ "<output desc='The value of PI.' xs:type='double'/>"
+				+ "</mirorel:info>";
+			return s;
+		}
+
+		public override string Format(string[] param)
+		{
+			NumericArguments.Count("PI", param, 0, 0);
+			return Math.PI.ToString();
+		}
+	}
+}

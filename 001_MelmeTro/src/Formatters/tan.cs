@@ -1,0 +1,24 @@
+using System;
+
+namespace MelmeTro.Formatters
+{
+	public class tan: function, MIRORELFormatter
+	{
+		public string Info()
+		{
+			string s="<mirorel:info title='TAN ( float_expression )' desc='Returns the tangent of the input expression.'>"
+				+ FSQLMATH
+				+ "<input name='float_expression' desc='An angle in radians.' required='true' />"
+				+ "<output desc='The tangent.' xs:type='double'/>"
+				+ "</mirorel:info>";
+			return s;
+		}
+
+		public override string Format(string[] param)
+		{
+			NumericArguments.Count("TAN", param, 1, 1);
+			double x = NumericArguments.Double("TAN", param[0]);
+			return NumericArguments.Result("TAN", Math.Tan(x));
+		}
+	}
+}
