@@ -71,6 +71,12 @@ namespace MelmeTro.Support
 			return result;
 		}
 
+		public override void Reset()
+		{
+			base.Reset();
+			encoder = null;
+		}
+
 		public void SetSink(IDataSink value)
 		{
 			sink = value;
