@@ -69,6 +69,18 @@ namespace MelmeTro.Tests
             return owner.Data.ToDictionary(p => p.Key, p => p.Value.ToArray());
         }
 
+        // The same archive read by another implementation.
+        private static Dictionary<string, byte[]> ReadElsewhere(string path, string password = null)
+        {
+            using (var archive = SharpCompress.Archives.Zip.ZipArchive.Open(path, new SharpCompress.Readers.ReaderOptions { Password = password }))
+                return archive.Entries.ToDictionary(e => e.Key, e =>
+                {
+                    var copy = new MemoryStream();
+                    using (var stream = e.OpenEntryStream()) stream.CopyTo(copy);
+                    return copy.ToArray();
+                });
+        }
+
         [Theory]
         [InlineData(0, false)]   // deflate
         [InlineData(0, true)]    // deflate, streamed with data descriptors
@@ -97,6 +109,7 @@ namespace MelmeTro.Tests
             reader.Initialize();
             Assert.Equal("made by the tests", reader.GetComment());
             Assert.True(reader.GetEntries()[1].GetCompressedSize() < text.Length / 4);
+            Assert.Equal(text, ReadElsewhere(path)["xl/worksheets/sheet1.xml"]);
             if (method != 0) return;
 
             using (var archive = ZipFile.OpenRead(path))
@@ -155,6 +168,7 @@ namespace MelmeTro.Tests
             var data = Extract(path, "secret");
             Assert.Equal(text, data["a.xml"]);
             Assert.Equal(text, data["b.xml"]);
+            Assert.Equal(data, ReadElsewhere(path, "secret"));
             Assert.DoesNotContain("<row r=\"1\">", Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(path)));
 
             Assert.Equal(105, Assert.Throws<ArchiveException>(() => Extract(path)).GetCode());
