@@ -22,5 +22,9 @@ namespace MelmeTro.Support
             ((System.Collections.ICollection)this).CopyTo(array, 0);
             return array;
         }
+
+        public T[] PQ(Type type) { return (T[])ToArray(type); }
+
+        public ItemEnumerator<T> PR() { return new ItemEnumerator<T>(this); }
     }
 }

@@ -1,0 +1,153 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using SqlQueryBuilder;
+
+namespace MelmeTro.Support
+{
+    /// <summary>
+    /// A list of objects (002's ValueList, an ArrayList).
+    /// </summary>
+    public class ObjectList : ValueList
+    {
+        public int PY() { return Count; }
+
+        public object Pi(int index) { return Get(index); }
+    }
+
+    /// <summary>
+    /// Walks a snapshot of a map's keys (002's Enumerator2).
+    /// </summary>
+    public class KeyEnumerator : Enumerator2
+    {
+        internal KeyEnumerator(ICollection keys) : base(new ArrayList(keys))
+        {
+        }
+
+        public bool HasMoreElements() { return AtEnd(); }
+
+        public object NextElement() { return Next(); }
+
+        public bool PA() { return HasMoreElements(); }
+
+        public object Pc() { return NextElement(); }
+    }
+
+    /// <summary>
+    /// A map of named objects (002's KeyedTable, a Hashtable).
+    /// </summary>
+    public class AttributeMap : KeyedTable
+    {
+        public object Get(object key) { return this[key]; }
+
+        public new KeyEnumerator Keys() { return new KeyEnumerator(base.Keys); }
+
+        public object PH(object key, object value) { return Put(key, value); }
+
+        public object Pi(object key) { return Get(key); }
+
+        public KeyEnumerator PD() { return Keys(); }
+
+        public int PY() { return Count; }
+
+        public void PJ(object key) { Remove(key); }
+    }
+
+    /// <summary>
+    /// A typed map (002's TypedTable, a Hashtable): a missing key gives default(V).
+    /// </summary>
+    public class CellKindMap<K, V> : TypedTable<K, V>
+    {
+        public V Get(K key)
+        {
+            object value = this[key];
+            return value == null ? default(V) : (V)value;
+        }
+
+        public new KeyEnumerator Keys() { return new KeyEnumerator(base.Keys); }
+
+        public V PH(K key, V value) { return Put(key, value); }
+
+        public V Pi(K key) { return Get(key); }
+
+        public int PY() { return Count; }
+
+        public KeyEnumerator PR() { return Keys(); }
+
+        public void PJ(K key) { Remove(key); }
+    }
+
+    /// <summary>
+    /// The same map; callers hand a LookupMap on where a CellKindMap is declared.
+    /// </summary>
+    public class LookupMap<K, V> : CellKindMap<K, V>
+    {
+    }
+
+    /// <summary>
+    /// A typed map whose keys can be walked with foreach.
+    /// </summary>
+    public class MyHashtable<K, V> : TypedTable<K, V>
+    {
+        public V Get(K key)
+        {
+            object value = this[key];
+            return value == null ? default(V) : (V)value;
+        }
+
+        public int Size() { return Count; }
+
+        public new ICollection Keys() { return base.Keys; }
+    }
+
+    /// <summary>
+    /// An enumerator over an ItemList.
+    /// </summary>
+    public sealed class ItemEnumerator<T> : IEnumerator<T>
+    {
+        private List<T>.Enumerator inner;
+
+        internal ItemEnumerator(List<T> list) { inner = list.GetEnumerator(); }
+
+        public T Current { get { return inner.Current; } }
+
+        object IEnumerator.Current { get { return Current; } }
+
+        public bool MoveNext() { return inner.MoveNext(); }
+
+        public void Reset() { throw new NotSupportedException(); }
+
+        public void Dispose() { inner.Dispose(); }
+    }
+}
+
+namespace SqlQueryBuilder
+{
+    public partial class ValueList
+    {
+        public ValueList(int capacity) : base(capacity)
+        {
+        }
+
+        public object Ps(int index) { return Get(index); }
+
+        public void PQ(ICollection c) { AppendAll(c); }
+
+        public object ElementAt(int index) { return Get(index); }
+    }
+
+    public partial class TextBuffer
+    {
+        public TextBuffer Pi(string s) { return Append(s); }
+
+        public TextBuffer Pi(char c) { return Append(c); }
+
+        public TextBuffer G(char[] chars, int offset, int count) { return AppendChars(chars, offset, count); }
+
+        public string PD() { return ToText(); }
+
+        public string GetText() { return ToText(); }
+
+        public void Ps(int length) { SetLength(length); }
+    }
+}

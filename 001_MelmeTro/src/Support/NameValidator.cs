@@ -1,0 +1,190 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace MelmeTro.Support
+{
+    /// <summary>
+    /// Text, number and path helpers. MU turns a column header into an attribute name.
+    /// </summary>
+    internal static class NameValidator
+    {
+        internal static bool IsNullOrEmpty(string s) { return string.IsNullOrEmpty(s); }
+
+        internal static bool MG(string s) { return IsNullOrEmpty(s); }
+
+        internal static string Format(string format, string[] args) { return string.Format(format, args); }
+
+        internal static string FormatInt(int value) { return value.ToString(CultureInfo.InvariantCulture); }
+
+        internal static string MB(int value) { return FormatInt(value); }
+
+        internal static string Mf(bool value) { return value ? "true" : "false"; }
+
+        internal static string MM(object value) { return Convert.ToString(value, CultureInfo.InvariantCulture); }
+
+        internal static string MW(double value) { return value.ToString("R", CultureInfo.InvariantCulture); }
+
+        internal static int ParseInt(string s, int def)
+        {
+            int value;
+            return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : def;
+        }
+
+        internal static int MP(string s) { return ParseInt(s, 0); }
+
+        internal static bool ParseBool(string s, bool def)
+        {
+            bool value;
+            return bool.TryParse(s == null ? null : s.Trim(), out value) ? value : def;
+        }
+
+        internal static bool PR(string s, bool def) { return ParseBool(s, def); }
+
+        internal static string ReplaceAll(string s, string pattern, string replacement) { return Regex.Replace(s, pattern, replacement); }
+
+        internal static string J(string s, string find, string replacement) { return s.Replace(find, replacement); }
+
+        /// <summary>
+        /// Splits at any of the separator characters.
+        /// </summary>
+        internal static string[] Split(string s, bool removeEmpty, string separators)
+        {
+            return s.Split(separators.ToCharArray(), removeEmpty ? StringSplitOptions.RemoveEmptyEntries : StringSplitOptions.None);
+        }
+
+        internal static string[] i(string s, bool removeEmpty, string separators) { return Split(s, removeEmpty, separators); }
+
+        /// <summary>
+        /// Splits at the separator and trims each part.
+        /// </summary>
+        internal static string[] PT(string s, string separator)
+        {
+            string[] parts = StringUtil.PH(s, separator);
+            for (int k = 0; k < parts.Length; k++)
+                parts[k] = parts[k].Trim();
+            return parts;
+        }
+
+        /// <summary>
+        /// An attribute name for a column header: characters other than letters, digits, '_', '-',
+        /// '.' and ':' become '_', and a name that does not start with a letter or '_' gets a '_'.
+        /// </summary>
+        internal static string MU(string name)
+        {
+            StringBuilder result = new StringBuilder(name.Length + 1);
+            foreach (char c in name)
+                result.Append(char.IsLetterOrDigit(c) || c == '_' || c == '-' || c == '.' || c == ':' ? c : '_');
+            if (result.Length == 0 || !(char.IsLetter(result[0]) || result[0] == '_'))
+                result.Insert(0, '_');
+            return result.ToString();
+        }
+
+        internal static string GetName(object o) { return o.GetType().Name; }
+
+        internal static string Combine(string a, string b) { return Path.Combine(a, b); }
+
+        internal static string PJ(string a, string b) { return Combine(a, b); }
+
+        internal static string GetScriptName(MIRORELContext context, string path) { return Path.GetFileName(path); }
+
+        internal static bool IsAbsolutePath(string path) { return Path.IsPathRooted(path); }
+
+        internal static string GetDirectoryPath(string path) { return Path.GetDirectoryName(path); }
+
+        internal static bool Exists(string path) { return File.Exists(path) || Directory.Exists(path); }
+
+        internal static bool DirectoryExists(string path) { return Directory.Exists(path); }
+
+        internal static bool PY(string file) { return File.Exists(file); }
+
+        internal static void PD(string file) { File.Delete(file); }
+
+        internal static string[] GetFiles(string dir, string mask) { return Directory.GetFiles(dir, mask); }
+
+        internal static string ReadAllText(string file) { return File.ReadAllText(file); }
+    }
+
+    /// <summary>
+    /// A column name that is already a valid attribute name, else null.
+    /// </summary>
+    internal static class NameResolver
+    {
+        internal static string D(string name) { return NameValidator.MU(name) == name ? name : null; }
+    }
+
+    internal static class ColumnNameNormalizer
+    {
+        /// <summary>
+        /// Makes the names unique, ignoring case: a repeated name gets the first free number appended.
+        /// </summary>
+        internal static string[] PY(string[] names)
+        {
+            string[] result = new string[names.Length];
+            for (int k = 0; k < names.Length; k++)
+            {
+                string name = names[k];
+                for (int n = 1; Array.FindIndex(result, 0, k, x => StringUtil.EqualsIgnoreCase(x, name)) >= 0; n++)
+                    name = names[k] + n;
+                result[k] = name;
+            }
+            return result;
+        }
+    }
+
+    /// <summary>
+    /// Decodes text and compares names ignoring case.
+    /// </summary>
+    internal static class ByteDecoder
+    {
+        internal static string PD(byte[] bytes) { return StringUtil.w().GetString(bytes); }
+
+        internal static string PY(byte[] bytes) { return PD(bytes); }
+
+        internal static bool EqualsIgnoreCase(string a, string b) { return StringUtil.EqualsIgnoreCase(a, b); }
+
+        internal static bool PD(string a, string b) { return EqualsIgnoreCase(a, b); }
+
+        internal static bool Matches(string name, string other) { return EqualsIgnoreCase(name, other); }
+    }
+
+    internal static class ArrayUtil
+    {
+        internal static void l(Array source, int sourceIndex, Array target, int targetIndex, int length)
+        {
+            Array.Copy(source, sourceIndex, target, targetIndex, length);
+        }
+    }
+
+    internal static class Clock
+    {
+        /// <summary>
+        /// Milliseconds, for measuring spans.
+        /// </summary>
+        internal static long Pc() { return DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond; }
+    }
+
+    /// <summary>
+    /// The scope names that scripts read scope items by.
+    /// </summary>
+    internal static class NameConstants
+    {
+        internal const string G = "connection";
+        internal const string n = "query";
+        internal const string o = "columns";
+    }
+
+    internal static class ErrorCode
+    {
+        internal const int B = 1;
+        internal const int cri = 2;
+    }
+
+    internal static class ProfileNames
+    {
+        internal const string B = "v1";
+        internal const string aps = "http://www.feedengine.example/ns?Info/v1";
+    }
+}
