@@ -7,7 +7,8 @@ namespace MelmeTro
     {
         public static bool GetAsBool(string value)
         {
-            return value != null && (value.Trim().ToLower() == "true" || value.Trim() == "1" || value.Trim().ToLower() == "yes");
+            value = value == null ? "" : value.Trim().ToLower();
+            return value == "true" || value == "yes" || value == "1";
         }
 
         public static long GetAsLong(string value)
