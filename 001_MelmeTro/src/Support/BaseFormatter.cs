@@ -4,6 +4,9 @@ namespace MelmeTro.Support {
         public string ReturnType;
         public int MaxArguments;
         public int MinArguments;
+        protected internal string _type { get { return ReturnType; } set { ReturnType = value; } }
+        protected internal int _maxOccurs { get { return MaxArguments; } set { MaxArguments = value; } }
+        protected internal int _minOccurs { get { return MinArguments; } set { MinArguments = value; } }
         public abstract string Format(MelmeTro.MIRORELItem item, IdentityFunction function, string[] arguments, string[] extraArguments);
         protected internal BaseFormatter(string name) {
             this.Name = name;

@@ -1,0 +1,254 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+
+namespace MelmeTro.Support
+{
+    /// <summary>
+    /// Where the engine finds operations and formatters.
+    /// </summary>
+    public abstract class CacheSource
+    {
+    }
+
+    /// <summary>
+    /// An operation or formatter as the catalog lists it: full name f, alias M, info l, library P
+    /// and, for a formatter, its kind B (Attribute, Item, Feed).
+    /// </summary>
+    public class OperationEntry
+    {
+        public string f;
+        public string M;
+        public string l;
+        public string P;
+        public string B;
+    }
+
+    /// <summary>
+    /// A name found by the catalog: the type l, or the script P with its operation arg.
+    /// </summary>
+    public class OperationMatch
+    {
+        public Type l;
+        public string P;
+        public string arg;
+    }
+
+    /// <summary>
+    /// The description of a connector library, from its assembly attributes; akg holds its module
+    /// prefixes (namespaces of its operations).
+    /// </summary>
+    public class ConnectorInfo
+    {
+        public string l = "", P = "", M = "", f = "", G = "", n = "", U = "", H = "", W = "", B = "", x = "", o = "";
+        public ModuleMap akg = new ModuleMap();
+
+        public sealed class ModuleMap : SortedList
+        {
+            public ICollection PR() { return Keys; }
+        }
+    }
+
+    /// <summary>
+    /// One assembly of the catalog and the operations (kind 1) and formatters (kind 2, attribute
+    /// formatters) it holds. No interface marks item (3) or feed (4) formatters, so those kinds are
+    /// empty.
+    /// </summary>
+    public class ConnectorAssembly
+    {
+        private Assembly assembly;
+
+        public ConnectorAssembly(Assembly assembly)
+        {
+            this.assembly = assembly;
+        }
+
+        public Assembly PJ() { return assembly; }
+
+        private string Attribute<T>(Func<T, string> value) where T : Attribute
+        {
+            T a = (T)System.Attribute.GetCustomAttribute(assembly, typeof(T));
+            return a == null ? "" : value(a) ?? "";
+        }
+
+        public ConnectorInfo Pi()
+        {
+            ConnectorInfo info = new ConnectorInfo();
+            info.l = Attribute<AssemblyCompanyAttribute>(a => a.Company);
+            info.P = Attribute<AssemblyConfigurationAttribute>(a => a.Configuration);
+            info.M = Attribute<AssemblyCopyrightAttribute>(a => a.Copyright);
+            info.f = Attribute<AssemblyDescriptionAttribute>(a => a.Description);
+            info.G = Attribute<AssemblyProductAttribute>(a => a.Product);
+            info.n = Attribute<AssemblyTitleAttribute>(a => a.Title);
+            info.U = assembly.GetName().Version.ToString();
+            info.H = ".NET";
+            info.W = info.B = assembly.Location;
+            return info;
+        }
+
+        internal IEnumerable<TypeEntry> Px(int kind)
+        {
+            Type contract = kind == 1 ? typeof(MIRORELOperation) : kind == 2 ? typeof(MIRORELFormatter) : null;
+            if (contract == null)
+                yield break;
+            Type[] types;
+            try
+            {
+                types = assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                types = e.Types;
+            }
+            foreach (Type t in types)
+            {
+                if (t == null || !t.IsPublic || t.IsAbstract || !contract.IsAssignableFrom(t) || t.GetConstructor(Type.EmptyTypes) == null)
+                    continue;
+                TypeEntry entry = new TypeEntry();
+                entry.Name = t.FullName;
+                entry.ShortNameLength = kind == 1 ? 1 : 2;
+                entry.Description = InfoHelper.Pn(t.FullName, entry.ShortNameLength);
+                entry.TypeName = t.AssemblyQualifiedName;
+                entry.ImplementationType = t;
+                yield return entry;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The assemblies of the bin folder and always this library's own.
+    /// </summary>
+    public class ConnectorCatalog : CacheSource
+    {
+        private string dir;
+        private IErrorSink sink;
+        private List<ConnectorAssembly> assemblies;
+
+        public ConnectorCatalog(string dir, IErrorSink sink)
+        {
+            this.dir = dir;
+            this.sink = sink;
+        }
+
+        public IEnumerable<ConnectorAssembly> PQ()
+        {
+            if (assemblies != null)
+                return assemblies;
+            List<Assembly> found = new List<Assembly>();
+            found.Add(typeof(ConnectorCatalog).Assembly);
+            if (dir != null && Directory.Exists(dir))
+                foreach (string file in Directory.GetFiles(dir, "*.dll"))
+                {
+                    try
+                    {
+                        Assembly a = Assembly.LoadFrom(file);
+                        if (!found.Contains(a))
+                            found.Add(a);
+                    }
+                    catch (Exception e)
+                    {
+                        if (sink != null)
+                            sink.PG("error", "Failed to load the assembly " + file + ". " + e.Message);
+                    }
+                }
+            assemblies = found.ConvertAll(a => new ConnectorAssembly(a));
+            return assemblies;
+        }
+
+        public ConnectorAssembly Po(string path)
+        {
+            return new ConnectorAssembly(Assembly.LoadFrom(path));
+        }
+
+        /// <summary>
+        /// The type of kind (1 operation, 2 formatter) whose alias or full name is name, ignoring
+        /// case; null when there is none.
+        /// </summary>
+        public OperationMatch PW(string name, int kind)
+        {
+            foreach (ConnectorAssembly a in PQ())
+                foreach (TypeEntry t in a.Px(kind))
+                    if (StringUtil.EqualsIgnoreCase(t.Description, name) || StringUtil.EqualsIgnoreCase(t.Name, name))
+                    {
+                        OperationMatch match = new OperationMatch();
+                        match.l = t.ImplementationType;
+                        return match;
+                    }
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Info fragments and aliases. An operation's alias is its module's prefix plus its class name
+    /// (MelmeTro.FeedOps.Search is feedSearch); a formatter's is its class name.
+    /// </summary>
+    public static class InfoHelper
+    {
+        public static readonly string P = "<ns prefix='mirorel' name='" + ProfileNames.aps + "'/>";
+        public static readonly string M = P;
+
+        private static readonly string[,] Modules = { { "BeldeVio", "mirorel" }, { "FeedOps", "feed" }, { "ExcelOps", "excel" } };
+
+        public static string Pn(string fullName, int kind)
+        {
+            int dot = fullName.LastIndexOf('.');
+            string name = fullName.Substring(dot + 1);
+            if (kind != 1 || dot < 0)
+                return name;
+            string module = fullName.Substring(0, dot);
+            module = module.Substring(module.LastIndexOf('.') + 1);
+            for (int i = 0; i < Modules.GetLength(0); i++)
+                if (Modules[i, 0] == module)
+                    return Modules[i, 1] + name;
+            module = module.ToLower();
+            return (module.EndsWith("ops") ? module.Substring(0, module.Length - 3) : module) + name;
+        }
+
+        /// <summary>
+        /// The module-qualified class name of an alias (mirorelListOperations is
+        /// BeldeVio.ListOperations), or null.
+        /// </summary>
+        public static string Px(string alias)
+        {
+            for (int i = 0; alias != null && i < Modules.GetLength(0); i++)
+                if (alias.StartsWith(Modules[i, 1], StringComparison.OrdinalIgnoreCase) && alias.Length > Modules[i, 1].Length)
+                    return Modules[i, 0] + "." + alias.Substring(Modules[i, 1].Length);
+            return null;
+        }
+
+        /// <summary>
+        /// The descriptor as well-formed info XML.
+        /// </summary>
+        public static string PW(OperationDescriptor d)
+        {
+            TextBuffer s = new TextBuffer();
+            s.Append("<mirorel:info title=\"" + FeedHelper.W(d.aol) + "\" desc=\"" + FeedHelper.W(d.Pc()) + "\">");
+            for (int i = 0; i < d.PD().Count; i++)
+                s.Append("<ns prefix=\"" + FeedHelper.W((string)d.PD()[i]) + "\" name=\"" + FeedHelper.W((string)d.uris[i]) + "\"/>");
+            foreach (ParamInfo p in d.aog)
+                Write(s, "input", p);
+            foreach (ParamInfo p in d.aoh)
+                Write(s, "output", p);
+            s.Append("</mirorel:info>");
+            return s.ToText();
+        }
+
+        private static void Write(TextBuffer s, string element, ParamInfo p)
+        {
+            s.Append("<" + element + " name=\"" + FeedHelper.W(p.B) + "\" desc=\"" + FeedHelper.W(p.P) + "\"");
+            if (p.adj)
+                s.Append(" required=\"true\"");
+            if (p.l != null)
+                s.Append(" default=\"" + FeedHelper.W(p.l) + "\"");
+            if (p.adk.Count > 0)
+                s.Append(" values=\"" + FeedHelper.W(string.Join(", ", (string[])p.adk.ToArray(typeof(string)))) + "\"");
+            if (p.W != "")
+                s.Append(" source=\"" + FeedHelper.W(p.W) + "\"");
+            if (p.Type != null)
+                s.Append(" xs:type=\"" + FeedHelper.W(p.Type) + "\"");
+            s.Append("/>");
+        }
+    }
+}

@@ -1,0 +1,262 @@
+global using ContextWrapper = MelmeTro.Support.ContextAccess;
+global using FileStreamBase = System.IO.Stream;
+using System;
+using System.IO;
+
+namespace MelmeTro.Support
+{
+    public interface IErrorSink
+    {
+        void PG(string level, string message);
+    }
+
+    public enum ProfileSource
+    {
+        l
+    }
+
+    public static class ServiceNames
+    {
+        public const string PH = "mirorel:fileservice";
+    }
+
+    public class ExecutionOptions
+    {
+        public bool ReturnItems;
+        public bool ReturnInfo;
+    }
+
+    /// <summary>
+    /// The folders of an engine: R the bin (connector) folder, Y the application root.
+    /// </summary>
+    public class EngineConfig
+    {
+        public string R;
+        public string Y;
+        public ColumnSet aej = new ColumnSet();
+    }
+
+    /// <summary>
+    /// What the operations of one engine share: folders, named objects (apr, also the services),
+    /// options, the catalog, and the context of the operation that is running.
+    /// </summary>
+    public class EngineState : IErrorSink
+    {
+        public EngineConfig apc = new EngineConfig();
+        public AttributeMap apr = new AttributeMap();
+        public ExecutionOptions Options = new ExecutionOptions();
+        internal MIRORELContext Current;
+        internal MIRORELBasicItem[] Scopes;
+        internal AttributeMap Parameters;
+        private ConnectorCatalog catalog;
+
+        /// <summary>
+        /// A null root is the current directory.
+        /// </summary>
+        public EngineState(string root, string bin)
+        {
+            apc.Y = root ?? Directory.GetCurrentDirectory();
+            apc.R = bin;
+        }
+
+        public IErrorSink apn { get { return this; } }
+
+        void IErrorSink.PG(string level, string message)
+        {
+            System.Diagnostics.Trace.WriteLine(level + ": " + message);
+        }
+
+        public CacheSource PR()
+        {
+            return catalog ?? (catalog = new ConnectorCatalog(apc.R, this));
+        }
+
+        public object Pc(string service) { return apr[service]; }
+
+        public MIRORELFormatter Pn(string name)
+        {
+            OperationMatch match = ((ConnectorCatalog)PR()).PW(name, 2);
+            return match == null ? null : (MIRORELFormatter)Activator.CreateInstance(match.l);
+        }
+
+        /// <summary>
+        /// The profile entries that are set: those of the global profile, without their "profile:"
+        /// prefix.
+        /// </summary>
+        public FeedResponse PJ(ProfileSource source)
+        {
+            FeedResponse result = new FeedResponse();
+            FeedResponse stored = ProfileRequest.StoredProfile("");
+            foreach (string name in stored.GetAttrNames("profile:*"))
+                result.PB(name.Substring(8), stored.Get(name));
+            return result;
+        }
+    }
+
+    /// <summary>
+    /// The context an operation runs in: its input item (given inputs, with the defaults of its
+    /// Info() behind them), its output and meta items, and where its pushed items go.
+    /// </summary>
+    public class ContextAccess : MIRORELContext
+    {
+        private EngineState state;
+        private OperationDescriptor info;
+        private MIRORELItem input, output, meta, target;
+        private MIRORELCallback callback;
+
+        internal ContextAccess(EngineState state, OperationDescriptor info, MIRORELItem input, MIRORELItem meta, MIRORELCallback callback, MIRORELItem target)
+        {
+            this.state = state;
+            this.info = info;
+            this.input = input;
+            this.output = CreateItem();
+            this.meta = meta;
+            this.callback = callback;
+            this.target = target;
+        }
+
+        public EngineState PU() { return state; }
+
+        public EngineState GetState() { return PU(); }
+
+        public EngineState GetFeedCache() { return PU(); }
+
+        public string GetInput(string name)
+        {
+            string value = input.GetAttr(name);
+            if (value != null || info == null)
+                return value;
+            foreach (ParamInfo p in info.aog)
+                if (p.B == name)
+                    return p.l;
+            return null;
+        }
+
+        public string GetInput(string name, int index)
+        {
+            return index == 0 ? GetInput(name) : input.GetAttr(name, index);
+        }
+
+        public int GetInputCount(string name) { return input.GetAttrCount(name); }
+
+        public void SetOutput(string name, string value) { output.SetAttr(name, value); }
+
+        public void SetOutput(string name, string value, int index) { output.SetAttr(name, value, index); }
+
+        public void PushItem() { PushItem(null, null); }
+
+        /// <summary>
+        /// Hands the output item, with title and description as rss:title and rss:description, to
+        /// the callback, after copying it into the caller's output item. The output item is not
+        /// cleared.
+        /// </summary>
+        public void PushItem(string title, string description)
+        {
+            if (title != null)
+                output.SetAttr("rss:title", title);
+            if (description != null)
+                output.SetAttr("rss:description", description);
+            MIRORELItem item = output;
+            if (target != null)
+            {
+                target.ClearAttrs("*");
+                target.CopyFrom(output);
+                item = target;
+            }
+            if (callback != null)
+                callback.FireItem(item);
+        }
+
+        public MIRORELItem GetInputItem() { return input; }
+
+        public MIRORELItem GetOutputItem() { return output; }
+
+        public MIRORELItem GetMetaItem() { return meta; }
+
+        public MIRORELItem CreateItem() { return ItemFactory.NewItem(); }
+
+        /// <summary>
+        /// A relative path is relative to the application root; null stays null.
+        /// </summary>
+        public string MapPath(string path)
+        {
+            if (path == null)
+                return null;
+            return Path.IsPathRooted(path) ? path : Path.Combine(state.apc.Y, path);
+        }
+
+        public void Call(string feed, MIRORELItem input, MIRORELCallback callback)
+        {
+            Call(feed, input, callback, output, null);
+        }
+
+        public void Call(string feed, MIRORELItem input, MIRORELCallback callback, MIRORELItem meta)
+        {
+            Call(feed, input, callback, output, meta);
+        }
+
+        /// <summary>
+        /// Runs the operation that feed names ("alias?k=v&amp;..."): its inputs are the attributes
+        /// of input with the query values over them; each item it pushes is copied into output and
+        /// handed to callback.
+        /// </summary>
+        public void Call(string feed, MIRORELItem input, MIRORELCallback callback, MIRORELItem output, MIRORELItem meta)
+        {
+            int q = feed.IndexOf('?');
+            string name = q < 0 ? feed : feed.Substring(0, q);
+            MIRORELOperation op = Resolve(name);
+            MIRORELItem inputs = CreateItem();
+            if (input != null)
+                inputs.CopyFrom(input);
+            if (q >= 0)
+                foreach (string pair in feed.Substring(q + 1).Split('&'))
+                {
+                    int eq = pair.IndexOf('=');
+                    if (pair.Length > 0)
+                        inputs.SetAttr(Unescape(eq < 0 ? pair : pair.Substring(0, eq)), eq < 0 ? "" : Unescape(pair.Substring(eq + 1)));
+                }
+            OperationDescriptor info = new OperationDescriptor(name);
+            info.PB(op.Info());
+            ContextAccess child = new ContextAccess(state, info, inputs, meta ?? CreateItem(), callback, output);
+            foreach (ParamInfo p in info.aog)
+                if (p.adj && p.B.IndexOf('*') < 0 && FeedHelper.B(child.GetInput(p.B)))
+                    throw new MissingParameterException("The input '" + p.B + "' of the operation '" + name + "' is required.");
+            MIRORELContext caller = state.Current;
+            state.Current = child;
+            try
+            {
+                op.Exec(child);
+            }
+            finally
+            {
+                state.Current = caller;
+            }
+        }
+
+        private static string Unescape(string s) { return Uri.UnescapeDataString(s.Replace('+', ' ')); }
+
+        /// <summary>
+        /// The built-in "profile", else the catalog's operation of that alias or full name. Feeds
+        /// (URLs, files) and scripts are refused until the engine reads them.
+        /// </summary>
+        private MIRORELOperation Resolve(string name)
+        {
+            if (StringUtil.EqualsIgnoreCase(name, "profile"))
+                return new ProfileRequest.ProfileStore();
+            string ext = Path.GetExtension(name).ToLower();
+            if (name.Contains("://") || name.StartsWith("file:") || ext == ".mirorel" || ext == ".rsd" || ext == ".rst" || ext == ".rsc" || File.Exists(MapPath(name)))
+                throw new MIRORELException("mirorel:call", "The feed or script '" + name + "' cannot be read: this engine runs operations only.");
+            OperationMatch match = ((ConnectorCatalog)state.PR()).PW(name, 1);
+            if (match == null)
+                throw new MIRORELException("mirorel:call", "Unknown operation '" + name + "'.");
+            return (MIRORELOperation)Activator.CreateInstance(match.l);
+        }
+
+        public MIRORELItem[] GetFeed(string feed, MIRORELItem input)
+        {
+            ProfileRequest.ItemSink sink = new ProfileRequest.ItemSink();
+            Call(feed, input, sink, CreateItem(), null);
+            return sink.Items.ToArray();
+        }
+    }
+}

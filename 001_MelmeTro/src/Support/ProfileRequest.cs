@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using MelmeTro.BeldeVio;
+
+namespace MelmeTro.Support
+{
+    /// <summary>
+    /// The engine: runs operations by alias ("alias?k=v") with an input item and keeps the items
+    /// they push (PA), handing each one to the collector too when one is set.
+    /// </summary>
+    public class ProfileRequest
+    {
+        private EngineState state;
+        private ContextAccess context;
+        private MIRORELItem input;
+        private MIRORELItem defaults;
+        private ItemSink items = new ItemSink();
+
+        public ProfileRequest(string root, string bin)
+        {
+            state = new EngineState(root, bin);
+            Reset();
+        }
+
+        public object aww { get { return context; } }
+
+        public MIRORELItem CreateItem() { return ItemFactory.NewItem(); }
+
+        public MIRORELItem Pc() { return CreateItem(); }
+
+        public MIRORELContext GetContext() { return context; }
+
+        public MIRORELContext PQ() { return GetContext(); }
+
+        public void SetInput(MIRORELItem item) { input = item; }
+
+        public void PW(MIRORELItem item) { SetInput(item); }
+
+        public MIRORELItem GetInputItem() { return input; }
+
+        /// <summary>
+        /// The item a host copies into the input to start from (empty unless the host fills it).
+        /// </summary>
+        public MIRORELItem GetDefaultItem() { return defaults; }
+
+        public void SetScopes(MIRORELBasicItem[] scopes) { state.Scopes = scopes; }
+
+        public void SetParameters(AttributeMap parameters) { state.Parameters = parameters; }
+
+        public void SetCollector(MIRORELCallback collector) { items.Next = collector; }
+
+        /// <summary>
+        /// Runs an operation ("alias?k=v") with the input item.
+        /// </summary>
+        public void Call(string operation) { Po(operation, input); }
+
+        public void Po(string operation) { Call(operation); }
+
+        public void Po(string operation, MIRORELItem item)
+        {
+            items.Items.Clear();
+            context.Call(operation, item, items);
+        }
+
+        public void Execute(string path) { Call(path); }
+
+        /// <summary>
+        /// The items the last call pushed.
+        /// </summary>
+        public MIRORELItem[] PA() { return items.Items.ToArray(); }
+
+        public void Reset()
+        {
+            context = new ContextAccess(state, null, CreateItem(), CreateItem(), null, null);
+            input = context.GetInputItem();
+            defaults = CreateItem();
+            items = new ItemSink();
+            state.Scopes = null;
+            state.Parameters = null;
+        }
+
+        public void Dispose() { Reset(); }
+
+        /// <summary>
+        /// Keeps a copy of each item and passes the item on.
+        /// </summary>
+        internal sealed class ItemSink : MIRORELCallback
+        {
+            internal List<MIRORELItem> Items = new List<MIRORELItem>();
+            internal MIRORELCallback Next;
+
+            public void FireItem(MIRORELItem item)
+            {
+                Items.Add(ItemFactory.CloneItem(item));
+                if (Next != null)
+                    Next.FireItem(item);
+            }
+        }
+
+        private static Dictionary<string, FeedResponse> profiles = new Dictionary<string, FeedResponse>();
+
+        internal static FeedResponse StoredProfile(string user)
+        {
+            lock (profiles)
+            {
+                FeedResponse profile;
+                if (!profiles.TryGetValue(user, out profile))
+                    profiles[user] = profile = new FeedResponse();
+                return FeedResponse.PW(profile, false);
+            }
+        }
+
+        /// <summary>
+        /// The built-in "profile" that the Profile operation calls: the profile:* attributes kept per
+        /// user (input "user", "" for none) in this process. update sets the given ones, replace
+        /// first removes all, delete removes the given ones (all when none is given), get changes
+        /// nothing; it pushes one item with the user's profile:* attributes.
+        /// </summary>
+        internal sealed class ProfileStore : MIRORELOperation
+        {
+            public string Info()
+            {
+                return "<mirorel:info>" + IntProfile.ActionInput + IntProfile.ProfileInput + "</mirorel:info>";
+            }
+
+            public void Exec(MIRORELContext ctx)
+            {
+                string action = ctx.GetInput("action").ToLower();
+                string[] given = ctx.GetInputItem().ListAttrs("profile:*");
+                lock (profiles)
+                {
+                    FeedResponse profile = StoredProfile(ctx.GetInput("user") ?? "");
+                    if (action == "replace" || action == "delete" && given.Length == 0)
+                        profile.RemoveAll("profile:*");
+                    foreach (string name in given)
+                        if (action == "delete")
+                            profile.RemoveAll(name);
+                        else if (action == "update" || action == "replace")
+                            profile.PB(name, ctx.GetInput(name));
+                    profiles[ctx.GetInput("user") ?? ""] = profile;
+                    ctx.GetOutputItem().CopyFrom(new IItemAttributes(profile));
+                }
+                ctx.PushItem();
+            }
+        }
+    }
+}
