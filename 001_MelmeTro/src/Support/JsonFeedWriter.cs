@@ -235,7 +235,8 @@ namespace MelmeTro.Support
         private static string UnquoteJson(string text)
         {
             StringAccumulator buffer = new StringAccumulator();
-            text = StringUtils.o(text, 1, text.Length - 1);
+            if (text.StartsWith("\""))
+                text = StringUtils.o(text, 1, text.Length - 1);
             bool flag = false;
             for (int i = 0; i < text.Length; i++)
             {
@@ -360,7 +361,7 @@ namespace MelmeTro.Support
             this.valueBuffer = new StringAccumulator();
             try
             {
-                if (element.ToLower().Equals("StartTag"))
+                if (element.ToLower().Equals(JsonFeedWriter.RootElementName))
                 {
                     context.GetOutputItem().ClearAttrs("*");
                 }
