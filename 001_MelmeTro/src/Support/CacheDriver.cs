@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Text;
-using RSSBus;
 
 namespace MelmeTro.Support
 {

@@ -5,7 +5,7 @@ namespace MelmeTro.Support {
   ///<summary>Represents an item whose attributes are resolved from a cached query.</summary>
   public class CachedQueryItem:MIRORELBasicItem {
     private ExpressionFactory query = null;
-    private ItemList<QueryParameter> parameters = null;
+    private ItemList<ColumnSpec> parameters = null;
     private CacheConnection connection = null;
     public CellKindMap<string, ItemList<MIRORELItem>> itemsByName = new CellKindMap<string, ItemList<MIRORELItem>>();
     public CellKindMap<string, ItemList<MIRORELItem>> itemsByKey = new CellKindMap<string, ItemList<MIRORELItem>>();
@@ -16,7 +16,7 @@ namespace MelmeTro.Support {
     /// </summary>
     public string sessionId = IdGenerator.NewId();
 
-    internal CachedQueryItem(ExpressionFactory paramsItem, ItemList<QueryParameter> qpvs, CacheConnection pconn) {
+    internal CachedQueryItem(ExpressionFactory paramsItem, ItemList<ColumnSpec> qpvs, CacheConnection pconn) {
       parameters = qpvs;
       query = paramsItem;
       connection = pconn;

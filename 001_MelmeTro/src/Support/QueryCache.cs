@@ -184,7 +184,7 @@ namespace MelmeTro.Support {
       if (this.entries.ContainsKey(name.ToLower())) {
         try {
           var sql = "DELETE FROM \"" + name.Replace("\"", "\"\"") + "\"";
-          this.driver.ExecuteNonQuery(sql, new ItemList<QueryParameter>());
+          this.driver.ExecuteNonQuery(sql, new ItemList<ColumnSpec>());
           } catch (System.Exception) {
           this.Destroy();
           }

@@ -6,7 +6,7 @@ namespace MelmeTro.Support {
   public class QueryColumnItem:MIRORELBasicItem {
 
     private ExpressionFactory statement = null;
-    private ItemList<QueryParameter> parameters = null;
+    private ItemList<ColumnSpec> parameters = null;
     #region Constructors
 
     ///<summary>Creates a new item over the columns of a statement and its parameter values.</summary>
@@ -14,7 +14,7 @@ namespace MelmeTro.Support {
      <param name="stmt">The statement whose columns are exposed.</param>
      <param name="values">The parameter values of the statement.</param>
     */
-    public QueryColumnItem(ExpressionFactory stmt, ItemList<QueryParameter> values) {
+    public QueryColumnItem(ExpressionFactory stmt, ItemList<ColumnSpec> values) {
       statement = stmt;
       parameters = values;
       }

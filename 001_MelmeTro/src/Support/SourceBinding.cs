@@ -14,7 +14,7 @@ namespace MelmeTro.Support
         public ItemList<MIRORELItem> targetItems;
         public CellKindMap<string, ItemList<MIRORELItem>> targetLookup;
         public CellKindMap<string, ItemList<MIRORELItem>> sourceLookup;
-        public ItemList<QueryParameter> parameters;
+        public ItemList<ColumnSpec> parameters;
         public CacheConnection context;
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace MelmeTro.Support
             return result;
         }
 
-        public SourceBinding(ExpressionFactory statement, CellKindMap<string, ItemList<MIRORELItem>> sourceMap, CellKindMap<string, ItemList<MIRORELItem>> targetMap, ItemList<QueryParameter> queryParameters, CacheConnection connection)
+        public SourceBinding(ExpressionFactory statement, CellKindMap<string, ItemList<MIRORELItem>> sourceMap, CellKindMap<string, ItemList<MIRORELItem>> targetMap, ItemList<ColumnSpec> queryParameters, CacheConnection connection)
         {
             source = statement;
             sourceLookup = sourceMap;

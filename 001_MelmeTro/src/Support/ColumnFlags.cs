@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+
+namespace MelmeTro.Support
+{
+    internal static class ColumnFlags
+    {
+        /// <summary>
+        /// The schema table of a list of column items: the SchemaHelper.ColumnAttrNames columns,
+        /// one row per item, each value converted to its column's type.
+        /// </summary>
+        public static DataTable P(List<MIRORELItem> columns)
+        {
+            DataTable table = new DataTable();
+            for (int i = 0; i < SchemaHelper.ColumnAttrNames.Length; i++)
+                table.Columns.Add(SchemaHelper.ColumnAttrNames[i], SchemaHelper.ColumnAttrTypes[i]);
+            foreach (MIRORELItem column in columns)
+            {
+                DataRow row = table.NewRow();
+                foreach (DataColumn dataColumn in table.Columns)
+                    row[dataColumn] = ParameterLookup.P(column.GetAttr(dataColumn.ColumnName), dataColumn.DataType, "") ?? DBNull.Value;
+                table.Rows.Add(row);
+            }
+            return table;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+global using ColumnSpec = SqlQueryBuilder.QueryParameter;
+
+namespace SqlQueryBuilder
+{
+    /// <summary>
+    /// 001's name for a statement parameter (ColumnSpec): name, value and type name.
+    /// </summary>
+    public partial class QueryParameter
+    {
+        public QueryParameter(string name, object value) { Name = name; Value = value; }
+
+        public string l { get { return Name; } set { Name = value; } }
+        public object yj { get { return Value; } set { Value = value; } }
+        public string P { get { return TypeName; } set { TypeName = value; } }
+        public string DataType { get { return TypeName; } set { TypeName = value; } }
+    }
+}

@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+
+/// <summary>
+/// Why a script runs (connect, data, schema, ...), and the engine-wide switches read with the
+/// class name.
+/// </summary>
+public sealed class ExecutionFlags
+{
+    public static readonly ExecutionFlags Connect = new ExecutionFlags();
+    public static readonly ExecutionFlags Data = new ExecutionFlags();
+    public static readonly ExecutionFlags Schema = new ExecutionFlags();
+    public static readonly ExecutionFlags Info = new ExecutionFlags();
+    public static readonly ExecutionFlags Script = new ExecutionFlags();
+    public static readonly ExecutionFlags Disconnect = new ExecutionFlags();
+    public static readonly ExecutionFlags NONE = new ExecutionFlags();
+    /// <summary>
+    /// A data request for a table (CommandBuilder): the same as Data.
+    /// </summary>
+    public static readonly ExecutionFlags INCREMENT = Data;
+
+    /// <summary>
+    /// When set, readers take values by column name and skip computed and constant columns.
+    /// </summary>
+    public static bool l;
+
+    /// <summary>
+    /// Names of the aggregate functions (SUM, AVG, ...) to register, or null for none.
+    /// </summary>
+    public static string[] dbq;
+
+    /// <summary>
+    /// Optional engine features that are switched on, e.g. "HasDynamicProperty".
+    /// </summary>
+    public static List<string> Features = new List<string>();
+
+    private ExecutionFlags() { }
+}
