@@ -8,6 +8,14 @@ namespace MelmeTro.Support {
         public ItemList<ColumnSpec> parameters = new ItemList<ColumnSpec>();
         public int commandType = 1;
         public int[] rowsAffected = new int[] { -1 };
+        public Statement tx { get { return statement; } set { statement = value; } }
+        public CommandBuilder ty { get { return commandBuilder; } set { commandBuilder = value; } }
+        public ItemList<ColumnSpec> tz { get { return parameters; } set { parameters = value; } }
+        public CacheConnection ua { get { return connection; } set { connection = value; } }
+        public int ub { get { return commandType; } set { commandType = value; } }
+        public int uc { get { return commandBehavior; } set { commandBehavior = value; } }
+        public CommandResult P(Statement query) { return Execute(query); }
+        public CommandResult l(CacheDriver cache, Statement query, ItemList<ColumnSpec> queryParameters, int[] rows, bool writeCache) { return CacheTable(cache, query, queryParameters, rows, writeCache); }
         /// <summary>
         /// Runs one statement and stores the result as the connection's cache item holder. The
         /// filters and table maps are set before execution because the execution path reads them
