@@ -14,17 +14,23 @@ namespace SqlQueryBuilder
         Number,
         Boolean,
         Null,
+        NameConstant = Null,
         Operator,
         Comment,
         Label,
         Terminator
     }
 
+    /// <summary>
+    /// 001 names a parsed column value Constant and a literal select item SPECIAL_VALUE.
+    /// </summary>
     public enum ColumnKind
     {
         Column,
+        Constant = Column,
         Function,
-        Literal
+        Literal,
+        SPECIAL_VALUE = Literal
     }
 
     /// <summary>
