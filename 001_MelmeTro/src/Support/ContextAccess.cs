@@ -80,12 +80,14 @@ namespace MelmeTro.Support
         }
 
         /// <summary>
-        /// The profile entries that are set: those of the global profile, without their "profile:"
-        /// prefix.
+        /// The profile entries that are set: those of MelmeTro.config in the root, then those of the
+        /// global profile without their "profile:" prefix.
         /// </summary>
         public FeedResponse PJ(ProfileSource source)
         {
             FeedResponse result = new FeedResponse();
+            foreach (System.Collections.DictionaryEntry e in new ProfileConfigReader(apc.Y).LoadSettings())
+                result.PB((string)e.Key, (string)e.Value);
             FeedResponse stored = ProfileRequest.StoredProfile("");
             foreach (string name in stored.GetAttrNames("profile:*"))
                 result.PB(name.Substring(8), stored.Get(name));
