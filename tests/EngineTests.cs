@@ -152,5 +152,17 @@ namespace MelmeTro.Tests
             Assert.Equal("mirorelGetInfo", ctx.GetOutputItem().GetAttr("mirorel:shortname"));
             Assert.Null(ctx.MapPath(null));
         }
+
+        [Theory]
+        [InlineData("ascii", "int", 1, 1)]
+        [InlineData("concat", "string", 2, 255)]
+        [InlineData("left", "string", 2, 2)]
+        [InlineData("log", "double", 1, 2)]
+        public void ColumnFormatterTakesItsLimitsFromTheFormattersInfo(string name, string type, int min, int max)
+        {
+            var formatter = (MIRORELFormatter)Activator.CreateInstance(typeof(ProfileRequest).Assembly.GetType("MelmeTro.Formatters." + name));
+            var column = new ColumnFormatter(name.ToUpper(), formatter);
+            Assert.Equal(new object[] { type, min, max }, new object[] { column.ReturnType, column.MinArguments, column.MaxArguments });
+        }
     }
 }
