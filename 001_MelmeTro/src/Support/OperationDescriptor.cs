@@ -57,8 +57,6 @@ namespace MelmeTro.Support
             this.name = name;
         }
 
-        public string Name { get { return name; } }
-
         public string Pc() { return desc; }
 
         public StringList PD() { return groups; }
