@@ -60,6 +60,11 @@ namespace SqlQueryBuilder
 
         public static bool ToBoolean(string text) { return MIRORELUtils.GetAsBool(text); }
 
+        /// <summary>
+        /// The attribute that holds an aggregate's value in a row: the call's flat name, e.g. SUM_price.
+        /// </summary>
+        public static string GetAttributeName(FunctionCall function) { return FunctionCall.BuildFlatName(function); }
+
         public static bool M(string name, ItemList<string> names)
         {
             foreach (string other in names)
