@@ -1,7 +1,8 @@
 namespace MelmeTro
 {
     /// <summary>
-    /// Reads input values; null or text that is not a value gives false or 0.
+    /// Reads input values. GetAsBool gives false for null or other text; GetAsLong and GetAsInt
+    /// throw on null or text that is not a number, and callers catch that to use their default.
     /// </summary>
     public static class MIRORELUtils
     {
@@ -13,8 +14,7 @@ namespace MelmeTro
 
         public static long GetAsLong(string value)
         {
-            long result;
-            return long.TryParse(value, out result) ? result : 0;
+            return long.Parse(value);
         }
 
         public static int GetAsInt(string value)

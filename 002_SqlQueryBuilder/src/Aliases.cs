@@ -8,6 +8,7 @@ global using Statement = SqlQueryBuilder.QueryStatement;
 global using ExpressionFactory = SqlQueryBuilder.QueryStatement;
 global using NameToken = SqlQueryBuilder.Token;
 global using ValueKind = SqlQueryBuilder.TokenKind;
+global using TokenKind = SqlQueryBuilder.TokenKind;
 global using Column = SqlQueryBuilder.ResultColumn;
 global using QueryColumn = SqlQueryBuilder.ResultColumn;
 global using ValueFlag = SqlQueryBuilder.ColumnKind;

@@ -6,6 +6,8 @@ namespace MelmeTro.Support
 {
     internal static class ColumnFlags
     {
+        internal static class Mode { internal const CacheManager.SchemaKind Default = CacheManager.SchemaKind.Procedure; }
+
         /// <summary>
         /// The schema table of a list of column items: the SchemaHelper.ColumnAttrNames columns,
         /// one row per item, each value converted to its column's type.

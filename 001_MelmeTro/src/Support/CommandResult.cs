@@ -56,6 +56,13 @@ namespace MelmeTro.Support
             return items;
         }
 
+        /// <summary>
+        /// The next page to load when the rows read so far run out (null when there is none).
+        /// </summary>
+        internal ItemBuffer PendingBuffer;
+
+        internal ItemBuffer oa { get { return PendingBuffer; } set { PendingBuffer = value; } }
+
         public bool B() { return ReadNext(); }
 
         public void x() { Close(); }

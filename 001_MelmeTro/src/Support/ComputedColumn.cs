@@ -17,6 +17,8 @@ namespace MelmeTro.Support {
             BaseFormatter formatter = registry.GetFunction(((Column)function).P);
             return formatter;
         }
+        public BaseFormatter o() { return GetFormatter(); }
+        public string P(MelmeTro.MIRORELItem item) { return Evaluate(item); }
         public string Evaluate(MelmeTro.MIRORELItem item) {
             string result = ComputedColumn.Evaluate(function, item, registry);
             return result;

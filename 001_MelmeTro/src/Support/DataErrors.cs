@@ -1,3 +1,4 @@
+global using ExceptionTranslator = MelmeTro.Support.DataErrors;
 using System;
 
 namespace MelmeTro.Support
@@ -78,6 +79,10 @@ namespace MelmeTro.Support
             }
             return message;
         }
+
+        internal static Exception fY(int code) { return CreateError(code); }
+
+        internal static Exception fR(Exception error) { return WrapException(error); }
 
         internal static Exception WrapException(Exception error)
         {

@@ -218,6 +218,7 @@ namespace MelmeTro.Support {
         /// Lookup ignores case and may first try to load a custom function. Returns null when
         /// nothing is found.
         /// </summary>
+        public bool Contains(string name) { return GetFunction(name) != null; }
         public BaseFormatter GetFunction(string name) {
             this.LoadCustomFunction(name);
             string key = name.ToUpper();

@@ -92,7 +92,8 @@ namespace MelmeTro.Support
 
         internal static bool IsAbsolutePath(string path) { return Path.IsPathRooted(path); }
 
-        internal static string GetDirectoryPath(string path) { return Path.GetDirectoryName(path); }
+        // The folder a path names: the path itself when it is a folder, else the folder of the file.
+        internal static string GetDirectoryPath(string path) { return Directory.Exists(path) ? path : Path.GetDirectoryName(path); }
 
         internal static bool Exists(string path) { return File.Exists(path) || Directory.Exists(path); }
 

@@ -39,6 +39,7 @@ namespace MelmeTro.Support
         private string name;
         private string desc = "";
         public string aol = "";
+        public string Methods, Properties;
         public StringList aog = new StringList();
         public StringList aoh = new StringList();
         private StringList groups = new StringList();
@@ -82,6 +83,8 @@ namespace MelmeTro.Support
                 {
                     desc = (string)a["desc"] ?? "";
                     aol = (string)a["title"] ?? "";
+                    Methods = (string)a["methods"];
+                    Properties = (string)a["properties"];
                 }
                 else if (element == "ns")
                 {

@@ -59,6 +59,8 @@ namespace MelmeTro.Support {
         }
       }
 
+    public void f(string name) { Invalidate(name); }
+
     public string[] GetEntryNames() {
       var names = new ItemList<string>();
       var it = this.entries.PR();

@@ -491,11 +491,12 @@ namespace System.Data.MelmeTro.Excel
         LicenseKeyStore.J(14, typeof(ExcelConnection), this.runtimeLicenseKey, ref this.licenseState);
         this.licenseInitialized = true;
       }
-      // A license state from 1 to 30, inclusive, sets the engine value to 20. Zero, negative
-      // values and values above 30 leave it unchanged.
+      // A license state from 1 to 30, inclusive, puts the engine in trial mode with a row limit
+      // of 20. Zero, negative values and values above 30 leave it unchanged.
       if ((this.licenseState > 0) && (this.licenseState <= 30))
       {
         ConnectionEngine.rb = 20;
+        ConnectionEngine.re = true;
       }
     }
 

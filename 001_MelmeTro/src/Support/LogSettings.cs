@@ -1,0 +1,30 @@
+using System;
+using System.IO;
+
+namespace MelmeTro.Support
+{
+    /// <summary>
+    /// The provider's log: a message goes to the log file when its level is at most the
+    /// verbosity. P, yh and yi hold the location, log file and verbosity of the connection opened
+    /// last; Write falls back to them when it is given none.
+    /// </summary>
+    internal static class LogSettings
+    {
+        public static string P;
+        public static string yh;
+        public static int yi = 1;
+        private static readonly object fileLock = new object();
+
+        public static void Write(string message, int level, string logfile, string location, int verbosity)
+        {
+            logfile = string.IsNullOrEmpty(logfile) ? yh : logfile;
+            if (string.IsNullOrEmpty(logfile) || level > verbosity)
+                return;
+            // A relative log file is taken from the location's folder.
+            if (!Path.IsPathRooted(logfile))
+                logfile = Path.Combine(NameValidator.GetDirectoryPath(location ?? P ?? "") ?? "", logfile);
+            lock (fileLock)
+                File.AppendAllText(logfile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [" + level + "] " + message + Environment.NewLine);
+        }
+    }
+}
