@@ -129,8 +129,8 @@ namespace MelmeTro.Tests
 
         [Theory]
         [InlineData("mirorelNoSuchThing", "Unknown operation 'mirorelNoSuchThing'.")]
-        [InlineData("http://example.invalid/feed.rss?x=1", "The feed or script 'http://example.invalid/feed.rss' cannot be read: this engine runs operations only.")]
-        [InlineData("tables.rsd", "The feed or script 'tables.rsd' cannot be read: this engine runs operations only.")]
+        [InlineData("http://example.invalid/feed.rss?x=1", "The feed 'http://example.invalid/feed.rss' cannot be read: this engine runs operations and scripts only.")]
+        [InlineData("tables.rsd", "The script 'tables.rsd' was not found.")]
         public void CallRefusesWhatItCannotRun(string call, string message)
         {
             Assert.Equal(message, Assert.Throws<MIRORELException>(() => Run(call)).GetMessage());

@@ -189,6 +189,11 @@ namespace MelmeTro.Support
         public static readonly string P = "<ns prefix='mirorel' name='" + ProfileNames.aps + "'/>";
         public static readonly string M = P;
 
+        /// <summary>
+        /// The namespace fragment of ListFeeds' outputs, which have none.
+        /// </summary>
+        public static readonly string l = "";
+
         private static readonly string[,] Modules = { { "BeldeVio", "mirorel" }, { "FeedOps", "feed" }, { "ExcelOps", "excel" } };
 
         public static string Pn(string fullName, int kind)

@@ -24,6 +24,20 @@ namespace MelmeTro.Support
     {
         public bool ReturnItems;
         public bool ReturnInfo;
+
+        public ExecutionOptions() { }
+
+        public ExecutionOptions(object options) { }
+    }
+
+    /// <summary>
+    /// Set by a host before it runs a script that has no file: the folder its relative script
+    /// names are looked up in.
+    /// </summary>
+    public class ScriptSettings
+    {
+        public bool Embedded;
+        public string BaseDirectory;
     }
 
     /// <summary>
@@ -48,6 +62,10 @@ namespace MelmeTro.Support
         internal MIRORELContext Current;
         internal MIRORELBasicItem[] Scopes;
         internal AttributeMap Parameters;
+        internal MIRORELItem Input;
+        internal MIRORELCallback Sink;
+        internal Stream Out;
+        private ScriptSettings settings = new ScriptSettings();
         private ConnectorCatalog catalog;
 
         /// <summary>
@@ -64,6 +82,36 @@ namespace MelmeTro.Support
         void IErrorSink.PG(string level, string message)
         {
             System.Diagnostics.Trace.WriteLine(level + ": " + message);
+        }
+
+        public ScriptSettings GetScriptSettings() { return settings; }
+
+        /// <summary>
+        /// A state sharing this one's folders, objects and catalog, whose scripts write their text
+        /// to output.
+        /// </summary>
+        public EngineState W(ExecutionOptions options, object o, Stream output)
+        {
+            EngineState child = new EngineState(apc.Y, apc.R);
+            child.apc = apc;
+            child.apr = apr;
+            child.catalog = catalog;
+            child.Options = options;
+            child.Out = output;
+            return child;
+        }
+
+        public void l(string file, object a, object b, object c, object d)
+        {
+            ScriptLoader script = new ScriptLoader(file);
+            script.Parse();
+            script.Run(this);
+        }
+
+        internal void Run(ScriptLoader script)
+        {
+            MIRORELItem input = Input ?? ItemFactory.NewItem();
+            new ContextAccess(this, null, input, ItemFactory.NewItem(), null, null).Run(new ScriptOperation(script), script.name, input, Sink, null, null);
         }
 
         public CacheSource PR()
@@ -206,7 +254,6 @@ namespace MelmeTro.Support
         {
             int q = feed.IndexOf('?');
             string name = q < 0 ? feed : feed.Substring(0, q);
-            MIRORELOperation op = Resolve(name);
             MIRORELItem inputs = CreateItem();
             if (input != null)
                 inputs.CopyFrom(input);
@@ -217,6 +264,11 @@ namespace MelmeTro.Support
                     if (pair.Length > 0)
                         inputs.SetAttr(Unescape(eq < 0 ? pair : pair.Substring(0, eq)), eq < 0 ? "" : Unescape(pair.Substring(eq + 1)));
                 }
+            Run(Resolve(name), name, inputs, callback, output, meta);
+        }
+
+        internal void Run(MIRORELOperation op, string name, MIRORELItem inputs, MIRORELCallback callback, MIRORELItem output, MIRORELItem meta)
+        {
             OperationDescriptor info = new OperationDescriptor(name);
             info.PB(op.Info());
             ContextAccess child = new ContextAccess(state, info, inputs, meta ?? CreateItem(), callback, output);
@@ -238,16 +290,20 @@ namespace MelmeTro.Support
         private static string Unescape(string s) { return Uri.UnescapeDataString(s.Replace('+', ' ')); }
 
         /// <summary>
-        /// The built-in "profile", else the catalog's operation of that alias or full name. Feeds
-        /// (URLs, files) and scripts are refused until the engine reads them.
+        /// The built-in "profile", a script file (relative to the root), else the catalog's
+        /// operation of that alias or full name. Other feeds (URLs, files) are refused until the
+        /// engine reads them.
         /// </summary>
         private MIRORELOperation Resolve(string name)
         {
             if (StringUtil.EqualsIgnoreCase(name, "profile"))
                 return new ProfileRequest.ProfileStore();
-            string ext = Path.GetExtension(name).ToLower();
-            if (name.Contains("://") || name.StartsWith("file:") || ext == ".mirorel" || ext == ".rsd" || ext == ".rst" || ext == ".rsc" || File.Exists(MapPath(name)))
-                throw new MIRORELException("mirorel:call", "The feed or script '" + name + "' cannot be read: this engine runs operations only.");
+            if (ScriptOperation.IsScript(name) && !File.Exists(MapPath(name)))
+                throw new MIRORELException("mirorel:call", "The script '" + name + "' was not found.");
+            if (ScriptOperation.IsScript(name))
+                return new ScriptOperation(MapPath(name), null);
+            if (name.Contains("://") || name.StartsWith("file:") || File.Exists(MapPath(name)))
+                throw new MIRORELException("mirorel:call", "The feed '" + name + "' cannot be read: this engine runs operations and scripts only.");
             OperationMatch match = ((ConnectorCatalog)state.PR()).PW(name, 1);
             if (match == null)
                 throw new MIRORELException("mirorel:call", "Unknown operation '" + name + "'.");

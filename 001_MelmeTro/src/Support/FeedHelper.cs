@@ -58,6 +58,36 @@ namespace MelmeTro.Support
         }
 
         public static StringList i(string value, string separators) { return Split(value, separators); }
+
+        /// <summary>
+        /// Pushes one item for a script file (ListFeeds): its title (else its name), description,
+        /// url (its path under the root, after the siteurl input when one is given), infourl (the
+        /// url with ?@info, which runs as the script's header), dates, file name and, with
+        /// listInfo, its info XML.
+        /// </summary>
+        public static void x(string file, MIRORELContext ctx, bool listInfo)
+        {
+            ScriptLoader script = new ScriptLoader(file);
+            script.Parse();
+            OperationDescriptor d = script.Header.GetOperation() ?? new OperationDescriptor(K(file));
+            string root = Path.GetFullPath(((ContextAccess)ctx).PU().apc.Y).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string url = (file.StartsWith(root) ? file.Substring(root.Length) : file).Replace('\\', '/');
+            if (!B(ctx.GetInput("siteurl")))
+                url = ctx.GetInput("siteurl").TrimEnd('/') + "/" + url;
+            FileInfo fi = new FileInfo(file);
+            MIRORELItem o = ctx.GetOutputItem();
+            o.ClearAttrs("*");
+            o.SetAttr("title", B(d.aol) ? K(file) : d.aol);
+            o.SetAttr("description", d.Pc());
+            o.SetAttr("url", url);
+            o.SetAttr("infourl", url + "?@info");
+            o.SetAttr("cdate", fi.CreationTimeUtc.ToString("r"));
+            o.SetAttr("mdate", fi.LastWriteTimeUtc.ToString("r"));
+            o.SetAttr("filename", fi.Name);
+            if (listInfo)
+                o.SetAttr("infoxml", InfoHelper.PW(d));
+            ctx.PushItem();
+        }
     }
 
     public class LocalFile

@@ -18,6 +18,7 @@ namespace MelmeTro.Support
         public string Style;
         public string Group;
         public string Ns;
+        internal AttributeMap Attrs;
 
         public string Name { get { return B; } }
 
@@ -46,10 +47,23 @@ namespace MelmeTro.Support
         public string aof = "*";
         public int aor = l;
         public bool aot;
+        public string Methods;
+        public string Properties;
 
         private static string Unescape(string s)
         {
             return s.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&apos;", "'").Replace("&amp;", "&");
+        }
+
+        /// <summary>
+        /// The attributes of a tag (names in lower case), quoted or not.
+        /// </summary>
+        internal static AttributeMap Attributes(string tag)
+        {
+            AttributeMap a = new AttributeMap();
+            foreach (Match m in Attr.Matches(tag))
+                a[m.Groups[1].Value.ToLower()] = Unescape(m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Success ? m.Groups[3].Value : m.Groups[4].Value);
+            return a;
         }
 
         public OperationDescriptor(string name)
@@ -75,22 +89,23 @@ namespace MelmeTro.Support
             {
                 string element = tag.Groups[1].Value;
                 element = element.Substring(element.IndexOf(':') + 1);
-                AttributeMap a = new AttributeMap();
-                foreach (Match m in Attr.Matches(tag.Groups[2].Value))
-                    a[m.Groups[1].Value.ToLower()] = Unescape(m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Success ? m.Groups[3].Value : m.Groups[4].Value);
+                AttributeMap a = Attributes(tag.Groups[2].Value);
                 if (element == "info")
                 {
                     desc = (string)a["desc"] ?? "";
                     aol = (string)a["title"] ?? "";
+                    Methods = (string)a["methods"];
+                    Properties = (string)a["properties"];
                 }
                 else if (element == "ns")
                 {
                     groups.Add((string)a["prefix"] ?? "");
                     uris.Add((string)a["name"] ?? "");
                 }
-                else if (element == "input" || element == "output")
+                else if (element == "input" || element == "output" || element == "attr")
                 {
                     ParamInfo p = new ParamInfo();
+                    p.Attrs = a;
                     p.B = (string)a["name"] ?? "";
                     p.P = (string)a["desc"] ?? "";
                     p.adj = MIRORELUtils.GetAsBool((string)(a["required"] ?? a["req"]));

@@ -32,7 +32,7 @@ namespace MelmeTro.Support
 
         public MIRORELContext PQ() { return GetContext(); }
 
-        public void SetInput(MIRORELItem item) { input = item; }
+        public void SetInput(MIRORELItem item) { input = state.Input = item; }
 
         public void PW(MIRORELItem item) { SetInput(item); }
 
@@ -62,6 +62,9 @@ namespace MelmeTro.Support
             context.Call(operation, item, items);
         }
 
+        /// <summary>
+        /// Runs a script file with the input item.
+        /// </summary>
         public void Execute(string path) { Call(path); }
 
         /// <summary>
@@ -72,9 +75,9 @@ namespace MelmeTro.Support
         public void Reset()
         {
             context = new ContextAccess(state, null, CreateItem(), CreateItem(), null, null);
-            input = context.GetInputItem();
+            input = state.Input = context.GetInputItem();
             defaults = CreateItem();
-            items = new ItemSink();
+            state.Sink = items = new ItemSink();
             state.Scopes = null;
             state.Parameters = null;
         }
@@ -82,7 +85,7 @@ namespace MelmeTro.Support
         public void Dispose() { Reset(); }
 
         /// <summary>
-        /// Keeps a copy of each item and passes the item on.
+        /// Keeps a copy of each item and passes the copy on (a collector keeps what it is given).
         /// </summary>
         internal sealed class ItemSink : MIRORELCallback
         {
@@ -91,7 +94,8 @@ namespace MelmeTro.Support
 
             public void FireItem(MIRORELItem item)
             {
-                Items.Add(ItemFactory.CloneItem(item));
+                item = ItemFactory.CloneItem(item);
+                Items.Add(item);
                 if (Next != null)
                     Next.FireItem(item);
             }
