@@ -62,12 +62,13 @@ namespace MelmeTro.Tests
         public void ASchemaScriptAnswersAnInfoRequestWithItsHeader()
         {
             Write("Sheet1.rsd", "<mirorel:info title=Sheet1 desc=Rows methods='GET,POST' properties=p>\n" +
-                "<attr name=Id datatype=int iskey=true desc='The row'/><attr name=Name xs:type=string/><input name=max def=10/>\n</mirorel:info>\n<mirorel:push/>\n");
+                "<attr name=Id datatype=int iskey=true desc='The row'/><attr name=Name xs:type=string/><input name=max req=true/>\n</mirorel:info>\n<mirorel:push/>\n");
             MIRORELItem[] items = EngineTests.Run("scripts/Sheet1.rsd?@info");
             Assert.Equal("script|Sheet1|GET,POST|p", string.Join("|", new[] { "type", "name", "methods", "properties" }.Select(a => items[0].GetAttr("info:" + a))));
             Assert.Equal("output|Id|int|true|The row", string.Join("|", new[] { "type", "name", "datatype", "iskey", "description" }.Select(a => items[2].GetAttr("info:" + a))));
             Assert.Equal("string", items[3].GetAttr("info:datatype"));
-            Assert.Equal("input|10", items[1].GetAttr("info:type") + "|" + items[1].GetAttr("info:default"));
+            Assert.Equal("input|max", items[1].GetAttr("info:type") + "|" + items[1].GetAttr("info:name"));
+            Assert.Throws<MissingParameterException>(() => EngineTests.Run("scripts/Sheet1.rsd"));
         }
 
         [Fact]

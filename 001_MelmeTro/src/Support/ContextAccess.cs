@@ -273,7 +273,7 @@ namespace MelmeTro.Support
             info.PB(op.Info());
             ContextAccess child = new ContextAccess(state, info, inputs, meta ?? CreateItem(), callback, output);
             foreach (ParamInfo p in info.aog)
-                if (p.adj && p.B.IndexOf('*') < 0 && FeedHelper.B(child.GetInput(p.B)))
+                if (p.adj && !(op is ScriptOperation && ScriptLoader.InfoRequest(state, inputs)) && p.B.IndexOf('*') < 0 && FeedHelper.B(child.GetInput(p.B)))
                     throw new MissingParameterException("The input '" + p.B + "' of the operation '" + name + "' is required.");
             MIRORELContext caller = state.Current;
             state.Current = child;

@@ -164,11 +164,15 @@ namespace MelmeTro.Support
         /// </summary>
         internal void Exec(ContextAccess ctx)
         {
-            EngineState state = ctx.PU();
-            if (ctx.GetInputItem().GetAttr("@info") != null || state.Parameters != null && state.Parameters.ContainsKey("@info"))
+            if (InfoRequest(ctx.PU(), ctx.GetInputItem()))
                 ang.Push(ctx);
             else
                 Exec(ctx, Body(), ctx.GetOutputItem());
+        }
+
+        internal static bool InfoRequest(EngineState state, MIRORELItem input)
+        {
+            return input.GetAttr("@info") != null || state.Parameters != null && state.Parameters.ContainsKey("@info");
         }
 
         private void Exec(ContextAccess ctx, List<Node> nodes, MIRORELItem current)
