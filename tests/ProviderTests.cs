@@ -65,6 +65,38 @@ namespace MelmeTro.Tests
             Assert.Equal(ConnectionState.Closed, connection.State);
         }
 
+        /// <summary>
+        /// The disconnect script runs while the connection still has its Location; its failure
+        /// goes to the log file (relative to Location) and the connection closes anyway.
+        /// </summary>
+        [Fact]
+        public void CloseRunsTheDisconnectScriptAndLogsItsFailure()
+        {
+            string dir = Folder("sys_disconnect.rsd", "<mirorel:info title=bye></mirorel:info><mirorel:call op=nosuchop/>");
+            ExcelConnection connection = new ExcelConnection("Location=" + dir + ";Logfile=log.txt");
+            connection.Open();
+            connection.Close();
+            Assert.Equal(ConnectionState.Closed, connection.State);
+            Assert.EndsWith("[1] Unknown operation 'nosuchop'." + Environment.NewLine, File.ReadAllText(Path.Combine(dir, "log.txt")));
+        }
+
+        /// <summary>
+        /// TestConnection opens a closed connection for the connect script, which gets the
+        /// connection's settings, and closes it again.
+        /// </summary>
+        [Fact]
+        public void TestConnectionRunsTheConnectScriptWithTheSettings()
+        {
+            ExcelConnection connection = new ExcelConnection("Location=" + Folder());
+            Assert.Equal("This provider does not support testing connections.", Assert.ThrowsAny<Exception>(() => connection.TestConnection()).Message);
+            string dir = Folder("sys_connect.rsd", "<mirorel:info title=connect></mirorel:info><mirorel:if value='[excelfile]' equals=''><mirorel:call op=nosuchop/></mirorel:if>");
+            connection = new ExcelConnection("Location=" + dir);
+            Assert.Equal("Unknown operation 'nosuchop'.", Assert.ThrowsAny<Exception>(() => connection.TestConnection()).Message);
+            connection.ConnectionString = "Location=" + dir + ";Excel File=a1.xlsx";
+            connection.TestConnection();
+            Assert.Equal(ConnectionState.Closed, connection.State);
+        }
+
         [Fact]
         public void GetSchemaGivesDataSourceInformationAndNeedsAnOpenConnection()
         {

@@ -1471,8 +1471,9 @@ namespace MelmeTro.Support {
 		}
 
 		public void Reset() {
-			Disconnect();
+			// The disconnect script runs while the options (its Location) and the session are set.
 			RunDisconnectScript();
+			Disconnect();
 		}
 		protected internal virtual void ClearState() {
 			ReleaseResources();
