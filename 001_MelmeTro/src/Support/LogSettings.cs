@@ -5,8 +5,8 @@ namespace MelmeTro.Support
 {
     /// <summary>
     /// The provider's log: a message goes to the log file when its level is at most the
-    /// verbosity. P, yh and yi hold the location, log file and verbosity of the connection opened
-    /// last; Write falls back to them when it is given none.
+    /// verbosity. P, yh and yi keep the location, log file and verbosity of the connection opened
+    /// last.
     /// </summary>
     internal static class LogSettings
     {
@@ -17,12 +17,11 @@ namespace MelmeTro.Support
 
         public static void Write(string message, int level, string logfile, string location, int verbosity)
         {
-            logfile = string.IsNullOrEmpty(logfile) ? yh : logfile;
             if (string.IsNullOrEmpty(logfile) || level > verbosity)
                 return;
-            // A relative log file is taken from the location's folder.
-            if (!Path.IsPathRooted(logfile))
-                logfile = Path.Combine(NameValidator.GetDirectoryPath(location ?? P ?? "") ?? "", logfile);
+            // A relative log file is taken from the location's folder (else the current one).
+            if (!Path.IsPathRooted(logfile) && !string.IsNullOrEmpty(location))
+                logfile = Path.Combine(NameValidator.GetDirectoryPath(location), logfile);
             lock (fileLock)
                 File.AppendAllText(logfile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [" + level + "] " + message + Environment.NewLine);
         }
