@@ -119,6 +119,14 @@ namespace MelmeTro.Support
 
         public void Dispose() { inner.Dispose(); }
     }
+
+    internal static class ItemEnumeratorExtensions
+    {
+        /// <summary>
+        /// Current under the accessor name that the sheet files call.
+        /// </summary>
+        public static T get_Current<T>(this ItemEnumerator<T> enumerator) { return enumerator.Current; }
+    }
 }
 
 namespace SqlQueryBuilder

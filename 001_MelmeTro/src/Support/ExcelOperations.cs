@@ -69,7 +69,7 @@ namespace MelmeTro.Support
 
                         while (database.Next())
                         {
-                            context.GetOutputItem().ClearAttrs("excel:*");
+                            context.GetOutputItem().ClearAttrs("*");
 
                             int columnCount = database.GetColumnCount();
 
@@ -117,6 +117,7 @@ namespace MelmeTro.Support
                             continue;
                         }
 
+                        context.GetOutputItem().ClearAttrs("*");
                         int j;
                         for (j = 0; j < values.Length; j++)
                         {
@@ -451,7 +452,7 @@ namespace MelmeTro.Support
                     context.SetOutput("file", file);
                     context.SetOutput("sheet", sheet.GetName());
 
-                    context.PushItem("Updated workbook: "+file, count+" rows deleted from "+sheet);
+                    context.PushItem("Updated workbook: "+file, count+" rows deleted from "+sheet.GetName());
                 }
                 catch (Exception e)
                 {

@@ -2,6 +2,8 @@ namespace MelmeTro.Support
 {
 	using System.Collections.Generic;
 
+	using MelmeTro.ExcelOps.calc;
+
 	/// <summary>
 	/// Rows are kept sorted by RowIndex; rowCursor speeds up rows visited in ascending order during
 	/// parsing.
@@ -104,6 +106,8 @@ namespace MelmeTro.Support
 			rowCursor = mid + 1;
 			return row;
 		}
+
+		public Row Ps(int rowIndex, bool create) { return GetOrAddRow(rowIndex, create); }
 
 		public Cell GetOrAddCell(int rowIndex, int column, bool create)
 		{

@@ -228,7 +228,7 @@ namespace MelmeTro.Support
 		{
 			if (changeListener != null)
 			{
-				changeListener.PK(row, column);
+				changeListener.MarkDirty(row, column);
 			}
 		}
 
@@ -559,7 +559,7 @@ namespace MelmeTro.Support
 				reader.MH();
 				if (TrackRowChanges && changeListener != null)
 				{
-					changeListener.PA(currentRow.RowIndex);
+					changeListener.AdvanceRow(currentRow.RowIndex);
 				}
 
 				return ;
