@@ -1,4 +1,6 @@
 using System;
+using System.Data;
+using System.Data.MelmeTro.Excel;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -122,6 +124,55 @@ namespace MelmeTro.Tests
             Assert.Equal("Only Excel workbooks in the xlsx format are supported.", Assert.ThrowsAny<Exception>(() => Run("excelCreate?file=" + Path.Combine(dir, "a.xls") + "&sheet=S")).Message);
             Assert.Equal("The file doesn't exist.", Assert.ThrowsAny<Exception>(() => Run("excelListRows?file=" + Path.Combine(dir, "no.xlsx") + "&sheet=S")).Message);
             Assert.Equal("File exists and overwrite was set to false.", Assert.ThrowsAny<Exception>(() => Run("excelCreate?file=" + Book() + "&sheet=S")).Message);
+        }
+
+        /// <summary>
+        /// A connection to the workbook with the provider's own scripts (copied beside the library).
+        /// </summary>
+        private static ExcelConnection Connect(string file, string options = "")
+        {
+            string scripts = Path.Combine(Path.GetDirectoryName(typeof(ExcelConnection).Assembly.Location), "scripts");
+            ExcelConnection connection = new ExcelConnection("Excel File=" + file + ";Location=" + scripts + ";AutoDiscoverColumnType=true" + options);
+            connection.Open();
+            return connection;
+        }
+
+        private static string[] Select(ExcelConnection connection, string sql, params object[] parameters)
+        {
+            ExcelCommand command = new ExcelCommand(sql, connection);
+            for (int i = 0; i + 1 < parameters.Length; i += 2)
+                command.Parameters.AddWithValue((string)parameters[i], parameters[i + 1]);
+            using (ExcelDataReader reader = command.ExecuteReader())
+                return Enumerable.Range(0, int.MaxValue).TakeWhile(_ => reader.Read()).Select(_ => string.Join(",", Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i)))).ToArray();
+        }
+
+        [Fact]
+        public void ProviderSelectsInsertsUpdatesAndDeletesRecords()
+        {
+            string file = Book("Ann=3", "Bob=5", "Cy=1");
+            using (ExcelConnection connection = Connect(file))
+            {
+                Assert.Equal(new[] { "3,Bob,5", "2,Ann,3" }, Select(connection, "SELECT ID, Name, Qty FROM People WHERE Qty > @min ORDER BY Qty DESC", "@min", 2));
+                Assert.Equal(new[] { "Bob" }, Select(connection, "SELECT Name FROM People WHERE Name = @name", "@name", "Bob"));
+                new ExcelCommand("INSERT INTO People (Name, Qty) VALUES ('Di', 4)", connection).ExecuteNonQuery();
+                new ExcelCommand("UPDATE People SET Qty = 9 WHERE ID = 2", connection).ExecuteNonQuery();
+                new ExcelCommand("DELETE FROM People WHERE ID = 3", connection).ExecuteNonQuery();
+                Assert.Equal(new[] { "Ann,9", "Cy,1", "Di,4" }, Select(connection, "SELECT Name, Qty FROM People"));
+            }
+            Assert.Equal(new[] { "Ann,9", "Cy,1", "Di,4" }, Rows(Run("excelQueryRows?file=" + file + "&sheet=People"), "Name", "Qty"));
+        }
+
+        [Fact]
+        public void ProviderListsSheetsAsTablesWithTheirColumns()
+        {
+            string file = Book("Ann=3");
+            Run("excelCreate?file=" + Path.Combine(dir, "two.xlsx") + "&sheet=Other&columnnames=A");
+            using (ExcelConnection connection = Connect(file))
+            {
+                Assert.Equal(new[] { "People" }, connection.GetSchema("Tables").Select().Select(r => (string)r["TableName"]));
+                DataRow[] columns = connection.GetSchema("Columns", new[] { "People" }).Select();
+                Assert.Equal(new[] { "ID:System.Int32:True", "Name:System.String:False", "Qty:System.Double:False" }, columns.Select(r => r["ColumnName"] + ":" + r["DataType"] + ":" + r["IsKey"]));
+            }
         }
     }
 }

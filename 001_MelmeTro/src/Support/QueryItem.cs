@@ -542,7 +542,7 @@ namespace MelmeTro.Support
 							m = ValueKind.Number;
 						}
 
-						o = new NameToken((string) mi.Value, m);
+						o = new NameToken(NameValidator.MM(mi.Value), m);
 					}
                 }
 

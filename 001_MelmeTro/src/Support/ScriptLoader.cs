@@ -189,7 +189,24 @@ namespace MelmeTro.Support
                     }
                 }
                 else if (n.Tag == "set")
-                    current.SetAttr(Substitute((string)n.Attrs["attr"], ctx, current), Substitute((string)n.Attrs["value"], ctx, current));
+                {
+                    // "_input.name" sets an input of the script, which the calls after it receive.
+                    string attr = Substitute((string)n.Attrs["attr"], ctx, current);
+                    (attr.StartsWith("_input.") ? ctx.GetInputItem() : current).SetAttr(attr.StartsWith("_input.") ? attr.Substring(7) : attr, Substitute((string)n.Attrs["value"], ctx, current));
+                }
+                else if (n.Tag == "enum")
+                {
+                    // Runs the content once per request parameter, with [_attr] and [_value] set.
+                    AttributeMap parameters = ctx.PU().Parameters ?? new AttributeMap();
+                    foreach (DictionaryEntry e in new Hashtable(parameters))
+                    {
+                        current.SetAttr("_attr", (string)e.Key);
+                        current.SetAttr("_value", (string)e.Value);
+                        Exec(ctx, n.Children, current);
+                    }
+                    current.ClearAttrs("_attr");
+                    current.ClearAttrs("_value");
+                }
                 else if (n.Tag == "push")
                     Push(ctx, current);
                 else if (n.Tag == "if")
