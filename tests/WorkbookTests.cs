@@ -126,6 +126,41 @@ namespace MelmeTro.Tests
             Assert.Equal("File exists and overwrite was set to false.", Assert.ThrowsAny<Exception>(() => Run("excelCreate?file=" + Book() + "&sheet=S")).Message);
         }
 
+        [Fact]
+        public void FormulasAreStoredAndRecalculated()
+        {
+            string file = Book("Ann=3", "Bob=5", "Cy=1");
+            Run("excelUpdateRow?file=" + file + "&sheet=People&ID=2&cell#1=Qty&value#1==B4*2&allowformula=true&recalculate=true");
+            Assert.Equal(new[] { "2", "5", "1" }, Rows(Run("excelQueryRows?file=" + file + "&sheet=People"), "Qty"));
+            // The change reaches the formula that reads it; deleting a row moves the reference.
+            Run("excelUpdateRow?file=" + file + "&sheet=People&ID=4&cell#1=Qty&value#1=4&recalculate=true");
+            Run("excelDeleteRow?file=" + file + "&sheet=People&ID=3&count=1&recalculate=true");
+            Assert.Equal(new[] { "Ann,8", "Cy,4" }, Rows(Run("excelQueryRows?file=" + file + "&sheet=People"), "Name", "Qty"));
+            Run("excelUpdateRow?file=" + file + "&sheet=People&ID=3&cell#1=Qty&value#1=5&recalculate=false");
+            Assert.Equal("10", Run("excelQueryRows?file=" + file + "&sheet=People&recalculate=true")[0].GetAttr("Qty"));
+            Assert.Contains("<f>B3*2</f><v>10</v>", new StreamReader(new ZipArchive(File.OpenRead(file)).GetEntry("xl/worksheets/sheet1.xml").Open()).ReadToEnd());
+        }
+
+        [Fact]
+        public void CalculationErrorsFailUnlessIgnoredAndAreLogged()
+        {
+            string file = Book("Ann=3", "Bob=5");
+            Run("excelUpdateRow?file=" + file + "&sheet=People&ID=3&cell#1=Qty&value#1==SUM(B2&allowformula=true&recalculate=false");
+            string log = Path.Combine(dir, "calc.log");
+            Assert.Contains("People!B3", Assert.ThrowsAny<Exception>(() => Run("excelQueryRows?file=" + file + "&sheet=People&recalculate=true")).Message);
+            Assert.Equal(new[] { "Ann", "Bob" }, Rows(Run("excelQueryRows?file=" + file + "&sheet=People&recalculate=true&ignorecalcerror=true&logfile=" + log), "Name"));
+            Assert.Contains("People!B3", File.ReadAllText(log));
+        }
+
+        [Fact]
+        public void SharedFormulasExpandFromTheirFirstCell()
+        {
+            string file = Package("<x:row r='1'><x:c r='A1' t='s'><x:v>0</x:v></x:c><x:c r='B1' t='inlineStr'><x:is><x:t>Twice</x:t></x:is></x:c></x:row>"
+                + "<x:row r='2'><x:c r='A2'><x:v>2</x:v></x:c><x:c r='B2'><x:f t='shared' ref='B2:B3' si='0'>A2*2</x:f><x:v>0</x:v></x:c></x:row>"
+                + "<x:row r='3'><x:c r='A3'><x:v>5</x:v></x:c><x:c r='B3'><x:f t='shared' si='0'/><x:v>0</x:v></x:c></x:row>");
+            Assert.Equal(new[] { "2,4", "5,10" }, Rows(Run("excelQueryRows?file=" + file + "&sheet=Data&recalculate=true"), "Name", "Twice"));
+        }
+
         /// <summary>
         /// A connection to the workbook with the provider's own scripts (copied beside the library).
         /// </summary>
