@@ -129,7 +129,6 @@ namespace MelmeTro.Tests
 
         [Theory]
         [InlineData("mirorelNoSuchThing", "Unknown operation 'mirorelNoSuchThing'.")]
-        [InlineData("http://example.invalid/feed.rss?x=1", "The feed 'http://example.invalid/feed.rss' cannot be read: this engine runs operations and scripts only.")]
         [InlineData("tables.rsd", "The script 'tables.rsd' was not found.")]
         public void CallRefusesWhatItCannotRun(string call, string message)
         {

@@ -36,7 +36,7 @@ namespace MelmeTro.FeedOps
             }
 			#endregion
 
-			MelmeTro.Support.FileStreamBase file = null;
+			FileStreamBase file = null;
 			String fileName = ctx.GetInput("file");
 			HttpProxySettings httpProxySettings = null;
 			execCtx = ((MelmeTro.Support.ContextAccess)ctx).PU();
@@ -58,7 +58,7 @@ namespace MelmeTro.FeedOps
 				}
 				MIRORELFileService fs = (MIRORELFileService)execCtx.Pc(MelmeTro.Support.ServiceNames.PH);
 				
-				file = (MelmeTro.Support.FileStreamBase)fs.OpenWrite(fileName, "wf", true);
+				file = (FileStreamBase)fs.OpenWrite(fileName, "wf", true);
 				FeedOp.ProcessFeedAuthParamInput(ctx);
 				httpProxySettings = FeedOp.ProcessProxyParamInput(ctx);
 				fileFeedWriter = new MelmeTro.Support.FeedWriter();

@@ -44,9 +44,9 @@ namespace MelmeTro.FeedOps
 				httpProxySettings = ProcessProxyParamInput(ctx);
 				
 				ctx.Call(ctx.GetInput("feed"), ctx.CreateItem(), this);
-				MelmeTro.Support.StringList sortList = MelmeTro.Support.FeedHelper.i(ctx.GetInput("sort"), " ,");
+				StringList sortList = MelmeTro.Support.FeedHelper.i(ctx.GetInput("sort"), " ,");
 				
-				MelmeTro.Support.StringList typesList = MelmeTro.Support.FeedHelper.i(ctx.GetInput("type"), " ,");
+				StringList typesList = MelmeTro.Support.FeedHelper.i(ctx.GetInput("type"), " ,");
 				String[] compareElems = new String[sortList.Pc()];
 				bool[] sortAscending = new bool[sortList.Pc()];
 				int[] types = new int[sortList.Pc()];

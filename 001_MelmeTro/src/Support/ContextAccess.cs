@@ -52,14 +52,15 @@ namespace MelmeTro.Support
 
     /// <summary>
     /// What the operations of one engine share: folders, named objects (apr, also the services),
-    /// options, the catalog, and the context of the operation that is running.
+    /// options, the catalog, and the context of the operation that is running on each thread.
     /// </summary>
-    public class EngineState : IErrorSink
+    public partial class EngineState : IErrorSink
     {
         public EngineConfig apc = new EngineConfig();
         public AttributeMap apr = new AttributeMap();
         public ExecutionOptions Options = new ExecutionOptions();
-        internal MIRORELContext Current;
+        internal MIRORELContext Current { get { return current.Value; } set { current.Value = value; } }
+        private System.Threading.ThreadLocal<MIRORELContext> current = new System.Threading.ThreadLocal<MIRORELContext>();
         internal MIRORELBasicItem[] Scopes;
         internal AttributeMap Parameters;
         internal MIRORELItem Input;
@@ -75,6 +76,7 @@ namespace MelmeTro.Support
         {
             apc.Y = root ?? Directory.GetCurrentDirectory();
             apc.R = bin;
+            apr[ServiceNames.PH] = new LocalFileService();
         }
 
         public IErrorSink apn { get { return this; } }
@@ -197,8 +199,8 @@ namespace MelmeTro.Support
 
         /// <summary>
         /// Hands the output item, with title and description as rss:title and rss:description, to
-        /// the callback, after copying it into the caller's output item. The output item is not
-        /// cleared.
+        /// the callback, after copying it into the caller's output item. Both are cleared once a
+        /// callback has taken the item; without one the caller's output item keeps it.
         /// </summary>
         public void PushItem(string title, string description)
         {
@@ -215,6 +217,9 @@ namespace MelmeTro.Support
             }
             if (callback != null)
                 callback.FireItem(item);
+            output.ClearAttrs("*");
+            if (target != null && callback != null)
+                target.ClearAttrs("*");
         }
 
         public MIRORELItem GetInputItem() { return input; }
@@ -248,7 +253,7 @@ namespace MelmeTro.Support
         /// <summary>
         /// Runs the operation that feed names ("alias?k=v&amp;..."): its inputs are the attributes
         /// of input with the query values over them; each item it pushes is copied into output and
-        /// handed to callback.
+        /// handed to callback. An http(s) URL or a feed file is read by feedGet.
         /// </summary>
         public void Call(string feed, MIRORELItem input, MIRORELCallback callback, MIRORELItem output, MIRORELItem meta)
         {
@@ -257,6 +262,12 @@ namespace MelmeTro.Support
             MIRORELItem inputs = CreateItem();
             if (input != null)
                 inputs.CopyFrom(input);
+            if (FeedTask.IsFeed(this, name))
+            {
+                inputs.SetAttr("feed", feed);
+                Run(new MelmeTro.FeedOps.Get(), "feedGet", inputs, callback, output, meta);
+                return;
+            }
             if (q >= 0)
                 foreach (string pair in feed.Substring(q + 1).Split('&'))
                 {
@@ -291,8 +302,7 @@ namespace MelmeTro.Support
 
         /// <summary>
         /// The built-in "profile", a script file (relative to the root), else the catalog's
-        /// operation of that alias or full name. Other feeds (URLs, files) are refused until the
-        /// engine reads them.
+        /// operation of that alias or full name.
         /// </summary>
         private MIRORELOperation Resolve(string name)
         {
@@ -302,8 +312,6 @@ namespace MelmeTro.Support
                 throw new MIRORELException("mirorel:call", "The script '" + name + "' was not found.");
             if (ScriptOperation.IsScript(name))
                 return new ScriptOperation(MapPath(name), null);
-            if (name.Contains("://") || name.StartsWith("file:") || File.Exists(MapPath(name)))
-                throw new MIRORELException("mirorel:call", "The feed '" + name + "' cannot be read: this engine runs operations and scripts only.");
             OperationMatch match = ((ConnectorCatalog)state.PR()).PW(name, 1);
             if (match == null)
                 throw new MIRORELException("mirorel:call", "Unknown operation '" + name + "'.");

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace MelmeTro
 {
@@ -58,6 +59,25 @@ namespace MelmeTro.Support
         }
 
         public static StringList i(string value, string separators) { return Split(value, separators); }
+
+        // Hooks for a hosted platform: locally PB() (hosted) is false, IsInPushMode() is true and Init/A do nothing.
+        public static bool IsInPushMode() { return true; }
+
+        public static bool PB() { return false; }
+
+        public static void Init(MIRORELContext ctx, string[] inputs) { }
+
+        public static void A(MIRORELContext ctx, string[] inputs) { }
+
+        public static bool IsRegexMatch(string pattern, string text) { return Regex.IsMatch(text, pattern); }
+
+        /// <summary>
+        /// True when the glob pattern (* any text, ? one character) matches somewhere in text.
+        /// </summary>
+        public static bool SearchUsingGlob(string text, string pattern)
+        {
+            return Regex.IsMatch(text, Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", "."));
+        }
 
         /// <summary>
         /// Pushes one item for a script file (ListFeeds): its title (else its name), description,

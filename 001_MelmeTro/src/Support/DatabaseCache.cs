@@ -1,0 +1,74 @@
+using System;
+using MelmeTro.Support;
+
+namespace MelmeTro.oputils.sqlite
+{
+    /// <summary>
+    /// The SQLite databases of the Sql operation: one in memory per call, or per name (the
+    /// caller keeps a named one), with a TEXT table per feed.
+    /// </summary>
+    public static class DatabaseCache
+    {
+        public static SqliteDatabase Pc(string name) { return new SqliteDatabase(":memory:"); }
+
+        public static void PA(SqliteDatabase db)
+        {
+            if (db != null)
+                db.Close();
+        }
+
+        public static void PY(SqliteDatabase db)
+        {
+            if (db.IsClosed())
+                db.Open();
+        }
+
+        public static bool PK(SqliteDatabase db, string table) { return DbHelper.TableExists(db, table); }
+
+        public static void PJ(SqliteDatabase db, string table) { DbHelper.DropTable(db, table); }
+
+        public static void U(SqliteDatabase db, StringList columns, string table)
+        {
+            string sql = "CREATE TABLE " + Quote(table) + " (";
+            for (int i = 0; i < columns.Count; i++)
+                sql += (i > 0 ? ", " : "") + Quote((string)columns[i]) + " TEXT";
+            DbHelper.ExecuteRaw(db, sql + ")");
+        }
+
+        /// <summary>
+        /// INSERT INTO table (columns) VALUES (@p1, @p2, ...).
+        /// </summary>
+        public static string Ps(string table, StringList columns)
+        {
+            string names = "", values = "";
+            for (int i = 0; i < columns.Count; i++)
+            {
+                names += (i > 0 ? ", " : "") + Quote((string)columns[i]);
+                values += (i > 0 ? ", " : "") + "@p" + (i + 1);
+            }
+            return "INSERT INTO " + Quote(table) + " (" + names + ") VALUES (" + values + ")";
+        }
+
+        private static string Quote(string name) { return "\"" + name.Replace("\"", "\"\"") + "\""; }
+    }
+
+    public static class TableBuilder
+    {
+        /// <summary>
+        /// The columns of a feed's table: the attribute names of its first item.
+        /// </summary>
+        public static StringList PU(FeedResponse item, bool unused) { return item.GetAttrNames("*"); }
+
+        /// <summary>
+        /// Binds the item's values of the columns, several values joined by separator.
+        /// </summary>
+        public static void x(SqliteDatabase db, FeedResponse item, StringList columns, string separator)
+        {
+            foreach (string column in columns)
+            {
+                ObjectList values = item.Z(column, false);
+                db.AddParameter(DbSession.StringType, values == null ? null : string.Join(separator, values.ToArray()));
+            }
+        }
+    }
+}

@@ -1,0 +1,321 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using MelmeTro.FeedOps;
+
+namespace MelmeTro.Support
+{
+    /// <summary>
+    /// Credentials and extra headers for the requests to one URL (Scheme 0 basic, 1 digest).
+    /// </summary>
+    public class AuthSettings
+    {
+        public string User, Password, Url, Headers;
+        public int Scheme;
+
+        public string B { get { return User; } set { User = value; } }
+        public string P { get { return Password; } set { Password = value; } }
+        public string f { get { return Url; } set { Url = value; } }
+        public int l { get { return Scheme; } set { Scheme = value; } }
+    }
+
+    public partial class EngineState
+    {
+        internal HttpProxySettings Proxy = new HttpProxySettings();
+        private List<AuthSettings> auths = new List<AuthSettings>();
+        private ThreadLocal<FeedResponse> channel = new ThreadLocal<FeedResponse>();
+
+        public void AddAuthorizationForURL(AuthSettings auth)
+        {
+            lock (auths)
+            {
+                auths.RemoveAll(a => a.Url == auth.Url);
+                auths.Add(auth);
+            }
+        }
+
+        public void PB(AuthSettings auth) { AddAuthorizationForURL(auth); }
+
+        internal AuthSettings FindAuthorization(string url)
+        {
+            lock (auths)
+                return auths.Find(a => a.Url == url);
+        }
+
+        /// <summary>
+        /// The channel of the feed this thread read last.
+        /// </summary>
+        public FeedResponse Pe() { return channel.Value ?? (channel.Value = new FeedResponse()); }
+
+        internal void SetChannel(FeedResponse value) { channel.Value = value; }
+
+        public FeedResponse CreateResponse() { return new FeedResponse(); }
+
+        /// <summary>
+        /// Pushes an item of the feed being read through the operation that runs on this thread.
+        /// </summary>
+        public void AddFeed(FeedResponse item)
+        {
+            Current.GetOutputItem().CopyFrom(new IItemAttributes(item));
+            Current.PushItem();
+        }
+    }
+
+    /// <summary>
+    /// Reads one feed: an http(s) URL, a local RSS 2.0, RSS 1.0 (RDF) or Atom file, or else an
+    /// operation call. Response 0 is the channel (with mirorel:ecode and mirorel:emessage when the
+    /// feed could not be read), the others are the items. With a cache file the items are also
+    /// written to it, and PushNew keeps only the items whose guid (else link) it did not hold.
+    /// </summary>
+    public class FeedTask
+    {
+        public const int DefaultCacheMode = 0;
+        public const int PushAll = 0;
+        public const int PushNew = 1;
+        public string servlet_response_path;
+        public int CacheMode;
+        public int PushMode = PushAll;
+        private string url;
+        private EngineState state;
+        private List<FeedResponse> responses;
+
+        public FeedTask(string path, string url)
+        {
+            this.url = url;
+        }
+
+        public void InitConvertor(EngineState state) { this.state = state; }
+
+        public int GetCount() { Load(); return responses.Count; }
+
+        public FeedResponse FetchFeed(int index) { Load(); return responses[index]; }
+
+        /// <summary>
+        /// True for what the engine reads as a feed rather than runs: a URL or an existing file that is not a script.
+        /// </summary>
+        internal static bool IsFeed(MIRORELContext ctx, string name)
+        {
+            return !ScriptOperation.IsScript(name) && (name.Contains("://") || name.StartsWith("file:") || File.Exists(ctx.MapPath(name)));
+        }
+
+        private void Load()
+        {
+            if (responses != null)
+                return;
+            try
+            {
+                responses = IsFeed(state.Current, url) ? Parse(Read()) : CallOperation();
+                state.SetChannel(responses[0]);
+                if (servlet_response_path != null)
+                    UpdateCache();
+            }
+            catch (Exception e)
+            {
+                FeedResponse error = new FeedResponse();
+                error.PB("mirorel:ecode", "feed:get");
+                error.PB("mirorel:emessage", "Error in retrieving feed " + url + ": " + ErrorFormatter.GetMessage(e));
+                responses = new List<FeedResponse> { error };
+                state.SetChannel(error);
+            }
+        }
+
+        private List<FeedResponse> CallOperation()
+        {
+            ProfileRequest.ItemSink sink = new ProfileRequest.ItemSink();
+            MIRORELItem meta = ItemFactory.NewItem();
+            state.Current.Call(url, ItemFactory.NewItem(), sink, ItemFactory.NewItem(), meta);
+            List<FeedResponse> list = new List<FeedResponse> { ((IItemAttributes)meta).Pi() };
+            foreach (MIRORELItem item in sink.Items)
+                list.Add(((IItemAttributes)item).Pi());
+            return list;
+        }
+
+        private byte[] Read()
+        {
+            if (!url.StartsWith("http://") && !url.StartsWith("https://"))
+                return File.ReadAllBytes(url.StartsWith("file:") ? new Uri(url).LocalPath : state.Current.MapPath(url));
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
+            req.Timeout = 1000 * (int)MIRORELUtils.GetAsLong(state.Current.GetInput("timeout") ?? "60");
+            AuthSettings auth = state.FindAuthorization(url);
+            if (auth != null && auth.User != null && auth.Scheme == 1)
+                req.Credentials = new CredentialCache { { new Uri(url), "Digest", new NetworkCredential(auth.User, auth.Password) } };
+            else if (auth != null && auth.User != null)
+                req.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(auth.User + ":" + auth.Password));
+            if (auth != null && auth.Headers != null)
+                foreach (string header in auth.Headers.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
+                    req.Headers.Add(header);
+            HttpProxySettings proxy = state.Proxy;
+            if (!string.IsNullOrEmpty(proxy.server))
+            {
+                WebProxy p = new WebProxy(proxy.server, string.IsNullOrEmpty(proxy.port) ? 80 : int.Parse(proxy.port));
+                if (proxy.user != null)
+                    p.Credentials = new NetworkCredential(proxy.user, proxy.password);
+                req.Proxy = p;
+            }
+            else if (!MIRORELUtils.GetAsBool(proxy.auto))
+                req.Proxy = null;
+            using (WebResponse resp = req.GetResponse())
+            using (MemoryStream data = new MemoryStream())
+            {
+                resp.GetResponseStream().CopyTo(data);
+                return data.ToArray();
+            }
+        }
+
+        private static string Key(FeedResponse item)
+        {
+            return item.Get("rss:guid") ?? item.Get("atom:id") ?? item.Get("rss:link") ?? item.Get("atom:link@href");
+        }
+
+        /// <summary>
+        /// Writes all the items to the cache file; PushNew then drops those the file held before.
+        /// </summary>
+        private void UpdateCache()
+        {
+            List<string> known = new List<string>();
+            if (PushMode == PushNew && File.Exists(servlet_response_path))
+                foreach (FeedResponse item in Parse(File.ReadAllBytes(servlet_response_path)))
+                    known.Add(Key(item));
+            FeedWriter writer = new FeedWriter();
+            using (writer.asw = new FileStream(servlet_response_path, FileMode.Create))
+            {
+                writer.J(state);
+                for (int n = 1; n < responses.Count; n++)
+                    writer.K(state, responses[n]);
+                writer.i(state);
+            }
+            FeedResponse channel = responses[0];
+            responses.RemoveAll(item => item != channel && known.Contains(Key(item)));
+        }
+
+        private static List<FeedResponse> Parse(byte[] data)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.XmlResolver = null;
+            using (XmlReader reader = XmlReader.Create(new MemoryStream(data), new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
+                doc.Load(reader);
+            XmlElement root = doc.DocumentElement;
+            XmlElement channel = root.LocalName == "feed" ? root : root["channel"] ?? (XmlElement)root.SelectSingleNode("*[local-name()='channel']");
+            if (channel == null)
+                throw new MIRORELException("feed:get", "The document is not an RSS or Atom feed.");
+            List<FeedResponse> list = new List<FeedResponse> { Attributes(channel) };
+            foreach (XmlNode n in (root.LocalName == "rss" ? channel : root).ChildNodes)
+                if (n is XmlElement && (n.LocalName == "item" || n.LocalName == "entry"))
+                    list.Add(Attributes((XmlElement)n));
+            return list;
+        }
+
+        /// <summary>
+        /// One attribute per child element: prefix:name (rss for RSS, atom for Atom, else the
+        /// element's own prefix), its attributes as prefix:name@attr; repeated elements are values #1, #2, ...
+        /// </summary>
+        private static FeedResponse Attributes(XmlElement parent)
+        {
+            FeedResponse r = new FeedResponse();
+            foreach (XmlNode n in parent.ChildNodes)
+            {
+                XmlElement e = n as XmlElement;
+                if (e == null || e.LocalName == "item" || e.LocalName == "entry" || e.LocalName == "items")
+                    continue;
+                string ns = e.NamespaceURI;
+                string name = (ns == "" || ns == "http://purl.org/rss/1.0/" ? "rss" : ns == "http://www.w3.org/2005/Atom" ? "atom" : e.Prefix == "" ? "x" : e.Prefix) + ":" + e.LocalName;
+                int index = r.Count(name) + 1;
+                r.PB(name + "#" + index, e.GetAttribute("type") == "xhtml" ? e.InnerXml : e.InnerText);
+                foreach (XmlAttribute a in e.Attributes)
+                    if (a.Prefix != "xmlns" && a.Name != "xmlns")
+                        r.PB(name + "@" + a.LocalName + "#" + index, a.Value);
+            }
+            return r;
+        }
+    }
+
+    /// <summary>
+    /// Writes items as an RSS 2.0 document to asw: J starts it, K adds an item, i writes the
+    /// channel of the feed read last and ends it. rss:x attributes are plain elements, other
+    /// prefixes are elements of their own namespace, x@a attributes are attributes of element x.
+    /// </summary>
+    public class FeedWriter
+    {
+        public Stream asw;
+        private StringBuilder items = new StringBuilder();
+        private List<string> prefixes = new List<string>();
+
+        public void J(EngineState state) { }
+
+        public void K(EngineState state, FeedResponse item)
+        {
+            items.Append("<item>");
+            Write(items, item);
+            items.Append("</item>");
+        }
+
+        public void i(EngineState state)
+        {
+            StringBuilder doc = new StringBuilder("<?xml version=\"1.0\" encoding=\"utf-8\"?><rss version=\"2.0\"");
+            StringBuilder channel = new StringBuilder();
+            Write(channel, state.Pe());
+            foreach (string prefix in prefixes)
+                doc.Append(" xmlns:" + prefix + "=\"" + (prefix == "atom" ? "http://www.w3.org/2005/Atom" : "http://www.feedengine.example/ns?" + prefix) + "\"");
+            doc.Append("><channel>").Append(channel).Append(items).Append("</channel></rss>");
+            byte[] data = Encoding.UTF8.GetBytes(doc.ToString());
+            asw.Write(data, 0, data.Length);
+            asw.Flush();
+        }
+
+        private void Write(StringBuilder s, FeedResponse item)
+        {
+            foreach (string attr in item.GetAttrNames("*"))
+            {
+                int colon = attr.IndexOf(':');
+                if (attr.IndexOf('@') >= 0 || colon <= 0 || attr.StartsWith("mirorel:"))
+                    continue;
+                string prefix = attr.Substring(0, colon);
+                string element = prefix == "rss" ? XmlConvert.EncodeLocalName(attr.Substring(colon + 1)) : XmlConvert.EncodeLocalName(prefix) + ":" + XmlConvert.EncodeLocalName(attr.Substring(colon + 1));
+                if (prefix != "rss" && !prefixes.Contains(XmlConvert.EncodeLocalName(prefix)))
+                    prefixes.Add(XmlConvert.EncodeLocalName(prefix));
+                ObjectList values = item.Z(attr, false);
+                for (int v = 0; v < values.Count; v++)
+                {
+                    s.Append("<" + element);
+                    foreach (string a in item.GetAttrNames(attr + "@*"))
+                        if (item.Get(a + "#" + (v + 1)) != null)
+                            s.Append(" " + XmlConvert.EncodeLocalName(a.Substring(attr.Length + 1)) + "=\"" + FeedHelper.W(item.Get(a + "#" + (v + 1))) + "\"");
+                    s.Append(">" + FeedHelper.W((string)values[v]) + "</" + element + ">");
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// The engine's file service: local files, and http(s) paths through HttpFileService.
+    /// </summary>
+    internal sealed class LocalFileService : MIRORELFileService
+    {
+        private HttpFileService http = new HttpFileService();
+
+        private static bool IsHttp(string name) { return name.StartsWith("http://") || name.StartsWith("https://"); }
+
+        public Stream Open(string fileName, string mode, bool safe)
+        {
+            if (IsHttp(fileName))
+                return http.Open(fileName, mode, safe);
+            return mode.IndexOf('w') >= 0 || mode.IndexOf('+') >= 0 ? (Stream)new SafeFileStream(fileName, mode.IndexOf('+') >= 0) : new FileReadStream(fileName);
+        }
+
+        public Stream OpenWrite(string fileName, string mode, bool safe) { return Open(fileName, mode + "w", safe); }
+
+        public void Move(string from, string to) { File.Move(from, to); }
+
+        public void Delete(string fileName) { File.Delete(fileName); }
+
+        public void CreateDir(string dir) { Directory.CreateDirectory(dir); }
+
+        public string GetFileName(string fullPath) { return IsHttp(fullPath) ? http.GetFileName(fullPath) : Path.GetFileName(fullPath); }
+
+        public long GetLastModified(string fileName) { return new DateTimeOffset(File.GetLastWriteTimeUtc(fileName)).ToUnixTimeMilliseconds(); }
+    }
+}
