@@ -312,21 +312,20 @@ namespace MelmeTro.Support
 			} 
 			else if (Greater.Equals(this.op))
 			{
-				// CompareValues returns master compared with detail, yet ">" tests for a negative
-				// result, and the others are inverted in the same way.
-				return result < 0;
+				// CompareValues returns master compared with detail.
+				return result > 0;
 			}
 			else if (Less.Equals(this.op))
 			{
-				return result > 0;
+				return result < 0;
 			}
 			else if (GreaterOrEqual.Equals(this.op))
 			{
-				return result <= 0;
+				return result >= 0;
 			}
 			else if (LessOrEqual.Equals(this.op))
 			{
-				return result >= 0;
+				return result <= 0;
 			}
 			else
 			{

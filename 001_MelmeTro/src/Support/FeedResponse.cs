@@ -132,6 +132,8 @@ namespace MelmeTro.Support
         /// </summary>
         public void CopyFrom(FeedResponse source, bool clear)
         {
+            if (source == this)
+                return;
             if (clear)
                 RemoveAll("*");
             foreach (string name in source.names)

@@ -234,59 +234,52 @@ namespace MelmeTro.Support
     }
 
     /// <summary>
-    /// Writes items as an RSS 2.0 document to asw: J starts it, K adds an item, i writes the
-    /// channel of the feed read last and ends it. rss:x attributes are plain elements, other
-    /// prefixes are elements of their own namespace, x@a attributes are attributes of element x.
+    /// Writes items as an RSS 2.0 document to asw: J starts it, K adds an item, i adds the channel
+    /// of the feed read last and ends it. rss:x attributes are plain elements, others elements of
+    /// their prefix's namespace; x@a attributes are attributes of element x.
     /// </summary>
     public class FeedWriter
     {
         public Stream asw;
-        private StringBuilder items = new StringBuilder();
-        private List<string> prefixes = new List<string>();
 
-        public void J(EngineState state) { }
+        public void J(EngineState state) { Write("<?xml version=\"1.0\" encoding=\"utf-8\"?><rss version=\"2.0\"><channel>"); }
 
         public void K(EngineState state, FeedResponse item)
         {
-            items.Append("<item>");
-            Write(items, item);
-            items.Append("</item>");
-        }
-
-        public void i(EngineState state)
-        {
-            StringBuilder doc = new StringBuilder("<?xml version=\"1.0\" encoding=\"utf-8\"?><rss version=\"2.0\"");
-            StringBuilder channel = new StringBuilder();
-            Write(channel, state.Pe());
-            foreach (string prefix in prefixes)
-                doc.Append(" xmlns:" + prefix + "=\"" + (prefix == "atom" ? "http://www.w3.org/2005/Atom" : "http://www.feedengine.example/ns?" + prefix) + "\"");
-            doc.Append("><channel>").Append(channel).Append(items).Append("</channel></rss>");
-            byte[] data = Encoding.UTF8.GetBytes(doc.ToString());
-            asw.Write(data, 0, data.Length);
+            Write("<item>" + Elements(item) + "</item>");
             asw.Flush();
         }
 
-        private void Write(StringBuilder s, FeedResponse item)
+        public void i(EngineState state) { Write(Elements(state.Pe()) + "</channel></rss>"); }
+
+        private void Write(string text)
         {
+            byte[] data = Encoding.UTF8.GetBytes(text);
+            asw.Write(data, 0, data.Length);
+        }
+
+        private static string Elements(FeedResponse item)
+        {
+            StringBuilder s = new StringBuilder();
             foreach (string attr in item.GetAttrNames("*"))
             {
                 int colon = attr.IndexOf(':');
                 if (attr.IndexOf('@') >= 0 || colon <= 0 || attr.StartsWith("mirorel:"))
                     continue;
-                string prefix = attr.Substring(0, colon);
-                string element = prefix == "rss" ? XmlConvert.EncodeLocalName(attr.Substring(colon + 1)) : XmlConvert.EncodeLocalName(prefix) + ":" + XmlConvert.EncodeLocalName(attr.Substring(colon + 1));
-                if (prefix != "rss" && !prefixes.Contains(XmlConvert.EncodeLocalName(prefix)))
-                    prefixes.Add(XmlConvert.EncodeLocalName(prefix));
+                string prefix = XmlConvert.EncodeLocalName(attr.Substring(0, colon)), name = XmlConvert.EncodeLocalName(attr.Substring(colon + 1));
+                string element = prefix == "rss" ? name : prefix + ":" + name;
+                string ns = prefix == "rss" ? "" : " xmlns:" + prefix + "=\"" + (prefix == "atom" ? "http://www.w3.org/2005/Atom" : "http://www.feedengine.example/ns?" + prefix) + "\"";
                 ObjectList values = item.Z(attr, false);
                 for (int v = 0; v < values.Count; v++)
                 {
-                    s.Append("<" + element);
+                    s.Append("<" + element + ns);
                     foreach (string a in item.GetAttrNames(attr + "@*"))
                         if (item.Get(a + "#" + (v + 1)) != null)
                             s.Append(" " + XmlConvert.EncodeLocalName(a.Substring(attr.Length + 1)) + "=\"" + FeedHelper.W(item.Get(a + "#" + (v + 1))) + "\"");
                     s.Append(">" + FeedHelper.W((string)values[v]) + "</" + element + ">");
                 }
             }
+            return s.ToString();
         }
     }
 
