@@ -139,7 +139,7 @@ namespace MelmeTro.Support
             if (!url.StartsWith("http://") && !url.StartsWith("https://"))
                 return File.ReadAllBytes(url.StartsWith("file:") ? new Uri(url).LocalPath : state.Current.MapPath(url));
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-            req.Timeout = 1000 * (int)MIRORELUtils.GetAsLong(state.Current.GetInput("timeout") ?? "60");
+            req.Timeout = 1000 * (int)MIRORELUtils.GetAsLong(state.Current.GetInput("timeout"));
             AuthSettings auth = state.FindAuthorization(url);
             if (auth != null && auth.User != null && auth.Scheme == 1)
                 req.Credentials = new CredentialCache { { new Uri(url), "Digest", new NetworkCredential(auth.User, auth.Password) } };
