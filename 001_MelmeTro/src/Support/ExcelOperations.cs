@@ -69,7 +69,7 @@ namespace MelmeTro.Support
 
                         while (database.Next())
                         {
-                            context.GetOutputItem().ClearAttrs("*");
+                            context.GetOutputItem().ClearAttrs("excel:*");
 
                             int columnCount = database.GetColumnCount();
 
@@ -117,7 +117,6 @@ namespace MelmeTro.Support
                             continue;
                         }
 
-                        context.GetOutputItem().ClearAttrs("*");
                         int j;
                         for (j = 0; j < values.Length; j++)
                         {

@@ -1,31 +1,76 @@
+using System;
 using MelmeTro.Support;
 
 namespace MelmeTro.oputils.sqlite
 {
     /// <summary>
-    /// Helpers for the SQLite databases of the operations.
+    /// The SQLite databases of the operations (Sql, the Excel queries): one in memory per call, or
+    /// per name (the caller keeps a named one), with a TEXT table per feed.
     /// </summary>
     public static class DatabaseCache
     {
-        /// <summary>
-        /// Prepares a new connection; nothing is needed for SQLite.
-        /// </summary>
-        public static void PY(SqliteDatabase db) { }
+        public static SqliteDatabase Pc(string name) { return new SqliteDatabase(":memory:"); }
+
+        public static void PA(SqliteDatabase db)
+        {
+            if (db != null)
+                db.Close();
+        }
+
+        public static void PY(SqliteDatabase db)
+        {
+            if (db.IsClosed())
+                db.Open();
+        }
+
+        public static bool PK(SqliteDatabase db, string table) { return DbHelper.TableExists(db, table); }
+
+        public static void PJ(SqliteDatabase db, string table) { DbHelper.DropTable(db, table); }
+
+        public static void U(SqliteDatabase db, StringList columns, string table)
+        {
+            string sql = "CREATE TABLE " + Quote(table) + " (";
+            for (int i = 0; i < columns.Count; i++)
+                sql += (i > 0 ? ", " : "") + Quote((string)columns[i]) + " TEXT";
+            DbHelper.ExecuteRaw(db, sql + ")");
+        }
 
         /// <summary>
-        /// The INSERT statement for the columns, with the values as parameters @p1..@pn.
+        /// INSERT INTO table (columns) VALUES (@p1, @p2, ...).
         /// </summary>
         public static string Ps(string table, StringList columns)
         {
             string names = "", values = "";
             for (int i = 0; i < columns.Count; i++)
             {
-                names += (i > 0 ? "," : "") + "[" + columns[i] + "]";
-                values += (i > 0 ? "," : "") + "@p" + (i + 1);
+                names += (i > 0 ? ", " : "") + Quote((string)columns[i]);
+                values += (i > 0 ? ", " : "") + "@p" + (i + 1);
             }
-            return "INSERT INTO [" + table + "] (" + names + ") VALUES (" + values + ")";
+            return "INSERT INTO " + Quote(table) + " (" + names + ") VALUES (" + values + ")";
         }
 
         public static void PQ(SqliteDatabase db, string sql) { DbHelper.ExecuteRaw(db, sql); }
+
+        private static string Quote(string name) { return "\"" + name.Replace("\"", "\"\"") + "\""; }
+    }
+
+    public static class TableBuilder
+    {
+        /// <summary>
+        /// The columns of a feed's table: the attribute names of its first item.
+        /// </summary>
+        public static StringList PU(FeedResponse item, bool unused) { return item.GetAttrNames("*"); }
+
+        /// <summary>
+        /// Binds the item's values of the columns, several values joined by separator.
+        /// </summary>
+        public static void x(SqliteDatabase db, FeedResponse item, StringList columns, string separator)
+        {
+            foreach (string column in columns)
+            {
+                ObjectList values = item.Z(column, false);
+                db.AddParameter(DbSession.StringType, values == null ? null : string.Join(separator, values.ToArray()));
+            }
+        }
     }
 }
