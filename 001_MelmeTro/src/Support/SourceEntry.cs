@@ -1,0 +1,12 @@
+namespace MelmeTro.Support {
+  /// <summary>
+  /// A named source that SourceRegistry keeps; PT() tells whether it is loaded.
+  /// </summary>
+  class SourceEntry {
+    internal bool Loaded;
+
+    public bool PT() {
+      return Loaded;
+      }
+    }
+}
