@@ -879,7 +879,9 @@ namespace MelmeTro.Support {
 					loader.Run(state);
 				}
 			}
-			lastItem = collector.GetScratchItem();
+			// The meta item of the last script run (an @info request only describes the script).
+			if(!infoOnly)
+				lastItem = collector.GetScratchItem() ?? Session.GetContext().GetMetaItem();
 			StringList items = collector.GetItems();
 			collector.ClearContext();
 			Session.Reset();

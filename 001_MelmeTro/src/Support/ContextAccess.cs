@@ -283,6 +283,12 @@ namespace MelmeTro.Support
             OperationDescriptor info = new OperationDescriptor(name);
             info.PB(op.Info());
             ContextAccess child = new ContextAccess(state, info, inputs, meta ?? CreateItem(), callback, output);
+            // A script's declared inputs not given are the request parameters of that name.
+            if (op is ScriptOperation && state.Parameters != null)
+                foreach (System.Collections.DictionaryEntry e in state.Parameters)
+                    foreach (ParamInfo p in info.aog)
+                        if (StringUtil.EqualsIgnoreCase(p.B, (string)e.Key) && inputs.GetAttr(p.B) == null)
+                            inputs.SetAttr(p.B, NameValidator.MM(e.Value));
             foreach (ParamInfo p in info.aog)
                 if (p.adj && !(op is ScriptOperation && ScriptLoader.InfoRequest(state, inputs)) && p.B.IndexOf('*') < 0 && FeedHelper.B(child.GetInput(p.B)))
                     throw new MissingParameterException("The input '" + p.B + "' of the operation '" + name + "' is required.");
@@ -318,10 +324,13 @@ namespace MelmeTro.Support
             return (MIRORELOperation)Activator.CreateInstance(match.l);
         }
 
+        /// <summary>
+        /// The items of the feed; its meta item (a feed's channel) is this context's.
+        /// </summary>
         public MIRORELItem[] GetFeed(string feed, MIRORELItem input)
         {
             ProfileRequest.ItemSink sink = new ProfileRequest.ItemSink();
-            Call(feed, input, sink, CreateItem(), null);
+            Call(feed, input, sink, CreateItem(), meta);
             return sink.Items.ToArray();
         }
     }

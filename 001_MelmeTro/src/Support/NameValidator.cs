@@ -88,7 +88,8 @@ namespace MelmeTro.Support
 
         internal static string PJ(string a, string b) { return Combine(a, b); }
 
-        internal static string GetScriptName(MIRORELContext context, string path) { return Path.GetFileName(path); }
+        // A name without an extension (a stored procedure) names a .mirorel script.
+        internal static string GetScriptName(MIRORELContext context, string path) { return Path.GetFileName(path) + (Path.HasExtension(path) ? "" : ".mirorel"); }
 
         internal static bool IsAbsolutePath(string path) { return Path.IsPathRooted(path); }
 

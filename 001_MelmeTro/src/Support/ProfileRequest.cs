@@ -50,7 +50,8 @@ namespace MelmeTro.Support
         public void SetCollector(MIRORELCallback collector) { items.Next = collector; }
 
         /// <summary>
-        /// Runs an operation ("alias?k=v") with the input item.
+        /// Runs an operation ("alias?k=v") with the input item; it writes its meta item (a feed's
+        /// channel) into the context's.
         /// </summary>
         public void Call(string operation) { Po(operation, input); }
 
@@ -59,7 +60,7 @@ namespace MelmeTro.Support
         public void Po(string operation, MIRORELItem item)
         {
             items.Items.Clear();
-            context.Call(operation, item, items);
+            context.Call(operation, item, items, context.GetMetaItem());
         }
 
         /// <summary>

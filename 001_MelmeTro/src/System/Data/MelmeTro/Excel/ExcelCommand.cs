@@ -63,7 +63,8 @@ namespace System.Data.MelmeTro.Excel
     /// <summary>
     ///  Runs the command through the connection's engine as QueryHelper does: text is parsed as
     ///  SQL (kept as it is when offline with QueryPassthrough), a stored procedure is the name of
-    ///  its script. rows is the affected-row count.
+    ///  its script. Parameters go by their names without '@' (the cache adds its own prefix).
+    ///  rows is the affected-row count.
     /// </summary>
     private CommandResult Run(CommandBehavior behavior, out int rows)
     {
@@ -82,7 +83,7 @@ namespace System.Data.MelmeTro.Excel
       foreach (ExcelParameter parameter in parameters)
       {
         object value = parameter.Value is DBNull ? null : parameter.Value;
-        ColumnSpec spec = new ColumnSpec(commandType == CommandType.StoredProcedure ? parameter.ParameterName.TrimStart('@') : parameter.ParameterName, value);
+        ColumnSpec spec = new ColumnSpec(parameter.ParameterName.TrimStart('@'), value);
         spec.P = value == null ? "string" : ParameterLookup.GetTypeName(value.GetType());
         request.tz.Add(spec);
       }
