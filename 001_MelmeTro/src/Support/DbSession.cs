@@ -373,10 +373,10 @@ namespace MelmeTro.Support {
         /// Returns the string value of the given column in the current row of the result.
         /// </summary>
         /// <param name="index">int Index of the column in the result. Left most = 0</param>
-        /// <returns>String</returns>
+        /// <returns>String, or null for NULL</returns>
         public String GetString(int index) {
             this.ThrowNoResults();
-            return this.reader.GetString(index);
+            return this.reader.IsDBNull(index) ? null : this.reader.GetString(index);
         }
 
         /// <summary>

@@ -453,8 +453,8 @@ namespace MelmeTro.Support
                 {
                     value = ParameterLookup.l(text, typeName, culture);
                 }
-                int scale = (int)row["numericscale"];
-                // A scale of 255 means none is set. Otherwise doubles are rounded to 0–15 places
+                int scale = row["numericscale"] as int? ?? 255;
+                // No scale, or 255, means none is set. Otherwise doubles are rounded to 0–15 places
                 // and decimals to 0–28, the range Math.Round accepts; a scale of 2 turns 1.005
                 // into 1.0 or 1.01 depending on the binary value.
                 if (scale != 255)

@@ -152,9 +152,11 @@ namespace MelmeTro.Support {
             try {
               this.driver.Acquire();
               var reader = this.driver.ExecuteReader(request.tx.Z(), ParameterLookup.W(request.uc), request.tz);
+              // The schema is taken before ReadItems closes the reader.
+              var schema = reader.GetSchemaTable();
               var rows = this.ReadItems(reader);
               if (rows != null) {
-                var result = new MappedDataReader(rows, reader.GetSchemaTable(),
+                var result = new MappedDataReader(rows, schema,
                                   select, request.ua);
                 return result;
                 }
@@ -162,7 +164,8 @@ namespace MelmeTro.Support {
                 // A failed read drops the table so a stale or partial copy is not served again.
                 this.Remove(select.abj);
               } finally {
-              this.driver.Release();
+              // Remove may have destroyed the driver.
+              if (this.driver != null) this.driver.Release();
               }
             break;
             }

@@ -164,8 +164,8 @@ namespace MelmeTro.Support
             bool flag = (row["IsKey"] == DBNull.Value ? false : (bool)row["IsKey"]);
             int num = (int)row["ColumnOrdinal"];
             string str1 = ParameterLookup.B((Type)row["DataType"]);
-            // Concatenating turns a DBNull IsReadOnly into an empty string instead of throwing.
-            bool asBool = MIRORELUtils.GetAsBool(string.Concat(row["IsReadOnly"]).ToLowerInvariant());
+            // Concatenating turns a DBNull or missing IsReadOnly into an empty string instead of throwing.
+            bool asBool = MIRORELUtils.GetAsBool(string.Concat(row.Table.Columns.Contains("IsReadOnly") ? row["IsReadOnly"] : null).ToLowerInvariant());
             string str2 = "";
             MIRORELItem item = SchemaHelper.CreateDescribedColumnItem(str, _ColumnName, num, str1, flag, asBool, str2);
             item.SetAttr(SchemaHelper.IsExpressionAttr, string.Concat(row["IsExpression"]).ToLowerInvariant());

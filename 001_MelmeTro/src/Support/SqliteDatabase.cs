@@ -23,11 +23,6 @@ namespace MelmeTro.oputils.sqlite
         public int GetColumnCount() { return GetFieldCount(); }
 
         /// <summary>
-        /// The value as text, or null for NULL.
-        /// </summary>
-        public new string GetString(int index) { return GetReader().IsDBNull(index) ? null : base.GetString(index); }
-
-        /// <summary>
         /// The value, or null for NULL.
         /// </summary>
         public object GetValue(int index) { object value = GetReader().GetValue(index); return value == DBNull.Value ? null : value; }
