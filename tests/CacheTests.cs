@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Data.MelmeTro.Excel;
 using System.IO;
 using System.Linq;
@@ -108,7 +109,8 @@ namespace MelmeTro.Tests
 
         /// <summary>
         /// Offline, selects and the table's columns come from the cache (the workbook is gone);
-        /// writes are refused and CACHE does nothing.
+        /// writes are refused and CACHE does nothing; with QueryPassthrough the SQL goes to the
+        /// cache as it is.
         /// </summary>
         [Fact]
         public void OfflineAnswersFromTheCacheWithoutTheWorkbook()
@@ -119,11 +121,17 @@ namespace MelmeTro.Tests
             File.Delete(file);
             using (ExcelConnection connection = Connect(cache + ";Offline=true"))
             {
+                // The column lookup while the cache is being read gives up on the locked file at once.
+                Stopwatch watch = Stopwatch.StartNew();
+                Assert.Equal(new[] { "Bob" }, Select(connection, "MEMORYQUERY People 'SELECT Name FROM People WHERE Qty > 4'"));
+                Assert.InRange(watch.Elapsed.TotalSeconds, 0, 10);
                 Assert.Equal(new[] { "Bob", "Ann" }, Select(connection, "SELECT Name FROM People WHERE Qty > 2 ORDER BY Qty DESC"));
                 Assert.Equal(new[] { "ID:True", "Name:False", "Qty:False" }, connection.GetSchema("Columns", new[] { "People" }).Select().Select(r => r["ColumnName"] + ":" + r["IsKey"]));
                 Assert.Equal("The specified command cannot be executed when offline.", Assert.ThrowsAny<Exception>(() => Execute(connection, "INSERT INTO People (Name, Qty) VALUES ('Di', 4)")).Message);
                 Assert.Equal(0, Execute(connection, "CACHE People"));
             }
+            using (ExcelConnection connection = Connect(cache + ";Offline=true;Other=QueryPassthrough=true"))
+                Assert.Equal(new[] { "Bob,10" }, Select(connection, "SELECT Name, Qty * 2 FROM People WHERE Qty > 4"));
         }
 
         /// <summary>

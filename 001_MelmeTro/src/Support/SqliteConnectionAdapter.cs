@@ -7,7 +7,7 @@ namespace MelmeTro.Support
     /// <summary>
     /// The cache's SQLite connection: Microsoft.Data.Sqlite over the system's libsqlite3. It takes
     /// "data source=file:&lt;path&gt;" (a '\' in the path is read as '/') or
-    /// "data source=file::memory:", pools nothing, and lists the tables in the "name" column of
+    /// "data source=file::memory:", pools nothing, waits 1 s on a locked file, and lists the tables in the "name" column of
     /// GetSchema("TABLES").
     /// </summary>
     internal sealed class SqliteConnectionAdapter : SqliteConnection
@@ -25,6 +25,9 @@ namespace MelmeTro.Support
                 SqliteConnectionStringBuilder builder = new SqliteConnectionStringBuilder(value);
                 builder.DataSource = builder.DataSource.Replace('\\', '/');
                 builder.Pooling = false;
+                // A locked file fails after 1 s, not 30: a session opened while another reads the
+                // file (its PRAGMA auto_vacuum write) gives up and goes on.
+                builder.DefaultTimeout = 1;
                 base.ConnectionString = builder.ToString();
             }
         }
