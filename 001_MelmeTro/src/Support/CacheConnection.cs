@@ -600,9 +600,9 @@ namespace MelmeTro.Support {
 			foreach(Column column in statement.GetSelect().Columns) {
 				object value = column;
 				if(value is IdentityFunction)
-					computedColumns.Put(column.Name.ToUpper(), new ComputedColumn((IdentityFunction)value, functions));
+					computedColumns.Put(column.Alias.ToUpper(), new ComputedColumn((IdentityFunction)value, functions));
 				else if(column.Flag == ValueFlag.Literal)
-					nameTokens.Put(column.Name.ToUpper(), column.Token);
+					nameTokens.Put(column.Alias.ToUpper(), column.Token);
 			}
 		}
 		public ComputedColumn GetTableMap(string name) {

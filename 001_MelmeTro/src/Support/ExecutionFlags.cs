@@ -24,9 +24,11 @@ public sealed class ExecutionFlags
     public static bool l;
 
     /// <summary>
-    /// Names of the aggregate functions (SUM, AVG, ...) to register, or null for none.
+    /// Names of the aggregate functions to register, or null for none. The data source computes
+    /// them: sys_data hands a grouped select to excelQueryRows as its query (SQLite over the sheet),
+    /// and the reader takes each value from the row under the column's name.
     /// </summary>
-    public static string[] dbq;
+    public static string[] dbq = { "COUNT", "SUM", "AVG", "MIN", "MAX" };
 
     /// <summary>
     /// Optional engine features that are switched on, e.g. "HasDynamicProperty".

@@ -61,9 +61,10 @@ namespace SqlQueryBuilder
         public static bool ToBoolean(string text) { return MIRORELUtils.GetAsBool(text); }
 
         /// <summary>
-        /// The attribute that holds an aggregate's value in a row: the call's flat name, e.g. SUM_price.
+        /// The attribute that holds an aggregate's value in a row: the column's name in the query
+        /// the source ran (its alias, else the call's flat name, e.g. SUM_price).
         /// </summary>
-        public static string GetAttributeName(FunctionCall function) { return FunctionCall.BuildFlatName(function); }
+        public static string GetAttributeName(FunctionCall function) { return string.IsNullOrEmpty(function.Alias) ? FunctionCall.BuildFlatName(function) : function.Alias; }
 
         public static bool M(string name, ItemList<string> names)
         {
