@@ -71,5 +71,23 @@ namespace MelmeTro.Tests
             Assert.Equal(new[] { "Name=Bob", "Name=Di" }, Select("SELECT TOP 2 Name FROM People ORDER BY Qty DESC"));
             Assert.Equal(new[] { "Name=Bob", "Name=Cy" }, Select("SELECT Name FROM People LIMIT 1, 2"));
         }
+
+        /// <summary>
+        /// Aggregates without GROUP BY give one row, computed by the sheet's SQL source with the
+        /// select's parameters bound, as with GROUP BY.
+        /// </summary>
+        [Fact]
+        public void AggregatesWithoutGroupByAndParameters()
+        {
+            Assert.Equal(new[] { "COUNT_=4" }, Select("SELECT COUNT(*) FROM People"));
+            Assert.Equal(new[] { "Total=12" }, Select("SELECT SUM(Qty) AS Total FROM People WHERE Qty > @min AND Name <> @n", "@min", 1, "@n", "Zed"));
+            Assert.Equal(new[] { "Dept=B,SUM_Qty=9" }, Select("SELECT Dept, SUM(Qty) FROM People WHERE Qty > @min GROUP BY Dept", "@min", 3));
+        }
+
+        [Fact]
+        public void DistinctGivesEachValueOnce()
+        {
+            Assert.Equal(new[] { "Dept=A", "Dept=B" }, Select("SELECT DISTINCT Dept FROM People"));
+        }
     }
 }

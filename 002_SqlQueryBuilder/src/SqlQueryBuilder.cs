@@ -78,6 +78,10 @@ namespace SqlQueryBuilder
                 sql.Append("_LAST_ ");
             }
 
+            if(Distinct) {
+                sql.Append("DISTINCT ");
+            }
+
             // A negative Limit means none was parsed, so neither form is written.
             if(useLimit || Limit < 0) {
             } else {

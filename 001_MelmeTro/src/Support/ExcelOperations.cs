@@ -65,6 +65,14 @@ namespace MelmeTro.Support
                         DatabaseCache.PY(database);
                         FillDatabase(source, database);
                         database.PrepareStatement(query);
+                        // The select's parameters (ParameterNames, ParameterValues) bind by name.
+                        string[] names = NameValidator.PT(context.GetInput("paramnames") ?? "", ","), values = (context.GetInput("paramvalues") ?? "").Split(',');
+                        for (int k = 0; k < names.Length && names[k].Length > 0; k++)
+                        {
+                            QueryParameter parameter = new QueryParameter(System.Data.DbType.String, values[k]);
+                            parameter.SetName(names[k].TrimStart('@'));
+                            database.AddQueryParameter(parameter);
+                        }
                         database.ExecuteReader();
 
                         while (database.Next())

@@ -215,10 +215,14 @@ namespace MelmeTro.Support {
             }
         }
         /// <summary>
+        /// A known aggregate: QueryItem's SelectColumns writes it whole, since the source computes
+        /// it; a scalar function is computed per row from its column arguments.
+        /// </summary>
+        public bool Contains(string name) { return GetFunction(name) != null && IsAggregate(name); }
+        /// <summary>
         /// Lookup ignores case and may first try to load a custom function. Returns null when
         /// nothing is found.
         /// </summary>
-        public bool Contains(string name) { return GetFunction(name) != null; }
         public BaseFormatter GetFunction(string name) {
             this.LoadCustomFunction(name);
             string key = name.ToUpper();

@@ -211,7 +211,8 @@ namespace MelmeTro.Support
                     Push(ctx, current);
                 else if (n.Tag == "if")
                 {
-                    if (Substitute((string)n.Attrs["value"], ctx, current) == Substitute((string)n.Attrs["equals"], ctx, current))
+                    string value = Substitute((string)n.Attrs["value"], ctx, current);
+                    if (n.Attrs["contains"] != null ? value.Contains(Substitute((string)n.Attrs["contains"], ctx, current)) : value == Substitute((string)n.Attrs["equals"], ctx, current))
                         Exec(ctx, n.Children, current);
                 }
                 else if (n.Tag == "call")
