@@ -28,7 +28,7 @@ namespace MelmeTro.Tests
             Assert.Equal(5, select.abr);
             Assert.Equal(10, select.abq);
             Assert.NotNull(statement.GetPaging());
-            Assert.Equal("SELECT DISTINCT [id], [name] FROM [orders] WHERE ([total] > 10) LIMIT 5,10", statement.Z());
+            Assert.Equal("SELECT DISTINCT [o.id] AS [id], [c.name] AS [name] FROM [orders] WHERE ([o.total] > 10) LIMIT 5,10", statement.Z());
         }
 
         [Fact]

@@ -795,7 +795,7 @@ namespace SqlQueryBuilder {
         }
         /// <summary>
         /// Table names lose their prefixes, and column references keep a "table." prefix only when
-        /// it names the main table alias or a listed table.
+        /// it names the main table, a joined table or a table's alias (in a select with joins).
         /// </summary>
         public static void QualifyNames(SelectCore core) {
             core.TableAlias = QueryStatement.StripTablePrefix(core.TableAlias);
@@ -862,8 +862,8 @@ namespace SqlQueryBuilder {
         }
         private static bool IsKnownTable(string name, SelectCore core) {
             bool found = false;
-            // Table matching here is case-insensitive.
-            if (name.ToLower().Equals(core.TableAlias.ToLower())) {
+            // Table matching here is case-insensitive; an alias must match exactly.
+            if (name.ToLower().Equals(core.TableAlias.ToLower()) || core.Properties.ContainsValue(name)) {
                 found = true;
             } else {
                 foreach (TableAlias table in core.Tables) {

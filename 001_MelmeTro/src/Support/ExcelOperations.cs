@@ -64,6 +64,12 @@ namespace MelmeTro.Support
                         database.Open();
                         DatabaseCache.PY(database);
                         FillDatabase(source, database);
+                        // A join's other sheets (jointables, a comma list) are loaded beside it.
+                        foreach (string table in NameValidator.PT(context.GetInput("jointables") ?? "", ","))
+                        {
+                            context.GetInputItem().SetAttr("sheet", table);
+                            if (table.Length > 0) FillDatabase(OpenSheet(context, AccessMode.select), database);
+                        }
                         database.PrepareStatement(query);
                         // The select's parameters (ParameterNames, ParameterValues) bind by name.
                         string[] names = NameValidator.PT(context.GetInput("paramnames") ?? "", ","), values = (context.GetInput("paramvalues") ?? "").Split(',');

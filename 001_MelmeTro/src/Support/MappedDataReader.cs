@@ -424,7 +424,8 @@ namespace MelmeTro.Support
             {
                 MIRORELItem item = items[position];
                 object value = null;
-                string text = item.GetAttr(baseName);
+                // A joined row from a SQL source carries the output name (SQLite names "p.Name" "Name").
+                string text = item.GetAttr(baseName) ?? item.GetAttr(ColumnParser.MU((string)row["columnname"]));
                 ComputedColumn computed = null;
                 if (connection != null)
                 {

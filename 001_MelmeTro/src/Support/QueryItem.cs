@@ -400,12 +400,13 @@ namespace MelmeTro.Support
 						string text11 = "false";
 						if (binding.source.GetSelect() != null && binding.source.GetSelect().Joins != null && binding.source.GetSelect().Joins.Size() > 0) {
 							ItemList<Binding> l4 = binding.source.GetSelect().Joins;
+							text11 = "";
 							foreach (Binding current3 in l4) {
 								if (text11.Length > 0) {
 									text11 += ",";
 								}
 
-								text11 = current3.Table;
+								text11 += current3.Table;
 							}
 						}
 
