@@ -25,7 +25,7 @@ public sealed class ExecutionFlags
 
     /// <summary>
     /// Names of the aggregate functions to register, or null for none. The data source computes
-    /// them: sys_data hands a grouped select to excelQueryRows as its query (SQLite over the sheet),
+    /// them: sys_data hands a select with one to excelQueryRows as its query (SQLite over the sheet),
     /// and the reader takes each value from the row under the column's name.
     /// </summary>
     public static string[] dbq = { "COUNT", "SUM", "AVG", "MIN", "MAX" };
