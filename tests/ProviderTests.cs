@@ -130,7 +130,7 @@ namespace MelmeTro.Tests
         [Fact]
         public void CommandNeedsAnOpenConnectionAndReaderAReadRow()
         {
-            ExcelCommand command = new ExcelCommand("SELECT * FROM sys_tables");
+            ExcelCommand command = new ExcelCommand("SELECT * FROM sys_tables", null);
             Assert.Equal("You must specify a connection object before executing the command.", Assert.ThrowsAny<Exception>(() => command.ExecuteReader()).Message);
             command.Connection = new ExcelConnection("Location=" + Folder());
             Assert.Equal("Cannot execute a command on a closed connection.", Assert.ThrowsAny<Exception>(() => command.ExecuteScalar()).Message);

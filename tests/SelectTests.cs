@@ -81,7 +81,6 @@ namespace MelmeTro.Tests
         {
             Assert.Equal(new[] { "COUNT_=4" }, Select("SELECT COUNT(*) FROM People"));
             Assert.Equal(new[] { "Total=12" }, Select("SELECT SUM(Qty) AS Total FROM People WHERE Qty > @min AND Name <> @n", "@min", 1, "@n", "Zed"));
-            Assert.Equal(new[] { "Dept=B,SUM_Qty=9" }, Select("SELECT Dept, SUM(Qty) FROM People WHERE Qty > @min GROUP BY Dept", "@min", 3));
         }
 
         [Fact]

@@ -19,8 +19,6 @@ namespace System.Data.MelmeTro.Excel
 
     public ExcelCommand() { }
 
-    public ExcelCommand(string commandText) : this(commandText, null) { }
-
     public ExcelCommand(string commandText, ExcelConnection connection)
     {
       this.commandText = commandText;
@@ -40,11 +38,7 @@ namespace System.Data.MelmeTro.Excel
 
     public override UpdateRowSource UpdatedRowSource { get; set; }
 
-    public new ExcelConnection Connection { get { return connection; } set { connection = value; } }
-
     protected override DbConnection DbConnection { get { return connection; } set { connection = (ExcelConnection)value; } }
-
-    public new ExcelTransaction Transaction { get { return transaction; } set { transaction = value; } }
 
     protected override DbTransaction DbTransaction { get { return transaction; } set { transaction = (ExcelTransaction)value; } }
 
@@ -52,9 +46,7 @@ namespace System.Data.MelmeTro.Excel
 
     protected override DbParameterCollection DbParameterCollection { get { return parameters; } }
 
-    public new ExcelParameter CreateParameter() { return new ExcelParameter(); }
-
-    protected override DbParameter CreateDbParameter() { return CreateParameter(); }
+    protected override DbParameter CreateDbParameter() { return new ExcelParameter(); }
 
     public override void Cancel() { }
 

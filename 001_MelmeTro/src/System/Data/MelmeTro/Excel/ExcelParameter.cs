@@ -8,14 +8,6 @@ namespace System.Data.MelmeTro.Excel
   /// </summary>
   public class ExcelParameter : DbParameter
   {
-    public ExcelParameter() { }
-
-    public ExcelParameter(string parameterName, object value)
-    {
-      ParameterName = parameterName;
-      Value = value;
-    }
-
     public override DbType DbType { get; set; } = DbType.String;
 
     public override ParameterDirection Direction { get; set; } = ParameterDirection.Input;

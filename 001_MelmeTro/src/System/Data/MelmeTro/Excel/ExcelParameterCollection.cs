@@ -13,18 +13,10 @@ namespace System.Data.MelmeTro.Excel
 
     public ExcelParameter AddWithValue(string parameterName, object value)
     {
-      return Add(new ExcelParameter(parameterName, value));
-    }
-
-    public ExcelParameter Add(ExcelParameter parameter)
-    {
+      ExcelParameter parameter = new ExcelParameter { ParameterName = parameterName, Value = value };
       items.Add(parameter);
       return parameter;
     }
-
-    public new ExcelParameter this[int index] { get { return items[index]; } set { items[index] = value; } }
-
-    public new ExcelParameter this[string parameterName] { get { return items[Find(parameterName)]; } set { items[Find(parameterName)] = value; } }
 
     private int Find(string parameterName)
     {
@@ -52,7 +44,7 @@ namespace System.Data.MelmeTro.Excel
 
     protected override DbParameter GetParameter(int index) { return items[index]; }
 
-    protected override DbParameter GetParameter(string parameterName) { return this[parameterName]; }
+    protected override DbParameter GetParameter(string parameterName) { return items[Find(parameterName)]; }
 
     public override int IndexOf(object value) { return items.IndexOf(value as ExcelParameter); }
 
