@@ -18,13 +18,11 @@ namespace MelmeTro.Support
         }
 
         /// <summary>
-        /// Shows the dialog (0: About, which shows the property's text) and returns the value
-        /// unchanged.
+        /// Shows the dialog (0: About, the only one, which shows the property's text) and returns
+        /// the value unchanged.
         /// </summary>
         protected object J(int dialog, ITypeDescriptorContext context, IServiceProvider provider, object value)
         {
-            if (dialog != 0)
-                return value;
             using (Form form = new Form())
             {
                 form.Text = "About";
