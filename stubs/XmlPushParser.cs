@@ -47,7 +47,7 @@ namespace nsoftware.IPWorks
             int pos = 0;
             while (pos < text.Length)
             {
-                int end = TokenEnd(text, pos);
+                int end = MelmeTro.Support.XmlPullReader.TokenEnd(text, pos);
                 if (end < 0 || (end == text.Length && text[pos] != '<'))
                     break;
                 string token = text.Substring(pos, end - pos);
@@ -58,37 +58,6 @@ namespace nsoftware.IPWorks
                 pos = end;
             }
             pending.Remove(0, pos);
-        }
-
-        /// <summary>
-        /// The end of the token at pos (a text run ends before the next '<'), or -1 when the text
-        /// holds only part of a tag.
-        /// </summary>
-        private static int TokenEnd(string text, int pos)
-        {
-            if (text[pos] != '<')
-            {
-                int next = text.IndexOf('<', pos);
-                return next < 0 ? text.Length : next;
-            }
-            string close = string.CompareOrdinal(text, pos, "<!--", 0, 4) == 0 ? "-->" : string.CompareOrdinal(text, pos, "<![CDATA[", 0, 9) == 0 ? "]]>" : null;
-            if (close != null)
-            {
-                int end = text.IndexOf(close, pos, StringComparison.Ordinal);
-                return end < 0 ? -1 : end + close.Length;
-            }
-            char quote = '\0';
-            for (int i = pos + 1; i < text.Length; i++)
-            {
-                char c = text[i];
-                if (quote != '\0')
-                    quote = c == quote ? '\0' : quote;
-                else if (c == '"' || c == '\'')
-                    quote = c;
-                else if (c == '>')
-                    return i + 1;
-            }
-            return -1;
         }
 
         private void Markup(string token)

@@ -46,7 +46,6 @@ namespace MelmeTro.Support
 		public void fs(string value) { filePath = value; }
 
 		public DataStream GetStream() { return stream; }
-		public void SetStream(DataStream value) { stream = value; }
 		public DataStream fA() { return stream; }
 
 		public int GetExternalAttributes() { return externalAttributes; }

@@ -29,7 +29,7 @@ namespace MelmeTro.Support
 
 		public void PT(string name, string value)
 		{
-			text.Append(' ').Append(name).Append("=\"").Append(Escape(value)).Append('"');
+			text.Append(' ').Append(name).Append("=\"").Append(FeedHelper.W(value)).Append('"');
 		}
 
 		public void Mn()
@@ -54,11 +54,6 @@ namespace MelmeTro.Support
 		public override string ToString()
 		{
 			return text.ToString();
-		}
-
-		internal static string Escape(string value)
-		{
-			return value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
 		}
 
 		private void EndTag()

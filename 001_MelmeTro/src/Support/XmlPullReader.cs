@@ -25,8 +25,8 @@ namespace MelmeTro.Support
 
 		public string MU()
 		{
-			int start = position;
-			position = TokenEnd(start);
+			int start = position, end = TokenEnd(xml, start);
+			position = end < 0 ? xml.Length : end;
 			return xml.Substring(start, position - start);
 		}
 
@@ -42,37 +42,36 @@ namespace MelmeTro.Support
 			stopped = true;
 		}
 
-		private int TokenEnd(int start)
+		/// <summary>
+		/// The end of the token at start (a text run ends before the next '<'), or -1 when the xml
+		/// holds only part of a tag.
+		/// </summary>
+		internal static int TokenEnd(string xml, int start)
 		{
-			int end;
 			if (xml[start] != '<')
 			{
-				end = xml.IndexOf('<', start);
+				int next = xml.IndexOf('<', start);
+				return next < 0 ? xml.Length : next;
 			}
-			else if (string.CompareOrdinal(xml, start, "<!--", 0, 4) == 0 || string.CompareOrdinal(xml, start, "<![CDATA[", 0, 9) == 0)
+			string close = string.CompareOrdinal(xml, start, "<!--", 0, 4) == 0 ? "-->" : string.CompareOrdinal(xml, start, "<![CDATA[", 0, 9) == 0 ? "]]>" : null;
+			if (close != null)
 			{
-				string close = xml[start + 2] == '-' ? "-->" : "]]>";
-				end = xml.IndexOf(close, start, StringComparison.Ordinal);
-				end = end < 0 ? end : end + close.Length;
+				int end = xml.IndexOf(close, start, StringComparison.Ordinal);
+				return end < 0 ? -1 : end + close.Length;
 			}
-			else
+			// A '>' inside a quoted attribute value does not end the tag.
+			char quote = '\0';
+			for (int i = start + 1; i < xml.Length; i++)
 			{
-				// A '>' inside a quoted attribute value does not end the tag.
-				char quote = '\0';
-				for (end = start + 1; end < xml.Length; end++)
-				{
-					char c = xml[end];
-					if (quote != '\0')
-						quote = c == quote ? '\0' : quote;
-					else if (c == '"' || c == '\'')
-						quote = c;
-					else if (c == '>')
-						break;
-				}
-				end = end < xml.Length ? end + 1 : -1;
+				char c = xml[i];
+				if (quote != '\0')
+					quote = c == quote ? '\0' : quote;
+				else if (c == '"' || c == '\'')
+					quote = c;
+				else if (c == '>')
+					return i + 1;
 			}
-
-			return end < 0 ? xml.Length : end;
+			return -1;
 		}
 	}
 }

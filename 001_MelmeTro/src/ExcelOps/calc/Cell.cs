@@ -152,7 +152,7 @@ namespace MelmeTro.ExcelOps.calc
 
 		public void PT(SharedFormula shared)
 		{
-			formula = Workbook.OffsetFormula(shared.Formula, row - shared.Row, csv - shared.Column);
+			formula = FormulaEngine.Offset(shared.Formula, row - shared.Row, csv - shared.Column);
 		}
 
 		public bool Mi()
@@ -193,12 +193,12 @@ namespace MelmeTro.ExcelOps.calc
 				element.SetAttribute("s", "" + style);
 			StringBuilder content = new StringBuilder();
 			if (formula != null)
-				content.Append("<f>").Append(XmlBuilder.Escape(formula)).Append("</f>");
+				content.Append("<f>").Append(FeedHelper.W(formula)).Append("</f>");
 			string type = null, text = raw;
 			if (value is string && formula == null && !(kind == CellKind.SharedString && raw != null))
 			{
 				type = "inlineStr";
-				content.Append("<is><t xml:space=\"preserve\">").Append(XmlBuilder.Escape((string)value)).Append("</t></is>");
+				content.Append("<is><t xml:space=\"preserve\">").Append(FeedHelper.W((string)value)).Append("</t></is>");
 			}
 			else if (value != null)
 			{
@@ -213,7 +213,7 @@ namespace MelmeTro.ExcelOps.calc
 					text = value is bool ? ((bool)value ? "1" : "0") : value is double ? ((double)value).ToString("R", CultureInfo.InvariantCulture)
 						: value is DateTime ? CellAddress.ToSerial((DateTime)value, sheet.GetWorkbook().Mi().Mn()).ToString("R", CultureInfo.InvariantCulture) : Ml();
 				}
-				content.Append("<v>").Append(XmlBuilder.Escape(text)).Append("</v>");
+				content.Append("<v>").Append(FeedHelper.W(text)).Append("</v>");
 			}
 			if (type != null)
 				element.SetAttribute("t", type);

@@ -69,8 +69,6 @@ namespace MelmeTro.ExcelOps.calc
 			throw new WorksheetException(ErrorCode.B, "The sheet " + name + " does not exist.");
 		}
 
-		internal IEnumerable<Worksheet> Sheets { get { return sheets; } }
-
 		public void Ms(string file)
 		{
 			path = file;
@@ -141,12 +139,6 @@ namespace MelmeTro.ExcelOps.calc
 				sheet.Dimension = sheet.GetMinRow() < 0 ? new CellRange(sheet, 0, 0, -1, -1) : new CellRange(sheet, sheet.GetMinRow(), sheet.GetMinColumn(), sheet.GetMaxRow(), sheet.GetMaxColumn());
 		}
 
-		internal Worksheet Parsed(string name)
-		{
-			MY(name);
-			return Mo(name);
-		}
-
 		/// <summary>
 		/// Adds empty sheets (Sheet1, Sheet2, ...) until there are count; the caller fills them in.
 		/// </summary>
@@ -176,10 +168,7 @@ namespace MelmeTro.ExcelOps.calc
 
 		public DefinedName[] MH()
 		{
-			XElement names = book.Root.Element(Main + "definedNames");
-			if (names == null)
-				return new DefinedName[0];
-			return names.Elements(Main + "definedName").Select(e => new DefinedName((string)e.Attribute("name"), e.Value)).ToArray();
+			return NameElements().Select(e => new DefinedName((string)e.Attribute("name"), e.Value)).ToArray();
 		}
 
 		internal IEnumerable<XElement> NameElements()
@@ -232,11 +221,11 @@ namespace MelmeTro.ExcelOps.calc
 		/// </summary>
 		public CellRange MK(string name)
 		{
-			DefinedName found = MH().FirstOrDefault(n => StringUtil.Pi(n.Name, name));
-			int bang = found == null ? -1 : found.Value.LastIndexOf('!');
+			string value = GetNameReference(name);
+			int bang = value == null ? -1 : value.LastIndexOf('!');
 			if (bang < 0)
 				return CellRange.cta;
-			string sheet = found.Value.Substring(0, bang).Trim('\'').Replace("''", "'"), range = found.Value.Substring(bang + 1).Replace("$", "");
+			string sheet = value.Substring(0, bang).Trim('\'').Replace("''", "'"), range = value.Substring(bang + 1).Replace("$", "");
 			if (!CellAddress.Mo(range) || !sheets.Any(s => StringUtil.Pi(s.GetName(), sheet)))
 				return CellRange.cta;
 			return new CellRange(Mo(sheet), range);

@@ -164,11 +164,6 @@ namespace MelmeTro.ExcelOps.calc
 			return found == null ? null : found.Value;
 		}
 
-		internal static string OffsetFormula(string formula, int rows, int columns)
-		{
-			return FormulaEngine.Offset(formula, rows, columns);
-		}
-
 		/// <summary>
 		/// After rows or columns of sheet were inserted (delta &gt; 0) or deleted at first (zero-based),
 		/// moves the references to them in every formula and defined name.
