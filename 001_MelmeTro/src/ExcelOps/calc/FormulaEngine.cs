@@ -379,7 +379,7 @@ namespace MelmeTro.ExcelOps.calc
 
 			private string Part(int i)
 			{
-				return (Abs[i] ? "$" : "") + (i % 2 == 0 ? P[i].ToString(CultureInfo.InvariantCulture) : ColumnName(P[i]));
+				return (Abs[i] ? "$" : "") + (i % 2 == 0 ? P[i].ToString(CultureInfo.InvariantCulture) : CellAddress.MB(P[i] - 1));
 			}
 
 			public override string ToString()
@@ -403,17 +403,6 @@ namespace MelmeTro.ExcelOps.calc
 			}
 
 			return column;
-		}
-
-		private static string ColumnName(int column)
-		{
-			string name = "";
-			for (; column > 0; column = (column - 1) / 26)
-			{
-				name = (char)('A' + (column - 1) % 26) + name;
-			}
-
-			return name;
 		}
 
 		/// <summary>

@@ -119,8 +119,7 @@ namespace MelmeTro.ExcelOps.calc
 
 		private static double Serial(DateTime date)
 		{
-			double days = (date - dateBase).TotalDays;
-			return days < 61 ? days - 1 : days;
+			return CellAddress.ToSerial(date, false);
 		}
 
 		private static DateTime FromSerial(double serial)
