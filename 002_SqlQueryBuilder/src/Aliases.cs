@@ -21,28 +21,22 @@ global using BinaryExpression = SqlQueryBuilder.LogicalCriterion;
 global using LogicOp = SqlQueryBuilder.LogicalOperator;
 global using SortDirection = SqlQueryBuilder.SortDirection;
 global using SelectQuery = SqlQueryBuilder.SelectQuery;
-global using InsertQuery = SqlQueryBuilder.InsertQuery;
-global using UpdateQuery = SqlQueryBuilder.UpdateQuery;
-global using DeleteQuery = SqlQueryBuilder.DeleteQuery;
 global using CacheQuery = SqlQueryBuilder.CacheQuery;
-global using MetaQuery = SqlQueryBuilder.MetaQuery;
-global using MemoryQuery = SqlQueryBuilder.MemoryQuery;
-global using LoadMemoryQuery = SqlQueryBuilder.LoadMemoryQuery;
 
 namespace SqlQueryBuilder
 {
     public partial class SelectCore
     {
         public string abj { get { return TableAlias; } set { TableAlias = value; } }
-        public string Table { get { return TableAlias; } set { TableAlias = value; } }
-        public ObjectList<ResultColumn> abi { get { return Columns; } set { Columns = value; } }
+        public string Table { get { return TableAlias; } }
+        public ObjectList<ResultColumn> abi { get { return Columns; } }
         public SqlNode abk { get { return Where; } set { Where = value; } }
-        public SqlNode Criteria { get { return Where; } set { Where = value; } }
-        public ObjectList<NamedSource> abl { get { return OrderByItems; } set { OrderByItems = value; } }
+        public SqlNode Criteria { get { return Where; } }
+        public ObjectList<NamedSource> abl { get { return OrderByItems; } }
         public ObjectList<NamedSource> OrderBy { get { return OrderByItems; } }
-        public ObjectList<Token> abm { get { return Values; } set { Values = value; } }
+        public ObjectList<Token> abm { get { return Values; } }
         public ObjectList<Token> GroupBy { get { return Values; } }
-        public ObjectList<TableAlias> abn { get { return Tables; } set { Tables = value; } }
+        public ObjectList<TableAlias> abn { get { return Tables; } }
         public ObjectList<TableAlias> Joins { get { return Tables; } }
         public bool abo { get { return IsDistinct; } set { IsDistinct = value; } }
         public bool P { get { return IsGrouped; } set { IsGrouped = value; } }
@@ -141,22 +135,22 @@ namespace SqlQueryBuilder
     {
         public static Token NullToken { get { return Null; } }
         public static Token Unknown { get { return Placeholder; } }
-        public TokenKind Kind { get { return kind; } set { kind = value; } }
+        public TokenKind Kind { get { return kind; } }
         public string Text { get { return text; } set { text = value; } }
-        public bool IsLiteral { get { return isQuoted; } set { isQuoted = value; } }
+        public bool IsLiteral { get { return isQuoted; } }
         public bool MatchesKeyword(string value) { return MatchesIdentifier(value); }
     }
 
     public partial class ResultColumn
     {
         public string P { get { return name; } set { name = value; } }
-        public string Name { get { return name; } set { name = value; } }
-        public string M { get { return alias; } set { alias = value; } }
-        public string Alias { get { return alias; } set { alias = value; } }
+        public string Name { get { return name; } }
+        public string M { get { return alias; } }
+        public string Alias { get { return alias; } }
         public Token aay { get { return token; } set { token = value; } }
-        public Token Token { get { return token; } set { token = value; } }
+        public Token Token { get { return token; } }
         public ColumnKind l { get { return kind; } set { kind = value; } }
-        public ColumnKind Flag { get { return kind; } set { kind = value; } }
+        public ColumnKind Flag { get { return kind; } }
     }
 
     public partial class FunctionCall
@@ -169,32 +163,32 @@ namespace SqlQueryBuilder
     public partial class NamedSource
     {
         public string l { get { return name; } set { name = value; } }
-        public string Column { get { return name; } set { name = value; } }
-        public SortDirection aba { get { return source; } set { source = value; } }
-        public SortDirection Direction { get { return source; } set { source = value; } }
+        public string Column { get { return name; } }
+        public SortDirection aba { get { return source; } }
+        public SortDirection Direction { get { return source; } }
     }
 
     public partial class TableAlias
     {
         public string l { get { return Alias; } set { Alias = value; } }
         public string P { get { return Name; } set { Name = value; } }
-        public string Table { get { return Name; } set { Name = value; } }
+        public string Table { get { return Name; } }
         public SqlNode abh { get { return JoinCondition; } set { JoinCondition = value; } }
     }
 
     public partial class ComparisonCriterion
     {
-        public Token abb { get { return Left; } set { Left = value; } }
-        public Token Column { get { return Left; } set { Left = value; } }
-        public string abc { get { return Operator; } set { Operator = value; } }
-        public Token abd { get { return Right; } set { Right = value; } }
-        public Token Value { get { return Right; } set { Right = value; } }
+        public Token abb { get { return Left; } }
+        public Token Column { get { return Left; } }
+        public string abc { get { return Operator; } }
+        public Token abd { get { return Right; } }
+        public Token Value { get { return Right; } }
     }
 
     public partial class LogicalCriterion
     {
-        public SqlNode abf { get { return Left; } set { Left = value; } }
-        public SqlNode abg { get { return Right; } set { Right = value; } }
+        public SqlNode abf { get { return Left; } }
+        public SqlNode abg { get { return Right; } }
     }
 
     public partial class SqlNode

@@ -66,7 +66,6 @@ namespace MelmeTro.Support
 
         public new KeyEnumerator Keys() { return new KeyEnumerator(base.Keys); }
 
-        public V PH(K key, V value) { return Put(key, value); }
 
         public V Pi(K key) { return Get(key); }
 
