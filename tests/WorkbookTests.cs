@@ -70,6 +70,18 @@ namespace MelmeTro.Tests
         }
 
         [Fact]
+        public void CreateFromAFeedWritesItsItemsUnderTheirNamesOrTheMappedOnes()
+        {
+            string feed = Path.Combine(dir, "a.rss"), file = Path.Combine(dir, "feed.xlsx"), mapped = Path.Combine(dir, "mapped.xlsx");
+            File.WriteAllText(feed, "<rss version='2.0'><channel><title>A</title><item><title>Apple</title><guid>1</guid></item><item><title>Bean</title><guid>2</guid></item></channel></rss>");
+            Run("excelCreate?file=" + file + "&sheet=News&feed=" + feed);
+            Assert.Equal(new[] { "2,Apple,1", "3,Bean,2" }, Rows(Run("excelQueryRows?file=" + file + "&sheet=News"), "ID", "rsstitle", "rssguid"));
+            Run("excelCreate?file=" + mapped + "&sheet=News&feed=" + feed + "&map:Title=rss:title");
+            Assert.Equal(new[] { "Id", "Title" }, Rows(Run("excelListRows?file=" + mapped + "&sheet=News"), "ColumnName"));
+            Assert.Equal(new[] { "Apple", "Bean" }, Rows(Run("excelQueryRows?file=" + mapped + "&sheet=News"), "Title"));
+        }
+
+        [Fact]
         public void QueryRowsRunsCriteriaOrderAndLimitAsSql()
         {
             string file = Book("Ann=3", "Bob=5", "Cy=1", "Di=4");

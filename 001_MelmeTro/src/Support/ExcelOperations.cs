@@ -682,7 +682,7 @@ namespace MelmeTro.Support
 
                         foreach(string attribute in attributes)
                         {
-                            if (mappings == null)
+                            if (mappings == null || mappings.Length == 0)
                             {
                                 columnMap.Put(attribute, attribute);
                             }
