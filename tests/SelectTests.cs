@@ -84,6 +84,13 @@ namespace MelmeTro.Tests
         }
 
         [Fact]
+        public void AParameterValueWithACommaBindsWhole()
+        {
+            EngineTests.Run("excelInsertRow?file=" + file + "&sheet=People&cell#1=Name&value#1=Cog, Ltd&cell#2=Qty&value#2=2&cell#3=Dept&value#3=C");
+            Assert.Equal(new[] { "Dept=C,N=1" }, Select("SELECT Dept, COUNT(*) AS N FROM People WHERE Name = @n AND Qty > @min GROUP BY Dept", "@n", "Cog, Ltd", "@min", 1));
+        }
+
+        [Fact]
         public void DistinctGivesEachValueOnce()
         {
             Assert.Equal(new[] { "Dept=A", "Dept=B" }, Select("SELECT DISTINCT Dept FROM People"));

@@ -160,6 +160,11 @@ namespace MelmeTro.Support
                     param_type = 3;
                 }
                 this.CollectValues(variable_values, this.statement.P, parameters, param_type);
+                // The statement's parameters go along too, each whole as param:<name>.
+                for (int k = 0; parameters != null && k < parameters.PV(); k++)
+                {
+                    variable_values.PH("param:" + parameters.Pi(k).l, NameValidator.MM(parameters.Pi(k).yj));
+                }
             }
 
             mgx = connection.ExecuteRequest(tablename, variable_values, param_type, increment);

@@ -71,12 +71,11 @@ namespace MelmeTro.Support
                             if (table.Length > 0) FillDatabase(OpenSheet(context, AccessMode.select), database);
                         }
                         database.PrepareStatement(query);
-                        // The select's parameters (ParameterNames, ParameterValues) bind by name.
-                        string[] names = NameValidator.PT(context.GetInput("paramnames") ?? "", ","), values = (context.GetInput("paramvalues") ?? "").Split(',');
-                        for (int k = 0; k < names.Length && names[k].Length > 0; k++)
+                        // The select's parameters (param:<name> inputs) bind by name.
+                        foreach (ColumnSpec spec in QueryHelper.BuildParameters(context))
                         {
-                            QueryParameter parameter = new QueryParameter(System.Data.DbType.String, values[k]);
-                            parameter.SetName(names[k].TrimStart('@'));
+                            QueryParameter parameter = new QueryParameter(System.Data.DbType.String, spec.yj);
+                            parameter.SetName(spec.l.TrimStart('@'));
                             database.AddQueryParameter(parameter);
                         }
                         database.ExecuteReader();
