@@ -221,5 +221,17 @@ namespace MelmeTro.Tests
                 Assert.Equal(new[] { "ID:System.Int32:True", "Name:System.String:False", "Qty:System.Double:False" }, columns.Select(r => r["ColumnName"] + ":" + r["DataType"] + ":" + r["IsKey"]));
             }
         }
+
+        [Fact]
+        public void TheTablesOptionListsOnlyTheSheetsItNames()
+        {
+            string file = Book("Ann=3");
+            var book = new MelmeTro.ExcelOps.calc.Workbook(); book.Ms(file); book.MG(2); book.Mn(1).SetName("Orders");
+            book.Mn(1).ParseSheetXml("<worksheet xmlns='http://schemas.openxmlformats.org/spreadsheetml/2006/main'><sheetData/></worksheet>"); book.Mc();
+            using (ExcelConnection connection = Connect(file, ";Tables=Orders"))
+                Assert.Equal(new[] { "Orders" }, connection.GetSchema("Tables").Select().Select(r => (string)r["TableName"]));
+            using (ExcelConnection connection = Connect(file))
+                Assert.Equal(new[] { "Orders", "People" }, connection.GetSchema("Tables").Select().Select(r => (string)r["TableName"]));
+        }
     }
 }
