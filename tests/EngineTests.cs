@@ -66,6 +66,8 @@ namespace MelmeTro.Tests
 
         [Theory]
         [InlineData("mirorelGetInfo?name=mirorelReadItem&type=input", null, "format", "default=XML|value#5=VCARD|required=false")]
+        [InlineData("mirorelGetInfo?name=adoSelect&type=input", null, "query", "required=true")]
+        [InlineData("mirorelGetInfo?name=supportGetTableColumnsOperation&type=input", null, "query:table", "required=true")]
         [InlineData("mirorelGetInfo?name=MelmeTro.BeldeVio.ReadItem&type=output&assembly=", null, "*", "type=output|description=The output varies depends on the file.")]
         [InlineData("mirorelGetInfo?name=x&mask=a*", "info_xml=<mirorel:info desc=d><input name=a req=true def=1 style=multi-line/><output name=b/></mirorel:info>", "a", "type=input|required=true|default=1|style=multi-line")]
         public void GetInfoListsTheAttributesOfAnOperation(string call, string input, string name, string expected)

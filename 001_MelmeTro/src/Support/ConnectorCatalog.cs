@@ -194,7 +194,7 @@ namespace MelmeTro.Support
         /// </summary>
         public static readonly string l = "";
 
-        private static readonly string[,] Modules = { { "BeldeVio", "mirorel" }, { "FeedOps", "feed" }, { "ExcelOps", "excel" } };
+        private static readonly string[,] Modules = { { "BeldeVio", "mirorel" }, { "FeedOps", "feed" }, { "ExcelOps", "excel" }, { "AdoOps", "ado" }, { "Support", "support" } };
 
         public static string Pn(string fullName, int kind)
         {

@@ -10,7 +10,7 @@ namespace MelmeTro.Support
 	{
         /// <summary>
         /// Runs the getdeleted query, then removes each returned row from the table's cache between
-        /// begin and end markers before writing the rows out.
+        /// begin and end markers as it writes the rows out.
         /// </summary>
         public static void ExecuteGetDeleted(AdoAction action, MelmeTro.MIRORELContext context, string connectionId)
         {
@@ -28,13 +28,11 @@ namespace MelmeTro.Support
                 string table = context.GetInput("param:table");
                 connection.WriteCacheBegin(table, connection.GetTableItems(table), false);
 
-                while (reader.ReadNext())
-                {
-                    connection.WriteCacheDelete(table, (SchemaTable)reader);
-                }
+                // The reader goes forward only, so each row is removed from the cache as it is
+                // written out (a loop of its own before WriteRows left no row to write).
+                QueryHelper.WriteRows(reader, context, row => connection.WriteCacheDelete(table, (SchemaTable)row));
 
                 connection.WriteCacheEnd(table);
-                QueryHelper.WriteRows(reader, context);
             }
             catch (Exception ex)
             {

@@ -167,7 +167,7 @@ namespace MelmeTro.Support
 			}
 		}
 
-		internal static void WriteRows(CommandResult reader, MIRORELContext context)
+		internal static void WriteRows(CommandResult reader, MIRORELContext context, Action<CommandResult> eachRow = null)
 		{
 			System.Collections.Generic.List<String> columnNames = new System.Collections.Generic.List<String>();
 			// Unlike WriteResultWithMeta, this writes no column metadata and takes names from the
@@ -179,6 +179,7 @@ namespace MelmeTro.Support
 
 			while (reader.MoveNextRow())
 			{
+				if (eachRow != null) eachRow(reader);
 				for (int i = 0; i < columnNames.Count; i++)
 				{
 					Object value = reader.GetValue(i);
