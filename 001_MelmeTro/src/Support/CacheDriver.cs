@@ -161,6 +161,15 @@ namespace MelmeTro.Support
         }
 
         /// <summary>
+        /// A statement's text, whose names the parser writes as [name], with the names quoted as
+        /// this cache's engine quotes them; string literals stay as they are.
+        /// </summary>
+        public string QuoteNames(string command)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(command, @"'(?:[^'\\]|\\.)*'|\[([^\]]*)\]", m => m.Groups[1].Success ? session.QuoteIdentifier(m.Groups[1].Value) : m.Value);
+        }
+
+        /// <summary>
         /// Each spec's type name is mapped to a system type and then to a DbType; parameters keep
         /// the order of the specs.
         /// </summary>
