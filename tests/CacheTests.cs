@@ -34,7 +34,7 @@ namespace MelmeTro.Tests
         /// An open connection to the workbook; the scripts are those beside the library unless
         /// Location is given.
         /// </summary>
-        private ExcelConnection Connect(string options)
+        internal ExcelConnection Connect(string options)
         {
             string scripts = Path.Combine(Path.GetDirectoryName(typeof(ExcelConnection).Assembly.Location), "scripts");
             ExcelConnection connection = new ExcelConnection("Excel File=" + file + ";AutoDiscoverColumnType=true;" + (options.StartsWith("Location=") ? "" : "Location=" + scripts + ";") + options);
@@ -42,13 +42,13 @@ namespace MelmeTro.Tests
             return connection;
         }
 
-        private static string[] Select(ExcelConnection connection, string sql)
+        internal static string[] Select(ExcelConnection connection, string sql)
         {
             using (ExcelDataReader reader = new ExcelCommand(sql, connection).ExecuteReader())
                 return Enumerable.Range(0, int.MaxValue).TakeWhile(_ => reader.Read()).Select(_ => string.Join(",", Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetValue(i)))).ToArray();
         }
 
-        private static int Execute(ExcelConnection connection, string sql)
+        internal static int Execute(ExcelConnection connection, string sql)
         {
             return new ExcelCommand(sql, connection).ExecuteNonQuery();
         }
