@@ -54,7 +54,8 @@ namespace MelmeTro.ExcelOps.calc
 
 		public Worksheet Pe() { return sheet; }
 
-		public CellKind MH() { return kind; }
+		// A date value is a date cell, whatever its t says (t="n" with a date number format).
+		public CellKind MH() { return value is DateTime ? CellKind.DateTime : kind; }
 
 		public void PZ(CellKind kind) { this.kind = kind; }
 
