@@ -520,8 +520,9 @@ namespace MelmeTro.Support
                 output.Append(" ").Append(mR.Operator.ToUpper()).Append(" ");
                 NameToken o = mR.Value;
                 // A bound placeholder is replaced by its value, typed as a number unless the
-                // column's schema type is string, so FormatValue decides the quoting. Unbound
-                // placeholders are written as they are.
+                // column's schema type is string or datetime (stored as text like
+                // 2024-01-15T00:00:00.0, as a DateTime value is written), so FormatValue decides
+                // the quoting. Unbound placeholders are written as they are.
                 if (mR.Value.IsPlaceholder() && parameters != null)
                 {
                     ColumnSpec mi = ParameterLookup.Find(parameters, mR.Value.Text);
@@ -538,12 +539,12 @@ namespace MelmeTro.Support
 							}
 						}
 
-						if (!syh.Equals("string"))
+						if (!syh.Equals("string") && !syh.Equals("datetime"))
 						{
 							m = ValueKind.Number;
 						}
 
-						o = new NameToken(NameValidator.MM(mi.Value), m);
+						o = new NameToken(mi.Value is DateTime ? new DateFormat("yyyy-MM-dd'T'HH:mm:ss.S").Pi((DateTime)mi.Value) : NameValidator.MM(mi.Value), m);
 					}
                 }
 
