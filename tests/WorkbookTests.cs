@@ -223,6 +223,27 @@ namespace MelmeTro.Tests
         }
 
         [Fact]
+        public void DateFormattedNumbersAreDateTimeColumns()
+        {
+            string file = Package("<x:row r='1'><x:c r='A1' t='s'><x:v>0</x:v></x:c><x:c r='B1' t='inlineStr'><x:is><x:t>When</x:t></x:is></x:c></x:row>"
+                + "<x:row r='2'><x:c r='A2' t='inlineStr'><x:is><x:t>Ann</x:t></x:is></x:c><x:c r='B2' t='n' s='1'><x:v>45306</x:v></x:c></x:row>"
+                + "<x:row r='3'><x:c r='A3' t='inlineStr'><x:is><x:t>Bob</x:t></x:is></x:c><x:c r='B3' t='n' s='2'><x:v>45307.5</x:v></x:c></x:row>");
+            using (ExcelConnection connection = Connect(file))
+            {
+                Assert.Equal("When:System.DateTime", connection.GetSchema("Columns", new[] { "Data" }).Select().Select(r => r["ColumnName"] + ":" + r["DataType"]).Last());
+                ExcelCommand command = new ExcelCommand("SELECT * FROM Data", connection);
+                using (ExcelDataReader reader = command.ExecuteReader())
+                {
+                    Assert.True(reader.Read());
+                    Assert.Equal(new DateTime(2024, 1, 15), reader["When"]);
+                    Assert.True(reader.Read());
+                    Assert.Equal(new DateTime(2024, 1, 16, 12, 0, 0), reader["When"]);
+                }
+                Assert.Equal(new[] { "Bob" }, Select(connection, "SELECT Name FROM Data WHERE When > @d", "@d", new DateTime(2024, 1, 16)));
+            }
+        }
+
+        [Fact]
         public void TheTablesOptionListsOnlyTheSheetsItNames()
         {
             string file = Book("Ann=3");
