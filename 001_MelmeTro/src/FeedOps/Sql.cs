@@ -336,8 +336,10 @@ namespace MelmeTro.FeedOps
 
 			try
 			{
+				// Each call writes its items into an output item of its own: parallel calls shared
+				// the context's one and mixed (or failed to copy) each other's items.
 				ContextUsed.Call(Feed, ContextUsed.CreateItem(), this, 
-						ContextUsed.GetOutputItem(), ContextUsed.CreateItem());
+						ContextUsed.CreateItem(), ContextUsed.CreateItem());
 			}
 			finally
 			{
