@@ -55,11 +55,10 @@ namespace MelmeTro.Tests
         [Fact]
         public void TestConnectionGivesTrueOrFalseOrFailsWithTheError()
         {
-            File.WriteAllText(Path.Combine(dir, "sys_connect.rsd"), "<mirorel:info title=connect></mirorel:info><mirorel:if value='[excelfile]' equals=''><mirorel:call op=nosuchop/></mirorel:if>");
             Assert.Equal("true", Run("adoTestConnection").Single().GetAttr("result"));
-            string failing = "connection=Location=" + dir;
+            string failing = "connection=Excel File=" + Path.Combine(dir, "nope.xlsx") + ";Location=" + dir;
             Assert.Equal("false", EngineTests.Run("adoTestConnection", failing).Single().GetAttr("result"));
-            Assert.Equal("Unknown operation 'nosuchop'.", Assert.Throws<MIRORELException>(() => EngineTests.Run("adoTestConnection", failing + "|failwitherror=true")).GetMessage());
+            Assert.Equal("The file doesn't exist.", Assert.Throws<MIRORELException>(() => EngineTests.Run("adoTestConnection", failing + "|failwitherror=true")).GetMessage());
         }
 
         [Fact]

@@ -81,18 +81,19 @@ namespace MelmeTro.Tests
         }
 
         /// <summary>
-        /// TestConnection opens a closed connection for the connect script, which gets the
-        /// connection's settings, and closes it again.
+        /// TestConnection opens a closed connection for the provider's connect script, which reads
+        /// the workbook that Excel File names, and closes it again.
         /// </summary>
         [Fact]
         public void TestConnectionRunsTheConnectScriptWithTheSettings()
         {
-            ExcelConnection connection = new ExcelConnection("Location=" + Folder());
+            string dir = Folder();
+            ExcelConnection connection = new ExcelConnection("Location=" + dir);
             Assert.Equal("This provider does not support testing connections.", Assert.ThrowsAny<Exception>(() => connection.TestConnection()).Message);
-            string dir = Folder("sys_connect.rsd", "<mirorel:info title=connect></mirorel:info><mirorel:if value='[excelfile]' equals=''><mirorel:call op=nosuchop/></mirorel:if>");
-            connection = new ExcelConnection("Location=" + dir);
-            Assert.Equal("Unknown operation 'nosuchop'.", Assert.ThrowsAny<Exception>(() => connection.TestConnection()).Message);
-            connection.ConnectionString = "Location=" + dir + ";Excel File=a1.xlsx";
+            string scripts = Path.Combine(Path.GetDirectoryName(typeof(ExcelConnection).Assembly.Location), "scripts");
+            connection = new ExcelConnection("Location=" + scripts + ";Excel File=" + Path.Combine(dir, "nope.xlsx"));
+            Assert.Equal("The file doesn't exist.", Assert.ThrowsAny<Exception>(() => connection.TestConnection()).Message);
+            connection.ConnectionString = "Location=" + scripts + ";Excel File=" + Path.Combine(dir, "a1.xlsx");
             connection.TestConnection();
             Assert.Equal(ConnectionState.Closed, connection.State);
         }
