@@ -240,6 +240,7 @@ namespace MelmeTro.Tests
                     Assert.Equal(new DateTime(2024, 1, 16, 12, 0, 0), reader["When"]);
                 }
                 Assert.Equal(new[] { "Bob" }, Select(connection, "SELECT Name FROM Data WHERE When > @d", "@d", new DateTime(2024, 1, 16)));
+                Assert.Equal(new[] { "Bob" }, Select(connection, "SELECT DISTINCT Name FROM Data WHERE When > @d", "@d", new DateTime(2024, 1, 16)));
             }
         }
 

@@ -324,10 +324,10 @@ namespace MelmeTro.Support {
                 }
                 if(ReturnsRows(query)) {
                     // This uses the text of the command's own statement, not the query argument.
-                    System.Data.IDataReader reader = cache.ExecuteReader(cache.QuoteNames(statement.s()), ParameterLookup.W(queryBehavior), queryParameters); // was: statement.s(), names in [..] whatever the cache's engine
+                    System.Data.IDataReader reader = cache.ExecuteReader(cache.QuoteNames(statement.s()), ParameterLookup.W(queryBehavior), queryParameters);
                     return new SchemaAwareReader(cache, reader, columns, connection);
                 }
-                rows[0] = cache.ExecuteNonQuery(cache.QuoteNames(sql), queryParameters); // was: sql, names in [..] whatever the cache's engine
+                rows[0] = cache.ExecuteNonQuery(cache.QuoteNames(sql), queryParameters);
                 cache.Release();
                 return new EmptyResult();
             }

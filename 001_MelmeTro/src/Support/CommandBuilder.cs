@@ -160,10 +160,12 @@ namespace MelmeTro.Support
                     param_type = 3;
                 }
                 this.CollectValues(variable_values, this.statement.P, parameters, param_type);
-                // The statement's parameters go along too, each whole as param:<name>.
+                // The statement's parameters go along too, each whole as param:<name>, a DateTime
+                // written as the sheet's stored dates.
                 for (int k = 0; parameters != null && k < parameters.PV(); k++)
                 {
-                    variable_values.PH("param:" + parameters.Pi(k).l, NameValidator.MM(parameters.Pi(k).yj));
+                    object value = parameters.Pi(k).yj;
+                    variable_values.PH("param:" + parameters.Pi(k).l, value is DateTime ? ExcelOperations.dateFormat.Pi((DateTime)value) : NameValidator.MM(value));
                 }
             }
 

@@ -727,7 +727,7 @@ namespace MelmeTro.Support
                 }
             }
 
-            private static DateFormat dateFormat = new DateFormat("yyyy-MM-dd'T'HH:mm:ss.S");
+            internal static DateFormat dateFormat = new DateFormat("yyyy-MM-dd'T'HH:mm:ss.S");
 
             private static string CleanColumnName(string name)
             {

@@ -544,7 +544,7 @@ namespace MelmeTro.Support
 							m = ValueKind.Number;
 						}
 
-						o = new NameToken(mi.Value is DateTime ? new DateFormat("yyyy-MM-dd'T'HH:mm:ss.S").Pi((DateTime)mi.Value) : NameValidator.MM(mi.Value), m);
+						o = new NameToken(mi.Value is DateTime ? ExcelOperations.dateFormat.Pi((DateTime)mi.Value) : NameValidator.MM(mi.Value), m);
 					}
                 }
 
