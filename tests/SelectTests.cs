@@ -63,13 +63,15 @@ namespace MelmeTro.Tests
         }
 
         /// <summary>
-        /// TOP and LIMIT cut the rows after WHERE and ORDER BY; LIMIT skips its offset first.
+        /// TOP and LIMIT cut the rows after WHERE and ORDER BY; LIMIT skips its offset first. A
+        /// number right before the closing ";" is read as that number.
         /// </summary>
         [Fact]
         public void TopAndLimitWithOffset()
         {
             Assert.Equal(new[] { "Name=Bob", "Name=Di" }, Select("SELECT TOP 2 Name FROM People ORDER BY Qty DESC"));
             Assert.Equal(new[] { "Name=Bob", "Name=Cy" }, Select("SELECT Name FROM People LIMIT 1, 2"));
+            Assert.Equal(new[] { "Name=Ann", "Name=Bob" }, Select("SELECT Name FROM People LIMIT 2;"));
         }
 
         /// <summary>

@@ -372,9 +372,9 @@ namespace SqlQueryBuilder
             while (!IsAtEnd())
             {
                 char ch = ReadChar();
-                // These characters are pushed back so that list separators, closing parentheses
-                // and "=" become their own tokens.
-                if (ch == ',' || ch == ')' || ch == '=')
+                // These characters are pushed back so that list separators, closing parentheses,
+                // "=" and the statement's closing ";" become their own tokens.
+                if (ch == ',' || ch == ')' || ch == '=' || ch == ';')
                 {
                     Unread();
                     break;
