@@ -97,6 +97,21 @@ namespace MelmeTro.Tests
         {
             Assert.Equal(new[] { "Dept=A", "Dept=B" }, Select("SELECT DISTINCT Dept FROM People"));
         }
+
+        /// <summary>
+        /// A column that a schema script declares int64 reads a 64-bit value.
+        /// </summary>
+        [Fact]
+        public void AnInt64ColumnReadsA64BitValue()
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "select-" + Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(dir, "Big.rsd"), "<mirorel:info title=Big methods=GET><attr name=N datatype=int64/></mirorel:info><mirorel:set attr=N value=5000000000/><mirorel:push/>");
+            using (ExcelConnection connection = new ExcelConnection("Location=" + dir))
+            {
+                connection.Open();
+                Assert.Equal(5000000000L, new ExcelCommand("SELECT N FROM Big", connection).ExecuteScalar());
+            }
+        }
         /// <summary>
         /// A join of two sheets of the workbook runs in SQLite over both, with its parameters.
         /// </summary>

@@ -1156,13 +1156,11 @@ namespace SqlQueryBuilder
                 case "xs:int":
                 case "integer":
                 case "xs:integer":
-                // Both int32 and int64 resolve to int here, while long and xs:long resolve to
-                // long.
                 case "int32":
-                case "int64":
                     return typeof(int);
                 case "long":
                 case "xs:long":
+                case "int64":
                     return typeof(long);
                 case "bool":
                 case "xs:bool":
