@@ -29,9 +29,8 @@ namespace SqlQueryBuilder {
         public override void AppendSql(StringBuilder builder) {
             builder.Append("(");
             this.AppendLeft(builder, Left);
-            // The operator is upper-cased only in output; the stored Operator text keeps the case
-            // it was parsed with, which the exact-case checks in Evaluate and NegateCriteria
-            // depend on.
+            // ParseComparison stores the operator upper-cased, which the exact-case checks in
+            // Evaluate and NegateCriteria depend on.
             builder.Append(" ").Append(Operator.ToUpper()).Append(" ");
             this.AppendRight(builder, Right);
             builder.Append(")");
@@ -726,7 +725,7 @@ namespace SqlQueryBuilder {
                 int index = this.NextParameterIndex++;
                 right = new Token("@" + index, TokenKind.Identifier);
             }
-            return new ComparisonCriterion(left, op.text, right);
+            return new ComparisonCriterion(left, op.text.ToUpper(), right);
         }
     }
     public partial class QueryStatement {
