@@ -25,6 +25,7 @@ namespace MelmeTro.Tests
             SelectQuery select = statement.c();
             Assert.Equal(1, select.abn.PV());
             Assert.Equal("customers", select.abn.Pi(0).P);
+            Assert.Equal("y", QueryStatement.B("SELECT * FROM a x, b y").c().l["b"]);
             Assert.Equal(5, select.abr);
             Assert.Equal(10, select.abq);
             Assert.NotNull(statement.GetPaging());

@@ -312,7 +312,7 @@ namespace SqlQueryBuilder
 
                     afterAs = false;
                 }
-            } while(!tokenizer.IsAtEnd());
+            } while(true);
         }
 
         private bool IsTableNameToken(Token token) {

@@ -286,7 +286,7 @@ namespace MelmeTro.Support.Legacy
 					names.Add(token.Text);
 					aliasPending = false;
 				}
-			} while (!parser.PM());
+			} while (true);
 		}
 
 		/// <summary>
