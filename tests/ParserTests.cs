@@ -15,7 +15,7 @@ namespace MelmeTro.Tests
             Assert.Equal("t", select.abj);
             Assert.Equal(3, select.abq);
             Assert.Equal("SELECT [a], [b] AS [x], COUNT(c) AS [COUNT_c] FROM [t] WHERE (([a] = 1) OR ([b] LIKE 'z%')) ORDER BY [b] DESC GROUP BY [a] LIMIT 3", statement.Z());
-            Assert.Equal("SELECT TOP 3[a], [b] AS [x], COUNT(c) AS [COUNT_c] FROM [t] WHERE (([a] = 1) OR ([b] LIKE 'z%')) ORDER BY [b] DESC GROUP BY [a]", select.ToQuery(false));
+            Assert.Equal("SELECT TOP 3 [a], [b] AS [x], COUNT(c) AS [COUNT_c] FROM [t] WHERE (([a] = 1) OR ([b] LIKE 'z%')) ORDER BY [b] DESC GROUP BY [a]", select.ToQuery(false));
         }
 
         [Fact]

@@ -85,7 +85,7 @@ namespace SqlQueryBuilder
             // A negative Limit means none was parsed, so neither form is written.
             if(useLimit || Limit < 0) {
             } else {
-                sql.Append("TOP ").Append(Limit);
+                sql.Append("TOP ").Append(Limit).Append(" ");
             }
 
             AppendColumns(sql);

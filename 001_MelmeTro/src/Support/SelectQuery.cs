@@ -64,7 +64,7 @@ namespace MelmeTro.Support.Legacy
 			// abq below zero means no row cap was parsed.
 			if (!useLimit && abq >= 0)
 			{
-				sql.Append("TOP ").Append(abq);
+				sql.Append("TOP ").Append(abq).Append(" ");
 			}
 			M(sql);
 			// Without a table the statement ends after the select list, so WHERE, ORDER BY and
