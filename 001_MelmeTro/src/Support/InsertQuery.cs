@@ -16,15 +16,14 @@ namespace MelmeTro.Support.Legacy
         public InsertQuery(ExpressionWriter parser)
         {
             this.ParseInsertInto(parser);
-            // With DEFAULT VALUES no column list is parsed, yet ParseValueList still runs next and
-            // requires VALUES.
+            // With DEFAULT VALUES neither a column list nor a VALUES list follows.
             bool isDefaultValues = ParseDefaultValues(parser);
             if (!isDefaultValues)
             {
                 this.ParseColumnList(parser);
-            }
 
-            this.ParseValueList(parser);
+                this.ParseValueList(parser);
+            }
             
             base.x(parser);
         }
