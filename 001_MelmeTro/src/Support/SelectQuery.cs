@@ -61,6 +61,10 @@ namespace MelmeTro.Support.Legacy
 			{
 				sql.Append("_LAST_ ");
 			}
+			if (Distinct)
+			{
+				sql.Append("DISTINCT ");
+			}
 			// abq below zero means no row cap was parsed.
 			if (!useLimit && abq >= 0)
 			{
