@@ -994,7 +994,7 @@ namespace SqlQueryBuilder
         }
 
         protected internal override SelectCore CreateCopy() {
-            SelectCore copy = new MetaQuery();
+            SelectCore copy = new MetaQuery(Text);
 
             return copy;
         }
@@ -1028,8 +1028,8 @@ namespace SqlQueryBuilder
         }
 
         protected internal override SelectCore CreateCopy() {
-            // Table and body are passed to the copy; the other query types create an empty
-            // instance.
+            // Table and body are passed to the copy; SELECT, INSERT, UPDATE and DELETE create an
+            // empty instance.
             SelectCore copy = new MemoryQuery(TableAlias,Body);
 
             return copy;
@@ -1056,7 +1056,7 @@ namespace SqlQueryBuilder
         }
 
         protected internal override SelectCore CreateCopy() {
-            SelectCore copy = new LoadMemoryQuery();
+            SelectCore copy = new LoadMemoryQuery() { Body = this.Body };
 
             return copy;
         }

@@ -28,7 +28,7 @@ namespace MelmeTro.Support.Legacy
 
 		protected internal override TableSpec Clone()
 		{
-            TableSpec copy = new MetaQuery();
+            TableSpec copy = new MetaQuery() { Name = this.Name };
 			return copy;
         }
 	}
@@ -98,7 +98,7 @@ namespace MelmeTro.Support.Legacy
 
         protected internal override TableSpec Clone()
         {
-            TableSpec copy = new LoadMemoryQuery();
+            TableSpec copy = new LoadMemoryQuery() { Name = this.Name };
             return copy;
         }
     }
