@@ -194,9 +194,9 @@ namespace SqlQueryBuilder
                 writer.Write(@"GROUP BY ");
                 GroupByClause.WriteSql(writer, context);
             }
-            // ORDER BY is written only when SkipOrdering is set or a limit is present; otherwise
-            // the order-by list is dropped from the output.
-            if ((null != orderByClause) && !OrderByClause.IsEmpty && (SkipOrdering || Limit != null))
+            // ORDER BY is written unless SkipOrdering is set; a limit keeps it even then, since
+            // the rows the limit takes depend on the order.
+            if ((null != orderByClause) && !OrderByClause.IsEmpty && (!SkipOrdering || Limit != null))
             {
                 writer.WriteLine();
                 writer.Write(@"ORDER BY ");
