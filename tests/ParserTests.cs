@@ -84,6 +84,7 @@ namespace MelmeTro.Tests
             Assert.Equal("SELECT * FROM [t] WHERE ([a] = 2)", QueryStatement.f(select).Z());
             Assert.Equal(false, QueryStatement.B("SELECT * FROM t WHERE 'x' = 'y'").c().abk.Evaluate());
             Assert.Equal("SELECT * FROM [t] WHERE ([a] IS NOT NULL)", QueryStatement.B("SELECT * FROM t WHERE NOT (a is null)").Z());
+            Assert.Equal("SELECT * FROM [t] WHERE ([a] = 1)", QueryStatement.B("SELECT * FROM t WHERE NOT (a <> 1)").Z());
         }
 
         [Fact]

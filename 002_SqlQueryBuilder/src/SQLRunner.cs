@@ -643,9 +643,9 @@ namespace SqlQueryBuilder {
                 }
             } else {
                 ComparisonCriterion comparison = (ComparisonCriterion) node;
-                if (comparison.Operator.Equals("=")) {
+                if (comparison.Operator.Equals("=") || comparison.Operator.Equals("==")) {
                     comparison.Operator = "!=";
-                } else if (comparison.Operator.Equals("!=")) {
+                } else if (comparison.Operator.Equals("!=") || comparison.Operator.Equals("<>")) {
                     comparison.Operator = "=";
                 } else if (comparison.Operator.Equals("<")) {
                     comparison.Operator = ">=";
