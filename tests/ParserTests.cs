@@ -15,7 +15,7 @@ namespace MelmeTro.Tests
             Assert.Equal("t", select.abj);
             Assert.Equal(3, select.abq);
             Assert.Equal("SELECT [a], [b] AS [x], COUNT(c) AS [COUNT_c] FROM [t] WHERE (([a] = 1) OR ([b] LIKE 'z%')) ORDER BY [b] DESC GROUP BY [a] LIMIT 3", statement.Z());
-            Assert.Equal("SELECT TOP 3[a], [b] AS [x], COUNT(c) AS [COUNT_c] FROM [t] WHERE (([a] = 1) OR ([b] LIKE 'z%')) ORDER BY [b] DESC GROUP BY [a]", select.ToQuery(false));
+            Assert.Equal("SELECT TOP 3 [a], [b] AS [x], COUNT(c) AS [COUNT_c] FROM [t] WHERE (([a] = 1) OR ([b] LIKE 'z%')) ORDER BY [b] DESC GROUP BY [a]", select.ToQuery(false));
         }
 
         [Fact]
@@ -25,6 +25,7 @@ namespace MelmeTro.Tests
             SelectQuery select = statement.c();
             Assert.Equal(1, select.abn.PV());
             Assert.Equal("customers", select.abn.Pi(0).P);
+            Assert.Equal("y", QueryStatement.B("SELECT * FROM a x, b y").c().l["b"]);
             Assert.Equal(5, select.abr);
             Assert.Equal(10, select.abq);
             Assert.NotNull(statement.GetPaging());
@@ -82,6 +83,8 @@ namespace MelmeTro.Tests
             select.abk = (SqlNode)select.abk.Evaluate();
             Assert.Equal("SELECT * FROM [t] WHERE ([a] = 2)", QueryStatement.f(select).Z());
             Assert.Equal(false, QueryStatement.B("SELECT * FROM t WHERE 'x' = 'y'").c().abk.Evaluate());
+            Assert.Equal("SELECT * FROM [t] WHERE ([a] IS NOT NULL)", QueryStatement.B("SELECT * FROM t WHERE NOT (a is null)").Z());
+            Assert.Equal("SELECT * FROM [t] WHERE ([a] = 1)", QueryStatement.B("SELECT * FROM t WHERE NOT (a <> 1)").Z());
         }
 
         [Fact]

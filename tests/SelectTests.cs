@@ -63,13 +63,15 @@ namespace MelmeTro.Tests
         }
 
         /// <summary>
-        /// TOP and LIMIT cut the rows after WHERE and ORDER BY; LIMIT skips its offset first.
+        /// TOP and LIMIT cut the rows after WHERE and ORDER BY; LIMIT skips its offset first. A
+        /// number right before the closing ";" is read as that number.
         /// </summary>
         [Fact]
         public void TopAndLimitWithOffset()
         {
             Assert.Equal(new[] { "Name=Bob", "Name=Di" }, Select("SELECT TOP 2 Name FROM People ORDER BY Qty DESC"));
             Assert.Equal(new[] { "Name=Bob", "Name=Cy" }, Select("SELECT Name FROM People LIMIT 1, 2"));
+            Assert.Equal(new[] { "Name=Ann", "Name=Bob" }, Select("SELECT Name FROM People LIMIT 2;"));
         }
 
         /// <summary>
@@ -94,6 +96,21 @@ namespace MelmeTro.Tests
         public void DistinctGivesEachValueOnce()
         {
             Assert.Equal(new[] { "Dept=A", "Dept=B" }, Select("SELECT DISTINCT Dept FROM People"));
+        }
+
+        /// <summary>
+        /// A column that a schema script declares int64 reads a 64-bit value.
+        /// </summary>
+        [Fact]
+        public void AnInt64ColumnReadsA64BitValue()
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "select-" + Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(dir, "Big.rsd"), "<mirorel:info title=Big methods=GET><attr name=N datatype=int64/></mirorel:info><mirorel:set attr=N value=5000000000/><mirorel:push/>");
+            using (ExcelConnection connection = new ExcelConnection("Location=" + dir))
+            {
+                connection.Open();
+                Assert.Equal(5000000000L, new ExcelCommand("SELECT N FROM Big", connection).ExecuteScalar());
+            }
         }
         /// <summary>
         /// A join of two sheets of the workbook runs in SQLite over both, with its parameters.

@@ -85,7 +85,7 @@ namespace SqlQueryBuilder
             // A negative Limit means none was parsed, so neither form is written.
             if(useLimit || Limit < 0) {
             } else {
-                sql.Append("TOP ").Append(Limit);
+                sql.Append("TOP ").Append(Limit).Append(" ");
             }
 
             AppendColumns(sql);
@@ -312,7 +312,7 @@ namespace SqlQueryBuilder
 
                     afterAs = false;
                 }
-            } while(!tokenizer.IsAtEnd());
+            } while(true);
         }
 
         private bool IsTableNameToken(Token token) {
@@ -994,7 +994,7 @@ namespace SqlQueryBuilder
         }
 
         protected internal override SelectCore CreateCopy() {
-            SelectCore copy = new MetaQuery();
+            SelectCore copy = new MetaQuery(Text);
 
             return copy;
         }
@@ -1028,8 +1028,8 @@ namespace SqlQueryBuilder
         }
 
         protected internal override SelectCore CreateCopy() {
-            // Table and body are passed to the copy; the other query types create an empty
-            // instance.
+            // Table and body are passed to the copy; SELECT, INSERT, UPDATE and DELETE create an
+            // empty instance.
             SelectCore copy = new MemoryQuery(TableAlias,Body);
 
             return copy;
@@ -1056,7 +1056,7 @@ namespace SqlQueryBuilder
         }
 
         protected internal override SelectCore CreateCopy() {
-            SelectCore copy = new LoadMemoryQuery();
+            SelectCore copy = new LoadMemoryQuery() { Body = this.Body };
 
             return copy;
         }
@@ -1156,13 +1156,11 @@ namespace SqlQueryBuilder
                 case "xs:int":
                 case "integer":
                 case "xs:integer":
-                // Both int32 and int64 resolve to int here, while long and xs:long resolve to
-                // long.
                 case "int32":
-                case "int64":
                     return typeof(int);
                 case "long":
                 case "xs:long":
+                case "int64":
                     return typeof(long);
                 case "bool":
                 case "xs:bool":

@@ -61,10 +61,14 @@ namespace MelmeTro.Support.Legacy
 			{
 				sql.Append("_LAST_ ");
 			}
+			if (Distinct)
+			{
+				sql.Append("DISTINCT ");
+			}
 			// abq below zero means no row cap was parsed.
 			if (!useLimit && abq >= 0)
 			{
-				sql.Append("TOP ").Append(abq);
+				sql.Append("TOP ").Append(abq).Append(" ");
 			}
 			M(sql);
 			// Without a table the statement ends after the select list, so WHERE, ORDER BY and
@@ -286,7 +290,7 @@ namespace MelmeTro.Support.Legacy
 					names.Add(token.Text);
 					aliasPending = false;
 				}
-			} while (!parser.PM());
+			} while (true);
 		}
 
 		/// <summary>
