@@ -75,7 +75,7 @@ namespace MelmeTro.Tests
         }
         /// <summary>
         /// CACHE copies the rows its WHERE selects and counts them; without TRUNCATE it merges by
-        /// key, with TRUNCATE it replaces the cached table.
+        /// key, with TRUNCATE it replaces the cached table; a row that cannot be read fails the copy.
         /// </summary>
         [Fact]
         public void CacheStatementCopiesTheSheetIntoTheCache()
@@ -87,6 +87,8 @@ namespace MelmeTro.Tests
                 Assert.Equal(new[] { "2,Ann,3", "3,Bob,5", "4,Cy,1" }, Select(connection, "SELECT * FROM [People#Cache] ORDER BY ID"));
                 Assert.Equal(1, Execute(connection, "CACHE People WITH TRUNCATE WHERE Name = 'Cy'"));
                 Assert.Equal(new[] { "4,Cy,1" }, Select(connection, "SELECT * FROM [People#Cache]"));
+                Insert("Di=many");
+                Assert.Equal("Input string was not in a correct format.", Assert.ThrowsAny<Exception>(() => Execute(connection, "CACHE People WITH TRUNCATE")).Message);
             }
         }
 

@@ -220,7 +220,8 @@ namespace MelmeTro.Support {
         }
         /// <summary>
         /// Copies the whole source table named by the D statement into the cache with a SELECT *,
-        /// keeping its filter. rows[0] ends as the number of rows copied, or stays 0 on failure.
+        /// keeping its filter. rows[0] ends as the number of rows copied; a failed copy stays at 0
+        /// and throws its error.
         /// </summary>
         public CommandResult CacheTable(CacheDriver cache, Statement query, ItemList<ColumnSpec> queryParameters, int[] rows, bool writeCache) {
             rows[0] = 0;
@@ -265,17 +266,18 @@ namespace MelmeTro.Support {
                 cache.EndChangeSet(true);
                 rows[0] = count;
             }
-            catch(System.Exception) {
+            catch(System.Exception ex) {
                 if(writeCache) {
                     connection.WriteCacheEnd(cacheName);
                 }
                 cache.EndChangeSet(false);
+                throw DataErrors.WrapException(ex);
             }
             finally {
                 // The source reader is always closed, whether the copy succeeded or failed.
                 reader.x();
+                connection.PrimaryFilter = previousFilter;
             }
-            connection.PrimaryFilter = previousFilter;
             return new EmptyResult();
         }
         private Statement CreateSelectAll(Statement query) {
