@@ -75,7 +75,8 @@ namespace MelmeTro.Tests
         }
         /// <summary>
         /// CACHE copies the rows its WHERE selects and counts them; without TRUNCATE it merges by
-        /// key, with TRUNCATE it replaces the cached table; a row that cannot be read fails the copy.
+        /// key, with TRUNCATE it replaces the cached table; a row that cannot be read fails the copy,
+        /// which leaves the cached table as it was.
         /// </summary>
         [Fact]
         public void CacheStatementCopiesTheSheetIntoTheCache()
@@ -89,6 +90,7 @@ namespace MelmeTro.Tests
                 Assert.Equal(new[] { "4,Cy,1" }, Select(connection, "SELECT * FROM [People#Cache]"));
                 Insert("Di=many");
                 Assert.Equal("Input string was not in a correct format.", Assert.ThrowsAny<Exception>(() => Execute(connection, "CACHE People WITH TRUNCATE")).Message);
+                Assert.Equal(new[] { "4,Cy,1" }, Select(connection, "SELECT * FROM [People#Cache]"));
             }
         }
 

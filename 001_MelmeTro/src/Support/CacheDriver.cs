@@ -43,7 +43,7 @@ namespace MelmeTro.Support
 
         /// <summary>
         /// Only one change set may be open at a time; the table is created from the column list if
-        /// it does not yet exist.
+        /// it does not yet exist, and the changes then run in one transaction.
         /// </summary>
         public void BeginChangeSet(string table, ItemList<MIRORELItem> columns)
         {
@@ -58,6 +58,7 @@ namespace MelmeTro.Support
             this.currentColumns = columns;
             this.Acquire();
             this.EnsureTable(table, columns);
+            session.BeginTransaction();
             inChangeSet = true;
         }
 

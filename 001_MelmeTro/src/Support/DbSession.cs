@@ -114,7 +114,7 @@ namespace MelmeTro.Support {
                 return;
             }
             try {
-                this.Prepare("PRAGMA journal_mode = OFF;");
+                this.Prepare("PRAGMA journal_mode = MEMORY;");
                 this.Prepare("PRAGMA synchronous = OFF;");
                 this.Prepare("PRAGMA auto_vacuum = 1;");
                 this.Prepare("PRAGMA count_changes = 0;");
@@ -135,13 +135,23 @@ namespace MelmeTro.Support {
         }
 
         /// <summary>
+        /// Begins a transaction on the open connection; the commands prepared after it run in it
+        /// until CommitTransaction or RollbackTransaction.
+        /// </summary>
+        public void BeginTransaction() {
+            trans = cnn.BeginTransaction();
+        }
+
+        /// <summary>
         /// Call this to commit a transaction for immediate repsonse and finalization
         /// no need to call close.
         /// </summary>
         public void CommitTransaction() {
             // With no transaction in progress, commit and rollback silently do nothing.
-            if (trans != null)
+            if (trans != null) {
                 trans.Commit();
+                trans = null;
+            }
         }
 
         /// <summary>
@@ -149,8 +159,10 @@ namespace MelmeTro.Support {
         /// no need to call close. 
         /// </summary>
         public void RollbackTransaction() {
-            if (trans != null)
+            if (trans != null) {
                 trans.Rollback();
+                trans = null;
+            }
         }
 
         /// <summary>
@@ -231,6 +243,7 @@ namespace MelmeTro.Support {
             // The previous reader and command were closed above but not nulled; they are replaced
             // here.
             cmd = cnn.CreateCommand();
+            cmd.Transaction = trans;
             cmd.CommandText = stmt;
         }
 
