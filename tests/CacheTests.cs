@@ -156,6 +156,19 @@ namespace MelmeTro.Tests
         }
 
         /// <summary>
+        /// The metadata tables list each key column of a table's primary key.
+        /// </summary>
+        [Fact]
+        public void MetaQueryListsEveryKeyColumn()
+        {
+            foreach (string script in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(typeof(ExcelConnection).Assembly.Location), "scripts")))
+                File.Copy(script, Path.Combine(dir, Path.GetFileName(script)));
+            File.WriteAllText(Path.Combine(dir, "Pairs.rsd"), "<mirorel:info title=Pairs methods='GET,POST'><attr name=A iskey=true/><attr name=B iskey=true/><attr name=V/></mirorel:info>");
+            using (ExcelConnection connection = Connect("Location=" + dir + ";Cache Location=" + Path.Combine(dir, "c.db")))
+                Assert.Equal(new[] { "pk_Pairs,[Pairs][A]", "pk_Pairs,[Pairs][B]", "pk_People,[People][ID]" }, Select(connection, "METAQUERY 'SELECT ConstraintId, ColumnId FROM asys_constraintcolumns ORDER BY ColumnId'"));
+        }
+
+        /// <summary>
         /// METAQUERY runs on the metadata tables the scripts fill; LOADMEMORYQUERY loads a
         /// select's rows into the cache, which MEMORYQUERY then queries.
         /// </summary>

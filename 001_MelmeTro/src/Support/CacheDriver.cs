@@ -711,7 +711,7 @@ namespace MelmeTro.Support
             columns[3] = text;
             columns[4] = "ColumnId";
             columns[5] = text;
-            this.CreateSystemTable("asys_constraintcolumns", columns, "ConstraintId");
+            this.CreateSystemTable("asys_constraintcolumns", columns, "ColumnId");
         }
 
         private void CreateConstraintsTable()
