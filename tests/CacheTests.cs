@@ -95,8 +95,8 @@ namespace MelmeTro.Tests
         }
 
         /// <summary>
-        /// A #Cache table is the cached copy: it is read and changed without the sheet, and a
-        /// table never cached is an error.
+        /// A #Cache table is the cached copy: it is read and changed without the sheet (parameter
+        /// values as they are given), and a table never cached is an error.
         /// </summary>
         [Fact]
         public void CacheTablesAreTheCachedCopy()
@@ -108,6 +108,11 @@ namespace MelmeTro.Tests
                 Assert.Equal(1, Execute(connection, "UPDATE [People#Cache] SET Qty = 7 WHERE Name = 'Ann'"));
                 Assert.Equal(new[] { "Ann,7" }, Select(connection, "SELECT Name, Qty FROM [People#Cache] WHERE Qty > 6"));
                 Assert.Equal(new[] { "Ann,3" }, Select(connection, "SELECT Name, Qty FROM People WHERE Name = 'Ann'"));
+                ExcelCommand update = new ExcelCommand("UPDATE [People#Cache] SET Name = @at, Qty = @qty WHERE ID = 3", connection);
+                update.Parameters.AddWithValue("@at", new DateTime(2020, 1, 2, 3, 4, 5, 678));
+                update.Parameters.AddWithValue("@qty", 1234567890123456d);
+                Assert.Equal(1, update.ExecuteNonQuery());
+                Assert.Equal(new[] { "2020-01-02 03:04:05.678" }, Select(connection, "SELECT Name FROM [People#Cache] WHERE Qty = 1234567890123456"));
             }
         }
 

@@ -544,7 +544,9 @@ namespace MelmeTro.Support {
 
         /// <summary>
         /// Conversion goes through ToString and Parse, so it uses the current culture; when parsing
-        /// fails the exception is swallowed and the value is kept unconverted.
+        /// fails the exception is swallowed and the value is kept unconverted. A Double or DateTime
+        /// value already of that type is kept as it is, with all its digits and fractions of a
+        /// second.
         /// </summary>
         private object CastInputParameter(DbType type, object value) {
             if (value == null) return null;
@@ -582,13 +584,13 @@ namespace MelmeTro.Support {
                         value = float.Parse(value.ToString());
                         break;
                     case DbType.Double:
-                        value = Double.Parse(value.ToString());
+                        value = value is Double ? value : Double.Parse(value.ToString());
                         break;
                     case DbType.Decimal:
                         value = decimal.Parse(value.ToString());
                         break;
                     case DbType.DateTime:
-                        value = DateTime.Parse(value.ToString());
+                        value = value is DateTime ? value : DateTime.Parse(value.ToString());
                         break;
                     case DbType.Time:
                         value = TimeSpan.Parse(value.ToString());
