@@ -59,6 +59,7 @@ namespace MelmeTro.Tests
             string failing = "connection=Excel File=" + Path.Combine(dir, "nope.xlsx") + ";Location=" + dir;
             Assert.Equal("false", EngineTests.Run("adoTestConnection", failing).Single().GetAttr("result"));
             Assert.Equal("The file doesn't exist.", Assert.Throws<MIRORELException>(() => EngineTests.Run("adoTestConnection", failing + "|failwitherror=true")).GetMessage());
+            Assert.Throws<MIRORELException>(() => EngineTests.Run("adoTestConnection", "connection=nokey|failwitherror=true"));
         }
 
         [Fact]

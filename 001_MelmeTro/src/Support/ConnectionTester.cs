@@ -16,9 +16,9 @@ namespace MelmeTro.Support
             bool skip;
 			try
 			{
-				connection = QueryHelper.GetConnection(connectionName, context);
-
                 failWithError = MelmeTro.MIRORELUtils.GetAsBool(context.GetInput("failwitherror")); //We need to catch errors when testing connections
+
+				connection = QueryHelper.GetConnection(connectionName, context);
 
 				action.Run(connection);
 				connection.Initialize();
