@@ -69,8 +69,14 @@ namespace MelmeTro.Support {
                         // cache without renaming tables. The reader gets an empty column list.
                         CacheDriver cache = connection.pz;
                         cache.Acquire();
-                        System.Data.IDataReader reader = cache.ExecuteReader(statement.s(), ParameterLookup.W(behavior), parameters);
-                        return new SchemaAwareReader(cache, reader, new ItemList<MelmeTro.MIRORELItem>(), connection);
+                        try {
+                            System.Data.IDataReader reader = cache.ExecuteReader(statement.s(), ParameterLookup.W(behavior), parameters);
+                            return new SchemaAwareReader(cache, reader, new ItemList<MelmeTro.MIRORELItem>(), connection);
+                        }
+                        catch(System.Exception ex) {
+                            cache.Release();
+                            throw DataErrors.WrapException(ex);
+                        }
                     }
                     else if(statement.D() != null) {
                         // Offline, a D statement is not run and reports zero affected rows.
