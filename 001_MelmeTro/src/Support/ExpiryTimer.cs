@@ -30,11 +30,11 @@ namespace MelmeTro.Support {
     private void RemoveExpired() {
       string[] keys = this.cache.GetEntryNames(); 
       // This runs on a pool thread without the cache lock, so an entry can vanish between listing
-      // and lookup.
+      // and lookup; such an entry is skipped.
       for (int z=0; z<keys.Length; z++) {
         string itemName = keys[z];
         CacheEntry entry = this.cache.GetEntry(itemName);
-        if (entry.IsExpired()) {
+        if (entry != null && entry.IsExpired()) {
           this.cache.Invalidate(itemName); 
           }
         }
