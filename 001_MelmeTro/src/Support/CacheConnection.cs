@@ -1239,7 +1239,7 @@ namespace MelmeTro.Support {
 				if(this.IsCacheLocationSetByUser()==true || this.IsCacheConnectionSetByUser()==true || this.IsAutoCache()==true) {
 					session = OpenSession(GetCacheProvider(), GetCacheConnection());
 					try {
-						res = ReadCacheRows(session, SchemaHelper.TableColumnsSysName, table);
+						res = ReadCacheRows(session, SchemaHelper.TableColumnsSysName, table) ?? res;
 					}
 					catch(Exception ) {
 					}
