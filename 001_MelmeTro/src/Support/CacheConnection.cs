@@ -368,6 +368,7 @@ namespace MelmeTro.Support {
 			//1. lets try to write in the executing assembly path.
 			if(assembly.GlobalAssemblyCache==false) {
 				ret = GetCacheFilePath(dbName, true);
+				bool existed = System.IO.File.Exists(ret);
 				System.IO.FileStream stream = null;
 				try {
 					stream = System.IO.File.Open(ret, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
@@ -379,7 +380,8 @@ namespace MelmeTro.Support {
 					if(stream!=null){
 						stream.Close();
 						try{
-							System.IO.File.Delete(ret);
+							if(existed==false)
+								System.IO.File.Delete(ret);
 						}catch{}
 					}
 				}
