@@ -75,7 +75,8 @@ namespace MelmeTro.Tests
         }
         /// <summary>
         /// CACHE copies the rows its WHERE selects and counts them; without TRUNCATE it merges by
-        /// key, with TRUNCATE it replaces the cached table.
+        /// key, with TRUNCATE it replaces the cached table; a row that cannot be read fails the copy,
+        /// which leaves the cached table as it was.
         /// </summary>
         [Fact]
         public void CacheStatementCopiesTheSheetIntoTheCache()
@@ -87,12 +88,15 @@ namespace MelmeTro.Tests
                 Assert.Equal(new[] { "2,Ann,3", "3,Bob,5", "4,Cy,1" }, Select(connection, "SELECT * FROM [People#Cache] ORDER BY ID"));
                 Assert.Equal(1, Execute(connection, "CACHE People WITH TRUNCATE WHERE Name = 'Cy'"));
                 Assert.Equal(new[] { "4,Cy,1" }, Select(connection, "SELECT * FROM [People#Cache]"));
+                Insert("Di=many");
+                Assert.Equal("Input string was not in a correct format.", Assert.ThrowsAny<Exception>(() => Execute(connection, "CACHE People WITH TRUNCATE")).Message);
+                Assert.Equal(new[] { "4,Cy,1" }, Select(connection, "SELECT * FROM [People#Cache]"));
             }
         }
 
         /// <summary>
-        /// A #Cache table is the cached copy: it is read and changed without the sheet, and a
-        /// table never cached is an error.
+        /// A #Cache table is the cached copy: it is read and changed without the sheet (parameter
+        /// values as they are given), and a table never cached is an error.
         /// </summary>
         [Fact]
         public void CacheTablesAreTheCachedCopy()
@@ -104,6 +108,11 @@ namespace MelmeTro.Tests
                 Assert.Equal(1, Execute(connection, "UPDATE [People#Cache] SET Qty = 7 WHERE Name = 'Ann'"));
                 Assert.Equal(new[] { "Ann,7" }, Select(connection, "SELECT Name, Qty FROM [People#Cache] WHERE Qty > 6"));
                 Assert.Equal(new[] { "Ann,3" }, Select(connection, "SELECT Name, Qty FROM People WHERE Name = 'Ann'"));
+                ExcelCommand update = new ExcelCommand("UPDATE [People#Cache] SET Name = @at, Qty = @qty WHERE ID = 3", connection);
+                update.Parameters.AddWithValue("@at", new DateTime(2020, 1, 2, 3, 4, 5, 678));
+                update.Parameters.AddWithValue("@qty", 1234567890123456d);
+                Assert.Equal(1, update.ExecuteNonQuery());
+                Assert.Equal(new[] { "2020-01-02 03:04:05.678" }, Select(connection, "SELECT Name FROM [People#Cache] WHERE Qty = 1234567890123456"));
             }
         }
 
@@ -149,6 +158,19 @@ namespace MelmeTro.Tests
                 Execute(connection, "UPDATE People SET Qty = 6 WHERE ID = 2");
                 Assert.Equal(new[] { "2,Ann,6", "3,Bob,5", "4,Cy,1", "5,Di,4" }, Select(connection, "SELECT * FROM People"));
             }
+        }
+
+        /// <summary>
+        /// The metadata tables list each key column of a table's primary key.
+        /// </summary>
+        [Fact]
+        public void MetaQueryListsEveryKeyColumn()
+        {
+            foreach (string script in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(typeof(ExcelConnection).Assembly.Location), "scripts")))
+                File.Copy(script, Path.Combine(dir, Path.GetFileName(script)));
+            File.WriteAllText(Path.Combine(dir, "Pairs.rsd"), "<mirorel:info title=Pairs methods='GET,POST'><attr name=A iskey=true/><attr name=B iskey=true/><attr name=V/></mirorel:info>");
+            using (ExcelConnection connection = Connect("Location=" + dir + ";Cache Location=" + Path.Combine(dir, "c.db")))
+                Assert.Equal(new[] { "pk_Pairs,[Pairs][A]", "pk_Pairs,[Pairs][B]", "pk_People,[People][ID]" }, Select(connection, "METAQUERY 'SELECT ConstraintId, ColumnId FROM asys_constraintcolumns ORDER BY ColumnId'"));
         }
 
         /// <summary>

@@ -69,8 +69,14 @@ namespace MelmeTro.Support {
                         // cache without renaming tables. The reader gets an empty column list.
                         CacheDriver cache = connection.pz;
                         cache.Acquire();
-                        System.Data.IDataReader reader = cache.ExecuteReader(statement.s(), ParameterLookup.W(behavior), parameters);
-                        return new SchemaAwareReader(cache, reader, new ItemList<MelmeTro.MIRORELItem>(), connection);
+                        try {
+                            System.Data.IDataReader reader = cache.ExecuteReader(statement.s(), ParameterLookup.W(behavior), parameters);
+                            return new SchemaAwareReader(cache, reader, new ItemList<MelmeTro.MIRORELItem>(), connection);
+                        }
+                        catch(System.Exception ex) {
+                            cache.Release();
+                            throw DataErrors.WrapException(ex);
+                        }
                     }
                     else if(statement.D() != null) {
                         // Offline, a D statement is not run and reports zero affected rows.
@@ -220,7 +226,8 @@ namespace MelmeTro.Support {
         }
         /// <summary>
         /// Copies the whole source table named by the D statement into the cache with a SELECT *,
-        /// keeping its filter. rows[0] ends as the number of rows copied, or stays 0 on failure.
+        /// keeping its filter. rows[0] ends as the number of rows copied; a failed copy stays at 0
+        /// and throws its error.
         /// </summary>
         public CommandResult CacheTable(CacheDriver cache, Statement query, ItemList<ColumnSpec> queryParameters, int[] rows, bool writeCache) {
             rows[0] = 0;
@@ -265,17 +272,18 @@ namespace MelmeTro.Support {
                 cache.EndChangeSet(true);
                 rows[0] = count;
             }
-            catch(System.Exception) {
+            catch(System.Exception ex) {
                 if(writeCache) {
                     connection.WriteCacheEnd(cacheName);
                 }
                 cache.EndChangeSet(false);
+                throw DataErrors.WrapException(ex);
             }
             finally {
                 // The source reader is always closed, whether the copy succeeded or failed.
                 reader.x();
+                connection.PrimaryFilter = previousFilter;
             }
-            connection.PrimaryFilter = previousFilter;
             return new EmptyResult();
         }
         private Statement CreateSelectAll(Statement query) {

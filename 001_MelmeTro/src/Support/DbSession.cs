@@ -114,7 +114,7 @@ namespace MelmeTro.Support {
                 return;
             }
             try {
-                this.Prepare("PRAGMA journal_mode = OFF;");
+                this.Prepare("PRAGMA journal_mode = MEMORY;");
                 this.Prepare("PRAGMA synchronous = OFF;");
                 this.Prepare("PRAGMA auto_vacuum = 1;");
                 this.Prepare("PRAGMA count_changes = 0;");
@@ -135,13 +135,23 @@ namespace MelmeTro.Support {
         }
 
         /// <summary>
+        /// Begins a transaction on the open connection; the commands prepared after it run in it
+        /// until CommitTransaction or RollbackTransaction.
+        /// </summary>
+        public void BeginTransaction() {
+            trans = cnn.BeginTransaction();
+        }
+
+        /// <summary>
         /// Call this to commit a transaction for immediate repsonse and finalization
         /// no need to call close.
         /// </summary>
         public void CommitTransaction() {
             // With no transaction in progress, commit and rollback silently do nothing.
-            if (trans != null)
+            if (trans != null) {
                 trans.Commit();
+                trans = null;
+            }
         }
 
         /// <summary>
@@ -149,8 +159,10 @@ namespace MelmeTro.Support {
         /// no need to call close. 
         /// </summary>
         public void RollbackTransaction() {
-            if (trans != null)
+            if (trans != null) {
                 trans.Rollback();
+                trans = null;
+            }
         }
 
         /// <summary>
@@ -231,6 +243,7 @@ namespace MelmeTro.Support {
             // The previous reader and command were closed above but not nulled; they are replaced
             // here.
             cmd = cnn.CreateCommand();
+            cmd.Transaction = trans;
             cmd.CommandText = stmt;
         }
 
@@ -531,7 +544,9 @@ namespace MelmeTro.Support {
 
         /// <summary>
         /// Conversion goes through ToString and Parse, so it uses the current culture; when parsing
-        /// fails the exception is swallowed and the value is kept unconverted.
+        /// fails the exception is swallowed and the value is kept unconverted. A Double or DateTime
+        /// value already of that type is kept as it is, with all its digits and fractions of a
+        /// second.
         /// </summary>
         private object CastInputParameter(DbType type, object value) {
             if (value == null) return null;
@@ -569,13 +584,13 @@ namespace MelmeTro.Support {
                         value = float.Parse(value.ToString());
                         break;
                     case DbType.Double:
-                        value = Double.Parse(value.ToString());
+                        value = value is Double ? value : Double.Parse(value.ToString());
                         break;
                     case DbType.Decimal:
                         value = decimal.Parse(value.ToString());
                         break;
                     case DbType.DateTime:
-                        value = DateTime.Parse(value.ToString());
+                        value = value is DateTime ? value : DateTime.Parse(value.ToString());
                         break;
                     case DbType.Time:
                         value = TimeSpan.Parse(value.ToString());
