@@ -117,6 +117,13 @@ namespace MelmeTro.Tests
                 Assert.Equal(new[] { "Twice,@text,string,The text.,IN,0", "Twice,@sep,string,,IN,1" }, connection.GetSchema("ProcedureParameters", new[] { "Twice" }).Select().Select(r => string.Join(",", r["ProcedureName"], r["ParameterName"], r["DataType"], r["Description"], r["Direction"], r["Ordinal"])));
                 Assert.Equal(new[] { "Totals" }, connection.GetSchema("Views").Select().Select(r => (string)r["TableName"]));
                 Assert.Equal("5", new ExcelCommand("SELECT Total FROM Totals", connection).ExecuteScalar());
+                // An attribute with several values gives the column tag# (all of them) and tag#n per value.
+                File.WriteAllText(Path.Combine(dir, "Tags.mirorel"), "<mirorel:info title=Tags></mirorel:info><mirorel:set attr=tag# value=a/><mirorel:set attr=tag# value=b/><mirorel:push/>");
+                using (ExcelDataReader reader = new ExcelCommand("Tags", connection) { CommandType = CommandType.StoredProcedure }.ExecuteReader())
+                {
+                    Assert.True(reader.Read());
+                    Assert.Equal(new[] { "tag#=a;b;", "tag#1=a", "tag#2=b" }, Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetName(i) + "=" + reader.GetValue(i)));
+                }
             }
         }
 

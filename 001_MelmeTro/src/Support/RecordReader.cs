@@ -291,6 +291,14 @@ namespace MelmeTro.Support {
             MIRORELItem column = columns.Pi(index);
             String name = column.GetAttr(SchemaHelper.ColumnNameAttr, 0);
 
+            // A column name#n holds value n of the attribute name, and the column name# all of
+            // its values.
+            int hash = name.LastIndexOf('#');
+            int number = 0;
+            if (hash >= 0 && (hash == name.Length - 1 || int.TryParse(name.Substring(hash + 1), out number))) {
+                name = name.Substring(0, hash);
+            }
+
             // This must only be called after MoveNextRow has returned true; otherwise rowIndex is
             // out of range.
             MIRORELItem row = rows.Pi(rowIndex);
@@ -299,6 +307,9 @@ namespace MelmeTro.Support {
             int count = row.GetAttrCount(name);
             if (count == 0) {
                 value = null;
+            }
+            else if (number > 0) {
+                value = row.GetAttr(name, number - 1);
             }
             else if (count == 1) {
                 value = row.GetAttr(name);
