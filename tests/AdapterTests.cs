@@ -129,12 +129,12 @@ namespace MelmeTro.Tests
 
         /// <summary>
         /// GetLastResult gives the meta item of the last script run: here the channel of the
-        /// feed the procedure reads.
+        /// feed the procedure reads; the outputs it names (info:output) are the reader's columns.
         /// </summary>
         [Fact]
         public void GetLastResultGivesTheMetaItemOfTheLastScriptRun()
         {
-            File.WriteAllText(Path.Combine(dir, "news.rss"), "<rss version='2.0'><channel><title>Daily</title><item><title>One</title></item></channel></rss>");
+            File.WriteAllText(Path.Combine(dir, "news.rss"), "<rss version='2.0'><channel xmlns:info='urn:info'><title>Daily</title><info:output>rss:title</info:output><item><title>One</title><guid>1</guid></item></channel></rss>");
             File.WriteAllText(Path.Combine(dir, "News.mirorel"), "<mirorel:info title=News></mirorel:info><mirorel:call op='[connection.location]/news.rss'/>");
             using (ExcelConnection connection = new ExcelConnection("Location=" + dir))
             {
@@ -142,6 +142,8 @@ namespace MelmeTro.Tests
                 Assert.Equal(0, connection.GetLastResult().Count);
                 Assert.Equal("One", new ExcelCommand("News", connection) { CommandType = CommandType.StoredProcedure }.ExecuteScalar());
                 Assert.Equal("Daily", connection.GetLastResult()["rss:title"]);
+                using (ExcelDataReader reader = new ExcelCommand("News", connection) { CommandType = CommandType.StoredProcedure }.ExecuteReader())
+                    Assert.Equal(1, reader.FieldCount);
             }
         }
 

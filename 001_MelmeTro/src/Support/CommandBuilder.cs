@@ -75,14 +75,14 @@ namespace MelmeTro.Support
             if (this.statement.P == null)
             {
                 ItemList<string> list = this.GetColumnNames();
-                ItemList<MelmeTro.MIRORELItem> primarys = this.FetchItems(flag, parameters, item);
+                ItemList<MelmeTro.MIRORELItem> primarys = this.FetchItems(flag, parameters, ref item);
                 result[0] = -1;
                 return (new RecordReader(this.target, list, primarys, item, this.connection));
             }
             return this.ExecuteSelect(flag, flags, parameters, result);
         }
 
-        private ItemList<MelmeTro.MIRORELItem> FetchItems(bool single, ItemList<ColumnSpec> parameters, MelmeTro.MIRORELItem lastItem)
+        private ItemList<MelmeTro.MIRORELItem> FetchItems(bool single, ItemList<ColumnSpec> parameters, ref MelmeTro.MIRORELItem lastItem)
         {
             CacheConnection connection = this.connection;
             connection.ClearCurrentItem();
@@ -556,14 +556,14 @@ namespace MelmeTro.Support
                     }
                     else
                     {
-                        rows0 = this.FetchItems(single, parameters, item);
+                        rows0 = this.FetchItems(single, parameters, ref item);
                     }
                 }
                 CommandResult da = new MappedDataReader(rows0, variables, this.statement.c(), this.connection, item);
                 da.oa = this.connection.ql;
                 return da;
             }
-            ItemList<MelmeTro.MIRORELItem> rows = this.FetchItems(single, parameters, item);
+            ItemList<MelmeTro.MIRORELItem> rows = this.FetchItems(single, parameters, ref item);
             // qc is given the target before the query cache for that target is replaced.
             if (this.connection.qc != null)
             {
