@@ -65,6 +65,7 @@ namespace MelmeTro.Support
             // both use it.
             this.EnsureConnection();
             this.target = this.GetTarget();
+            this.parameterIndex = 1;
             result[0] = 0;
             bool flag = false;
             if ((flags & 8) != 0)
@@ -540,9 +541,9 @@ namespace MelmeTro.Support
                         }
                     }
                 }
-                // A lone SCOPE_IDENTITY call with an empty target reads the connection's query
+                // A lone SCOPE_IDENTITY call with an empty or no target reads the connection's query
                 // cache items instead of fetching.
-                if ((this.target.Equals(string.Empty) && (this.statement.c().abi.PV() == 1)) && ((this.statement.c().abi.Pi(0) is IdentityFunction) && this.statement.c().abi.Pi(0).P.ToUpper().Equals("SCOPE_IDENTITY")))
+                if ((string.IsNullOrEmpty(this.target) && (this.statement.c().abi.PV() == 1)) && ((this.statement.c().abi.Pi(0) is IdentityFunction) && this.statement.c().abi.Pi(0).P.ToUpper().Equals("SCOPE_IDENTITY")))
                 {
                     rows0 = this.connection.GetQueryCacheItems();
                 }
