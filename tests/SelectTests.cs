@@ -51,6 +51,22 @@ namespace MelmeTro.Tests
         }
 
         /// <summary>
+        /// A schema script reads the select list as [query.SelectColumns], an aggregate of a
+        /// function written whole.
+        /// </summary>
+        [Fact]
+        public void SelectColumnsWritesAFunctionInAnAggregate()
+        {
+            string dir = Directory.CreateDirectory(file + ".scripts").FullName;
+            File.WriteAllText(Path.Combine(dir, "Cols.rsd"), "<mirorel:info title=Cols methods=GET><attr name=Cols/></mirorel:info><mirorel:set attr=Cols value='[query.SelectColumns]'/><mirorel:push/>");
+            using (ExcelConnection connection = new ExcelConnection("Location=" + dir))
+            {
+                connection.Open();
+                Assert.Equal("Cols,SUM(LEN(Cols))", new ExcelCommand("SELECT Cols, SUM(LEN(Cols)) FROM Cols", connection).ExecuteScalar());
+            }
+        }
+
+        /// <summary>
         /// GROUP BY and its aggregates are computed by the sheet's SQL source, each read under the
         /// column's alias or flat name.
         /// </summary>

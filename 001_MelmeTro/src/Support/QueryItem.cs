@@ -454,9 +454,10 @@ namespace MelmeTro.Support
 			{
 				if (argument is IdentityFunction)
 				{
-					output.Append(((Column)argument).Name + "(");
-					this.WriteFunction((IdentityFunction)argument, output);
-					output.Append(")");
+					StringAccumulator inner = new StringAccumulator();
+					this.WriteFunction((IdentityFunction)argument, inner);
+					output.Append((first ? "" : ",") + inner.GetText());
+					first = false;
 				}
 				else
 				{
