@@ -103,6 +103,9 @@ namespace MelmeTro.Tests
                 Execute(connection, "CACHE People");
                 Assert.Equal(1, Execute(connection, "UPDATE [People#Cache] SET Qty = 7 WHERE Name = 'Ann'"));
                 Assert.Equal(new[] { "Ann,7" }, Select(connection, "SELECT Name, Qty FROM [People#Cache] WHERE Qty > 6"));
+                // A column of no table keeps the size SQLite gives it.
+                using (ExcelDataReader reader = new ExcelCommand("SELECT COUNT(*) AS N FROM [People#Cache]", connection).ExecuteReader())
+                    Assert.Equal(-1, reader.GetSchemaTable().Rows[0]["ColumnSize"]);
                 Assert.Equal(new[] { "Ann,3" }, Select(connection, "SELECT Name, Qty FROM People WHERE Name = 'Ann'"));
             }
         }

@@ -96,7 +96,9 @@ namespace MelmeTro.Support
                 }
                 if (rSItem == null)
                 {
-                    rSItem = CreateItem(row);
+                    // An item described from the schema row leaves that row as the reader gave it.
+                    miroRelItems1.Add(CreateItem(row));
+                    continue;
                 }
                 else
                 {
