@@ -120,12 +120,19 @@ namespace MelmeTro.Tests
         [Fact]
         public void GetSchemaListsTheTablesAndViewsOfTheScriptsInLocation()
         {
-            ExcelConnection connection = Open(Folder("Sheet1.rsd", "<mirorel:info title='Sheet1' methods='GET,POST,MERGE,DELETE'></mirorel:info>", "Totals.rsd", "<mirorel:info title='Totals' methods='GET'></mirorel:info>"));
+            string dir = Folder("Sheet1.rsd", "<mirorel:info title='Sheet1' methods='GET,POST,MERGE,DELETE'></mirorel:info>", "Totals.rsd", "<mirorel:info title='Totals' methods='GET'><input name=a/><input name=X/><attr name=Total/></mirorel:info>");
+            ExcelConnection connection = Open(dir);
             DataTable tables = connection.GetSchema("Tables");
             Assert.Equal(new[] { "Sheet1:TABLE", "Totals:VIEW" }, Array.ConvertAll(tables.Select(), r => r["TableName"] + ":" + r["Type"]));
             Assert.Equal("Totals", connection.GetSchema("Tables", new[] { "totals" }).Rows[0]["TableName"]);
             Assert.Equal(0, connection.GetSchema("Views", new[] { "Sheet1" }).Rows.Count);
             Assert.Equal(7, connection.GetSchema("MetaDataCollections").Rows.Count);
+            // An input is a column only where PseudoColumns names it.
+            using (ExcelConnection pseudo = new ExcelConnection("Location=" + dir + ";PseudoColumns=Totals=X"))
+            {
+                pseudo.Open();
+                Assert.Equal(new[] { "X", "Total" }, Array.ConvertAll(pseudo.GetSchema("Columns", new[] { "Totals" }).Select(), r => (string)r["ColumnName"]));
+            }
         }
 
         [Fact]

@@ -687,8 +687,7 @@ namespace MelmeTro.Support
 		}
 
 		/// <summary>
-		/// Matches on the item's "info:name" attribute; any rule that is not INC_UD returns true
-		/// whatever its column.
+		/// Matches on the item's "info:name" attribute; a FULL rule matches every column.
 		/// </summary>
 		public static bool MatchesRule(ItemList<ColumnRule> rules, MIRORELItem item)
 		{
@@ -698,7 +697,7 @@ namespace MelmeTro.Support
 				while (e.MoveNext())
 				{
 					ColumnRule rule = e.Current;
-					if (ByteDecoder.PD(rule.Column, name) || rule.Access != RuleAccess.INC_UD || rule.Access == RuleAccess.FULL)
+					if (ByteDecoder.PD(rule.Column, name) || rule.Access == RuleAccess.FULL)
 					{
 						return true;
 					}
