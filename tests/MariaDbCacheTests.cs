@@ -109,6 +109,18 @@ namespace MelmeTro.Tests
         }
 
         /// <summary>
+        /// A provider named by its connection type takes its identifier quote from its
+        /// GetSchema: backquotes for MariaDB.
+        /// </summary>
+        [Fact]
+        public void CacheProviderByTypeNameQuotesAsTheServerDoes()
+        {
+            using (ExcelConnection connection = sheet.Connect(other.Replace("MySql.Data.MySqlClient;", "MySql.Data.MySqlClient.MySqlConnection, MySql.Data;")))
+                Assert.Equal(3, CacheTests.Execute(connection, "CACHE People"));
+            Assert.Equal(new[] { "2,Ann,3", "3,Bob,5", "4,Cy,1" }, server.Read("SELECT * FROM People ORDER BY ID"));
+        }
+
+        /// <summary>
         /// CACHE copies the rows its WHERE selects into the cache table, merged by key or, with
         /// TRUNCATE, in place of the rows there.
         /// </summary>

@@ -114,21 +114,22 @@ namespace MelmeTro.Support {
         private String GetQuoteSymbol(DbConnection cnn) {
             String result = "\"";
             DataTable tbl = cnn.GetSchema("DataSourceInformation");
-            // Double quote is the result when the provider reports no pattern or the pattern
-            // matches none of the three characters checked.
+            // The pattern matches the text of a quoted identifier, so the quote is the character
+            // it cannot match whole. Double quote is the result when the provider reports no
+            // pattern or the pattern matches all three characters checked.
             if (tbl.Rows.Count > 0) {
                 object pat = tbl.Rows[0]["QuotedIdentifierPattern"];
                 if (pat != DBNull.Value) {
-                    Regex rxp = new Regex(pat.ToString());
-                    if (rxp.IsMatch("[")) {
+                    Regex rxp = new Regex("^(?:" + pat.ToString() + ")$");
+                    if (!rxp.IsMatch("[")) {
                         // Returns "[]" so QuoteIdentifier, which tests for "[", picks bracket
                         // quoting.
                         result = "[]";
                     }
-                    else if (rxp.IsMatch("`")) {
+                    else if (!rxp.IsMatch("`")) {
                         result = "`";
                     }
-                    else if (rxp.IsMatch("\"")) {
+                    else if (!rxp.IsMatch("\"")) {
                         result = "\"";
                     }
                 }
