@@ -117,17 +117,24 @@ namespace MelmeTro.Tests
                 Assert.Equal(new[] { "Twice,@text,string,The text.,IN,0", "Twice,@sep,string,,IN,1" }, connection.GetSchema("ProcedureParameters", new[] { "Twice" }).Select().Select(r => string.Join(",", r["ProcedureName"], r["ParameterName"], r["DataType"], r["Description"], r["Direction"], r["Ordinal"])));
                 Assert.Equal(new[] { "Totals" }, connection.GetSchema("Views").Select().Select(r => (string)r["TableName"]));
                 Assert.Equal("5", new ExcelCommand("SELECT Total FROM Totals", connection).ExecuteScalar());
+                // An attribute with several values gives the column tag# (all of them) and tag#n per value.
+                File.WriteAllText(Path.Combine(dir, "Tags.mirorel"), "<mirorel:info title=Tags></mirorel:info><mirorel:set attr=tag# value=a/><mirorel:set attr=tag# value=b/><mirorel:push/>");
+                using (ExcelDataReader reader = new ExcelCommand("Tags", connection) { CommandType = CommandType.StoredProcedure }.ExecuteReader())
+                {
+                    Assert.True(reader.Read());
+                    Assert.Equal(new[] { "tag#=a;b;", "tag#1=a", "tag#2=b" }, Enumerable.Range(0, reader.FieldCount).Select(i => reader.GetName(i) + "=" + reader.GetValue(i)));
+                }
             }
         }
 
         /// <summary>
         /// GetLastResult gives the meta item of the last script run: here the channel of the
-        /// feed the procedure reads.
+        /// feed the procedure reads; the outputs it names (info:output) are the reader's columns.
         /// </summary>
         [Fact]
         public void GetLastResultGivesTheMetaItemOfTheLastScriptRun()
         {
-            File.WriteAllText(Path.Combine(dir, "news.rss"), "<rss version='2.0'><channel><title>Daily</title><item><title>One</title></item></channel></rss>");
+            File.WriteAllText(Path.Combine(dir, "news.rss"), "<rss version='2.0'><channel xmlns:info='urn:info'><title>Daily</title><info:output>rss:title</info:output><item><title>One</title><guid>1</guid></item></channel></rss>");
             File.WriteAllText(Path.Combine(dir, "News.mirorel"), "<mirorel:info title=News></mirorel:info><mirorel:call op='[connection.location]/news.rss'/>");
             using (ExcelConnection connection = new ExcelConnection("Location=" + dir))
             {
@@ -135,6 +142,8 @@ namespace MelmeTro.Tests
                 Assert.Equal(0, connection.GetLastResult().Count);
                 Assert.Equal("One", new ExcelCommand("News", connection) { CommandType = CommandType.StoredProcedure }.ExecuteScalar());
                 Assert.Equal("Daily", connection.GetLastResult()["rss:title"]);
+                using (ExcelDataReader reader = new ExcelCommand("News", connection) { CommandType = CommandType.StoredProcedure }.ExecuteReader())
+                    Assert.Equal(1, reader.FieldCount);
             }
         }
 

@@ -65,6 +65,7 @@ namespace MelmeTro.Support
             // both use it.
             this.EnsureConnection();
             this.target = this.GetTarget();
+            this.parameterIndex = 1;
             result[0] = 0;
             bool flag = false;
             if ((flags & 8) != 0)
@@ -75,14 +76,14 @@ namespace MelmeTro.Support
             if (this.statement.P == null)
             {
                 ItemList<string> list = this.GetColumnNames();
-                ItemList<MelmeTro.MIRORELItem> primarys = this.FetchItems(flag, parameters, item);
+                ItemList<MelmeTro.MIRORELItem> primarys = this.FetchItems(flag, parameters, ref item);
                 result[0] = -1;
                 return (new RecordReader(this.target, list, primarys, item, this.connection));
             }
             return this.ExecuteSelect(flag, flags, parameters, result);
         }
 
-        private ItemList<MelmeTro.MIRORELItem> FetchItems(bool single, ItemList<ColumnSpec> parameters, MelmeTro.MIRORELItem lastItem)
+        private ItemList<MelmeTro.MIRORELItem> FetchItems(bool single, ItemList<ColumnSpec> parameters, ref MelmeTro.MIRORELItem lastItem)
         {
             CacheConnection connection = this.connection;
             connection.ClearCurrentItem();
@@ -540,9 +541,9 @@ namespace MelmeTro.Support
                         }
                     }
                 }
-                // A lone SCOPE_IDENTITY call with an empty target reads the connection's query
+                // A lone SCOPE_IDENTITY call with an empty or no target reads the connection's query
                 // cache items instead of fetching.
-                if ((this.target.Equals(string.Empty) && (this.statement.c().abi.PV() == 1)) && ((this.statement.c().abi.Pi(0) is IdentityFunction) && this.statement.c().abi.Pi(0).P.ToUpper().Equals("SCOPE_IDENTITY")))
+                if ((string.IsNullOrEmpty(this.target) && (this.statement.c().abi.PV() == 1)) && ((this.statement.c().abi.Pi(0) is IdentityFunction) && this.statement.c().abi.Pi(0).P.ToUpper().Equals("SCOPE_IDENTITY")))
                 {
                     rows0 = this.connection.GetQueryCacheItems();
                 }
@@ -556,14 +557,14 @@ namespace MelmeTro.Support
                     }
                     else
                     {
-                        rows0 = this.FetchItems(single, parameters, item);
+                        rows0 = this.FetchItems(single, parameters, ref item);
                     }
                 }
                 CommandResult da = new MappedDataReader(rows0, variables, this.statement.c(), this.connection, item);
                 da.oa = this.connection.ql;
                 return da;
             }
-            ItemList<MelmeTro.MIRORELItem> rows = this.FetchItems(single, parameters, item);
+            ItemList<MelmeTro.MIRORELItem> rows = this.FetchItems(single, parameters, ref item);
             // qc is given the target before the query cache for that target is replaced.
             if (this.connection.qc != null)
             {
