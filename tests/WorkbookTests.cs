@@ -82,6 +82,21 @@ namespace MelmeTro.Tests
         }
 
         [Fact]
+        public void DbCrudCreatesTheSheetsTableWithTheMappedAndTheOtherColumns()
+        {
+            MIRORELContext context = new ProfileRequest(EngineTests.Root, null).GetContext();
+            context.GetInputItem().SetAttr("map:Title", "name");
+            using (var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=:memory:"))
+            {
+                new MelmeTro.ExcelOps.DbCrud(context, connection, new[] { "Name", "Qty" }, new[] { "map:Title" }, "?", "APPEND").Create("My News");
+                var command = connection.CreateCommand();
+                command.CommandText = "SELECT * FROM [My News]";
+                using (var reader = command.ExecuteReader())
+                    Assert.Equal(new[] { "Title", "Qty" }, Enumerable.Range(0, reader.FieldCount).Select(reader.GetName));
+            }
+        }
+
+        [Fact]
         public void QueryRowsRunsCriteriaOrderAndLimitAsSql()
         {
             string file = Book("Ann=3", "Bob=5", "Cy=1", "Di=4");

@@ -38,11 +38,11 @@ namespace MelmeTro.ExcelOps
         {
             IDictionary<string, string> mapcols = new Dictionary<string, string>();
 
-            bool is_used = false;
             if (this._colNames != null)
             {
                 for (int i = 0; i < _colNames.Length; i++)
                 {
+                    bool is_used = false;
                     for (int j = 0; j < _mapNames.Length; j++)
                     {
                         if (_colNames[i].ToLower() == m_context.GetInput(_mapNames[j]).ToLower())
@@ -73,7 +73,7 @@ namespace MelmeTro.ExcelOps
 
             string createColNames = CreateTableColsforOldDatabase();
 
-            cmdText = string.Format(cmdText, tableName, createColNames);
+            cmdText = string.Format(cmdText, QuoteIdentifier(tableName), createColNames);
 
             _Execute(cmdText);
         }
@@ -95,7 +95,7 @@ namespace MelmeTro.ExcelOps
             string cmdText = "INSERT INTO {0} VALUES ({1})";
             string insertValues;
             CreateInsertColsWithoutHeaders(out insertValues, item, ExistingColCount(tableName));
-            cmdText = string.Format(cmdText, tableName, insertValues);
+            cmdText = string.Format(cmdText, QuoteIdentifier(tableName), insertValues);
             _Execute(cmdText);
         }
 
@@ -104,7 +104,7 @@ namespace MelmeTro.ExcelOps
             string cmdText = "UPDATE {0} SET {1}";
             string updateValues;
             CreateUpdateColsWithoutHeaders(out updateValues, item);
-            cmdText = string.Format(cmdText, tableName, updateValues);
+            cmdText = string.Format(cmdText, QuoteIdentifier(tableName), updateValues);
             _Execute(cmdText);
         }
 
@@ -124,7 +124,7 @@ namespace MelmeTro.ExcelOps
         private int ExistingColCount(string tableName)
         {
 
-            _cmd.CommandText = String.Format("SELECT * from {0}", tableName);
+            _cmd.CommandText = String.Format("SELECT * from {0}", QuoteIdentifier(tableName));
             IDataReader reader = _cmd.ExecuteReader();
             try
             {
