@@ -137,9 +137,10 @@ namespace MelmeTro.Tests
         [Fact]
         public void ReadsAPackageWrittenElsewhere()
         {
+            // The last cell has no reference: it does not overwrite the one before it.
             string file = Package("<x:row r='1'><x:c r='A1' t='s'><x:v>0</x:v></x:c><x:c r='B1' t='s'><x:v>1</x:v></x:c><x:c r='C1' t='s'><x:v>2</x:v></x:c></x:row>"
                 + "<x:row r='2'><x:c r='A2' t='inlineStr'><x:is><x:t>A &amp; B</x:t></x:is></x:c><x:c r='B2' s='1'><x:v>45306</x:v></x:c><x:c r='C2' t='b'><x:v>1</x:v></x:c></x:row>"
-                + "<x:row r='3'><x:c r='A3' t='str'><x:f>\"C\"&amp;\"D\"</x:f><x:v>CD</x:v></x:c><x:c r='B3' s='2'><x:v>45307.5</x:v></x:c><x:c r='C3' t='b' s='3'><x:v>0</x:v></x:c></x:row>");
+                + "<x:row r='3'><x:c r='A3' t='str'><x:f>\"C\"&amp;\"D\"</x:f><x:v>CD</x:v></x:c><x:c r='B3' s='2'><x:v>45307.5</x:v></x:c><x:c r='C3' t='b' s='3'><x:v>0</x:v></x:c><x:c t='b'><x:v>1</x:v></x:c></x:row>");
             Assert.Equal(new[] { "Data,,", ",Area,Data!$A$1:$C$3" }, Rows(Run("excelListSheetsAndNames?file=" + file + "&includecustomnames=true"), "sheet", "customname", "value"));
             Assert.Equal(new[] { "Id,int", "Name,string", "Day,datetime", "Ok,bool" }, Rows(Run("excelListRows?file=" + file + "&sheet=Area"), "ColumnName", "DataType"));
             Assert.Equal(new[] { "A & B,2024-01-15T00:00:00.0,TRUE", "CD,2024-01-16T12:00:00.0,FALSE" }, Rows(Run("excelQueryRows?file=" + file + "&sheet=Data"), "Name", "Day", "Ok"));

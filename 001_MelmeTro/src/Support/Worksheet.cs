@@ -607,6 +607,8 @@ namespace MelmeTro.Support
 				}
 				catch (Exception)
 				{
+					// Its value and formula go to a cell outside the sheet, not to the cell before it.
+					currentCell = new Cell(this, -1, 0);
 				}
 			}
 			else if (element.Equals("v"))
