@@ -70,6 +70,13 @@ namespace MelmeTro.Tests
         }
 
         [Fact]
+        public void ARangeWhoseFirstRowIsEmptyTakesTheHeaderNamesOrTheColumnLetters()
+        {
+            string file = Package("<x:row r='1'><x:c r='A1' t='s'><x:v>0</x:v></x:c></x:row><x:row r='3'><x:c r='A3' t='s'><x:v>2</x:v></x:c><x:c r='B3'><x:v>3</x:v></x:c></x:row>");
+            Assert.Equal(new[] { "Id", "Who", "B" }, Rows(Run("excelListRows?file=" + file + "&sheet=Data#A2:B3&headernames=Who"), "ColumnName"));
+        }
+
+        [Fact]
         public void CreateFromAFeedWritesItsItemsUnderTheirNamesOrTheMappedOnes()
         {
             string feed = Path.Combine(dir, "a.rss"), file = Path.Combine(dir, "feed.xlsx"), mapped = Path.Combine(dir, "mapped.xlsx");

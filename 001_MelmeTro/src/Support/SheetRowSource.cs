@@ -277,28 +277,25 @@ namespace MelmeTro.Support
                     {
                         m_columnNames = new string[colMax - colMin + 1];
                         Row firstRow = this.m_table.GetRowData().Ps(rowMin, false);
-                        if (firstRow != null)
+                        for (int iCol = colMin; iCol <= colMax; ++iCol)
                         {
-                            for (int iCol = colMin; iCol <= colMax; ++iCol)
+                            int colIndex = iCol - colMin;
+                            if (colIndex >= m_headerNames.Length)
                             {
-                                int colIndex = iCol - colMin;
-                                if (colIndex >= m_headerNames.Length)
-                                {
-                                    Cell firstRowCell = firstRow.GetOrAddCell(iCol, false);
+                                Cell firstRowCell = firstRow == null ? null : firstRow.GetOrAddCell(iCol, false);
 
-                                    if (firstRowCell != null && !NameValidator.MG(firstRowCell.Ml()))
-                                    {
-                                        m_columnNames[colIndex] = firstRowCell.Ml();
-                                    }
-                                    else
-                                    {
-                                        m_columnNames[colIndex] = CellAddress.MB(iCol);
-                                    }
+                                if (firstRowCell != null && !NameValidator.MG(firstRowCell.Ml()))
+                                {
+                                    m_columnNames[colIndex] = firstRowCell.Ml();
                                 }
                                 else
                                 {
-                                    m_columnNames[colIndex] = m_headerNames[colIndex];
+                                    m_columnNames[colIndex] = CellAddress.MB(iCol);
                                 }
+                            }
+                            else
+                            {
+                                m_columnNames[colIndex] = m_headerNames[colIndex];
                             }
                         }
                     }
