@@ -23,9 +23,11 @@ namespace MelmeTro.Tests
         private sealed class Collector : IArchiveOwner
         {
             public readonly Dictionary<string, MemoryStream> Data = new Dictionary<string, MemoryStream>();
+            public Action OnData = () => { };
             public void i(byte[] data, string name, long done, int percent)
             {
                 if (data == null) return;
+                OnData();
                 if (!Data.ContainsKey(name)) Data[name] = new MemoryStream();
                 Data[name].Write(data, 0, data.Length);
             }
@@ -123,6 +125,22 @@ namespace MelmeTro.Tests
                     Assert.Equal(text, copy.ToArray());
                 }
             }
+        }
+
+        [Fact]
+        public void ARunStartedWhileExtractingIsRefusedAndTheExtractionCompletes()
+        {
+            string path = Create(Entry("a.xml", small), Entry("b.xml", text));
+            var owner = new Collector();
+            var zip = new ArchiveFile(owner, new object());
+            zip.SetArchivePath(path);
+            zip.Initialize();
+            zip.SetStreamOutput(true);
+            zip.Config("WriteToFile=false");
+            foreach (ArchiveItem item in zip.GetEntries()) owner.Data[item.GetArchiveName()] = new MemoryStream();
+            owner.OnData = () => { owner.OnData = () => { }; Assert.Equal(125, Assert.Throws<ArchiveException>(() => zip.CompressWithExclusions("*")).GetCode()); };
+            zip.CompressWithExclusions("*");
+            Assert.Equal(text, owner.Data["b.xml"].ToArray());
         }
 
         [Fact]

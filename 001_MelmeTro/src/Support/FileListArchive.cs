@@ -390,17 +390,18 @@ namespace MelmeTro.Support {
 
         /// <summary>
         /// An item is skipped when it matches pattern list P and does not match the Password list.
-        /// TotalBytes counts only the items that are kept. On any failure the list is cleared and
-        /// the state reset before the error is thrown.
+        /// TotalBytes counts only the items that are kept. A busy component is refused with its
+        /// running operation left as it is; on any other failure the list is cleared and the state
+        /// reset before the error is thrown.
         /// </summary>
         void RunOperation(bool l, string P) { // Setup
+            bool @as = !base.IsBusy();
+            if (!@as) {
+                ThrowError(125, "Component is busy.");
+            }
             try {
                 AbortRequested = false;
                 int y;
-                bool @as = !base.IsBusy();
-                if (!@as) {
-                    ThrowError(125, "Component is busy.");
-                }
 
                 @as = OperationState == 1;
                 if (!@as) {
