@@ -1029,6 +1029,7 @@ namespace MelmeTro.Support
 			}
 			catch(System.IO.IOException error)
 			{
+				((ArchiveBase)this).ResetOperation();
 				HandleException(error);
 			}
 		}
