@@ -167,8 +167,8 @@ namespace MelmeTro.Support
 				{
 					Cell cell = row.CellAt(j);
 					// Cells that would be pushed past the last column are discarded rather than
-					// wrapped.
-					if (cell.csv + count > Worksheet.MaxColumnIndex)
+					// wrapped; cells before firstColumn stay where they are.
+					if (cell.csv >= firstColumn && cell.csv + count > Worksheet.MaxColumnIndex)
 					{
 						row.RemoveCellAt(j--);
 						continue;
