@@ -99,7 +99,7 @@ namespace MelmeTro.Support
 
 		internal int ReadInputByte()
 		{
-			if (!IsInputExhausted())
+			if (InputStart != InputEnd)
 			{
 				return Input[InputStart++] & 0xFF;
 			}
