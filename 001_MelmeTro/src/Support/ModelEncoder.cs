@@ -90,8 +90,9 @@ namespace MelmeTro.Support
 				{
 					sink.OnDataWritten(buffer, offset, count);
 				}
-				catch(Exception)
+				catch(Exception error)
 				{
+					throw new ArchiveException(error);
 				}
 			}
 			TotalBytes += count;
