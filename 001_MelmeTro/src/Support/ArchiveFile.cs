@@ -330,14 +330,14 @@ namespace MelmeTro.Support
 								{
 									if(property.Matches("Files.CompressionLevel"))
 									{
-										// Per-item options check the index only for queries; a set
-										// with an index past the item count reaches GetItem
-										// unchecked.
+										// Per-item options check the index only for queries (one past
+										// the item count gives ""); a set with an index past the item
+										// count reaches GetItem unchecked.
 										if(property.IsQuery() && property.GetIndex() < Items.Size())
 										{
 											return ((ArchiveEntry)Items.GetItem(property.GetIndex())).GetCompressionLevel().ToString();
 										}
-										else
+										else if(!property.IsQuery())
 										{
 											((ArchiveEntry)Items.GetItem(property.GetIndex())).SetCompressionLevel(property.GetInt());
 										}
@@ -354,7 +354,7 @@ namespace MelmeTro.Support
 												byte[] salt = ((ArchiveEntry)Items.GetItem(property.GetIndex())).GetSalt();
 												return PasswordUtil.ToHex(PasswordUtil.Truncate(8, salt));
 											}
-											else
+											else if(!property.IsQuery())
 											{
 												byte[] salt = PasswordUtil.PadTo(8, PasswordUtil.FromHex(property.GetString()));
 												((ArchiveEntry)Items.GetItem(property.GetIndex())).SetCustomSalt(salt);
