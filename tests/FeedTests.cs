@@ -27,8 +27,8 @@ namespace MelmeTro.Tests
         {
             Directory.CreateDirectory(Dir);
             File.WriteAllText(A, FeedA);
-            File.WriteAllText(D, "<rss version='2.0'><channel><title>D</title><item><title>One</title><guid>1</guid><category>7</category></item>" +
-                "<item><title>Four</title><guid>4</guid><category>100</category></item></channel></rss>");
+            File.WriteAllText(D, "<rss version='2.0' xmlns:dc='http://purl.org/dc/elements/1.1/'><channel><title>D</title><item><title>One</title><guid>1</guid><category>7</category></item>" +
+                "<item><title>Four</title><guid>4</guid><category>100</category><dc:creator>y</dc:creator></item></channel></rss>");
             File.WriteAllText(Path.Combine(Dir, "b.atom"), "<feed xmlns='http://www.w3.org/2005/Atom'><title>B</title><entry><title>Atom one</title>" +
                 "<link href='http://b.example/1'/><id>b1</id></entry></feed>");
             File.WriteAllText(Path.Combine(Dir, "c.rdf"), "<rdf:RDF xmlns:rdf='http://www.w3.org/1999/02/22-rdf-syntax-ns#' xmlns='http://purl.org/rss/1.0/'>" +
@@ -115,10 +115,18 @@ namespace MelmeTro.Tests
         [InlineData("Left Outer Join", "=", "rss:guid", "Banana/One,apple/,Cherry pie/")]
         [InlineData("Inner Join", ">", "rss:category", "apple/One")]
         [InlineData("Inner Join", "<=", "rss:category", "Banana/One,Banana/Four,apple/Four,Cherry pie/One,Cherry pie/Four")]
+        [InlineData("Inner Join", "=", "dc:creator", "apple/One,Cherry pie/One")]
         public void JoinMatchesMasterAndDetailItems(string type, string op, string attr, string expected)
         {
             MIRORELItem[] items = EngineTests.Run("feedJoin", "master=" + A + "|detail=" + D + "|jointype=" + type + "|conditionop=" + op + "|master:attr=" + attr + "|detail:attr=" + attr);
             Assert.Equal(expected, string.Join(",", items.Select(i => i.GetAttr("rss:title") + "/" + i.GetAttr("rss:title_detail"))));
+        }
+
+        [Fact]
+        public void JoinKeepsTheMasterValueWhereAnEarlierRowsMasterLackedTheAttribute()
+        {
+            MIRORELItem four = EngineTests.Run("feedJoin", "master=" + D + "|detail=" + A + "|jointype=Cross Join").First(i => i.GetAttr("rss:title") == "Four");
+            Assert.Equal(new[] { "y", "x" }, new[] { four.GetAttr("dc:creator"), four.GetAttr("dc:creator_detail") });
         }
 
         [Theory]

@@ -177,9 +177,10 @@ namespace MelmeTro.FeedOps
 		}
 
 		/// <summary>
-		/// detailAttrMap keeps the renames of detail attributes the same across all joined rows.
+		/// detailAttrMap keeps the rename of each detail attribute for the later joined rows.
 		/// The first time a name is seen, "_detail" is added while the name clashes with the master
-		/// copy. Example: title clashing twice gives title_detail_detail.
+		/// copy, and again in a later row whose master has the name kept. Example: title clashing
+		/// twice gives title_detail_detail.
 		/// </summary>
 		private static MIRORELItem CreateJoinedItem(MIRORELItem masterItem, MIRORELItem detailItem, MIRORELContext ctx, AttributeMap detailAttrMap) 
 		{
@@ -195,8 +196,12 @@ namespace MelmeTro.FeedOps
 					if (detailAttrMap.ContainsKey(name))
 					{
 						// An earlier row's rename is reused even if this row's master has no such
-						// attribute.
+						// attribute; where this row's master has it, "_detail" is added again.
 						name = (string)detailAttrMap.Get(name);
+						while (joinedItem.GetAttrCount(name) > 0)
+						{
+							name += "_detail";
+						}
 					}
 					else 
 					{
@@ -299,8 +304,7 @@ namespace MelmeTro.Support
 		public bool Matches(MIRORELItem left, MIRORELItem right, AttributeMap valueCache)
 		{
 			// Only the first value of each attribute is compared. A null master value compares as
-			// equal only to a null detail value; a non-null master value with a null detail value
-			// goes to the else branch with right as null.
+			// equal only to a null detail value; a null value compares below any other value.
 			int result = ConditionHelper.CompareValues(left.GetAttr(leftAttrName), right.GetAttr(rightAttrName), valueCache);
 			if (Equal.Equals(this.op))
 			{
@@ -446,6 +450,10 @@ namespace MelmeTro.Support
             {
                 if (right != null)
                     result = -1;
+            }
+            else if (right == null)
+            {
+                result = 1;
             }
             else
             {
