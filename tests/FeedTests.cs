@@ -165,7 +165,7 @@ namespace MelmeTro.Tests
         {
             string file = Path.Combine(Dir, "saved.rss");
             MIRORELItem result = EngineTests.Run("feedSave?maxitems=2&feed=" + A + "&file=" + file).Single();
-            Assert.Equal("2", result.GetAttr("items"));
+            Assert.Equal(new[] { "2", "" + new FileInfo(file).Length }, new[] { result.GetAttr("items"), result.GetAttr("size") });
             MIRORELItem[] items = EngineTests.Run("feedGet?feed=" + file);
             Assert.Equal(new[] { "Banana", "apple", "x", "http://e.example/e.mp3" }, new[] { items[0].GetAttr("rss:title"), items[1].GetAttr("rss:title"), items[0].GetAttr("dc:creator"), items[1].GetAttr("rss:enclosure@url") });
         }

@@ -65,6 +65,10 @@ namespace MelmeTro.FeedOps
 				fileFeedWriter.asw = file;
 				fileFeedWriter.J(execCtx);
 				ctx.Call(ctx.GetInput("feed"), ctx.CreateItem(), this);
+				fileFeedWriter.i(execCtx);
+				fileFeedWriter = null;
+				file.Pn();
+				file = null;
 				ctx.GetOutputItem().ClearAttrs("mirorel");
 				MelmeTro.Support.LocalFile saveFile = new MelmeTro.Support.LocalFile(fileName);
 				ctx.SetOutput("file", fileName);
