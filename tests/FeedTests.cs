@@ -138,6 +138,7 @@ namespace MelmeTro.Tests
             Assert.Equal("1,2,3,4", string.Join(",", items.Select(i => i.GetAttr("rss:guid")).OrderBy(g => g)));
             MIRORELItem one = items.Single(i => i.GetAttr("rss:guid") == "1");
             Assert.Equal(new[] { "2", "Banana", A, D, "A", "D" }, new[] { one.GetAttr("feed:count"), one.GetAttr("rss:title"), one.GetAttr("feed:source", 0), one.GetAttr("feed:source", 1), one.GetAttr("feed:title", 0), one.GetAttr("feed:title", 1) });
+            Assert.Equal(5, EngineTests.Run("feedUnion?filter=rss:link&parallel=" + parallel + "&feed#1=" + A + "&feed#2=" + D).Length);
         }
 
         [Theory]

@@ -131,7 +131,7 @@ namespace MelmeTro.FeedOps
 				String attribute = (String) filterAttrs.Ps(a);
 				filter = filter + attribute + ":";
 				if (item.GetAttrCount(attribute) == 0)
-					filter += sortCounter; 
+					filter += lastFeed + "#" + sortCounter; 
 				for (int j = 0; j < item.GetAttrCount(attribute); j++)
 				{
 					filter += item.GetAttr(attribute, j);
