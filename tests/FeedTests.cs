@@ -147,6 +147,7 @@ namespace MelmeTro.Tests
         [InlineData("feedSearch", "^[AB]", "REGEX", "Banana")]
         [InlineData("feedSearch", "Ch*e", "GLOB", "Cherry pie")]
         [InlineData("feedFilter", "apple", "CASE-INSENSITIVE", "Banana,Cherry pie")]
+        [InlineData("feedFilter", " apple", "CASE-INSENSITIVE", "Banana,Cherry pie")]
         public void SearchAndFilterMatchTheQuery(string op, string query, string scheme, string expected)
         {
             Assert.Equal(expected, string.Join(",", Titles(op, "feed=" + A + "|attrs=rss:title rss:category|query=" + query + "|scheme=" + scheme)));

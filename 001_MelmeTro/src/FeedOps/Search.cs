@@ -199,15 +199,14 @@ namespace MelmeTro.FeedOps
 				switch (query[i])
 				{
 					case ' ' :
-						// A space inside quotes is kept in the word. A space outside quotes with
-						// an empty word is also appended, so a run of spaces makes the next word
-						// start with a space.
+						// A space inside quotes is kept in the word. Spaces outside quotes only
+						// end a word, so a run of them adds no empty or space-led word.
 						if (!inQuotes && searchWord.Length > 0)
 						{
 							AddSearchelement(searchWord);
 							searchWord = "";
 						}
-						else
+						else if (inQuotes)
 							searchWord += query[i];
 						break;
 					case '\"' :
