@@ -178,6 +178,8 @@ namespace MelmeTro.Tests
             MIRORELItem[] rows = EngineTests.Run("feedSql", "feed#1=" + A + "|feedalias#1=a|sql=SELECT [rss:title] AS t, [rss:category] FROM a WHERE CAST([rss:category] AS INTEGER) > 5 ORDER BY 1");
             Assert.Equal("Cherry pie:7,apple:10", string.Join(",", rows.Select(r => r.GetAttr("t") + ":" + r.GetAttr("rss:category"))));
             Assert.Equal(new[] { "t", "rss:category" }, rows[0].ListAttrs());
+            File.WriteAllText(Path.Combine(Dir, "items.mirorel"), "<mirorel:set attr=x value=1/><mirorel:push/>");
+            Assert.Equal("1", EngineTests.Run("feedSql", "feed#1=" + Path.Combine(Dir, "items.mirorel") + "|sql=SELECT x FROM items").Single().GetAttr("x"));
         }
 
         [Fact]

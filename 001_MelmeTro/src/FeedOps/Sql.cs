@@ -250,18 +250,18 @@ namespace MelmeTro.FeedOps
 
 			int questionMarkIndex = feed.IndexOf("?");
 			int poundMarkIndex = feed.IndexOf("#");
-			int idx = ((poundMarkIndex  != -1 && poundMarkIndex  < questionMarkIndex) ? poundMarkIndex : questionMarkIndex);
+			int idx = ((poundMarkIndex  != -1 && (questionMarkIndex == -1 || poundMarkIndex  < questionMarkIndex)) ? poundMarkIndex : questionMarkIndex);
 
 			string lowFeed = feed.ToLower();
 
 			if (idx != -1)
 			{
-				lowFeed = lowFeed.Substring(0, questionMarkIndex);
+				lowFeed = lowFeed.Substring(0, idx);
 			}
 
 			string alias = null;
 
-			if (lowFeed.StartsWith("http://"))
+			if (lowFeed.StartsWith("http://") || lowFeed.StartsWith("https://"))
 			{
 				Uri uri = new Uri(feed, UriKind.Absolute);
 				string[] tmp = uri.Host.Split(new char[] {'.'});
@@ -289,7 +289,7 @@ namespace MelmeTro.FeedOps
 				lowFeed.EndsWith(".rsc"))
 			{
 				int idx2 = Math.Max(lowFeed.LastIndexOf('\\'), lowFeed.LastIndexOf('/'))+1;
-				alias = lowFeed.Substring(idx2, lowFeed.Length-4 -idx2);
+				alias = lowFeed.Substring(idx2, lowFeed.LastIndexOf('.') - idx2);
 			}
 			else
 			{
