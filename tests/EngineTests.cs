@@ -49,6 +49,9 @@ namespace MelmeTro.Tests
             Assert.Equal("Operation: mirorelListOperations", op.GetAttr("rss:title"));
             Assert.Contains("<input name=\"mask\" desc=\"To select the operations listed based on name.\" default=\"*\"/>", op.GetAttr("mirorel:info"));
             Assert.Empty(Run("mirorelListOperations?connector=feed&mask=mirorel*"));
+            string file = Path.Combine(Root, "ops.info"), desc = new string('\u00e9', 600);
+            File.WriteAllText(file, "<mirorel:connector xmlns:mirorel='x'><mirorel:operation name='a.b.Op' shortname='op'><mirorel:info desc='" + desc + "'/></mirorel:operation></mirorel:connector>");
+            Assert.Equal(desc, Run("mirorelListOperations?info_file=" + Uri.EscapeDataString(file)).Single().GetAttr("mirorel:description"));
         }
 
         [Fact]

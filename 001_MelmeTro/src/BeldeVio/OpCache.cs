@@ -54,12 +54,13 @@ namespace MelmeTro.BeldeVio
 							xstr += " platforms=\"" + FeedHelper.W( cInfo.H ) + "\"";
 						
 							// The jar path is the library path with its last ".dll" and anything
-							// after it replaced by ".jar". If W has no ".dll", LastIndexOf returns
-							// -1 and Substring throws.
+							// after it replaced by ".jar". A W with no ".dll" (read from a jar
+							// attribute) is the jar path itself.
 							if ( cInfo.H.IndexOf("JAVA") >= 0 )
 							{
+								int dll = cInfo.W.LastIndexOf(".dll");
 								xstr += " jar=\"" + FeedHelper.W(
-									cInfo.W.Substring(0, cInfo.W.LastIndexOf(".dll")) + ".jar") +
+									dll < 0 ? cInfo.W : cInfo.W.Substring(0, dll) + ".jar") +
 									"\"";
 							}
 
@@ -202,12 +203,14 @@ namespace MelmeTro.BeldeVio
 				reader = new ProfileXmlReader(this, this);
 				reader.PV(true);
 				fileStream = new FileStream( file, FileMode.Open, FileAccess.Read );
+				Decoder decoder = encoding.GetDecoder();
+				char[] chars = new char[encoding.GetMaxCharCount(buffer.Length)];
 				
 				while ((n = fileStream.Read(buffer, 0, buffer.Length)) != 0)
 				{		
-					// Each chunk is decoded on its own, so a multi-byte UTF-8 character split
-					// across a chunk boundary decodes wrongly.
-					reader.PR( encoding.GetString( buffer, 0, n ) );
+					// The decoder keeps the bytes of a multi-byte UTF-8 character split across a
+					// chunk boundary until the next chunk completes it.
+					reader.PR( new string( chars, 0, decoder.GetChars( buffer, 0, n, chars, 0 ) ) );
 				}	
 				
 				isuccess = true;
@@ -477,15 +480,15 @@ namespace MelmeTro.BeldeVio
 		}
 		
 		/// <summary>
-		/// Succeeds only when all three lists are present. Otherwise it clears everything and
+		/// Succeeds only when all three lists are present. Otherwise it starts new empty lists and
 		/// returns false so the caller regenerates. On success the lists are the shared cached
-		/// objects, not copies.
+		/// objects, not copies; they are never cleared here.
 		/// </summary>
 		public bool updateFromMem()
 		{
-			olist.Clear();
-			elist.Clear();
-			mlist.Clear();			
+			olist = new SortedList();
+			elist = new SortedList();
+			mlist = new SortedList();			
 			SortedList temp;
 			int x = 0;
 			
@@ -524,9 +527,9 @@ namespace MelmeTro.BeldeVio
 
 			if ( x != 3)
 			{
-				olist.Clear();
-				elist.Clear();
-				mlist.Clear();			
+				olist = new SortedList();
+				elist = new SortedList();
+				mlist = new SortedList();			
 				return false;
 			}
 
