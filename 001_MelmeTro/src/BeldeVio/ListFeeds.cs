@@ -38,7 +38,7 @@ namespace MelmeTro.BeldeVio
 			string path = ctx.MapPath( ctx.GetInput( "path" ) );
 			recurse = MIRORELUtils.GetAsBool( ctx.GetInput( "recurse" ) );
 			listInfo = MIRORELUtils.GetAsBool( ctx.GetInput( "listinfo" ) );
-			siteURL = ctx.GetInput( "baseURL" );
+			siteURL = ctx.GetInput( "siteurl" );
 			EngineState state = ( ( ContextAccess )ctx ).PU();
 			connectorURL = state.apc.Y;
 			Dump( path );
