@@ -27,8 +27,8 @@ namespace MelmeTro.Tests
         {
             Directory.CreateDirectory(Dir);
             File.WriteAllText(A, FeedA);
-            File.WriteAllText(D, "<rss version='2.0'><channel><title>D</title><item><title>One</title><guid>1</guid><category>7</category></item>" +
-                "<item><title>Four</title><guid>4</guid><category>100</category></item></channel></rss>");
+            File.WriteAllText(D, "<rss version='2.0' xmlns:dc='http://purl.org/dc/elements/1.1/'><channel><title>D</title><item><title>One</title><guid>1</guid><category>7</category></item>" +
+                "<item><title>Four</title><guid>4</guid><category>100</category><dc:creator>y</dc:creator></item></channel></rss>");
             File.WriteAllText(Path.Combine(Dir, "b.atom"), "<feed xmlns='http://www.w3.org/2005/Atom'><title>B</title><entry><title>Atom one</title>" +
                 "<link href='http://b.example/1'/><id>b1</id></entry></feed>");
             File.WriteAllText(Path.Combine(Dir, "c.rdf"), "<rdf:RDF xmlns:rdf='http://www.w3.org/1999/02/22-rdf-syntax-ns#' xmlns='http://purl.org/rss/1.0/'>" +
@@ -115,10 +115,18 @@ namespace MelmeTro.Tests
         [InlineData("Left Outer Join", "=", "rss:guid", "Banana/One,apple/,Cherry pie/")]
         [InlineData("Inner Join", ">", "rss:category", "apple/One")]
         [InlineData("Inner Join", "<=", "rss:category", "Banana/One,Banana/Four,apple/Four,Cherry pie/One,Cherry pie/Four")]
+        [InlineData("Inner Join", "=", "dc:creator", "apple/One,Cherry pie/One")]
         public void JoinMatchesMasterAndDetailItems(string type, string op, string attr, string expected)
         {
             MIRORELItem[] items = EngineTests.Run("feedJoin", "master=" + A + "|detail=" + D + "|jointype=" + type + "|conditionop=" + op + "|master:attr=" + attr + "|detail:attr=" + attr);
             Assert.Equal(expected, string.Join(",", items.Select(i => i.GetAttr("rss:title") + "/" + i.GetAttr("rss:title_detail"))));
+        }
+
+        [Fact]
+        public void JoinKeepsTheMasterValueWhereAnEarlierRowsMasterLackedTheAttribute()
+        {
+            MIRORELItem four = EngineTests.Run("feedJoin", "master=" + D + "|detail=" + A + "|jointype=Cross Join").First(i => i.GetAttr("rss:title") == "Four");
+            Assert.Equal(new[] { "y", "x" }, new[] { four.GetAttr("dc:creator"), four.GetAttr("dc:creator_detail") });
         }
 
         [Theory]
@@ -130,6 +138,7 @@ namespace MelmeTro.Tests
             Assert.Equal("1,2,3,4", string.Join(",", items.Select(i => i.GetAttr("rss:guid")).OrderBy(g => g)));
             MIRORELItem one = items.Single(i => i.GetAttr("rss:guid") == "1");
             Assert.Equal(new[] { "2", "Banana", A, D, "A", "D" }, new[] { one.GetAttr("feed:count"), one.GetAttr("rss:title"), one.GetAttr("feed:source", 0), one.GetAttr("feed:source", 1), one.GetAttr("feed:title", 0), one.GetAttr("feed:title", 1) });
+            Assert.Equal(5, EngineTests.Run("feedUnion?filter=rss:link&parallel=" + parallel + "&feed#1=" + A + "&feed#2=" + D).Length);
         }
 
         [Theory]
@@ -138,6 +147,7 @@ namespace MelmeTro.Tests
         [InlineData("feedSearch", "^[AB]", "REGEX", "Banana")]
         [InlineData("feedSearch", "Ch*e", "GLOB", "Cherry pie")]
         [InlineData("feedFilter", "apple", "CASE-INSENSITIVE", "Banana,Cherry pie")]
+        [InlineData("feedFilter", " apple", "CASE-INSENSITIVE", "Banana,Cherry pie")]
         public void SearchAndFilterMatchTheQuery(string op, string query, string scheme, string expected)
         {
             Assert.Equal(expected, string.Join(",", Titles(op, "feed=" + A + "|attrs=rss:title rss:category|query=" + query + "|scheme=" + scheme)));
@@ -157,7 +167,7 @@ namespace MelmeTro.Tests
         {
             string file = Path.Combine(Dir, "saved.rss");
             MIRORELItem result = EngineTests.Run("feedSave?maxitems=2&feed=" + A + "&file=" + file).Single();
-            Assert.Equal("2", result.GetAttr("items"));
+            Assert.Equal(new[] { "2", "" + new FileInfo(file).Length }, new[] { result.GetAttr("items"), result.GetAttr("size") });
             MIRORELItem[] items = EngineTests.Run("feedGet?feed=" + file);
             Assert.Equal(new[] { "Banana", "apple", "x", "http://e.example/e.mp3" }, new[] { items[0].GetAttr("rss:title"), items[1].GetAttr("rss:title"), items[0].GetAttr("dc:creator"), items[1].GetAttr("rss:enclosure@url") });
         }
@@ -168,6 +178,8 @@ namespace MelmeTro.Tests
             MIRORELItem[] rows = EngineTests.Run("feedSql", "feed#1=" + A + "|feedalias#1=a|sql=SELECT [rss:title] AS t, [rss:category] FROM a WHERE CAST([rss:category] AS INTEGER) > 5 ORDER BY 1");
             Assert.Equal("Cherry pie:7,apple:10", string.Join(",", rows.Select(r => r.GetAttr("t") + ":" + r.GetAttr("rss:category"))));
             Assert.Equal(new[] { "t", "rss:category" }, rows[0].ListAttrs());
+            File.WriteAllText(Path.Combine(Dir, "items.mirorel"), "<mirorel:set attr=x value=1/><mirorel:push/>");
+            Assert.Equal("1", EngineTests.Run("feedSql", "feed#1=" + Path.Combine(Dir, "items.mirorel") + "|sql=SELECT x FROM items").Single().GetAttr("x"));
         }
 
         [Fact]
