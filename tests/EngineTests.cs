@@ -98,7 +98,7 @@ namespace MelmeTro.Tests
         [InlineData("RSS", "prefix=rss|rss:title=T|rss:description=D|rss:link=L",
             "<item><title>T</title><description>D</description><link>L</link></item>", "title=T|description=D|link=L")]
         [InlineData("ATOM", "prefix=atom|atom:title=T|atom:content=C|atom:link@href=http://h/?a=1&b=2",
-            "<entry><title>T</title><content>C</content><category></category><link href=\"http://h/?a=1&amp;b=2\" >", "title=T|content=C|link_href=http://h/?a=1&b=2")]
+            "<entry><title>T</title><content>C</content><link href=\"http://h/?a=1&amp;b=2\" >", "title=T|content=C|link_href=http://h/?a=1&b=2")]
         [InlineData("JSON", "prefix=x|x:name=a \"q\" <b>\n|x:tags#=p|x:tags#=q",
             "{\"x:name\":\"a \\\"q\\\" \\u003cb\\u003e\\n\",\"x:tags#1\":\"p\",\"x:tags#2\":\"q\"}", "x:name=a \"q\" <b>\n|x:tags#2=q")]
         [InlineData("VCARD", "fn=Ann Lee|tel=tel:+1-555-0100|params:tel_type=work|email#=a@x|email#=b@x|hobby=chess",

@@ -70,7 +70,7 @@ namespace MelmeTro.Support
                     this.WriteLinkElement(item, buffer, name, attributes, i);
                 }
             }
-            else
+            else if (attrCount == 1 || item.ListAttrs(name + "@*").Length > 0)
             {
                 this.WriteLinkElement(item, buffer, name, attributes, 0);
             }
