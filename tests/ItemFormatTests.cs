@@ -20,6 +20,7 @@ namespace MelmeTro.Tests
         [Theory]
         [InlineData("JSON", "[{\"n\": 5, \"s\": \"x\\/y\"}, {\"n\": true}]", "n=5|s=x/y;n=true|s")]
         [InlineData("XML", "<?xml version='1.0'?>\r\n<mirorel:item>\r\n  <title lang='en'>T</title>\r\n  <title>U</title>\r\n</mirorel:item>\r\n", "title_lang=en|title=T|title#2=U")]
+        [InlineData("XML", "<mirorel:item><title>T</title> and <b>U</b>.</mirorel:item>", "title=T|b=U")]
         public void ReadsFilesWrittenElsewhere(string format, string text, string expected)
         {
             MIRORELItem[] items = Read(format, text);

@@ -310,7 +310,11 @@ namespace MelmeTro.Support
         {
             try
             {
-                this.OutputBuffer.Pi(System.Text.Encoding.UTF8.GetString(text));
+                // Text after a closed child element belongs to no element that is read.
+                if (this.OutputBuffer != null)
+                {
+                    this.OutputBuffer.Pi(System.Text.Encoding.UTF8.GetString(text));
+                }
             }
             catch (System.Exception ex)
             {
