@@ -21,6 +21,7 @@ namespace MelmeTro.Tests
         [InlineData("JSON", "[{\"n\": 5, \"s\": \"x\\/y\"}, {\"n\": true}]", "n=5|s=x/y;n=true|s")]
         [InlineData("XML", "<?xml version='1.0'?>\r\n<mirorel:item>\r\n  <title lang='en'>T</title>\r\n  <title>U</title>\r\n</mirorel:item>\r\n", "title_lang=en|title=T|title#2=U")]
         [InlineData("XML", "<mirorel:item><title>T</title> and <b>U</b>.</mirorel:item>", "title=T|b=U")]
+        [InlineData("VCARD&cardpropertyonly=true", "BEGIN:VCARD\r\nFN:Ann\r\nHOBBY:chess\r\nEND:VCARD\r\n", "fn=Ann|HOBBY")]
         public void ReadsFilesWrittenElsewhere(string format, string text, string expected)
         {
             MIRORELItem[] items = Read(format, text);
@@ -29,6 +30,24 @@ namespace MelmeTro.Tests
             for (int i = 0; i < perItem.Length; i++)
                 foreach (string pair in perItem[i].Split('|'))
                     Assert.Equal(pair.IndexOf('=') < 0 ? null : pair.Substring(pair.IndexOf('=') + 1), items[i].GetAttr(pair.Split('=')[0]));
+        }
+
+        private sealed class RefuseAnn : MIRORELCallback
+        {
+            public void FireItem(MIRORELItem item)
+            {
+                if (item.GetAttr("fn") == "Ann")
+                    throw new MIRORELException("test", "Ann refused.");
+            }
+        }
+
+        [Fact]
+        public void AVCardErrorFailsTheReadWhenMoreCardsFollow()
+        {
+            string file = Path.Combine(EngineTests.Root, "read-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(file, "BEGIN:VCARD\r\nFN:Ann\r\nEND:VCARD\r\nBEGIN:VCARD\r\nFN:Bob\r\nEND:VCARD\r\n");
+            MIRORELContext ctx = new ProfileRequest(EngineTests.Root, null).GetContext();
+            Assert.Throws<MIRORELException>(() => ctx.Call("mirorelReadItem?format=VCARD&file=" + Uri.EscapeDataString(file), null, new RefuseAnn()));
         }
 
         [Theory]

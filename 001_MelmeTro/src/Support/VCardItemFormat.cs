@@ -314,7 +314,12 @@ namespace MelmeTro.Support {
 
 			try {
 			if (first.Equals("BEGIN")) {
+				// The cardpropertyonly option and an error of an earlier card outlast the reset.
+				bool custom = isCustom;
+				MIRORELException error = exc;
 				Initialize();
+				isCustom = custom;
+				exc = error;
 				sb.Pi("<table>");
 				// Clears leftover attributes so values from the previous card do not leak into
 				// this one.
