@@ -444,11 +444,13 @@ namespace MelmeTro.Support {
 				} 
 			} else if (first.Equals("TEL")) {
 
-				// Everything up to the first colon is dropped. Example: "tel:+1-555-0100;ext=42"
-				// gives tel "+1-555-0100" and ext "42".
+				// A scheme up to the first colon is dropped. Example: "tel:+1-555-0100;ext=42"
+				// gives tel "+1-555-0100" and ext "42"; "+1-555-0100" stays as it is.
 				csv.SetText(rest);
 				csv.SetSeparator(':');
-				csv.NextToken();
+				if (rest.IndexOf(':') > -1) {
+					csv.NextToken();
+				}
 				string rawv = VCardText.ToText(csv.Remainder());
 				if (rawv.IndexOf("ext") > -1) {
 				csv.SetSeparator(';');
@@ -468,9 +470,13 @@ namespace MelmeTro.Support {
 				AddOutput(ctx, "impp#" + wkf.Index, VCardText.ToText(csv.NextToken()));
 			} else if (first.Equals("GEO")) {
 
+				// A "geo:" scheme is dropped, so the coordinates remain.
 				csv.SetSeparator(':');
 				csv.SetText(rest);
-				AddOutput(ctx, "geo#" + wkf.Index, VCardText.ToText(csv.NextToken()));
+				if (rest.IndexOf(':') > -1) {
+					csv.NextToken();
+				}
+				AddOutput(ctx, "geo#" + wkf.Index, VCardText.ToText(csv.Remainder()));
 			} else if (first.Equals("CLIENTPIDMAP")) {
 
 				csv.SetSeparator(';');
