@@ -103,6 +103,7 @@ namespace MelmeTro.Tests
             "{\"x:name\":\"a \\\"q\\\" \\u003cb\\u003e\\n\",\"x:tags#1\":\"p\",\"x:tags#2\":\"q\"}", "x:name=a \"q\" <b>\n|x:tags#2=q")]
         [InlineData("VCARD", "fn=Ann Lee|tel=tel:+1-555-0100|params:tel_type=work|email#=a@x|email#=b@x|hobby=chess",
             "BEGIN:VCARD\r\nFN:Ann Lee\r\nTEL;TYPE=work:tel:+1-555-0100\r\n", "fn=Ann Lee|tel=+1-555-0100|tel_TYPE=work|email#2=b@x|X-CUSTOM-HOBBY=chess")]
+        [InlineData("VCARD", "n=Lee;Ann|note=hi|params:note_language=en", "BEGIN:VCARD\r\nN:Lee;Ann\r\nNOTE;LANGUAGE=en:hi\r\n", "givenname=Ann|note_LANGUAGE=en")]
         public void WriteItemWritesTheInputItemAndReadItemReadsItBack(string format, string input, string written, string expected)
         {
             string file = Path.Combine(Root, "item-" + format);

@@ -237,7 +237,8 @@ namespace MelmeTro.Support {
 		  }
 
 		  /// <summary>
-		  /// Entries are matched by prefix on the property name. An entry is skipped when it has no
+		  /// Entries are matched by the property name and one separator after it, such as '_' or
+		  /// '@' (so "note_type" is not one of N's). An entry is skipped when it has no
 		  /// value for this instance, or when its key has nothing beyond the name plus one
 		  /// character.
 		  /// </summary>
@@ -246,7 +247,7 @@ namespace MelmeTro.Support {
 			while (it.PA()) {
 
 			string k = (string)it.Pc();
-			if (k.StartsWith(name)) {
+			if (k.StartsWith(name) && k.Length > name.Length && !char.IsLetterOrDigit(k[name.Length])) {
 
 			StringList v = (StringList)count.Pi(k);
 
