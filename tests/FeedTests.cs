@@ -174,8 +174,9 @@ namespace MelmeTro.Tests
         public void FileServiceWritesAndReadsHttpPaths()
         {
             var fs = (MIRORELFileService)((ContextAccess)new ProfileRequest(EngineTests.Root, null).GetContext()).PU().Pc(ServiceNames.PH);
-            using (Stream s = fs.OpenWrite(Url + "store", "", true))
-                s.Write(new byte[] { 1, 2, 3 }, 0, 3);
+            for (byte i = 1; i <= 3; i++)
+                using (Stream s = fs.OpenWrite(Url + "store", "", true))
+                    s.Write(new byte[] { 1, 2, i }, 0, 3);
             MemoryStream read = new MemoryStream();
             using (Stream s = fs.Open(Url + "store", "r", true))
                 s.CopyTo(read);

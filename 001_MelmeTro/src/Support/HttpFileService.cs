@@ -74,7 +74,7 @@ namespace MelmeTro.Support
 					if (stream != null)
 					{
                         stream.Dispose();
-						req.GetResponse();	// the only way to disconnect!!
+						req.GetResponse().Close();	// the only way to disconnect!!
 						stream = null;
 					}
 				}
