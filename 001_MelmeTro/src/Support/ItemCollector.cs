@@ -58,40 +58,41 @@ namespace MelmeTro.Support {
                   }
                 }
               }
-            } else if (!skipColumnScan) { //Looking for customized types
-            var columnSet = ((ContextWrapper) context).PU().apc.aej;
-            var keys = columnSet.PD();
-            while (keys.PA()) {
-              var fields = ((ColumnQuery) columnSet.Pi(keys.Pc())).aoi;
-              for (int i = 0; i < fields.Pc(); i++) {
-                var column = (ColumnInfo) fields.Ps(i);
-                if (column.x.ToString().ToLower().StartsWith("bool")) {
-                  booleanColumns.Add(column.B);
+            if (!skipColumnScan) { //Looking for customized types
+              var columnSet = ((ContextWrapper) context).PU().apc.aej;
+              var keys = columnSet.PD();
+              while (keys.PA()) {
+                var fields = ((ColumnQuery) columnSet.Pi(keys.Pc())).aoi;
+                for (int i = 0; i < fields.Pc(); i++) {
+                  var column = (ColumnInfo) fields.Ps(i);
+                  if (column.x.ToString().ToLower().StartsWith("bool")) {
+                    booleanColumns.Add(column.B);
+                    }
                   }
                 }
               }
             }
-          }
 
-        //We need to do the copy, vs. just putting pItem into the list, otherwise all the MIRORELItems have the same value in them.
-        var item = context.CreateItem();
-        var source = ((ColumnItem) pItem).Pi();
-        var target = ((ColumnItem) item).Pi();
-        target.V(source, false);
-        // Every listed Boolean column gets a value: "1" for a case-insensitive "true" match,
-        // otherwise "0", including when the column is missing or null.
-        for (int i = 0; i < booleanColumns.Pc(); i++) {
-          String name = (string) booleanColumns.Ps(i);
-          var value = target.PG(name);
-          if (value != null && StringUtils.Pi(value, "true")) {
-            target.PB(name, "1");
-            } else {
-            target.PB(name, "0");
+          //We need to do the copy, vs. just putting pItem into the list, otherwise all the MIRORELItems have the same value in them.
+          var item = context.CreateItem();
+          var source = ((ColumnItem) pItem).Pi();
+          var target = ((ColumnItem) item).Pi();
+          target.V(source, false);
+          // Every listed Boolean column gets a value: "1" for a case-insensitive "true" match,
+          // otherwise "0", including when the column is missing or null.
+          for (int i = 0; i < booleanColumns.Pc(); i++) {
+            String name = (string) booleanColumns.Ps(i);
+            var value = target.PG(name);
+            if (value != null && StringUtils.Pi(value, "true")) {
+              target.PB(name, "1");
+              } else {
+              target.PB(name, "0");
+              }
             }
-          }
 
-        items.Add(item);
-        count++;
+          items.Add(item);
+          count++;
+          }
         }
       }
 
