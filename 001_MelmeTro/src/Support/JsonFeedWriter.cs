@@ -333,7 +333,8 @@ namespace MelmeTro.Support
             {
                 if (!element.ToLower().Equals(JsonFeedWriter.RootElementName))
                 {
-                    context.SetOutput(element, JsonFeedWriter.UnquoteJson(this.valueBuffer.PD()));
+                    // An array's values become name#1, name#2, ...; a "name#n" is set as it is.
+                    context.SetOutput(element.IndexOf('#') < 0 ? element + "#" : element, JsonFeedWriter.UnquoteJson(this.valueBuffer.PD()));
                 }
                 else
                 {
