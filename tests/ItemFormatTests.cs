@@ -20,7 +20,7 @@ namespace MelmeTro.Tests
         [Theory]
         [InlineData("JSON", "[{\"n\": 5, \"s\": \"x\\/y\"}, {\"n\": true, \"t\": [\"a\", \"b\"]}]", "n=5|s=x/y;n=true|s|t=a|t#2=b")]
         [InlineData("XML", "<?xml version='1.0'?>\r\n<mirorel:item>\r\n  <title lang='en'>T</title>\r\n  <title>U</title>\r\n</mirorel:item>\r\n", "title_lang=en|title=T|title#2=U")]
-        [InlineData("XML", "<mirorel:item><title>T</title> and <b>U</b>.</mirorel:item>", "title=T|b=U")]
+        [InlineData("XML", "<mirorel:item><title>T</title> and <b>U</b>.<d><![CDATA[<p>x</p>]]></d></mirorel:item>", "title=T|b=U|d=<p>x</p>")]
         [InlineData("VCARD", "BEGIN:VCARD\r\nTEL:+1-555-0100\r\nGEO:geo:37.4,-122.1\r\nEND:VCARD\r\n", "tel=+1-555-0100|geo=37.4,-122.1")]
         [InlineData("VCARD&cardpropertyonly=true", "BEGIN:VCARD\r\nFN:Ann\r\nHOBBY:chess\r\nEND:VCARD\r\n", "fn=Ann|HOBBY")]
         public void ReadsFilesWrittenElsewhere(string format, string text, string expected)

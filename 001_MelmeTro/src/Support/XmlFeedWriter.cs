@@ -371,6 +371,10 @@ namespace MelmeTro.Support
 
         public void FireSpecialSection(string sectionId, string text)
         {
+            if (sectionId.Equals("CDATA") && this.OutputBuffer != null)
+            {
+                this.OutputBuffer.Pi(text);
+            }
         }
 
         public void FireStartElement(string namespaceUri, string element, string qualifiedName, bool isEmpty)
