@@ -101,11 +101,12 @@ namespace MelmeTro.Tests
         [InlineData("RSS", "prefix=rss|rss:title=T|rss:description=D|rss:link=L",
             "<item><title>T</title><description>D</description><link>L</link></item>", "title=T|description=D|link=L")]
         [InlineData("ATOM", "prefix=atom|atom:title=T|atom:content=C|atom:link@href=http://h/?a=1&b=2",
-            "<entry><title>T</title><content>C</content><category></category><link href=\"http://h/?a=1&amp;b=2\" >", "title=T|content=C|link_href=http://h/?a=1&b=2")]
+            "<entry><title>T</title><content>C</content><link href=\"http://h/?a=1&amp;b=2\" >", "title=T|content=C|link_href=http://h/?a=1&b=2")]
         [InlineData("JSON", "prefix=x|x:name=a \"q\" <b>\n|x:tags#=p|x:tags#=q",
             "{\"x:name\":\"a \\\"q\\\" \\u003cb\\u003e\\n\",\"x:tags#1\":\"p\",\"x:tags#2\":\"q\"}", "x:name=a \"q\" <b>\n|x:tags#2=q")]
         [InlineData("VCARD", "fn=Ann Lee|tel=tel:+1-555-0100|params:tel_type=work|email#=a@x|email#=b@x|hobby=chess",
             "BEGIN:VCARD\r\nFN:Ann Lee\r\nTEL;TYPE=work:tel:+1-555-0100\r\n", "fn=Ann Lee|tel=+1-555-0100|tel_TYPE=work|email#2=b@x|X-CUSTOM-HOBBY=chess")]
+        [InlineData("VCARD", "n=Lee;Ann|note=hi|params:note_language=en", "BEGIN:VCARD\r\nN:Lee;Ann\r\nNOTE;LANGUAGE=en:hi\r\n", "givenname=Ann|note_LANGUAGE=en")]
         public void WriteItemWritesTheInputItemAndReadItemReadsItBack(string format, string input, string written, string expected)
         {
             string file = Path.Combine(Root, "item-" + format);

@@ -237,7 +237,8 @@ namespace MelmeTro.Support {
 		  }
 
 		  /// <summary>
-		  /// Entries are matched by prefix on the property name. An entry is skipped when it has no
+		  /// Entries are matched by the property name and one separator after it, such as '_' or
+		  /// '@' (so "note_type" is not one of N's). An entry is skipped when it has no
 		  /// value for this instance, or when its key has nothing beyond the name plus one
 		  /// character.
 		  /// </summary>
@@ -246,7 +247,7 @@ namespace MelmeTro.Support {
 			while (it.PA()) {
 
 			string k = (string)it.Pc();
-			if (k.StartsWith(name)) {
+			if (k.StartsWith(name) && k.Length > name.Length && !char.IsLetterOrDigit(k[name.Length])) {
 
 			StringList v = (StringList)count.Pi(k);
 
@@ -314,7 +315,12 @@ namespace MelmeTro.Support {
 
 			try {
 			if (first.Equals("BEGIN")) {
+				// The cardpropertyonly option and an error of an earlier card outlast the reset.
+				bool custom = isCustom;
+				MIRORELException error = exc;
 				Initialize();
+				isCustom = custom;
+				exc = error;
 				sb.Pi("<table>");
 				// Clears leftover attributes so values from the previous card do not leak into
 				// this one.
@@ -439,11 +445,13 @@ namespace MelmeTro.Support {
 				} 
 			} else if (first.Equals("TEL")) {
 
-				// Everything up to the first colon is dropped. Example: "tel:+1-555-0100;ext=42"
-				// gives tel "+1-555-0100" and ext "42".
+				// A scheme up to the first colon is dropped. Example: "tel:+1-555-0100;ext=42"
+				// gives tel "+1-555-0100" and ext "42"; "+1-555-0100" stays as it is.
 				csv.SetText(rest);
 				csv.SetSeparator(':');
-				csv.NextToken();
+				if (rest.IndexOf(':') > -1) {
+					csv.NextToken();
+				}
 				string rawv = VCardText.ToText(csv.Remainder());
 				if (rawv.IndexOf("ext") > -1) {
 				csv.SetSeparator(';');
@@ -463,9 +471,13 @@ namespace MelmeTro.Support {
 				AddOutput(ctx, "impp#" + wkf.Index, VCardText.ToText(csv.NextToken()));
 			} else if (first.Equals("GEO")) {
 
+				// A "geo:" scheme is dropped, so the coordinates remain.
 				csv.SetSeparator(':');
 				csv.SetText(rest);
-				AddOutput(ctx, "geo#" + wkf.Index, VCardText.ToText(csv.NextToken()));
+				if (rest.IndexOf(':') > -1) {
+					csv.NextToken();
+				}
+				AddOutput(ctx, "geo#" + wkf.Index, VCardText.ToText(csv.Remainder()));
 			} else if (first.Equals("CLIENTPIDMAP")) {
 
 				csv.SetSeparator(';');

@@ -310,7 +310,11 @@ namespace MelmeTro.Support
         {
             try
             {
-                this.OutputBuffer.Pi(System.Text.Encoding.UTF8.GetString(text));
+                // Text after a closed child element belongs to no element that is read.
+                if (this.OutputBuffer != null)
+                {
+                    this.OutputBuffer.Pi(System.Text.Encoding.UTF8.GetString(text));
+                }
             }
             catch (System.Exception ex)
             {
@@ -367,6 +371,10 @@ namespace MelmeTro.Support
 
         public void FireSpecialSection(string sectionId, string text)
         {
+            if (sectionId.Equals("CDATA") && this.OutputBuffer != null)
+            {
+                this.OutputBuffer.Pi(text);
+            }
         }
 
         public void FireStartElement(string namespaceUri, string element, string qualifiedName, bool isEmpty)
