@@ -222,6 +222,7 @@ namespace MelmeTro.Tests
             string file = Book("Ann=3", "Bob=5", "Cy=1");
             using (ExcelConnection connection = Connect(file))
             {
+                Assert.Null(new ExcelCommand("SELECT SCOPE_IDENTITY()", connection).ExecuteScalar());
                 Assert.Equal(new[] { "3,Bob,5", "2,Ann,3" }, Select(connection, "SELECT ID, Name, Qty FROM People WHERE Qty > @min ORDER BY Qty DESC", "@min", 2));
                 Assert.Equal(new[] { "Bob" }, Select(connection, "SELECT Name FROM People WHERE Name = @name", "@name", "Bob"));
                 new ExcelCommand("INSERT INTO People (Name, Qty) VALUES ('Di', 4)", connection).ExecuteNonQuery();

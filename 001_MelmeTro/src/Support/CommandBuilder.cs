@@ -542,10 +542,10 @@ namespace MelmeTro.Support
                     }
                 }
                 // A lone SCOPE_IDENTITY call with an empty or no target reads the connection's query
-                // cache items instead of fetching.
+                // cache items instead of fetching; before any, it has no rows.
                 if ((string.IsNullOrEmpty(this.target) && (this.statement.c().abi.PV() == 1)) && ((this.statement.c().abi.Pi(0) is IdentityFunction) && this.statement.c().abi.Pi(0).P.ToUpper().Equals("SCOPE_IDENTITY")))
                 {
-                    rows0 = this.connection.GetQueryCacheItems();
+                    rows0 = this.connection.GetQueryCacheItems() ?? new ItemList<MelmeTro.MIRORELItem>();
                 }
                 else if ((mode != 2) || (rowsbyTableName.PV() == 0))
                 {

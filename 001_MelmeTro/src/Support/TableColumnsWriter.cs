@@ -43,7 +43,7 @@ namespace MelmeTro.Support
             context.SetOutput("columnname", item.GetAttr(SchemaHelper.ColumnNameAttr).ToString());
             context.SetOutput("datatype", item.GetAttr(SchemaHelper.DataTypeAttr).ToString());
             context.SetOutput("ordinal", item.GetAttr(SchemaHelper.OrdinalAttr).ToString());
-            context.SetOutput("iskey", item.GetAttr(SchemaHelper.IsKeyAttr).ToString()); // was read as ISKEY, a name no column item has
+            context.SetOutput("iskey", item.GetAttr(SchemaHelper.IsKeyAttr).ToString());
 			context.SetOutput("tablename", item.GetAttr(SchemaHelper.TableNameAttr).ToString());
             context.SetOutput("columnsize", item.GetAttr(SchemaHelper.ColumnSizeAttr).ToString());
             context.SetOutput("isnullable", item.GetAttr(SchemaHelper.IsNullableAttr).ToString());
