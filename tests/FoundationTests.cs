@@ -23,7 +23,7 @@ namespace MelmeTro.Tests
             foreach (string v in values)
                 items.Add(Item(attr, v, "id", v ?? "null"));
             items.Sort(sorter);
-            return Enumerable.Range(0, items.PY()).Select(i => ((MIRORELItem)items.Pi(i)).GetAttr("id")).ToArray();
+            return Enumerable.Range(0, items.PY()).Select(i => ((MIRORELItem)items.Get(i)).GetAttr("id")).ToArray();
         }
 
         [Theory]
@@ -73,7 +73,7 @@ namespace MelmeTro.Tests
         public void AttributeItemStoresOnlyUnderscoreNamesInLowerCase()
         {
             var map = new CellKindMap<string, string>();
-            map.PH("user", "bob");
+            map.Put("user", "bob");
             var item = new AttributeItem(map, "42");
             Assert.Equal("bob", item.GetAttr("User"));
             Assert.Equal("42", item.GetAttr("_hashcode"));

@@ -10,89 +10,89 @@ namespace MelmeTro.Tests
         [Fact]
         public void SelectIsParsedAndRegenerated()
         {
-            QueryStatement statement = QueryStatement.B("SELECT TOP 3 a, b AS x, COUNT(c) FROM t WHERE a = 1 OR b LIKE 'z%' ORDER BY b DESC GROUP BY a");
-            SelectQuery select = statement.c();
-            Assert.Equal("t", select.abj);
-            Assert.Equal(3, select.abq);
-            Assert.Equal("SELECT [a], [b] AS [x], COUNT(c) AS [COUNT_c] FROM [t] WHERE (([a] = 1) OR ([b] LIKE 'z%')) ORDER BY [b] DESC GROUP BY [a] LIMIT 3", statement.Z());
+            QueryStatement statement = QueryStatement.Parse("SELECT TOP 3 a, b AS x, COUNT(c) FROM t WHERE a = 1 OR b LIKE 'z%' ORDER BY b DESC GROUP BY a");
+            SelectQuery select = statement.AsSelectStatement();
+            Assert.Equal("t", select.TableAlias);
+            Assert.Equal(3, select.Limit);
+            Assert.Equal("SELECT [a], [b] AS [x], COUNT(c) AS [COUNT_c] FROM [t] WHERE (([a] = 1) OR ([b] LIKE 'z%')) ORDER BY [b] DESC GROUP BY [a] LIMIT 3", statement.GetText());
             Assert.Equal("SELECT TOP 3 [a], [b] AS [x], COUNT(c) AS [COUNT_c] FROM [t] WHERE (([a] = 1) OR ([b] LIKE 'z%')) ORDER BY [b] DESC GROUP BY [a]", select.ToQuery(false));
         }
 
         [Fact]
         public void SelectWithJoinsDistinctAndLimit()
         {
-            QueryStatement statement = QueryStatement.B("SELECT DISTINCT o.id, c.name FROM orders o LEFT OUTER JOIN customers c ON o.cid = c.id WHERE o.total > 10 LIMIT 5, 10");
-            SelectQuery select = statement.c();
-            Assert.Equal(1, select.abn.PV());
-            Assert.Equal("customers", select.abn.Pi(0).P);
-            Assert.Equal("y", QueryStatement.B("SELECT * FROM a x, b y").c().l["b"]);
-            Assert.Equal(5, select.abr);
-            Assert.Equal(10, select.abq);
+            QueryStatement statement = QueryStatement.Parse("SELECT DISTINCT o.id, c.name FROM orders o LEFT OUTER JOIN customers c ON o.cid = c.id WHERE o.total > 10 LIMIT 5, 10");
+            SelectQuery select = statement.AsSelectStatement();
+            Assert.Equal(1, select.Tables.Size());
+            Assert.Equal("customers", select.Tables.Get(0).Name);
+            Assert.Equal("y", QueryStatement.Parse("SELECT * FROM a x, b y").AsSelectStatement().Properties["b"]);
+            Assert.Equal(5, select.Offset);
+            Assert.Equal(10, select.Limit);
             Assert.NotNull(statement.GetPaging());
-            Assert.Equal("SELECT DISTINCT [o.id] AS [id], [c.name] AS [name] FROM [orders] WHERE ([o.total] > 10) LIMIT 5,10", statement.Z());
+            Assert.Equal("SELECT DISTINCT [o.id] AS [id], [c.name] AS [name] FROM [orders] WHERE ([o.total] > 10) LIMIT 5,10", statement.GetText());
         }
 
         [Fact]
         public void InsertWithValuesAndDefaultValues()
         {
-            QueryStatement insert = QueryStatement.B("INSERT INTO t (a, b) VALUES (1, 'x')");
+            QueryStatement insert = QueryStatement.Parse("INSERT INTO t (a, b) VALUES (1, 'x')");
             Assert.NotNull(insert.Y());
-            Assert.Null(insert.c());
-            Assert.Equal("INSERT INTO [t] ([a], [b]) VALUES (1, 'x')", insert.Z());
+            Assert.Null(insert.AsSelectStatement());
+            Assert.Equal("INSERT INTO [t] ([a], [b]) VALUES (1, 'x')", insert.GetText());
 
-            QueryStatement defaults = QueryStatement.B("INSERT INTO t DEFAULT VALUES");
-            Assert.Equal("t", defaults.Y().abj);
-            Assert.Equal("INSERT INTO [t] DEFAULT VALUES", defaults.Z());
+            QueryStatement defaults = QueryStatement.Parse("INSERT INTO t DEFAULT VALUES");
+            Assert.Equal("t", defaults.Y().TableAlias);
+            Assert.Equal("INSERT INTO [t] DEFAULT VALUES", defaults.GetText());
         }
 
         [Fact]
         public void UpdateAndDelete()
         {
-            QueryStatement update = QueryStatement.B("UPDATE t SET a = ?, b = 'y' WHERE id = 1");
-            Assert.Equal("t", update.R().abj);
-            Assert.Equal("UPDATE [t] SET [a] = @1, [b] = 'y' WHERE ([id] = 1)", update.Z());
+            QueryStatement update = QueryStatement.Parse("UPDATE t SET a = ?, b = 'y' WHERE id = 1");
+            Assert.Equal("t", update.R().TableAlias);
+            Assert.Equal("UPDATE [t] SET [a] = @1, [b] = 'y' WHERE ([id] = 1)", update.GetText());
 
-            QueryStatement delete = QueryStatement.B("DELETE FROM t WHERE id = 2");
-            Assert.Equal("t", delete.A().abj);
-            Assert.Equal("DELETE FROM [t] WHERE ([id] = 2)", delete.Z());
+            QueryStatement delete = QueryStatement.Parse("DELETE FROM t WHERE id = 2");
+            Assert.Equal("t", delete.A().TableAlias);
+            Assert.Equal("DELETE FROM [t] WHERE ([id] = 2)", delete.GetText());
         }
 
         [Fact]
         public void CacheStatement()
         {
-            QueryStatement cache = QueryStatement.B("CACHE t WITH TRUNCATE WHERE a = 1");
+            QueryStatement cache = QueryStatement.Parse("CACHE t WITH TRUNCATE WHERE a = 1");
             Assert.True(cache.D().Truncate);
-            Assert.Equal("t", cache.D().abj);
-            Assert.False(QueryStatement.B("CACHE t").D().Truncate);
+            Assert.Equal("t", cache.D().TableAlias);
+            Assert.False(QueryStatement.Parse("CACHE t").D().Truncate);
         }
 
         [Fact]
         public void MetaMemoryAndLoadMemoryQueries()
         {
-            Assert.Equal("SELECT 1", QueryStatement.B("METAQUERY 'SELECT 1'").V().l);
-            MemoryQuery memory = QueryStatement.B("MEMORYQUERY t 'SELECT * FROM u'").T();
-            Assert.Equal("t", memory.abj);
-            Assert.Equal("SELECT * FROM u", memory.l);
-            Assert.Equal("SELECT * FROM v", QueryStatement.B("LOADMEMORYQUERY 'SELECT * FROM v'").e().l);
+            Assert.Equal("SELECT 1", QueryStatement.Parse("METAQUERY 'SELECT 1'").V().Text);
+            MemoryQuery memory = QueryStatement.Parse("MEMORYQUERY t 'SELECT * FROM u'").T();
+            Assert.Equal("t", memory.TableAlias);
+            Assert.Equal("SELECT * FROM u", memory.Body);
+            Assert.Equal("SELECT * FROM v", QueryStatement.Parse("LOADMEMORYQUERY 'SELECT * FROM v'").e().Body);
         }
 
         [Fact]
         public void WhereFoldsConstants()
         {
-            SelectQuery select = QueryStatement.B("SELECT * FROM t WHERE 1 = 1 AND a = 2").c();
-            select.abk = (SqlNode)select.abk.Evaluate();
-            Assert.Equal("SELECT * FROM [t] WHERE ([a] = 2)", QueryStatement.f(select).Z());
-            Assert.Equal(false, QueryStatement.B("SELECT * FROM t WHERE 'x' = 'y'").c().abk.Evaluate());
-            Assert.Equal("SELECT * FROM [t] WHERE ([a] IS NOT NULL)", QueryStatement.B("SELECT * FROM t WHERE NOT (a is null)").Z());
-            Assert.Equal("SELECT * FROM [t] WHERE ([a] = 1)", QueryStatement.B("SELECT * FROM t WHERE NOT (a <> 1)").Z());
+            SelectQuery select = QueryStatement.Parse("SELECT * FROM t WHERE 1 = 1 AND a = 2").AsSelectStatement();
+            select.Where = (SqlNode)select.Where.Evaluate();
+            Assert.Equal("SELECT * FROM [t] WHERE ([a] = 2)", QueryStatement.FromStatement(select).GetText());
+            Assert.Equal(false, QueryStatement.Parse("SELECT * FROM t WHERE 'x' = 'y'").AsSelectStatement().Where.Evaluate());
+            Assert.Equal("SELECT * FROM [t] WHERE ([a] IS NOT NULL)", QueryStatement.Parse("SELECT * FROM t WHERE NOT (a is null)").GetText());
+            Assert.Equal("SELECT * FROM [t] WHERE ([a] = 1)", QueryStatement.Parse("SELECT * FROM t WHERE NOT (a <> 1)").GetText());
         }
 
         [Fact]
         public void MalformedStatementGivesTheParsersError()
         {
-            Exception error = Assert.ThrowsAny<Exception>(() => QueryStatement.B("FROB t"));
+            Exception error = Assert.ThrowsAny<Exception>(() => QueryStatement.Parse("FROB t"));
             Assert.Contains("Unrecognized keyword", error.Message);
-            Assert.ThrowsAny<Exception>(() => QueryStatement.B("SELECT a FROM t WHERE"));
+            Assert.ThrowsAny<Exception>(() => QueryStatement.Parse("SELECT a FROM t WHERE"));
         }
     }
 }

@@ -27,30 +27,11 @@ namespace SqlQueryBuilder
 {
     public partial class SelectCore
     {
-        public string abj { get { return TableAlias; } set { TableAlias = value; } }
         public string Table { get { return TableAlias; } }
-        public ObjectList<ResultColumn> abi { get { return Columns; } }
-        public SqlNode abk { get { return Where; } set { Where = value; } }
         public SqlNode Criteria { get { return Where; } }
-        public ObjectList<NamedSource> abl { get { return OrderByItems; } }
         public ObjectList<NamedSource> OrderBy { get { return OrderByItems; } }
-        public ObjectList<Token> abm { get { return Values; } }
         public ObjectList<Token> GroupBy { get { return Values; } }
-        public ObjectList<TableAlias> abn { get { return Tables; } }
         public ObjectList<TableAlias> Joins { get { return Tables; } }
-        public bool abo { get { return IsDistinct; } set { IsDistinct = value; } }
-        public bool P { get { return IsGrouped; } set { IsGrouped = value; } }
-        public int abq { get { return Limit; } set { Limit = value; } }
-        public int abr { get { return Offset; } set { Offset = value; } }
-        protected internal int abt { get { return NextParameterIndex; } set { NextParameterIndex = value; } }
-        public TypedTable<string, string> l { get { return Properties; } set { Properties = value; } }
-        protected internal void M(SqlTokenizer tokenizer, string terminator) { ParseColumns(tokenizer, terminator); }
-        protected internal void M(System.Text.StringBuilder builder) { AppendColumns(builder); }
-        public void W(SqlTokenizer tokenizer, bool required) { ParseWhere(tokenizer, required); }
-        protected internal void x(SqlTokenizer tokenizer) { ReadColumnNames(tokenizer); }
-        protected internal SqlNode G(SqlTokenizer tokenizer) { return ParseCriteria(tokenizer); }
-        protected internal void f(System.Text.StringBuilder builder) { AppendWhere(builder); }
-        protected internal string B(string name) { return QuoteIdentifier(name); }
         protected internal virtual SelectCore Clone() { return CreateCopy(); }
         public virtual string ToSql() { return ToStatementText(); }
 
@@ -67,30 +48,21 @@ namespace SqlQueryBuilder
 
     public partial class MetaQuery
     {
-        public new string l { get { return Text; } set { Text = value; } }
     }
 
     public partial class MemoryQuery
     {
-        public new string l { get { return Body; } set { Body = value; } }
         public string Source { get { return Body; } }
     }
 
     public partial class LoadMemoryQuery
     {
-        public new string l { get { return Body; } set { Body = value; } }
     }
 
     public partial class QueryStatement
     {
-        public static QueryStatement B(string sql) { return Parse(sql); }
         public static QueryStatement FromNested(string sql) { return Parse(sql); }
-        public static QueryStatement M(string text) { return CreateRaw(text); }
-        public static QueryStatement f(SelectCore core) { return FromStatement(core); }
-        public SelectCore P { get { return Statement; } }
-        public SelectQuery c() { return AsSelectStatement(); }
         public SelectQuery GetSelect() { return AsSelectStatement(); }
-        public string Z() { return GetText(); }
         public string s() { return text; }
         public string GetQuery() { return s(); }
         public string GetAliasedQuery() { return GetText(); }
@@ -119,15 +91,6 @@ namespace SqlQueryBuilder
 
     public partial class SqlTokenizer
     {
-        public Token H() { return CurrentToken(); }
-        public System.Exception H(string message) { return CreateMalformedException(message); }
-        public Token Q() { return NextToken(); }
-        public Token s() { return PeekToken(); }
-        public void P(string keyword) { ExpectKeyword(keyword); }
-        public Token J() { return ExpectIdentifier(); }
-        public string U() { return NextTokenText(); }
-        public bool PM() { return IsAtEnd(); }
-        internal static string f(Token token) { return FormatToken(token); }
         internal static string FormatValue(Token token) { return FormatToken(token); }
     }
 
@@ -143,68 +106,49 @@ namespace SqlQueryBuilder
 
     public partial class ResultColumn
     {
-        public string P { get { return name; } set { name = value; } }
         public string Name { get { return name; } }
-        public string M { get { return alias; } }
         public string Alias { get { return alias; } }
-        public Token aay { get { return token; } set { token = value; } }
         public Token Token { get { return token; } }
-        public ColumnKind l { get { return kind; } set { kind = value; } }
         public ColumnKind Flag { get { return kind; } }
     }
 
     public partial class FunctionCall
     {
-        public new ValueList l { get { return arguments; } }
         public ValueList Tokens { get { return arguments; } }
         public ValueList GetArguments() { return arguments; }
     }
 
     public partial class NamedSource
     {
-        public string l { get { return name; } set { name = value; } }
         public string Column { get { return name; } }
-        public SortDirection aba { get { return source; } }
         public SortDirection Direction { get { return source; } }
     }
 
     public partial class TableAlias
     {
-        public string l { get { return Alias; } set { Alias = value; } }
-        public string P { get { return Name; } set { Name = value; } }
         public string Table { get { return Name; } }
-        public SqlNode abh { get { return JoinCondition; } set { JoinCondition = value; } }
     }
 
     public partial class ComparisonCriterion
     {
-        public Token abb { get { return Left; } }
         public Token Column { get { return Left; } }
-        public string abc { get { return Operator; } }
-        public Token abd { get { return Right; } }
         public Token Value { get { return Right; } }
     }
 
     public partial class LogicalCriterion
     {
-        public SqlNode abf { get { return Left; } }
-        public SqlNode abg { get { return Right; } }
     }
 
     public partial class SqlNode
     {
-        public void P(System.Text.StringBuilder builder) { AppendSql(builder); }
     }
 
     public partial class ValueList
     {
-        public int Pc() { return Size(); }
-        public object Pc(int index) { return GetAt(index); }
         public object Get(int index) { return GetAt(index); }
     }
 
     public partial class TypedTable<TKey, TValue>
     {
-        public void PH(TKey key, TValue value) { Put(key, value); }
     }
 }

@@ -378,9 +378,9 @@ namespace SqlQueryBuilder
 
                 String text = next.text;
 
-                if(StringUtil.H(text,",")) {
+                if(StringUtil.EqualsIgnoreCase(text,",")) {
                     tokenizer.NextToken();
-                } else if((!StringUtil.H(text,"GROUP") || next.isQuoted) && (!StringUtil.H(text,"LIMIT") || next.isQuoted) && next.kind != TokenKind.Terminator) {
+                } else if((!StringUtil.EqualsIgnoreCase(text,"GROUP") || next.isQuoted) && (!StringUtil.EqualsIgnoreCase(text,"LIMIT") || next.isQuoted) && next.kind != TokenKind.Terminator) {
                     throw tokenizer.CreateMalformedException("Expected column name or ',', found '" + next + "' instead.");
                 } else {
                     break;
@@ -520,7 +520,7 @@ namespace SqlQueryBuilder
                 // A comma needs no action, since the next ExpectIdentifier call moves past it.
                 if(text.Equals(",")) {
                     //eat the comma...
-                } else if((!StringUtil.H(text,"LIMIT") || next.isQuoted) && next.kind != TokenKind.Terminator) {
+                } else if((!StringUtil.EqualsIgnoreCase(text,"LIMIT") || next.isQuoted) && next.kind != TokenKind.Terminator) {
                     throw tokenizer.CreateMalformedException("Expected column name or ',', found '" + next + "' instead.");
                 } else {
                     break;

@@ -9,9 +9,6 @@ namespace SqlQueryBuilder
     {
         public QueryParameter(string name, object value) { Name = name; Value = value; }
 
-        public string l { get { return Name; } set { Name = value; } }
-        public object yj { get { return Value; } set { Value = value; } }
-        public string P { get { return TypeName; } set { TypeName = value; } }
         public string DataType { get { return TypeName; } set { TypeName = value; } }
     }
 }

@@ -14,11 +14,7 @@ namespace SqlQueryBuilder
     /// </summary>
     public partial class DbTypeMapper
     {
-        public static Type M(string name) { return ToClrType(name); }
-
         public static Type ToSystemType(string name) { return ToClrType(name); }
-
-        public static DbType P(Type type) { return ToDbType(type); }
 
         /// <summary>
         /// The type name that ToClrType reads back: "string", "int", "long", "bool", "datetime",
@@ -38,8 +34,6 @@ namespace SqlQueryBuilder
             if (type == typeof(Type)) return "type";
             return type.FullName;
         }
-
-        public static string B(Type type) { return GetTypeName(type); }
 
         /// <summary>
         /// Converts text to the type, reading numbers and dates in the named culture (the invariant
@@ -83,8 +77,6 @@ namespace SqlQueryBuilder
             return null;
         }
 
-        public static QueryParameter P(ItemList<QueryParameter> parameters, string name) { return Find(parameters, name); }
-
         public static CommandBehavior W(int behavior) { return (CommandBehavior)behavior; }
 
         /// <summary>
@@ -96,7 +88,7 @@ namespace SqlQueryBuilder
             DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
             builder.ConnectionString = settings;
             foreach (string key in builder.Keys)
-                map.PH(key, (string)builder[key]);
+                map.Put(key, (string)builder[key]);
             return map;
         }
     }

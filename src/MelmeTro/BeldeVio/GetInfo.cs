@@ -53,8 +53,8 @@ namespace MelmeTro.BeldeVio
                     string rsdLines = rdr.ReadToEnd();
                     rdr.Close();
                     ScriptLoader so = new ScriptLoader(null);
-                    so.l(null, name, rsdLines, null, null);
-                    OperationDescriptor rsdi = so.ang.PK();
+                    so.Load(null, name, rsdLines, null, null);
+                    OperationDescriptor rsdi = so.ang.GetOperation();
                     rsdi.aof = ctx.GetInput("mask");
                     rsdi.Px(cx);
                 }
@@ -132,7 +132,7 @@ namespace MelmeTro.BeldeVio
                         try
                         {
                             fc = new ScriptLoader(ctx.MapPath(name));
-                            fc.PJ();
+                            fc.Parse();
                         }
                         catch (Exception e1)
                         {
@@ -140,7 +140,7 @@ namespace MelmeTro.BeldeVio
                         }
                         if (fc != null && fc.ang != null)
                         {
-                            OperationDescriptor rsdi = fc.ang.PK();
+                            OperationDescriptor rsdi = fc.ang.GetOperation();
                             if (rsdi == null)
                             {
                                 rsdi = new OperationDescriptor(FeedHelper.K(ctx.MapPath(name)));

@@ -38,13 +38,13 @@ namespace MelmeTro.BeldeVio
 			FeedResponse rs = cx.PJ( ProfileSource.l );
 			presentEntries = new SortedList();
 			// First get all entries
-			StringList SDi = rs.Po( "*" );
-			for ( int i = 0; i < SDi.Pc(); i++ )
+			StringList SDi = rs.GetAttrNames( "*" );
+			for ( int i = 0; i < SDi.Size(); i++ )
 			{
 				ProfileEntry pe = new ProfileEntry();
-				string name = ( string )SDi.Pc( i );
+				string name = ( string )SDi.GetAt( i );
 				pe.name = name;
-				pe.value = rs.PG( name );
+				pe.value = rs.Get( name );
 				presentEntries.Add( name, pe );
 			}
 			// Then go through all the connectors to get their names
@@ -80,17 +80,17 @@ namespace MelmeTro.BeldeVio
 			string source = item.GetAttr( "mirorel:source" );
 			if ( source != null )
 			{
-				StringList ri = FeedHelper.i( source, null );
-				for ( int i = 0; i < ri.Pc(); i++ )
+				StringList ri = FeedHelper.Split( source, null );
+				for ( int i = 0; i < ri.Size(); i++ )
 				{
-					pe = ( ProfileEntry )presentEntries[ ( string )ri.Pc( i ) ];
-					pe = pe != null ? pe : ( ProfileEntry )missingEntries[ ( string )ri.Pc( i ) ];
+					pe = ( ProfileEntry )presentEntries[ ( string )ri.GetAt( i ) ];
+					pe = pe != null ? pe : ( ProfileEntry )missingEntries[ ( string )ri.GetAt( i ) ];
 					if ( pe == null )
 					{
 						pe = new ProfileEntry();
-						missingEntries[ ( string )ri.Pc( i ) ] = pe;
+						missingEntries[ ( string )ri.GetAt( i ) ] = pe;
 					}
-					pe.name = ( string )ri.Pc( i );
+					pe.name = ( string )ri.GetAt( i );
 					pe.connectors.Add( item.GetAttr( "mirorel:connector" ) );
 					pe.operations.Add( item.GetAttr( "mirorel:shortname" ) );
 				}

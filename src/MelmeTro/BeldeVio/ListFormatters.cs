@@ -53,30 +53,30 @@ namespace MelmeTro.BeldeVio
 			ctx.SetOutput("mirorel:description", fio.Pc() );
 			ctx.SetOutput("mirorel:usage", fio.aol );
 
-            if ( fio.PD().Pc() > 0 )
-                ctx.SetOutput("mirorel:group", (string)fio.PD().Ps(0));
+            if ( fio.PD().Size() > 0 )
+                ctx.SetOutput("mirorel:group", (string)fio.PD().Get(0));
 
             ctx.SetOutput("mirorel:type", entry.B);
 
 			int i;
 
-			for ( i=0;i<fio.aog.Pc();i++)
+			for ( i=0;i<fio.aog.Size();i++)
 			{
-				ParamInfo vo = (ParamInfo) fio.aog.Ps(i);
+				ParamInfo vo = (ParamInfo) fio.aog.Get(i);
 				StringList kh = vo.adk;
 
 				string str = "";
 				int m;
 
 				// Allowed values are joined as "a, b, c".
-				for (m=0;m<kh.Pc();m++)
+				for (m=0;m<kh.Size();m++)
 				{
 					if ( m != 0 )
 					{
 						str = str + ", ";
 					}
 
-					str = str + (string) kh.Ps(m);
+					str = str + (string) kh.Get(m);
 				}
 				
 				ctx.SetOutput("mirorel:input_name", vo.B, i );
@@ -86,9 +86,9 @@ namespace MelmeTro.BeldeVio
 				ctx.SetOutput("mirorel:input_default", vo.l ?? "", i );
 			}
 
-            for (i = 0; i < fio.aoh.Pc(); i++)
+            for (i = 0; i < fio.aoh.Size(); i++)
             {
-                ParamInfo fo = (ParamInfo)fio.aoh.Ps(i);
+                ParamInfo fo = (ParamInfo)fio.aoh.Get(i);
                 // Each output is written to the same non-indexed attribute, so only the last one
                 // remains.
                 ctx.SetOutput("mirorel:output", fo.P );

@@ -105,9 +105,9 @@ namespace MelmeTro.BeldeVio
                 if (this.listSource)
                 {
                     string includeList = "";
-                    for (int inc = 0; inc < rsdi.aog.Pc(); inc++)
+                    for (int inc = 0; inc < rsdi.aog.Size(); inc++)
                     {
-                        string includePath = ((ParamInfo)rsdi.aog.Pc(inc)).W;
+                        string includePath = ((ParamInfo)rsdi.aog.GetAt(inc)).W;
                         if (includePath != "")
                         {
                             includeList = includeList + " " + includePath;

@@ -583,9 +583,9 @@ namespace MelmeTro.BeldeVio
             StringList values = new StringList();
 			int idx;
 			
-			for (idx = 0;idx<keys.cmu.Pc();idx++)
+			for (idx = 0;idx<keys.cmu.Size();idx++)
 			{
-                ElementEntry ab = (ElementEntry)keys.cmu.Ps(idx);
+                ElementEntry ab = (ElementEntry)keys.cmu.Get(idx);
                 r.Add(ab.PD());
 				values.Add( ab.PT() );
 			}
@@ -597,40 +597,40 @@ namespace MelmeTro.BeldeVio
 
                 // "library" is read after "jar", so when both are present the library value wins.
                 if ((si = r.IndexOf("jar")) != -1)
-                        oInfo.W = (string)values.Ps(si);
+                        oInfo.W = (string)values.Get(si);
 
                 if ((si = r.IndexOf("library")) != -1)
-					oInfo.W = (string) values.Ps( si );
+					oInfo.W = (string) values.Get( si );
 
                 if ((si = r.IndexOf("product")) != -1)
-					oInfo.G = (string) values.Ps( si );
+					oInfo.G = (string) values.Get( si );
 
                 if ((si = r.IndexOf("configuration")) != -1)
-					oInfo.P = (string) values.Ps( si );
+					oInfo.P = (string) values.Get( si );
 
                 if ((si = r.IndexOf("company")) != -1)
-					oInfo.l = (string) values.Ps( si );
+					oInfo.l = (string) values.Get( si );
 
                 if ((si = r.IndexOf("copyright")) != -1)
-					oInfo.M = (string) values.Ps( si );
+					oInfo.M = (string) values.Get( si );
 
                 if ((si = r.IndexOf("description")) != -1)
-					oInfo.f = (string) values.Ps( si );
+					oInfo.f = (string) values.Get( si );
 
                 if ((si = r.IndexOf("title")) != -1)
-					oInfo.n = (string) values.Ps( si );
+					oInfo.n = (string) values.Get( si );
 
                 if ((si = r.IndexOf("version")) != -1)
-					oInfo.U = (string) values.Ps( si );
+					oInfo.U = (string) values.Get( si );
 
                 if ((si = r.IndexOf("keywords")) != -1)
-					oInfo.x = (string) values.Ps( si );
+					oInfo.x = (string) values.Get( si );
 
                 if ((si = r.IndexOf("url")) != -1)
-					oInfo.o = (string) values.Ps( si );
+					oInfo.o = (string) values.Get( si );
 
                 if ((si = r.IndexOf("platforms")) != -1)
-					oInfo.H = (string) values.Ps( si );
+					oInfo.H = (string) values.Get( si );
 
 				// The comparison is with the empty string only. A null W passes the check, and
 				// null is not a valid SortedList key.
@@ -643,16 +643,16 @@ namespace MelmeTro.BeldeVio
 				int si = -1;
 
                 if ((si = r.IndexOf("name")) != -1)
-					currentEntry.f = (string) values.Ps( si );
+					currentEntry.f = (string) values.Get( si );
 
                 if ((si = r.IndexOf("shortname")) != -1)
-					currentEntry.M = (string) values.Ps( si );
+					currentEntry.M = (string) values.Get( si );
 
                 if ((si = r.IndexOf("modname")) != -1)
-					currentEntry.P = (string) values.Ps( si );
+					currentEntry.P = (string) values.Get( si );
 
                 if ((si =r.IndexOf("type")) != -1)
-					currentEntry.B = (string) values.Ps( si );
+					currentEntry.B = (string) values.Get( si );
 
 				ParseState sitem = null;
 

@@ -71,7 +71,7 @@ namespace MelmeTro.BeldeVio
             if (!didOutput)
             {
                 ProfileRequest feed = new ProfileRequest(ga.apc.Y, ga.apc.R);
-                MIRORELItem item = feed.Pc();
+                MIRORELItem item = feed.CreateItem();
                 item.CopyFrom(ctx.GetInputItem());
                 item.SetAttr("user", user);
                 item.SetAttr("action", action);

@@ -29,7 +29,7 @@ namespace MelmeTro.BeldeVio
 				throw new MIRORELException("mirorel:read", "The file name cannot be null.");
 			}
 			MelmeTro.Support.LocalFile file = new MelmeTro.Support.LocalFile(fileName);
-			if (!(file.PY()))
+			if (!(file.Exists()))
 			{
 				throw new MIRORELException("mirorel:read", "Unable to find the file specified.");
 			}

@@ -37,7 +37,7 @@ namespace MelmeTro.BeldeVio {
 		}
 
 		MelmeTro.Support.ScriptLoader psp = new MelmeTro.Support.ScriptLoader(null);
-		psp.l(null, null, data, null, null);
+		psp.Load(null, null, data, null, null);
 		string re = psp.W(sigtype, key, other);
 		// Each call pushes exactly one item, carrying hash, hashsemantic and the signed data.
 		ctx.SetOutput("hash", psp.Ps());

@@ -39,7 +39,7 @@ namespace MelmeTro.BeldeVio {
 		}
 
 		MelmeTro.Support.ScriptLoader psp = new MelmeTro.Support.ScriptLoader(null);
-		psp.l(null, null, data, null, null);
+		psp.Load(null, null, data, null, null);
 
 		// Any exception from the check becomes FAILURE with a formatted reason instead of
 		// propagating. "other" is set only on success.
@@ -48,7 +48,7 @@ namespace MelmeTro.BeldeVio {
 			ctx.SetOutput("other", other);
 		} catch (Exception e) {
 			rc = "FAILURE";
-			re = MelmeTro.Support.ErrorFormatter.Pc(e);
+			re = MelmeTro.Support.ErrorFormatter.GetMessage(e);
 		}
 		// Both are always output, and reason stays empty on success.
 		ctx.SetOutput("result", rc);

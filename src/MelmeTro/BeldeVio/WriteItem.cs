@@ -30,7 +30,7 @@ namespace MelmeTro.BeldeVio {
 		MelmeTro.Support.LocalFile f = new MelmeTro.Support.LocalFile(file);
 		// Refuses before a formatter is created or the file opened, so an existing file is never
 		// touched when overwrite is false.
-		if (f.PY() && !overwrite) {
+		if (f.Exists() && !overwrite) {
 			throw new MIRORELException("mirorel:write", "File exists and overwrite is set to false.");
 		}
 

@@ -108,8 +108,6 @@ namespace MelmeTro.FeedOps
 			});
 		}
 
-		public static void Px(AsyncState state) { StartParallel(state); }
-
 		/// <summary>
 		/// Waits for all of them and rethrows the first error.
 		/// </summary>

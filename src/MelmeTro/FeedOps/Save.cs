@@ -78,11 +78,11 @@ namespace MelmeTro.FeedOps
 			}
 			catch (System.IO.IOException e)
 			{
-				throw new MIRORELException("mirorel:savefeed", "Could not save the feed to the file '" + fileName + "' because of the following error." + MelmeTro.Support.ErrorFormatter.Pc(e));
+				throw new MIRORELException("mirorel:savefeed", "Could not save the feed to the file '" + fileName + "' because of the following error." + MelmeTro.Support.ErrorFormatter.GetMessage(e));
 			}
 			catch (MIRORELException re)
 			{
-				throw new MIRORELException("mirorel:savefeed", MelmeTro.Support.ErrorFormatter.Pc(re));
+				throw new MIRORELException("mirorel:savefeed", MelmeTro.Support.ErrorFormatter.GetMessage(re));
 			}
 			finally
 			{
@@ -99,7 +99,7 @@ namespace MelmeTro.FeedOps
 					}
 					catch (System.IO.IOException e)
 					{
-						throw new MIRORELException("mirorel:savefeed", "Could not save the feed to the file '" + fileName + "' because of the following error." + MelmeTro.Support.ErrorFormatter.Pc(e));
+						throw new MIRORELException("mirorel:savefeed", "Could not save the feed to the file '" + fileName + "' because of the following error." + MelmeTro.Support.ErrorFormatter.GetMessage(e));
 					}
 				}
 				FeedOp.RestoreProxySettings(ctx, httpProxySettings);
@@ -111,7 +111,7 @@ namespace MelmeTro.FeedOps
 			this.itemCount++;
 			if (maxItems == -1 || maxItems >= this.itemCount)
 			{
-				MelmeTro.Support.FeedResponse out_Renamed = ((MelmeTro.Support.IItemAttributes)item).Pi();
+				MelmeTro.Support.FeedResponse out_Renamed = ((MelmeTro.Support.IItemAttributes)item).Unwrap();
 				this.fileFeedWriter.K(execCtx, out_Renamed);
 			}
 		}

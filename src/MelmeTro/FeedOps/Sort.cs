@@ -44,30 +44,30 @@ namespace MelmeTro.FeedOps
 				httpProxySettings = ProcessProxyParamInput(ctx);
 				
 				ctx.Call(ctx.GetInput("feed"), ctx.CreateItem(), this);
-				StringList sortList = MelmeTro.Support.FeedHelper.i(ctx.GetInput("sort"), " ,");
+				StringList sortList = MelmeTro.Support.FeedHelper.Split(ctx.GetInput("sort"), " ,");
 				
-				StringList typesList = MelmeTro.Support.FeedHelper.i(ctx.GetInput("type"), " ,");
-				String[] compareElems = new String[sortList.Pc()];
-				bool[] sortAscending = new bool[sortList.Pc()];
-				int[] types = new int[sortList.Pc()];
-				for (int i = 0; i < sortList.Pc(); i++)
+				StringList typesList = MelmeTro.Support.FeedHelper.Split(ctx.GetInput("type"), " ,");
+				String[] compareElems = new String[sortList.Size()];
+				bool[] sortAscending = new bool[sortList.Size()];
+				int[] types = new int[sortList.Size()];
+				for (int i = 0; i < sortList.Size(); i++)
 				{
 					bool asc = true;
 					int type = MIRORELItemSorter.TEXT_CASE_SENSITIVE;
-					String f = (String) sortList.Ps(i);
+					String f = (String) sortList.Get(i);
 					if (f[0] == '-')
 					{
 						asc = false;
-						f = MelmeTro.Support.StringUtil.PK(f, 1);
+						f = MelmeTro.Support.StringUtil.Substring(f, 1);
 					}
 					else if (f[0] == '+')
 					{
 						asc = true;
-						f = MelmeTro.Support.StringUtil.PK(f, 1);
+						f = MelmeTro.Support.StringUtil.Substring(f, 1);
 					}
-					if (typesList.Pc() > i)
+					if (typesList.Size() > i)
 					{
-						String currtype = (String) typesList.Ps(i);
+						String currtype = (String) typesList.Get(i);
 						if (currtype.ToLower().Equals("date"))
 							type = MIRORELItemSorter.DATE;
 						else if (currtype.ToLower().Equals("numeric"))
@@ -84,7 +84,7 @@ namespace MelmeTro.FeedOps
 				itemsList.Sort(sorter);
 				for (int i = 0; i < itemsList.PY(); i++)
 				{
-					MIRORELItem item = (MIRORELItem) itemsList.Pi(i);
+					MIRORELItem item = (MIRORELItem) itemsList.Get(i);
 					ctx.GetOutputItem().CopyFrom(item);
 					ctx.PushItem();
 				}

@@ -129,7 +129,7 @@ namespace MelmeTro.FeedOps
 					(SqliteDatabase) sqlCache.apr[databaseName] :
 					DatabaseCache.Pc(databaseName);
 
-				sqlCache.apr.PH(databaseName, sqldb);
+				sqlCache.apr.Put(databaseName, sqldb);
 			}
 			else
 			{
@@ -141,7 +141,7 @@ namespace MelmeTro.FeedOps
 
             for (int i = 0; i < states.PY(); i++)
             {
-                FeedTask2 astate = (FeedTask2) states.Pi(i);
+                FeedTask2 astate = (FeedTask2) states.Get(i);
                 
                 string table = astate.FeedAlias;
                 
@@ -153,7 +153,7 @@ namespace MelmeTro.FeedOps
 				if (astate.Items.PY() <= 0)
 					continue;
 
-				FeedResponse part0 = GetFeedResponse((MIRORELItem) astate.Items.Pi(0));
+				FeedResponse part0 = GetFeedResponse((MIRORELItem) astate.Items.Get(0));
 				StringList columns = TableBuilder.PU(part0, false);
 				DatabaseCache.U(sqldb, columns, table);
 
@@ -165,7 +165,7 @@ namespace MelmeTro.FeedOps
 				// loop records in the feed
 				for (int r = 0; r < astate.Items.PY(); r++)
 				{
-					TableBuilder.x(sqldb, GetFeedResponse((MIRORELItem)astate.Items.Pi(r)), columns, separator);
+					TableBuilder.x(sqldb, GetFeedResponse((MIRORELItem)astate.Items.Get(r)), columns, separator);
 					
 					sqldb.ExecuteNonQuery();
 				}
@@ -178,7 +178,7 @@ namespace MelmeTro.FeedOps
 		{
 			return ri == null ?
 					null: 
-					((IItemAttributes) ri).Pi();
+					((IItemAttributes) ri).Unwrap();
 		}
 
         ObjectList GetStates()
@@ -220,13 +220,13 @@ namespace MelmeTro.FeedOps
 				for (int i = 1; i < alloutputs.PY(); i++)
 				{
 					if (parallel)
-						FeedOp.Px((FeedTask2) alloutputs.Pi(i));
+						FeedOp.StartParallel((FeedTask2) alloutputs.Get(i));
 					else
-						((FeedTask2) alloutputs.Pi(i)).Invoke();
+						((FeedTask2) alloutputs.Get(i)).Invoke();
 		
 				}
 				
-                FeedTask2 os = (FeedTask2) alloutputs.Pi(0);
+                FeedTask2 os = (FeedTask2) alloutputs.Get(0);
                 os.Invoke();
                 os.DoneEvent.Set();            
 
@@ -298,7 +298,7 @@ namespace MelmeTro.FeedOps
 
 			if (this.feedAliases.ContainsKey(alias))
 			{
-				FeedTask2 f = (FeedTask2) this.feedAliases.Pi(alias);
+				FeedTask2 f = (FeedTask2) this.feedAliases.Get(alias);
 				if (alias.Equals(f.FeedAlias))
 					f.FeedAlias = f.FeedAlias + "1";
 

@@ -43,7 +43,7 @@ namespace MelmeTro.FeedOps
 			
 			bool parallel = MIRORELUtils.GetAsBool(ctx.GetInput("parallel"));
 			
-			filterAttrs = MelmeTro.Support.FeedHelper.i(ctx.GetInput("filter"), " ,");
+			filterAttrs = MelmeTro.Support.FeedHelper.Split(ctx.GetInput("filter"), " ,");
 			
 			MelmeTro.Support.AuthenticatedFeedOp[] inputParallel = new MelmeTro.Support.AuthenticatedFeedOp[ctx.GetInputCount("feed")];
 			String[] feedsForSecurity = new String[ctx.GetInputCount("feed")];
@@ -67,7 +67,7 @@ namespace MelmeTro.FeedOps
 			for (int j = 1; j < inputParallel.Length; j++)
 			{
 				if (parallel)
-					FeedOp.Px(inputParallel[j]);
+					FeedOp.StartParallel(inputParallel[j]);
 				else
 					inputParallel[j].Invoke();
 			}
@@ -85,36 +85,36 @@ namespace MelmeTro.FeedOps
 				lastFeed = feedData.Feed;
 				//--- Reading items pulled by other threads
 				MelmeTro.Support.FeedResponse synCtx = ((MelmeTro.Support.ContextAccess)ctx).PU().Pe();
-				synCtx.V(feedData.CurrentItemData, false);
+				synCtx.CopyFrom(feedData.CurrentItemData, false);
 				for (int i = 0; i < feedData.Items.PY(); i++)
 				{
-					MIRORELItem itemParallel = (MIRORELItem) feedData.Items.Pi(i);
+					MIRORELItem itemParallel = (MIRORELItem) feedData.Items.Get(i);
 					fireItem(itemParallel);
 				}
 
 			}
-			MelmeTro.Support.KeyEnumerator it = itemsMap.PD();
-			while (it.PA())
+			MelmeTro.Support.KeyEnumerator it = itemsMap.Keys();
+			while (it.HasMoreElements())
 			{
-				String key = (String) it.Pc();
-				UnionGroup itemData = (UnionGroup) itemsMap.Pi(key);
+				String key = (String) it.NextElement();
+				UnionGroup itemData = (UnionGroup) itemsMap.Get(key);
 				ctx.GetOutputItem().ClearAttrs("*");
 				ctx.SetOutput("feed:count", "" + itemData.sources.PY());
 				for (int i = 0; i < itemData.sources.PY(); i++)
 				{
-					ctx.SetOutput("feed:source", (String) itemData.sources.Pi(i), i);
+					ctx.SetOutput("feed:source", (String) itemData.sources.Get(i), i);
 				}
 				for (int i = 0; i < itemData.links.PY(); i++)
 				{
-					ctx.SetOutput("feed:link", (String) itemData.links.Pi(i), i);
+					ctx.SetOutput("feed:link", (String) itemData.links.Get(i), i);
 				}
 				for (int i = 0; i < itemData.descriptions.PY(); i++)
 				{
-					ctx.SetOutput("feed:description", (String) itemData.descriptions.Pi(i), i);
+					ctx.SetOutput("feed:description", (String) itemData.descriptions.Get(i), i);
 				}
 				for (int i = 0; i < itemData.titles.PY(); i++)
 				{
-					ctx.SetOutput("feed:title", (String) itemData.titles.Pi(i), i);
+					ctx.SetOutput("feed:title", (String) itemData.titles.Get(i), i);
 				}
 				ctx.GetOutputItem().CopyFrom(itemData.firstItem);
 				ctx.PushItem();
@@ -126,9 +126,9 @@ namespace MelmeTro.FeedOps
 			MIRORELItem clonedItem = item;
 			sortCounter++;
 			String filter = "";
-			for (int a = 0; a < filterAttrs.Pc(); a++)
+			for (int a = 0; a < filterAttrs.Size(); a++)
 			{
-				String attribute = (String) filterAttrs.Ps(a);
+				String attribute = (String) filterAttrs.Get(a);
 				filter = filter + attribute + ":";
 				if (item.GetAttrCount(attribute) == 0)
 					filter += lastFeed + "#" + sortCounter; 
@@ -137,7 +137,7 @@ namespace MelmeTro.FeedOps
 					filter += item.GetAttr(attribute, j);
 				}
 			}
-			UnionGroup itemFeedData = (UnionGroup) itemsMap.Pi(filter);
+			UnionGroup itemFeedData = (UnionGroup) itemsMap.Get(filter);
 			if (itemFeedData == null)
 			{
 				itemFeedData = new UnionGroup();
@@ -151,7 +151,7 @@ namespace MelmeTro.FeedOps
 			itemFeedData.descriptions.Add(description);
 			itemFeedData.links.Add(link);
 			itemFeedData.titles.Add(title);
-			itemsMap.PH(filter, itemFeedData);
+			itemsMap.Put(filter, itemFeedData);
 		}
 
 		#region Inner Classes

@@ -180,7 +180,7 @@ namespace MelmeTro.Support {
             bool y = false;
             string z = l[0];
             FilePath @as = new FilePath(l[0]);
-            bool dh = @as.Me();
+            bool dh = @as.Exists();
             if (!dh) {
                 // file doesn't currently exist
                 y = true;
@@ -196,7 +196,7 @@ namespace MelmeTro.Support {
 
             // The path is checked again because the name may have been changed above.
             @as = new FilePath(l[0]);
-            dh = !@as.Me() || !y;
+            dh = !@as.Exists() || !y;
             if (!dh) {
                 System.IO.FileInfo cb = new System.IO.FileInfo(l[0]);
                 dh = !((cb.Attributes & System.IO.FileAttributes.ReadOnly) ==
@@ -207,7 +207,7 @@ namespace MelmeTro.Support {
                         // The read-only bit is cleared before the delete, because deleting a
                         // read-only file would fail.
                         cb.Attributes &= ~System.IO.FileAttributes.ReadOnly;
-                        @as.MZ();
+                        @as.Delete();
                     }
                     else {
                         // y is set false before ReportError so that, if the callback ignores the
@@ -225,7 +225,7 @@ namespace MelmeTro.Support {
                     // The file is opened and closed once to prove it can be written before any
                     // data is streamed to it.
                     FileWriter dc = new FileWriter(l[0]);
-                    dc.MR();
+                    dc.Close();
                 }
                 catch (System.IO.IOException dd) {
                     this.ReportError("Unable to write file: " + ArchiveException.MT(dd),
@@ -291,7 +291,7 @@ namespace MelmeTro.Support {
             }
             FilePath z = new FilePath(y);
 
-            bool @as = z.Me();
+            bool @as = z.Exists();
 
             if (!@as) { // Directory doesn't exist
                 bool by = CreateDirectories(y); // attempt once
@@ -364,7 +364,7 @@ namespace MelmeTro.Support {
                 }
 
                 int by = 0;
-                while ((by = M.H(@as, 0, @as.Length)) > 0) {
+                while ((by = M.Read(@as, 0, @as.Length)) > 0) {
                     // cancel
                     @do = !AbortRequested;
                     if (!@do) {
@@ -397,9 +397,9 @@ namespace MelmeTro.Support {
                     cb += by;
                     @do = y == null;
                     if (!@do) {
-                        y.K(@as, 0, by);
+                        y.Write(@as, 0, by);
                     }
-                    fP(0);
+                    UpdateProgress(0);
                 }
 
                 // With no known total the percentage can never advance, so a single 100% is sent
@@ -426,7 +426,7 @@ namespace MelmeTro.Support {
                 try {
                     @do = y == null;
                     if (!@do) {
-                        y.MR();
+                        y.Close();
                     }
                 }
                 catch (System.Exception dz) {
@@ -440,7 +440,7 @@ namespace MelmeTro.Support {
                 // CRC error, code 127, which is reported unless the run was aborted.
                 @do = (M is PassThroughStream) || (M is CrcCheckedStream);
                 if (!@do) {
-                    M.MR();
+                    M.Close();
                 }
             }
             catch (ArchiveException dj) { // Handle the exception.  Close the files and then examine the exception.
@@ -448,13 +448,13 @@ namespace MelmeTro.Support {
                 try {
                     @do = y == null;
                     if (!@do) {
-                        y.MR();
+                        y.Close();
                     }
                 }
                 catch (System.Exception gg) {
                     di = gg;
                 }
-                @do = !(dj.MV() == 127);
+                @do = !(dj.GetCode() == 127);
                 if (!@do) {
                     @do = AbortRequested;
                     if (!@do) {
@@ -468,7 +468,7 @@ namespace MelmeTro.Support {
 
             @do = l.Equals("") || !WriteToFile;
             if (!@do) {
-                y.MR();
+                y.Close();
 
                 // Aborted output is deleted only when DeleteOnAbort is set. Delete failures are
                 // ignored. Otherwise the entry date f is applied.
@@ -476,7 +476,7 @@ namespace MelmeTro.Support {
 
                 if (!@do) {
                     try {
-                        new FilePath(l).MZ();
+                        new FilePath(l).Delete();
                     }
                     catch (System.Exception) {
                     }
@@ -503,62 +503,62 @@ namespace MelmeTro.Support {
         /// </summary>
         protected internal override string HandleProperty(PropertySet l) {
             string y;
-            bool z = !l.MT("encoding");
+            bool z = !l.Matches("encoding");
             if (!z) {
-                z = !l.MT();
+                z = !l.IsQuery();
                 if (!z) {
                     y = TextEncodingName;
                 }
                 else {
-                    SetEncodingName(l.MZ());
+                    SetEncodingName(l.GetString());
                     y = "";
                 }
             }
             else {
-                z = !l.MT("overwritereadonlyfiles");
+                z = !l.Matches("overwritereadonlyfiles");
                 if (!z) {
-                    z = !l.MT();
+                    z = !l.IsQuery();
                     if (!z) {
                         y = "" + (OverwriteReadOnlyFiles);
                     }
                     else {
-                        OverwriteReadOnlyFiles = l.fP();
+                        OverwriteReadOnlyFiles = l.GetBool();
                         y = "";
                     }
                 }
                 else {
-                    z = !l.MT("DeleteOnAbort");
+                    z = !l.Matches("DeleteOnAbort");
                     if (!z) {
-                        z = !l.MT();
+                        z = !l.IsQuery();
                         if (!z) {
                             y = "" + (DeleteOnAbort);
                         }
                         else {
-                            DeleteOnAbort = l.fP();
+                            DeleteOnAbort = l.GetBool();
                             y = "";
                         }
                     }
                     else {
-                        z = !l.MT("CloseStreamAfterCompress");
+                        z = !l.Matches("CloseStreamAfterCompress");
                         if (!z) {
-                            z = !l.MT();
+                            z = !l.IsQuery();
                             if (!z) {
                                 y = "" + (CloseStreamAfterCompress);
                             }
                             else {
-                                CloseStreamAfterCompress = l.fP();
+                                CloseStreamAfterCompress = l.GetBool();
                                 y = "";
                             }
                         }
                         else {
-                            z = !l.MT("WriteToFile");
+                            z = !l.Matches("WriteToFile");
                             if (!z) {
-                                z = !l.MT();
+                                z = !l.IsQuery();
                                 if (!z) {
                                     y = "" + (WriteToFile);
                                 }
                                 else {
-                                    WriteToFile = l.fP();
+                                    WriteToFile = l.GetBool();
                                     y = "";
                                 }
                             }

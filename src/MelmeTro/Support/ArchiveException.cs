@@ -23,8 +23,6 @@ namespace MelmeTro.Support
 			return code;
 		}
 
-		public int MV() { return GetCode(); }
-
 		public string MT() { return Message; }
 
 		public static string MT(Exception error)

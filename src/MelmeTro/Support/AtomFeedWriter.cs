@@ -39,7 +39,7 @@ namespace MelmeTro.Support
 
             if (text == null || text.Equals(""))
             {
-                text = this.OutputBuffer.PD();
+                text = this.OutputBuffer.ToText();
             }
 
             if (text2 == null || text2.Equals(""))
@@ -57,7 +57,7 @@ namespace MelmeTro.Support
             this.WriteElement(buffer, "content", text);
             this.WriteLinkElements(inputItem, buffer, "atom:category", new string[] { "label", "scheme", "term" });
             this.WriteLinkElements(inputItem, buffer, "atom:link", new string[] { "href", "rel", "type", "title" });
-            writer.Write(buffer.PD());
+            writer.Write(buffer.ToText());
         }
 
         private void WriteLinkElements(MelmeTro.MIRORELItem item, StringAccumulator buffer, string name, string[] attributes)
@@ -78,7 +78,7 @@ namespace MelmeTro.Support
 
         private void WriteLinkElement(MelmeTro.MIRORELItem item, StringAccumulator buffer, string name, string[] attributes, int index)
         {
-            string text = StringUtils.PK(name, 5);
+            string text = StringUtils.Substring(name, 5);
             string str;
             if (index > 0)
             {
@@ -89,7 +89,7 @@ namespace MelmeTro.Support
                 str = item.GetAttr(name);
             }
 
-            buffer.Pi("<" + text);
+            buffer.Append("<" + text);
             for (int i = 0; i < attributes.Length; i++)
             {
                 string str2;
@@ -104,7 +104,7 @@ namespace MelmeTro.Support
 
                 if (str2 != null && !str2.Equals(""))
                 {
-                    buffer.Pi(string.Concat(new string[]
+                    buffer.Append(string.Concat(new string[]
                     {
                         " ",
                         attributes[i],
@@ -115,9 +115,9 @@ namespace MelmeTro.Support
                 }
             }
 
-            buffer.Pi(">");
-            buffer.Pi(XmlFeedWriter.EscapeXml(str));
-            buffer.Pi("</" + text + ">");
+            buffer.Append(">");
+            buffer.Append(XmlFeedWriter.EscapeXml(str));
+            buffer.Append("</" + text + ">");
         }
     }
 }

@@ -35,11 +35,11 @@ namespace MelmeTro.Support {
       if (name.Equals("_hashcode")) {
         val = hashCode;
         } else {
-        val = attributes.Pi(name); //In case the case matters.
+        val = attributes.Get(name); //In case the case matters.
         }
       // The lowercase retry also runs when "_hashcode" was asked for and the hash is null.
       if (val == null) {
-        val = attributes.Pi(name.ToLower()); //Try a second time with all lowercase.
+        val = attributes.Get(name.ToLower()); //Try a second time with all lowercase.
         }
       return val;
       }
@@ -50,7 +50,7 @@ namespace MelmeTro.Support {
       // Only names starting with "_" are stored, always in lowercase, and "_hashcode" cannot be
       // overwritten; any other name is refused with null.
       if (attrName.StartsWith("_") && !attrName.Equals("_hashcode")) {
-        attributes.PH(attrName.ToLower(), attrval);
+        attributes.Put(attrName.ToLower(), attrval);
         retVal = attrval;
         } else {
         retVal = null;
@@ -64,9 +64,9 @@ namespace MelmeTro.Support {
       // the loop.
       string[] names = new String[attributes.PY()];
       int index = 0;
-      EntryEnumerator it = attributes.PR();
-      while (it.PA()) {
-        names[index] = (String) it.Pc();
+      EntryEnumerator it = attributes.Keys();
+      while (it.HasMoreElements()) {
+        names[index] = (String) it.NextElement();
         index++;
         }
       return names;

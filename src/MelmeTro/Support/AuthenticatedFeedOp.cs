@@ -21,20 +21,20 @@ namespace MelmeTro.Support
 				this.AuthMethod != null)
             {
                 AuthSettings mp = new AuthSettings();
-                mp.B = UserName;
-                mp.P = this.Password;
-                mp.f = Feed;
+                mp.User = UserName;
+                mp.Password = this.Password;
+                mp.Url = Feed;
                 if (this.AuthMethod.Equals("basic"))
                 {
-                    mp.l = 0;
+                    mp.Scheme = 0;
                 }
                 else if (this.AuthMethod.Equals("digest"))
                 {
-                    mp.l = 1;
+                    mp.Scheme = 1;
                 }
 
                 EngineState engineState = ((ContextAccess) ContextUsed).PU();
-                engineState.PB(mp);
+                engineState.AddAuthorizationForURL(mp);
             }
 
             base.Invoke();

@@ -14,10 +14,10 @@ namespace MelmeTro.Support
         static SqlDialect()
         {
             Dialects = new LookupMap<string, SqlDialect>();
-            Dialects.PH(SqlServerDialect.SqlServerProvider.ToUpper(), new SqlServerDialect());
-            Dialects.PH(SqliteDialect.SqliteProvider.ToUpper(), new SqliteDialect());
-            Dialects.PH(MySqlDialect.MySqlProvider.ToUpper(), new MySqlDialect());
-            Dialects.PH(OracleDialect.OracleProvider.ToUpper(), new OracleDialect());
+            Dialects.Put(SqlServerDialect.SqlServerProvider.ToUpper(), new SqlServerDialect());
+            Dialects.Put(SqliteDialect.SqliteProvider.ToUpper(), new SqliteDialect());
+            Dialects.Put(MySqlDialect.MySqlProvider.ToUpper(), new MySqlDialect());
+            Dialects.Put(OracleDialect.OracleProvider.ToUpper(), new OracleDialect());
         }
 
 		public abstract String ProviderName();
@@ -142,12 +142,12 @@ namespace MelmeTro.Support
             bool missing = !Dialects.ContainsKey(providerName.ToUpper());
             if (!missing)
             {
-                dialect = Dialects.Pi(providerName.ToUpper());
+                dialect = Dialects.Get(providerName.ToUpper());
             }
             else
             {
                 schemaDialect = new SchemaDialect(providerName);
-                Dialects.PH(providerName.ToUpper(), schemaDialect);
+                Dialects.Put(providerName.ToUpper(), schemaDialect);
                 dialect = schemaDialect;
             }
             return dialect;

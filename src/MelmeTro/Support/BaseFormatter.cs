@@ -4,8 +4,6 @@ namespace MelmeTro.Support {
         public string ReturnType;
         public int MaxArguments;
         public int MinArguments;
-        public string l { get { return Name; } }
-        public string ya { get { return ReturnType; } }
         protected internal string _type { get { return ReturnType; } set { ReturnType = value; } }
         protected internal int _maxOccurs { get { return MaxArguments; } set { MaxArguments = value; } }
         protected internal int _minOccurs { get { return MinArguments; } set { MinArguments = value; } }

@@ -475,12 +475,6 @@ namespace MelmeTro.Support {
 		// Trial mode (re) and its row limit (rb): past the limit, string values read as a trial text.
 		internal bool re = false;
 		internal int rb = 0;
-		internal CacheDriver pz { get { return cacheDriver; } }
-		internal CacheDriver qa { get { return secondaryDriver; } set { secondaryDriver = value; } }
-		internal CacheDriver qb { get { return cacheSource; } }
-		internal QueryCache qc { get { return queryCache; } }
-		internal int sw { get { return queryCacheSize; } }
-		internal ItemBuffer ql { get { return currentBuffer; } }
 		internal FunctionRegistry Functions { get { return functions; } }
 		public string LastInsertTable { get { return QueryCacheName; } }
 
@@ -1678,14 +1672,6 @@ namespace MelmeTro.Support {
 			return initialized;
 		}
 		public override void Log(string message, int level) { LogMessage(message, level); }
-		public void M(string name, string value) { SetConnectionOption(name, value); }
-		public void PH() { Initialize(); }
-		public bool PT() { return IsInitialized(); }
-		public void PQ() { Reset(); }
-		public int o() { return GetTimeout(); }
-		public string i() { return GetLocationOrCurrentDirectory(); }
-		internal string J(ConfigRequest request) { return ResolveProcedureResult(request); }
-		public void PB() { DisposeConnection(); }
 		public void LogMessage(string message, int level) {
 			try {
 				LogSettings.Write(message, level, GetLogFile(), GetLocationOrCurrentDirectory(), GetVerbosity());

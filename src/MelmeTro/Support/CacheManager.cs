@@ -31,10 +31,10 @@ namespace MelmeTro.Support
 
         public CommandResult Execute(Statement statement, ItemList<ColumnSpec> parameters)
         {
-            SelectQuery select = statement.c();
-            string table = select.abj.ToLower();
+            SelectQuery select = statement.AsSelectStatement();
+            string table = select.TableAlias.ToLower();
             AttributeMap filter = new AttributeMap();
-            CollectEqualities(select.abk, parameters, filter);
+            CollectEqualities(select.Where, parameters, filter);
             ItemList<MIRORELItem> rows = new ItemList<MIRORELItem>();
             ItemList<MIRORELItem> columns = new ItemList<MIRORELItem>();
             if (table == SchemaHelper.TablesSysName || table == SchemaHelper.ViewsSysName)
@@ -74,10 +74,10 @@ namespace MelmeTro.Support
                 AddColumns(columns, table, parameterColumns, null);
             }
             else
-                throw new Exception("Unknown system table " + select.abj + ".");
+                throw new Exception("Unknown system table " + select.TableAlias + ".");
             rows.RemoveAll(row => !Matches(row, filter));
             CellKindMap<string, ItemList<MIRORELItem>> tables = new CellKindMap<string, ItemList<MIRORELItem>>();
-            tables.PH(table, columns);
+            tables.Put(table, columns);
             return new MappedDataReader(rows, tables, select, connection, null);
         }
 
@@ -96,14 +96,14 @@ namespace MelmeTro.Support
             ComparisonExpression comparison = node as ComparisonExpression;
             if (logical != null && logical.Operator == LogicOp.And)
             {
-                CollectEqualities(logical.abf, parameters, filter);
-                CollectEqualities(logical.abg, parameters, filter);
+                CollectEqualities(logical.Left, parameters, filter);
+                CollectEqualities(logical.Right, parameters, filter);
             }
-            else if (comparison != null && comparison.abc == "=" && comparison.abd != null)
+            else if (comparison != null && comparison.Operator == "=" && comparison.Right != null)
             {
-                NameToken value = comparison.abd;
+                NameToken value = comparison.Right;
                 ColumnSpec parameter = value.IsPlaceholder() ? ParameterLookup.Find(parameters, value.Text) : null;
-                filter[comparison.abb.Text.ToLower()] = value.IsPlaceholder() ? (parameter == null ? null : NameValidator.MM(parameter.yj)) : value.Text;
+                filter[comparison.Left.Text.ToLower()] = value.IsPlaceholder() ? (parameter == null ? null : NameValidator.MM(parameter.Value)) : value.Text;
             }
         }
 

@@ -8,14 +8,6 @@ namespace MelmeTro.Support {
         public ItemList<ColumnSpec> parameters = new ItemList<ColumnSpec>();
         public int commandType = 1;
         public int[] rowsAffected = new int[] { -1 };
-        public Statement tx { get { return statement; } set { statement = value; } }
-        public CommandBuilder ty { get { return commandBuilder; } set { commandBuilder = value; } }
-        public ItemList<ColumnSpec> tz { get { return parameters; } set { parameters = value; } }
-        public CacheConnection ua { get { return connection; } set { connection = value; } }
-        public int ub { get { return commandType; } set { commandType = value; } }
-        public int uc { get { return commandBehavior; } set { commandBehavior = value; } }
-        public CommandResult P(Statement query) { return Execute(query); }
-        public CommandResult l(CacheDriver cache, Statement query, ItemList<ColumnSpec> queryParameters, int[] rows, bool writeCache) { return CacheTable(cache, query, queryParameters, rows, writeCache); }
         /// <summary>
         /// Runs one statement and stores the result as the connection's cache item holder. The
         /// filters and table maps are set before execution because the execution path reads them
@@ -35,7 +27,7 @@ namespace MelmeTro.Support {
             // its reader closed with x() and replaced by an EmptyResult carrying only the
             // affected-row count.
             if(!(ReturnsRows(statement) || commandType != 1 || connection.IsOffline() && connection.IsQueryPassthrough())) {
-                result.x();
+                result.Close();
                 result = new EmptyResult(rowsAffected[0]);
             }
             connection.SetCacheItemHolder(result);
@@ -67,7 +59,7 @@ namespace MelmeTro.Support {
                     if(connection.IsQueryPassthrough()) {
                         // Offline passthrough sends the statement text straight to the offline
                         // cache without renaming tables. The reader gets an empty column list.
-                        CacheDriver cache = connection.pz;
+                        CacheDriver cache = connection.cacheDriver;
                         cache.Acquire();
                         try {
                             System.Data.IDataReader reader = cache.ExecuteReader(statement.s(), ParameterLookup.W(behavior), parameters);
@@ -97,12 +89,12 @@ namespace MelmeTro.Support {
                     return this.RunCacheStatement(statement, parameters, rows);
                 else {
                     CommandResult result = null;
-                    QueryCache queryCache = connection.qc;
+                    QueryCache queryCache = connection.queryCache;
                     // The query cache is used only when online, when behavior bit 2 is clear, and
                     // when the select's abn list is empty.
-                    if(queryCache != null && !connection.IsOffline() && (behavior & 2) == 0 && statement.c() != null && statement.c().abn.PV() <= 0) {
-                        SelectQuery select = statement.c();
-                        result = queryCache.Query(this, select, connection.sw);
+                    if(queryCache != null && !connection.IsOffline() && (behavior & 2) == 0 && statement.AsSelectStatement() != null && statement.AsSelectStatement().Tables.Size() <= 0) {
+                        SelectQuery select = statement.AsSelectStatement();
+                        result = queryCache.Query(this, select, connection.queryCacheSize);
                     }
                     // A miss in the query cache, or skipping it, falls through to the live
                     // command.
@@ -111,7 +103,7 @@ namespace MelmeTro.Support {
                     // Auto-cache wraps the result so rows are written to the cache as they are
                     // read. Indexing wraps that again, so both sinks see each row.
                     if(this.IsAutoCache())
-                        result = this.WrapForCaching(connection.pz, result);
+                        result = this.WrapForCaching(connection.cacheDriver, result);
                     // The option is matched case-insensitively against "true". Any other value, or
                     // a missing option, leaves indexing off.
                     if(connection.GetOption("AutoIndex") != null && connection.GetOption("AutoIndex").ToLower().Equals("true"))
@@ -133,18 +125,18 @@ namespace MelmeTro.Support {
         /// when the columns do not match and partial caching is off.
         /// </summary>
         private CommandResult WrapForIndexing(CommandResult result) {
-            if(!NameValidator.MG(connection.GetOption("IndexLocation"))) {
+            if(!NameValidator.IsNullOrEmpty(connection.GetOption("IndexLocation"))) {
                 var index = new f(connection.GetOption("IndexLocation"), connection.GetOption("Location"));
-                SelectQuery select = statement.c();
+                SelectQuery select = statement.AsSelectStatement();
                 if(!(index == null) && !(select == null)) {
                     bool matches = false;
-                    var tableName = SchemaHelper.FromCacheName(select.abj);
-                    var kind = SchemaHelper.GetTableKind(connection.GetLocation(), select.abj);
+                    var tableName = SchemaHelper.FromCacheName(select.TableAlias);
+                    var kind = SchemaHelper.GetTableKind(connection.GetLocation(), select.TableAlias);
                     ItemList<MelmeTro.MIRORELItem> columns = null;
                     // A table with no known location takes its columns from the result itself.
                     // Otherwise the connection's table map is used.
                     if(kind == TableLocation.None) {
-                        columns = (ItemList<MelmeTro.MIRORELItem>)result.P();
+                        columns = (ItemList<MelmeTro.MIRORELItem>)result.GetItems();
                     }
                     else {
                         columns = connection.GetTableItems(tableName);
@@ -156,7 +148,7 @@ namespace MelmeTro.Support {
                     if(matches || cachePartial) {
                         index.l(tableName, columns);
                         try {
-                            result = new CallbackReader(result, row => index.P(row, connection.MirorelWriterInstance.H()), ok => index.l(ok));
+                            result = new CallbackReader(result, row => index.P(row, connection.MirorelWriterInstance.GetContext()), ok => index.l(ok));
                         }
                         catch(System.Exception) {
                             index.l(false);
@@ -173,16 +165,16 @@ namespace MelmeTro.Support {
         /// </summary>
         internal CommandResult WrapForCaching(CacheDriver cache, CommandResult result) {
             if(cache != null) {
-                SelectQuery select = statement.c();
+                SelectQuery select = statement.AsSelectStatement();
                 if(select != null) {
                     bool matches = false;
-                    var tableName = SchemaHelper.FromCacheName(select.abj);
+                    var tableName = SchemaHelper.FromCacheName(select.TableAlias);
                     // Unlike the index path, the kind is looked up by the plain table name, not
                     // the cache name.
                     var kind = SchemaHelper.GetTableKind(connection.GetLocation(), tableName);
                     ItemList<MelmeTro.MIRORELItem> columns = null;
                     if(kind == TableLocation.None) {
-                        columns = (ItemList<MelmeTro.MIRORELItem>)result.P();
+                        columns = (ItemList<MelmeTro.MIRORELItem>)result.GetItems();
                     }
                     else {
                         columns = connection.GetTableItems(tableName);
@@ -219,7 +211,7 @@ namespace MelmeTro.Support {
             return connection.IsAutoCache();
         }
         private CommandResult RunCacheStatement(Statement query, ItemList<ColumnSpec> queryParameters, int[] rows) {
-            CacheDriver cache = connection.pz;
+            CacheDriver cache = connection.cacheDriver;
             if(cache == null)
                 throw new System.Exception("Cannot execute command from cache if it has not been configured.");
             return this.CacheTable(cache, query, queryParameters, rows, true);
@@ -232,14 +224,14 @@ namespace MelmeTro.Support {
         public CommandResult CacheTable(CacheDriver cache, Statement query, ItemList<ColumnSpec> queryParameters, int[] rows, bool writeCache) {
             rows[0] = 0;
             Statement selectAll = this.CreateSelectAll(query);
-            var tableName = query.P.abj;
+            var tableName = query.Statement.TableAlias;
             var cacheName = tableName;
             ItemList<MelmeTro.MIRORELItem> columns = connection.GetTableItems(tableName);
             commandBuilder.SetStatement(selectAll);
             // The primary filter is swapped for the select-all and restored at the end. It is not
             // restored if BuildCommand throws.
             CachedQueryItem previousFilter = connection.PrimaryFilter;
-            if(connection.qc != null)
+            if(connection.queryCache != null)
                 connection.PrimaryFilter = new CachedQueryItem(selectAll, queryParameters, connection);
             CommandResult reader = commandBuilder.BuildCommand(0, queryParameters, rows);
             bool truncate;
@@ -255,7 +247,7 @@ namespace MelmeTro.Support {
                 if(truncate) {
                     cache.ClearTable();
                 }
-                for(count = 0; reader.B(); count++) {
+                for(count = 0; reader.ReadNext(); count++) {
                     if(writeCache) {
                         connection.WriteCacheInsert(cacheName, (SchemaTable)reader);
                     }
@@ -281,32 +273,32 @@ namespace MelmeTro.Support {
             }
             finally {
                 // The source reader is always closed, whether the copy succeeded or failed.
-                reader.x();
+                reader.Close();
                 connection.PrimaryFilter = previousFilter;
             }
             return new EmptyResult();
         }
         private Statement CreateSelectAll(Statement query) {
             SelectQuery select = new SelectQuery();
-            select.abj = query.D().abj;
-            select.abi.Add(new Column("*"));
-            select.abk = query.D().abk;
-            Statement result = Statement.f((TableSpec)select);
+            select.TableAlias = query.D().TableAlias;
+            select.Columns.Add(new Column("*"));
+            select.Where = query.D().Where;
+            Statement result = Statement.FromStatement((TableSpec)select);
             return result;
         }
         private bool IsCacheStatement(Statement query) {
             bool result;
-            if(query.P == null) {
+            if(query.Statement == null) {
                 result = false;
             }
             else {
-                string tableName = query.P.abj;
+                string tableName = query.Statement.TableAlias;
                 result = SchemaHelper.IsCacheName(tableName);
             }
             return result;
         }
         private CommandResult RunCacheQuery(Statement query, int queryBehavior, ItemList<ColumnSpec> queryParameters, int[] rows) {
-            CacheDriver cache = connection.pz;
+            CacheDriver cache = connection.cacheDriver;
             if(cache == null)
                 throw new System.Exception("Cannot execute command from cache if it has not been configured.");
             return this.QueryCacheTable(cache, query, queryBehavior, queryParameters, rows);
@@ -317,9 +309,9 @@ namespace MelmeTro.Support {
         /// </summary>
         public CommandResult QueryCacheTable(CacheDriver cache, Statement query, int queryBehavior, ItemList<ColumnSpec> queryParameters, int[] rows) {
             rows[0] = 0;
-            string tableName = ToTableName(query.P.abj);
-            query.P.abj = tableName;
-            string sql = query.Z();
+            string tableName = ToTableName(query.Statement.TableAlias);
+            query.Statement.TableAlias = tableName;
+            string sql = query.GetText();
             ItemList<MelmeTro.MIRORELItem> columns = connection.GetTableItems(tableName);
             // The cache is acquired before the try. Row-returning queries keep it held until the
             // returned reader ends, and every other path releases it here.
@@ -354,11 +346,11 @@ namespace MelmeTro.Support {
                 result = query;
             }
             else {
-                if(statement.P == null)
+                if(statement.Statement == null)
                     throw new System.Exception("Trying to execute non text command in cache.");
-                TableSpec spec = statement.P.s();
-                spec.abj = SchemaHelper.ToCacheName(spec.abj);
-                result = Statement.f(spec);
+                TableSpec spec = statement.Statement.s();
+                spec.TableAlias = SchemaHelper.ToCacheName(spec.TableAlias);
+                result = Statement.FromStatement(spec);
             }
             return result;
         }
@@ -370,7 +362,7 @@ namespace MelmeTro.Support {
         private CommandResult ExecuteCacheStatement() {
             CacheDriver cache = null;
             if(this.IsAutoCache()) {
-                cache = connection.pz;
+                cache = connection.cacheDriver;
             }
             else {
                 cache = new CacheDriver(connection.GetCacheProvider(), connection.GetCacheConnection());
@@ -380,12 +372,12 @@ namespace MelmeTro.Support {
             if(connection.GetVerbosity() > 10) {
                 cache.ReuseConnection = false;
             }
-            connection.qa = cache;
-            Statement inner = Statement.B(statement.e().l);
+            connection.secondaryDriver = cache;
+            Statement inner = Statement.Parse(statement.e().Body);
             CacheQuery cacheQuery = new CacheQuery(true);
-            cacheQuery.abj = inner.P.abj;
-            cacheQuery.abk = inner.P.abk;
-            Statement cacheStatement = Statement.f((TableSpec)cacheQuery);
+            cacheQuery.TableAlias = inner.Statement.TableAlias;
+            cacheQuery.Where = inner.Statement.Where;
+            Statement cacheStatement = Statement.FromStatement((TableSpec)cacheQuery);
             int[] rows = new int[1];
             // writeCache is false, so only the cache driver is filled and the connection's cache
             // writer is bypassed.
@@ -399,15 +391,15 @@ namespace MelmeTro.Support {
         private CommandResult ExecuteCacheQuery(int behavior, ItemList<ColumnSpec> queryParameters, int[] rows) {
             CacheDriver cache = null;
             if(this.IsOffline() || this.IsAutoCache()) {
-                cache = connection.pz;
+                cache = connection.cacheDriver;
             }
             else {
-                cache = connection.qa;
+                cache = connection.secondaryDriver;
             }
             try {
                 cache.Acquire();
-                string tableName = statement.T().abj;
-                System.Data.IDataReader reader = cache.ExecuteReader(statement.T().l, System.Data.CommandBehavior.KeyInfo, parameters);
+                string tableName = statement.T().TableAlias;
+                System.Data.IDataReader reader = cache.ExecuteReader(statement.T().Body, System.Data.CommandBehavior.KeyInfo, parameters);
                 ItemList<MelmeTro.MIRORELItem> columns = new ItemList<MelmeTro.MIRORELItem>();
                 // A failed column lookup is ignored, and the reader then gets an empty column
                 // list.
@@ -432,14 +424,14 @@ namespace MelmeTro.Support {
         /// </summary>
         private CommandResult ExecuteSourceQuery() {
             connection.EnsureCacheSource();
-            CacheDriver source = connection.qb;
+            CacheDriver source = connection.cacheSource;
             System.Data.IDataReader reader;
             SchemaAwareReader result;
             try {
                 source.Acquire();
                 connection.SynchronizeCache();
                 if(source != null) {
-                    reader = source.ExecuteReader(statement.V().l, System.Data.CommandBehavior.Default, parameters);
+                    reader = source.ExecuteReader(statement.V().Text, System.Data.CommandBehavior.Default, parameters);
                     result = new SchemaAwareReader(source, reader);
                     result.SetConvertValues(false);
                     return result;
@@ -455,7 +447,7 @@ namespace MelmeTro.Support {
         /// Only c, V and T statements produce rows.
         /// </summary>
         private bool ReturnsRows(Statement query) {
-            bool result = query.c() != null || query.V() != null || query.T() != null;
+            bool result = query.AsSelectStatement() != null || query.V() != null || query.T() != null;
             return result;
         }
         private string ToTableName(string cacheName) {
@@ -471,8 +463,8 @@ namespace MelmeTro.Support {
         /// </summary>
         public static bool IsSystemTable(Statement query) {
             bool result;
-            if(query.c() != null) {
-                string tableName = query.c().abj.ToLower();
+            if(query.AsSelectStatement() != null) {
+                string tableName = query.AsSelectStatement().TableAlias.ToLower();
                 result = tableName.StartsWith("sys_");
             }
             else {

@@ -37,16 +37,16 @@ namespace MelmeTro.Support {
         // available when the attribute is resolved.
         if (this.query != null && this.query.D() != null) {
           var select = new SelectQuery();
-          select.abk = this.query.D().abk;
-          select.abj = this.query.D().abj;
-          select.abi.Add(new QueryColumn("*"));
-          statement = ExpressionFactory.f(select);
+          select.Where = this.query.D().Where;
+          select.TableAlias = this.query.D().TableAlias;
+          select.Columns.Add(new QueryColumn("*"));
+          statement = ExpressionFactory.FromStatement(select);
           }
         // When the second form is present it replaces the select above; if building it fails, the
         // earlier statement is kept.
         if (this.query != null && this.query.e() != null) {
           try {
-            statement = ExpressionFactory.B(this.query.e().l);
+            statement = ExpressionFactory.Parse(this.query.e().Body);
             } catch (Exception) {
             }
           }

@@ -37,9 +37,9 @@ namespace MelmeTro.Support
 
 			// Duplicate check compares every coordinate, so the same range is stored at most once
 			// per cell.
-			for (int i = 0; i < ranges.PV(); i++)
+			for (int i = 0; i < ranges.Size(); i++)
 			{
-				CellRange range = ranges.Pi(i);
+				CellRange range = ranges.Get(i);
 				if (range.PT() != cell.Pe() || range.Pe() != firstRow || range.PZ() != firstColumn || range.Ml() != lastRow || range.MP() != lastColumn)
 				{
 					continue;

@@ -11,8 +11,6 @@ namespace MelmeTro.Support
     public class ObjectList : ValueList
     {
         public int PY() { return Count; }
-
-        public object Pi(int index) { return Get(index); }
     }
 
     /// <summary>
@@ -27,10 +25,6 @@ namespace MelmeTro.Support
         public bool HasMoreElements() { return AtEnd(); }
 
         public object NextElement() { return Next(); }
-
-        public bool PA() { return HasMoreElements(); }
-
-        public object Pc() { return NextElement(); }
     }
 
     /// <summary>
@@ -42,15 +36,7 @@ namespace MelmeTro.Support
 
         public new KeyEnumerator Keys() { return new KeyEnumerator(base.Keys); }
 
-        public object PH(object key, object value) { return Put(key, value); }
-
-        public object Pi(object key) { return Get(key); }
-
-        public KeyEnumerator PD() { return Keys(); }
-
         public int PY() { return Count; }
-
-        public void PJ(object key) { Remove(key); }
     }
 
     /// <summary>
@@ -67,13 +53,7 @@ namespace MelmeTro.Support
         public new KeyEnumerator Keys() { return new KeyEnumerator(base.Keys); }
 
 
-        public V Pi(K key) { return Get(key); }
-
         public int PY() { return Count; }
-
-        public KeyEnumerator PR() { return Keys(); }
-
-        public void PJ(K key) { Remove(key); }
     }
 
     /// <summary>
@@ -136,25 +116,11 @@ namespace SqlQueryBuilder
         {
         }
 
-        public object Ps(int index) { return Get(index); }
-
-        public void PQ(ICollection c) { AppendAll(c); }
-
         public object ElementAt(int index) { return Get(index); }
     }
 
     public partial class TextBuffer
     {
-        public TextBuffer Pi(string s) { return Append(s); }
-
-        public TextBuffer Pi(char c) { return Append(c); }
-
-        public TextBuffer G(char[] chars, int offset, int count) { return AppendChars(chars, offset, count); }
-
-        public string PD() { return ToText(); }
-
         public string GetText() { return ToText(); }
-
-        public void Ps(int length) { SetLength(length); }
     }
 }

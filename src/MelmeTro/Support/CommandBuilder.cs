@@ -73,7 +73,7 @@ namespace MelmeTro.Support
                 flag = true;
             }
             MelmeTro.MIRORELItem item = null;
-            if (this.statement.P == null)
+            if (this.statement.Statement == null)
             {
                 ItemList<string> list = this.GetColumnNames();
                 ItemList<MelmeTro.MIRORELItem> primarys = this.FetchItems(flag, parameters, ref item);
@@ -108,7 +108,7 @@ namespace MelmeTro.Support
                     {
                         MelmeTro.MIRORELItem item2 = enumerator.Current;
                         string attr = item2.GetAttr(SchemaHelper.MetaTableNameAttr);
-                        if ((attr != null) && StringUtil.Pi(attr, this.target))
+                        if ((attr != null) && StringUtil.EqualsIgnoreCase(attr, this.target))
                         {
                             flag2 = false;
                             break;
@@ -137,13 +137,13 @@ namespace MelmeTro.Support
             else
             {
                 variable_values = new AttributeMap();
-                if (this.statement.P == null)
+                if (this.statement.Statement == null)
                 {
                     throw new MelmeTro.MIRORELException(string.Empty, "Invalid statement for the command type specified.");
                 }
                 if (flagArray[0])
                 {
-                    variable_values.PH("Table", this.target);
+                    variable_values.Put("Table", this.target);
                 }
                 // param_type is 2, 1 or 3 depending on whether R, Y or A is set, and 0 when none
                 // of them is. CollectValues uses it to choose key matching (2) or equality
@@ -160,30 +160,30 @@ namespace MelmeTro.Support
                 {
                     param_type = 3;
                 }
-                this.CollectValues(variable_values, this.statement.P, parameters, param_type);
+                this.CollectValues(variable_values, this.statement.Statement, parameters, param_type);
                 // The statement's parameters go along too, each whole as param:<name>, a DateTime
                 // written as the sheet's stored dates.
-                for (int k = 0; parameters != null && k < parameters.PV(); k++)
+                for (int k = 0; parameters != null && k < parameters.Size(); k++)
                 {
-                    object value = parameters.Pi(k).yj;
-                    variable_values.PH("param:" + parameters.Pi(k).l, value is DateTime ? ExcelOperations.dateFormat.Pi((DateTime)value) : NameValidator.MM(value));
+                    object value = parameters.Get(k).Value;
+                    variable_values.Put("param:" + parameters.Get(k).Name, value is DateTime ? ExcelOperations.dateFormat.Pi((DateTime)value) : NameValidator.MM(value));
                 }
             }
 
             mgx = connection.ExecuteRequest(tablename, variable_values, param_type, increment);
             // Only a plain request that was incremented and returned rows caches its last row,
             // together with the values used to fetch it.
-            if (((mgx.Pc() > 0) && (increment != ExecutionFlags.NONE)) && (param_type == 0))
+            if (((mgx.Size() > 0) && (increment != ExecutionFlags.NONE)) && (param_type == 0))
             {
-                MelmeTro.MIRORELItem item = (MelmeTro.MIRORELItem)mgx.Pc(mgx.Pc() - 1);
+                MelmeTro.MIRORELItem item = (MelmeTro.MIRORELItem)mgx.GetAt(mgx.Size() - 1);
                 connection.SetCachedItem(item, variable_values, tablename, connection.PrimaryFilter);
             }
             lastItem = connection.GetLastItem();
             // With the single-row flag, only the first returned row is kept.
-            if (((single && (mgx != null)) && (mgx.Pc() > 0)) && (mgx.Pc() > 1))
+            if (((single && (mgx != null)) && (mgx.Size() > 0)) && (mgx.Size() > 1))
             {
                 StringList hls = new StringList();
-                hls.Add(mgx.Pc(0));
+                hls.Add(mgx.GetAt(0));
                 mgx = hls;
             }
             return ItemFactory.ToItemList(mgx);
@@ -196,12 +196,12 @@ namespace MelmeTro.Support
         {
             AttributeMap hvs = new AttributeMap();
             int index = 0;
-            while (index < parameters.PV())
+            while (index < parameters.Size())
             {
-                ColumnSpec pz = parameters.Pi(index);
-                if ((pz.l != null) && (pz.yj != null))
+                ColumnSpec pz = parameters.Get(index);
+                if ((pz.Name != null) && (pz.Value != null))
                 {
-                    hvs.PH(pz.l, NameValidator.MM(pz.yj));
+                    hvs.Put(pz.Name, NameValidator.MM(pz.Value));
                 }
                 index++;
             }
@@ -210,20 +210,20 @@ namespace MelmeTro.Support
 
         private void CollectValues(AttributeMap values, TableSpec table, ItemList<ColumnSpec> parameters, int kind)
         {
-            ItemList<MelmeTro.MIRORELItem> ys = this.connection.GetItems(table.abj);
+            ItemList<MelmeTro.MIRORELItem> ys = this.connection.GetItems(table.TableAlias);
             // Constant column values are collected only when param_type is not 0.
-            if ((table.abi != null) && (kind != 0))
+            if ((table.Columns != null) && (kind != 0))
             {
-                ItemEnumerator<Column> enumerator = table.abi.PR();
+                ItemEnumerator<Column> enumerator = table.Columns.PR();
                 try
                 { 
                     while (enumerator.MoveNext())
                     {
                         Column ms = enumerator.Current;
                         // Only constant columns that have text give a value.
-                        if ((ms.aay.Text != null) && (ms.l == ValueFlag.Constant))
+                        if ((ms.token.Text != null) && (ms.kind == ValueFlag.Constant))
                         {
-                            this.AddValue(values, ms.P, ms.aay, parameters, ys);
+                            this.AddValue(values, ms.name, ms.token, parameters, ys);
                         }
                     }
                 }
@@ -235,16 +235,16 @@ namespace MelmeTro.Support
                     }
                 }
             }
-            if (table.abk != null)
+            if (table.Where != null)
             {
                 switch (kind)
                 {
                     case 2:
-                        this.CollectKeyValues(values, table.abk, parameters, ys);
+                        this.CollectKeyValues(values, table.Where, parameters, ys);
                         break;
 
                     default:
-                        this.CollectEqualities(values, table.abk, parameters, ys);
+                        this.CollectEqualities(values, table.Where, parameters, ys);
                         break;
                 }
             }
@@ -259,17 +259,17 @@ namespace MelmeTro.Support
             if (expression is ComparisonExpression)
             {
                 ComparisonExpression mr = (ComparisonExpression)expression;
-                if (mr.abc.Equals("=") && ((mr.abd != NameToken.NullToken)))
+                if (mr.Operator.Equals("=") && ((mr.Right != NameToken.NullToken)))
                 {
-                    this.AddValue(values, mr.abb.Text, mr.abd, parameters, columns);
+                    this.AddValue(values, mr.Left.Text, mr.Right, parameters, columns);
                     return;
                 }
             }
             else
             {
                 BinaryExpression mv = (BinaryExpression)expression;
-                this.CollectEqualities(values, mv.abf, parameters, columns);
-                this.CollectEqualities(values, mv.abg, parameters, columns);
+                this.CollectEqualities(values, mv.Left, parameters, columns);
+                this.CollectEqualities(values, mv.Right, parameters, columns);
             }
         }
 
@@ -305,7 +305,7 @@ namespace MelmeTro.Support
             this.FindKeyComparisons(expression, fields, ms);
             // A change must name at least one key column in its condition, or no row could be
             // addressed.
-            if (ms.PV() == 0)
+            if (ms.Size() == 0)
             {
                 throw new MelmeTro.MIRORELException(string.Empty, "The Primary Key must be specified to make changes.");
             }
@@ -322,7 +322,7 @@ namespace MelmeTro.Support
             if (expression is ComparisonExpression)
             {
                 ComparisonExpression mr = (ComparisonExpression)expression;
-                if (ParameterLookup.M(mr.abb.Text, keys))
+                if (ParameterLookup.M(mr.Left.Text, keys))
                 {
                     found.Add(mr);
                     return mr;
@@ -331,16 +331,16 @@ namespace MelmeTro.Support
             }
             BinaryExpression mv = (BinaryExpression)expression;
             // A binary node with no children adds nothing.
-            if ((mv.abg == null) && (mv.abf == null))
+            if ((mv.Right == null) && (mv.Left == null))
             {
                 return null;
             }
-            ComparisonExpression mr2 = this.FindKeyComparisons(mv.abg, keys, found);
+            ComparisonExpression mr2 = this.FindKeyComparisons(mv.Right, keys, found);
             if (mr2 != null)
             {
                 return mr2;
             }
-            return this.FindKeyComparisons(mv.abf, keys, found);
+            return this.FindKeyComparisons(mv.Left, keys, found);
         }
 
         private void AddComparisonValues(AttributeMap values, ItemList<ComparisonExpression> comparisons, ItemList<ColumnSpec> parameters, ItemList<MelmeTro.MIRORELItem> columns)
@@ -353,7 +353,7 @@ namespace MelmeTro.Support
                 while (enumerator.MoveNext())
                 {
                     mr = enumerator.Current;
-                    this.AddValue(values, mr.abb.Text, mr.abd, parameters, columns);
+                    this.AddValue(values, mr.Left.Text, mr.Right, parameters, columns);
                 }
             }
             finally
@@ -378,7 +378,7 @@ namespace MelmeTro.Support
                     // index 1. The order in which values are collected therefore decides which
                     // parameter goes to which column.
                     this.parameterIndex = (pw = this.parameterIndex) + 1;
-                    pz = pzs.Pi(pw);
+                    pz = pzs.Get(pw);
                 }
                 else
                 {
@@ -388,7 +388,7 @@ namespace MelmeTro.Support
                 // kept.
                 if ((pz != null) && !values.ContainsKey(column))
                 {
-                    this.PutValue(values, column, NameValidator.MM(pz.yj));
+                    this.PutValue(values, column, NameValidator.MM(pz.Value));
                 }
             }
             else if (token.Kind != ValueKind.NameConstant)
@@ -445,7 +445,7 @@ namespace MelmeTro.Support
                     {
                         MelmeTro.MIRORELItem item = enumerator.Current;
                         string attr = item.GetAttr(SchemaHelper.ColumnNameAttr);
-                        if (StringUtil.Pi(column,attr))
+                        if (StringUtil.EqualsIgnoreCase(column,attr))
                         {
                             return item.GetAttr(attribute);
                         }
@@ -466,7 +466,7 @@ namespace MelmeTro.Support
             // example, "a" followed by "b" ends up as ["a", "b"].
             if (values.ContainsKey(str))
             {
-                object obj2 = values.Pi(str);
+                object obj2 = values.Get(str);
                 if (obj2 is ItemList<string>)
                 {
                     ((ItemList<string>)obj2).Add(value);
@@ -474,16 +474,16 @@ namespace MelmeTro.Support
                 else
                 {
                     string str2 = (string)obj2;
-                    values.PJ(str);
+                    values.Remove(str);
                     ItemList<string> list = new ItemList<string>();
                     list.Add(str2);
                     list.Add(value);
-                    values.PH(str, list);
+                    values.Put(str, list);
                 }
             }
             else
             {
-                values.PH(str, value);
+                values.Put(str, value);
             }
         }
 
@@ -498,7 +498,7 @@ namespace MelmeTro.Support
 
         private ColumnSpec FindParameter(ItemList<ColumnSpec> parameters, string name)
         {
-            return ParameterLookup.P(parameters, name);
+            return ParameterLookup.Find(parameters, name);
         }
 
         /// <summary>
@@ -509,7 +509,7 @@ namespace MelmeTro.Support
         private CommandResult ExecuteSelect(bool single, int mode, ItemList<ColumnSpec> parameters, int[] result)
         {
             MelmeTro.MIRORELItem item = null;
-            if (this.statement.c() != null)
+            if (this.statement.AsSelectStatement() != null)
             {
                 ItemList<MelmeTro.MIRORELItem> rowsbyTableName = new ItemList<MelmeTro.MIRORELItem>();
                 ItemList<MelmeTro.MIRORELItem> rows0 = new ItemList<MelmeTro.MIRORELItem>();
@@ -519,17 +519,17 @@ namespace MelmeTro.Support
                     rowsbyTableName = this.connection.GetItemsByMode(this.target, 0);
                     // Row sets are keyed by lower-cased name, so the reader finds the target and
                     // each binding regardless of case.
-                    variables.PH(this.target.ToLower(), rowsbyTableName);
-                    if (this.statement.c().abn.PV() > 0)
+                    variables.Put(this.target.ToLower(), rowsbyTableName);
+                    if (this.statement.AsSelectStatement().Tables.Size() > 0)
                     {
-                        ItemEnumerator<Binding> enumerator = this.statement.c().abn.PR();
+                        ItemEnumerator<Binding> enumerator = this.statement.AsSelectStatement().Tables.PR();
                         try
                         {
                         
                             while (enumerator.MoveNext())
                             {
                                 Binding mt = enumerator.Current;
-                                variables.PH(mt.P.ToLower(), this.connection.GetItemsByMode(mt.P, 0));
+                                variables.Put(mt.Name.ToLower(), this.connection.GetItemsByMode(mt.Name, 0));
                             }
                         }
                         finally
@@ -543,15 +543,15 @@ namespace MelmeTro.Support
                 }
                 // A lone SCOPE_IDENTITY call with an empty or no target reads the connection's query
                 // cache items instead of fetching; before any, it has no rows.
-                if ((string.IsNullOrEmpty(this.target) && (this.statement.c().abi.PV() == 1)) && ((this.statement.c().abi.Pi(0) is IdentityFunction) && this.statement.c().abi.Pi(0).P.ToUpper().Equals("SCOPE_IDENTITY")))
+                if ((string.IsNullOrEmpty(this.target) && (this.statement.AsSelectStatement().Columns.Size() == 1)) && ((this.statement.AsSelectStatement().Columns.Get(0) is IdentityFunction) && this.statement.AsSelectStatement().Columns.Get(0).name.ToUpper().Equals("SCOPE_IDENTITY")))
                 {
                     rows0 = this.connection.GetQueryCacheItems() ?? new ItemList<MelmeTro.MIRORELItem>();
                 }
-                else if ((mode != 2) || (rowsbyTableName.PV() == 0))
+                else if ((mode != 2) || (rowsbyTableName.Size() == 0))
                 {
                     // When the select's P flag is set, rows come from the query cache for the
                     // target instead of a new fetch.
-                    if (this.statement.c().P)
+                    if (this.statement.AsSelectStatement().IsGrouped)
                     {
                         rows0 = this.connection.GetQueryCache(this.target);
                     }
@@ -560,15 +560,15 @@ namespace MelmeTro.Support
                         rows0 = this.FetchItems(single, parameters, ref item);
                     }
                 }
-                CommandResult da = new MappedDataReader(rows0, variables, this.statement.c(), this.connection, item);
-                da.oa = this.connection.ql;
+                CommandResult da = new MappedDataReader(rows0, variables, this.statement.AsSelectStatement(), this.connection, item);
+                da.PendingBuffer = this.connection.currentBuffer;
                 return da;
             }
             ItemList<MelmeTro.MIRORELItem> rows = this.FetchItems(single, parameters, ref item);
             // qc is given the target before the query cache for that target is replaced.
-            if (this.connection.qc != null)
+            if (this.connection.queryCache != null)
             {
-                this.connection.qc.f(this.target);
+                this.connection.queryCache.Invalidate(this.target);
             }
             this.connection.SetQueryCacheItems(this.target, rows);
             result[0] = 1;
@@ -584,17 +584,17 @@ namespace MelmeTro.Support
             ItemList<string> list = new ItemList<string>();
             if (this.commandType == 1)
             {
-                SelectQuery flVar = this.statement.c();
+                SelectQuery flVar = this.statement.AsSelectStatement();
                 if (flVar != null)
                 {
-                    ItemEnumerator<Column> enumerator = flVar.abi.PR();
+                    ItemEnumerator<Column> enumerator = flVar.Columns.PR();
                     try
                     {
                        
                         while (enumerator.MoveNext())
                         {
                             Column mq = enumerator.Current;
-                            list.Add(mq.P);
+                            list.Add(mq.name);
                         }
                     }
                     finally
@@ -618,7 +618,7 @@ namespace MelmeTro.Support
         {
             if (this.commandType == 1)
             {
-                return this.statement.P.abj;
+                return this.statement.Statement.TableAlias;
             }
             return this.statement.s();
         }

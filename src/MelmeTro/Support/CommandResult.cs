@@ -60,14 +60,6 @@ namespace MelmeTro.Support
         /// The next page to load when the rows read so far run out (null when there is none).
         /// </summary>
         internal ItemBuffer PendingBuffer;
-
-        internal ItemBuffer oa { get { return PendingBuffer; } set { PendingBuffer = value; } }
-
-        public bool B() { return ReadNext(); }
-
-        public void x() { Close(); }
-
-        public List<MIRORELItem> P() { return GetItems(); }
     }
 
     /// <summary>

@@ -48,8 +48,6 @@ namespace MelmeTro.Support
 		{
 		}
 
-		protected internal void fP(int value) { UpdateProgress(value); }
-
 		public bool fo()
 		{
 			return guiAvailable;
@@ -92,31 +90,21 @@ namespace MelmeTro.Support
 			return string.Equals(name, other, StringComparison.OrdinalIgnoreCase);
 		}
 
-		public bool MT(string other) { return Matches(other); }
-
 		public bool IsQuery()
 		{
 			return value == null;
 		}
-
-		public bool MT() { return IsQuery(); }
 
 		public string GetString()
 		{
 			return value;
 		}
 
-		public string MZ() { return GetString(); }
-
-		public string fl() { return GetString(); }
-
 		public bool GetBool()
 		{
 			string text = value.Trim();
 			return text.Equals("true", StringComparison.OrdinalIgnoreCase) || text == "1";
 		}
-
-		public bool fP() { return GetBool(); }
 
 		public int GetInt()
 		{

@@ -14,11 +14,9 @@ namespace MelmeTro.Support {
             this.function = function;
         }
         public BaseFormatter GetFormatter() {
-            BaseFormatter formatter = registry.GetFunction(((Column)function).P);
+            BaseFormatter formatter = registry.GetFunction(((Column)function).name);
             return formatter;
         }
-        public BaseFormatter o() { return GetFormatter(); }
-        public string P(MelmeTro.MIRORELItem item) { return Evaluate(item); }
         public string Evaluate(MelmeTro.MIRORELItem item) {
             string result = ComputedColumn.Evaluate(function, item, registry);
             return result;
@@ -31,18 +29,18 @@ namespace MelmeTro.Support {
             if(registry == null) {
                 return null;
             }
-            BaseFormatter formatter = registry.GetFunction(((Column)function).P);
+            BaseFormatter formatter = registry.GetFunction(((Column)function).name);
             if(formatter == null) {
                 return null;
             }
             var arguments = new ItemList<string>();
-            for(int i = 0; i < function.l.Pc(); i++) {
-                var argument = function.l.Pc(i);
+            for(int i = 0; i < function.arguments.Size(); i++) {
+                var argument = function.arguments.GetAt(i);
                 if(argument is IdentityFunction) {
                     arguments.Add(Evaluate((IdentityFunction)argument, item, registry));
                 }
                 else if(argument is Column) {
-                    arguments.Add(item.GetAttr(((Column)argument).P));
+                    arguments.Add(item.GetAttr(((Column)argument).name));
                 }
                 else if(argument is NameToken) {
                     // For EXPR, name tokens are dropped and only columns and nested results are
@@ -56,18 +54,18 @@ namespace MelmeTro.Support {
             // The formatter gets the first argument and the rest separately. For example, with
             // args a, b and c, it gets [a] and [b, c]. With no args it gets null and an empty
             // array. EXPR gets everything in the second array.
-            if(arguments.PV() == 0) {
+            if(arguments.Size() == 0) {
                 return formatter.Format(item, function, null, new string[0]);
             }
             if(formatter.Name.Equals("EXPR")) {
                 return formatter.Format(item, function, null, (string[])arguments.PQ(typeof(string)));
             }
-            if(arguments.PV() == 1) {
+            if(arguments.Size() == 1) {
                 return formatter.Format(item, function, (string[])arguments.PQ(typeof(string)), new string[0]);
             }
             var first = new string[1];
-            first[0] = arguments.Pi(0);
-            var rest = new string[arguments.PV() - 1];
+            first[0] = arguments.Get(0);
+            var rest = new string[arguments.Size() - 1];
             ArrayUtil.l((string[])arguments.PQ(typeof(string)), 1, rest, 0, rest.Length);
             return formatter.Format(item, function, first, rest);
         }

@@ -8,8 +8,6 @@ namespace MelmeTro.Support
         // No scripts are embedded: the provider's sys_ scripts ship as plain files in the folder Location points at.
         public static string GetResource(string name) { return null; }
 
-        public static string fY(string name) { return GetResource(name); }
-
         public static string[] GetResourceNames() { return new string[0]; }
     }
 }

@@ -80,10 +80,6 @@ namespace MelmeTro.Support
             return message;
         }
 
-        internal static Exception fY(int code) { return CreateError(code); }
-
-        internal static Exception fR(Exception error) { return WrapException(error); }
-
         internal static Exception WrapException(Exception error)
         {
             Exception exception = error;

@@ -11,18 +11,12 @@ namespace MelmeTro.Support
 	{
 		public abstract int Read(byte[] buffer, int offset, int count);
 
-		public int H(byte[] buffer, int offset, int count) { return Read(buffer, offset, count); }
-
 		public virtual void Write(byte[] buffer, int offset, int count)
 		{
 			throw new NotSupportedException();
 		}
 
-		public void K(byte[] buffer, int offset, int count) { Write(buffer, offset, count); }
-
 		public abstract void Close();
-
-		public void MR() { Close(); }
 
 		public virtual long GetLength()
 		{

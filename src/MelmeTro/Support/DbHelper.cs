@@ -28,7 +28,7 @@ namespace MelmeTro.Support {
             }
             string[] tables = session.GetTableNames();
             foreach (string name in tables) {
-                if (StringUtil.Pi(name, table)) {
+                if (StringUtil.EqualsIgnoreCase(name, table)) {
                     return true;
                 }
             }
@@ -84,8 +84,8 @@ namespace MelmeTro.Support {
             }
             session.PrepareCommand(sql);
             // Every value is bound as a string parameter in list order, numbered from 1 by Exec.
-            for (int i = 0; i < values.Pc(); i++) {
-                session.AddParameter(DbSession.StringType, values.Pc(i));
+            for (int i = 0; i < values.Size(); i++) {
+                session.AddParameter(DbSession.StringType, values.GetAt(i));
             }
             session.Execute();
         }

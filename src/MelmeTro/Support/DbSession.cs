@@ -313,8 +313,8 @@ namespace MelmeTro.Support {
             // Unnamed parameters are numbered from 1 in the order they were added; named ones do
             // not consume a number.
             int auto = 1;
-            for (int i = 0; i < pm_parms.PV(); i++) {
-                QueryParameter qp = pm_parms.Pi(i);
+            for (int i = 0; i < pm_parms.Size(); i++) {
+                QueryParameter qp = pm_parms.Get(i);
                 o = DRIVER.CoerceValue(qp.GetValue(), qp.GetDbType());
                 p = cmd.CreateParameter();
                 if (qp.HasName()) {
@@ -443,7 +443,7 @@ namespace MelmeTro.Support {
             if (type == null || type.Length <= 0) {
                 type = "string";
             }
-            Type t = ParameterLookup.M(type);
+            Type t = ParameterLookup.ToClrType(type);
 
             // Booleans are stored in the small integer column, matching QueryParameter converting
             // them to 1 or 0.

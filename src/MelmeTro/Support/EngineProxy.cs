@@ -70,7 +70,7 @@ namespace MelmeTro.Support {
 			if( this.isExternal || !(this.engine is ProfileRequest) )
 				item = (MIRORELItem)this.engineType.InvokeMember("CreateItem", (BindingFlags.Instance | BindingFlags.InvokeMethod | BindingFlags.Public), null, this.engine, null);
 			else
-				item = ( (ProfileRequest)this.engine).Pc();
+				item = ( (ProfileRequest)this.engine).CreateItem();
 			return item;
 		}
 
@@ -83,13 +83,11 @@ namespace MelmeTro.Support {
 			if( this.isExternal || !(this.engine is ProfileRequest) ) {
 				context = (MIRORELContext)this.engineType.InvokeMember("GetContext", (BindingFlags.Instance | BindingFlags.InvokeMethod | BindingFlags.Public), null, this.engine, null);
 			} else {
-				context = ( (ProfileRequest)this.engine).PQ();
+				context = ( (ProfileRequest)this.engine).GetContext();
 			}
 
 			return context;
 		}
-
-		public MIRORELContext H() { return GetContext(); }
 
 		//////////////////////////////////////////////////////////////////////////////////////////////////////////////////////
 		/// <summary>This method tells the provider to begin a end-to-end operation.</summary>
@@ -102,7 +100,7 @@ namespace MelmeTro.Support {
 				// TargetInvocationException.
 				this.engineType.InvokeMember("Call", (BindingFlags.Instance | BindingFlags.InvokeMethod | BindingFlags.Public), null, this.engine, args);
 			} else {
-				( (ProfileRequest)this.engine).Po(operation);
+				( (ProfileRequest)this.engine).Call(operation);
 			}
 		}
 
@@ -115,7 +113,7 @@ namespace MelmeTro.Support {
 				object[] args = new object[] { input };
 				this.engineType.InvokeMember("SetInput", (BindingFlags.Instance | BindingFlags.InvokeMethod | BindingFlags.Public), null, this.engine, args);
 			} else {
-				( (ProfileRequest)this.engine).PW(input);
+				( (ProfileRequest)this.engine).SetInput(input);
 			}
 		}
 	} // End of class EngineProxy.

@@ -44,13 +44,13 @@ namespace MelmeTro.Support
                     string criteria = context.GetInput("criteria");
                     string orderBy = context.GetInput("orderby");
 
-                    if (!NameValidator.MG(criteria) || !NameValidator.MG(orderBy))
+                    if (!NameValidator.IsNullOrEmpty(criteria) || !NameValidator.IsNullOrEmpty(orderBy))
                     {
                         query = "SELECT * FROM [" + source.GetWorkbook().GetName() + "]";
-                        if (!NameValidator.MG(criteria)) query += " WHERE " + criteria;
-                        if (!NameValidator.MG(orderBy)) query += " ORDER BY " + orderBy;
+                        if (!NameValidator.IsNullOrEmpty(criteria)) query += " WHERE " + criteria;
+                        if (!NameValidator.IsNullOrEmpty(orderBy)) query += " ORDER BY " + orderBy;
                         string limit = context.GetInput("limit");
-                        if (!NameValidator.MG(limit)) query += " LIMIT " + limit;
+                        if (!NameValidator.IsNullOrEmpty(limit)) query += " LIMIT " + limit;
                     }
                 }
 
@@ -74,8 +74,8 @@ namespace MelmeTro.Support
                         // The select's parameters (param:<name> inputs) bind by name.
                         foreach (ColumnSpec spec in QueryHelper.BuildParameters(context))
                         {
-                            QueryParameter parameter = new QueryParameter(System.Data.DbType.String, spec.yj);
-                            parameter.SetName(spec.l.TrimStart('@'));
+                            QueryParameter parameter = new QueryParameter(System.Data.DbType.String, spec.Value);
+                            parameter.SetName(spec.Name.TrimStart('@'));
                             database.AddQueryParameter(parameter);
                         }
                         database.ExecuteReader();
@@ -232,19 +232,19 @@ namespace MelmeTro.Support
                 }
 
                 string sheet = context.GetInput("sheet");
-                if (NameValidator.MG(sheet))
+                if (NameValidator.IsNullOrEmpty(sheet))
                 {
                     throw new MissingParameterException("You must specify a sheet.");
                 }
 
                 string range = context.GetInput("range");
-                if (NameValidator.MG(range))
+                if (NameValidator.IsNullOrEmpty(range))
                 {
                     throw new MissingParameterException("You must specify a range.");
                 }
 
                 string name = context.GetInput("name");
-                if (NameValidator.MG(name))
+                if (NameValidator.IsNullOrEmpty(name))
                 {
                     throw new MissingParameterException("You must specify a name.");
                 }
@@ -287,7 +287,7 @@ namespace MelmeTro.Support
                 }
 
                 string name = context.GetInput("name");
-                if (NameValidator.MG(name))
+                if (NameValidator.IsNullOrEmpty(name))
                 {
                     throw new MissingParameterException("You must specify a name.");
                 }
@@ -326,7 +326,7 @@ namespace MelmeTro.Support
 
                 try
                 {
-                    if (!NameValidator.MG(id))
+                    if (!NameValidator.IsNullOrEmpty(id))
                     {
                         row = MIRORELUtils.GetAsInt(id);
                         row = row - 1;
@@ -526,15 +526,15 @@ namespace MelmeTro.Support
                     string columnNames = context.GetInput("columnnames");
                     string[] columns = new string[0];
 
-                    if (!NameValidator.MG(feed))
+                    if (!NameValidator.IsNullOrEmpty(feed))
                     {
                         // feed is being used to provide the data
                         WriteFeed(context, sheet, feed);
                     }
-                    else if (!NameValidator.MG(columnNames))
+                    else if (!NameValidator.IsNullOrEmpty(columnNames))
                     {
                         // if nothing is provided use the columns givens
-                        if (!NameValidator.MG(columnNames))
+                        if (!NameValidator.IsNullOrEmpty(columnNames))
                             columns = NameValidator.PT(columnNames, ",");
 
                         for (int i = 0; i < columns.Length; i++)
@@ -542,7 +542,7 @@ namespace MelmeTro.Support
                             columns[i] = columns[i].Trim();
                         }
 
-                        Row headerRow = sheet.GetRowData().Ps(0, true);
+                        Row headerRow = sheet.GetRowData().GetOrAddRow(0, true);
 
                         for (int i = 0; i < columns.Length; i++)
                         {
@@ -620,7 +620,7 @@ namespace MelmeTro.Support
                                 string value = values[index++];
                                 if (value != null && value.StartsWith("=") && allowFormula)
                                 {
-                                    sheet.SetCellFormula(rowIndex, columnIndex, StringUtil.PK(value, 1));
+                                    sheet.SetCellFormula(rowIndex, columnIndex, StringUtil.Substring(value, 1));
                                 }
                                 else
                                 {
@@ -692,7 +692,7 @@ namespace MelmeTro.Support
                                     string mapped = context.GetInput(mapping);
                                     if (mapped != null && attribute.ToLower().CompareTo(mapped.ToLower()) == 0)
                                     {
-                                        string column = StringUtil.PK(mapping, 4);
+                                        string column = StringUtil.Substring(mapping, 4);
                                         columnMap.Put(column, attribute);
                                         break;
                                     }
@@ -708,7 +708,7 @@ namespace MelmeTro.Support
                             columns[index++] = key;
                         }
 
-                        Row row = sheet.GetRowData().Ps(0, true);
+                        Row row = sheet.GetRowData().GetOrAddRow(0, true);
                         for (int i = 0; i < columns.Length; i++)
                         {
                             row.GetOrAddCell(i, true).PQ(CleanColumnName(columns[i]), false);
@@ -716,7 +716,7 @@ namespace MelmeTro.Support
 
                         for (int i = 0; i < items.Length; i++)
                         {
-                            row = sheet.GetRowData().Ps(i+1, true);
+                            row = sheet.GetRowData().GetOrAddRow(i+1, true);
                             for (int j = 0; j < columns.Length; j++)
                             {
                                 String attributeName = columnMap.Get(columns[j]);
@@ -794,7 +794,7 @@ namespace MelmeTro.Support
                     result = CellAddress.MB(range.PZ()+index) + (row+1);
                     break;
                     case HeaderLocation.none_vertical :
-                    result = CellAddress.MB(row) + StringUtil.PK(cell, 1);
+                    result = CellAddress.MB(row) + StringUtil.Substring(cell, 1);
                     break;
                     case HeaderLocation.left :
                     index = FindHeaderIndex(columnNames, cell, true, true);
@@ -993,15 +993,15 @@ namespace MelmeTro.Support
                 {
                     source.ValueMode = EmptyHandling.as_is;
                 }
-                else if (StringUtil.Pi(emptyTextMode, "AsIs") == true)
+                else if (StringUtil.EqualsIgnoreCase(emptyTextMode, "AsIs") == true)
                 {
                     source.ValueMode = EmptyHandling.as_is;
                 }
-                else if (StringUtil.Pi(emptyTextMode, "EmptyAsNull") == true)
+                else if (StringUtil.EqualsIgnoreCase(emptyTextMode, "EmptyAsNull") == true)
                 {
                     source.ValueMode = EmptyHandling.empty_as_null;
                 }
-                else if (StringUtil.Pi(emptyTextMode, "NullAsEmpty") == true)
+                else if (StringUtil.EqualsIgnoreCase(emptyTextMode, "NullAsEmpty") == true)
                 {
                     source.ValueMode = EmptyHandling.null_as_empty;
                 }
@@ -1016,7 +1016,7 @@ namespace MelmeTro.Support
                 CellKind[] kinds = rows.GetCellKinds();
 
                 StringList headers = new StringList();
-                headers.PQ(rows.GetHeaders());
+                headers.AppendAll(rows.GetHeaders());
 
                 try
                 {
@@ -1114,7 +1114,7 @@ namespace MelmeTro.Support
                 string headerNames = context.GetInput(OptionKeys.HeaderNamesKey);
 
                 string[] names = new string[0];
-                if (!NameValidator.MG(headerNames))
+                if (!NameValidator.IsNullOrEmpty(headerNames))
                 {
                     names = NameValidator.PT(headerNames, ",");
                 }
@@ -1151,8 +1151,8 @@ namespace MelmeTro.Support
                 location.l = sheetName;
                 if ((index = sheetName.IndexOf('#')) > -1)
                 {
-                    location.l = StringUtil.o(sheetName, 0, index);
-                    location.P = StringUtil.PK(sheetName, index+1);
+                    location.l = StringUtil.Substring(sheetName, 0, index);
+                    location.P = StringUtil.Substring(sheetName, index+1);
                 }
                 else
                 {
@@ -1167,10 +1167,10 @@ namespace MelmeTro.Support
                             location.cqr = true;
                             if ((index = value.IndexOf('!')) > -1)
                             {
-                                String sheetPart = StringUtil.o(value, 0, index);
+                                String sheetPart = StringUtil.Substring(value, 0, index);
                                 if (sheetPart.StartsWith("'") && sheetPart.EndsWith("'"))
                                 {
-                                    sheetPart = StringUtil.o(sheetPart, 1, sheetPart.Length-1);
+                                    sheetPart = StringUtil.Substring(sheetPart, 1, sheetPart.Length-1);
                                 }
 
                                 location.l = sheetPart;
@@ -1192,7 +1192,7 @@ namespace MelmeTro.Support
                     try
                     {
                         Worksheet sheet = workbook.Mn(i);
-                        if (NameValidator.MG(location.l) || !sheet.GetName().ToLower().Equals(location.l.ToLower()))
+                        if (NameValidator.IsNullOrEmpty(location.l) || !sheet.GetName().ToLower().Equals(location.l.ToLower()))
                             continue;
 
                         found = true;
@@ -1208,7 +1208,7 @@ namespace MelmeTro.Support
                 {
                     String message = "The sheet " + location.l + " does not exist.";
 
-                    if (NameValidator.MG(location.P) == false || location.cqr)
+                    if (NameValidator.IsNullOrEmpty(location.P) == false || location.cqr)
                         message += "You can only specify a range within an existing Sheet.";
 
                     throw new MissingParameterException(message);

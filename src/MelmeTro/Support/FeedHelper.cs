@@ -58,8 +58,6 @@ namespace MelmeTro.Support
             return result;
         }
 
-        public static StringList i(string value, string separators) { return Split(value, separators); }
-
         // Hooks for a hosted platform: locally PB() (hosted) is false, IsInPushMode() is true and Init/A do nothing.
         public static bool IsInPushMode() { return true; }
 
@@ -121,8 +119,6 @@ namespace MelmeTro.Support
 
         public bool Exists() { return File.Exists(name); }
 
-        public bool PY() { return Exists(); }
-
         public long PD() { return new FileInfo(name).Length; }
     }
 
@@ -154,7 +150,5 @@ namespace MelmeTro.Support
                 return GetMessage(e.InnerException);
             return e.Message;
         }
-
-        public static string Pc(Exception e) { return GetMessage(e); }
     }
 }

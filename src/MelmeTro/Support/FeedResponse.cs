@@ -65,8 +65,6 @@ namespace MelmeTro.Support
 
         public string Get(string name) { return Pl(name, false); }
 
-        public string PG(string name) { return Get(name); }
-
         /// <summary>
         /// "name#" appends, "name#n" sets value n, a plain name sets the first value.
         /// </summary>
@@ -115,8 +113,6 @@ namespace MelmeTro.Support
             return result;
         }
 
-        public StringList Po(string mask) { return GetAttrNames(mask); }
-
         public void RemoveAll(string mask)
         {
             foreach (string name in GetAttrNames(mask))
@@ -145,8 +141,6 @@ namespace MelmeTro.Support
             }
         }
 
-        public void V(FeedResponse source, bool clear) { CopyFrom(source, clear); }
-
         /// <summary>
         /// A copy of source.
         /// </summary>
@@ -173,14 +167,10 @@ namespace MelmeTro.Support
 
         public FeedResponse Unwrap() { return data; }
 
-        public FeedResponse Pi() { return Unwrap(); }
-
         /// <summary>
         /// Marks an item that outlives the call that made it (collected rows, column items).
         /// </summary>
         public void SetPersistent(bool value) { persistent = value; }
-
-        public void PW(bool value) { SetPersistent(value); }
 
         public string GetAttr(string name) { return data.Get(name); }
 

@@ -16,11 +16,6 @@ namespace MelmeTro.Support
     {
         public string User, Password, Url, Headers;
         public int Scheme;
-
-        public string B { get { return User; } set { User = value; } }
-        public string P { get { return Password; } set { Password = value; } }
-        public string f { get { return Url; } set { Url = value; } }
-        public int l { get { return Scheme; } set { Scheme = value; } }
     }
 
     public partial class EngineState
@@ -37,8 +32,6 @@ namespace MelmeTro.Support
                 auths.Add(auth);
             }
         }
-
-        public void PB(AuthSettings auth) { AddAuthorizationForURL(auth); }
 
         internal AuthSettings FindAuthorization(string url)
         {
@@ -128,9 +121,9 @@ namespace MelmeTro.Support
             ProfileRequest.ItemSink sink = new ProfileRequest.ItemSink();
             MIRORELItem meta = ItemFactory.NewItem();
             state.Current.Call(url, ItemFactory.NewItem(), sink, ItemFactory.NewItem(), meta);
-            List<FeedResponse> list = new List<FeedResponse> { ((IItemAttributes)meta).Pi() };
+            List<FeedResponse> list = new List<FeedResponse> { ((IItemAttributes)meta).Unwrap() };
             foreach (MIRORELItem item in sink.Items)
-                list.Add(((IItemAttributes)item).Pi());
+                list.Add(((IItemAttributes)item).Unwrap());
             return list;
         }
 

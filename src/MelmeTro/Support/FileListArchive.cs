@@ -150,38 +150,38 @@ namespace MelmeTro.Support {
         }
         protected internal override string HandleProperty(PropertySet l) {
             string y;
-            bool z = !l.MT("excludedattributes");
+            bool z = !l.Matches("excludedattributes");
             if (!z) {
-                z = !l.MT();
+                z = !l.IsQuery();
                 if (!z) {
                     y = GetAttributeString() ?? "";
                 }
                 else {
-                    ParseExcludedAttributes(l.fl());
+                    ParseExcludedAttributes(l.GetString());
                     y = "";
                 }
             }
             else {
-                z = !l.MT("GuiAvailable");
+                z = !l.Matches("GuiAvailable");
                 if (!z) {
-                    z = !l.MT();
+                    z = !l.IsQuery();
                     if (!z) {
                         y = "" + (((ComponentBase)this).fo());
                     }
                     else {
-                        MA(l.fP());
+                        MA(l.GetBool());
                         y = "";
                     }
                 }
                 else {
-                    z = !l.MT("ExtractFilesOnly");
+                    z = !l.Matches("ExtractFilesOnly");
                     if (!z) {
-                        z = !l.MT();
+                        z = !l.IsQuery();
                         if (!z) {
                             y = "" + (ResetOperation());
                         }
                         else {
-                            SetModified(l.fP());
+                            SetModified(l.GetBool());
                             y = "";
                         }
                     }
@@ -283,7 +283,7 @@ namespace MelmeTro.Support {
             try {
                 string y = l;
 
-                new FileReader(y).MR();
+                new FileReader(y).Close();
             }
             catch (System.IO.IOException) {
                 ReportError("Could not open file for read.", 111, P, l);
@@ -374,7 +374,7 @@ namespace MelmeTro.Support {
                     // The state is set to ready while the error is reported, so the callback can
                     // query state. It is then set back to adding.
                     OperationState = 1;
-                    ReportError(@as.MT(), @as.MV(), y, ((ArchiveItem)Items.fW(y)).fQ());
+                    ReportError(@as.MT(), @as.GetCode(), y, ((ArchiveItem)Items.fW(y)).fQ());
                     OperationState = 3;
                 }
 

@@ -20,8 +20,6 @@ namespace MelmeTro.Support
 			return File.Exists(path) || Directory.Exists(path);
 		}
 
-		public bool Me() { return Exists(); }
-
 		public bool Delete()
 		{
 			if(Directory.Exists(path))
@@ -34,8 +32,6 @@ namespace MelmeTro.Support
 			}
 			return true;
 		}
-
-		public bool MZ() { return Delete(); }
 
 		public bool fx()
 		{

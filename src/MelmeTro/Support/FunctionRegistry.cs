@@ -84,96 +84,96 @@ namespace MelmeTro.Support {
         /// listed in ExecutionFlags.dbq, matched case-insensitively.
         /// </summary>
         static FunctionRegistry() {
-            builtInFunctions.PH("ASCII", new ColumnFormatter("ASCII", asciiFunction));
-            builtInFunctions.PH("CHAR", new ColumnFormatter("CHAR", charFunction));
-            builtInFunctions.PH("CHARINDEX", new ColumnFormatter("CHARINDEX", charIndexFunction));
-            builtInFunctions.PH("LEN", new ColumnFormatter("LEN", lenFunction));
-            builtInFunctions.PH("LTRIM", new ColumnFormatter("LTRIM", ltrimFunction));
-            builtInFunctions.PH("NCHAR", new ColumnFormatter("NCHAR", ncharFunction));
-            builtInFunctions.PH("RTRIM", new ColumnFormatter("RTRIM", rtrimFunction));
-            builtInFunctions.PH("SOUNDEX", new ColumnFormatter("SOUNDEX", soundexFunction));
-            builtInFunctions.PH("SPACE", new ColumnFormatter("SPACE", spaceFunction));
-            builtInFunctions.PH("UNICODE", new ColumnFormatter("UNICODE", unicodeFunction));
-            builtInFunctions.PH("CONCATENATE", new ColumnFormatter("CONCATENATE", concatFunction));
-            builtInFunctions.PH("CONCAT", new ColumnFormatter("CONCAT", concatFunction));
-            builtInFunctions.PH("PATINDEX", new ColumnFormatter("PATINDEX", patIndexFunction));
-            builtInFunctions.PH("STR", new ColumnFormatter("STR", strFunction));
-            builtInFunctions.PH("QUOTENAME", new ColumnFormatter("QUOTENAME", quoteNameFunction));
-            builtInFunctions.PH("STUFF", new ColumnFormatter("STUFF", stuffFunction));
-            builtInFunctions.PH("REPLACE", new ColumnFormatter("REPLACE", replaceFunction));
-            builtInFunctions.PH("SUBSTRING", new ColumnFormatter("SUBSTRING", substringFunction));
-            builtInFunctions.PH("FORMAT", new ColumnFormatter("FORMAT", formatFunction));
-            builtInFunctions.PH("REPLICATE", new ColumnFormatter("REPLICATE", replicateFunction));
-            builtInFunctions.PH("LEFT", new ColumnFormatter("LEFT", leftFunction));
-            builtInFunctions.PH("REVERSE", new ColumnFormatter("REVERSE", reverseFunction));
-            builtInFunctions.PH("UPPER", new ColumnFormatter("UPPER", upperFunction));
-            builtInFunctions.PH("RIGHT", new ColumnFormatter("RIGHT", rightFunction));
-            builtInFunctions.PH("LOWER", new ColumnFormatter("LOWER", lowerFunction));
-            builtInFunctions.PH("CURRENT_TIMESTAMP", new ColumnFormatter("CURRENT_TIMESTAMP", currentTimestampFunction));
-            builtInFunctions.PH("DATEFROMPARTS", new ColumnFormatter("DATEFROMPARTS", dateFromPartsFunction));
-            builtInFunctions.PH("DATENAME", new ColumnFormatter("DATENAME", dateNameFunction));
-            builtInFunctions.PH("DATEPART", new ColumnFormatter("DATEPART", datePartFunction));
-            builtInFunctions.PH("DATETIME2FROMPARTS", new ColumnFormatter("DATETIME2FROMPARTS", dateTime2FromPartsFunction));
-            builtInFunctions.PH("DATETIMEFROMPARTS", new ColumnFormatter("DATETIMEFROMPARTS", dateTimeFromPartsFunction));
-            builtInFunctions.PH("EOMONTH", new ColumnFormatter("EOMONTH", eoMonthFunction));
-            builtInFunctions.PH("GETDATE", new ColumnFormatter("GETDATE", getDateFunction));
-            builtInFunctions.PH("GETUTCDATE", new ColumnFormatter("GETUTCDATE", getUtcDateFunction));
-            builtInFunctions.PH("ISDATE", new ColumnFormatter("ISDATE", isDateFunction));
-            builtInFunctions.PH("SMALLDATETIMEFROMPARTS", new ColumnFormatter("SMALLDATETIMEFROMPARTS", smallDateTimeFromPartsFunction));
-            builtInFunctions.PH("SYSDATETIME", new ColumnFormatter("SYSDATETIME", sysDateTimeFunction));
-            builtInFunctions.PH("SYSUTCDATETIME", new ColumnFormatter("SYSUTCDATETIME", sysUtcDateTimeFunction));
-            builtInFunctions.PH("TIMEFROMPARTS", new ColumnFormatter("TIMEFROMPARTS", timeFromPartsFunction));
-            builtInFunctions.PH("YEAR", new ColumnFormatter("YEAR", yearFunction));
-            builtInFunctions.PH("MONTH", new ColumnFormatter("MONTH", monthFunction));
-            builtInFunctions.PH("DAY", new ColumnFormatter("DAY", dayFunction));
-            builtInFunctions.PH("DATEDIFF", new ColumnFormatter("DATEDIFF", dateDiffFunction));
-            builtInFunctions.PH("DATEADD", new ColumnFormatter("DATEADD", dateAddFunction));
-            builtInFunctions.PH("ABS", new ColumnFormatter("ABS", absFunction));
-            builtInFunctions.PH("ACOS", new ColumnFormatter("ACOS", acosFunction));
-            builtInFunctions.PH("ASIN", new ColumnFormatter("ASIN", asinFunction));
-            builtInFunctions.PH("ATAN", new ColumnFormatter("ATAN", atanFunction));
-            builtInFunctions.PH("ATN2", new ColumnFormatter("ATN2", atn2Function));
-            builtInFunctions.PH("CEILING", new ColumnFormatter("CEILING", ceilingFunction));
-            builtInFunctions.PH("COS", new ColumnFormatter("COS", cosFunction));
-            builtInFunctions.PH("COT", new ColumnFormatter("COT", cotFunction));
-            builtInFunctions.PH("DEGREES", new ColumnFormatter("DEGREES", degreesFunction));
-            builtInFunctions.PH("EXP", new ColumnFormatter("EXP", expFunction));
-            builtInFunctions.PH("FLOOR", new ColumnFormatter("FLOOR", floorFunction));
-            builtInFunctions.PH("LOG", new ColumnFormatter("LOG", logFunction));
-            builtInFunctions.PH("LOG10", new ColumnFormatter("LOG10", log10Function));
-            builtInFunctions.PH("PI", new ColumnFormatter("PI", piFunction));
-            builtInFunctions.PH("POWER", new ColumnFormatter("POWER", powerFunction));
-            builtInFunctions.PH("RADIANS", new ColumnFormatter("RADIANS", radiansFunction));
-            builtInFunctions.PH("RAND", new ColumnFormatter("RAND", randFunction));
-            builtInFunctions.PH("ROUND", new ColumnFormatter("ROUND", roundFunction));
-            builtInFunctions.PH("SIGN", new ColumnFormatter("SIGN", signFunction));
-            builtInFunctions.PH("SIN", new ColumnFormatter("SIN", sinFunction));
-            builtInFunctions.PH("SQRT", new ColumnFormatter("SQRT", sqrtFunction));
-            builtInFunctions.PH("SQUARE", new ColumnFormatter("SQUARE", squareFunction));
-            builtInFunctions.PH("TAN", new ColumnFormatter("TAN", tanFunction));
-            builtInFunctions.PH("EXPR", new ExpressionFormatter());
+            builtInFunctions.Put("ASCII", new ColumnFormatter("ASCII", asciiFunction));
+            builtInFunctions.Put("CHAR", new ColumnFormatter("CHAR", charFunction));
+            builtInFunctions.Put("CHARINDEX", new ColumnFormatter("CHARINDEX", charIndexFunction));
+            builtInFunctions.Put("LEN", new ColumnFormatter("LEN", lenFunction));
+            builtInFunctions.Put("LTRIM", new ColumnFormatter("LTRIM", ltrimFunction));
+            builtInFunctions.Put("NCHAR", new ColumnFormatter("NCHAR", ncharFunction));
+            builtInFunctions.Put("RTRIM", new ColumnFormatter("RTRIM", rtrimFunction));
+            builtInFunctions.Put("SOUNDEX", new ColumnFormatter("SOUNDEX", soundexFunction));
+            builtInFunctions.Put("SPACE", new ColumnFormatter("SPACE", spaceFunction));
+            builtInFunctions.Put("UNICODE", new ColumnFormatter("UNICODE", unicodeFunction));
+            builtInFunctions.Put("CONCATENATE", new ColumnFormatter("CONCATENATE", concatFunction));
+            builtInFunctions.Put("CONCAT", new ColumnFormatter("CONCAT", concatFunction));
+            builtInFunctions.Put("PATINDEX", new ColumnFormatter("PATINDEX", patIndexFunction));
+            builtInFunctions.Put("STR", new ColumnFormatter("STR", strFunction));
+            builtInFunctions.Put("QUOTENAME", new ColumnFormatter("QUOTENAME", quoteNameFunction));
+            builtInFunctions.Put("STUFF", new ColumnFormatter("STUFF", stuffFunction));
+            builtInFunctions.Put("REPLACE", new ColumnFormatter("REPLACE", replaceFunction));
+            builtInFunctions.Put("SUBSTRING", new ColumnFormatter("SUBSTRING", substringFunction));
+            builtInFunctions.Put("FORMAT", new ColumnFormatter("FORMAT", formatFunction));
+            builtInFunctions.Put("REPLICATE", new ColumnFormatter("REPLICATE", replicateFunction));
+            builtInFunctions.Put("LEFT", new ColumnFormatter("LEFT", leftFunction));
+            builtInFunctions.Put("REVERSE", new ColumnFormatter("REVERSE", reverseFunction));
+            builtInFunctions.Put("UPPER", new ColumnFormatter("UPPER", upperFunction));
+            builtInFunctions.Put("RIGHT", new ColumnFormatter("RIGHT", rightFunction));
+            builtInFunctions.Put("LOWER", new ColumnFormatter("LOWER", lowerFunction));
+            builtInFunctions.Put("CURRENT_TIMESTAMP", new ColumnFormatter("CURRENT_TIMESTAMP", currentTimestampFunction));
+            builtInFunctions.Put("DATEFROMPARTS", new ColumnFormatter("DATEFROMPARTS", dateFromPartsFunction));
+            builtInFunctions.Put("DATENAME", new ColumnFormatter("DATENAME", dateNameFunction));
+            builtInFunctions.Put("DATEPART", new ColumnFormatter("DATEPART", datePartFunction));
+            builtInFunctions.Put("DATETIME2FROMPARTS", new ColumnFormatter("DATETIME2FROMPARTS", dateTime2FromPartsFunction));
+            builtInFunctions.Put("DATETIMEFROMPARTS", new ColumnFormatter("DATETIMEFROMPARTS", dateTimeFromPartsFunction));
+            builtInFunctions.Put("EOMONTH", new ColumnFormatter("EOMONTH", eoMonthFunction));
+            builtInFunctions.Put("GETDATE", new ColumnFormatter("GETDATE", getDateFunction));
+            builtInFunctions.Put("GETUTCDATE", new ColumnFormatter("GETUTCDATE", getUtcDateFunction));
+            builtInFunctions.Put("ISDATE", new ColumnFormatter("ISDATE", isDateFunction));
+            builtInFunctions.Put("SMALLDATETIMEFROMPARTS", new ColumnFormatter("SMALLDATETIMEFROMPARTS", smallDateTimeFromPartsFunction));
+            builtInFunctions.Put("SYSDATETIME", new ColumnFormatter("SYSDATETIME", sysDateTimeFunction));
+            builtInFunctions.Put("SYSUTCDATETIME", new ColumnFormatter("SYSUTCDATETIME", sysUtcDateTimeFunction));
+            builtInFunctions.Put("TIMEFROMPARTS", new ColumnFormatter("TIMEFROMPARTS", timeFromPartsFunction));
+            builtInFunctions.Put("YEAR", new ColumnFormatter("YEAR", yearFunction));
+            builtInFunctions.Put("MONTH", new ColumnFormatter("MONTH", monthFunction));
+            builtInFunctions.Put("DAY", new ColumnFormatter("DAY", dayFunction));
+            builtInFunctions.Put("DATEDIFF", new ColumnFormatter("DATEDIFF", dateDiffFunction));
+            builtInFunctions.Put("DATEADD", new ColumnFormatter("DATEADD", dateAddFunction));
+            builtInFunctions.Put("ABS", new ColumnFormatter("ABS", absFunction));
+            builtInFunctions.Put("ACOS", new ColumnFormatter("ACOS", acosFunction));
+            builtInFunctions.Put("ASIN", new ColumnFormatter("ASIN", asinFunction));
+            builtInFunctions.Put("ATAN", new ColumnFormatter("ATAN", atanFunction));
+            builtInFunctions.Put("ATN2", new ColumnFormatter("ATN2", atn2Function));
+            builtInFunctions.Put("CEILING", new ColumnFormatter("CEILING", ceilingFunction));
+            builtInFunctions.Put("COS", new ColumnFormatter("COS", cosFunction));
+            builtInFunctions.Put("COT", new ColumnFormatter("COT", cotFunction));
+            builtInFunctions.Put("DEGREES", new ColumnFormatter("DEGREES", degreesFunction));
+            builtInFunctions.Put("EXP", new ColumnFormatter("EXP", expFunction));
+            builtInFunctions.Put("FLOOR", new ColumnFormatter("FLOOR", floorFunction));
+            builtInFunctions.Put("LOG", new ColumnFormatter("LOG", logFunction));
+            builtInFunctions.Put("LOG10", new ColumnFormatter("LOG10", log10Function));
+            builtInFunctions.Put("PI", new ColumnFormatter("PI", piFunction));
+            builtInFunctions.Put("POWER", new ColumnFormatter("POWER", powerFunction));
+            builtInFunctions.Put("RADIANS", new ColumnFormatter("RADIANS", radiansFunction));
+            builtInFunctions.Put("RAND", new ColumnFormatter("RAND", randFunction));
+            builtInFunctions.Put("ROUND", new ColumnFormatter("ROUND", roundFunction));
+            builtInFunctions.Put("SIGN", new ColumnFormatter("SIGN", signFunction));
+            builtInFunctions.Put("SIN", new ColumnFormatter("SIN", sinFunction));
+            builtInFunctions.Put("SQRT", new ColumnFormatter("SQRT", sqrtFunction));
+            builtInFunctions.Put("SQUARE", new ColumnFormatter("SQUARE", squareFunction));
+            builtInFunctions.Put("TAN", new ColumnFormatter("TAN", tanFunction));
+            builtInFunctions.Put("EXPR", new ExpressionFormatter());
             if(ExecutionFlags.dbq != null) {
                 for(int i = 0; i < ExecutionFlags.dbq.Length; i++) {
                     var name = ExecutionFlags.dbq[i].ToUpper();
                     if(name.Equals("SUM")) {
-                        builtInFunctions.PH("SUM", new AttributeFormatter("SUM", "double", 1, 1));
+                        builtInFunctions.Put("SUM", new AttributeFormatter("SUM", "double", 1, 1));
                     }
                     if(name.Equals("AVG")) {
-                        builtInFunctions.PH("AVG", new AttributeFormatter("AVG", "double", 1, 1));
+                        builtInFunctions.Put("AVG", new AttributeFormatter("AVG", "double", 1, 1));
                     }
                     if(name.Equals("MIN")) {
-                        builtInFunctions.PH("MIN", new AttributeFormatter("MIN", "double", 1, 1));
+                        builtInFunctions.Put("MIN", new AttributeFormatter("MIN", "double", 1, 1));
                     }
                     if(name.Equals("MAX")) {
-                        builtInFunctions.PH("MAX", new AttributeFormatter("MAX", "double", 1, 1));
+                        builtInFunctions.Put("MAX", new AttributeFormatter("MAX", "double", 1, 1));
                     }
                     if(name.Equals("COUNT")) {
                         // COUNT passes 0 as its minimum argument count, which leaves the minimum
                         // unset. The other aggregates need exactly 1 argument.
-                        builtInFunctions.PH("COUNT", new AttributeFormatter("COUNT", "int", 1, 0));
+                        builtInFunctions.Put("COUNT", new AttributeFormatter("COUNT", "int", 1, 0));
                     }
                     if(name.Equals("COUNT_DISTINCT")) {
-                        builtInFunctions.PH("COUNT_DISTINCT", new AttributeFormatter("COUNT_DISTINCT", "int", 1, 1));
+                        builtInFunctions.Put("COUNT_DISTINCT", new AttributeFormatter("COUNT_DISTINCT", "int", 1, 1));
                     }
                 }
             }
@@ -183,22 +183,22 @@ namespace MelmeTro.Support {
         /// matches a built-in is never returned.
         /// </summary>
         public void Register(string name, BaseFormatter formatter) {
-            customFunctions.PH(name.ToUpper(), formatter);
+            customFunctions.Put(name.ToUpper(), formatter);
         }
         /// <summary>
         /// Throws for an unknown function or for an argument count outside the formatter's minimum
         /// and maximum.
         /// </summary>
         public void Validate(IdentityFunction function) {
-            BaseFormatter formatter = this.GetFunction(((Column)function).P);
+            BaseFormatter formatter = this.GetFunction(((Column)function).name);
             if(formatter == null) {
-                throw new System.Exception("Unknown function encountered. Function: '" + ((Column)function).P + "'.");
+                throw new System.Exception("Unknown function encountered. Function: '" + ((Column)function).name + "'.");
             }
-            else if(function.l.Pc() > formatter.MaxArguments) {
-                throw new System.Exception("Function '" + ((Column)function).P + "' accepts at most " + formatter.MaxArguments + " arguments.");
+            else if(function.arguments.Size() > formatter.MaxArguments) {
+                throw new System.Exception("Function '" + ((Column)function).name + "' accepts at most " + formatter.MaxArguments + " arguments.");
             }
-            else if(function.l.Pc() < formatter.MinArguments) {
-                throw new System.Exception("Function '" + ((Column)function).P + "' accepts at least " + formatter.MinArguments + " arguments.");
+            else if(function.arguments.Size() < formatter.MinArguments) {
+                throw new System.Exception("Function '" + ((Column)function).name + "' accepts at least " + formatter.MinArguments + " arguments.");
             }
         }
         /// <summary>
@@ -227,10 +227,10 @@ namespace MelmeTro.Support {
             this.LoadCustomFunction(name);
             string key = name.ToUpper();
             if(FunctionRegistry.builtInFunctions.ContainsKey(key)) {
-                return FunctionRegistry.builtInFunctions.Pi(key);
+                return FunctionRegistry.builtInFunctions.Get(key);
             }
             else if(customFunctions.ContainsKey(key)) {
-                return customFunctions.Pi(key);
+                return customFunctions.Get(key);
             }
             return null;
         }
@@ -250,7 +250,7 @@ namespace MelmeTro.Support {
                         }
                         formatter = engine.Pn(name);
                         if(formatter != null) {
-                            customFunctions.PH(key, new ColumnFormatter(key, formatter));
+                            customFunctions.Put(key, new ColumnFormatter(key, formatter));
                         }
                     }
                     catch(System.Exception) {

@@ -31,7 +31,7 @@ namespace MelmeTro.Support {
 
     public void FireItem(MIRORELItem pItem) {
       if (!convertBooleans) {
-        ((ColumnItem) pItem).PW(true);
+        ((ColumnItem) pItem).SetPersistent(true);
         items.Add(pItem);
         count++;
         } else {
@@ -44,27 +44,27 @@ namespace MelmeTro.Support {
 
             metaItem = context.CreateItem();
             metaItem.CopyFrom(context.GetMetaItem());
-            var attrs = ((ColumnItem) metaItem).Pi();
+            var attrs = ((ColumnItem) metaItem).Unwrap();
             types = attrs.Z("info:attr@xs:type", false);
             names = attrs.Z("info:attr@name", false);
             booleanColumns = new ObjectList();
             // Types and names are paired by position, so mismatched lengths would pair the wrong
             // column with a type; then no column is marked.
-            if (types != null && names != null && types.Pc() == names.Pc()) {
-              for (int i = 0; i < types.Pc(); i++) {
+            if (types != null && names != null && types.Size() == names.Size()) {
+              for (int i = 0; i < types.Size(); i++) {
                 // Any type beginning with "bool", in any case, counts as Boolean.
-                if (types.Ps(i).ToString().ToLower().StartsWith("bool")) {
-                  booleanColumns.Add(names.Ps(i));
+                if (types.Get(i).ToString().ToLower().StartsWith("bool")) {
+                  booleanColumns.Add(names.Get(i));
                   }
                 }
               }
             if (!skipColumnScan) { //Looking for customized types
               var columnSet = ((ContextWrapper) context).PU().apc.aej;
-              var keys = columnSet.PD();
-              while (keys.PA()) {
-                var fields = ((ColumnQuery) columnSet.Pi(keys.Pc())).aoi;
-                for (int i = 0; i < fields.Pc(); i++) {
-                  var column = (ColumnInfo) fields.Ps(i);
+              var keys = columnSet.Keys();
+              while (keys.HasMoreElements()) {
+                var fields = ((ColumnQuery) columnSet.Get(keys.NextElement())).aoi;
+                for (int i = 0; i < fields.Size(); i++) {
+                  var column = (ColumnInfo) fields.Get(i);
                   if (column.x.ToString().ToLower().StartsWith("bool")) {
                     booleanColumns.Add(column.B);
                     }
@@ -75,15 +75,15 @@ namespace MelmeTro.Support {
 
           //We need to do the copy, vs. just putting pItem into the list, otherwise all the MIRORELItems have the same value in them.
           var item = context.CreateItem();
-          var source = ((ColumnItem) pItem).Pi();
-          var target = ((ColumnItem) item).Pi();
-          target.V(source, false);
+          var source = ((ColumnItem) pItem).Unwrap();
+          var target = ((ColumnItem) item).Unwrap();
+          target.CopyFrom(source, false);
           // Every listed Boolean column gets a value: "1" for a case-insensitive "true" match,
           // otherwise "0", including when the column is missing or null.
-          for (int i = 0; i < booleanColumns.Pc(); i++) {
-            String name = (string) booleanColumns.Ps(i);
-            var value = target.PG(name);
-            if (value != null && StringUtils.Pi(value, "true")) {
+          for (int i = 0; i < booleanColumns.Size(); i++) {
+            String name = (string) booleanColumns.Get(i);
+            var value = target.Get(name);
+            if (value != null && StringUtils.EqualsIgnoreCase(value, "true")) {
               target.PB(name, "1");
               } else {
               target.PB(name, "0");

@@ -12,7 +12,7 @@ namespace MelmeTro.Support {
 
             IItemAttributes item = new IItemAttributes(data);
             // Both new items and copies get the same PW(true) setting.
-            item.PW(true);
+            item.SetPersistent(true);
             MIRORELItem result = item;
             return result;
         }
@@ -20,11 +20,11 @@ namespace MelmeTro.Support {
 		public static MIRORELItem CloneItem(MIRORELItem source) {
 			FeedResponse data = new FeedResponse();
 			// The source must be an IItemAttributes; any other MIRORELItem makes this cast throw.
-			FeedResponse sourceData = ((IItemAttributes) source).Pi();
-			data.V(sourceData, true);
+			FeedResponse sourceData = ((IItemAttributes) source).Unwrap();
+			data.CopyFrom(sourceData, true);
 
 			IItemAttributes item = new IItemAttributes(data);
-			item.PW(true);
+			item.SetPersistent(true);
 			MIRORELItem result = item;
 			return result;
 		}
@@ -32,10 +32,10 @@ namespace MelmeTro.Support {
 		public static ItemList<MIRORELItem> ToItemList(StringList list)
 		{
 			ItemList<MIRORELItem> items = new ItemList<MIRORELItem>();
-			for (int i = 0; i < list.Pc(); i++)
+			for (int i = 0; i < list.Size(); i++)
 			{
 				// Each entry in the list must already be an MIRORELItem, or the cast throws.
-				items.Add((MIRORELItem)list.Pc(i));
+				items.Add((MIRORELItem)list.GetAt(i));
 			}
 
 			ItemList<MIRORELItem> result = items;

@@ -10,11 +10,7 @@ namespace MelmeTro.Support
     {
         public int Size() { return Count; }
 
-        public int PV() { return Size(); }
-
         public T Get(int index) { return this[index]; }
-
-        public T Pi(int index) { return Get(index); }
 
         public Array ToArray(Type type)
         {

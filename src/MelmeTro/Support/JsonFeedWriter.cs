@@ -43,7 +43,7 @@ namespace MelmeTro.Support
             {
                 while ((num = reader.Read(cArr, 0, 1024)) > 0)
                 {
-                    buffer.G(cArr, 0, num);
+                    buffer.AppendChars(cArr, 0, num);
                 }
             }
             catch (System.Exception )
@@ -51,7 +51,7 @@ namespace MelmeTro.Support
                 throw new MelmeTro.MIRORELException("mirorel:read", "Unable to read from the file.");
             }
 
-            session.PR(buffer.PD());
+            session.PR(buffer.ToText());
 
             if (this.parseError != null)
             {
@@ -163,7 +163,7 @@ namespace MelmeTro.Support
 
                         if (j > 0)
                         {
-                            buffer.G(text.ToCharArray(), i, j);
+                            buffer.AppendChars(text.ToCharArray(), i, j);
                         }
 
                         i = k + 1;
@@ -171,23 +171,23 @@ namespace MelmeTro.Support
                         switch (c)
                         {
                             case '\b':
-                                buffer.Pi("\\b");
+                                buffer.Append("\\b");
                                 break;
                             case '\t':
-                                buffer.Pi("\\t");
+                                buffer.Append("\\t");
                                 break;
                             case '\n':
-                                buffer.Pi("\\n");
+                                buffer.Append("\\n");
                                 break;
                             case '\f':
-                                buffer.Pi("\\f");
+                                buffer.Append("\\f");
                                 break;
                             case '\r':
-                                buffer.Pi("\\r");
+                                buffer.Append("\\r");
                                 break;
                             case '\"':
-                                buffer.Pi("\\");
-                                buffer.Pi('\"');
+                                buffer.Append("\\");
+                                buffer.Append('\"');
                                 break;
                             case '<':
                             case '>':
@@ -195,7 +195,7 @@ namespace MelmeTro.Support
                                 JsonFeedWriter.AppendUnicodeEscape(buffer, c);
                                 break;
                             case '\\':
-                                buffer.Pi("\\\\");
+                                buffer.Append("\\\\");
                                 break;
                             default:
                                 if (c < ' ')
@@ -222,10 +222,10 @@ namespace MelmeTro.Support
                 {
                     if (j > 0)
                     {
-                        buffer.G(text.ToCharArray(), i, j);
+                        buffer.AppendChars(text.ToCharArray(), i, j);
                     }
 
-                    result = buffer.PD();
+                    result = buffer.ToText();
                 }
             }
 
@@ -236,7 +236,7 @@ namespace MelmeTro.Support
         {
             StringAccumulator buffer = new StringAccumulator();
             if (text.StartsWith("\""))
-                text = StringUtils.o(text, 1, text.Length - 1);
+                text = StringUtils.Substring(text, 1, text.Length - 1);
             bool flag = false;
             for (int i = 0; i < text.Length; i++)
             {
@@ -245,7 +245,7 @@ namespace MelmeTro.Support
                 {
                     if (flag)
                     {
-                        buffer.Pi("\\");
+                        buffer.Append("\\");
                         flag = false;
                     }
                     else
@@ -262,23 +262,23 @@ namespace MelmeTro.Support
                     {
                         if (c == 'b')
                         {
-                            buffer.Pi('\b');
+                            buffer.Append('\b');
                         }
                         else if (c == 'f')
                         {
-                            buffer.Pi('\f');
+                            buffer.Append('\f');
                         }
                         else if (c == 'n')
                         {
-                            buffer.Pi('\n');
+                            buffer.Append('\n');
                         }
                         else if (c == 'r')
                         {
-                            buffer.Pi('\r');
+                            buffer.Append('\r');
                         }
                         else if (c == 't')
                         {
-                            buffer.Pi('\t');
+                            buffer.Append('\t');
                         }
                         else
                         {
@@ -287,38 +287,38 @@ namespace MelmeTro.Support
                                 throw new MelmeTro.MIRORELException("mirorel:read", "Bad escape character.");
                             }
 
-                            string value = StringUtils.o(text, i + 1, i + 5);
-                            buffer.Pi((Char)int.Parse(value, NumberStyles.HexNumber, CultureInfo.InvariantCulture));
+                            string value = StringUtils.Substring(text, i + 1, i + 5);
+                            buffer.Append((Char)int.Parse(value, NumberStyles.HexNumber, CultureInfo.InvariantCulture));
                             i += 4;
                         }
                     }
                     else
                     {
-                        buffer.Pi(c);
+                        buffer.Append(c);
                     }
 
                     flag = false;
                 }
                 else
                 {
-                    buffer.Pi(c);
+                    buffer.Append(c);
                 }
             }
 
-            return buffer.PD();
+            return buffer.ToText();
         }
 
         private static void AppendUnicodeEscape(StringAccumulator buffer, char c)
         {
-            buffer.Pi("\\u");
-            buffer.Pi(string.Format("{0:x4}", (int)c));
+            buffer.Append("\\u");
+            buffer.Append(string.Format("{0:x4}", (int)c));
         }
 
         public void AppendCharacters(byte[] text)
         {
             try
             {
-                this.valueBuffer.Pi(System.Text.Encoding.UTF8.GetString(text));
+                this.valueBuffer.Append(System.Text.Encoding.UTF8.GetString(text));
             }
             catch (Exception ex)
             {
@@ -334,7 +334,7 @@ namespace MelmeTro.Support
                 if (!element.ToLower().Equals(JsonFeedWriter.RootElementName))
                 {
                     // An array's values become name#1, name#2, ...; a "name#n" is set as it is.
-                    context.SetOutput(element.IndexOf('#') < 0 ? element + "#" : element, JsonFeedWriter.UnquoteJson(this.valueBuffer.PD()));
+                    context.SetOutput(element.IndexOf('#') < 0 ? element + "#" : element, JsonFeedWriter.UnquoteJson(this.valueBuffer.ToText()));
                 }
                 else
                 {

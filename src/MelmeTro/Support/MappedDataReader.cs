@@ -55,7 +55,7 @@ namespace MelmeTro.Support
             {
                 ItemList<MIRORELItem> columns = SchemaHelper.ExpandWildcardColumns((ItemList<MIRORELItem>)miroRelItems, table, query);
                 tables = new CellKindMap<string, ItemList<MIRORELItem>>();
-                tables.PH(query.abj.ToLowerInvariant(), columns);
+                tables.Put(query.TableAlias.ToLowerInvariant(), columns);
             }
             schemaTable = BuildSchemaTable(tables, query);
         }
@@ -86,17 +86,17 @@ namespace MelmeTro.Support
             {
                 return;
             }
-            for (int index = 0; index < definition.abi.Count; index++)
+            for (int index = 0; index < definition.Columns.Count; index++)
             {
-                QueryColumn column = definition.abi[index];
+                QueryColumn column = definition.Columns[index];
                 List<string> aliases;
-                if (!columnAliases.TryGetValue(column.P.ToUpper(), out aliases))
+                if (!columnAliases.TryGetValue(column.name.ToUpper(), out aliases))
                 {
-                    columnAliases.Add(column.P.ToUpper(), new List<string>(new string[] { column.M }));
+                    columnAliases.Add(column.name.ToUpper(), new List<string>(new string[] { column.alias }));
                 }
                 else
                 {
-                    aliases.Add(column.M);
+                    aliases.Add(column.alias);
                 }
             }
         }
@@ -149,7 +149,7 @@ namespace MelmeTro.Support
             table.PrimaryKey = new DataColumn[] { table.Columns[SchemaHelper.RowIdAttr] };
             // Any column list other than a lone "*" is matched alias by alias; a lone "*" takes
             // every column of every table.
-            if (query.abi.Count != 1 || !query.abi[0].P.Equals("*"))
+            if (query.Columns.Count != 1 || !query.Columns[0].name.Equals("*"))
             {
                 foreach (string columnKey in columnAliases.Keys)
                 {
@@ -165,8 +165,8 @@ namespace MelmeTro.Support
                         // alias that names one never resolves to a real column.
                         if (computed != null)
                         {
-                            BaseFormatter formatter = computed.o();
-                            MIRORELItem formulaItem = SchemaHelper.CreateDescribedColumnItem(query.abj, columnKey, ordinal, formatter.ya, false, false, string.Concat("This column is automatically generated and maps to the formula ", formatter.l));
+                            BaseFormatter formatter = computed.GetFormatter();
+                            MIRORELItem formulaItem = SchemaHelper.CreateDescribedColumnItem(query.TableAlias, columnKey, ordinal, formatter.ReturnType, false, false, string.Concat("This column is automatically generated and maps to the formula ", formatter.Name));
                             this.AddColumnRow(alias, columnKey, table, formulaItem);
                             continue;
                         }
@@ -196,18 +196,18 @@ namespace MelmeTro.Support
                             {
                                 typeName = "bool";
                             }
-                            MIRORELItem constantItem = SchemaHelper.CreateDescribedColumnItem(query.abj, columnKey, ordinal, typeName, false, false, "This column ia automatically generated and maps to a constant.");
+                            MIRORELItem constantItem = SchemaHelper.CreateDescribedColumnItem(query.TableAlias, columnKey, ordinal, typeName, false, false, "This column ia automatically generated and maps to a constant.");
                             this.AddColumnRow(alias, columnKey, table, constantItem);
                             continue;
                         }
-                        if (query.abn != null && query.abn.PV() >= 1)
+                        if (query.Tables != null && query.Tables.Size() >= 1)
                         {
                             foreach (DictionaryEntry entry in tables)
                             {
                                 string tableName = (string)entry.Key;
                                 string tableAlias = tableName;
                                 ItemList<MIRORELItem> tableColumns = (ItemList<MIRORELItem>)entry.Value;
-                                foreach (DictionaryEntry aliasEntry in ((AliasSource)query).l)
+                                foreach (DictionaryEntry aliasEntry in ((AliasSource)query).Properties)
                                 {
                                     // A non-empty alias for a table replaces the table name, so a
                                     // joined column key must be written as alias.column to match.
@@ -218,8 +218,8 @@ namespace MelmeTro.Support
                                 }
                                 for (int index = 0; index < tableColumns.Count; index++)
                                 {
-                                    column = new ColumnItem(ItemCopy.PW(((ColumnItem)tableColumns[index]).Pi(), false));
-                                    ((ColumnItem)column).PW(true);
+                                    column = new ColumnItem(ItemCopy.PW(((ColumnItem)tableColumns[index]).Unwrap(), false));
+                                    ((ColumnItem)column).SetPersistent(true);
                                     string baseName = column.GetAttr(SchemaHelper.ColumnNameAttr);
                                     if (string.Compare(string.Concat(tableAlias, ".", baseName), columnKey, true) == 0)
                                     {
@@ -239,7 +239,7 @@ namespace MelmeTro.Support
                         {
                             // Without joins, only the query's own table is searched; a column not
                             // found adds no schema row and is caught by the check below.
-                            List<MIRORELItem> columns = (List<MIRORELItem>)tables.Pi(query.abj.ToLowerInvariant());
+                            List<MIRORELItem> columns = (List<MIRORELItem>)tables.Get(query.TableAlias.ToLowerInvariant());
                             for (int index = 0; index < columns.Count; index++)
                             {
                                 column = columns[index];
@@ -256,14 +256,14 @@ namespace MelmeTro.Support
             }
             else
             {
-                if (query.abn != null && query.abn.PV() >= 1)
+                if (query.Tables != null && query.Tables.Size() >= 1)
                 {
                     foreach (DictionaryEntry entry in tables)
                     {
                         string tableName = (string)entry.Key;
                         string tableAlias = tableName;
                         ItemList<MIRORELItem> tableColumns = (ItemList<MIRORELItem>)entry.Value;
-                        foreach (DictionaryEntry aliasEntry in ((AliasSource)query).l)
+                        foreach (DictionaryEntry aliasEntry in ((AliasSource)query).Properties)
                         {
                             if (((string)aliasEntry.Key).Equals(tableName, StringComparison.InvariantCultureIgnoreCase) && aliasEntry.Value != null && !((string)aliasEntry.Value).Equals(""))
                             {
@@ -272,8 +272,8 @@ namespace MelmeTro.Support
                         }
                         for (int index = 0; index < tableColumns.Count; index++)
                         {
-                            column = new ColumnItem(ItemCopy.PW(((ColumnItem)tableColumns[index]).Pi(), false));
-                            ((ColumnItem)column).PW(true);
+                            column = new ColumnItem(ItemCopy.PW(((ColumnItem)tableColumns[index]).Unwrap(), false));
+                            ((ColumnItem)column).SetPersistent(true);
                             string baseName = column.GetAttr(SchemaHelper.ColumnNameAttr);
                             // With joins, columns of the same name in different tables get
                             // numbered names so every schema row keeps a distinct primary key.
@@ -287,24 +287,24 @@ namespace MelmeTro.Support
                 }
                 else
                 {
-                    List<MIRORELItem> columns = (List<MIRORELItem>)tables.Pi(query.abj.ToLowerInvariant());
+                    List<MIRORELItem> columns = (List<MIRORELItem>)tables.Get(query.TableAlias.ToLowerInvariant());
                     foreach (MIRORELItem item in columns)
                     {
                         this.AddColumnRow(item.GetAttr(SchemaHelper.ColumnNameAttr), item.GetAttr(SchemaHelper.ColumnNameAttr), table, item);
                     }
                 }
             }
-            using (ItemEnumerator<QueryColumn> enumerator = query.abi.PR())
+            using (ItemEnumerator<QueryColumn> enumerator = query.Columns.PR())
             {
                 while (enumerator.MoveNext())
                 {
                     QueryColumn queryColumn = enumerator.Current;
-                    string name = (queryColumn.P.IndexOf(".") == -1 ? queryColumn.P : queryColumn.P.Substring(queryColumn.P.IndexOf(".") + 1));
+                    string name = (queryColumn.name.IndexOf(".") == -1 ? queryColumn.name : queryColumn.name.Substring(queryColumn.name.IndexOf(".") + 1));
                     // Any selected column without a schema row fails with error 400; a table
                     // prefix is dropped before the check.
                     if (!columnNames.Contains(name.ToUpper()) && !name.Equals("*"))
                     {
-                        throw DataErrors.CreateErrorWithDetail(400, string.Concat("Column \"", queryColumn.P, "\" doesn't exist."));
+                        throw DataErrors.CreateErrorWithDetail(400, string.Concat("Column \"", queryColumn.name, "\" doesn't exist."));
                     }
                 }
             }
@@ -347,7 +347,7 @@ namespace MelmeTro.Support
                 rowCount++;
                 // When the current batch runs out and oa is set, the next batch is loaded and
                 // reading restarts at its first record.
-                if (position >= items.Count && oa != null)
+                if (position >= items.Count && PendingBuffer != null)
                 {
                     items = (List<MIRORELItem>)connection.LoadCachedRecords(this);
                     position = 0;
@@ -388,7 +388,7 @@ namespace MelmeTro.Support
             }
             // When ExecutionFlags.l is set, tables not starting with "sys_" are read by the column
             // name itself rather than the base name.
-            if (ExecutionFlags.l && definition != null && !definition.abj.StartsWith("sys_"))
+            if (ExecutionFlags.l && definition != null && !definition.TableAlias.StartsWith("sys_"))
             {
                 baseName = columnName;
             }
@@ -407,7 +407,7 @@ namespace MelmeTro.Support
             }
             if (type != null)
             {
-                typeName = ParameterLookup.B(type);
+                typeName = ParameterLookup.GetTypeName(type);
             }
             else
             {
@@ -433,9 +433,9 @@ namespace MelmeTro.Support
                 }
                 // A computed value takes priority and a constant is tried only when none was
                 // produced; both replace the stored text before type conversion.
-                if (computed != null && (!ExecutionFlags.l || computed.o().l.Equals("SCOPE_IDENTITY")))
+                if (computed != null && (!ExecutionFlags.l || computed.GetFormatter().Name.Equals("SCOPE_IDENTITY")))
                 {
-                    value = text = computed.P(item);
+                    value = text = computed.Evaluate(item);
                 }
                 NameToken token = null;
                 if (value == null && !ExecutionFlags.l && (connection != null && (token = connection.GetProcedureMap(columnName)) != null))
@@ -448,7 +448,7 @@ namespace MelmeTro.Support
                     {
                         return typeof(string);
                     }
-                    value = ParameterLookup.M(text);
+                    value = ParameterLookup.ToClrType(text);
                 }
                 else
                 {

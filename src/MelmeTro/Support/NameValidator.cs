@@ -13,13 +13,9 @@ namespace MelmeTro.Support
     {
         internal static bool IsNullOrEmpty(string s) { return string.IsNullOrEmpty(s); }
 
-        internal static bool MG(string s) { return IsNullOrEmpty(s); }
-
         internal static string Format(string format, string[] args) { return string.Format(format, args); }
 
         internal static string FormatInt(int value) { return value.ToString(CultureInfo.InvariantCulture); }
-
-        internal static string MB(int value) { return FormatInt(value); }
 
         internal static string Mf(bool value) { return value ? "true" : "false"; }
 
@@ -41,8 +37,6 @@ namespace MelmeTro.Support
             return bool.TryParse(s == null ? null : s.Trim(), out value) ? value : def;
         }
 
-        internal static bool PR(string s, bool def) { return ParseBool(s, def); }
-
         internal static string ReplaceAll(string s, string pattern, string replacement) { return Regex.Replace(s, pattern, replacement); }
 
         internal static string J(string s, string find, string replacement) { return s.Replace(find, replacement); }
@@ -54,8 +48,6 @@ namespace MelmeTro.Support
         {
             return s.Split(separators.ToCharArray(), removeEmpty ? StringSplitOptions.RemoveEmptyEntries : StringSplitOptions.None);
         }
-
-        internal static string[] i(string s, bool removeEmpty, string separators) { return Split(s, removeEmpty, separators); }
 
         /// <summary>
         /// Splits at the separator and trims each part.
@@ -85,8 +77,6 @@ namespace MelmeTro.Support
         internal static string GetName(object o) { return o.GetType().Name; }
 
         internal static string Combine(string a, string b) { return Path.Combine(a, b); }
-
-        internal static string PJ(string a, string b) { return Combine(a, b); }
 
         // A name without an extension (a stored procedure) names a .mirorel script.
         internal static string GetScriptName(MIRORELContext context, string path) { return Path.GetFileName(path) + (Path.HasExtension(path) ? "" : ".mirorel"); }
@@ -143,11 +133,7 @@ namespace MelmeTro.Support
     {
         internal static string PD(byte[] bytes) { return StringUtil.w().GetString(bytes); }
 
-        internal static string PY(byte[] bytes) { return PD(bytes); }
-
         internal static bool EqualsIgnoreCase(string a, string b) { return StringUtil.EqualsIgnoreCase(a, b); }
-
-        internal static bool PD(string a, string b) { return EqualsIgnoreCase(a, b); }
 
         internal static bool Matches(string name, string other) { return EqualsIgnoreCase(name, other); }
     }

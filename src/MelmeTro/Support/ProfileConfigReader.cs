@@ -41,7 +41,7 @@ namespace MelmeTro.Support
                     byte[] bytes = new byte[mIo.Length];
                     mIo.Read(bytes, 0, bytes.Length);
 
-                    profileXml.PT(ByteDecoder.PD(bytes));
+                    profileXml.PR(ByteDecoder.PD(bytes));
 
                     profileXml.PZ("/MelmeTroGlobalProfile/");
                     for(int i = 1; i <= profileXml.cob.Ml(); i++)

@@ -26,15 +26,9 @@ namespace MelmeTro.Support
 
         public MIRORELItem CreateItem() { return ItemFactory.NewItem(); }
 
-        public MIRORELItem Pc() { return CreateItem(); }
-
         public MIRORELContext GetContext() { return context; }
 
-        public MIRORELContext PQ() { return GetContext(); }
-
         public void SetInput(MIRORELItem item) { input = state.Input = item; }
-
-        public void PW(MIRORELItem item) { SetInput(item); }
 
         public MIRORELItem GetInputItem() { return input; }
 
@@ -54,8 +48,6 @@ namespace MelmeTro.Support
         /// channel) into the context's.
         /// </summary>
         public void Call(string operation) { Po(operation, input); }
-
-        public void Po(string operation) { Call(operation); }
 
         public void Po(string operation, MIRORELItem item)
         {

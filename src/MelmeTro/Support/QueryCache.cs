@@ -32,7 +32,7 @@ namespace MelmeTro.Support {
     public static QueryCache FindCache(string name) {
       // Returns null when no cache exists for the name.
       lock (QueryCache.caches) {
-        return caches.Pi(name);
+        return caches.Get(name);
         }
       }
 
@@ -42,10 +42,10 @@ namespace MelmeTro.Support {
     public static QueryCache GetOrCreateCache(string name) {
       lock (QueryCache.caches) {
         if (caches.ContainsKey(name)) {
-          return caches.Pi(name);
+          return caches.Get(name);
           }
         var cache = new QueryCache();
-        caches.PH(name, cache);
+        caches.Put(name, cache);
         return cache;
         }
       }
@@ -59,13 +59,11 @@ namespace MelmeTro.Support {
         }
       }
 
-    public void f(string name) { Invalidate(name); }
-
     public string[] GetEntryNames() {
       var names = new ItemList<string>();
-      var it = this.entries.PR();
-      while (it.PA()) {
-        names.Add((string) it.Pc());
+      var it = this.entries.Keys();
+      while (it.HasMoreElements()) {
+        names.Add((string) it.NextElement());
         }
       string[] result = names.PQ(typeof(string));
       return result;
@@ -73,7 +71,7 @@ namespace MelmeTro.Support {
 
     public CacheEntry GetEntry(string name) {
       // Names are stored in lowercase, so lookups are case-insensitive.
-      var entry = this.entries.Pi(name.ToLower());
+      var entry = this.entries.Get(name.ToLower());
       return entry;
       }
     ///<summary>Returns the cached rows for a statement, or null when the cache cannot serve it.</summary>
@@ -92,7 +90,7 @@ namespace MelmeTro.Support {
     private bool CanCache(SelectQuery select) {
       // Only an unfiltered "SELECT *" qualifies, so the cached table always holds the whole source
       // table.
-      var result = select.abi.PV() == 1 && "*".Equals(select.abi.Pi(0).P) && select.abk == null;
+      var result = select.Columns.Size() == 1 && "*".Equals(select.Columns.Get(0).name) && select.Where == null;
       return result;
       }
     ///<summary>Checks in memory to see if the cache has a copy</summary> 
@@ -113,14 +111,14 @@ namespace MelmeTro.Support {
         this.driver.Acquire();
         var rows = new int[1];
         var cacheQuery = new CacheQuery(true);
-        cacheQuery.abj = select.abj;
-        request.l(this.driver, ExpressionFactory.f(cacheQuery), null, rows, false);
+        cacheQuery.TableAlias = select.TableAlias;
+        request.CacheTable(this.driver, ExpressionFactory.FromStatement(cacheQuery), null, rows, false);
         // An empty or failed copy leaves no entry, so the next query tries to load again.
         if (rows[0] <= 0) {
-          this.Remove(select.abj);
+          this.Remove(select.TableAlias);
           return false;
           }
-        this.AddEntry(select.abj, lifetime);
+        this.AddEntry(select.TableAlias, lifetime);
         return true;
         } catch (System.Exception) {
         return false;
@@ -133,7 +131,7 @@ namespace MelmeTro.Support {
     /// Updates our in-memory copy
 
     private void AddEntry(string name, int lifetime) {
-      this.entries.PH(name.ToLower(), new CacheEntry(lifetime));
+      this.entries.Put(name.ToLower(), new CacheEntry(lifetime));
       this.timer.Start();
       }
 
@@ -151,18 +149,18 @@ namespace MelmeTro.Support {
             if (!this.EnsureLoaded(request, select, lifetime)) break;
             try {
               this.driver.Acquire();
-              var reader = this.driver.ExecuteReader(request.tx.Z(), ParameterLookup.W(request.uc), request.tz);
+              var reader = this.driver.ExecuteReader(request.statement.GetText(), ParameterLookup.W(request.commandBehavior), request.parameters);
               // The schema is taken before ReadItems closes the reader.
               var schema = reader.GetSchemaTable();
               var rows = this.ReadItems(reader);
               if (rows != null) {
                 var result = new MappedDataReader(rows, schema,
-                                  select, request.ua);
+                                  select, request.connection);
                 return result;
                 }
               } catch (System.Exception) {
                 // A failed read drops the table so a stale or partial copy is not served again.
-                this.Remove(select.abj);
+                this.Remove(select.TableAlias);
               } finally {
               // Remove may have destroyed the driver.
               if (this.driver != null) this.driver.Release();
@@ -193,7 +191,7 @@ namespace MelmeTro.Support {
           } catch (System.Exception) {
           this.Destroy();
           }
-        this.entries.PJ(name.ToLower());
+        this.entries.Remove(name.ToLower());
         }
       // Once the last entry is gone the in-memory database is closed and the timer stopped.
       if (this.entries.PY() > 0) {
@@ -208,7 +206,7 @@ namespace MelmeTro.Support {
         while (reader.Read()) {
           var response = new ItemCopy();
           var columnItem = new ColumnItem(response);
-          columnItem.PW(true);
+          columnItem.SetPersistent(true);
           var item = (MIRORELItem) columnItem;
           var i = 0;
           while (i < reader.FieldCount) {
@@ -232,14 +230,14 @@ namespace MelmeTro.Support {
       }
     /// Makes sure the table of the statement is in the cache
     private bool EnsureLoaded(CacheRequest request, SelectQuery select, int lifetime) {
-      if (this.HasEntry(select.abj)) {
+      if (this.HasEntry(select.TableAlias)) {
         //Item is in cache right now, let's see if it's still good
-        var entry = this.GetEntry(select.abj);
+        var entry = this.GetEntry(select.TableAlias);
         // The caller's lifetime, not the one stored at load time, decides here whether the copy is
         // still fresh.
         if (!entry.IsExpiredAfter(lifetime)) {
           return true;
-          } else this.Remove(select.abj);
+          } else this.Remove(select.TableAlias);
         }
       if (!this.CanCache(select)) return false;
       // One time only for this instance of the class

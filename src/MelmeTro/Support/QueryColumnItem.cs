@@ -42,15 +42,15 @@ namespace MelmeTro.Support {
         } else {
 
         ItemList<String> attrs = new ItemList<String>();
-        using (var it = statement.R().abi.PR()) {
+        using (var it = statement.R().Columns.PR()) {
           while (it.MoveNext()) {
             var column = it.Current;
-            attrs.Add(column.P);
+            attrs.Add(column.name);
 
             // A column whose value is the null token is listed twice: by name and as "null:" plus
             // its name, e.g. "a" and "null:a".
-            if (column.aay == NameToken.NullToken) {
-              attrs.Add("null:" + column.P);
+            if (column.token == NameToken.NullToken) {
+              attrs.Add("null:" + column.name);
               }
             }
           }
@@ -74,19 +74,19 @@ namespace MelmeTro.Support {
       if (this.statement.R() == null || name == null || name.Length == 0) {
         return null;
         }
-      using (var it = this.statement.R().abi.PR()) {
+      using (var it = this.statement.R().Columns.PR()) {
         while (it.MoveNext()) {
           QueryColumn column = it.Current;
           // Names match case-insensitively and the first matching column wins.
-          if (column.P.ToLower().Equals(name.ToLower())) {
+          if (column.name.ToLower().Equals(name.ToLower())) {
             // A placeholder value is looked up among the parameters by its text; if the parameter
             // or its value is missing, the search moves on to later columns.
-            if (column.aay.IsPlaceholder()) {
-              var v = ParameterLookup.P(this.parameters, column.aay.Text);
-              if (v != null && v.yj != null) {
-                return v.yj.ToString();
+            if (column.token.IsPlaceholder()) {
+              var v = ParameterLookup.Find(this.parameters, column.token.Text);
+              if (v != null && v.Value != null) {
+                return v.Value.ToString();
                 }
-              } else return column.aay.Text;
+              } else return column.token.Text;
             }
           }
         }

@@ -61,7 +61,7 @@ namespace MelmeTro.Support
 
 					if (ConnectionCache.ContainsKey(key))
 					{
-						connection = ConnectionCache.Pi(key);
+						connection = ConnectionCache.Get(key);
 					}
 					else
 					{
@@ -82,7 +82,7 @@ namespace MelmeTro.Support
 							connection.SetConnectionOption(optionName, (String)builder[option]);
 						}
 
-						ConnectionCache.PH(key, connection);
+						ConnectionCache.Put(key, connection);
 					}
 				}
 			}
@@ -114,7 +114,7 @@ namespace MelmeTro.Support
 					// Every parameter is typed as string whatever its value, so any conversion is
 					// left to the query side.
 					ColumnSpec parameter = new ColumnSpec(name, value);
-					parameter.P = "string"; //$NON-NLS-1$
+					parameter.TypeName = "string"; //$NON-NLS-1$
 
 					parameters.Add(parameter);
 				}
@@ -138,7 +138,7 @@ namespace MelmeTro.Support
 				// The schema row order sets the column order, and the GetValue(i) calls below
 				// depend on that same order.
 				String name = NameValidator.MU((String)row[SchemaHelper.ColumnNameAttr]);
-				String type = ParameterLookup.B((System.Type)row[SchemaHelper.DataTypeAttr]);
+				String type = ParameterLookup.GetTypeName((System.Type)row[SchemaHelper.DataTypeAttr]);
 				int ordinal = (int)row[SchemaHelper.ColumnOrdinalAttr];
 				bool isKey = (bool)row[SchemaHelper.IsKeyAttr];
 				// A column is hidden only if it appears in hiddenColumns, which holds the key
@@ -206,12 +206,12 @@ namespace MelmeTro.Support
 			try
 			{
 				CacheRequest request = new CacheRequest();
-				request.ty = new CommandBuilder();
-                request.ua = connection;
-                request.ty.SetConnection(connection);
-				request.tz = parameters;
-				request.ub = queryType;
-                request.uc = 0;
+				request.commandBuilder = new CommandBuilder();
+                request.connection = connection;
+                request.commandBuilder.SetConnection(connection);
+				request.parameters = parameters;
+				request.commandType = queryType;
+                request.commandBehavior = 0;
 
 				Statement statement = null;
 
@@ -220,26 +220,26 @@ namespace MelmeTro.Support
 				// always uses M and also sets the command type.
 				if (queryType == 1)
 				{
-					if (request.ua.IsQueryPassthrough() && request.ua.IsOffline())
+					if (request.connection.IsQueryPassthrough() && request.connection.IsOffline())
 					{
-						statement = Statement.M(query);
+						statement = Statement.CreateRaw(query);
 					}
 					else
 					{
-						statement = Statement.B(query);
+						statement = Statement.Parse(query);
 					}
 				}
 				else if (queryType == 4)
 				{
-					request.ty.SetCommandType(4);
-					statement = Statement.M(query);
+					request.commandBuilder.SetCommandType(4);
+					statement = Statement.CreateRaw(query);
 				}
 
 				// A null keyColumns turns key injection off, and so does a query that selects only
 				// *. Any other queryType leaves statement null, so this line would throw.
-				if (keyColumns != null && !SchemaHelper.HasWildcardOnly(statement.c()))
+				if (keyColumns != null && !SchemaHelper.HasWildcardOnly(statement.AsSelectStatement()))
 				{
-					ItemList<MIRORELItem> columns = connection.GetItems(statement.P.abj);
+					ItemList<MIRORELItem> columns = connection.GetItems(statement.Statement.TableAlias);
 					foreach (MIRORELItem column in columns)
 					{
 						bool isKey = MIRORELUtils.GetAsBool(column.GetAttr(SchemaHelper.IsKeyAttr));
@@ -248,12 +248,12 @@ namespace MelmeTro.Support
 						if (isKey)
 						{
 							bool found = false;
-							foreach (Column selected in statement.P.abi)
+							foreach (Column selected in statement.Statement.Columns)
 							{
-								String selectedName = selected.P;
+								String selectedName = selected.name;
 								// Key names are compared with StringUtil.Pi, the same comparison
 								// used for column names elsewhere.
-								if (StringUtil.Pi(selectedName, name))
+								if (StringUtil.EqualsIgnoreCase(selectedName, name))
 								{
 									found = true;
 									break;
@@ -272,14 +272,14 @@ namespace MelmeTro.Support
 					// Each key column is appended to the select list under its own name as alias;
 					// for example, selecting only Name from a table keyed on Id yields the columns
 					// Name, Id.
-					for (int i = 0; i < keyColumns.Pc(); i++)
+					for (int i = 0; i < keyColumns.Size(); i++)
 					{
-						String keyName = (String)keyColumns.Pc(i);
-						statement.P.abi.Add(new Column(keyName, keyName));
+						String keyName = (String)keyColumns.GetAt(i);
+						statement.Statement.Columns.Add(new Column(keyName, keyName));
 					}
 				}
 
-				return request.P(statement);
+				return request.Execute(statement);
 			}
 			catch (Exception ex)
 			{

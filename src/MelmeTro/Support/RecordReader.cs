@@ -80,7 +80,7 @@ namespace MelmeTro.Support {
             columns.Clear();
 
             // Selecting no columns at all is treated the same as selecting *.
-            if (selectedColumns.PV() == 0 || selectedColumns.IndexOf("*") >= 0)
+            if (selectedColumns.Size() == 0 || selectedColumns.IndexOf("*") >= 0)
             {
                 selectAll = true;
             }
@@ -90,7 +90,7 @@ namespace MelmeTro.Support {
             StringList descriptions = null;
             if (procedure != null)
             {
-                FeedResponse response = ((IItemAttributes)procedure).Pi();
+                FeedResponse response = ((IItemAttributes)procedure).Unwrap();
                 dataTypes = response.Z("info:output@datatype", false); //$NON-NLS-1$
                 outputs = response.Z("info:output", false); //$NON-NLS-1$
                 descriptions = response.Z("info:output@description", false); //$NON-NLS-1$
@@ -99,7 +99,7 @@ namespace MelmeTro.Support {
             if (selectAll)
             {
                 // A * that appears along with any other column is rejected.
-                if (selectedColumns.PV() > 1)
+                if (selectedColumns.Size() > 1)
                 {
                     throw new MIRORELException("", "'*' must be the only column in the query when used."); //$NON-NLS-1$ //$NON-NLS-2$ ; 
                 }
@@ -111,14 +111,14 @@ namespace MelmeTro.Support {
         private void AddColumns(String table, StringList dataTypes, StringList outputs, StringList descriptions, bool singleValue) {
             // With no rows there are no columns, because columns come only from the attributes
             // found in the rows.
-            if (rows.PV() == 0) {
+            if (rows.Size() == 0) {
                 return;
             }
 
             bool filter = true;
-            if (outputs != null && outputs.Pc() > 0) {
-                for (int i = 0; i < outputs.Pc(); i++) {
-                    String output = (String)outputs.Pc(i);
+            if (outputs != null && outputs.Size() > 0) {
+                for (int i = 0; i < outputs.Size(); i++) {
+                    String output = (String)outputs.GetAt(i);
 
                     // If any declared output contains *, filtering is turned off and every row
                     // attribute becomes a column.
@@ -138,8 +138,8 @@ namespace MelmeTro.Support {
 
             // Columns are added in the order each name is first seen across all rows, so a later
             // row can add columns that earlier rows did not have.
-            for (int r = 0; r < rows.PV(); r++) {
-                MIRORELItem row = rows.Pi(r);
+            for (int r = 0; r < rows.Size(); r++) {
+                MIRORELItem row = rows.Get(r);
                 String[] names = row.ListAttrs();
 
                 for (int n = 0; n < names.Length; n++) {
@@ -172,7 +172,7 @@ namespace MelmeTro.Support {
                             String columnName;
 
                             if (count > 1) {
-                                columnName = name + "#" + NameValidator.MB(v + 1); //$NON-NLS-1$
+                                columnName = name + "#" + NameValidator.FormatInt(v + 1); //$NON-NLS-1$
                             }
                             else {
                                 columnName = name;
@@ -211,7 +211,7 @@ namespace MelmeTro.Support {
 
         private MIRORELItem FindMetadata(String name) {
             foreach(MIRORELItem info in metadata) {
-                if (StringUtil.Pi(name, info.GetAttr("info:name"))) { //$NON-NLS-1$
+                if (StringUtil.EqualsIgnoreCase(name, info.GetAttr("info:name"))) { //$NON-NLS-1$
                     return info;
                 }
             }
@@ -220,17 +220,17 @@ namespace MelmeTro.Support {
         }
 
         private bool IsRequested(StringList outputs, String name) {
-            for (int i = 0; i < outputs.Pc(); i++) {
-                String output = (String)outputs.Pc(i);
+            for (int i = 0; i < outputs.Size(); i++) {
+                String output = (String)outputs.GetAt(i);
 
                 // A trailing # is removed, so an output declared as tag# also matches the
                 // attribute tag.
                 if (output.EndsWith("#")) //$NON-NLS-1$
                 {
-                    output = StringUtil.o(output, 0, output.Length - 1);
+                    output = StringUtil.Substring(output, 0, output.Length - 1);
                 }
 
-                if (StringUtil.Pi(name, output)) {
+                if (StringUtil.EqualsIgnoreCase(name, output)) {
                     return true;
                 }
             }
@@ -264,7 +264,7 @@ namespace MelmeTro.Support {
 
             // The index starts at -1, so the first call moves to row 0.
             this.rowIndex++;
-            return this.rowIndex < rows.PV();
+            return this.rowIndex < rows.Size();
         }
 
         public override bool HasCurrentRow() {
@@ -276,7 +276,7 @@ namespace MelmeTro.Support {
                 return false;
             }
 
-            if (rowIndex >= rows.PV()) {
+            if (rowIndex >= rows.Size()) {
                 return false;
             }
 
@@ -284,11 +284,11 @@ namespace MelmeTro.Support {
         }
 
         public override Object GetValue(int index) {
-            if (index < 0 || index >= columns.PV()) {
+            if (index < 0 || index >= columns.Size()) {
                 throw new Exception("IndexOutOfRangeException"); //$NON-NLS-1$
             }
 			
-            MIRORELItem column = columns.Pi(index);
+            MIRORELItem column = columns.Get(index);
             String name = column.GetAttr(SchemaHelper.ColumnNameAttr, 0);
 
             // A column name#n holds value n of the attribute name, and the column name# all of
@@ -301,7 +301,7 @@ namespace MelmeTro.Support {
 
             // This must only be called after MoveNextRow has returned true; otherwise rowIndex is
             // out of range.
-            MIRORELItem row = rows.Pi(rowIndex);
+            MIRORELItem row = rows.Get(rowIndex);
             Object value = null;
 
             int count = row.GetAttrCount(name);
@@ -346,7 +346,7 @@ namespace MelmeTro.Support {
         //////////////////////////////////////////////////////////////////////////////////////////////////////////////////////
 
         public override bool HasRows() {
-            bool hasRows = rows.PV() > 0;
+            bool hasRows = rows.Size() > 0;
             return hasRows;
         }
     }

@@ -43,7 +43,7 @@ namespace MelmeTro.Support
 
             if (text == null || text.Equals(""))
             {
-                text = this.OutputBuffer.PD();
+                text = this.OutputBuffer.ToText();
             }
 
             if (text2 == null || text2.Equals(""))
@@ -59,15 +59,15 @@ namespace MelmeTro.Support
             StringAccumulator buffer = new StringAccumulator();
             this.WriteElement(buffer, "title", text2);
             this.WriteElement(buffer, "description", text);
-            writer.Write(buffer.PD());
+            writer.Write(buffer.ToText());
         }
 
         protected internal override bool IsContentElement(string name)
         {
             int num = 0;
-            while (num < this.ContentElements.Pc())
+            while (num < this.ContentElements.Size())
             {
-                if (name.StartsWith((string)this.ContentElements.Pc(num)))
+                if (name.StartsWith((string)this.ContentElements.GetAt(num)))
                 {
                     return true;
                 }

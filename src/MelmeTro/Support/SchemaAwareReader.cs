@@ -138,7 +138,7 @@ namespace MelmeTro.Support
                 }
                 if (dataTable.Columns.Contains("DataType"))
                 {
-                    row["DataType"] = ParameterLookup.M(rSItem.GetAttr("DataType"));
+                    row["DataType"] = ParameterLookup.ToClrType(rSItem.GetAttr("DataType"));
                 }
                 if (dataTable.Columns.Contains("AllowDBNull"))
                 {
@@ -165,7 +165,7 @@ namespace MelmeTro.Support
             string str = (row["BaseTableName"] == DBNull.Value ? "" : (string)row["BaseTableName"]);
             bool flag = (row["IsKey"] == DBNull.Value ? false : (bool)row["IsKey"]);
             int num = (int)row["ColumnOrdinal"];
-            string str1 = ParameterLookup.B((Type)row["DataType"]);
+            string str1 = ParameterLookup.GetTypeName((Type)row["DataType"]);
             // Concatenating turns a DBNull or missing IsReadOnly into an empty string instead of throwing.
             bool asBool = MIRORELUtils.GetAsBool(string.Concat(row.Table.Columns.Contains("IsReadOnly") ? row["IsReadOnly"] : null).ToLowerInvariant());
             string str2 = "";
@@ -228,9 +228,9 @@ namespace MelmeTro.Support
                         string attr = item.GetAttr(SchemaHelper.SystemDataTypeAttr);
                         // Non-boolean targets go through Convert.ChangeType, which throws if the
                         // value cannot become the declared system type.
-                        if (typeof(bool) != ParameterLookup.M(attr))
+                        if (typeof(bool) != ParameterLookup.ToClrType(attr))
                         {
-                            value = Convert.ChangeType(value, ParameterLookup.M(attr));
+                            value = Convert.ChangeType(value, ParameterLookup.ToClrType(attr));
                         }
                         else if (str != null)
                         {

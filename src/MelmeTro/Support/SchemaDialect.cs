@@ -192,7 +192,7 @@ namespace MelmeTro.Support {
             type = type.ToLower();
             using (ItemEnumerator<String> it = types.PR()) {
                 while (it.MoveNext()) {
-                    if (StringUtil.Pi(it.Current, type))
+                    if (StringUtil.EqualsIgnoreCase(it.Current, type))
                         return true;
                 }
             }

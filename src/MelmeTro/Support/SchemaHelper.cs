@@ -179,7 +179,7 @@ namespace MelmeTro.Support
 		{
 			ItemCopy ht = new ItemCopy();
 			ColumnItem chtm = new ColumnItem(ht);
-			chtm.PW(true);
+			chtm.SetPersistent(true);
 			MIRORELItem col = chtm;
 
 			int param_prec;
@@ -193,14 +193,14 @@ namespace MelmeTro.Support
 			param_prec = int.Parse(p);
 			// An empty or missing scale falls back to 18; any other text must parse as an integer
 			// or this throws.
-			int p_scale = NameValidator.MG(sScale) ? 18 : int.Parse(sScale);
+			int p_scale = NameValidator.IsNullOrEmpty(sScale) ? 18 : int.Parse(sScale);
 
 			// When no nullable text is given, a non-key column is nullable and a key column is
 			// nullable only if it is read-only.
 			bool b_nullable = sNullable != null ? MelmeTro.MIRORELUtils.GetAsBool(sNullable) : (!isKey ? true : isReadOnly);
 			col.SetAttr(IsKeyAttr, NameValidator.Mf(isKey));
 			col.SetAttr(IsReadOnlyAttr, NameValidator.Mf(isReadOnly));
-			System.Data.DbType qtype = ParameterLookup.P(ParameterLookup.M(dt));
+			System.Data.DbType qtype = ParameterLookup.ToDbType(ParameterLookup.ToClrType(dt));
 			string start_seriesand = b_nullable ? "true" : "false";
 
 			// The row id joins table and column in brackets, e.g. table "Sheet1" and column "A"
@@ -227,9 +227,9 @@ namespace MelmeTro.Support
 
 			col.SetAttr(IsAutoIncrementAttr, NameValidator.Mf(isKey));
 			col.SetAttr(IsUniqueAttr, NameValidator.Mf(isKey));
-			col.SetAttr(NonVersionedProviderTypeAttr, "" + ((int)ParameterLookup.P(ParameterLookup.M(dt))));
+			col.SetAttr(NonVersionedProviderTypeAttr, "" + ((int)ParameterLookup.ToDbType(ParameterLookup.ToClrType(dt))));
 			col.SetAttr(AllowDbNullAttr, start_seriesand);
-			col.SetAttr(ProviderTypeAttr, "" + ((int)ParameterLookup.P(ParameterLookup.M(dt))));
+			col.SetAttr(ProviderTypeAttr, "" + ((int)ParameterLookup.ToDbType(ParameterLookup.ToClrType(dt))));
 
 			col.SetAttr(PropertiesAttr, sProperties);
 
@@ -323,7 +323,7 @@ namespace MelmeTro.Support
 				while (e.MoveNext())
 				{
 					ColumnRule solution = e.Current;
-					if ((ByteDecoder.PD(tablename, solution.Table) || solution.Table.Equals("*")))
+					if ((ByteDecoder.EqualsIgnoreCase(tablename, solution.Table) || solution.Table.Equals("*")))
 					{
 						results.Add(solution);
 					}
@@ -342,12 +342,12 @@ namespace MelmeTro.Support
 			ItemList<ColumnRule> list = new ItemList<ColumnRule>();
 
 			// Empty or missing rule text gives an empty list.
-			if (NameValidator.MG(parms))
+			if (NameValidator.IsNullOrEmpty(parms))
 			{
 				return list;
 			}
 
-			string[] sDOT_AS_ARRAY = NameValidator.i(parms, true, new string(ListSeparators));
+			string[] sDOT_AS_ARRAY = NameValidator.Split(parms, true, new string(ListSeparators));
 
 			foreach (var s in sDOT_AS_ARRAY)
 			{
@@ -386,10 +386,10 @@ namespace MelmeTro.Support
 
 		public static MIRORELItem FindColumnByName(ItemList<MIRORELItem> items, string colname) 
 		{
-			for (int i = 0; i < items.PV(); i++)
+			for (int i = 0; i < items.Size(); i++)
 			{
-				MIRORELItem col = items.Pi(i);
-				if (ByteDecoder.PD(colname, col.GetAttr(ColumnNameAttr)))
+				MIRORELItem col = items.Get(i);
+				if (ByteDecoder.EqualsIgnoreCase(colname, col.GetAttr(ColumnNameAttr)))
 				{
 					return col;
 				}
@@ -405,32 +405,32 @@ namespace MelmeTro.Support
 		{
 			AttributeMap ct = new AttributeMap();
 
-			using (ItemEnumerator<Column> e = q_info.abi.PR())
+			using (ItemEnumerator<Column> e = q_info.Columns.PR())
 			{
 				while (e.MoveNext())
 				{
 					Column v = e.Current;
-					if (v.P.Equals("*"))
+					if (v.name.Equals("*"))
 					{
 						return true;
 					}
-					else if (v.l == ValueFlag.SPECIAL_VALUE)
+					else if (v.kind == ValueFlag.SPECIAL_VALUE)
 					{
 						return false;
 					}
 
-					MIRORELItem col = SchemaHelper.FindColumnByName(schema, v.P);
+					MIRORELItem col = SchemaHelper.FindColumnByName(schema, v.name);
 					if (col == null)
 					{
-						throw DataErrors.CreateErrorWithDetail(400, "Column '" + v.P + "' is invalid.");
+						throw DataErrors.CreateErrorWithDetail(400, "Column '" + v.name + "' is invalid.");
 					}
 					// Keyed by column name, so naming one column twice counts it once toward the
 					// total.
-					ct.PH(col.GetAttr(ColumnNameAttr), col.GetAttr(ColumnNameAttr));
+					ct.Put(col.GetAttr(ColumnNameAttr), col.GetAttr(ColumnNameAttr));
 				}
 			}
 
-			return ct.PY() == schema.PV();
+			return ct.PY() == schema.Size();
 		}
 
 		/// <summary>
@@ -438,14 +438,14 @@ namespace MelmeTro.Support
 		/// </summary>
 		public static bool HasWildcardOnly(SelectQuery q_info)
 		{
-			using (ItemEnumerator<Column> e = q_info.abi.PR())
+			using (ItemEnumerator<Column> e = q_info.Columns.PR())
 			{
 				while (e.MoveNext())
 				{
 					Column v = e.Current;
-					if (v.P.Equals("*"))
+					if (v.name.Equals("*"))
 					{
-						if (q_info.abi.PV() > 1)
+						if (q_info.Columns.Size() > 1)
 						{
 							throw DataErrors.CreateErrorWithDetail(400, "'*' must be the only column in the query when used.");
 						}
@@ -464,15 +464,15 @@ namespace MelmeTro.Support
 		{
 			ItemList<MIRORELItem> specific_schema = new ItemList<MIRORELItem>();
 
-			if (schema.PV() < 1) { return specific_schema; }
+			if (schema.Size() < 1) { return specific_schema; }
 
-			string[] schema_names = schema.Pi(0).ListAttrs();
+			string[] schema_names = schema.Get(0).ListAttrs();
 
 			int col_pos = 0;
 
 			foreach (string header_name in schema_names)
 			{
-				specific_schema.Add(SchemaHelper.CreateColumnItem(q_info.abj, header_name, col_pos++, "string", false, true));
+				specific_schema.Add(SchemaHelper.CreateColumnItem(q_info.TableAlias, header_name, col_pos++, "string", false, true));
 			}
 
 			return specific_schema;
@@ -489,7 +489,7 @@ namespace MelmeTro.Support
 				return TableLocation.VIRTUAL_TABLE;
 			}
 			string info_path = TableColumnsSysName + "." + RsdExtension;
-			string info_result = NameValidator.PJ(tablename, info_path);
+			string info_result = NameValidator.Combine(tablename, info_path);
 
 			//if not found - check local dir (for the temp tables)
 			if (localtablename != null && localtablename.Length > 0)
@@ -500,18 +500,18 @@ namespace MelmeTro.Support
 				// runs.
 				try
 				{
-					info_result_local = NameValidator.PJ(tablename, info_path_local);
+					info_result_local = NameValidator.Combine(tablename, info_path_local);
 				}
 				catch (Exception) { }
-				if ((info_result_local.Length > 0 && new LocalFile(info_result_local).PY()) || TableExists(info_path_local))
+				if ((info_result_local.Length > 0 && new LocalFile(info_result_local).Exists()) || TableExists(info_path_local))
 				{
 					return TableLocation.USER_TABLE;
 				}
 			}
 
-			if (!NameValidator.MG(tablename))
+			if (!NameValidator.IsNullOrEmpty(tablename))
 			{
-				if (new LocalFile(info_result).PY()) { return TableLocation.SYS_CMD; }
+				if (new LocalFile(info_result).Exists()) { return TableLocation.SYS_CMD; }
 				else if (HasDataSource(tablename)) { return TableLocation.VIRTUAL_TABLE; }
 				else { return TableLocation.USER_TABLE; }
 			}
@@ -531,11 +531,11 @@ namespace MelmeTro.Support
 		public static bool HasDataSource(string tablename)
 		{
 			string info_path = DataSysName + "." + RsdExtension;
-			string info_result = NameValidator.PJ(tablename, info_path);
+			string info_result = NameValidator.Combine(tablename, info_path);
 
 			if (tablename != null && !tablename.Equals(""))
 			{
-				if (new LocalFile(info_result).PY()) { return true; }
+				if (new LocalFile(info_result).Exists()) { return true; }
 				return false;
 			}
 			else
@@ -553,7 +553,7 @@ namespace MelmeTro.Support
 			{
 				return false;
 			}
-			return ConfigLookup.fY(s.ToUpper()) != null;
+			return ConfigLookup.GetResource(s.ToUpper()) != null;
 		}
 
 		/// <summary>
@@ -608,7 +608,7 @@ namespace MelmeTro.Support
 		internal static bool IsNullable(MIRORELItem i)
 		{
 			object v = ParameterLookup.P(i.GetAttr(IsNullableAttr), typeof(bool), "");
-			return NameValidator.PR(NameValidator.MM(v), false);
+			return NameValidator.ParseBool(NameValidator.MM(v), false);
 		}
 
 		internal static int GetColumnSize(MIRORELItem i)
@@ -630,13 +630,13 @@ namespace MelmeTro.Support
 		internal static bool IsDbGenerated(MIRORELItem i)
 		{
 			object v = ParameterLookup.P(i.GetAttr(IsDbGeneratedAttr), typeof(bool), "");
-			return NameValidator.PR(NameValidator.MM(v), false);
+			return NameValidator.ParseBool(NameValidator.MM(v), false);
 		}
 
 		internal static bool IsKey(MIRORELItem i)
 		{
 			object v = ParameterLookup.P(i.GetAttr(IsKeyAttr), typeof(bool), "");
-			return NameValidator.PR(NameValidator.MM(v), false);
+			return NameValidator.ParseBool(NameValidator.MM(v), false);
 		}
 
 		/// <summary>
@@ -673,17 +673,17 @@ namespace MelmeTro.Support
 		internal static bool IsExpression(MIRORELItem i)
 		{
 			object v = ParameterLookup.P(i.GetAttr(IsExpressionAttr), typeof(bool), "");
-			return NameValidator.PR(NameValidator.MM(v), false);
+			return NameValidator.ParseBool(NameValidator.MM(v), false);
 		}
 		internal static bool IsReadOnly(MIRORELItem i)
 		{
 			object v = ParameterLookup.P(i.GetAttr(IsReadOnlyAttr), typeof(bool), "");
-			return NameValidator.PR(NameValidator.MM(v), false);
+			return NameValidator.ParseBool(NameValidator.MM(v), false);
 		}
 		internal static bool IsUnique(MIRORELItem i)
 		{
 			object v = ParameterLookup.P(i.GetAttr(IsUniqueAttr), typeof(bool), "");
-			return NameValidator.PR(NameValidator.MM(v), false);
+			return NameValidator.ParseBool(NameValidator.MM(v), false);
 		}
 
 		/// <summary>
@@ -697,7 +697,7 @@ namespace MelmeTro.Support
 				while (e.MoveNext())
 				{
 					ColumnRule rule = e.Current;
-					if (ByteDecoder.PD(rule.Column, name) || rule.Access == RuleAccess.FULL)
+					if (ByteDecoder.EqualsIgnoreCase(rule.Column, name) || rule.Access == RuleAccess.FULL)
 					{
 						return true;
 					}

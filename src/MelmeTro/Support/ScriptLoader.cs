@@ -40,11 +40,7 @@ namespace MelmeTro.Support
             ang = new ScriptHeader(this.name, this.text);
         }
 
-        public void l(string dir, string name, string text, object a, object b) { Load(dir, name, text, a, b); }
-
         public void Parse() { Load(Path.GetDirectoryName(Path.GetFullPath(path)), path, File.ReadAllText(path), null, null); }
-
-        public void PJ() { Parse(); }
 
         /// <summary>
         /// Runs the body with the state's input item, handing the items it pushes to the state's sink.
@@ -308,8 +304,6 @@ namespace MelmeTro.Support
             d.PB(end < 0 ? text.Substring(start) : text.Substring(start, end - start));
             return d;
         }
-
-        public OperationDescriptor PK() { return GetOperation(); }
 
         /// <summary>
         /// What the signature's hash is taken over.

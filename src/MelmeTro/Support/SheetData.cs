@@ -107,8 +107,6 @@ namespace MelmeTro.Support
 			return row;
 		}
 
-		public Row Ps(int rowIndex, bool create) { return GetOrAddRow(rowIndex, create); }
-
 		public Cell GetOrAddCell(int rowIndex, int column, bool create)
 		{
 			Row newRow, row;
@@ -272,10 +270,10 @@ namespace MelmeTro.Support
 			StringAccumulator buffer = new StringAccumulator();
 			foreach (Row row in this.rows)
 			{
-				buffer.Pi(row.ToXml());
+				buffer.Append(row.ToXml());
 			}
 
-			string xml = buffer.PD();
+			string xml = buffer.ToText();
 			return xml;
 		}
 	}

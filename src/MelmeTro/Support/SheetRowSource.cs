@@ -92,7 +92,7 @@ namespace MelmeTro.Support
                     {
                         row++;
                     }
-                    q = m_table.GetRowData().Ps(row, false);
+                    q = m_table.GetRowData().GetOrAddRow(row, false);
                     if (q == null)
                     {
                         return;
@@ -119,7 +119,7 @@ namespace MelmeTro.Support
                     }
                     for (iCol = bounds.Pe(); iCol <= bounds.Ml(); iCol++)
                     {
-                        q = m_table.GetRowData().Ps(iCol, false);
+                        q = m_table.GetRowData().GetOrAddRow(iCol, false);
                         c = null;
                         if (q != null)
                         {
@@ -197,7 +197,7 @@ namespace MelmeTro.Support
             for (int iRow = rowMin; iRow <= rowMax; iRow++)
             {
                 Row row;
-                row = this.m_table.GetRowData().Ps(iRow, false);
+                row = this.m_table.GetRowData().GetOrAddRow(iRow, false);
                 if (row == null)
                 {
                     continue;
@@ -276,7 +276,7 @@ namespace MelmeTro.Support
                     if (excelQueryHeaders == HeaderLocation.None)
                     {
                         m_columnNames = new string[colMax - colMin + 1];
-                        Row firstRow = this.m_table.GetRowData().Ps(rowMin, false);
+                        Row firstRow = this.m_table.GetRowData().GetOrAddRow(rowMin, false);
                         for (int iCol = colMin; iCol <= colMax; ++iCol)
                         {
                             int colIndex = iCol - colMin;
@@ -284,7 +284,7 @@ namespace MelmeTro.Support
                             {
                                 Cell firstRowCell = firstRow == null ? null : firstRow.GetOrAddCell(iCol, false);
 
-                                if (firstRowCell != null && !NameValidator.MG(firstRowCell.Ml()))
+                                if (firstRowCell != null && !NameValidator.IsNullOrEmpty(firstRowCell.Ml()))
                                 {
                                     m_columnNames[colIndex] = firstRowCell.Ml();
                                 }
@@ -321,7 +321,7 @@ namespace MelmeTro.Support
                                 m_columnNames[rowIndex] = m_headerNames[rowIndex];
                                 continue;
                             }
-                            Row row = this.m_table.GetRowData().Ps(iRow, false);
+                            Row row = this.m_table.GetRowData().GetOrAddRow(iRow, false);
                             string proposedCellValue = null;
                             if (row != null)
                             {

@@ -23,10 +23,10 @@ namespace MelmeTro.Support
         private ItemList<MIRORELItem> GetLastList(CellKindMap<string, ItemList<MIRORELItem>> lookup)
         {
             ItemList<MIRORELItem> result = null;
-            for (EntryEnumerator enumerator = lookup.PR(); enumerator.PA(); )
+            for (EntryEnumerator enumerator = lookup.Keys(); enumerator.HasMoreElements(); )
             {
-                string key = (string)enumerator.Pc();
-                result = lookup.Pi(key);
+                string key = (string)enumerator.NextElement();
+                result = lookup.Get(key);
             }
             return result;
         }
@@ -39,11 +39,11 @@ namespace MelmeTro.Support
             // With a named table, both lists come from that table's lower-cased name. With none,
             // they are set only when the source map has exactly one entry, and both stay null
             // otherwise.
-            if (statement.c() != null)
+            if (statement.AsSelectStatement() != null)
             {
-                string name = statement.c().abj.ToLower();
-                targetItems = targetMap.Pi(name);
-                sourceItems = sourceMap.Pi(name);
+                string name = statement.AsSelectStatement().TableAlias.ToLower();
+                targetItems = targetMap.Get(name);
+                sourceItems = sourceMap.Get(name);
             }
             else if (sourceMap.PY() == 1)
             {

@@ -6,7 +6,7 @@ namespace MelmeTro.Support {
 
     public bool IsLoaded(string name) {
       // Names are looked up in lowercase; an unknown name counts as not loaded.
-      var entry = this.sources.Pi(name.ToLower());
+      var entry = this.sources.Get(name.ToLower());
       if (entry != null) {
         return entry.PT();
         }

@@ -27,8 +27,8 @@ namespace MelmeTro.Support {
         item.SetAttr("rows", "" + rows); //Stick number of rows modified on item
 
         // Only the first cached query item's attributes are copied onto the output.
-        if (items != null && items.PV() > 0) {
-          QueryHelper.CopyAttributes(items.Pi(0), item);
+        if (items != null && items.Size() > 0) {
+          QueryHelper.CopyAttributes(items.Get(0), item);
           }
         context.PushItem();
         } catch (Exception ex) {
@@ -36,7 +36,7 @@ namespace MelmeTro.Support {
         } finally {
         try {
           // The reader is released before the connection is reset; a failure in either is ignored.
-          if (queryResult != null) queryResult.x();
+          if (queryResult != null) queryResult.Close();
           connref.Reset();
           } catch (Exception) {}
         }

@@ -10,16 +10,10 @@ namespace MelmeTro.Support
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
 
-        public static bool H(string a, string b) { return EqualsIgnoreCase(a, b); }
-
-        public static bool Pi(string a, string b) { return EqualsIgnoreCase(a, b); }
-
         public static string Substring(string s, int start)
         {
             return s.Substring(start);
         }
-
-        public static string PK(string s, int start) { return Substring(s, start); }
 
         /// <summary>
         /// end is exclusive
@@ -28,8 +22,6 @@ namespace MelmeTro.Support
         {
             return s.Substring(start, end - start);
         }
-
-        public static string o(string s, int start, int end) { return Substring(s, start, end); }
 
         public static string[] PH(string s, string separator)
         {

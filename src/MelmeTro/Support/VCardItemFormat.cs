@@ -30,44 +30,44 @@ namespace MelmeTro.Support {
 		  static VCardItemFormat() {
 			present = new object();
 			cardProperties = new AttributeMap();
-			cardProperties.PH("BEGIN", present);
-			cardProperties.PH("END", present);
-			cardProperties.PH("SOURCE", present);
-			cardProperties.PH("KIND", present);
-			cardProperties.PH("BDAY", present);
-			cardProperties.PH("ANNIVERSARY", present);
-			cardProperties.PH("PRODID", present);
-			cardProperties.PH("REV", present);
-			cardProperties.PH("UID", present);
-			cardProperties.PH("VERSION", present);
-			cardProperties.PH("TITLE", present);
-			cardProperties.PH("ROLE", present);
-			cardProperties.PH("LANG", present);
-			cardProperties.PH("TZ", present);
-			cardProperties.PH("EMAIL", present);
-			cardProperties.PH("XML", present);
-			cardProperties.PH("NICKNAME", present);
-			cardProperties.PH("ORG", present);
-			cardProperties.PH("MEMBER", present);
-			cardProperties.PH("RELATED", present);
-			cardProperties.PH("CATEGORIES", present);
-			cardProperties.PH("NOTE", present);
-			cardProperties.PH("URL", present);
-			cardProperties.PH("FBURL", present);
-			cardProperties.PH("CALADRURI", present);
-			cardProperties.PH("CALURI", present);
-			cardProperties.PH("FN", present);
-			cardProperties.PH("N", present);
-			cardProperties.PH("PHOTO", present);
-			cardProperties.PH("LOGO", present);
-			cardProperties.PH("SOUND", present);
-			cardProperties.PH("KEY", present);
-			cardProperties.PH("GENDER", present);
-			cardProperties.PH("ADR", present);
-			cardProperties.PH("TEL", present);
-			cardProperties.PH("IMPP", present);
-			cardProperties.PH("GEO", present);
-			cardProperties.PH("CLIENTPIDMAP", present);
+			cardProperties.Put("BEGIN", present);
+			cardProperties.Put("END", present);
+			cardProperties.Put("SOURCE", present);
+			cardProperties.Put("KIND", present);
+			cardProperties.Put("BDAY", present);
+			cardProperties.Put("ANNIVERSARY", present);
+			cardProperties.Put("PRODID", present);
+			cardProperties.Put("REV", present);
+			cardProperties.Put("UID", present);
+			cardProperties.Put("VERSION", present);
+			cardProperties.Put("TITLE", present);
+			cardProperties.Put("ROLE", present);
+			cardProperties.Put("LANG", present);
+			cardProperties.Put("TZ", present);
+			cardProperties.Put("EMAIL", present);
+			cardProperties.Put("XML", present);
+			cardProperties.Put("NICKNAME", present);
+			cardProperties.Put("ORG", present);
+			cardProperties.Put("MEMBER", present);
+			cardProperties.Put("RELATED", present);
+			cardProperties.Put("CATEGORIES", present);
+			cardProperties.Put("NOTE", present);
+			cardProperties.Put("URL", present);
+			cardProperties.Put("FBURL", present);
+			cardProperties.Put("CALADRURI", present);
+			cardProperties.Put("CALURI", present);
+			cardProperties.Put("FN", present);
+			cardProperties.Put("N", present);
+			cardProperties.Put("PHOTO", present);
+			cardProperties.Put("LOGO", present);
+			cardProperties.Put("SOUND", present);
+			cardProperties.Put("KEY", present);
+			cardProperties.Put("GENDER", present);
+			cardProperties.Put("ADR", present);
+			cardProperties.Put("TEL", present);
+			cardProperties.Put("IMPP", present);
+			cardProperties.Put("GEO", present);
+			cardProperties.Put("CLIENTPIDMAP", present);
 		  }
 
 		  /// <summary>
@@ -144,7 +144,7 @@ namespace MelmeTro.Support {
 					   someitems.Add(ctx.GetInput(key + "#" + (j + 1)));
 				   }
 				}
-				count.PH(value, someitems);
+				count.Put(value, someitems);
 			} else {
 				if (!cardpropertyonly) {
 				vitems_custom.Add(key);
@@ -154,13 +154,13 @@ namespace MelmeTro.Support {
 
 			// Standard properties are written before custom ones, whatever order the attributes
 			// come in.
-			for (int i = 0; i < vitems.Pc(); i++) {
-				WriteProperty(stream, (string)vitems.Pc(i), true);
+			for (int i = 0; i < vitems.Size(); i++) {
+				WriteProperty(stream, (string)vitems.GetAt(i), true);
 			}
 
 			if (!cardpropertyonly) {
-			for (int i = 0; i < vitems_custom.Pc(); i++) {
-				WriteProperty(stream, (string)vitems_custom.Pc(i), false);
+			for (int i = 0; i < vitems_custom.Size(); i++) {
+				WriteProperty(stream, (string)vitems_custom.GetAt(i), false);
 			}
 			}
 
@@ -197,7 +197,7 @@ namespace MelmeTro.Support {
 
 			int clonesep = uckey.IndexOf(':');
 			if (clonesep > -1) {
-				uckey = StringUtil.PK(uckey, clonesep + 1);
+				uckey = StringUtil.Substring(uckey, clonesep + 1);
 			}
 
 			if (idx > 0) {
@@ -222,9 +222,9 @@ namespace MelmeTro.Support {
 			stream.Write(uckey);
 
 			// Params
-			if (ep.Pc() > 0) {
-			  for (int i = 0; i < ep.Pc(); i++) {
-				VCardParameter wkv = (VCardParameter)ep.Pc(i);
+			if (ep.Size() > 0) {
+			  for (int i = 0; i < ep.Size(); i++) {
+				VCardParameter wkv = (VCardParameter)ep.GetAt(i);
 				stream.Write(";");
 				stream.Write(wkv.Name);
 				stream.Write("=");
@@ -243,18 +243,18 @@ namespace MelmeTro.Support {
 		  /// character.
 		  /// </summary>
 		  private void CollectParameters(string name, int idx, StringList all) {
-			KeyEnumerator it = count.PD();
-			while (it.PA()) {
+			KeyEnumerator it = count.Keys();
+			while (it.HasMoreElements()) {
 
-			string k = (string)it.Pc();
+			string k = (string)it.NextElement();
 			if (k.StartsWith(name) && k.Length > name.Length && !char.IsLetterOrDigit(k[name.Length])) {
 
-			StringList v = (StringList)count.Pi(k);
+			StringList v = (StringList)count.Get(k);
 
-			if (idx < v.Pc() && name.Length + 1 < k.Length) {
+			if (idx < v.Size() && name.Length + 1 < k.Length) {
 				VCardParameter wkv = new VCardParameter();
-				wkv.Name = StringUtil.PK(k, name.Length + 1).ToUpper();
-				wkv.Value = (string)v.Pc(idx);
+				wkv.Name = StringUtil.Substring(k, name.Length + 1).ToUpper();
+				wkv.Value = (string)v.GetAt(idx);
 				all.Add(wkv);
 			}
 			}
@@ -278,12 +278,12 @@ namespace MelmeTro.Support {
 			int r = 0;
 			try {
 			while ((r = stream.Read(buffer, 0, 1024)) > 0) {
-				acc.G(buffer, 0, r);
+				acc.AppendChars(buffer, 0, r);
 			}
 			} catch (Exception) {
 			throw new MIRORELException("mirorel:read", "Unable to read from the file.");
 			} 
-			parser.ParseLines(acc.PD());
+			parser.ParseLines(acc.ToText());
 			if (exc != null)
 				throw exc;
 		  }
@@ -300,9 +300,9 @@ namespace MelmeTro.Support {
 			PropertyCounter wkf = null;
 			if (!names.ContainsKey(formatversion)) {
 				wkf = new PropertyCounter();
-				names.PH(formatversion, wkf);
+				names.Put(formatversion, wkf);
 			} else {
-				wkf = (PropertyCounter)names.Pi(formatversion);
+				wkf = (PropertyCounter)names.Get(formatversion);
 				wkf.Increment();
 			}
 
@@ -321,13 +321,13 @@ namespace MelmeTro.Support {
 				Initialize();
 				isCustom = custom;
 				exc = error;
-				sb.Pi("<table>");
+				sb.Append("<table>");
 				// Clears leftover attributes so values from the previous card do not leak into
 				// this one.
 				ctx.GetOutputItem().ClearAttrs("*");
 			} else if (first.Equals("END")) {
-				sb.Pi("</table>");
-				ctx.PushItem(id_regardless_vcard_def, sb.PD());
+				sb.Append("</table>");
+				ctx.PushItem(id_regardless_vcard_def, sb.ToText());
 			} else if (first.Equals("SOURCE") || first.Equals("KIND") || first.Equals("BDAY") || first.Equals("ANNIVERSARY") || first.Equals("PRODID") || first.Equals("REV") || first.Equals("UID") || first.Equals("VERSION") || first.Equals("TITLE") || first.Equals("ROLE") || first.Equals("LANG") || first.Equals("TZ") || first.Equals("EMAIL") || first.Equals("XML") || first.Equals("NICKNAME") || first.Equals("ORG") || first.Equals("MEMBER") || first.Equals("RELATED") || first.Equals("CATEGORIES") || first.Equals("NOTE") || first.Equals("URL") || first.Equals("FBURL") || first.Equals("CALADRURI") || first.Equals("CALURI")) {
 				AddOutput(ctx, formatversion + "#" + wkf.Index, rest);
 			} else if (first.Equals("FN")) {
@@ -345,17 +345,17 @@ namespace MelmeTro.Support {
 				while (csv.HasMore()) {
 					elems.Add(csv.NextToken());
 				};
-				int size = elems.Pc();
+				int size = elems.Size();
 				if (size > 0) {
-					AddOutput(ctx, "familyname", VCardText.ToText(elems.Pc(0)));
+					AddOutput(ctx, "familyname", VCardText.ToText(elems.GetAt(0)));
 				if (size > 1) {
-					AddOutput(ctx, "givenname", VCardText.ToText(elems.Pc(1)));
+					AddOutput(ctx, "givenname", VCardText.ToText(elems.GetAt(1)));
 				if (size > 2) {
-					AddOutput(ctx, "additionalnames", VCardText.ToText(elems.Pc(2)));
+					AddOutput(ctx, "additionalnames", VCardText.ToText(elems.GetAt(2)));
 				if (size > 3) {
-					AddOutput(ctx, "honorificprefixes", VCardText.ToText(elems.Pc(3)));
+					AddOutput(ctx, "honorificprefixes", VCardText.ToText(elems.GetAt(3)));
 				if (size > 4) {
-					AddOutput(ctx, "honorificsuffixes", VCardText.ToText(elems.Pc(4)));
+					AddOutput(ctx, "honorificsuffixes", VCardText.ToText(elems.GetAt(4)));
 				}
 				}
 				}
@@ -422,20 +422,20 @@ namespace MelmeTro.Support {
 				while (csv.HasMore()) {
 					elems.Add(csv.NextToken());
 				};
-				if (0 < elems.Pc()) {
-					AddOutput(ctx, "adr_pobox#" + wkf.Index, VCardText.ToText(elems.Pc(0)));
-				if (1 < elems.Pc()) {
-					AddOutput(ctx, "adr_ext#" + wkf.Index, VCardText.ToText(elems.Pc(1)));
-				if (2 < elems.Pc()) {
-					AddOutput(ctx, "adr_street#" + wkf.Index, VCardText.ToText(elems.Pc(2)));
-				if (3 < elems.Pc()) {
-					AddOutput(ctx, "adr_locality#" + wkf.Index, VCardText.ToText(elems.Pc(3)));
-				if (4 < elems.Pc()) {
-					AddOutput(ctx, "adr_region#" + wkf.Index, VCardText.ToText(elems.Pc(4)));
-				if (5 < elems.Pc()) {
-					AddOutput(ctx, "adr_code#" + wkf.Index, VCardText.ToText(elems.Pc(5)));
-				if (6 < elems.Pc()) {
-					AddOutput(ctx, "adr_country#" + wkf.Index, VCardText.ToText(elems.Pc(6)));
+				if (0 < elems.Size()) {
+					AddOutput(ctx, "adr_pobox#" + wkf.Index, VCardText.ToText(elems.GetAt(0)));
+				if (1 < elems.Size()) {
+					AddOutput(ctx, "adr_ext#" + wkf.Index, VCardText.ToText(elems.GetAt(1)));
+				if (2 < elems.Size()) {
+					AddOutput(ctx, "adr_street#" + wkf.Index, VCardText.ToText(elems.GetAt(2)));
+				if (3 < elems.Size()) {
+					AddOutput(ctx, "adr_locality#" + wkf.Index, VCardText.ToText(elems.GetAt(3)));
+				if (4 < elems.Size()) {
+					AddOutput(ctx, "adr_region#" + wkf.Index, VCardText.ToText(elems.GetAt(4)));
+				if (5 < elems.Size()) {
+					AddOutput(ctx, "adr_code#" + wkf.Index, VCardText.ToText(elems.GetAt(5)));
+				if (6 < elems.Size()) {
+					AddOutput(ctx, "adr_country#" + wkf.Index, VCardText.ToText(elems.GetAt(6)));
 				}
 				}
 				}
@@ -500,11 +500,11 @@ namespace MelmeTro.Support {
 			// unescaped.
 			if (!VCardText.IsBlank(cell)) {
 
-				sb.Pi("<tr><td>");
-				sb.Pi(name);
-				sb.Pi("</td><td>");
-				sb.Pi(cell);
-				sb.Pi("</td></tr>");
+				sb.Append("<tr><td>");
+				sb.Append(name);
+				sb.Append("</td><td>");
+				sb.Append(cell);
+				sb.Append("</td></tr>");
 
 				ctx.SetOutput(name, cell);
 			}	
@@ -520,7 +520,7 @@ namespace MelmeTro.Support {
 			MIRORELContext ctx = GetContext();
 			if (ctx != null) {
 
-			PropertyCounter wkf = (PropertyCounter)names.Pi(formatversion);
+			PropertyCounter wkf = (PropertyCounter)names.Get(formatversion);
 				try {
 				ctx.SetOutput(formatversion + "_" + key + "#" + wkf.Index, value);
 				} catch (MIRORELException re) {

@@ -21,7 +21,7 @@ namespace MelmeTro.Support {
 				if (newpos == -1) {
 					newpos = s.Length;
 				}
-				string wkl = StringUtil.o(s, pos, newpos);
+				string wkl = StringUtil.Substring(s, pos, newpos);
 				wkl = wkl.Trim();
 				ParseLine(wkl);
 				// Skips the CRLF. A final line without one ends at the text's end.

@@ -18,34 +18,34 @@ namespace MelmeTro.Support {
 		switch (t) {
 			case '\\':
 				if (qc) {
-					jst.Pi(t);
+					jst.Append(t);
 				   qc = false;
 				} else 
 					qc = true;
 				break;
 			case '"':
 				if (qc) {
-					jst.Pi(t);
+					jst.Append(t);
 				qc = false;
 				}
 				break;
 			case 'n':
 				if (qc) {
-					jst.Pi('\n');
+					jst.Append('\n');
 					qc = false;
 				} else {
-					jst.Pi(t);
+					jst.Append(t);
 				}
 				break;
 			default:
 				if (qc) {
 					qc = false;
 				}
-				jst.Pi(t);
+				jst.Append(t);
 				break;
 		}
 		}
-		return jst.PD();
+		return jst.ToText();
 	  }
 
 	  /// <summary>

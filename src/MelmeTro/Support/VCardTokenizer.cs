@@ -46,7 +46,7 @@ namespace MelmeTro.Support {
 			   if (c == separator && !qt) {
 				// An empty field returns "" and its separator is still consumed.
 				if (length > 0) {
-					R = StringUtil.o(text, start, start + length);
+					R = StringUtil.Substring(text, start, start + length);
 				}
 				length++;
 				return R;
@@ -54,7 +54,7 @@ namespace MelmeTro.Support {
 				length++;
 			}
 			if (length > 0) {
-				R = StringUtil.o(text, start, start + length);
+				R = StringUtil.Substring(text, start, start + length);
 			}
 			return R;
 		}
@@ -63,7 +63,7 @@ namespace MelmeTro.Support {
 		/// Returns the text after the last token, or "" at the end.
 		/// </summary>
 		public string Remainder() {
-			return (start + length) < text.Length? StringUtil.PK(text, start + length) : "";
+			return (start + length) < text.Length? StringUtil.Substring(text, start + length) : "";
 		}
 	}
 }

@@ -41,13 +41,13 @@ namespace MelmeTro.Support
 			// Maps the cell t attribute codes to cell kinds; unlisted codes go to the lookup
 			// unmatched.
 			cellKinds = new LookupMap<string, CellKind>();
-			cellKinds.PH("b", CellKind.Boolean);
-			cellKinds.PH("d", CellKind.DateTime);
-			cellKinds.PH("e", CellKind.Error);
-			cellKinds.PH("inlineStr", CellKind.InlineString);
-			cellKinds.PH("n", CellKind.Number);
-			cellKinds.PH("s", CellKind.SharedString);
-			cellKinds.PH("str", CellKind.Str);
+			cellKinds.Put("b", CellKind.Boolean);
+			cellKinds.Put("d", CellKind.DateTime);
+			cellKinds.Put("e", CellKind.Error);
+			cellKinds.Put("inlineStr", CellKind.InlineString);
+			cellKinds.Put("n", CellKind.Number);
+			cellKinds.Put("s", CellKind.SharedString);
+			cellKinds.Put("str", CellKind.Str);
 		}
 
 		public Worksheet(Workbook workbook)
@@ -355,7 +355,7 @@ namespace MelmeTro.Support
 		{
 			if (collectingText)
 			{
-				textBuffer.Pi(Encoding.UTF8.GetString(text));
+				textBuffer.Append(Encoding.UTF8.GetString(text));
 			}
 		}
 
@@ -414,7 +414,7 @@ namespace MelmeTro.Support
 			if (element.Equals("v"))
 			{
 				collectingText = false;
-				string text = textBuffer.PD();
+				string text = textBuffer.ToText();
 				switch (currentCell.MH())
 				{
 					case CellKind.Boolean:
@@ -506,7 +506,7 @@ namespace MelmeTro.Support
 
 			if (element.Equals("f"))
 			{
-				string formula = textBuffer.PD();
+				string formula = textBuffer.ToText();
 				if (formula.Length > 0)
 				{
 					// A formula that fails to load is dropped silently and the cell keeps its
@@ -593,7 +593,7 @@ namespace MelmeTro.Support
 					currentCell = this.GetCell(reference);
 					if (type.Length > 0)
 					{
-						currentCell.PZ(Worksheet.cellKinds.Pi(type));
+						currentCell.PZ(Worksheet.cellKinds.Get(type));
 					}
 
 					if (style.Length > 0)
@@ -614,12 +614,12 @@ namespace MelmeTro.Support
 			else if (element.Equals("v"))
 			{
 				collectingText = true;
-				textBuffer.Ps(0);
+				textBuffer.SetLength(0);
 			}
 			else if (element.Equals("f"))
 			{
 				collectingText = true;
-				textBuffer.Ps(0);
+				textBuffer.SetLength(0);
 				string type = parser.fT("t");
 				string sharedIndex = parser.fT("si");
 				// Reset for every f so a plain formula never reuses the previous shared index.

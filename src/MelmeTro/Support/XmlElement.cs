@@ -84,9 +84,9 @@ namespace MelmeTro.Support
 		public void RemoveAttribute(string name)
 		{
 			int index = -1;
-			for (int i = 0; i < this.Attributes.PV(); i++)
+			for (int i = 0; i < this.Attributes.Size(); i++)
 			{
-				if (!this.Attributes.Pi(i).Name.Equals(name))
+				if (!this.Attributes.Get(i).Name.Equals(name))
 				{
 					continue;
 				}
@@ -108,15 +108,15 @@ namespace MelmeTro.Support
 				return this.Text;
 			}
 			StringAccumulator buffer = new StringAccumulator();
-			buffer.Pi("<");
-			buffer.Pi(Tag);
+			buffer.Append("<");
+			buffer.Append(Tag);
 			using (ItemEnumerator<XmlAttribute> enumerator = this.Attributes.PR())
 			{
 				XmlAttribute attribute;
 				while (enumerator.MoveNext())
 				{
 					attribute = enumerator.get_Current();
-					buffer.Pi(" " + attribute.ToString());
+					buffer.Append(" " + attribute.ToString());
 				}
 			}
 
@@ -124,14 +124,14 @@ namespace MelmeTro.Support
 			// element.
 			if (IsSelfClosing)
 			{
-				buffer.Pi("/>");
+				buffer.Append("/>");
 			}
 			else
 			{
-				buffer.Pi(">");
+				buffer.Append(">");
 			}
 
-			string xml = buffer.PD();
+			string xml = buffer.ToText();
 			return xml;
 		}
 	}

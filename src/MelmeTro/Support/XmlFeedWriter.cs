@@ -41,7 +41,7 @@ namespace MelmeTro.Support
             XmlParseSession session = new XmlParseSession(this, new object());
 
             session.PV(false);
-            session.PD(false);
+            session.Pc(false);
             this.ParseSession = session;
 
             char[] array = new char[1024];
@@ -51,7 +51,7 @@ namespace MelmeTro.Support
             {
                 while ((length = reader.Read(array, 0, 1024)) > 0)
                 {
-                    buffer.G(array, 0, length);
+                    buffer.AppendChars(array, 0, length);
                 }
             }
             catch (System.Exception )
@@ -59,7 +59,7 @@ namespace MelmeTro.Support
                 throw new MelmeTro.MIRORELException("mirorel:read", "Unable to read from the file.");
             }
 
-            session.PR(buffer.PD());
+            session.PR(buffer.ToText());
             if (this.parseError != null)
             {
                 throw new MelmeTro.MIRORELException("mirorel:read", this.parseError.Message);
@@ -92,12 +92,12 @@ namespace MelmeTro.Support
                 }
 
                 StringAccumulator content = new StringAccumulator();
-                this.OutputBuffer.Pi("<table>");
+                this.OutputBuffer.Append("<table>");
                 for (int i = 0; i < array.Length; i++)
                 {
                     string text = array[i];
                     string value = "";
-                    this.OutputBuffer.Pi("<tr>");
+                    this.OutputBuffer.Append("<tr>");
                     int attrCount = inputItem.GetAttrCount(text);
                     if (attrCount > 1)
                     {
@@ -114,13 +114,13 @@ namespace MelmeTro.Support
                         this.WriteElement(content, text, value);
                     }
 
-                    this.OutputBuffer.Pi("");
+                    this.OutputBuffer.Append("");
                 }
 
-                this.OutputBuffer.Pi("</table>");
+                this.OutputBuffer.Append("</table>");
                 writer.Write("<" + this.ItemElementName() + ">");
                 this.WriteItemContent(writer);
-                writer.Write(content.PD());
+                writer.Write(content.ToText());
                 writer.Write("</" + this.ItemElementName() + ">");
             }
             catch (System.Exception )
@@ -147,25 +147,25 @@ namespace MelmeTro.Support
 
         protected internal virtual void WriteElement(StringAccumulator buffer, string name, string value)
         {
-            this.OutputBuffer.Pi("<td>" + XmlFeedWriter.EscapeXml(name) + "</td>");
-            this.OutputBuffer.Pi("<td>" + XmlFeedWriter.EscapeXml(value) + "</td>");
+            this.OutputBuffer.Append("<td>" + XmlFeedWriter.EscapeXml(name) + "</td>");
+            this.OutputBuffer.Append("<td>" + XmlFeedWriter.EscapeXml(value) + "</td>");
             if (!this.IsContentElement(name))
             {
                 name = name.Replace('@', '_');
                 int num = name.IndexOf('#');
                 if (num > -1)
                 {
-                    name = StringUtils.o(name, 0, num);
+                    name = StringUtils.Substring(name, 0, num);
                 }
 
                 if (name.StartsWith(this.NamespacePrefix() + ":"))
                 {
-                    name = StringUtils.PK(name, this.NamespacePrefix().Length + 1);
+                    name = StringUtils.Substring(name, this.NamespacePrefix().Length + 1);
                 }
 
-                buffer.Pi("<" + name + ">");
-                buffer.Pi(XmlFeedWriter.EscapeXml(value));
-                buffer.Pi("</" + name + ">");
+                buffer.Append("<" + name + ">");
+                buffer.Append(XmlFeedWriter.EscapeXml(value));
+                buffer.Append("</" + name + ">");
             }
         }
 
@@ -192,8 +192,8 @@ namespace MelmeTro.Support
                             break;
                         }
 
-                        buffer.G(text.ToCharArray(), i, length - i);
-                        result = buffer.PD();
+                        buffer.AppendChars(text.ToCharArray(), i, length - i);
+                        result = buffer.ToText();
                         break;
                     }
 
@@ -202,8 +202,8 @@ namespace MelmeTro.Support
                         buffer = new StringAccumulator();
                     }
 
-                    buffer.G(text.ToCharArray(), i, num - i);
-                    buffer.Pi(XmlFeedWriter.GetEntity(text[num]));
+                    buffer.AppendChars(text.ToCharArray(), i, num - i);
+                    buffer.Append(XmlFeedWriter.GetEntity(text[num]));
                     i = num + 1;
                 }
             }
@@ -234,8 +234,8 @@ namespace MelmeTro.Support
                             break;
                         }
 
-                        buffer.G(text.ToCharArray(), i, length - i);
-                        result = buffer.PD();
+                        buffer.AppendChars(text.ToCharArray(), i, length - i);
+                        result = buffer.ToText();
                         break;
                     }
 
@@ -244,8 +244,8 @@ namespace MelmeTro.Support
                         buffer = new StringAccumulator();
                     }
 
-                    buffer.G(text.ToCharArray(), i, num - i);
-                    buffer.Pi(XmlFeedWriter.ReadEntity(text, num, out i));
+                    buffer.AppendChars(text.ToCharArray(), i, num - i);
+                    buffer.Append(XmlFeedWriter.ReadEntity(text, num, out i));
                 }
             }
 
@@ -313,7 +313,7 @@ namespace MelmeTro.Support
                 // Text after a closed child element belongs to no element that is read.
                 if (this.OutputBuffer != null)
                 {
-                    this.OutputBuffer.Pi(System.Text.Encoding.UTF8.GetString(text));
+                    this.OutputBuffer.Append(System.Text.Encoding.UTF8.GetString(text));
                 }
             }
             catch (System.Exception ex)
@@ -331,10 +331,10 @@ namespace MelmeTro.Support
             MelmeTro.MIRORELContext context = this.GetContext();
             try
             {
-                int value = (int)this.elementCounts.Pi(element);
+                int value = (int)this.elementCounts.Get(element);
                 if (this.OutputBuffer != null)
                 {
-                    context.SetOutput(element + "#" + value, XmlFeedWriter.UnescapeXml(this.OutputBuffer.PD()));
+                    context.SetOutput(element + "#" + value, XmlFeedWriter.UnescapeXml(this.OutputBuffer.ToText()));
                 }
 
                 this.OutputBuffer = null;
@@ -373,7 +373,7 @@ namespace MelmeTro.Support
         {
             if (sectionId.Equals("CDATA") && this.OutputBuffer != null)
             {
-                this.OutputBuffer.Pi(text);
+                this.OutputBuffer.Append(text);
             }
         }
 
@@ -388,21 +388,21 @@ namespace MelmeTro.Support
                     int num = 1;
                     if (!this.elementCounts.ContainsKey(element))
                     {
-                        this.elementCounts.PH(element, 1);
+                        this.elementCounts.Put(element, 1);
                     }
                     else
                     {
-                        num = (int)this.elementCounts.Pi(element) + 1;
-                        this.elementCounts.PJ(element);
-                        this.elementCounts.PH(element, num);
+                        num = (int)this.elementCounts.Get(element) + 1;
+                        this.elementCounts.Remove(element);
+                        this.elementCounts.Put(element, num);
                     }
 
                     ObjectList attributes = this.ParseSession.Ml();
-                    if (attributes.Pc() > 0)
+                    if (attributes.Size() > 0)
                     {
-                        for (int i = 0; i < attributes.Pc(); i++)
+                        for (int i = 0; i < attributes.Size(); i++)
                         {
-                            ElementValue attribute = (ElementValue)attributes.Pc(i);
+                            ElementValue attribute = (ElementValue)attributes.GetAt(i);
                             string text = element + "_" + attribute.PD() + "#" + num;
                             context.SetOutput(text, attribute.PT());
                         }

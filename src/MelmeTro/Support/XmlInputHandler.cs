@@ -24,7 +24,7 @@ namespace MelmeTro.Support
 
 		public void FireCharacters(byte[] chars)
 		{
-		    value += ByteDecoder.PY(chars);
+		    value += ByteDecoder.PD(chars);
 		}
 
 		public void FireComment(String text)

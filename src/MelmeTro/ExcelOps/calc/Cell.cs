@@ -130,7 +130,7 @@ namespace MelmeTro.ExcelOps.calc
 
 		public void Ps(string formula, bool userEdit)
 		{
-			this.formula = NameValidator.MG(formula) ? null : formula;
+			this.formula = NameValidator.IsNullOrEmpty(formula) ? null : formula;
 			value = null;
 			raw = null;
 			if (userEdit)

@@ -43,7 +43,7 @@ namespace MelmeTro.ExcelOps.calc
 		public void MJ(string config)
 		{
 			string[] pair = config.Split('=');
-			if (StringUtil.Pi(pair[0].Trim(), "LoadSheet"))
+			if (StringUtil.EqualsIgnoreCase(pair[0].Trim(), "LoadSheet"))
 				loadSheets = MIRORELUtils.GetAsBool(pair[1].Trim());
 		}
 
@@ -64,7 +64,7 @@ namespace MelmeTro.ExcelOps.calc
 		public Worksheet Mo(string name)
 		{
 			foreach (Worksheet sheet in sheets)
-				if (StringUtil.Pi(sheet.GetName(), name))
+				if (StringUtil.EqualsIgnoreCase(sheet.GetName(), name))
 					return sheet;
 			throw new WorksheetException(ErrorCode.B, "The sheet " + name + " does not exist.");
 		}
@@ -147,7 +147,7 @@ namespace MelmeTro.ExcelOps.calc
 			while (sheets.Count < count)
 			{
 				int n = 1;
-				while (sheets.Any(s => StringUtil.Pi(s.GetName(), "Sheet" + n)) || parts.ContainsKey(Resolve(bookPart, "worksheets/sheet" + n + ".xml")))
+				while (sheets.Any(s => StringUtil.EqualsIgnoreCase(s.GetName(), "Sheet" + n)) || parts.ContainsKey(Resolve(bookPart, "worksheets/sheet" + n + ".xml")))
 					n++;
 				string id = "rId" + n;
 				for (int k = n; Relations(bookRelations).Any(r => (string)r.Attribute("Id") == id); k++)
@@ -182,7 +182,7 @@ namespace MelmeTro.ExcelOps.calc
 		/// </summary>
 		public void H(string name, string reference, bool overwrite)
 		{
-			XElement element = NameElements().FirstOrDefault(e => StringUtil.Pi((string)e.Attribute("name"), name));
+			XElement element = NameElements().FirstOrDefault(e => StringUtil.EqualsIgnoreCase((string)e.Attribute("name"), name));
 			if (element != null && !overwrite)
 				throw new WorksheetException(ErrorCode.cri, "The name " + name + " already exists.");
 			if (element == null)
@@ -207,7 +207,7 @@ namespace MelmeTro.ExcelOps.calc
 
 		public void MQ(string name)
 		{
-			XElement element = NameElements().FirstOrDefault(e => StringUtil.Pi((string)e.Attribute("name"), name));
+			XElement element = NameElements().FirstOrDefault(e => StringUtil.EqualsIgnoreCase((string)e.Attribute("name"), name));
 			if (element == null)
 				throw new WorksheetException(ErrorCode.cri, "The name " + name + " does not exist.");
 			XElement names = element.Parent;
@@ -226,7 +226,7 @@ namespace MelmeTro.ExcelOps.calc
 			if (bang < 0)
 				return CellRange.cta;
 			string sheet = value.Substring(0, bang).Trim('\'').Replace("''", "'"), range = value.Substring(bang + 1).Replace("$", "");
-			if (!CellAddress.Mo(range) || !sheets.Any(s => StringUtil.Pi(s.GetName(), sheet)))
+			if (!CellAddress.Mo(range) || !sheets.Any(s => StringUtil.EqualsIgnoreCase(s.GetName(), sheet)))
 				return CellRange.cta;
 			return new CellRange(Mo(sheet), range);
 		}
@@ -458,7 +458,7 @@ namespace MelmeTro.ExcelOps.calc
 			if (code == null)
 				return (id >= 14 && id <= 22) || (id >= 27 && id <= 36) || (id >= 45 && id <= 47) || (id >= 50 && id <= 58);
 			string plain = Regex.Replace(code, "\"[^\"]*\"|\\\\.|\\[[^\\]]*\\]|_.|\\*.", "");
-			return !StringUtil.Pi(plain, "General") && Regex.IsMatch(plain, "[dmyhsDMYHS]");
+			return !StringUtil.EqualsIgnoreCase(plain, "General") && Regex.IsMatch(plain, "[dmyhsDMYHS]");
 		}
 	}
 

@@ -92,7 +92,7 @@ namespace MelmeTro.ExcelOps.calc
 			for (int i = 0; i < ranges.Count; i++)
 			{
 				// The index holds ranges on the formula's own sheet only.
-				if (names[i] != null && !StringUtil.Pi(names[i], cell.Pe().GetName()))
+				if (names[i] != null && !StringUtil.EqualsIgnoreCase(names[i], cell.Pe().GetName()))
 				{
 					indexedAlways.Add(cell);
 					continue;
@@ -145,7 +145,7 @@ namespace MelmeTro.ExcelOps.calc
 
 		public object GetCellValue(string sheet, int row, int column)
 		{
-			Worksheet found = sheets.FirstOrDefault(s => StringUtil.Pi(s.GetName(), sheet));
+			Worksheet found = sheets.FirstOrDefault(s => StringUtil.EqualsIgnoreCase(s.GetName(), sheet));
 			if (found == null)
 				return FormulaError.Ref;
 			MY(found.GetName());
@@ -160,7 +160,7 @@ namespace MelmeTro.ExcelOps.calc
 
 		public string GetNameReference(string name)
 		{
-			DefinedName found = MH().FirstOrDefault(n => StringUtil.Pi(n.Name, name));
+			DefinedName found = MH().FirstOrDefault(n => StringUtil.EqualsIgnoreCase(n.Name, name));
 			return found == null ? null : found.Value;
 		}
 

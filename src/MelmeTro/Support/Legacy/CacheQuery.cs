@@ -20,8 +20,8 @@ namespace MelmeTro.Support.Legacy
         {
             this.ParseCacheTable(parser);
             this.ParseTruncateOption(parser);
-            W(parser, true);
-            this.x(parser);
+            ParseWhere(parser, true);
+            this.ReadColumnNames(parser);
         }
 
         protected internal override TableSpec Clone()
@@ -34,17 +34,17 @@ namespace MelmeTro.Support.Legacy
         public override string ToSql()
         {
             System.Text.StringBuilder sql = new System.Text.StringBuilder();
-            sql.Append("CACHE ").Append(this.B(abj));
+            sql.Append("CACHE ").Append(this.QuoteIdentifier(TableAlias));
             if (this.Truncate)
             {
                 sql.Append(" WITH TRUNCATE");
             }
-            if (abk != null)
+            if (Where != null)
             {
                 sql.Append(" ");
                 // The condition is written by abk itself after a space rather than with a " WHERE
                 // " prefix as the other statements do.
-                abk.P(sql);
+                Where.AppendSql(sql);
             }
 
             string result = sql.ToString();
@@ -52,7 +52,7 @@ namespace MelmeTro.Support.Legacy
         }
         public void ParseTruncateOption(ExpressionWriter parser)
         {
-            NameToken token = parser.s();
+            NameToken token = parser.PeekToken();
             if (token.IsEmpty())
             {
                 return;
@@ -61,20 +61,20 @@ namespace MelmeTro.Support.Legacy
             // After WITH, TRUNCATE is mandatory; any other word throws.
             if (token.Equals("WITH"))
             {
-                parser.Q();
-                parser.P("TRUNCATE");
+                parser.NextToken();
+                parser.ExpectKeyword("TRUNCATE");
                 this.Truncate = true;
             }
         }
         public void ParseCacheTable(ExpressionWriter parser)
         {
-            NameToken token = parser.Q();
+            NameToken token = parser.NextToken();
             bool present = !token.IsEmpty();
             if (!present)
             {
-                throw parser.H("Expected table name but statement ended prematurely.");
+                throw parser.CreateMalformedException("Expected table name but statement ended prematurely.");
             }
-            abj = token.Text;
+            TableAlias = token.Text;
         }
 
     }

@@ -15,8 +15,8 @@ namespace MelmeTro.Support.Legacy
         public DeleteQuery(ExpressionWriter parser)
         {
             this.ParseDeleteFrom(parser);
-            W(parser, true);
-            this.x(parser);
+            ParseWhere(parser, true);
+            this.ReadColumnNames(parser);
         }
 
         protected internal override TableSpec Clone()
@@ -28,12 +28,12 @@ namespace MelmeTro.Support.Legacy
         public override string ToSql()
         {
             System.Text.StringBuilder sql = new System.Text.StringBuilder();
-            sql.Append("DELETE FROM ").Append(this.B(abj));
+            sql.Append("DELETE FROM ").Append(this.QuoteIdentifier(TableAlias));
             
-            if (abk != null)
+            if (Where != null)
             {
                 sql.Append(" WHERE ");
-                this.f(sql);
+                this.AppendWhere(sql);
             }
 
             string result = sql.ToString();
@@ -42,14 +42,14 @@ namespace MelmeTro.Support.Legacy
         public void ParseDeleteFrom(ExpressionWriter parser)
         {
             // FROM is required, so "DELETE t" fails here.
-            parser.P("FROM");
-            NameToken token = parser.Q();
+            parser.ExpectKeyword("FROM");
+            NameToken token = parser.NextToken();
             bool present = !token.IsEmpty();
             if (!present)
             {
-                throw parser.H("Expected table name but statement ended prematurely.");
+                throw parser.CreateMalformedException("Expected table name but statement ended prematurely.");
             }
-            abj = token.Text;
+            TableAlias = token.Text;
         }
     }
 }

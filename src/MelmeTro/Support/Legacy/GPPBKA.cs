@@ -16,13 +16,13 @@ namespace MelmeTro.Support.Legacy
 		}
 		public MetaQuery(ExpressionWriter parser)
 		{
-			this.Name = parser.U();
-			x(parser);
+			this.Name = parser.NextTokenText();
+			ReadColumnNames(parser);
 		}
 
 		public override string ToSql()
 		{
-			string sql = "METAQUERY " + ExpressionWriter.f(new NameToken(this.Name, ValueKind.String));
+			string sql = "METAQUERY " + ExpressionWriter.FormatToken(new NameToken(this.Name, ValueKind.String));
 			return sql;
 		}
 
@@ -48,26 +48,26 @@ namespace MelmeTro.Support.Legacy
 
         public MemoryQuery(string table, string source)
         {
-            abj = table;
+            TableAlias = table;
             this.Source = source;
         }
 
         public MemoryQuery(ExpressionWriter parser)
         {
-            abj = parser.J().Text;
-            this.Source = parser.U();
-            x(parser);
+            TableAlias = parser.ExpectIdentifier().Text;
+            this.Source = parser.NextTokenText();
+            ReadColumnNames(parser);
         }
 
         public override string ToSql()
         {
-            string sql = "MEMORYQUERY " + ExpressionWriter.f(new NameToken(abj, ValueKind.Identifier)) + " " + ExpressionWriter.f(new NameToken(this.Source, ValueKind.String));
+            string sql = "MEMORYQUERY " + ExpressionWriter.FormatToken(new NameToken(TableAlias, ValueKind.Identifier)) + " " + ExpressionWriter.FormatToken(new NameToken(this.Source, ValueKind.String));
             return sql;
         }
 
         protected internal override TableSpec Clone()
         {
-            TableSpec copy = new MemoryQuery(abj, this.Source);
+            TableSpec copy = new MemoryQuery(TableAlias, this.Source);
             return copy;
         }
 
@@ -86,13 +86,13 @@ namespace MelmeTro.Support.Legacy
         }
         public LoadMemoryQuery(ExpressionWriter parser)
         {
-            this.Name = parser.U();
-            x(parser);
+            this.Name = parser.NextTokenText();
+            ReadColumnNames(parser);
         }
 
         public override string ToSql()
         {
-            string sql = "LOADMEMORYQUERY " + ExpressionWriter.f(new NameToken(this.Name, ValueKind.String));
+            string sql = "LOADMEMORYQUERY " + ExpressionWriter.FormatToken(new NameToken(this.Name, ValueKind.String));
             return sql;
         }
 

@@ -25,7 +25,7 @@ namespace MelmeTro.Support.Legacy
                 this.ParseValueList(parser);
             }
             
-            base.x(parser);
+            base.ReadColumnNames(parser);
         }
 
         protected internal override TableSpec Clone()
@@ -37,31 +37,31 @@ namespace MelmeTro.Support.Legacy
         public override string ToSql()
         {
             System.Text.StringBuilder sql = new System.Text.StringBuilder();
-            sql.Append("INSERT INTO ").Append(this.B(abj));
-            if (abi.PV() > 0)
+            sql.Append("INSERT INTO ").Append(this.QuoteIdentifier(TableAlias));
+            if (Columns.Size() > 0)
             {
                 sql.Append(" (");
-                for (int i = 0; i < abi.PV(); i++)
+                for (int i = 0; i < Columns.Size(); i++)
                 {
                     if (i > 0)
                     {
                         sql.Append(", ");
                     }
-                    sql.Append(this.B(abi.Pi(i).P));
+                    sql.Append(this.QuoteIdentifier(Columns.Get(i).name));
                 }
                 sql.Append(")");
             }
 
             // DEFAULT VALUES replaces the value list; when not set, a VALUES list is written only
             // if columns exist.
-            if (abo)
+            if (IsDistinct)
             {
                 sql.Append(" DEFAULT VALUES");
             }
-            else if (abi.PV() > 0)
+            else if (Columns.Size() > 0)
             {
                 sql.Append(" VALUES (");
-                for (int i = 0; i < abi.PV(); i++)
+                for (int i = 0; i < Columns.Size(); i++)
                 {
                     if (i > 0)
                     {
@@ -69,13 +69,13 @@ namespace MelmeTro.Support.Legacy
                     }
                     // Placeholders are written verbatim so they still bind as parameters; other
                     // values go through ExpressionWriter.f.
-                    if(abi.Pi(i).aay.IsPlaceholder())
+                    if(Columns.Get(i).token.IsPlaceholder())
                     {
-                        sql.Append(abi.Pi(i).aay.Text);
+                        sql.Append(Columns.Get(i).token.Text);
                     }
                     else
                     {
-                        sql.Append(ExpressionWriter.f(abi.Pi(i).aay));
+                        sql.Append(ExpressionWriter.FormatToken(Columns.Get(i).token));
                     }
                 }
                 sql.Append(")");
@@ -86,26 +86,26 @@ namespace MelmeTro.Support.Legacy
         }
         public void ParseInsertInto(ExpressionWriter parser)
         {
-            parser.P("INTO");
-            NameToken token = parser.Q();
+            parser.ExpectKeyword("INTO");
+            NameToken token = parser.NextToken();
             bool present = !token.IsEmpty();
             if (!present)
             {
-                throw parser.H("Expected table name but statement ended prematurely.");
+                throw parser.CreateMalformedException("Expected table name but statement ended prematurely.");
             }
-            abj = token.Text;
+            TableAlias = token.Text;
         }
 
         public bool ParseDefaultValues(ExpressionWriter parser)
         {
-            NameToken token = parser.s();
+            NameToken token = parser.PeekToken();
             bool isDefault;
 
             if (token.Equals("DEFAULT"))
             {
-                parser.Q();
-                parser.P("VALUES");
-                abo = true;
+                parser.NextToken();
+                parser.ExpectKeyword("VALUES");
+                IsDistinct = true;
                 isDefault = true;
             }
             else
@@ -118,26 +118,26 @@ namespace MelmeTro.Support.Legacy
 
         public void ParseColumnList(ExpressionWriter parser)
         {
-            bool found = parser.Q().Equals("(");
+            bool found = parser.NextToken().Equals("(");
             if (!found)
             {
-                throw parser.H("Expected '(' but found: " + parser.H());
+                throw parser.CreateMalformedException("Expected '(' but found: " + parser.CurrentToken());
             }
-            this.M(parser, ")");
+            this.ParseColumns(parser, ")");
         }
 
         public void ParseValueList(ExpressionWriter parser)
         {
-            bool found = parser.Q().Equals("VALUES");
+            bool found = parser.NextToken().Equals("VALUES");
             if (!found)
             {
-                throw parser.H("Expected 'VALUES' but found: " + parser.H());
+                throw parser.CreateMalformedException("Expected 'VALUES' but found: " + parser.CurrentToken());
             }
 
-            found = parser.Q().Equals("(");
+            found = parser.NextToken().Equals("(");
             if (!found)
             {
-                throw parser.H("Expected '(' but found: " + parser.H());
+                throw parser.CreateMalformedException("Expected '(' but found: " + parser.CurrentToken());
             }
 
             // index counts values read and must finish equal to the column count, checked both
@@ -145,32 +145,32 @@ namespace MelmeTro.Support.Legacy
             int index;
             for (index = 0; ; )
             {
-                NameToken token = parser.Q();
+                NameToken token = parser.NextToken();
 
                 if (token.IsEmpty())
                 {
-                    throw parser.H("Expected value but statement ended prematurely.");
+                    throw parser.CreateMalformedException("Expected value but statement ended prematurely.");
                 }
 
-                if (index >= abi.PV())
+                if (index >= Columns.Size())
                 {
-                    throw parser.H("VALUE clause has more values than the column list.");
+                    throw parser.CreateMalformedException("VALUE clause has more values than the column list.");
                 }
 
                 // Each unnamed placeholder gets a sequential name "@0", "@1", ... from abt, shared
                 // with other numbering in the same statement.
                 if (token.Equals(NameToken.Unknown))
                 {
-                    token = new NameToken("@" + abt++, ValueKind.Identifier);
+                    token = new NameToken("@" + NextParameterIndex++, ValueKind.Identifier);
                 }
 
-                abi.Pi(index).aay = token;
+                Columns.Get(index).token = token;
                 index++;
-                token = parser.Q();
+                token = parser.NextToken();
 
                 if (token == null)
                 {
-                    throw parser.H("Expected ')' but statement ended prematurely.");
+                    throw parser.CreateMalformedException("Expected ')' but statement ended prematurely.");
                 }
 
                 if (token.Equals(")"))
@@ -179,13 +179,13 @@ namespace MelmeTro.Support.Legacy
                 }
                 else if (!token.Equals(","))
                 {
-                    throw parser.H("Expected ',' but found: " + token);
+                    throw parser.CreateMalformedException("Expected ',' but found: " + token);
                 }
             }
 
-            if (index < abi.PV())
+            if (index < Columns.Size())
             {
-                throw parser.H("VALUES clause has fewer values than the column list.");
+                throw parser.CreateMalformedException("VALUES clause has fewer values than the column list.");
             }
 
         }

@@ -18,25 +18,25 @@ namespace MelmeTro.Support.Legacy
 		public SelectQuery(ExpressionWriter parser)
 		{
 			ParseModifiers(parser);
-			base.M(parser, "FROM");
+			base.ParseColumns(parser, "FROM");
 			// A select list with no FROM (for example "SELECT 1") stops here, leaving the table
 			// name unset so BuildSelect emits only the select list.
-			if (parser.H().IsEmpty())
+			if (parser.CurrentToken().IsEmpty())
 				return;
 			ParseFromClause(parser);
 			ParseJoins(parser);
 
-			W(parser, false);
-			if(parser.H().Equals("ORDER"))
+			ParseWhere(parser, false);
+			if(parser.CurrentToken().Equals("ORDER"))
 				ParseOrderBy(parser);
 
-			if(parser.H().Equals("GROUP"))
+			if(parser.CurrentToken().Equals("GROUP"))
 				ParseGroupBy(parser);
 
-			if (parser.H().Equals("LIMIT"))
+			if (parser.CurrentToken().Equals("LIMIT"))
 				ParseLimit(parser);
 		
-			x(parser);
+			ReadColumnNames(parser);
 		}
 
 		protected internal override TableSpec Clone()
@@ -57,7 +57,7 @@ namespace MelmeTro.Support.Legacy
 		public String BuildSelect(bool useLimit) {
 			System.Text.StringBuilder sql = new System.Text.StringBuilder();
 			sql.Append("SELECT ");
-			if (P)
+			if (IsGrouped)
 			{
 				sql.Append("_LAST_ ");
 			}
@@ -66,58 +66,58 @@ namespace MelmeTro.Support.Legacy
 				sql.Append("DISTINCT ");
 			}
 			// abq below zero means no row cap was parsed.
-			if (!useLimit && abq >= 0)
+			if (!useLimit && Limit >= 0)
 			{
-				sql.Append("TOP ").Append(abq).Append(" ");
+				sql.Append("TOP ").Append(Limit).Append(" ");
 			}
-			M(sql);
+			AppendColumns(sql);
 			// Without a table the statement ends after the select list, so WHERE, ORDER BY and
 			// GROUP BY are not written even if set.
-			if (abj == null || abj.Length == 0) {
+			if (TableAlias == null || TableAlias.Length == 0) {
 				return sql.ToString();
 			}
-			sql.Append(" FROM ").Append(B(abj));
-			if (abk != null)
+			sql.Append(" FROM ").Append(QuoteIdentifier(TableAlias));
+			if (Where != null)
 			{
 				sql.Append(" WHERE ");
-				f(sql);
+				AppendWhere(sql);
 			}
 
-			if (abl.PV() > 0)
+			if (OrderByItems.Size() > 0)
 			{
 				sql.Append(" ORDER BY ");
-				for (int i = 0; i < abl.PV(); i++)
+				for (int i = 0; i < OrderByItems.Size(); i++)
 				{
 					if (i > 0)
 					{
 						sql.Append(", ");
 					}
-					sql.Append(B(abl.Pi(i).l)).Append(" ").Append(GetDirectionKeyword(abl.Pi(i).aba));
+					sql.Append(QuoteIdentifier(OrderByItems.Get(i).name)).Append(" ").Append(GetDirectionKeyword(OrderByItems.Get(i).source));
 				}
 			}
 
-			if (abm.PV() > 0)
+			if (Values.Size() > 0)
 			{
 				sql.Append(" GROUP BY ");
-				for (int i = 0; i < abm.PV(); i++)
+				for (int i = 0; i < Values.Size(); i++)
 				{
 					if (i > 0)
 					{
 						sql.Append(", ");
 					}
-					sql.Append(B(abm.Pi(i).Text));
+					sql.Append(QuoteIdentifier(Values.Get(i).Text));
 				}
 			}
 
-			if (useLimit && abq >= 0)
+			if (useLimit && Limit >= 0)
 			{
 				sql.Append(" LIMIT ");
 				// -1 marks that no offset was given; only the two-number form sets abr.
-				if (abr != -1)
+				if (Offset != -1)
 				{
-					sql.Append(abr + ",");
+					sql.Append(Offset + ",");
 				}
-				sql.Append(abq);
+				sql.Append(Limit);
 			}
 
 			return sql.ToString();
@@ -137,20 +137,20 @@ namespace MelmeTro.Support.Legacy
 		/// </summary>
 		public void ParseModifiers(ExpressionWriter parser)
 		{
-			NameToken token = parser.s();
+			NameToken token = parser.PeekToken();
 			if (token.MatchesKeyword("_LAST_"))
 			{
-				parser.Q();
-				P = true;
+				parser.NextToken();
+				IsGrouped = true;
 			}
 			else if (token.MatchesKeyword("TOP"))
 			{
-				parser.Q();
+				parser.NextToken();
 				ParseTop(parser);
 			}
             else if (token.MatchesKeyword("DISTINCT"))
             {
-                parser.Q();
+                parser.NextToken();
                 Distinct = true;
             }
 		}
@@ -164,61 +164,61 @@ namespace MelmeTro.Support.Legacy
 		{
 			while (true) {
 
-				NameToken token = parser.s();
+				NameToken token = parser.PeekToken();
 				bool qualified = false;
 				// Stays empty for a bare JOIN, so ToSql-side consumers see no join type for a
 				// plain join.
 				string joinType = "";
 				if ((token.Equals("FULL") || token.Equals("LEFT") || token.Equals("RIGHT"))) {
 					joinType += token.Text.ToUpper();
-					token = parser.Q();
+					token = parser.NextToken();
 
-					token = parser.s();
+					token = parser.PeekToken();
 					qualified = true;
 				}
 				if ((token.Equals("INNER") || token.Equals("OUTER")))
 				{
 					if (qualified) joinType += " ";
 					joinType += token.Text.ToUpper();
-					token = parser.Q();
+					token = parser.NextToken();
 
-					token = parser.s();
+					token = parser.PeekToken();
 					qualified = true;
 				}
 				// After a qualifier JOIN is mandatory, so "LEFT x" fails instead of ending the
 				// join list.
 				if (qualified) {
-					parser.P("JOIN");
+					parser.ExpectKeyword("JOIN");
 				}
 				else {
 					if (token.Equals("JOIN")) {
-						token = parser.Q();
+						token = parser.NextToken();
 					}
 					else {
 						break;
 					}
 				}
 
-				token = parser.Q();
+				token = parser.NextToken();
 
 				Binding join = new Binding();
-				join.l = joinType;
-				join.P = token.Text;
+				join.Alias = joinType;
+				join.Name = token.Text;
 
 				string alias = null;
-				token = parser.s();
+				token = parser.PeekToken();
 				// Any token other than ON is taken as the alias, so the alias must come directly
 				// after the table name without AS.
 				if (!token.Equals("ON"))
 				{
 					alias = token.Text;
-					this.l.PH(join.P, alias);
-					token = parser.Q();
+					this.Properties.Put(join.Name, alias);
+					token = parser.NextToken();
 				}
-				parser.P("ON");
+				parser.ExpectKeyword("ON");
 
-				join.abh = G(parser);
-				abn.Add(join);
+				join.JoinCondition = ParseCriteria(parser);
+				Tables.Add(join);
 			}
 		}
 
@@ -229,64 +229,64 @@ namespace MelmeTro.Support.Legacy
 		/// </summary>
 		public void ParseFromClause(ExpressionWriter parser)
 		{
-			NameToken token = parser.H();
+			NameToken token = parser.CurrentToken();
 
 			if (!token.Equals("FROM"))
-				throw parser.H("Expected FROM but found: " + parser.H());
-			token = parser.Q();
+				throw parser.CreateMalformedException("Expected FROM but found: " + parser.CurrentToken());
+			token = parser.NextToken();
 
 			if (token.IsEmpty())
-				throw parser.H("Expected table name but statement ended prematurely.");
+				throw parser.CreateMalformedException("Expected table name but statement ended prematurely.");
 
 			if (!IsIdentifier(token) || IsClauseEnd(token))
-				throw parser.H("Expected table name but found: " + token.Text);
+				throw parser.CreateMalformedException("Expected table name but found: " + token.Text);
 
 			StringList names = new StringList();
 			names.Add(token.Text);
-			abj = token.Text;
+			TableAlias = token.Text;
 
 			// Set after AS so that a clause end, comma or second AS before the alias is reported
 			// as an error.
 			bool aliasPending = false;
 
 			do {
-				token = parser.s();
+				token = parser.PeekToken();
 				if (IsClauseEnd(token))
 				{
 					// This check inspects the current token, which is the clause end itself, so it
 					// only passes for a clause-end keyword that is also an identifier.
-					if (aliasPending || !IsIdentifier(parser.H())) {
-						throw parser.H("Expected table name but found: " + token.Text);
+					if (aliasPending || !IsIdentifier(parser.CurrentToken())) {
+						throw parser.CreateMalformedException("Expected table name but found: " + token.Text);
 					}
 					FlushTableAlias(names);
 					break;
 				}
 				else if (token.MatchesKeyword("AS")) {
-					if (aliasPending || names.Pc() == 0) {
-						throw parser.H("Expected table name but found: " + token.Text);
+					if (aliasPending || names.Size() == 0) {
+						throw parser.CreateMalformedException("Expected table name but found: " + token.Text);
 					}
-					parser.Q();
+					parser.NextToken();
 					aliasPending = true;
 				}
 				else if (token.Equals(",")) {
-					if (aliasPending || names.Pc() == 0) {
-						throw parser.H("Expected table name but found: " + token.Text);
+					if (aliasPending || names.Size() == 0) {
+						throw parser.CreateMalformedException("Expected table name but found: " + token.Text);
 					}
-					parser.Q();
+					parser.NextToken();
 					FlushTableAlias(names);
 				}
 				else {
 					if (!IsIdentifier(token)) {
-						throw parser.H("Expected table name but found: " + token.Text);
+						throw parser.CreateMalformedException("Expected table name but found: " + token.Text);
 					}
 
 					// A name plus alias are already held, so a third bare word means a missing
 					// comma.
-					if (names.Pc() > 1) {
-						throw parser.H("Expected ',' but found: " + token.Text);
+					if (names.Size() > 1) {
+						throw parser.CreateMalformedException("Expected ',' but found: " + token.Text);
 					}
 
-					parser.Q();
+					parser.NextToken();
 					names.Add(token.Text);
 					aliasPending = false;
 				}
@@ -326,21 +326,21 @@ namespace MelmeTro.Support.Legacy
 		/// </summary>
 		private void FlushTableAlias(StringList names)
 		{
-			if (names.Pc() > 0)
+			if (names.Size() > 0)
 			{
 				String alias = "";
-				if (names.Pc() > 1)
+				if (names.Size() > 1)
 				{
-					alias = (String) names.Pc(1);
+					alias = (String) names.GetAt(1);
 				}
-                this.l.PH((String) names.Pc(0), alias);
+                this.Properties.Put((String) names.GetAt(0), alias);
 				names.Clear();
 			}
 		}
 
 		private void ParseOrderBy(ExpressionWriter parser)
 		{
-			NameToken token = parser.H();
+			NameToken token = parser.CurrentToken();
 			if (token.IsEmpty())
 			{
 				return;
@@ -348,32 +348,32 @@ namespace MelmeTro.Support.Legacy
 
 			if (!token.Equals("ORDER"))
 			{
-				throw parser.H("Expected ORDER but found: " + token);
+				throw parser.CreateMalformedException("Expected ORDER but found: " + token);
 			}
-			parser.P("BY");
+			parser.ExpectKeyword("BY");
 			// The first column is read through J; the loop only breaks on end of input, GROUP,
 			// LIMIT or a terminator, and any other token after an item is an error.
-			for (NameToken next = parser.J();;)
+			for (NameToken next = parser.ExpectIdentifier();;)
 			{
                 OrderItem item = ParseOrderItem(parser);
-				abl.Add(item);
+				OrderByItems.Add(item);
 				
-				next = parser.H();
+				next = parser.CurrentToken();
 				if (next.IsEmpty())
 				{
 					break;
 				}
 
 				String text = next.Text;
-				if (StringUtil.Pi(text, ","))
+				if (StringUtil.EqualsIgnoreCase(text, ","))
 				{
-					parser.Q();
+					parser.NextToken();
 				}
-				else if(!(StringUtil.Pi(text, "GROUP")  && !next.IsLiteral
-					|| StringUtil.Pi(text, "LIMIT") && !next.IsLiteral 
+				else if(!(StringUtil.EqualsIgnoreCase(text, "GROUP")  && !next.IsLiteral
+					|| StringUtil.EqualsIgnoreCase(text, "LIMIT") && !next.IsLiteral 
 					|| next.Kind == ValueKind.Terminator))
 				{
-					throw parser.H("Expected column name or ',', found '" + next + "' instead.");
+					throw parser.CreateMalformedException("Expected column name or ',', found '" + next + "' instead.");
 				}
 				else break;
 			}
@@ -384,21 +384,21 @@ namespace MelmeTro.Support.Legacy
         /// </summary>
         private OrderItem ParseOrderItem(ExpressionWriter parser)
 		{
-			NameToken column = parser.H();
+			NameToken column = parser.CurrentToken();
 			SortDirection direction = SortDirection.Ascending;
 
-			NameToken next = parser.Q();
+			NameToken next = parser.NextToken();
 			if (next.Equals("ASC"))
 			{
 				direction = SortDirection.Ascending;
-				parser.Q();
+				parser.NextToken();
 			}
 			else
 			{
                 if (next.Equals("DESC"))
 				{
 					direction = SortDirection.Descending;
-					parser.Q();
+					parser.NextToken();
 				}
 			}
 
@@ -421,7 +421,7 @@ namespace MelmeTro.Support.Legacy
         /// </summary>
         private void ParseNumberClause(ExpressionWriter parser, string keyword)
         {
-            NameToken token = parser.H();
+            NameToken token = parser.CurrentToken();
             if (token.IsEmpty())
             {
                 return;
@@ -429,33 +429,33 @@ namespace MelmeTro.Support.Legacy
 
             if (!token.Equals(keyword))
             {
-                throw parser.H("Expected " + keyword + " but found: " + token.Text);
+                throw parser.CreateMalformedException("Expected " + keyword + " but found: " + token.Text);
             }
 
-            NameToken valueToken = parser.Q();
+            NameToken valueToken = parser.NextToken();
             bool[] parsed = new bool[1];
             int first;
             int count = first = this.ParseInteger(valueToken, parsed);
 
             if (!parsed[0])
             {
-                throw parser.H("Expecting number ',', found '" + valueToken.Text + "' instead.");
+                throw parser.CreateMalformedException("Expecting number ',', found '" + valueToken.Text + "' instead.");
             }
 
-            NameToken next = parser.s();
+            NameToken next = parser.PeekToken();
             if (next.Equals(","))
             {
-                parser.Q();
-                valueToken = parser.Q();
+                parser.NextToken();
+                valueToken = parser.NextToken();
                 count = this.ParseInteger(valueToken, parsed);
                 if (!parsed[0])
                 {
-                    throw parser.H("Expecting number ',', found '" + valueToken.Text + "' instead.");
+                    throw parser.CreateMalformedException("Expecting number ',', found '" + valueToken.Text + "' instead.");
                 }
 
-                abr = first;
+                Offset = first;
             }
-            abq = count;
+            Limit = count;
         }
 
         /// <summary>
@@ -484,7 +484,7 @@ namespace MelmeTro.Support.Legacy
 
         private void ParseGroupBy(ExpressionWriter parser)
         {
-            NameToken token = parser.H();
+            NameToken token = parser.CurrentToken();
             if (token.IsEmpty())
             {
                 return;
@@ -492,16 +492,16 @@ namespace MelmeTro.Support.Legacy
 
             if (!token.Equals("GROUP"))
             {
-                throw parser.H("Expected GROUP but found: " + token);
+                throw parser.CreateMalformedException("Expected GROUP but found: " + token);
             }
-            parser.P("BY");
+            parser.ExpectKeyword("BY");
 
             // Each iteration reads a column with J, then the separator with Q; a comma simply
             // continues to the next J.
-            for (NameToken column = parser.J(); ; column = parser.J())
+            for (NameToken column = parser.ExpectIdentifier(); ; column = parser.ExpectIdentifier())
             {
-                abm.Add(column);
-                column = parser.Q();
+                Values.Add(column);
+                column = parser.NextToken();
                 if (column.IsEmpty())
                 {
                     break;
@@ -511,10 +511,10 @@ namespace MelmeTro.Support.Legacy
                 if (text.Equals(","))
                 {
                 }
-                else if (!(StringUtil.Pi(text, "LIMIT") && !column.IsLiteral
+                else if (!(StringUtil.EqualsIgnoreCase(text, "LIMIT") && !column.IsLiteral
                                || column.Kind == ValueKind.Terminator))
                 {
-                    throw parser.H("Expected column name or ',', found '" + column + "' instead.");
+                    throw parser.CreateMalformedException("Expected column name or ',', found '" + column + "' instead.");
                 }
                 else break;
             }

@@ -17,8 +17,8 @@ namespace MelmeTro.Support.Legacy
         {
             this.ParseUpdateTable(parser);
             this.ParseSetClauses(parser);
-            W(parser, true);
-            this.x(parser);
+            ParseWhere(parser, true);
+            this.ReadColumnNames(parser);
         }
 
         protected internal override TableSpec Clone()
@@ -30,27 +30,27 @@ namespace MelmeTro.Support.Legacy
         public override string ToSql()
         {
             System.Text.StringBuilder sql = new System.Text.StringBuilder();
-            sql.Append("UPDATE ").Append(this.B(abj)).Append(" SET ");
-            for (int i = 0; i < abi.PV(); i++)
+            sql.Append("UPDATE ").Append(this.QuoteIdentifier(TableAlias)).Append(" SET ");
+            for (int i = 0; i < Columns.Size(); i++)
             {
                 if (i > 0)
                 {
                     sql.Append(", ");
                 }
-                sql.Append(this.B(abi.Pi(i).P)).Append(" = ");
-                if (abi.Pi(i).aay.IsPlaceholder())
+                sql.Append(this.QuoteIdentifier(Columns.Get(i).name)).Append(" = ");
+                if (Columns.Get(i).token.IsPlaceholder())
                 {
-                    sql.Append(abi.Pi(i).aay.Text);
+                    sql.Append(Columns.Get(i).token.Text);
                 }
                 else
                 {
-                    sql.Append(ExpressionWriter.f(abi.Pi(i).aay));
+                    sql.Append(ExpressionWriter.FormatToken(Columns.Get(i).token));
                 }
             }
-            if (abk != null)
+            if (Where != null)
             {
                 sql.Append(" WHERE ");
-                f(sql);
+                AppendWhere(sql);
             }
 	
             string result = sql.ToString();
@@ -59,40 +59,40 @@ namespace MelmeTro.Support.Legacy
 
         public void ParseUpdateTable(ExpressionWriter parser)
         {
-            NameToken token = parser.Q();
+            NameToken token = parser.NextToken();
             bool present = !token.IsEmpty();
             if (!present)
             {
-                throw parser.H("Expected table name but statement ended prematurely.");
+                throw parser.CreateMalformedException("Expected table name but statement ended prematurely.");
             }
-            abj = token.Text;
+            TableAlias = token.Text;
         }
 
         public void ParseSetClauses(ExpressionWriter parser)
         {
-            parser.P("SET");
+            parser.ExpectKeyword("SET");
             while (true)
             {
-                NameToken column = parser.Q();
+                NameToken column = parser.NextToken();
                 // The operator token is read but not checked, so any token between column and
                 // value is accepted.
-                NameToken op = parser.Q();
-                NameToken value = parser.Q();
+                NameToken op = parser.NextToken();
+                NameToken value = parser.NextToken();
 
                 if (column.IsEmpty() || op.IsEmpty() || value.IsEmpty())
                 {
-                    throw parser.H("Expected column=value expression but statement ended prematurely.");
+                    throw parser.CreateMalformedException("Expected column=value expression but statement ended prematurely.");
                 }
 
                 // Unnamed placeholders become "@n" from the shared abt counter, the same scheme as
                 // INSERT.
                 if (value.Equals(NameToken.Unknown))
                 {
-                    value = new NameToken("@" + abt++, ValueKind.Identifier);
+                    value = new NameToken("@" + NextParameterIndex++, ValueKind.Identifier);
                 }
 
-                abi.Add(new Column(column.Text, "", value));
-                NameToken next = parser.s();
+                Columns.Add(new Column(column.Text, "", value));
+                NameToken next = parser.PeekToken();
                 // The SET list ends at end of input or WHERE, leaving WHERE for the caller to
                 // parse.
                 if (next.IsEmpty())
@@ -105,10 +105,10 @@ namespace MelmeTro.Support.Legacy
                 }
                 else if (!next.Equals(","))
                 {
-                    throw parser.H("Expected ',' but found: " + next);
+                    throw parser.CreateMalformedException("Expected ',' but found: " + next);
                 }
 
-                parser.Q();
+                parser.NextToken();
             }
         }
     }

@@ -50,7 +50,7 @@ namespace MelmeTro.Support.LegacyTokens {
 				return false;
 			}
 
-			Boolean result = StringUtil.Pi(this.Text, keyword);
+			Boolean result = StringUtil.EqualsIgnoreCase(this.Text, keyword);
 			return result;
 		}
 
@@ -63,7 +63,7 @@ namespace MelmeTro.Support.LegacyTokens {
 				return false;
 			}
 
-			Boolean result = StringUtil.Pi(this.Text, op);
+			Boolean result = StringUtil.EqualsIgnoreCase(this.Text, op);
 			return result;
 		}
 
@@ -71,7 +71,7 @@ namespace MelmeTro.Support.LegacyTokens {
 			if (other is NameToken) {
 				NameToken token = (NameToken)other;
 				// The non-short-circuit & means both the text and the kind must match.
-				Boolean result = StringUtil.Pi(this.Text, token.Text) & token.Kind == this.Kind;
+				Boolean result = StringUtil.EqualsIgnoreCase(this.Text, token.Text) & token.Kind == this.Kind;
 				return result; 
 			}
 
@@ -79,7 +79,7 @@ namespace MelmeTro.Support.LegacyTokens {
 			// overridden.
 			if (other is String) {
 				String text = (String)other;
-				Boolean matches = StringUtil.Pi(this.Text, text);
+				Boolean matches = StringUtil.EqualsIgnoreCase(this.Text, text);
 				return matches;
 			}
 

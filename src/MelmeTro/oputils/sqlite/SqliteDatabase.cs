@@ -30,7 +30,7 @@ namespace MelmeTro.oputils.sqlite
         /// <summary>
         /// Binds the value as the next unnamed parameter (@p1, @p2, ...), typed by its own type.
         /// </summary>
-        public void AddParameter(object value) { AddParameter(value == null ? DbType.Object : ParameterLookup.P(value.GetType()), value); }
+        public void AddParameter(object value) { AddParameter(value == null ? DbType.Object : ParameterLookup.ToDbType(value.GetType()), value); }
 
         public void ExecuteNonQuery() { Execute(); }
     }

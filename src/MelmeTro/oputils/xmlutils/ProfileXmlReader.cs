@@ -113,8 +113,6 @@ namespace MelmeTro.oputils.xmlutils
         /// </summary>
         public void Pc(bool keepChildren) { buildDom = keepChildren; }
 
-        public void PD(bool keepChildren) { Pc(keepChildren); }
-
         /// <summary>
         /// The attributes (ElementEntry) of the current element.
         /// </summary>
@@ -131,8 +129,6 @@ namespace MelmeTro.oputils.xmlutils
         /// The source between two offsets.
         /// </summary>
         public string PK(int start, int end) { return source.Substring(start, end - start); }
-
-        public void PT(string text) { PR(text); }
 
         /// <summary>
         /// Selects an element: "/root/child/" by names, "[n]" for the n-th child (1-based).

@@ -61,34 +61,34 @@ namespace System.Data.MelmeTro.Excel
     private CommandResult Run(CommandBehavior behavior, out int rows)
     {
       if (connection == null)
-        throw ExceptionTranslator.fY(240);
+        throw ExceptionTranslator.CreateError(240);
       if (connection.State != ConnectionState.Open)
-        throw ExceptionTranslator.fY(201);
+        throw ExceptionTranslator.CreateError(201);
       connection.ApplyLicenseSettings();
       CacheConnection engine = connection.ConnectionEngine;
       CacheRequest request = new CacheRequest();
-      request.ty = new CommandBuilder();
-      request.ua = engine;
-      request.ty.SetConnection(engine);
-      request.ty.SetTimeout(commandTimeout);
-      request.uc = (int)behavior;
+      request.commandBuilder = new CommandBuilder();
+      request.connection = engine;
+      request.commandBuilder.SetConnection(engine);
+      request.commandBuilder.SetTimeout(commandTimeout);
+      request.commandBehavior = (int)behavior;
       foreach (ExcelParameter parameter in parameters)
       {
         object value = parameter.Value is DBNull ? null : parameter.Value;
         ColumnSpec spec = new ColumnSpec(parameter.ParameterName.TrimStart('@'), value);
-        spec.P = value == null ? "string" : ParameterLookup.GetTypeName(value.GetType());
-        request.tz.Add(spec);
+        spec.TypeName = value == null ? "string" : ParameterLookup.GetTypeName(value.GetType());
+        request.parameters.Add(spec);
       }
       Statement statement;
       if (commandType == CommandType.StoredProcedure)
       {
-        request.ub = 4;
-        request.ty.SetCommandType(4);
-        statement = Statement.M(commandText);
+        request.commandType = 4;
+        request.commandBuilder.SetCommandType(4);
+        statement = Statement.CreateRaw(commandText);
       }
       else
-        statement = (engine.IsQueryPassthrough() && engine.IsOffline()) ? Statement.M(commandText) : Statement.B(commandText);
-      CommandResult result = request.P(statement);
+        statement = (engine.IsQueryPassthrough() && engine.IsOffline()) ? Statement.CreateRaw(commandText) : Statement.Parse(commandText);
+      CommandResult result = request.Execute(statement);
       rows = request.rowsAffected[0];
       return result;
     }

@@ -138,7 +138,7 @@ namespace System.Data.MelmeTro.Excel
     /// managed members that may already be finalized.
     /// </summary>
     ~ExcelConnection() {
-      ConnectionEngine.PB();
+      ConnectionEngine.DisposeConnection();
     }
 
     /// <summary>
@@ -274,7 +274,7 @@ namespace System.Data.MelmeTro.Excel
     {
       get
       {
-        return ConnectionEngine.o();
+        return ConnectionEngine.GetTimeout();
       }
     }
 
@@ -338,7 +338,7 @@ namespace System.Data.MelmeTro.Excel
       get
       {
         // Only Closed (0) and Open (1) are ever reported.
-        return (ConnectionState)(ConnectionEngine.PT () ? 1 : 0);
+        return (ConnectionState)(ConnectionEngine.IsInitialized () ? 1 : 0);
       }
     }
 
@@ -381,11 +381,11 @@ namespace System.Data.MelmeTro.Excel
     {
       try
       {
-        ConnectionEngine.PQ();
+        ConnectionEngine.Reset();
       }
       catch (Exception e)
       {
-        throw ExceptionTranslator.fR(e);
+        throw ExceptionTranslator.WrapException(e);
       }
     }
 
@@ -420,37 +420,37 @@ namespace System.Data.MelmeTro.Excel
     public override void Open()
     {
       // Calling Open on a connection that is already open throws instead of reopening it.
-      if (ConnectionEngine.PT ())
+      if (ConnectionEngine.IsInitialized ())
       {
-        throw ExceptionTranslator.fY(200);
+        throw ExceptionTranslator.CreateError(200);
       }
 
       try
       {
         // Every setting is pushed to the engine as a string before PH() runs, so all values must
         // be in place first. Booleans become "True" or "False".
-        ConnectionEngine.M("AllowFormula", connectionStringBuilder.AllowFormula.ToString());
-        ConnectionEngine.M("AutoCache", connectionStringBuilder.AutoCache.ToString());
-        ConnectionEngine.M("AutoDiscoverColumnType", connectionStringBuilder.AutoDiscoverColumnType.ToString());
-        ConnectionEngine.M("CacheLocation", connectionStringBuilder.CacheLocation);
-        ConnectionEngine.M("EmptyTextMode", connectionStringBuilder.EmptyTextMode);
-        ConnectionEngine.M("ExcelFile", connectionStringBuilder.ExcelFile);
-        ConnectionEngine.M("Header", connectionStringBuilder.Header.ToString());
-        ConnectionEngine.M("IgnoreCalcError", connectionStringBuilder.IgnoreCalcError.ToString());
-        ConnectionEngine.M("Location", connectionStringBuilder.Location);
-        ConnectionEngine.M("Logfile", connectionStringBuilder.Logfile);
-        ConnectionEngine.M("Offline", connectionStringBuilder.Offline.ToString());
-        ConnectionEngine.M("Orientation", connectionStringBuilder.Orientation);
-        ConnectionEngine.M("Other", connectionStringBuilder.Other);
-        ConnectionEngine.M("PseudoColumns", connectionStringBuilder.PseudoColumns);
-        ConnectionEngine.M("Recalculate", connectionStringBuilder.Recalculate.ToString());
-        ConnectionEngine.M("RTK", connectionStringBuilder.RTK);
-        ConnectionEngine.M("Tables", connectionStringBuilder.Tables);
-        ConnectionEngine.M("Verbosity", connectionStringBuilder.Verbosity);
-        ConnectionEngine.M("Version", connectionStringBuilder.Version);
-        ConnectionEngine.PH();
+        ConnectionEngine.SetConnectionOption("AllowFormula", connectionStringBuilder.AllowFormula.ToString());
+        ConnectionEngine.SetConnectionOption("AutoCache", connectionStringBuilder.AutoCache.ToString());
+        ConnectionEngine.SetConnectionOption("AutoDiscoverColumnType", connectionStringBuilder.AutoDiscoverColumnType.ToString());
+        ConnectionEngine.SetConnectionOption("CacheLocation", connectionStringBuilder.CacheLocation);
+        ConnectionEngine.SetConnectionOption("EmptyTextMode", connectionStringBuilder.EmptyTextMode);
+        ConnectionEngine.SetConnectionOption("ExcelFile", connectionStringBuilder.ExcelFile);
+        ConnectionEngine.SetConnectionOption("Header", connectionStringBuilder.Header.ToString());
+        ConnectionEngine.SetConnectionOption("IgnoreCalcError", connectionStringBuilder.IgnoreCalcError.ToString());
+        ConnectionEngine.SetConnectionOption("Location", connectionStringBuilder.Location);
+        ConnectionEngine.SetConnectionOption("Logfile", connectionStringBuilder.Logfile);
+        ConnectionEngine.SetConnectionOption("Offline", connectionStringBuilder.Offline.ToString());
+        ConnectionEngine.SetConnectionOption("Orientation", connectionStringBuilder.Orientation);
+        ConnectionEngine.SetConnectionOption("Other", connectionStringBuilder.Other);
+        ConnectionEngine.SetConnectionOption("PseudoColumns", connectionStringBuilder.PseudoColumns);
+        ConnectionEngine.SetConnectionOption("Recalculate", connectionStringBuilder.Recalculate.ToString());
+        ConnectionEngine.SetConnectionOption("RTK", connectionStringBuilder.RTK);
+        ConnectionEngine.SetConnectionOption("Tables", connectionStringBuilder.Tables);
+        ConnectionEngine.SetConnectionOption("Verbosity", connectionStringBuilder.Verbosity);
+        ConnectionEngine.SetConnectionOption("Version", connectionStringBuilder.Version);
+        ConnectionEngine.Initialize();
 
-        LogSettings.P = ConnectionEngine.i();
+        LogSettings.P = ConnectionEngine.GetLocationOrCurrentDirectory();
         LogSettings.yh = connectionStringBuilder.Logfile;
         
         // If Verbosity does not parse as a number, for example when empty, the log level falls
@@ -469,7 +469,7 @@ namespace System.Data.MelmeTro.Excel
       }
       catch (Exception e)
       {
-        throw ExceptionTranslator.fR(e);
+        throw ExceptionTranslator.WrapException(e);
       }
     }
 
@@ -536,9 +536,9 @@ namespace System.Data.MelmeTro.Excel
     {
       // Schema queries need an open connection. On a closed connection they throw before any
       // lookup.
-      if (!ConnectionEngine.PT ())
+      if (!ConnectionEngine.IsInitialized ())
       {
-        throw ExceptionTranslator.fY(201);
+        throw ExceptionTranslator.CreateError(201);
       }
 
       try
@@ -551,7 +551,7 @@ namespace System.Data.MelmeTro.Excel
       }
       catch (Exception e)
       {
-        throw ExceptionTranslator.fR(e);
+        throw ExceptionTranslator.WrapException(e);
       }
     }
 
@@ -579,7 +579,7 @@ namespace System.Data.MelmeTro.Excel
   public string Config(String config)
   {
     ConfigRequest args = new ConfigRequest(config);
-    return ConnectionEngine.J(args);
+    return ConnectionEngine.ResolveProcedureResult(args);
   }
   }
 }

@@ -44,8 +44,8 @@ namespace System.Data.MelmeTro.Excel
     /// </summary>
     internal void M()
     {
-      if (ConnectionEngine.PT())
-        throw ExceptionTranslator.fY(200);
+      if (ConnectionEngine.IsInitialized())
+        throw ExceptionTranslator.CreateError(200);
     }
 
     /// <summary>
@@ -66,7 +66,7 @@ namespace System.Data.MelmeTro.Excel
     /// </summary>
     internal void f()
     {
-      bool closed = !ConnectionEngine.PT();
+      bool closed = !ConnectionEngine.IsInitialized();
       if (closed)
         Open();
       try

@@ -29,7 +29,7 @@ namespace System.Data.MelmeTro.Excel
     public override bool Read()
     {
       if (closed)
-        throw ExceptionTranslator.fY(300);
+        throw ExceptionTranslator.CreateError(300);
       started = true;
       ended = !result.ReadNext();
       return !ended;
@@ -38,11 +38,11 @@ namespace System.Data.MelmeTro.Excel
     public override object GetValue(int ordinal)
     {
       if (closed)
-        throw ExceptionTranslator.fY(300);
+        throw ExceptionTranslator.CreateError(300);
       if (!started)
-        throw ExceptionTranslator.fY(301);
+        throw ExceptionTranslator.CreateError(301);
       if (ended)
-        throw ExceptionTranslator.fY(302);
+        throw ExceptionTranslator.CreateError(302);
       return result.ReadValue(ordinal) ?? DBNull.Value;
     }
 
