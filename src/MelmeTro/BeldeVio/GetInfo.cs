@@ -143,7 +143,7 @@ namespace MelmeTro.BeldeVio
                             OperationDescriptor rsdi = fc.ang.GetOperation();
                             if (rsdi == null)
                             {
-                                rsdi = new OperationDescriptor(FeedHelper.K(ctx.MapPath(name)));
+                                rsdi = new OperationDescriptor(Path.GetFileNameWithoutExtension(ctx.MapPath(name)));
                                 rsdi.aot = true;
                             }
                             rsdi.aor = type;

@@ -20,7 +20,7 @@ namespace MelmeTro.BeldeVio {
 	  public void Exec(MIRORELContext ctx) {
 		string file = ctx.GetInput("file");
 
-		if (MelmeTro.Support.FeedHelper.B(file)) {
+		if (string.IsNullOrEmpty(file)) {
 			throw new MIRORELException("mirorel:read", "The file name cannot be null.");
 		}
 

@@ -145,9 +145,9 @@ namespace MelmeTro.FeedOps
                 
                 string table = astate.FeedAlias;
                 
-                if (DatabaseCache.PK(sqldb, table))
+                if (DbHelper.TableExists(sqldb, table))
 				{
-                    DatabaseCache.PJ(sqldb, table);
+                    DbHelper.DropTable(sqldb, table);
 				}
 
 				if (astate.Items.PY() <= 0)

@@ -586,7 +586,7 @@ namespace MelmeTro.Support {
             if (!@as) {
                 byte[] z = new byte[P];
                 // make a copy of the data array that's exactly the right size
-                ArrayCopier.x(l, 0, z, 0, P);
+                Array.Copy(l, 0, z, 0, P);
                 NotifyCallback(z, M, f, (int)y);
             }
             else {
@@ -643,7 +643,7 @@ namespace MelmeTro.Support {
             int y = l.LastIndexOf(':');
             bool @as = y == -1;
             if (!@as) {
-                l = PasswordUtil.MB(l, y + 1);
+                l = StringUtil.Substring(l, y + 1);
             }
             string z = l.Replace(DirectorySeparator, '/');
             return z;
@@ -655,7 +655,7 @@ namespace MelmeTro.Support {
         protected internal string GetDirectoryPart(string l) {
             int y = FindLastSeparator(l);
             if (y == 0) {
-                string by = PasswordUtil.A(l, 0, 1);
+                string by = StringUtil.Substring(l, 0, 1);
                 return by;
             }
 
@@ -664,11 +664,11 @@ namespace MelmeTro.Support {
                 return by;
             }
             if (y > 1 && l[y - 1] == ':') {
-                string by = PasswordUtil.A(l, 0, y + 1);
+                string by = StringUtil.Substring(l, 0, y + 1);
                 return by;
             }
 
-            string @do = PasswordUtil.A(l, 0, y);
+            string @do = StringUtil.Substring(l, 0, y);
             return @do;
         }
 
@@ -679,7 +679,7 @@ namespace MelmeTro.Support {
                 return by;
             }
 
-            string @do = PasswordUtil.MB(l, y + 1);
+            string @do = StringUtil.Substring(l, y + 1);
             return @do;
         }
 

@@ -86,26 +86,6 @@ namespace MelmeTro.Support
 			Array.Copy(value, result, Math.Min(count, value.Length));
 			return result;
 		}
-
-		public static string MB(string value, int start) { return StringUtil.Substring(value, start); }
-
-		public static string A(string value, int start, int end) { return StringUtil.Substring(value, start, end); }
-	}
-
-	internal static class ArrayCopier
-	{
-		public static void x(Array source, int sourceIndex, Array target, int targetIndex, int count)
-		{
-			Array.Copy(source, sourceIndex, target, targetIndex, count);
-		}
-	}
-
-	internal static class AttributeParser
-	{
-		public static int fo(string value)
-		{
-			return int.Parse(value);
-		}
 	}
 
 	/// <summary>

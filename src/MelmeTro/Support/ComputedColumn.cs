@@ -66,7 +66,7 @@ namespace MelmeTro.Support {
             var first = new string[1];
             first[0] = arguments.Get(0);
             var rest = new string[arguments.Size() - 1];
-            ArrayUtil.l((string[])arguments.PQ(typeof(string)), 1, rest, 0, rest.Length);
+            Array.Copy((string[])arguments.PQ(typeof(string)), 1, rest, 0, rest.Length);
             return formatter.Format(item, function, first, rest);
         }
     }

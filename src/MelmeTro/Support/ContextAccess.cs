@@ -290,7 +290,7 @@ namespace MelmeTro.Support
                         if (StringUtil.EqualsIgnoreCase(p.B, (string)e.Key) && inputs.GetAttr(p.B) == null)
                             inputs.SetAttr(p.B, NameValidator.MM(e.Value));
             foreach (ParamInfo p in info.aog)
-                if (p.adj && !(op is ScriptOperation && ScriptLoader.InfoRequest(state, inputs)) && p.B.IndexOf('*') < 0 && FeedHelper.B(child.GetInput(p.B)))
+                if (p.adj && !(op is ScriptOperation && ScriptLoader.InfoRequest(state, inputs)) && p.B.IndexOf('*') < 0 && string.IsNullOrEmpty(child.GetInput(p.B)))
                     throw new MissingParameterException("The input '" + p.B + "' of the operation '" + name + "' is required.");
             MIRORELContext caller = state.Current;
             state.Current = child;

@@ -189,7 +189,7 @@ namespace MelmeTro.Support
                 bool includeCustomNames = MIRORELUtils.GetAsBool(context.GetInput(OptionKeys.IncludeCustomNamesKey));
                 string file = context.GetInput(OptionKeys.FileKey);
                 
-                if (!NameValidator.PY(file))
+                if (!File.Exists(file))
                 {
                     throw new MissingParameterException("The file doesn't exist.");
                 }
@@ -226,7 +226,7 @@ namespace MelmeTro.Support
             {
                 string file = context.GetInput(OptionKeys.FileKey);
 
-                if (!NameValidator.PY(file))
+                if (!File.Exists(file))
                 {
                     throw new MissingParameterException("The file doesn't exist.");
                 }
@@ -281,7 +281,7 @@ namespace MelmeTro.Support
             {
                 string file = context.GetInput(OptionKeys.FileKey);
 
-                if (!NameValidator.PY(file))
+                if (!File.Exists(file))
                 {
                     throw new MissingParameterException("The file doesn't exist.");
                 }
@@ -483,14 +483,14 @@ namespace MelmeTro.Support
                 }
 
                 bool overwrite = MIRORELUtils.GetAsBool(context.GetInput(OptionKeys.OverwriteKey));
-                if (NameValidator.PY(file))
+                if (File.Exists(file))
                 {
                     if (!overwrite)
                     {
                         throw new MissingParameterException("File exists and overwrite was set to false.");
                     }
 
-                    NameValidator.PD(file);
+                    File.Delete(file);
                 }
 
                 string sheetName = context.GetInput("sheet");
@@ -877,7 +877,7 @@ namespace MelmeTro.Support
                 int lastRow = -1;
                 if (limit != null && limit.Length > 0) lastRow = int.Parse(limit);
 
-                if (!NameValidator.PY(file))
+                if (!File.Exists(file))
                 {
                     throw new MissingParameterException("The file doesn't exist.");
                 }
@@ -1106,7 +1106,7 @@ namespace MelmeTro.Support
                 }
 
                 sql.Append(");");
-                DatabaseCache.PQ(database, sql.ToString());
+                DbHelper.ExecuteRaw(database, sql.ToString());
             }
 
             private static string[] GetHeaderNames(MIRORELContext context)

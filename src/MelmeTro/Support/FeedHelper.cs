@@ -38,13 +38,6 @@ namespace MelmeTro.Support
             return value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;");
         }
 
-        public static bool B(string value) { return string.IsNullOrEmpty(value); }
-
-        /// <summary>
-        /// The script name of a path: its file name without the extension.
-        /// </summary>
-        public static string K(string path) { return Path.GetFileNameWithoutExtension(path); }
-
         public static string n(MIRORELContext ctx, string file) { return File.ReadAllText(ctx.MapPath(file)); }
 
         /// <summary>
@@ -87,15 +80,15 @@ namespace MelmeTro.Support
         {
             ScriptLoader script = new ScriptLoader(file);
             script.Parse();
-            OperationDescriptor d = script.Header.GetOperation() ?? new OperationDescriptor(K(file));
+            OperationDescriptor d = script.Header.GetOperation() ?? new OperationDescriptor(Path.GetFileNameWithoutExtension(file));
             string root = Path.GetFullPath(((ContextAccess)ctx).PU().apc.Y).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string url = (file.StartsWith(root) ? file.Substring(root.Length) : file).Replace('\\', '/');
-            if (!B(ctx.GetInput("siteurl")))
+            if (!string.IsNullOrEmpty(ctx.GetInput("siteurl")))
                 url = ctx.GetInput("siteurl").TrimEnd('/') + "/" + url;
             FileInfo fi = new FileInfo(file);
             MIRORELItem o = ctx.GetOutputItem();
             o.ClearAttrs("*");
-            o.SetAttr("title", B(d.aol) ? K(file) : d.aol);
+            o.SetAttr("title", string.IsNullOrEmpty(d.aol) ? Path.GetFileNameWithoutExtension(file) : d.aol);
             o.SetAttr("description", d.Pc());
             o.SetAttr("url", url);
             o.SetAttr("infourl", url + "?@info");

@@ -63,7 +63,7 @@ namespace MelmeTro.Support {
         void ParseExcludedAttributes(string l) { // used for convenience converting a string to a number
             int y;
             try {
-                y = AttributeParser.fo(l);
+                y = int.Parse(l);
                 SetExcludedAttributes(y);
                 return;
             }
@@ -537,7 +537,7 @@ namespace MelmeTro.Support {
 
                     // test if file is within the directory path?
                     if (z.Length <= k.Length) {
-                        if (this.EqualsPath(PasswordUtil.A(k, 0, z.Length), z)) {
+                        if (this.EqualsPath(StringUtil.Substring(k, 0, z.Length), z)) {
                             dd = true;
                             break;
                         }

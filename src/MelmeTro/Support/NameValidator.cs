@@ -90,10 +90,6 @@ namespace MelmeTro.Support
 
         internal static bool DirectoryExists(string path) { return Directory.Exists(path); }
 
-        internal static bool PY(string file) { return File.Exists(file); }
-
-        internal static void PD(string file) { File.Delete(file); }
-
         internal static string[] GetFiles(string dir, string mask) { return Directory.GetFiles(dir, mask); }
 
         internal static string ReadAllText(string file) { return File.ReadAllText(file); }
@@ -136,14 +132,6 @@ namespace MelmeTro.Support
         internal static bool EqualsIgnoreCase(string a, string b) { return StringUtil.EqualsIgnoreCase(a, b); }
 
         internal static bool Matches(string name, string other) { return EqualsIgnoreCase(name, other); }
-    }
-
-    internal static class ArrayUtil
-    {
-        internal static void l(Array source, int sourceIndex, Array target, int targetIndex, int length)
-        {
-            Array.Copy(source, sourceIndex, target, targetIndex, length);
-        }
     }
 
     internal static class Clock

@@ -27,7 +27,7 @@ namespace MelmeTro.Support
         {
             m_columnNames = new string[sourceColumnNames.Length + 1];
             m_columnNames[0] = "ID";
-            ArrayUtil.l(sourceColumnNames, 0, m_columnNames, 1,
+            Array.Copy(sourceColumnNames, 0, m_columnNames, 1,
                 sourceColumnNames.Length);
         }
         public string[] GetHeaders()
@@ -39,7 +39,7 @@ namespace MelmeTro.Support
         {
             m_typeCodes = new MelmeTro.ExcelOps.calc.CellKind[typeCodes.Length + 1];
             m_typeCodes[0] = MelmeTro.ExcelOps.calc.CellKind.Number;
-            ArrayUtil.l(typeCodes, 0, m_typeCodes, 1, typeCodes.Length);
+            Array.Copy(typeCodes, 0, m_typeCodes, 1, typeCodes.Length);
         }
         public MelmeTro.ExcelOps.calc.CellKind[] GetCellKinds()
         {
@@ -104,7 +104,7 @@ namespace MelmeTro.Support
                     break;
             }
             returnValues[0] = currentTableRow;
-            ArrayUtil.l(currentValues, 0, returnValues, 1, currentValues.Length);
+            Array.Copy(currentValues, 0, returnValues, 1, currentValues.Length);
 
             return returnValues;
         }

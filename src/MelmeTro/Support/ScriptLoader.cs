@@ -35,7 +35,7 @@ namespace MelmeTro.Support
         public void Load(string dir, string name, string text, object a, object b)
         {
             this.dir = dir;
-            this.name = FeedHelper.K(name);
+            this.name = Path.GetFileNameWithoutExtension(name);
             this.text = text ?? "";
             ang = new ScriptHeader(this.name, this.text);
         }
@@ -322,7 +322,7 @@ namespace MelmeTro.Support
             MIRORELItem o = ctx.GetOutputItem();
             o.ClearAttrs("*");
             o.SetAttr("info:type", "script");
-            o.SetAttr("info:name", FeedHelper.B(d.aol) ? name : d.aol);
+            o.SetAttr("info:name", string.IsNullOrEmpty(d.aol) ? name : d.aol);
             o.SetAttr("info:description", d.Pc());
             if (d.Methods != null)
                 o.SetAttr("info:methods", d.Methods);

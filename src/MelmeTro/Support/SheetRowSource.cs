@@ -363,9 +363,9 @@ namespace MelmeTro.Support
         {
             string[] colNames = new string[headerString.Length + 1];
             colNames[0] = "Id";
-            ArrayUtil.l(headerString, 0, colNames, 1, headerString.Length);
+            Array.Copy(headerString, 0, colNames, 1, headerString.Length);
             colNames = ColumnNameNormalizer.PY(colNames);
-            ArrayUtil.l(colNames, 1, headerString, 0, headerString.Length);
+            Array.Copy(colNames, 1, headerString, 0, headerString.Length);
             return headerString;
         }
         public void SetRange(CellRange bounds)

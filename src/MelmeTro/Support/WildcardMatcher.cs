@@ -27,7 +27,7 @@ namespace MelmeTro.Support {
                     while (true) {
                         // Backtracks by trying the rest of the pattern at each remaining suffix of
                         // l.
-                        k = !MatchesPattern(PasswordUtil.MB(l, h), PasswordUtil.MB(P, g));
+                        k = !MatchesPattern(StringUtil.Substring(l, h), StringUtil.Substring(P, g));
                         if (!k) {
                             return true;
                         }

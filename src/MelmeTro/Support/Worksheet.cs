@@ -129,7 +129,7 @@ namespace MelmeTro.Support
 
 		public void SetName(string name)
 		{
-			bool empty = CellAddress.MG(name);
+			bool empty = string.IsNullOrEmpty(name);
 			if (empty)
 			{
 				throw new WorksheetException(ErrorCode.cri, "The name cannot be null or empty.");

@@ -120,7 +120,7 @@ namespace MelmeTro.ExcelOps.calc
 
 		public static bool Mo(string range)
 		{
-			if (MG(range))
+			if (string.IsNullOrEmpty(range))
 				return false;
 			foreach (string part in range.Split(':'))
 				if (!MU(part))
@@ -132,8 +132,6 @@ namespace MelmeTro.ExcelOps.calc
 		{
 			return row >= 0 && row <= Worksheet.MaxRowIndex && column >= 0 && column <= Worksheet.MaxColumnIndex;
 		}
-
-		public static bool MG(string s) { return string.IsNullOrEmpty(s); }
 
 		public static bool PT(string s)
 		{

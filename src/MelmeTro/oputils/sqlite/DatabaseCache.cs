@@ -23,10 +23,6 @@ namespace MelmeTro.oputils.sqlite
                 db.Open();
         }
 
-        public static bool PK(SqliteDatabase db, string table) { return DbHelper.TableExists(db, table); }
-
-        public static void PJ(SqliteDatabase db, string table) { DbHelper.DropTable(db, table); }
-
         public static void U(SqliteDatabase db, StringList columns, string table)
         {
             string sql = "CREATE TABLE " + Quote(table) + " (";
@@ -48,8 +44,6 @@ namespace MelmeTro.oputils.sqlite
             }
             return "INSERT INTO " + Quote(table) + " (" + names + ") VALUES (" + values + ")";
         }
-
-        public static void PQ(SqliteDatabase db, string sql) { DbHelper.ExecuteRaw(db, sql); }
 
         private static string Quote(string name) { return "\"" + name.Replace("\"", "\"\"") + "\""; }
     }
