@@ -23,7 +23,7 @@ namespace MelmeTro.Tests
             foreach (string v in values)
                 items.Add(Item(attr, v, "id", v ?? "null"));
             items.Sort(sorter);
-            return Enumerable.Range(0, items.PY()).Select(i => ((MIRORELItem)items.Get(i)).GetAttr("id")).ToArray();
+            return Enumerable.Range(0, items.Count).Select(i => ((MIRORELItem)items.Get(i)).GetAttr("id")).ToArray();
         }
 
         [Theory]

@@ -103,10 +103,10 @@ namespace SqlQueryBuilder
                 AppendWhere(sql);
             }
 
-            if(OrderByItems.q() > 0) {
+            if(OrderByItems.Count > 0) {
                 sql.Append(" ORDER BY ");
 
-                for(int i = 0;i<OrderByItems.q();i++) {
+                for(int i = 0;i<OrderByItems.Count;i++) {
                     if(i > 0) {
                         sql.Append(", ");
                     }
@@ -116,10 +116,10 @@ namespace SqlQueryBuilder
                 }
             }
 
-            if(Values.q() > 0) {
+            if(Values.Count > 0) {
                 sql.Append(" GROUP BY ");
 
-                for(int i = 0;i<Values.q();i++) {
+                for(int i = 0;i<Values.Count;i++) {
                     if(i > 0) {
                         sql.Append(", ");
                     }
@@ -611,10 +611,10 @@ namespace SqlQueryBuilder
 
             sql.Append("INSERT INTO ").Append(QuoteIdentifier(TableAlias));
 
-            if(Columns.q() > 0) {
+            if(Columns.Count > 0) {
                 sql.Append(" (");
 
-                for(int i = 0;i<Columns.q();i++) {
+                for(int i = 0;i<Columns.Count;i++) {
                     if(i > 0) {
                         sql.Append(", ");
                     }
@@ -629,10 +629,10 @@ namespace SqlQueryBuilder
             // sets.
             if(IsDistinct) {
                 sql.Append(" DEFAULT VALUES");
-            } else if(Columns.q() > 0) {
+            } else if(Columns.Count > 0) {
                 sql.Append(" VALUES (");
 
-                for(int i = 0;i<Columns.q();i++) {
+                for(int i = 0;i<Columns.Count;i++) {
                     if(i > 0) {
                         sql.Append(", ");
                     }
@@ -718,7 +718,7 @@ namespace SqlQueryBuilder
 
                 // This is checked before the value is stored, so an extra value fails before it
                 // can index past the column list.
-                ok = index < Columns.q();
+                ok = index < Columns.Count;
 
                 if(!ok) {
                     throw tokenizer.CreateMalformedException("VALUE clause has more values than the column list.");
@@ -762,7 +762,7 @@ namespace SqlQueryBuilder
             }
 
             // The values ran out before the columns did.
-            ok = index >= Columns.q();
+            ok = index >= Columns.Count;
 
             if(!ok) {
                 throw tokenizer.CreateMalformedException("VALUES clause has fewer values than the column list.");
@@ -796,7 +796,7 @@ namespace SqlQueryBuilder
 
             sql.Append("UPDATE ").Append(QuoteIdentifier(TableAlias)).Append(" SET ");
 
-            for(int i = 0;i<Columns.q();i++) {
+            for(int i = 0;i<Columns.Count;i++) {
                 if(i > 0) {
                     sql.Append(", ");
                 }

@@ -54,8 +54,6 @@ namespace SqlQueryBuilder
 
     public class ObjectList<T> : MelmeTro.Support.ItemList<T>
     {
-        public int q() { return Count; }
-
         public T H(int index) { return this[index]; }
     }
 

@@ -36,7 +36,7 @@ namespace MelmeTro.BeldeVio
 					key = (string)myEnumerator.Current;
 					cInfo = (ConnectorInfo) mlist[key];
 					
-					IEnumerator myEnumerator2 = cInfo.akg.PR().GetEnumerator();
+					IEnumerator myEnumerator2 = cInfo.akg.Keys.GetEnumerator();
 					while ( myEnumerator2.MoveNext() )
 					{
 						pname = (string) myEnumerator2.Current;
@@ -448,7 +448,7 @@ namespace MelmeTro.BeldeVio
 			while ( enume.MoveNext() )
 			{
                 ConnectorInfo oInfo = (ConnectorInfo)enume.Current;
-				IEnumerator modEnum = oInfo.akg.PR().GetEnumerator();
+				IEnumerator modEnum = oInfo.akg.Keys.GetEnumerator();
 				string conname;
 				while ( modEnum.MoveNext() )
 				{

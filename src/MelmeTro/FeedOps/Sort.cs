@@ -82,7 +82,7 @@ namespace MelmeTro.FeedOps
 
 				MIRORELItemSorter sorter = new MIRORELItemSorter(compareElems, sortAscending, types);
 				itemsList.Sort(sorter);
-				for (int i = 0; i < itemsList.PY(); i++)
+				for (int i = 0; i < itemsList.Count; i++)
 				{
 					MIRORELItem item = (MIRORELItem) itemsList.Get(i);
 					ctx.GetOutputItem().CopyFrom(item);

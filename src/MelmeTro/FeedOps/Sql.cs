@@ -139,7 +139,7 @@ namespace MelmeTro.FeedOps
 
 			DatabaseCache.PY(sqldb);
 
-            for (int i = 0; i < states.PY(); i++)
+            for (int i = 0; i < states.Count; i++)
             {
                 FeedTask2 astate = (FeedTask2) states.Get(i);
                 
@@ -150,7 +150,7 @@ namespace MelmeTro.FeedOps
                     DbHelper.DropTable(sqldb, table);
 				}
 
-				if (astate.Items.PY() <= 0)
+				if (astate.Items.Count <= 0)
 					continue;
 
 				FeedResponse part0 = GetFeedResponse((MIRORELItem) astate.Items.Get(0));
@@ -163,7 +163,7 @@ namespace MelmeTro.FeedOps
 				sqldb.PrepareStatement(insertsql);
 
 				// loop records in the feed
-				for (int r = 0; r < astate.Items.PY(); r++)
+				for (int r = 0; r < astate.Items.Count; r++)
 				{
 					TableBuilder.x(sqldb, GetFeedResponse((MIRORELItem)astate.Items.Get(r)), columns, separator);
 					
@@ -210,14 +210,14 @@ namespace MelmeTro.FeedOps
 							
 			}
 
-			if (validFeeds.PY() > 0 && MIRORELUtils.GetAsBool(ctx.GetInput("nolocal"))) 
+			if (validFeeds.Count > 0 && MIRORELUtils.GetAsBool(ctx.GetInput("nolocal"))) 
 			{
 				CheckLocalAccess((string[]) validFeeds.ToArray(typeof(string)));
 			}
 
-			if (alloutputs.PY() > 0)
+			if (alloutputs.Count > 0)
 			{
-				for (int i = 1; i < alloutputs.PY(); i++)
+				for (int i = 1; i < alloutputs.Count; i++)
 				{
 					if (parallel)
 						FeedOp.StartParallel((FeedTask2) alloutputs.Get(i));

@@ -86,7 +86,7 @@ namespace MelmeTro.FeedOps
 				//--- Reading items pulled by other threads
 				MelmeTro.Support.FeedResponse synCtx = ((MelmeTro.Support.ContextAccess)ctx).PU().Pe();
 				synCtx.CopyFrom(feedData.CurrentItemData, false);
-				for (int i = 0; i < feedData.Items.PY(); i++)
+				for (int i = 0; i < feedData.Items.Count; i++)
 				{
 					MIRORELItem itemParallel = (MIRORELItem) feedData.Items.Get(i);
 					fireItem(itemParallel);
@@ -99,20 +99,20 @@ namespace MelmeTro.FeedOps
 				String key = (String) it.NextElement();
 				UnionGroup itemData = (UnionGroup) itemsMap.Get(key);
 				ctx.GetOutputItem().ClearAttrs("*");
-				ctx.SetOutput("feed:count", "" + itemData.sources.PY());
-				for (int i = 0; i < itemData.sources.PY(); i++)
+				ctx.SetOutput("feed:count", "" + itemData.sources.Count);
+				for (int i = 0; i < itemData.sources.Count; i++)
 				{
 					ctx.SetOutput("feed:source", (String) itemData.sources.Get(i), i);
 				}
-				for (int i = 0; i < itemData.links.PY(); i++)
+				for (int i = 0; i < itemData.links.Count; i++)
 				{
 					ctx.SetOutput("feed:link", (String) itemData.links.Get(i), i);
 				}
-				for (int i = 0; i < itemData.descriptions.PY(); i++)
+				for (int i = 0; i < itemData.descriptions.Count; i++)
 				{
 					ctx.SetOutput("feed:description", (String) itemData.descriptions.Get(i), i);
 				}
-				for (int i = 0; i < itemData.titles.PY(); i++)
+				for (int i = 0; i < itemData.titles.Count; i++)
 				{
 					ctx.SetOutput("feed:title", (String) itemData.titles.Get(i), i);
 				}

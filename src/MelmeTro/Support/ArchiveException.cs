@@ -23,8 +23,6 @@ namespace MelmeTro.Support
 			return code;
 		}
 
-		public string MT() { return Message; }
-
 		public static string MT(Exception error)
 		{
 			return error.Message;

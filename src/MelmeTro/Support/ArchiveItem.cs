@@ -95,8 +95,6 @@ namespace MelmeTro.Support
 
 	internal sealed class ItemList2 : ItemList<ArchiveItem>
 	{
-		public int Me() { return Count; }
-
 		public ArchiveItem ItemAt(int index) { return this[index]; }
 
 		public ArchiveItem GetItem(int index) { return this[index]; }

@@ -62,7 +62,7 @@ namespace MelmeTro.Support {
     public string[] ListAttrs() {
       // The array is sized from the count before enumerating, so the map must not change during
       // the loop.
-      string[] names = new String[attributes.PY()];
+      string[] names = new String[attributes.Count];
       int index = 0;
       EntryEnumerator it = attributes.Keys();
       while (it.HasMoreElements()) {

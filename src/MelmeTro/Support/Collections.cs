@@ -10,7 +10,6 @@ namespace MelmeTro.Support
     /// </summary>
     public class ObjectList : ValueList
     {
-        public int PY() { return Count; }
     }
 
     /// <summary>
@@ -35,8 +34,6 @@ namespace MelmeTro.Support
         public object Get(object key) { return this[key]; }
 
         public new KeyEnumerator Keys() { return new KeyEnumerator(base.Keys); }
-
-        public int PY() { return Count; }
     }
 
     /// <summary>
@@ -51,9 +48,6 @@ namespace MelmeTro.Support
         }
 
         public new KeyEnumerator Keys() { return new KeyEnumerator(base.Keys); }
-
-
-        public int PY() { return Count; }
     }
 
     /// <summary>

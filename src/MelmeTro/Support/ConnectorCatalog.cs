@@ -47,7 +47,6 @@ namespace MelmeTro.Support
 
         public sealed class ModuleMap : SortedList
         {
-            public ICollection PR() { return Keys; }
         }
     }
 

@@ -35,7 +35,7 @@ namespace MelmeTro.Support {
         }
         protected internal new void IsBusy() {
             int y = 0;
-            while (y < Items.Me()) {
+            while (y < Items.Count) {
                 ((ArchiveItem)Items.fW(y)).fi(-1L);
                 ((ArchiveItem)Items.fW(y)).fc(-1L);
                 y++;
@@ -302,9 +302,9 @@ namespace MelmeTro.Support {
             }
             base.ResetOperation();
             TotalBytes = 0;
-            by = SkippedItems.Length >= Items.Me();
+            by = SkippedItems.Length >= Items.Count;
             if (!by) {
-                SkippedItems = new bool[Items.Me()];
+                SkippedItems = new bool[Items.Count];
             }
             by = base.ValidateOutput();
             if (!by) {
@@ -312,7 +312,7 @@ namespace MelmeTro.Support {
             }
 
             int y = 0;
-            while (y < Items.Me()) {
+            while (y < Items.Count) {
                 by = !((ArchiveItem)Items.fW(y)).fi().Equals("");
                 if (!by) {
                     ((ArchiveItem)Items.fW(y)).fK(GetFileNamePart(((ArchiveItem)Items.fW(y)).fQ()));
@@ -341,7 +341,7 @@ namespace MelmeTro.Support {
             OperationState = 3; // ADD operation
 
             int y = 0;
-            while (y < Items.Me() && !AbortRequested) {
+            while (y < Items.Count && !AbortRequested) {
                 bool[] z;
                 z = new bool[1];
                 bool[] cb = z;
@@ -374,7 +374,7 @@ namespace MelmeTro.Support {
                     // The state is set to ready while the error is reported, so the callback can
                     // query state. It is then set back to adding.
                     OperationState = 1;
-                    ReportError(@as.MT(), @as.GetCode(), y, ((ArchiveItem)Items.fW(y)).fQ());
+                    ReportError(@as.Message, @as.GetCode(), y, ((ArchiveItem)Items.fW(y)).fQ());
                     OperationState = 3;
                 }
 
@@ -414,12 +414,12 @@ namespace MelmeTro.Support {
 
                 @as = !l;
                 if (!@as) {
-                    @as = SkippedItems.Length >= Items.Me();
+                    @as = SkippedItems.Length >= Items.Count;
                     if (!@as) {
-                        SkippedItems = new bool[Items.Me()];
+                        SkippedItems = new bool[Items.Count];
                     }
                     y = 0;
-                    while (y < Items.Me()) {
+                    while (y < Items.Count) {
                         bool[] by = SkippedItems;
                         int cb = y;
                         bool dc;
@@ -439,7 +439,7 @@ namespace MelmeTro.Support {
                 }
                 else {
                     y = 0;
-                    while (y < Items.Me()) {
+                    while (y < Items.Count) {
                         TotalBytes = TotalBytes + ((ArchiveItem)Items.fW(y)).fs();
                         y = y + 1;
                     }

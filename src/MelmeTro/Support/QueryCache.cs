@@ -194,7 +194,7 @@ namespace MelmeTro.Support {
         this.entries.Remove(name.ToLower());
         }
       // Once the last entry is gone the in-memory database is closed and the timer stopped.
-      if (this.entries.PY() > 0) {
+      if (this.entries.Count > 0) {
         return;
         }
       this.Destroy();

@@ -430,7 +430,7 @@ namespace MelmeTro.Support
 				}
 			}
 
-			return ct.PY() == schema.Size();
+			return ct.Count == schema.Size();
 		}
 
 		/// <summary>

@@ -45,7 +45,7 @@ namespace MelmeTro.Support
                 targetItems = targetMap.Get(name);
                 sourceItems = sourceMap.Get(name);
             }
-            else if (sourceMap.PY() == 1)
+            else if (sourceMap.Count == 1)
             {
                 sourceItems = GetLastList(sourceMap);
                 targetItems = GetLastList(targetMap);

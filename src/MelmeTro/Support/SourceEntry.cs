@@ -4,9 +4,5 @@ namespace MelmeTro.Support {
   /// </summary>
   class SourceEntry {
     internal bool Loaded;
-
-    public bool PT() {
-      return Loaded;
-      }
     }
 }

@@ -8,7 +8,7 @@ namespace MelmeTro.Support {
       // Names are looked up in lowercase; an unknown name counts as not loaded.
       var entry = this.sources.Get(name.ToLower());
       if (entry != null) {
-        return entry.PT();
+        return entry.Loaded;
         }
       return false;
       }
