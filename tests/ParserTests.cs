@@ -36,12 +36,12 @@ namespace MelmeTro.Tests
         public void InsertWithValuesAndDefaultValues()
         {
             QueryStatement insert = QueryStatement.Parse("INSERT INTO t (a, b) VALUES (1, 'x')");
-            Assert.NotNull(insert.Y());
+            Assert.NotNull(insert.AsInsertStatement());
             Assert.Null(insert.AsSelectStatement());
             Assert.Equal("INSERT INTO [t] ([a], [b]) VALUES (1, 'x')", insert.GetText());
 
             QueryStatement defaults = QueryStatement.Parse("INSERT INTO t DEFAULT VALUES");
-            Assert.Equal("t", defaults.Y().TableAlias);
+            Assert.Equal("t", defaults.AsInsertStatement().TableAlias);
             Assert.Equal("INSERT INTO [t] DEFAULT VALUES", defaults.GetText());
         }
 
@@ -49,11 +49,11 @@ namespace MelmeTro.Tests
         public void UpdateAndDelete()
         {
             QueryStatement update = QueryStatement.Parse("UPDATE t SET a = ?, b = 'y' WHERE id = 1");
-            Assert.Equal("t", update.R().TableAlias);
+            Assert.Equal("t", update.AsUpdateStatement().TableAlias);
             Assert.Equal("UPDATE [t] SET [a] = @1, [b] = 'y' WHERE ([id] = 1)", update.GetText());
 
             QueryStatement delete = QueryStatement.Parse("DELETE FROM t WHERE id = 2");
-            Assert.Equal("t", delete.A().TableAlias);
+            Assert.Equal("t", delete.AsDeleteStatement().TableAlias);
             Assert.Equal("DELETE FROM [t] WHERE ([id] = 2)", delete.GetText());
         }
 
@@ -61,19 +61,19 @@ namespace MelmeTro.Tests
         public void CacheStatement()
         {
             QueryStatement cache = QueryStatement.Parse("CACHE t WITH TRUNCATE WHERE a = 1");
-            Assert.True(cache.D().Truncate);
-            Assert.Equal("t", cache.D().TableAlias);
-            Assert.False(QueryStatement.Parse("CACHE t").D().Truncate);
+            Assert.True(cache.AsCacheStatement().Truncate);
+            Assert.Equal("t", cache.AsCacheStatement().TableAlias);
+            Assert.False(QueryStatement.Parse("CACHE t").AsCacheStatement().Truncate);
         }
 
         [Fact]
         public void MetaMemoryAndLoadMemoryQueries()
         {
-            Assert.Equal("SELECT 1", QueryStatement.Parse("METAQUERY 'SELECT 1'").V().Text);
-            MemoryQuery memory = QueryStatement.Parse("MEMORYQUERY t 'SELECT * FROM u'").T();
+            Assert.Equal("SELECT 1", QueryStatement.Parse("METAQUERY 'SELECT 1'").AsMetaStatement().Text);
+            MemoryQuery memory = QueryStatement.Parse("MEMORYQUERY t 'SELECT * FROM u'").AsMemoryStatement();
             Assert.Equal("t", memory.TableAlias);
             Assert.Equal("SELECT * FROM u", memory.Body);
-            Assert.Equal("SELECT * FROM v", QueryStatement.Parse("LOADMEMORYQUERY 'SELECT * FROM v'").e().Body);
+            Assert.Equal("SELECT * FROM v", QueryStatement.Parse("LOADMEMORYQUERY 'SELECT * FROM v'").AsLoadMemoryStatement().Body);
         }
 
         [Fact]

@@ -38,7 +38,7 @@ namespace SqlQueryBuilder
         /// <summary>
         /// A copy that carries the parsed contents, so that changing it leaves this statement as it is.
         /// </summary>
-        public SelectCore s() { return (SelectCore)MemberwiseClone(); }
+        public SelectCore ShallowCopy() { return (SelectCore)MemberwiseClone(); }
     }
 
     public partial class SelectQuery
@@ -63,20 +63,20 @@ namespace SqlQueryBuilder
     {
         public static QueryStatement FromNested(string sql) { return Parse(sql); }
         public SelectQuery GetSelect() { return AsSelectStatement(); }
-        public string s() { return text; }
-        public string GetQuery() { return s(); }
+        public string GetStoredText() { return text; }
+        public string GetQuery() { return GetStoredText(); }
         public string GetAliasedQuery() { return GetText(); }
-        public UpdateQuery R() { return core as UpdateQuery; }
-        public UpdateQuery GetUpdate() { return R(); }
-        public InsertQuery Y() { return core as InsertQuery; }
-        public InsertQuery GetInsert() { return Y(); }
-        public DeleteQuery A() { return core as DeleteQuery; }
-        public DeleteQuery GetDelete() { return A(); }
-        public CacheQuery D() { return core as CacheQuery; }
-        public MemoryQuery T() { return core as MemoryQuery; }
-        public MemoryQuery GetNested() { return T(); }
-        public MetaQuery V() { return core as MetaQuery; }
-        public LoadMemoryQuery e() { return core as LoadMemoryQuery; }
+        public UpdateQuery AsUpdateStatement() { return core as UpdateQuery; }
+        public UpdateQuery GetUpdate() { return AsUpdateStatement(); }
+        public InsertQuery AsInsertStatement() { return core as InsertQuery; }
+        public InsertQuery GetInsert() { return AsInsertStatement(); }
+        public DeleteQuery AsDeleteStatement() { return core as DeleteQuery; }
+        public DeleteQuery GetDelete() { return AsDeleteStatement(); }
+        public CacheQuery AsCacheStatement() { return core as CacheQuery; }
+        public MemoryQuery AsMemoryStatement() { return core as MemoryQuery; }
+        public MemoryQuery GetNested() { return AsMemoryStatement(); }
+        public MetaQuery AsMetaStatement() { return core as MetaQuery; }
+        public LoadMemoryQuery AsLoadMemoryStatement() { return core as LoadMemoryQuery; }
         public SelectCore Modifiers { get { return core; } }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace SqlQueryBuilder
     public partial class NamedSource
     {
         public string Column { get { return name; } }
-        public SortDirection Direction { get { return source; } }
+        public SortDirection Direction { get { return direction; } }
     }
 
     public partial class TableAlias

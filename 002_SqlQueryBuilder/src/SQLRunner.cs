@@ -412,8 +412,8 @@ namespace SqlQueryBuilder {
             return name;
         }
         private bool ContainsName(KeyedTable aliases, string name) {
-            Enumerator2 keys = aliases.KeyEnumerator();
-            while (keys.AtEnd()) {
+            ListEnumerator keys = aliases.KeyEnumerator();
+            while (keys.HasMore()) {
                 if (StringUtil.EqualsIgnoreCase(ValueConverter.ToStringOrEmpty(keys.Next()), name)) {
                     return true;
                 }
@@ -464,7 +464,7 @@ namespace SqlQueryBuilder {
                 function.name = tokenizer.CurrentToken().text;
                 // Only expr(...) allows qualified names and free operator sequences inside its
                 // parentheses; any other function needs arguments separated by commas.
-                bool isExpression = tokenizer.allowQualifiedNames = function.name.ToLower().Equals("expr");
+                bool isExpression = tokenizer.splitOperators = function.name.ToLower().Equals("expr");
                 bool expectingParameter = false;
                 tokenizer.NextToken();
                 token = next = tokenizer.NextToken();
@@ -500,11 +500,11 @@ namespace SqlQueryBuilder {
                         // literal is not reported as a missing comma.
                         expectingParameter = next.kind == TokenKind.Operator;
                     }
-                    tokenizer.allowQualifiedNames = isExpression;
+                    tokenizer.splitOperators = isExpression;
                     next = tokenizer.NextToken();
                 }
                 result[0] = function;
-                tokenizer.allowQualifiedNames = false;
+                tokenizer.splitOperators = false;
             }
             ResultColumn column = result[0];
             if (column is FunctionCall) {

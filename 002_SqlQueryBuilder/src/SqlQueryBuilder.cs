@@ -35,8 +35,8 @@ namespace SqlQueryBuilder
             }
             // The FROM list must be fully read first, since it stops at a join keyword and leaves
             // the tokenizer on the JOIN clause.
-            ParseColumn(tokenizer);
-            ReadColumnNames(tokenizer);
+            ParseFromClause(tokenizer);
+            ParseJoins(tokenizer);
 
             ParseWhere(tokenizer, false);
 
@@ -112,7 +112,7 @@ namespace SqlQueryBuilder
                     }
                     // Each item keeps the column name and its sort direction; DirectionText writes
                     // the direction out.
-                    sql.Append(QuoteIdentifier(OrderByItems.H(i).name)).Append(" ").Append(DirectionText(OrderByItems.H(i).source));
+                    sql.Append(QuoteIdentifier(OrderByItems.ItemAt(i).name)).Append(" ").Append(DirectionText(OrderByItems.ItemAt(i).direction));
                 }
             }
 
@@ -123,7 +123,7 @@ namespace SqlQueryBuilder
                     if(i > 0) {
                         sql.Append(", ");
                     }
-                    sql.Append(QuoteIdentifier(Values.H(i).text));
+                    sql.Append(QuoteIdentifier(Values.ItemAt(i).text));
                 }
             }
 
@@ -175,7 +175,7 @@ namespace SqlQueryBuilder
         /// Reads any number of JOIN clauses of the form [FULL|LEFT|RIGHT] [INNER|OUTER] JOIN table
         /// [alias] ON criteria. Reading stops at the first token that starts none of them.
         /// </summary>
-        public void ReadColumnNames(SqlTokenizer tokenizer) {
+        public void ParseJoins(SqlTokenizer tokenizer) {
             while(true) {
                 Token token = tokenizer.PeekToken();
                 bool hasJoinType = false;
@@ -243,7 +243,7 @@ namespace SqlQueryBuilder
         /// Properties mapped to its alias, or to "" if it has none; that example gives a:x, b:y,
         /// c:"".
         /// </summary>
-        public void ParseColumn(SqlTokenizer tokenizer) {
+        public void ParseFromClause(SqlTokenizer tokenizer) {
             if(!tokenizer.CurrentToken().Equals("FROM")) {
                 throw tokenizer.CreateMalformedException("Expected FROM but found: " + tokenizer.CurrentToken());
             }
@@ -321,7 +321,7 @@ namespace SqlQueryBuilder
 
         /// <summary>
         /// Besides clause keywords this includes every join keyword, so the FROM list stops before
-        /// ReadColumnNames takes over the joins.
+        /// ParseJoins takes over the joins.
         /// </summary>
         private bool IsClauseEnd(Token token) {
             return(token.IsEmpty() || token.MatchesIdentifier("WHERE") || token.MatchesIdentifier("LIMIT") || token.kind == TokenKind.Terminator || token.MatchesIdentifier("GROUP") || token.MatchesIdentifier("ORDER") || token.MatchesIdentifier("HAVING") || token.MatchesIdentifier("JOIN") || token.MatchesIdentifier("INNER") || token.MatchesIdentifier("OUTER") || token.MatchesIdentifier("LEFT") || token.MatchesIdentifier("RIGHT") || token.MatchesIdentifier("FULL"));
@@ -585,8 +585,7 @@ namespace SqlQueryBuilder
         }
 
         /// <summary>
-        /// Either DEFAULT VALUES or a column list with a VALUES list. ReadColumnNames here is this
-        /// class's VALUES reader, not the base one.
+        /// Either DEFAULT VALUES or a column list with a VALUES list, read by ParseValueList.
         /// </summary>
         public InsertQuery(SqlTokenizer tokenizer) {
             ParseIntoTable(tokenizer);
@@ -594,7 +593,7 @@ namespace SqlQueryBuilder
             if(!(TryParseDefaultValues(tokenizer))) {
                 ParseColumnList(tokenizer);
 
-                ReadColumnNames(tokenizer);
+                ParseValueList(tokenizer);
             }
 
             base.ReadColumnNames(tokenizer);
@@ -619,7 +618,7 @@ namespace SqlQueryBuilder
                         sql.Append(", ");
                     }
 
-                    sql.Append(QuoteIdentifier(Columns.H(i).name));
+                    sql.Append(QuoteIdentifier(Columns.ItemAt(i).name));
                 }
 
                 sql.Append(")");
@@ -639,10 +638,10 @@ namespace SqlQueryBuilder
 
                     // Parameter tokens are written as their raw text, such as @0. Other values go
                     // through FormatToken.
-                    if(Columns.H(i).token.IsPlaceholder()) {
-                        sql.Append(Columns.H(i).token.text);
+                    if(Columns.ItemAt(i).token.IsPlaceholder()) {
+                        sql.Append(Columns.ItemAt(i).token.text);
                     } else {
-                        sql.Append(SqlTokenizer.FormatToken(Columns.H(i).token));
+                        sql.Append(SqlTokenizer.FormatToken(Columns.ItemAt(i).token));
                     }
                 }
 
@@ -692,7 +691,7 @@ namespace SqlQueryBuilder
             ParseColumns(tokenizer,")");
         }
 
-        public void ReadColumnNames(SqlTokenizer tokenizer) {
+        public void ParseValueList(SqlTokenizer tokenizer) {
             bool ok = tokenizer.NextToken().Equals("VALUES");
 
             if(!ok) {
@@ -736,7 +735,7 @@ namespace SqlQueryBuilder
                     value = new Token(prefix + number,TokenKind.Identifier);
                 }
 
-                Columns.H(index).token = value;
+                Columns.ItemAt(index).token = value;
 
                 index++;
 
@@ -801,12 +800,12 @@ namespace SqlQueryBuilder
                     sql.Append(", ");
                 }
 
-                sql.Append(QuoteIdentifier(Columns.H(i).name)).Append(" = ");
+                sql.Append(QuoteIdentifier(Columns.ItemAt(i).name)).Append(" = ");
 
-                if(Columns.H(i).token.IsPlaceholder()) {
-                    sql.Append(Columns.H(i).token.text);
+                if(Columns.ItemAt(i).token.IsPlaceholder()) {
+                    sql.Append(Columns.ItemAt(i).token.text);
                 } else {
-                    sql.Append(SqlTokenizer.FormatToken(Columns.H(i).token));
+                    sql.Append(SqlTokenizer.FormatToken(Columns.ItemAt(i).token));
                 }
             }
 
@@ -1303,9 +1302,9 @@ namespace SqlQueryBuilder
         /// <summary>
         /// Append the given bytes to the buffer
         /// </summary>
-        public virtual TextBuffer Append(byte[] b)
+        public virtual TextBuffer Append(byte[] bytes)
         {
-            var result = AppendBytes(b,0,b.Length);
+            var result = AppendBytes(bytes,0,bytes.Length);
 
             return result;
         }
@@ -1313,10 +1312,10 @@ namespace SqlQueryBuilder
         /// <summary>
         /// Append the given bytes to the buffer
         /// </summary>
-        public virtual TextBuffer AppendBytes(byte[] b,int offset,int count)
+        public virtual TextBuffer AppendBytes(byte[] bytes,int offset,int count)
         {
             // The bytes are turned into chars by the encoding that StringUtil.w() returns.
-            buffer.Append(StringUtil.w().GetChars(b,offset,count));
+            buffer.Append(StringUtil.w().GetChars(bytes,offset,count));
 
             var result = this;
 
@@ -1402,7 +1401,7 @@ namespace SqlQueryBuilder
         public ValueList() {
         }
 
-        public ValueList(ICollection l):base (l) {
+        public ValueList(ICollection collection):base (collection) {
         }
 
         internal int Size() {
@@ -1411,35 +1410,35 @@ namespace SqlQueryBuilder
             return count;
         }
 
-        internal virtual void InsertAt(Object s,int index) {
-            Insert(index,s);
+        internal virtual void InsertAt(Object item,int index) {
+            Insert(index,item);
         }
 
-        internal virtual void Append(Object v) {
-            Add(v);
+        internal virtual void Append(Object item) {
+            Add(item);
         }
 
-        internal virtual void AppendAll(ICollection c) {
-            AddRange(c);
+        internal virtual void AppendAll(ICollection collection) {
+            AddRange(collection);
         }
 
         /// <summary>
         /// Calls the (Object, int) overload. An int argument first would not convert to
         /// Object-first, so overload resolution picks the other one and there is no self-recursion.
         /// </summary>
-        internal virtual void InsertAt(int index,Object s) {
-            InsertAt(s,index);
+        internal virtual void InsertAt(int index,Object item) {
+            InsertAt(item,index);
         }
 
         /// <summary>
         /// Same argument swap as InsertAt. It resolves to the (Object, int) overload.
         /// </summary>
-        internal virtual void SetAt(int index,Object s) {
-            SetAt(s,index);
+        internal virtual void SetAt(int index,Object item) {
+            SetAt(item,index);
         }
 
-        internal virtual void SetAt(Object v,int index) {
-            this[index]=v;
+        internal virtual void SetAt(Object item,int index) {
+            this[index]=item;
         }
 
         internal Object GetAt(int index) {
@@ -1452,13 +1451,13 @@ namespace SqlQueryBuilder
         /// Removes only the first item that Equals s. Returns false and changes nothing when there
         /// is no match.
         /// </summary>
-        internal virtual bool RemoveItem(Object s) {
-            int position = IndexOf(s);
+        internal virtual bool RemoveItem(Object item) {
+            int position = IndexOf(item);
 
             bool found = (position!=-1);
 
             if(found) {
-                RemoveAt(IndexOf(s));
+                RemoveAt(IndexOf(item));
             }
 
             return(found);
@@ -1473,12 +1472,12 @@ namespace SqlQueryBuilder
 
             text.Append('[');
 
-            for(int c = 0;c<Count;c++) {
-                if(c > 0) {
+            for(int i = 0;i<Count;i++) {
+                if(i > 0) {
                     text.Append(", ");
                 }
                 // A null item throws here.
-                text.Append(this[c].ToString());
+                text.Append(this[i].ToString());
             }
 
             text.Append(']');
@@ -1492,15 +1491,15 @@ namespace SqlQueryBuilder
         /// Shallow copy: the new list holds the same item references.
         /// </summary>
         public override Object Clone() {
-            var l = new ValueList(this);
+            var copy = new ValueList(this);
 
-            return l;
+            return copy;
         }
     }
 
     /// <summary>
     /// Thrown when no more elements are present in the iteration of elements
-    /// of an <see cref="Enumerator2"/> object.
+    /// of an <see cref="ListEnumerator"/> object.
     /// </summary>
     internal sealed class NoMoreElementsException:Exception
     {
@@ -1508,17 +1507,17 @@ namespace SqlQueryBuilder
         }
     }
 
-    public partial class Enumerator2
+    public partial class ListEnumerator
     {
         int position;
         System.Collections.ArrayList items;
 
-        internal Enumerator2() {
+        internal ListEnumerator() {
             position=0;
             items=null;
         }
 
-        internal Enumerator2(System.Collections.ArrayList list) {
+        internal ListEnumerator(System.Collections.ArrayList list) {
             position=0;
             items=list;
         }
@@ -1541,7 +1540,7 @@ namespace SqlQueryBuilder
             return item;
         }
 
-        public virtual bool AtEnd() {
+        public virtual bool HasMore() {
             bool result = false;
 
             bool exhausted=(items==null || position >= items.Count);
@@ -1579,8 +1578,8 @@ namespace SqlQueryBuilder
         /// Enumerates a snapshot of the keys taken now, so later changes to the table do not affect
         /// it.
         /// </summary>
-        public Enumerator2 KeyEnumerator() {
-            var keys = new Enumerator2(new System.Collections.ArrayList(Keys));
+        public ListEnumerator KeyEnumerator() {
+            var keys = new ListEnumerator(new System.Collections.ArrayList(Keys));
 
             return keys;
         }
@@ -1607,9 +1606,9 @@ namespace SqlQueryBuilder
         public TValue Put(TKey key,TValue value) {
             var previous = (this as System.Collections.Hashtable)[key];
             (this as System.Collections.Hashtable)[key]=value;
-            TValue t = (previous==null?default(TValue):(TValue)previous);
+            TValue result = (previous==null?default(TValue):(TValue)previous);
 
-            return t;
+            return result;
         }
     }
 }

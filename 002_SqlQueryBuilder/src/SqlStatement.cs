@@ -236,32 +236,32 @@ namespace SqlQueryBuilder
     /// </summary>
     internal sealed class LimitClause : ISqlElement
     {
-        private ISqlElement pInner;
-        private bool pWithTies;
+        private ISqlElement countExpression;
+        private bool withTies;
 
-        internal bool WithTies => pWithTies;
+        internal bool WithTies => withTies;
 
-        internal ISqlElement CountExpression => pInner;
+        internal ISqlElement CountExpression => countExpression;
 
         /// <summary>
         /// The count may be any SQL element, for example a parameter or an expression.
         /// </summary>
-        internal LimitClause(ISqlElement pInner, bool pWithTies)
+        internal LimitClause(ISqlElement countExpression, bool withTies)
         {
-            this.pInner = pInner;
-            this.pWithTies = pWithTies;
+            this.countExpression = countExpression;
+            this.withTies = withTies;
         }
 
         /// <summary>
         /// A literal count is wrapped in a ClauseList holding its invariant-culture text, so 10 is
         /// written as "LIMIT 10".
         /// </summary>
-        internal LimitClause(int pLimit, bool pWithTies)
+        internal LimitClause(int limit, bool withTies)
         {
-            var pTemp = new ClauseList();
-            pTemp.Add(pLimit.ToString(CultureInfo.InvariantCulture));
-            this.pInner = pTemp;
-            this.pWithTies = pWithTies;
+            var countList = new ClauseList();
+            countList.Add(limit.ToString(CultureInfo.InvariantCulture));
+            this.countExpression = countList;
+            this.withTies = withTies;
         }
 
         public void WriteSql(IndentedWriter writer, SqlWriteContext context)

@@ -31,7 +31,7 @@ namespace SqlQueryBuilder
         /// When set, operators are split out of the text even in the middle of a word or number, so
         /// "a+b" yields three tokens.
         /// </summary>
-        internal bool allowQualifiedNames;
+        internal bool splitOperators;
 
         public SqlTokenizer(string text)
         {
@@ -118,7 +118,7 @@ namespace SqlQueryBuilder
                 ReadChar();
                 currentToken = Token.Placeholder;
             }
-            else if (allowQualifiedNames && !ReferenceEquals(currentToken = MatchOperator(), Token.Empty))
+            else if (splitOperators && !ReferenceEquals(currentToken = MatchOperator(), Token.Empty))
             {
                 return currentToken;
             }
@@ -386,7 +386,7 @@ namespace SqlQueryBuilder
                 builder.Append(ch);
                 // With operators split out, the number stops before an operator, so "1+2" is read
                 // as "1", "+", "2".
-                if (allowQualifiedNames && PeekToken().kind == TokenKind.Operator)
+                if (splitOperators && PeekToken().kind == TokenKind.Operator)
                 {
                     break;
                 }
@@ -552,7 +552,7 @@ namespace SqlQueryBuilder
             }
             // position-1 is the character just read, so with operators split out, an operator ends
             // the identifier even when its character is otherwise allowed.
-            if (allowQualifiedNames && OperatorAt(position - 1).kind == TokenKind.Operator)
+            if (splitOperators && OperatorAt(position - 1).kind == TokenKind.Operator)
             {
                 return true;
             }

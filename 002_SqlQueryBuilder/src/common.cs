@@ -107,12 +107,12 @@ namespace SqlQueryBuilder
     public partial class NamedSource
     {
         public string name;
-        public SortDirection source;
+        public SortDirection direction;
 
-        public NamedSource(string name, SortDirection source)
+        public NamedSource(string name, SortDirection direction)
         {
             this.name = name;
-            this.source = source;
+            this.direction = direction;
         }
     }
 }

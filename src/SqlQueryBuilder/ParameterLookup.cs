@@ -39,7 +39,7 @@ namespace SqlQueryBuilder
         /// Converts text to the type, reading numbers and dates in the named culture (the invariant
         /// one when empty). Null stays null, and so does empty text for any type but string.
         /// </summary>
-        public static object P(string text, Type type, string culture)
+        public static object ConvertText(string text, Type type, string culture)
         {
             if (text == null || type == typeof(string)) return text;
             if (text.Length == 0) return null;
@@ -50,7 +50,7 @@ namespace SqlQueryBuilder
             return Convert.ChangeType(text, type, format);
         }
 
-        public static object l(string text, string typeName, string culture) { return P(text, ToClrType(typeName), culture); }
+        public static object ConvertText(string text, string typeName, string culture) { return ConvertText(text, ToClrType(typeName), culture); }
 
         public static bool ToBoolean(string text) { return MIRORELUtils.GetAsBool(text); }
 
@@ -60,7 +60,7 @@ namespace SqlQueryBuilder
         /// </summary>
         public static string GetAttributeName(FunctionCall function) { return string.IsNullOrEmpty(function.Alias) ? FunctionCall.BuildFlatName(function) : function.Alias; }
 
-        public static bool M(string name, ItemList<string> names)
+        public static bool ContainsIgnoreCase(string name, ItemList<string> names)
         {
             foreach (string other in names)
                 if (StringUtil.EqualsIgnoreCase(name, other)) return true;
@@ -77,7 +77,7 @@ namespace SqlQueryBuilder
             return null;
         }
 
-        public static CommandBehavior W(int behavior) { return (CommandBehavior)behavior; }
+        public static CommandBehavior ToCommandBehavior(int behavior) { return (CommandBehavior)behavior; }
 
         /// <summary>
         /// Settings in connection-string form ("a=1;b='x;y'"), keys lower-cased.

@@ -43,11 +43,11 @@ namespace MelmeTro.Support {
             // path sets it again.
             rows[0] = 0;
             if(commandType == 1) {
-                if(statement.V() != null)
+                if(statement.AsMetaStatement() != null)
                     return this.ExecuteSourceQuery();
-                else if(statement.T() != null)
+                else if(statement.AsMemoryStatement() != null)
                     return this.ExecuteCacheQuery(behavior, parameters, rows);
-                else if(statement.e() != null) {
+                else if(statement.AsLoadMemoryStatement() != null) {
                     // When offline, e statements do nothing and return an empty result.
                     if(this.IsOffline())
                         return new EmptyResult();
@@ -62,7 +62,7 @@ namespace MelmeTro.Support {
                         CacheDriver cache = connection.cacheDriver;
                         cache.Acquire();
                         try {
-                            System.Data.IDataReader reader = cache.ExecuteReader(statement.s(), ParameterLookup.W(behavior), parameters);
+                            System.Data.IDataReader reader = cache.ExecuteReader(statement.GetStoredText(), ParameterLookup.ToCommandBehavior(behavior), parameters);
                             return new SchemaAwareReader(cache, reader, new ItemList<MelmeTro.MIRORELItem>(), connection);
                         }
                         catch(System.Exception ex) {
@@ -70,7 +70,7 @@ namespace MelmeTro.Support {
                             throw DataErrors.WrapException(ex);
                         }
                     }
-                    else if(statement.D() != null) {
+                    else if(statement.AsCacheStatement() != null) {
                         // Offline, a D statement is not run and reports zero affected rows.
                         rows[0] = 0;
                         return new EmptyResult();
@@ -85,13 +85,13 @@ namespace MelmeTro.Support {
                     }
                 else if(this.IsCacheStatement(statement))
                     return this.RunCacheQuery(statement, behavior, parameters, rows);
-                else if(statement.D() != null)
+                else if(statement.AsCacheStatement() != null)
                     return this.RunCacheStatement(statement, parameters, rows);
                 else {
                     CommandResult result = null;
                     QueryCache queryCache = connection.queryCache;
                     // The query cache is used only when online, when behavior bit 2 is clear, and
-                    // when the select's abn list is empty.
+                    // when the select has no joined tables.
                     if(queryCache != null && !connection.IsOffline() && (behavior & 2) == 0 && statement.AsSelectStatement() != null && statement.AsSelectStatement().Tables.Size() <= 0) {
                         SelectQuery select = statement.AsSelectStatement();
                         result = queryCache.Query(this, select, connection.queryCacheSize);
@@ -237,7 +237,7 @@ namespace MelmeTro.Support {
             bool truncate;
             int count;
             try {
-                truncate = query.D().Truncate;
+                truncate = query.AsCacheStatement().Truncate;
                 if(writeCache) {
                     connection.WriteCacheBegin(cacheName, columns, truncate);
                 }
@@ -280,9 +280,9 @@ namespace MelmeTro.Support {
         }
         private Statement CreateSelectAll(Statement query) {
             SelectQuery select = new SelectQuery();
-            select.TableAlias = query.D().TableAlias;
+            select.TableAlias = query.AsCacheStatement().TableAlias;
             select.Columns.Add(new Column("*"));
-            select.Where = query.D().Where;
+            select.Where = query.AsCacheStatement().Where;
             Statement result = Statement.FromStatement((TableSpec)select);
             return result;
         }
@@ -324,7 +324,7 @@ namespace MelmeTro.Support {
                 }
                 if(ReturnsRows(query)) {
                     // This uses the text of the command's own statement, not the query argument.
-                    System.Data.IDataReader reader = cache.ExecuteReader(cache.QuoteNames(statement.s()), ParameterLookup.W(queryBehavior), queryParameters);
+                    System.Data.IDataReader reader = cache.ExecuteReader(cache.QuoteNames(statement.GetStoredText()), ParameterLookup.ToCommandBehavior(queryBehavior), queryParameters);
                     return new SchemaAwareReader(cache, reader, columns, connection);
                 }
                 rows[0] = cache.ExecuteNonQuery(cache.QuoteNames(sql), queryParameters);
@@ -348,7 +348,7 @@ namespace MelmeTro.Support {
             else {
                 if(statement.Statement == null)
                     throw new System.Exception("Trying to execute non text command in cache.");
-                TableSpec spec = statement.Statement.s();
+                TableSpec spec = statement.Statement.ShallowCopy();
                 spec.TableAlias = SchemaHelper.ToCacheName(spec.TableAlias);
                 result = Statement.FromStatement(spec);
             }
@@ -373,7 +373,7 @@ namespace MelmeTro.Support {
                 cache.ReuseConnection = false;
             }
             connection.secondaryDriver = cache;
-            Statement inner = Statement.Parse(statement.e().Body);
+            Statement inner = Statement.Parse(statement.AsLoadMemoryStatement().Body);
             CacheQuery cacheQuery = new CacheQuery(true);
             cacheQuery.TableAlias = inner.Statement.TableAlias;
             cacheQuery.Where = inner.Statement.Where;
@@ -398,8 +398,8 @@ namespace MelmeTro.Support {
             }
             try {
                 cache.Acquire();
-                string tableName = statement.T().TableAlias;
-                System.Data.IDataReader reader = cache.ExecuteReader(statement.T().Body, System.Data.CommandBehavior.KeyInfo, parameters);
+                string tableName = statement.AsMemoryStatement().TableAlias;
+                System.Data.IDataReader reader = cache.ExecuteReader(statement.AsMemoryStatement().Body, System.Data.CommandBehavior.KeyInfo, parameters);
                 ItemList<MelmeTro.MIRORELItem> columns = new ItemList<MelmeTro.MIRORELItem>();
                 // A failed column lookup is ignored, and the reader then gets an empty column
                 // list.
@@ -431,7 +431,7 @@ namespace MelmeTro.Support {
                 source.Acquire();
                 connection.SynchronizeCache();
                 if(source != null) {
-                    reader = source.ExecuteReader(statement.V().Text, System.Data.CommandBehavior.Default, parameters);
+                    reader = source.ExecuteReader(statement.AsMetaStatement().Text, System.Data.CommandBehavior.Default, parameters);
                     result = new SchemaAwareReader(source, reader);
                     result.SetConvertValues(false);
                     return result;
@@ -447,7 +447,7 @@ namespace MelmeTro.Support {
         /// Only c, V and T statements produce rows.
         /// </summary>
         private bool ReturnsRows(Statement query) {
-            bool result = query.AsSelectStatement() != null || query.V() != null || query.T() != null;
+            bool result = query.AsSelectStatement() != null || query.AsMetaStatement() != null || query.AsMemoryStatement() != null;
             return result;
         }
         private string ToTableName(string cacheName) {

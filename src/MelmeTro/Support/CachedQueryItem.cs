@@ -35,18 +35,18 @@ namespace MelmeTro.Support {
       if (!name.Equals("_hashcode")) {
         // The statement is rebuilt as "*" over the same table and condition, so every column is
         // available when the attribute is resolved.
-        if (this.query != null && this.query.D() != null) {
+        if (this.query != null && this.query.AsCacheStatement() != null) {
           var select = new SelectQuery();
-          select.Where = this.query.D().Where;
-          select.TableAlias = this.query.D().TableAlias;
+          select.Where = this.query.AsCacheStatement().Where;
+          select.TableAlias = this.query.AsCacheStatement().TableAlias;
           select.Columns.Add(new QueryColumn("*"));
           statement = ExpressionFactory.FromStatement(select);
           }
         // When the second form is present it replaces the select above; if building it fails, the
         // earlier statement is kept.
-        if (this.query != null && this.query.e() != null) {
+        if (this.query != null && this.query.AsLoadMemoryStatement() != null) {
           try {
-            statement = ExpressionFactory.Parse(this.query.e().Body);
+            statement = ExpressionFactory.Parse(this.query.AsLoadMemoryStatement().Body);
             } catch (Exception) {
             }
           }

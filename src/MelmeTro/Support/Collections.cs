@@ -13,15 +13,15 @@ namespace MelmeTro.Support
     }
 
     /// <summary>
-    /// Walks a snapshot of a map's keys (002's Enumerator2).
+    /// Walks a snapshot of a map's keys (002's ListEnumerator).
     /// </summary>
-    public class KeyEnumerator : Enumerator2
+    public class KeyEnumerator : ListEnumerator
     {
         internal KeyEnumerator(ICollection keys) : base(new ArrayList(keys))
         {
         }
 
-        public bool HasMoreElements() { return AtEnd(); }
+        public bool HasMoreElements() { return HasMore(); }
 
         public object NextElement() { return Next(); }
     }

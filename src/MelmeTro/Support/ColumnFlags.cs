@@ -21,7 +21,7 @@ namespace MelmeTro.Support
             {
                 DataRow row = table.NewRow();
                 foreach (DataColumn dataColumn in table.Columns)
-                    row[dataColumn] = ParameterLookup.P(column.GetAttr(dataColumn.ColumnName), dataColumn.DataType, "") ?? DBNull.Value;
+                    row[dataColumn] = ParameterLookup.ConvertText(column.GetAttr(dataColumn.ColumnName), dataColumn.DataType, "") ?? DBNull.Value;
                 table.Rows.Add(row);
             }
             return table;

@@ -148,15 +148,15 @@ namespace MelmeTro.Support
                 // param_type is 2, 1 or 3 depending on whether R, Y or A is set, and 0 when none
                 // of them is. CollectValues uses it to choose key matching (2) or equality
                 // matching (anything else).
-                if (this.statement.R() != null)
+                if (this.statement.AsUpdateStatement() != null)
                 {
                     param_type = 2;
                 }
-                else if (this.statement.Y() != null)
+                else if (this.statement.AsInsertStatement() != null)
                 {
                     param_type = 1;
                 }
-                else if (this.statement.A() != null)
+                else if (this.statement.AsDeleteStatement() != null)
                 {
                     param_type = 3;
                 }
@@ -322,7 +322,7 @@ namespace MelmeTro.Support
             if (expression is ComparisonExpression)
             {
                 ComparisonExpression mr = (ComparisonExpression)expression;
-                if (ParameterLookup.M(mr.Left.Text, keys))
+                if (ParameterLookup.ContainsIgnoreCase(mr.Left.Text, keys))
                 {
                     found.Add(mr);
                     return mr;
@@ -620,7 +620,7 @@ namespace MelmeTro.Support
             {
                 return this.statement.Statement.TableAlias;
             }
-            return this.statement.s();
+            return this.statement.GetStoredText();
         }
 
         /// <summary>

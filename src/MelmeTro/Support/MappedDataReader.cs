@@ -123,7 +123,7 @@ namespace MelmeTro.Support
                 }
                 else if (!columnName.Equals(SchemaHelper.OrdinalPositionKey))
                 {
-                    row[columnName] = ParameterLookup.P(item.GetAttr(columnName), dataColumn.DataType, culture);
+                    row[columnName] = ParameterLookup.ConvertText(item.GetAttr(columnName), dataColumn.DataType, culture);
                 }
                 else
                 {
@@ -452,7 +452,7 @@ namespace MelmeTro.Support
                 }
                 else
                 {
-                    value = ParameterLookup.l(text, typeName, culture);
+                    value = ParameterLookup.ConvertText(text, typeName, culture);
                 }
                 int scale = row["numericscale"] as int? ?? 255;
                 // No scale, or 255, means none is set. Otherwise doubles are rounded to 0–15 places

@@ -149,7 +149,7 @@ namespace MelmeTro.Support {
             if (!this.EnsureLoaded(request, select, lifetime)) break;
             try {
               this.driver.Acquire();
-              var reader = this.driver.ExecuteReader(request.statement.GetText(), ParameterLookup.W(request.commandBehavior), request.parameters);
+              var reader = this.driver.ExecuteReader(request.statement.GetText(), ParameterLookup.ToCommandBehavior(request.commandBehavior), request.parameters);
               // The schema is taken before ReadItems closes the reader.
               var schema = reader.GetSchemaTable();
               var rows = this.ReadItems(reader);

@@ -37,12 +37,12 @@ namespace MelmeTro.Support {
     */
     public string[] ListAttrs() {
       // With no column list the item has no attributes rather than failing.
-      if (statement.R() == null) {
+      if (statement.AsUpdateStatement() == null) {
         return new String[0];
         } else {
 
         ItemList<String> attrs = new ItemList<String>();
-        using (var it = statement.R().Columns.PR()) {
+        using (var it = statement.AsUpdateStatement().Columns.PR()) {
           while (it.MoveNext()) {
             var column = it.Current;
             attrs.Add(column.name);
@@ -71,10 +71,10 @@ namespace MelmeTro.Support {
     */
     public string GetAttr(string name) {
       // A missing column list, null name or empty name yields null.
-      if (this.statement.R() == null || name == null || name.Length == 0) {
+      if (this.statement.AsUpdateStatement() == null || name == null || name.Length == 0) {
         return null;
         }
-      using (var it = this.statement.R().Columns.PR()) {
+      using (var it = this.statement.AsUpdateStatement().Columns.PR()) {
         while (it.MoveNext()) {
           QueryColumn column = it.Current;
           // Names match case-insensitively and the first matching column wins.

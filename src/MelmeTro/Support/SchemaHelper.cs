@@ -607,7 +607,7 @@ namespace MelmeTro.Support
 
 		internal static bool IsNullable(MIRORELItem i)
 		{
-			object v = ParameterLookup.P(i.GetAttr(IsNullableAttr), typeof(bool), "");
+			object v = ParameterLookup.ConvertText(i.GetAttr(IsNullableAttr), typeof(bool), "");
 			return NameValidator.ParseBool(NameValidator.MM(v), false);
 		}
 
@@ -623,19 +623,19 @@ namespace MelmeTro.Support
 
 		internal static Type GetDataType(MIRORELItem i)
 		{
-			object v = ParameterLookup.P(i.GetAttr(SystemDataTypeAttr), typeof(Type), "");
+			object v = ParameterLookup.ConvertText(i.GetAttr(SystemDataTypeAttr), typeof(Type), "");
 			return (Type)v;
 		}
 
 		internal static bool IsDbGenerated(MIRORELItem i)
 		{
-			object v = ParameterLookup.P(i.GetAttr(IsDbGeneratedAttr), typeof(bool), "");
+			object v = ParameterLookup.ConvertText(i.GetAttr(IsDbGeneratedAttr), typeof(bool), "");
 			return NameValidator.ParseBool(NameValidator.MM(v), false);
 		}
 
 		internal static bool IsKey(MIRORELItem i)
 		{
-			object v = ParameterLookup.P(i.GetAttr(IsKeyAttr), typeof(bool), "");
+			object v = ParameterLookup.ConvertText(i.GetAttr(IsKeyAttr), typeof(bool), "");
 			return NameValidator.ParseBool(NameValidator.MM(v), false);
 		}
 
@@ -672,17 +672,17 @@ namespace MelmeTro.Support
 		}
 		internal static bool IsExpression(MIRORELItem i)
 		{
-			object v = ParameterLookup.P(i.GetAttr(IsExpressionAttr), typeof(bool), "");
+			object v = ParameterLookup.ConvertText(i.GetAttr(IsExpressionAttr), typeof(bool), "");
 			return NameValidator.ParseBool(NameValidator.MM(v), false);
 		}
 		internal static bool IsReadOnly(MIRORELItem i)
 		{
-			object v = ParameterLookup.P(i.GetAttr(IsReadOnlyAttr), typeof(bool), "");
+			object v = ParameterLookup.ConvertText(i.GetAttr(IsReadOnlyAttr), typeof(bool), "");
 			return NameValidator.ParseBool(NameValidator.MM(v), false);
 		}
 		internal static bool IsUnique(MIRORELItem i)
 		{
-			object v = ParameterLookup.P(i.GetAttr(IsUniqueAttr), typeof(bool), "");
+			object v = ParameterLookup.ConvertText(i.GetAttr(IsUniqueAttr), typeof(bool), "");
 			return NameValidator.ParseBool(NameValidator.MM(v), false);
 		}
 

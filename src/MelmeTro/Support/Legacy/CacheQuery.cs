@@ -42,7 +42,7 @@ namespace MelmeTro.Support.Legacy
             if (Where != null)
             {
                 sql.Append(" ");
-                // The condition is written by abk itself after a space rather than with a " WHERE
+                // The condition is written by the condition itself after a space rather than with a " WHERE
                 // " prefix as the other statements do.
                 Where.AppendSql(sql);
             }

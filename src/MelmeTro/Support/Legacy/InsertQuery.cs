@@ -4,7 +4,7 @@ using System.Text;
 namespace MelmeTro.Support.Legacy
 {
 	/// <summary>
-	/// Parsed INSERT statement; each column entry in abi also holds its value token in aay.
+	/// Parsed INSERT statement; each column entry in Columns also holds its value token.
 	/// </summary>
 	public class InsertQuery : TableSpec
     {
@@ -68,7 +68,7 @@ namespace MelmeTro.Support.Legacy
                         sql.Append(", ");
                     }
                     // Placeholders are written verbatim so they still bind as parameters; other
-                    // values go through ExpressionWriter.f.
+                    // values go through ExpressionWriter.FormatToken.
                     if(Columns.Get(i).token.IsPlaceholder())
                     {
                         sql.Append(Columns.Get(i).token.Text);
@@ -157,7 +157,7 @@ namespace MelmeTro.Support.Legacy
                     throw parser.CreateMalformedException("VALUE clause has more values than the column list.");
                 }
 
-                // Each unnamed placeholder gets a sequential name "@0", "@1", ... from abt, shared
+                // Each unnamed placeholder gets a sequential name "@1", "@2", ... from NextParameterIndex, shared
                 // with other numbering in the same statement.
                 if (token.Equals(NameToken.Unknown))
                 {

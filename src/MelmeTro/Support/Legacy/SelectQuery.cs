@@ -51,7 +51,7 @@ namespace MelmeTro.Support.Legacy
 
 		/// <summary>
 		/// With useLimit false the row cap is written as TOP right after SELECT and any offset is
-		/// dropped; with true it is written as a trailing "LIMIT offset,count", e.g. abr=10, abq=5
+		/// dropped; with true it is written as a trailing "LIMIT offset,count", e.g. Offset=10, Limit=5
 		/// gives " LIMIT 10,5".
 		/// </summary>
 		public String BuildSelect(bool useLimit) {
@@ -65,7 +65,7 @@ namespace MelmeTro.Support.Legacy
 			{
 				sql.Append("DISTINCT ");
 			}
-			// abq below zero means no row cap was parsed.
+			// Limit below zero means no row cap was parsed.
 			if (!useLimit && Limit >= 0)
 			{
 				sql.Append("TOP ").Append(Limit).Append(" ");
@@ -92,7 +92,7 @@ namespace MelmeTro.Support.Legacy
 					{
 						sql.Append(", ");
 					}
-					sql.Append(QuoteIdentifier(OrderByItems.Get(i).name)).Append(" ").Append(GetDirectionKeyword(OrderByItems.Get(i).source));
+					sql.Append(QuoteIdentifier(OrderByItems.Get(i).name)).Append(" ").Append(GetDirectionKeyword(OrderByItems.Get(i).direction));
 				}
 			}
 
@@ -112,7 +112,7 @@ namespace MelmeTro.Support.Legacy
 			if (useLimit && Limit >= 0)
 			{
 				sql.Append(" LIMIT ");
-				// -1 marks that no offset was given; only the two-number form sets abr.
+				// -1 marks that no offset was given; only the two-number form sets Offset.
 				if (Offset != -1)
 				{
 					sql.Append(Offset + ",");
@@ -224,7 +224,7 @@ namespace MelmeTro.Support.Legacy
 
 		/// <summary>
 		/// Reads a comma-separated table list where each entry is a name with an optional alias,
-		/// with or without AS; only the first table name is kept in abj and every name/alias pair
+		/// with or without AS; only the first table name is kept in TableAlias and every name/alias pair
 		/// is registered through FlushTableAlias.
 		/// </summary>
 		public void ParseFromClause(ExpressionWriter parser)
@@ -351,7 +351,7 @@ namespace MelmeTro.Support.Legacy
 				throw parser.CreateMalformedException("Expected ORDER but found: " + token);
 			}
 			parser.ExpectKeyword("BY");
-			// The first column is read through J; the loop only breaks on end of input, GROUP,
+			// The first column is read through ExpectIdentifier; the loop only breaks on end of input, GROUP,
 			// LIMIT or a terminator, and any other token after an item is an error.
 			for (NameToken next = parser.ExpectIdentifier();;)
 			{
@@ -417,7 +417,7 @@ namespace MelmeTro.Support.Legacy
 
         /// <summary>
         /// Accepts "KEYWORD n" or "KEYWORD a,b"; with two numbers a becomes the offset and b the
-        /// count, e.g. "LIMIT 10,5" gives abr=10, abq=5.
+        /// count, e.g. "LIMIT 10,5" gives Offset=10, Limit=5.
         /// </summary>
         private void ParseNumberClause(ExpressionWriter parser, string keyword)
         {
@@ -496,8 +496,8 @@ namespace MelmeTro.Support.Legacy
             }
             parser.ExpectKeyword("BY");
 
-            // Each iteration reads a column with J, then the separator with Q; a comma simply
-            // continues to the next J.
+            // Each iteration reads a column with ExpectIdentifier, then the separator with NextToken; a comma
+            // simply continues to the next ExpectIdentifier.
             for (NameToken column = parser.ExpectIdentifier(); ; column = parser.ExpectIdentifier())
             {
                 Values.Add(column);

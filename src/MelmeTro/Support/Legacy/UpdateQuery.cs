@@ -84,7 +84,7 @@ namespace MelmeTro.Support.Legacy
                     throw parser.CreateMalformedException("Expected column=value expression but statement ended prematurely.");
                 }
 
-                // Unnamed placeholders become "@n" from the shared abt counter, the same scheme as
+                // Unnamed placeholders become "@n" from the shared NextParameterIndex counter, the same scheme as
                 // INSERT.
                 if (value.Equals(NameToken.Unknown))
                 {
