@@ -12,7 +12,7 @@ namespace MelmeTro.AdoOps
 
         public void Exec(MIRORELContext context)
         {
-            SelectCommand2.RunSelect(new AdoAction(), context, context.GetInput("connection"));
+            SelectRunner.RunSelect(new AdoAction(), context, context.GetInput("connection"));
         }
     }
 }

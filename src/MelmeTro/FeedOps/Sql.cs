@@ -74,7 +74,7 @@ namespace MelmeTro.FeedOps
 			{
 				if (didCreateDatabase)
 				{
-					DatabaseCache.PA(sqldb);
+					DatabaseCache.CloseDatabase(sqldb);
 				}
 			}
 		}        
@@ -127,17 +127,17 @@ namespace MelmeTro.FeedOps
 
 				sqldb = sqlCache.apr.ContainsKey(databaseName) ?
 					(SqliteDatabase) sqlCache.apr[databaseName] :
-					DatabaseCache.Pc(databaseName);
+					DatabaseCache.CreateDatabase(databaseName);
 
 				sqlCache.apr.Put(databaseName, sqldb);
 			}
 			else
 			{
-				sqldb = DatabaseCache.Pc(null);
+				sqldb = DatabaseCache.CreateDatabase(null);
 				didCreateDatabase = true;
 			}
 
-			DatabaseCache.PY(sqldb);
+			DatabaseCache.EnsureOpen(sqldb);
 
             for (int i = 0; i < states.Count; i++)
             {
@@ -154,18 +154,18 @@ namespace MelmeTro.FeedOps
 					continue;
 
 				FeedResponse part0 = GetFeedResponse((MIRORELItem) astate.Items.Get(0));
-				StringList columns = TableBuilder.PU(part0, false);
-				DatabaseCache.U(sqldb, columns, table);
+				StringList columns = TableBuilder.GetColumnNames(part0, false);
+				DatabaseCache.CreateTable(sqldb, columns, table);
 
 
-				string insertsql = DatabaseCache.Ps(table, columns);
+				string insertsql = DatabaseCache.BuildInsert(table, columns);
 
 				sqldb.PrepareStatement(insertsql);
 
 				// loop records in the feed
 				for (int r = 0; r < astate.Items.Count; r++)
 				{
-					TableBuilder.x(sqldb, GetFeedResponse((MIRORELItem)astate.Items.Get(r)), columns, separator);
+					TableBuilder.BindValues(sqldb, GetFeedResponse((MIRORELItem)astate.Items.Get(r)), columns, separator);
 					
 					sqldb.ExecuteNonQuery();
 				}

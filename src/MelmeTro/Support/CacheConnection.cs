@@ -118,30 +118,30 @@ namespace MelmeTro.Support {
 				// The HttpContext type name is built from the running CLR version and the public
 				// key token of the loaded System.Web, written as lower-case hex. The type is null
 				// outside a web host, and then the path is returned unchanged.
-				string HttpContextTypeName = "System.Web.HttpContext, System.Web, Version="+Environment.Version.Major+"."+Environment.Version.Minor+".0.0, Culture=neutral, PublicKeyToken="+sb.ToString();
+				string httpContextTypeName = "System.Web.HttpContext, System.Web, Version="+Environment.Version.Major+"."+Environment.Version.Minor+".0.0, Culture=neutral, PublicKeyToken="+sb.ToString();
   
-				Type HttpContextType = Type.GetType(HttpContextTypeName);
-				if (HttpContextType == null) 
+				Type httpContextType = Type.GetType(httpContextTypeName);
+				if (httpContextType == null) 
 					return path;
-				PropertyInfo CurrentProperty = HttpContextType.GetProperty("Current");
-				object Current = CurrentProperty.GetValue(null, null);
-				if (Current == null) 
+				PropertyInfo currentProperty = httpContextType.GetProperty("Current");
+				object current = currentProperty.GetValue(null, null);
+				if (current == null) 
 					return null;
-				Type t1 = Current.GetType();
-				if (t1 == null)
+				Type contextType = current.GetType();
+				if (contextType == null)
 					return null;
-				PropertyInfo ServerProperty = t1.GetProperty("Server");
-				if (ServerProperty == null) 
+				PropertyInfo serverProperty = contextType.GetProperty("Server");
+				if (serverProperty == null) 
 					return null;
-				object Server = ServerProperty.GetValue(Current, null);
-				if (Server == null) 
+				object server = serverProperty.GetValue(current, null);
+				if (server == null) 
 					return null;
-				Type t = Server.GetType();
-				if(t == null)
+				Type serverType = server.GetType();
+				if(serverType == null)
 					return null;
-				MethodInfo MapPathMethod = t.GetMethod("MapPath");
+				MethodInfo mapPathMethod = serverType.GetMethod("MapPath");
 				try {
-					object result = MapPathMethod.Invoke(Server, new object[]{path});
+					object result = mapPathMethod.Invoke(server, new object[]{path});
 					return result as string;
 				} catch (Exception ex) {
 					if (ex.InnerException != null) {
@@ -169,9 +169,9 @@ namespace MelmeTro.Support {
 		}
 
 		internal string GetLocationOrCurrentDirectory() {
-			string r = GetLocation();
-			if(r != null)
-				return r;
+			string location = GetLocation();
+			if(location != null)
+				return location;
 			else
 				return System.IO.Directory.GetCurrentDirectory();
 		}
@@ -205,25 +205,25 @@ namespace MelmeTro.Support {
 		}
 
 		public void SetConnectionOption(String name, String value) {
-			String lc = name.ToLower();
+			String lowerName = name.ToLower();
 			this.SetOption(name, value);
 			// The "set by user" flags are recorded only for non-empty values. They decide later
 			// whether metadata is read from and written to the cache database.
-			if (lc.Equals("cachelocation") && value != null && value.Length > 0)
+			if (lowerName.Equals("cachelocation") && value != null && value.Length > 0)
 				options.Put("cachelocationsetbyuser", "true");
-			else if (lc.Equals("cacheconnection") && value != null && value.Length > 0)
+			else if (lowerName.Equals("cacheconnection") && value != null && value.Length > 0)
 				options.Put("cacheconnectionsetbyuser", "true");
 		}
 
 		public void SetOption(string name, string value) {
-			string lc = name.ToLower();
+			string key = name.ToLower();
 			// Keys are stored in lower case with all whitespace removed. For example, "Cache
 			// Location" is stored as "cachelocation".
-			lc = NameValidator.ReplaceAll(lc, "\\s+", "");
+			key = NameValidator.ReplaceAll(key, "\\s+", "");
 
 			if(options == null)
 				options = new LookupMap<string, string>();
-			options.Put(lc, value);
+			options.Put(key, value);
 		}
 		
 		public string GetOption(string name) {
@@ -255,29 +255,28 @@ namespace MelmeTro.Support {
 			LocalFile file = new LocalFile(runtimesettings);
 			if(!file.Exists())
 				throw new Exception("Loading runtime settings failed. The file specified does not exist. File: " + runtimesettings + ".");
-			string s = NameValidator.ReadAllText(runtimesettings);
+			string text = NameValidator.ReadAllText(runtimesettings);
 			
 			// The file is trimmed of surrounding whitespace, and each line becomes one
-			// ';'-separated pair. For example, "\n a=1\r\nb=2\n" becomes " a=1;b=2"... wait, the
-			// leading whitespace is trimmed too, so it becomes "a=1;b=2". The pairs are then
+			// ';'-separated pair. For example, "\n a=1\r\nb=2\n" becomes "a=1;b=2". The pairs are then
 			// parsed like a connection string.
 			int first = 0;
-			while(first < s.Length) {
-				char c = s[first];
+			while(first < text.Length) {
+				char c = text[first];
 				if(!char.IsWhiteSpace(c))
 					break;
 				++first;
 			}
-			int last = s.Length - 1;
+			int last = text.Length - 1;
 			while(last > first) {
-				char c = s[last];
+				char c = text[last];
 				if(!char.IsWhiteSpace(c))
 					break;
 				--last;
 			}
-			s = StringUtil.Substring(s, first, last + 1).Replace("\r\n", "\n").Replace("\n", ";");
+			text = StringUtil.Substring(text, first, last + 1).Replace("\r\n", "\n").Replace("\n", ";");
 			
-			AttributeMap hashtable = ParameterLookup.Parse(s);
+			AttributeMap hashtable = ParameterLookup.Parse(text);
 			KeyEnumerator keys = hashtable.Keys();
 			while(keys.HasMoreElements()) {
 				string key = (string)keys.NextElement();
@@ -289,15 +288,15 @@ namespace MelmeTro.Support {
 		public void LoadDynamicProperties() {
 			if(global::ExecutionFlags.Features.Contains("HasDynamicProperty") == false)
 				return;
-			ItemList<MIRORELItem> prop = GetDynamicItems();
-			foreach(MIRORELItem p in prop) {
-				string name = p.GetAttr("info:name");
+			ItemList<MIRORELItem> properties = GetDynamicItems();
+			foreach(MIRORELItem property in properties) {
+				string name = property.GetAttr("info:name");
 				if(name != null) {
 					name = NameValidator.ReplaceAll(name.ToLower(), "\\s+", "");
 					// Dynamic properties only supply defaults. Options the user has already set
 					// are kept, and a property with no default is stored as "".
 					if(options.ContainsKey(name) == false) {
-						string other = p.GetAttr("info:default");
+						string other = property.GetAttr("info:default");
 						options.Put(name, other == null ? "" : other);
 					}
 				}
@@ -307,39 +306,39 @@ namespace MelmeTro.Support {
 			ItemList<MIRORELItem> ret = new ItemList<MIRORELItem>();
 			string filename = SchemaHelper.ConnectSysName+"."+SchemaHelper.RsdExtension;
 			if(NameValidator.Exists(NameValidator.Combine(GetLocation(), filename))==true || SchemaHelper.TableExists(filename.ToUpper())==true) {
-				ItemList<MIRORELItem> props = GetMirorelItemsForPath(SchemaHelper.ConnectSysName, true);
-				foreach(MIRORELItem p in props) {
-					string v = null;
-					v = p.GetAttr("info:type");
-					if(v != null && StringUtil.EqualsIgnoreCase(v, "input"))
-						ret.Add(p);
+				ItemList<MIRORELItem> properties = GetMirorelItemsForPath(SchemaHelper.ConnectSysName, true);
+				foreach(MIRORELItem property in properties) {
+					string type = null;
+					type = property.GetAttr("info:type");
+					if(type != null && StringUtil.EqualsIgnoreCase(type, "input"))
+						ret.Add(property);
 				}
 			}
 			return ret;
 		}
 		
 		public string GetCacheProvider() {
-			string cp = null;
-			cp = GetOption("cacheprovider");
-			return cp == null || cp.Length <= 0 ? DefaultProvider : cp;
+			string provider = null;
+			provider = GetOption("cacheprovider");
+			return provider == null || provider.Length <= 0 ? DefaultProvider : provider;
 		}
 		public string GetCacheConnection() {
-			string cc = GetOption("cacheconnection");
+			string connectionString = GetOption("cacheconnection");
 			// For the default provider with no explicit connection, a file data source is built.
 			// When the location is a folder, the cache file name is appended to it.
-			if(NameValidator.IsNullOrEmpty(cc)==true && GetCacheProvider().ToLower().Equals(DefaultProvider.ToLower())==true) {
-				cc = GetCacheLocation();
-				if(NameValidator.IsNullOrEmpty(cc)==true) {
-					cc = GetDefaultCachePath();
+			if(NameValidator.IsNullOrEmpty(connectionString)==true && GetCacheProvider().ToLower().Equals(DefaultProvider.ToLower())==true) {
+				connectionString = GetCacheLocation();
+				if(NameValidator.IsNullOrEmpty(connectionString)==true) {
+					connectionString = GetDefaultCachePath();
 					// The derived path is stored as cachelocation, so later calls reuse it instead
 					// of probing again.
-					SetOption("cachelocation", cc);
+					SetOption("cachelocation", connectionString);
 				}
-				if(System.IO.Directory.Exists(cc)==true)
-					cc += "\\"+cacheFileName;
-				cc = "data source=file:"+cc;
+				if(System.IO.Directory.Exists(connectionString)==true)
+					connectionString += "\\"+cacheFileName;
+				connectionString = "data source=file:"+connectionString;
 			}
-			return cc;
+			return connectionString;
 		}
 		private void ValidateLocation() {
 			string location = this.GetLocation();
@@ -409,20 +408,20 @@ namespace MelmeTro.Support {
 		}
 
 		private bool ToBool(string value) {
-			bool cs = false;
+			bool result = false;
 			try {
-				cs = MIRORELUtils.GetAsBool(value);
+				result = MIRORELUtils.GetAsBool(value);
 			}
 			catch(Exception){}
-			return cs;
+			return result;
 		}
 		public bool IsCacheLocationSetByUser() {
-			bool cs = ToBool(GetOption("cacheLocationSetByUser"));
-			return cs;
+			bool setByUser = ToBool(GetOption("cacheLocationSetByUser"));
+			return setByUser;
 		}
 		public bool IsCacheConnectionSetByUser() {
-			bool cs = ToBool(GetOption("cacheConnectionSetByUser"));
-			return cs;
+			bool setByUser = ToBool(GetOption("cacheConnectionSetByUser"));
+			return setByUser;
 		}
 		public bool IsOffline() {
 			bool offline = ToBool(GetOption("offline"));
@@ -481,13 +480,13 @@ namespace MelmeTro.Support {
 		public CacheConnection() {
 
 		}
-		public CacheConnection(string location, string user, string pwd) {
+		public CacheConnection(string location, string user, string password) {
 			this.user = user;
-			this.password = pwd;
+			this.password = password;
 			SetLocation(location);
-			Session = new ProfileRequest((string)null, pwd);
-			if(user != null && pwd != null)
-				MirorelWriterInstance = new EngineProxy(user, pwd);
+			Session = new ProfileRequest((string)null, password);
+			if(user != null && password != null)
+				MirorelWriterInstance = new EngineProxy(user, password);
 			else
 				MirorelWriterInstance = new EngineProxy(Session);
 		}
@@ -498,18 +497,18 @@ namespace MelmeTro.Support {
 		}
 
 		public ItemList<MIRORELItem> BuildColumns(string table, ItemList<MIRORELItem> items) {
-			ItemList<ColumnRule> ps = SchemaHelper.FilterRulesByName(GetPseudoColumns(), table);
+			ItemList<ColumnRule> pseudoColumnRules = SchemaHelper.FilterRulesByName(GetPseudoColumns(), table);
 			ItemList<MIRORELItem> ret = new ItemList<MIRORELItem>();
 			
-			int nextpos = 0;
+			int ordinal = 0;
 			for(int j = 0; j < items.Size(); ++j) {
 				string islist = "false";
 				MIRORELItem param = items.Get(j);
-				string t = param.GetAttr("info:type").ToUpper();
+				string type = param.GetAttr("info:type").ToUpper();
 				// Only output and data parameters become columns. Input parameters are included
 				// only when a pseudo column rule matches them, and names containing '*' are
 				// dropped.
-				if(!(t.Equals("OUTPUT") || t.Equals("DATA") || (t.Equals("INPUT") && SchemaHelper.MatchesRule(ps, param))))
+				if(!(type.Equals("OUTPUT") || type.Equals("DATA") || (type.Equals("INPUT") && SchemaHelper.MatchesRule(pseudoColumnRules, param))))
 					continue;
 
 				string name = param.GetAttr("info:name");
@@ -530,25 +529,25 @@ namespace MelmeTro.Support {
 				string descr = param.GetAttr("info:description");
 				if(descr == null || descr.Length <= 0)
 					descr = name;
-				string props2 = param.GetAttr("info:properties");
+				string properties = param.GetAttr("info:properties");
 				string colsize = param.GetAttr("info:columnsize");
 				// A missing column size defaults to 2000, and the description defaults to the
 				// column name. Positions are numbered from 0 over the kept columns only.
 				if(colsize == null || colsize.Length <= 0)
 					colsize = "2000";
-				string dscale = param.GetAttr("info:scale");
+				string scale = param.GetAttr("info:scale");
 				
-				MIRORELItem res = SchemaHelper.BuildColumnItem(table, name, colsize, nextpos++, datatype, iskey, isreadonly, isnullable, descr, props2, dscale);
-				res.SetAttr("islist", islist);
+				MIRORELItem column = SchemaHelper.BuildColumnItem(table, name, colsize, ordinal++, datatype, iskey, isreadonly, isnullable, descr, properties, scale);
+				column.SetAttr("islist", islist);
 				string other = param.GetAttr("info:other");
 				if(other != null) {
-					res.SetAttr("other", other);
+					column.SetAttr("other", other);
 				}
 				string alias = param.GetAttr("info:alias");
 				if(alias != null) {
-					res.SetAttr("alias", alias);
+					column.SetAttr("alias", alias);
 				}
-				ret.Add(res);
+				ret.Add(column);
 			}
 			return ret;
 		}
@@ -558,10 +557,10 @@ namespace MelmeTro.Support {
 		}
 
 		public ItemList<MIRORELItem> GetMirorelItemsForPath(string name, bool schema) {
-			AttributeMap prop = new AttributeMap();
-			prop.Put("@info", "1");
+			AttributeMap parameters = new AttributeMap();
+			parameters.Put("@info", "1");
 			string path = GetMirorelFileName(name, schema);
-			ItemList<MIRORELItem> res = ItemFactory.ToItemList(ExecuteRequest(path, prop, 1, ExecutionFlags.Info));
+			ItemList<MIRORELItem> res = ItemFactory.ToItemList(ExecuteRequest(path, parameters, 1, ExecutionFlags.Info));
 			return res;
 		}
 
@@ -601,13 +600,13 @@ namespace MelmeTro.Support {
 					nameTokens.Put(column.Alias.ToUpper(), column.Token);
 			}
 		}
-		public ComputedColumn GetTableMap(string name) {
+		public ComputedColumn GetComputedColumn(string name) {
 			string key = name.ToUpper();
 			if(computedColumns.ContainsKey(key))
 				return computedColumns.Get(key);
 			return null;
 		}
-		public NameToken GetProcedureMap(string name) {
+		public NameToken GetConstantToken(string name) {
 			string key = name.ToUpper();
 			if(nameTokens.ContainsKey(key))
 				return nameTokens.Get(key);
@@ -1148,77 +1147,77 @@ namespace MelmeTro.Support {
 			return res;
 		}
 		public ItemList<MIRORELItem> GetItemsByMode(string name, int mode) {
-			CacheManager.SchemaKind h_type = CacheManager.SchemaKind.Procedure;
+			CacheManager.SchemaKind kind = CacheManager.SchemaKind.Procedure;
 			if(mode == 0)
-				h_type = CacheManager.SchemaKind.Procedure;
+				kind = CacheManager.SchemaKind.Procedure;
 			else if(mode == 1)
-				h_type = CacheManager.SchemaKind.Table;
-			ItemList<MIRORELItem> method = GetCachedItemsByMode(name, h_type);
-			return method;
+				kind = CacheManager.SchemaKind.Table;
+			ItemList<MIRORELItem> items = GetCachedItemsByMode(name, kind);
+			return items;
 		}
 		
 		public ItemList<MIRORELItem> GetCachedItemsByMode(string name, CacheManager.SchemaKind kind) {
-			ItemList<MIRORELItem> par = null;
+			ItemList<MIRORELItem> result = null;
 			// Both kinds are read, and the procedure-kind entry alone decides whether the cache is
 			// hit. On a hit the primary filter receives both lists, even when one of them is null.
-			ItemList<MIRORELItem> stored = GetCachedSchema(connectionKey, name, CacheManager.SchemaKind.Procedure);
-			ItemList<MIRORELItem> ma_p = GetCachedSchema(connectionKey, name, CacheManager.SchemaKind.Table);
-			if(stored != null) {
+			ItemList<MIRORELItem> storedColumns = GetCachedSchema(connectionKey, name, CacheManager.SchemaKind.Procedure);
+			ItemList<MIRORELItem> storedSchema = GetCachedSchema(connectionKey, name, CacheManager.SchemaKind.Table);
+			if(storedColumns != null) {
 				if(PrimaryFilter != null) {
-					PrimaryFilter.itemsByName.Put(name.ToLower(), ma_p);
-					PrimaryFilter.itemsByKey.Put(name.ToLower(), stored);
+					PrimaryFilter.itemsByName.Put(name.ToLower(), storedSchema);
+					PrimaryFilter.itemsByKey.Put(name.ToLower(), storedColumns);
 				}
 				if(kind == CacheManager.SchemaKind.Procedure)
-					par = stored;
+					result = storedColumns;
 				else
-					par = ma_p;
+					result = storedSchema;
 			}
 			else {
-				ItemList<MIRORELItem> sp = new ItemList<MIRORELItem>();
-				ItemList<MIRORELItem> ma = new ItemList<MIRORELItem>();
-				TableLocation ws = SchemaHelper.GetTableKind(GetLocation(), name);
-				if(ws == TableLocation.StoredProcedure)
+				ItemList<MIRORELItem> columns = new ItemList<MIRORELItem>();
+				ItemList<MIRORELItem> schema = new ItemList<MIRORELItem>();
+				TableLocation tableLocation = SchemaHelper.GetTableKind(GetLocation(), name);
+				if(tableLocation == TableLocation.StoredProcedure)
 				{
-					ma = GetTableSchema(name);
-					sp = ConvertToColumns(name, ma);
+					schema = GetTableSchema(name);
+					columns = ConvertToColumns(name, schema);
 				}
-				else if(ws == TableLocation.WebService)
+				else if(tableLocation == TableLocation.WebService)
 				{
-					sp = GetSchemaItems(name);
-					ma = sp;
+					columns = GetSchemaItems(name);
+					schema = columns;
 				}
 				if(PrimaryFilter != null) {
-					PrimaryFilter.itemsByName.Put(name.ToLower(), ma);
-					PrimaryFilter.itemsByKey.Put(name.ToLower(), sp);
+					PrimaryFilter.itemsByName.Put(name.ToLower(), schema);
+					PrimaryFilter.itemsByKey.Put(name.ToLower(), columns);
 				}
 				// Empty lists are not stored, so a name with no columns is looked up again on
 				// every call.
-				SetCachedSchema(connectionKey, name, sp, CacheManager.SchemaKind.Procedure);
-				SetCachedSchema(connectionKey, name, ma, CacheManager.SchemaKind.Table);
+				SetCachedSchema(connectionKey, name, columns, CacheManager.SchemaKind.Procedure);
+				SetCachedSchema(connectionKey, name, schema, CacheManager.SchemaKind.Table);
 				if(kind == CacheManager.SchemaKind.Table)
-					par = ma;
+					result = schema;
 				else
-					par = sp;
+					result = columns;
 			}
-			return par;
+			return result;
 		}
 		public ItemList<MIRORELItem> ConvertToColumns(string table, ItemList<MIRORELItem> items) {
 			ItemList<MIRORELItem> ret = new ItemList<MIRORELItem>();
 			int position = 0;
 			for(int i = 0; i < items.Size(); ++i) {
-				MIRORELItem sp = items.Get(i);
+				MIRORELItem item = items.Get(i);
 				string size = "2000";
-				if(sp.GetAttr(SchemaHelper.ColumnSizeAttr) != null)
-					size = sp.GetAttr(SchemaHelper.ColumnSizeAttr);
-				string scale = sp.GetAttr(SchemaHelper.DecimalDigitsKey);
+				if(item.GetAttr(SchemaHelper.ColumnSizeAttr) != null)
+					size = item.GetAttr(SchemaHelper.ColumnSizeAttr);
+				string scale = item.GetAttr(SchemaHelper.DecimalDigitsKey);
 				if(scale == null)
-					scale = sp.GetAttr(SchemaHelper.NumericScaleAttr);
+					scale = item.GetAttr(SchemaHelper.NumericScaleAttr);
 				if(scale == null)
-					scale = sp.GetAttr("scale");
-				string nullable = sp.GetAttr(SchemaHelper.IsNullableAttr);
-				if(nullable == null) nullable = sp.GetAttr(SchemaHelper.IsNullableKey);
-				MIRORELItem itm = SchemaHelper.BuildColumnItem(table, sp.GetAttr(SchemaHelper.ColumnNameAttr), size, position++, sp.GetAttr(SchemaHelper.SystemDataTypeAttr), NameValidator.ParseBool(sp.GetAttr(SchemaHelper.IsKeyAttr), false), NameValidator.ParseBool(sp.GetAttr(SchemaHelper.IsReadOnlyAttr), false), nullable, sp.GetAttr(SchemaHelper.DescriptionAttr), sp.GetAttr(SchemaHelper.PropertiesAttr), scale);
-				ret.Add(itm);
+					scale = item.GetAttr("scale");
+				string nullable = item.GetAttr(SchemaHelper.IsNullableAttr);
+				if(nullable == null) nullable = item.GetAttr(SchemaHelper.IsNullableKey);
+				MIRORELItem column = SchemaHelper.BuildColumnItem(table, item.GetAttr(SchemaHelper.ColumnNameAttr), size, position++, item.GetAttr(SchemaHelper.SystemDataTypeAttr), NameValidator.ParseBool(item.GetAttr(SchemaHelper.IsKeyAttr), false), NameValidator.ParseBool(item.GetAttr(SchemaHelper.IsReadOnlyAttr), false), nullable, item.GetAttr(SchemaHelper.DescriptionAttr), item.GetAttr(SchemaHelper.PropertiesAttr), scale);
+				ret.Add(column);
 			}
 			return ret;
 		}
@@ -1227,8 +1226,8 @@ namespace MelmeTro.Support {
 			string filename = SchemaHelper.TableColumnsSysName+"."+SchemaHelper.RsdExtension;
 			string location = NameValidator.Combine(this.GetLocation(),filename);
 			
-			AttributeMap prop = new AttributeMap();
-			prop.Put("TableName", table);
+			AttributeMap parameters = new AttributeMap();
+			parameters.Put("TableName", table);
 
 			DbSession session = null;
 			try{
@@ -1243,15 +1242,15 @@ namespace MelmeTro.Support {
 				// In offline mode the schema script is never run, and only cached rows are
 				// returned.
 				if(res.Size()==0 && this.IsOffline()==false) {
-					StringList l2 = ExecuteRequest(location, prop, 0, ExecutionFlags.Schema);
-					res = ItemFactory.ToItemList(l2);
+					StringList rows = ExecuteRequest(location, parameters, 0, ExecutionFlags.Schema);
+					res = ItemFactory.ToItemList(rows);
 					if(this.IsCacheLocationSetByUser()==true || this.IsCacheConnectionSetByUser()==true || this.IsAutoCache()==true) {
 						//add the tablename as another property to this return
-						foreach(MIRORELItem ri in res)
+						foreach(MIRORELItem row in res)
 						{
 							// Each row is tagged with its table name, because cached column rows
 							// for all tables share one table and are filtered by this value.
-							ri.SetAttr("tablename",table);					
+							row.SetAttr("tablename",table);					
 						}
 						try {
 							DeleteCacheRows(session, SchemaHelper.TableColumnsSysName, res, table);
@@ -1272,11 +1271,11 @@ namespace MelmeTro.Support {
 			if(NameValidator.Exists(NameValidator.Combine(GetLocation(), filename))==false && SchemaHelper.TableExists(filename.ToUpper())==false)
 				return ;
 			string path = NameValidator.Combine(GetLocation(), filename);
-			AttributeMap prop = new AttributeMap();
+			AttributeMap parameters = new AttributeMap();
 			try {
-				ExecuteRequest(path, prop, 0, ExecutionFlags.Disconnect);
-			}catch(Exception tpe){
-				LogMessage(tpe.Message,1);
+				ExecuteRequest(path, parameters, 0, ExecutionFlags.Disconnect);
+			}catch(Exception ex){
+				LogMessage(ex.Message,1);
 			}
 		}
 		private void CloseSession(DbSession session) {
@@ -1285,7 +1284,7 @@ namespace MelmeTro.Support {
 		}
 
 		protected internal bool DeleteCacheRows(DbSession session, string table, ItemList<MIRORELItem> items, string filter) {
-			bool t = false;
+			bool result = false;
 			if(session == null || items == null || items.Size() == 0 || table == null || table.Equals(""))
 				return false;
 			
@@ -1300,54 +1299,54 @@ namespace MelmeTro.Support {
 				}
 				// The insert runs even when no delete was done, for example when the table does
 				// not yet exist.
-				t = this.InsertCacheRows(session, table, items);
+				result = this.InsertCacheRows(session, table, items);
 			}
 			catch(Exception ) {
-				t = false;
+				result = false;
 			}
-			return t;
+			return result;
 		}
 		private bool InsertCacheRows(DbSession session, string table, ItemList<MIRORELItem> items) {
 			bool ret = false;
-			string P_pidentifier = session.GetParameterPrefix();
+			string parameterPrefix = session.GetParameterPrefix();
 			int i = 1;
 			if(session == null || items == null || items.Size() == 0 || table == null || table.Equals(""))
 				return ret;
 			try {
-				string cols = "";
+				string columnDefinitions = "";
 				string names = "";
 				string identifiers = "";
-				StringList names_list = new StringList();
+				StringList attributeNames = new StringList();
 				string[] attrs = items.Get(0).ListAttrs();
 				for(int j = 0; j < attrs.Length; ++j) {
 					string attr = attrs[j];
 					if(names.Equals("") == false) {
-						cols += ",";
+						columnDefinitions += ",";
 						names += ",";
 						identifiers += ",";
 					}
-					names_list.Add(attr);
+					attributeNames.Add(attr);
 					// Every cache column is created as a string of size 2000, whatever the source
 					// type. The column set is taken from the attributes of the first item only.
-					cols += session.QuoteIdentifier(attr)+" "+session.GetDataTypeName("string", 2000);
+					columnDefinitions += session.QuoteIdentifier(attr)+" "+session.GetDataTypeName("string", 2000);
 					names += session.QuoteIdentifier(attr);
 					// The placeholders are numbered p1, p2 and so on, in the same order as
 					// names_list, which fixes the order of the values added below.
-					identifiers += P_pidentifier+"p"+(i++);
+					identifiers += parameterPrefix+"p"+(i++);
 				}
 				string sql = "INSERT INTO "+session.QuoteIdentifier(table)+" ("+names+") VALUES ("+identifiers+")";
-				string ct = "CREATE TABLE "+session.QuoteIdentifier(table)+" ("+cols+")";
+				string createSql = "CREATE TABLE "+session.QuoteIdentifier(table)+" ("+columnDefinitions+")";
 				if(DbHelper.TableExists(session, table) == false) {
-					DbHelper.ExecuteRaw(session, ct);
+					DbHelper.ExecuteRaw(session, createSql);
 				}
-				foreach(MIRORELItem p_val in items) {
-					StringList pars = new StringList();
-					for(int j = 0; j < names_list.Size(); ++j) {
-						string name = (string)names_list.Get(j);
-						string value = p_val.GetAttr(name);
-						pars.Add(value);
+				foreach(MIRORELItem item in items) {
+					StringList values = new StringList();
+					for(int j = 0; j < attributeNames.Size(); ++j) {
+						string name = (string)attributeNames.Get(j);
+						string value = item.GetAttr(name);
+						values.Add(value);
 					}
-					DbHelper.ExecuteWithParameters(session, sql, pars);
+					DbHelper.ExecuteWithParameters(session, sql, values);
 				}
 				ret = true;
 			}
@@ -1370,20 +1369,20 @@ namespace MelmeTro.Support {
 				if(DbHelper.TableExists(session, table)) {
 					if(filter != null && filter.Length > 0)
 						filter = session.QuoteIdentifier("tablename")+"= '"+filter.Replace("'", "''")+"'";
-					string res = null;
-					res = DbHelper.BuildSelect(session, table, filter);
-					session.PrepareCommand(res);
+					string sql = null;
+					sql = DbHelper.BuildSelect(session, table, filter);
+					session.PrepareCommand(sql);
 					session.ExecuteQuery();
 					while(session.ReadNext()) {
-						FeedResponse iPropertyCollection = new FeedResponse();
-						IItemAttributes p_ = new IItemAttributes(iPropertyCollection);
-						p_.SetPersistent(true);
-						MIRORELItem p = p_;
+						FeedResponse response = new FeedResponse();
+						IItemAttributes columnItem = new IItemAttributes(response);
+						columnItem.SetPersistent(true);
+						MIRORELItem row = columnItem;
 
-						int n = session.GetFieldCount();
-						for(int i = 0; i < n; ++i)
-							p.SetAttr(session.GetColumnName(i), session.GetString(i));
-						ret.Add(p);
+						int fieldCount = session.GetFieldCount();
+						for(int i = 0; i < fieldCount; ++i)
+							row.SetAttr(session.GetColumnName(i), session.GetString(i));
+						ret.Add(row);
 					}
 				}
 			}
@@ -1420,24 +1419,24 @@ namespace MelmeTro.Support {
 			InitializeResolvers();
 			LoadDynamicProperties(); //we need to call this for dynamic properties stuff
 			int verbosity = GetVerbosity();
-			string cp = GetCacheProvider();
-			string cc = GetCacheConnection();
+			string cacheProvider = GetCacheProvider();
+			string cacheConnection = GetCacheConnection();
 			// A provider other than the default needs an explicit cache connection. Only the
 			// default provider can derive a file path by itself.
-			if(!StringUtil.EqualsIgnoreCase(cp,DefaultProvider) && NameValidator.IsNullOrEmpty(cc))
+			if(!StringUtil.EqualsIgnoreCase(cacheProvider,DefaultProvider) && NameValidator.IsNullOrEmpty(cacheConnection))
 				throw new Exception("You must provide the cache connection.");
-			if(NameValidator.IsNullOrEmpty(cc)==false) {
-				cacheDriver = new CacheDriver(cp, cc);
+			if(NameValidator.IsNullOrEmpty(cacheConnection)==false) {
+				cacheDriver = new CacheDriver(cacheProvider, cacheConnection);
 				cacheDriver.Logger = this;
 			}
 			// The key is built only after the sub settings, runtime settings and dynamic defaults
 			// are loaded, so those options are part of it.
 			connectionKey = BuildConnectionKey();
-			string qcache = GetOption("querycache");
-			if(qcache != null) {
+			string queryCacheOption = GetOption("querycache");
+			if(queryCacheOption != null) {
 				queryCacheSize = 0;
 				try{
-					queryCacheSize = int.Parse(qcache);
+					queryCacheSize = int.Parse(queryCacheOption);
 				}
 				catch(Exception ) {
 					throw new Exception("You must provide a numeric value for QueryCache.");
@@ -1511,8 +1510,8 @@ namespace MelmeTro.Support {
 			return ret;
 		}
 		public ItemList<MIRORELItem> GetQueryCacheItems() {
-			ItemList<MIRORELItem> p = queryCacheItems;
-			return p;
+			ItemList<MIRORELItem> items = queryCacheItems;
+			return items;
 		}
 		public ItemList<MIRORELItem> LoadCachedRecords(CommandResult result) {
 			ItemList<MIRORELItem> ret = new ItemList<MIRORELItem>();
@@ -1521,13 +1520,13 @@ namespace MelmeTro.Support {
 			}
 			currentBuffer = result.PendingBuffer;
 			PrimaryFilter = currentBuffer.Cache;
-			StringList props = ExecuteRequest(currentBuffer.Label, currentBuffer.Data, 0, ExecutionFlags.Data);
-			if(props.Size() > 0)
+			StringList rows = ExecuteRequest(currentBuffer.Label, currentBuffer.Data, 0, ExecutionFlags.Data);
+			if(rows.Size() > 0)
 			{
 				// The last returned item carries the next-page token, so only that item is passed
 				// to SetCachedItem.
-				MIRORELItem lp = (MIRORELItem)props.Get(props.Size() - 1);
-				SetCachedItem(lp, currentBuffer.Data, currentBuffer.Label, currentBuffer.Cache);
+				MIRORELItem lastRow = (MIRORELItem)rows.Get(rows.Size() - 1);
+				SetCachedItem(lastRow, currentBuffer.Data, currentBuffer.Label, currentBuffer.Cache);
 			}
 			else
 			{
@@ -1536,28 +1535,28 @@ namespace MelmeTro.Support {
 			// The result keeps the buffer for the following page. The buffer is null when paging
 			// has ended.
 			result.PendingBuffer = currentBuffer;
-			ret = ItemFactory.ToItemList(props);
+			ret = ItemFactory.ToItemList(rows);
 			return ret;
 		}
 		
-		internal CommandResult CreateQueryScope(Statement statement, ItemList<ColumnSpec> columns) {
-			CommandResult cache = cacheManager.Execute(statement, columns);
-			return cache;
+		internal CommandResult CreateQueryScope(Statement statement, ItemList<ColumnSpec> parameters) {
+			CommandResult result = cacheManager.Execute(statement, parameters);
+			return result;
 		}
 		
 		internal void EnsureCacheSource() {
 			if(cacheSource != null)
 				return ;
 			
-			string c = cacheDriver != null ? cacheDriver.GetCatalogName() : null;
+			string catalog = cacheDriver != null ? cacheDriver.GetCatalogName() : null;
 			// An existing cache driver is reused only when its catalog is SQLite. Otherwise a
 			// separate SQLite file at the default cache path serves as the source.
-			if(cacheDriver != null && StringUtil.EqualsIgnoreCase(c, SqliteDialect.SqliteProvider)==true)
+			if(cacheDriver != null && StringUtil.EqualsIgnoreCase(catalog, SqliteDialect.SqliteProvider)==true)
 				cacheSource = cacheDriver;
 			else {
-				string cp = GetDefaultCachePath();
-				string cc = "data source=file:"+cp;
-				cacheSource = new CacheDriver(SqliteDialect.SqliteProvider, cc);
+				string cachePath = GetDefaultCachePath();
+				string connectionString = "data source=file:"+cachePath;
+				cacheSource = new CacheDriver(SqliteDialect.SqliteProvider, connectionString);
 			}
 		}
 		internal void SynchronizeCache() {
@@ -1566,25 +1565,25 @@ namespace MelmeTro.Support {
 			if(cacheSource != null && cacheSource.HasUserTables() == false) {
 				cacheSource.CreateSystemTables();
 				ItemList<string> tables = new ItemList<string>();
-				foreach(MIRORELItem itm in GetProceduresOnly(null)) {
-					tables.Add(SchemaHelper.GetTableName(itm));
+				foreach(MIRORELItem item in GetProceduresOnly(null)) {
+					tables.Add(SchemaHelper.GetTableName(item));
 				}
-				foreach(string t in tables) {
-					ItemList<MIRORELItem> p = GetTableItems(t);
-					cacheSource.SaveTable(t, false, p);
+				foreach(string table in tables) {
+					ItemList<MIRORELItem> columns = GetTableItems(table);
+					cacheSource.SaveTable(table, false, columns);
 				}
-				ItemList<string> tablesnames = new ItemList<string>();
-				foreach(MIRORELItem itm in GetTablesOnly(null)) {
-					tablesnames.Add(SchemaHelper.GetTableName(itm));
+				ItemList<string> viewNames = new ItemList<string>();
+				foreach(MIRORELItem item in GetTablesOnly(null)) {
+					viewNames.Add(SchemaHelper.GetTableName(item));
 				}
-				foreach(string t in tablesnames) {
-					ItemList<MIRORELItem> p = GetTableItems(t);
-					cacheSource.SaveTable(t, true, p);
+				foreach(string view in viewNames) {
+					ItemList<MIRORELItem> columns = GetTableItems(view);
+					cacheSource.SaveTable(view, true, columns);
 				}
 				// For metadata
-				ItemList<MIRORELItem> res = GetTableList();
-				foreach(MIRORELItem p in res) {
-					string name = p.GetAttr(SchemaHelper.MetaTableNameAttr);
+				ItemList<MIRORELItem> procedures = GetTableList();
+				foreach(MIRORELItem procedure in procedures) {
+					string name = procedure.GetAttr(SchemaHelper.MetaTableNameAttr);
 					ItemList<MIRORELItem> parameters = GetInputParameters(name);
 					cacheSource.SaveProcedures(name, parameters);
 				}
@@ -1600,73 +1599,73 @@ namespace MelmeTro.Support {
 		}
 
 		public ItemList<MIRORELItem> GetFilteredItems(string name) {
-			ItemList<MIRORELItem> par = new ItemList<MIRORELItem>();
+			ItemList<MIRORELItem> result = new ItemList<MIRORELItem>();
 			ItemList<MIRORELItem> methods = GetMirorelItemsByMethod(FetchMode.Procedure);
 			for(int i = 0; i < methods.Size(); ++i) {
-				string t = methods.Get(i).GetAttr(SchemaHelper.MetaTableNameAttr);
-				if(NameValidator.IsNullOrEmpty(name) == false && StringUtil.EqualsIgnoreCase(name, t)==false)
+				string tableName = methods.Get(i).GetAttr(SchemaHelper.MetaTableNameAttr);
+				if(NameValidator.IsNullOrEmpty(name) == false && StringUtil.EqualsIgnoreCase(name, tableName)==false)
 					continue;
-				MIRORELItem p = SchemaHelper.CreateProcedureItem(t);
-				par.Add(p);
+				MIRORELItem item = SchemaHelper.CreateProcedureItem(tableName);
+				result.Add(item);
 			}
-			return par;
+			return result;
 		}
 		public ItemList<MIRORELItem> GetInputParameters(string procedure) {
 			ItemList<MIRORELItem> res = new ItemList<MIRORELItem>();
-			ItemList<MIRORELItem> props;
-			props = GetItemsForProcedure(procedure);
+			ItemList<MIRORELItem> items;
+			items = GetItemsForProcedure(procedure);
 			int position = 0;
-			for(int i = 0; i < props.Size(); ++i) {
-				MIRORELItem p = props.Get(i);
-				string t = p.GetAttr("info:type").ToUpper();
-				if(!(t.Equals("INPUT")))
+			for(int i = 0; i < items.Size(); ++i) {
+				MIRORELItem item = items.Get(i);
+				string type = item.GetAttr("info:type").ToUpper();
+				if(!(type.Equals("INPUT")))
 					continue;
-				string name = p.GetAttr("info:name");
+				string name = item.GetAttr("info:name");
 				if(name.Contains("*"))
 					continue;
 
-				string xstype = p.GetAttr("xs:type");
+				string dataType = item.GetAttr("xs:type");
 				
 				//copy input parameters to req_param only
 				if(name != null) {
-					MIRORELItem req_param = ItemFactory.NewItem();
+					MIRORELItem parameter = ItemFactory.NewItem();
 					// The parameter id has the form "[proc][@name]", and parameter ordinals count
 					// only input parameters, starting at 0.
-					req_param.SetAttr(SchemaHelper.MetaParameterIdAttr, "["+procedure+"][@"+name+"]");
-					req_param.SetAttr(SchemaHelper.ParameterProcedureNameAttr, procedure);
-					req_param.SetAttr(SchemaHelper.ParameterNameAttr, "@"+name);
-					req_param.SetAttr(SchemaHelper.ParameterDataTypeAttr, (xstype == null || xstype.Equals("")) ? "string" : xstype );
-					req_param.SetAttr(SchemaHelper.SystemDataTypeAttr, (xstype == null || xstype.Equals("")) ? "string" : xstype );
-					req_param.SetAttr(SchemaHelper.ParameterDescriptionAttr, p.GetAttr("info:description"));
-					req_param.SetAttr(SchemaHelper.ParameterDirectionAttr, SchemaHelper.InDirectionName);
-					req_param.SetAttr(SchemaHelper.ParameterOrdinalAttr, ""+(position++));
-					req_param.SetAttr(SchemaHelper.ParameterScaleAttr, ""+SchemaHelper.GetFixedLength(req_param));
-					res.Add(req_param);
+					parameter.SetAttr(SchemaHelper.MetaParameterIdAttr, "["+procedure+"][@"+name+"]");
+					parameter.SetAttr(SchemaHelper.ParameterProcedureNameAttr, procedure);
+					parameter.SetAttr(SchemaHelper.ParameterNameAttr, "@"+name);
+					parameter.SetAttr(SchemaHelper.ParameterDataTypeAttr, (dataType == null || dataType.Equals("")) ? "string" : dataType );
+					parameter.SetAttr(SchemaHelper.SystemDataTypeAttr, (dataType == null || dataType.Equals("")) ? "string" : dataType );
+					parameter.SetAttr(SchemaHelper.ParameterDescriptionAttr, item.GetAttr("info:description"));
+					parameter.SetAttr(SchemaHelper.ParameterDirectionAttr, SchemaHelper.InDirectionName);
+					parameter.SetAttr(SchemaHelper.ParameterOrdinalAttr, ""+(position++));
+					parameter.SetAttr(SchemaHelper.ParameterScaleAttr, ""+SchemaHelper.GetFixedLength(parameter));
+					res.Add(parameter);
 				}
 			}
 			return res;
 		}
 		public ItemList<MIRORELItem> GetItemsForProcedure(string procedure) {
 			ItemList<MIRORELItem> ret;
-			ItemList<MIRORELItem> m = GetMirorelItemsByMethod(FetchMode.Procedure);
-			ItemList<string> methods_name = new ItemList<string>();
-			for(int i = 0; i < m.Size(); ++i)
-				methods_name.Add(m.Get(i).GetAttr(SchemaHelper.MetaTableNameAttr).ToUpper());
+			ItemList<MIRORELItem> procedures = GetMirorelItemsByMethod(FetchMode.Procedure);
+			ItemList<string> procedureNames = new ItemList<string>();
+			for(int i = 0; i < procedures.Size(); ++i)
+				procedureNames.Add(procedures.Get(i).GetAttr(SchemaHelper.MetaTableNameAttr).ToUpper());
 			// A procedure found among the local scripts is described from its .mirorel file. Any other
 			// name is passed directly to the info request.
-			if(methods_name.Contains(procedure.ToUpper()))
+			if(procedureNames.Contains(procedure.ToUpper()))
 				ret = GetMirorelItemsForPath(procedure, false);
 			else
 				ret = GetInfoItems(procedure);
 			return ret;
 		}
 		public bool IsQueryPassthrough() {
-			bool buffering = ToBool(GetOption("QueryPassthrough"));
-			return buffering;
+			bool passthrough = ToBool(GetOption("QueryPassthrough"));
+			return passthrough;
 		}
 		public bool IsAutoCache() {
-			bool autoCacheMetadata = ToBool(GetOption("AutoCache"));
-			return autoCacheMetadata;
+			bool autoCache = ToBool(GetOption("AutoCache"));
+			return autoCache;
 		}
 		public bool IsInitialized() {
 			return initialized;

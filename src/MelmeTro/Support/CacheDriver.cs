@@ -529,7 +529,7 @@ namespace MelmeTro.Support
 
         public string GetCatalogName()
         {
-            string catalog = session.GetDatabasePath();
+            string catalog = session.GetProviderName();
             return catalog;
         }
 
@@ -881,7 +881,7 @@ namespace MelmeTro.Support
                         sql = "INSERT INTO asys_constraintcolumns VALUES (" + this.ParameterName("p1") + "," + this.ParameterName("p2") + "," + this.ParameterName("p3") + ")";
                         parameters.Add(new QueryParameter(DbSession.StringType, constraintId));
                         parameters.Add(new QueryParameter(DbSession.StringType, constraintId));
-                        parameters.Add(new QueryParameter(DbSession.StringType, SchemaHelper.ErrorFactory(key)));
+                        parameters.Add(new QueryParameter(DbSession.StringType, SchemaHelper.GetRowId(key)));
                         this.RunNonQuery(sql, parameters);
                     }
                 }
@@ -902,7 +902,7 @@ namespace MelmeTro.Support
                 // asys_tablecolumns.
                 string sql = "INSERT INTO asys_tablecolumns VALUES (" + this.ParameterName("p1") + "," + this.ParameterName("p2") + "," + this.ParameterName("p3") + "," + this.ParameterName("p4") + "," + this.ParameterName("p5") + "," + this.ParameterName("p6") + "," + this.ParameterName("p7") + "," + this.ParameterName("p8") + "," + this.ParameterName("p9") + ")";
                 ItemList<QueryParameter> parameters = new ItemList<QueryParameter>();
-                parameters.Add(new QueryParameter(DbSession.StringType, SchemaHelper.ErrorFactory(column)));
+                parameters.Add(new QueryParameter(DbSession.StringType, SchemaHelper.GetRowId(column)));
                 parameters.Add(new QueryParameter(DbSession.StringType, table));
                 parameters.Add(new QueryParameter(DbSession.StringType, SchemaHelper.GetColumnName(column)));
                 parameters.Add(new QueryParameter(DbSession.Int32Type, SchemaHelper.GetOrdinal(column)));

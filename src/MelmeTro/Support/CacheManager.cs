@@ -58,8 +58,8 @@ namespace MelmeTro.Support
                     foreach (MIRORELItem item in connection.GetTablesOnly(null))
                         names.Add(SchemaHelper.GetTableName(item));
                 }
-                foreach (string t in names)
-                    rows.AddRange(connection.GetTableItems(t));
+                foreach (string tableName in names)
+                    rows.AddRange(connection.GetTableItems(tableName));
                 AddColumns(columns, table, SchemaHelper.ColumnAttrNames, SchemaHelper.ColumnAttrTypes);
             }
             else if (table == SchemaHelper.ProceduresSysName)

@@ -24,7 +24,7 @@ namespace MelmeTro.Support {
             connection.LoadTableMaps(query);
             CommandResult result = this.ExecuteStatement(commandBehavior, rowsAffected);
             // A statement that returns no rows, run as text and not as an offline passthrough, has
-            // its reader closed with x() and replaced by an EmptyResult carrying only the
+            // its reader closed with Close() and replaced by an EmptyResult carrying only the
             // affected-row count.
             if(!(ReturnsRows(statement) || commandType != 1 || connection.IsOffline() && connection.IsQueryPassthrough())) {
                 result.Close();
@@ -126,7 +126,7 @@ namespace MelmeTro.Support {
         /// </summary>
         private CommandResult WrapForIndexing(CommandResult result) {
             if(!NameValidator.IsNullOrEmpty(connection.GetOption("IndexLocation"))) {
-                var index = new f(connection.GetOption("IndexLocation"), connection.GetOption("Location"));
+                var index = new IndexWriter(connection.GetOption("IndexLocation"), connection.GetOption("Location"));
                 SelectQuery select = statement.AsSelectStatement();
                 if(!(index == null) && !(select == null)) {
                     bool matches = false;
@@ -146,12 +146,12 @@ namespace MelmeTro.Support {
                     // Unlike WrapForCaching, a column mismatch with partial caching off skips
                     // indexing here instead of throwing.
                     if(matches || cachePartial) {
-                        index.l(tableName, columns);
+                        index.BeginChangeSet(tableName, columns);
                         try {
-                            result = new CallbackReader(result, row => index.P(row, connection.MirorelWriterInstance.GetContext()), ok => index.l(ok));
+                            result = new CallbackReader(result, row => index.Upsert(row, connection.MirorelWriterInstance.GetContext()), ok => index.EndChangeSet(ok));
                         }
                         catch(System.Exception) {
-                            index.l(false);
+                            index.EndChangeSet(false);
                         }
                     }
                 }
@@ -355,9 +355,9 @@ namespace MelmeTro.Support {
             return result;
         }
         /// <summary>
-        /// Fills the cache from the live source for the table named inside the e statement. Without
+        /// Fills the cache from the live source for the table named inside the CACHE statement. Without
         /// auto-cache, a new driver is built from the connection's cache provider settings and
-        /// stored in qa.
+        /// stored in secondaryDriver.
         /// </summary>
         private CommandResult ExecuteCacheStatement() {
             CacheDriver cache = null;
@@ -385,7 +385,7 @@ namespace MelmeTro.Support {
             return result;
         }
         /// <summary>
-        /// Reads from the offline or auto cache, or from the qa driver that an earlier cache
+        /// Reads from the offline or auto cache, or from the secondaryDriver that an earlier cache
         /// statement set up.
         /// </summary>
         private CommandResult ExecuteCacheQuery(int behavior, ItemList<ColumnSpec> queryParameters, int[] rows) {
@@ -419,7 +419,7 @@ namespace MelmeTro.Support {
             return connection.IsOffline();
         }
         /// <summary>
-        /// Runs V statements on the qb source driver after making sure it exists and is in sync.
+        /// Runs METAQUERY statements on the cacheSource driver after making sure it exists and is in sync.
         /// Result values are passed through without conversion.
         /// </summary>
         private CommandResult ExecuteSourceQuery() {
@@ -444,7 +444,7 @@ namespace MelmeTro.Support {
             return new EmptyResult();
         }
         /// <summary>
-        /// Only c, V and T statements produce rows.
+        /// Only SELECT, METAQUERY and MEMORYQUERY statements produce rows.
         /// </summary>
         private bool ReturnsRows(Statement query) {
             bool result = query.AsSelectStatement() != null || query.AsMetaStatement() != null || query.AsMemoryStatement() != null;

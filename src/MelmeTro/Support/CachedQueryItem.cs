@@ -16,10 +16,10 @@ namespace MelmeTro.Support {
     /// </summary>
     public string sessionId = IdGenerator.NewId();
 
-    internal CachedQueryItem(ExpressionFactory paramsItem, ItemList<ColumnSpec> qpvs, CacheConnection pconn) {
-      parameters = qpvs;
-      query = paramsItem;
-      connection = pconn;
+    internal CachedQueryItem(ExpressionFactory queryStatement, ItemList<ColumnSpec> queryParameters, CacheConnection cacheConnection) {
+      parameters = queryParameters;
+      query = queryStatement;
+      connection = cacheConnection;
       }
     public ExpressionFactory GetQuery() {
       return query;

@@ -16,11 +16,11 @@ namespace MelmeTro.Support
         private Action<ReaderObserver> rowCallback;
         private Action<bool> closeCallback;
 
-        internal CallbackReader(DataReader right, Action<ReaderObserver> action, Action<bool> action1)
+        internal CallbackReader(DataReader innerReader, Action<ReaderObserver> onRow, Action<bool> onClose)
         {
-            inner = right;
-            rowCallback = action;
-            closeCallback = action1;
+            inner = innerReader;
+            rowCallback = onRow;
+            closeCallback = onClose;
         }
 
         public override List<MIRORELItem> GetItems()
@@ -40,15 +40,15 @@ namespace MelmeTro.Support
 
         public override bool ReadNext()
         {
-            bool flag;
-            flag = inner.ReadNext();
-            if (flag && rowCallback != null)
+            bool hasRow;
+            hasRow = inner.ReadNext();
+            if (hasRow && rowCallback != null)
             {
                 // The inner reader must also be a ReaderObserver, or this cast throws on the first
                 // row read.
                 rowCallback((ReaderObserver)inner);
             }
-            return flag;
+            return hasRow;
         }
 
         public override void Close()

@@ -12,7 +12,7 @@ namespace MelmeTro.Support
         /// The schema table of a list of column items: the SchemaHelper.ColumnAttrNames columns,
         /// one row per item, each value converted to its column's type.
         /// </summary>
-        public static DataTable P(List<MIRORELItem> columns)
+        public static DataTable ToSchemaTable(List<MIRORELItem> columns)
         {
             DataTable table = new DataTable();
             for (int i = 0; i < SchemaHelper.ColumnAttrNames.Length; i++)

@@ -5,15 +5,15 @@ namespace MelmeTro.Support
     /// </summary>
     internal sealed class ColumnQuery
     {
-        public ObjectList aoi = new ObjectList();
+        public ObjectList Fields = new ObjectList();
     }
 
     /// <summary>
-    /// One field of a custom item type: its name (B) and type name (x).
+    /// One field of a custom item type: its name and type name.
     /// </summary>
     internal sealed class ColumnInfo
     {
-        public string B;
-        public string x;
+        public string Name;
+        public string TypeName;
     }
 }

@@ -67,20 +67,20 @@ namespace MelmeTro.Support
             this.target = this.GetTarget();
             this.parameterIndex = 1;
             result[0] = 0;
-            bool flag = false;
+            bool single = false;
             if ((flags & 8) != 0)
             {
-                flag = true;
+                single = true;
             }
             MelmeTro.MIRORELItem item = null;
             if (this.statement.Statement == null)
             {
-                ItemList<string> list = this.GetColumnNames();
-                ItemList<MelmeTro.MIRORELItem> primarys = this.FetchItems(flag, parameters, ref item);
+                ItemList<string> columnNames = this.GetColumnNames();
+                ItemList<MelmeTro.MIRORELItem> rows = this.FetchItems(single, parameters, ref item);
                 result[0] = -1;
-                return (new RecordReader(this.target, list, primarys, item, this.connection));
+                return (new RecordReader(this.target, columnNames, rows, item, this.connection));
             }
-            return this.ExecuteSelect(flag, flags, parameters, result);
+            return this.ExecuteSelect(single, flags, parameters, result);
         }
 
         private ItemList<MelmeTro.MIRORELItem> FetchItems(bool single, ItemList<ColumnSpec> parameters, ref MelmeTro.MIRORELItem lastItem)
@@ -93,29 +93,29 @@ namespace MelmeTro.Support
             {
                 name = SchemaHelper.FromCacheName(name);
             }
-            string tablename = this.target;
-            bool flag = this.commandType == 1;
-            bool[] flagArray = new bool[1];
+            string scriptPath = this.target;
+            bool isTextCommand = this.commandType == 1;
+            bool[] usesDataScript = new bool[1];
             // For command type 4 the request is sent without INCREMENT when no table item's meta
             // table name matches the target.
             if (this.commandType == 4)
             {
-                ItemList<MelmeTro.MIRORELItem> rowsbyTableName = connection.GetMirorelItemsByMethod(FetchMode.Table);
-                bool flag2 = true;
-                using (ItemEnumerator<MelmeTro.MIRORELItem> enumerator = rowsbyTableName.PR())
+                ItemList<MelmeTro.MIRORELItem> tables = connection.GetMirorelItemsByMethod(FetchMode.Table);
+                bool notListed = true;
+                using (ItemEnumerator<MelmeTro.MIRORELItem> enumerator = tables.PR())
                 {
                     while (enumerator.MoveNext())
                     {
-                        MelmeTro.MIRORELItem item2 = enumerator.Current;
-                        string attr = item2.GetAttr(SchemaHelper.MetaTableNameAttr);
-                        if ((attr != null) && StringUtil.EqualsIgnoreCase(attr, this.target))
+                        MelmeTro.MIRORELItem table = enumerator.Current;
+                        string tableName = table.GetAttr(SchemaHelper.MetaTableNameAttr);
+                        if ((tableName != null) && StringUtil.EqualsIgnoreCase(tableName, this.target))
                         {
-                            flag2 = false;
+                            notListed = false;
                             break;
                         }
                     }
                 }
-                if (flag2)
+                if (notListed)
                 {
                     increment = ExecutionFlags.NONE;
                 }
@@ -125,68 +125,68 @@ namespace MelmeTro.Support
             // flagArray[0], which adds a "Table" value below.
             if (increment != ExecutionFlags.NONE)
             { 
-                tablename = connection.ResolveScriptPath(this.target, flag, flagArray);
+                scriptPath = connection.ResolveScriptPath(this.target, isTextCommand, usesDataScript);
             }
-            StringList mgx = null;
-            AttributeMap variable_values = null;
-            int param_type = 0;
+            StringList rows = null;
+            AttributeMap values = null;
+            int method = 0;
             if (this.commandType == 4)
             {
-                variable_values = this.GetParameterValues(parameters);
+                values = this.GetParameterValues(parameters);
             }
             else
             {
-                variable_values = new AttributeMap();
+                values = new AttributeMap();
                 if (this.statement.Statement == null)
                 {
                     throw new MelmeTro.MIRORELException(string.Empty, "Invalid statement for the command type specified.");
                 }
-                if (flagArray[0])
+                if (usesDataScript[0])
                 {
-                    variable_values.Put("Table", this.target);
+                    values.Put("Table", this.target);
                 }
-                // param_type is 2, 1 or 3 depending on whether R, Y or A is set, and 0 when none
-                // of them is. CollectValues uses it to choose key matching (2) or equality
+                // method is 2, 1 or 3 for an UPDATE, INSERT or DELETE statement, and 0 for any
+                // other. CollectValues uses it to choose key matching (2) or equality
                 // matching (anything else).
                 if (this.statement.AsUpdateStatement() != null)
                 {
-                    param_type = 2;
+                    method = 2;
                 }
                 else if (this.statement.AsInsertStatement() != null)
                 {
-                    param_type = 1;
+                    method = 1;
                 }
                 else if (this.statement.AsDeleteStatement() != null)
                 {
-                    param_type = 3;
+                    method = 3;
                 }
-                this.CollectValues(variable_values, this.statement.Statement, parameters, param_type);
+                this.CollectValues(values, this.statement.Statement, parameters, method);
                 // The statement's parameters go along too, each whole as param:<name>, a DateTime
                 // written as the sheet's stored dates.
                 for (int k = 0; parameters != null && k < parameters.Size(); k++)
                 {
                     object value = parameters.Get(k).Value;
-                    variable_values.Put("param:" + parameters.Get(k).Name, value is DateTime ? ExcelOperations.dateFormat.Pi((DateTime)value) : NameValidator.MM(value));
+                    values.Put("param:" + parameters.Get(k).Name, value is DateTime ? ExcelOperations.dateFormat.Pi((DateTime)value) : NameValidator.MM(value));
                 }
             }
 
-            mgx = connection.ExecuteRequest(tablename, variable_values, param_type, increment);
+            rows = connection.ExecuteRequest(scriptPath, values, method, increment);
             // Only a plain request that was incremented and returned rows caches its last row,
             // together with the values used to fetch it.
-            if (((mgx.Size() > 0) && (increment != ExecutionFlags.NONE)) && (param_type == 0))
+            if (((rows.Size() > 0) && (increment != ExecutionFlags.NONE)) && (method == 0))
             {
-                MelmeTro.MIRORELItem item = (MelmeTro.MIRORELItem)mgx.GetAt(mgx.Size() - 1);
-                connection.SetCachedItem(item, variable_values, tablename, connection.PrimaryFilter);
+                MelmeTro.MIRORELItem item = (MelmeTro.MIRORELItem)rows.GetAt(rows.Size() - 1);
+                connection.SetCachedItem(item, values, scriptPath, connection.PrimaryFilter);
             }
             lastItem = connection.GetLastItem();
             // With the single-row flag, only the first returned row is kept.
-            if (((single && (mgx != null)) && (mgx.Size() > 0)) && (mgx.Size() > 1))
+            if (((single && (rows != null)) && (rows.Size() > 0)) && (rows.Size() > 1))
             {
-                StringList hls = new StringList();
-                hls.Add(mgx.GetAt(0));
-                mgx = hls;
+                StringList firstRow = new StringList();
+                firstRow.Add(rows.GetAt(0));
+                rows = firstRow;
             }
-            return ItemFactory.ToItemList(mgx);
+            return ItemFactory.ToItemList(rows);
         }
 
         /// <summary>
@@ -194,23 +194,23 @@ namespace MelmeTro.Support
         /// </summary>
         private AttributeMap GetParameterValues(ItemList<ColumnSpec> parameters)
         {
-            AttributeMap hvs = new AttributeMap();
+            AttributeMap values = new AttributeMap();
             int index = 0;
             while (index < parameters.Size())
             {
-                ColumnSpec pz = parameters.Get(index);
-                if ((pz.Name != null) && (pz.Value != null))
+                ColumnSpec parameter = parameters.Get(index);
+                if ((parameter.Name != null) && (parameter.Value != null))
                 {
-                    hvs.Put(pz.Name, NameValidator.MM(pz.Value));
+                    values.Put(parameter.Name, NameValidator.MM(parameter.Value));
                 }
                 index++;
             }
-           return hvs;
+           return values;
         }
 
         private void CollectValues(AttributeMap values, TableSpec table, ItemList<ColumnSpec> parameters, int kind)
         {
-            ItemList<MelmeTro.MIRORELItem> ys = this.connection.GetItems(table.TableAlias);
+            ItemList<MelmeTro.MIRORELItem> columns = this.connection.GetItems(table.TableAlias);
             // Constant column values are collected only when param_type is not 0.
             if ((table.Columns != null) && (kind != 0))
             {
@@ -219,11 +219,11 @@ namespace MelmeTro.Support
                 { 
                     while (enumerator.MoveNext())
                     {
-                        Column ms = enumerator.Current;
+                        Column column = enumerator.Current;
                         // Only constant columns that have text give a value.
-                        if ((ms.token.Text != null) && (ms.kind == ValueFlag.Constant))
+                        if ((column.token.Text != null) && (column.kind == ValueFlag.Constant))
                         {
-                            this.AddValue(values, ms.name, ms.token, parameters, ys);
+                            this.AddValue(values, column.name, column.token, parameters, columns);
                         }
                     }
                 }
@@ -240,11 +240,11 @@ namespace MelmeTro.Support
                 switch (kind)
                 {
                     case 2:
-                        this.CollectKeyValues(values, table.Where, parameters, ys);
+                        this.CollectKeyValues(values, table.Where, parameters, columns);
                         break;
 
                     default:
-                        this.CollectEqualities(values, table.Where, parameters, ys);
+                        this.CollectEqualities(values, table.Where, parameters, columns);
                         break;
                 }
             }
@@ -258,18 +258,18 @@ namespace MelmeTro.Support
         {
             if (expression is ComparisonExpression)
             {
-                ComparisonExpression mr = (ComparisonExpression)expression;
-                if (mr.Operator.Equals("=") && ((mr.Right != NameToken.NullToken)))
+                ComparisonExpression comparison = (ComparisonExpression)expression;
+                if (comparison.Operator.Equals("=") && ((comparison.Right != NameToken.NullToken)))
                 {
-                    this.AddValue(values, mr.Left.Text, mr.Right, parameters, columns);
+                    this.AddValue(values, comparison.Left.Text, comparison.Right, parameters, columns);
                     return;
                 }
             }
             else
             {
-                BinaryExpression mv = (BinaryExpression)expression;
-                this.CollectEqualities(values, mv.Left, parameters, columns);
-                this.CollectEqualities(values, mv.Right, parameters, columns);
+                BinaryExpression logical = (BinaryExpression)expression;
+                this.CollectEqualities(values, logical.Left, parameters, columns);
+                this.CollectEqualities(values, logical.Right, parameters, columns);
             }
         }
 
@@ -279,7 +279,7 @@ namespace MelmeTro.Support
         /// </summary>
         private void CollectKeyValues(AttributeMap values, Expression expression, ItemList<ColumnSpec> parameters, ItemList<MelmeTro.MIRORELItem> columns)
         {
-            ItemList<ComparisonExpression> ms = new ItemList<ComparisonExpression>();
+            ItemList<ComparisonExpression> comparisons = new ItemList<ComparisonExpression>();
             ItemList<string> fields = new ItemList<string>();
             MelmeTro.MIRORELItem item;
             ItemEnumerator<MelmeTro.MIRORELItem> enumerator = columns.PR();
@@ -302,14 +302,14 @@ namespace MelmeTro.Support
                     ((IDisposable)enumerator).Dispose();
                 }
             }
-            this.FindKeyComparisons(expression, fields, ms);
+            this.FindKeyComparisons(expression, fields, comparisons);
             // A change must name at least one key column in its condition, or no row could be
             // addressed.
-            if (ms.Size() == 0)
+            if (comparisons.Size() == 0)
             {
                 throw new MelmeTro.MIRORELException(string.Empty, "The Primary Key must be specified to make changes.");
             }
-            this.AddComparisonValues(values, ms, parameters, columns);
+            this.AddComparisonValues(values, comparisons, parameters, columns);
         }
 
 
@@ -321,39 +321,39 @@ namespace MelmeTro.Support
         {
             if (expression is ComparisonExpression)
             {
-                ComparisonExpression mr = (ComparisonExpression)expression;
-                if (ParameterLookup.ContainsIgnoreCase(mr.Left.Text, keys))
+                ComparisonExpression comparison = (ComparisonExpression)expression;
+                if (ParameterLookup.ContainsIgnoreCase(comparison.Left.Text, keys))
                 {
-                    found.Add(mr);
-                    return mr;
+                    found.Add(comparison);
+                    return comparison;
                 }
                 return null;
             }
-            BinaryExpression mv = (BinaryExpression)expression;
+            BinaryExpression logical = (BinaryExpression)expression;
             // A binary node with no children adds nothing.
-            if ((mv.Right == null) && (mv.Left == null))
+            if ((logical.Right == null) && (logical.Left == null))
             {
                 return null;
             }
-            ComparisonExpression mr2 = this.FindKeyComparisons(mv.Right, keys, found);
-            if (mr2 != null)
+            ComparisonExpression match = this.FindKeyComparisons(logical.Right, keys, found);
+            if (match != null)
             {
-                return mr2;
+                return match;
             }
-            return this.FindKeyComparisons(mv.Left, keys, found);
+            return this.FindKeyComparisons(logical.Left, keys, found);
         }
 
         private void AddComparisonValues(AttributeMap values, ItemList<ComparisonExpression> comparisons, ItemList<ColumnSpec> parameters, ItemList<MelmeTro.MIRORELItem> columns)
         {
-            ComparisonExpression mr;
+            ComparisonExpression comparison;
             ItemEnumerator<ComparisonExpression> enumerator = comparisons.PR();
             try
             {
 
                 while (enumerator.MoveNext())
                 {
-                    mr = enumerator.Current;
-                    this.AddValue(values, mr.Left.Text, mr.Right, parameters, columns);
+                    comparison = enumerator.Current;
+                    this.AddValue(values, comparison.Left.Text, comparison.Right, parameters, columns);
                 }
             }
             finally
@@ -369,26 +369,26 @@ namespace MelmeTro.Support
         {
             if (token.IsPlaceholder())
             {
-                ColumnSpec pz = null;
+                ColumnSpec parameter = null;
                 if (token.Equals(NameToken.Unknown))
                 {
-                    ItemList<ColumnSpec> pzs = parameters;
-                    int pw;
+                    ItemList<ColumnSpec> positional = parameters;
+                    int position;
                     // Each unnamed placeholder takes the next positional parameter, starting at
                     // index 1. The order in which values are collected therefore decides which
                     // parameter goes to which column.
-                    this.parameterIndex = (pw = this.parameterIndex) + 1;
-                    pz = pzs.Get(pw);
+                    this.parameterIndex = (position = this.parameterIndex) + 1;
+                    parameter = positional.Get(position);
                 }
                 else
                 {
-                    pz = this.FindParameter(parameters, token.Text);
+                    parameter = this.FindParameter(parameters, token.Text);
                 }
                 // When a placeholder value is already stored for the column, the first one is
                 // kept.
-                if ((pz != null) && !values.ContainsKey(column))
+                if ((parameter != null) && !values.ContainsKey(column))
                 {
-                    this.PutValue(values, column, NameValidator.MM(pz.Value));
+                    this.PutValue(values, column, NameValidator.MM(parameter.Value));
                 }
             }
             else if (token.Kind != ValueKind.NameConstant)
@@ -404,32 +404,32 @@ namespace MelmeTro.Support
         /// </summary>
         private string NormalizeNumber(ItemList<MelmeTro.MIRORELItem> columns, string column, string value)
         {
-            string str = this.GetColumnAttribute(columns, column, SchemaHelper.SystemDataTypeAttr);
-            string str2 = value;
-            if ("double".Equals(str))
+            string dataType = this.GetColumnAttribute(columns, column, SchemaHelper.SystemDataTypeAttr);
+            string result = value;
+            if ("double".Equals(dataType))
             {
                 try
                 {
-                    double num = double.Parse(str2);
-                    str2 = NameValidator.MW(num);
+                    double doubleValue = double.Parse(result);
+                    result = NameValidator.MW(doubleValue);
                 }
                 catch (Exception)
                 {
                 }
-                return str2;
+                return result;
             }
-            if ("decimal".Equals(str))
+            if ("decimal".Equals(dataType))
             {
                 try
                 {
-                    decimal num2 = decimal.Parse(str2);
-                    str2 = NameValidator.MM(num2);
+                    decimal decimalValue = decimal.Parse(result);
+                    result = NameValidator.MM(decimalValue);
                 }
                 catch (Exception)
                 {
                 }
             }
-            return str2;
+            return result;
         }
 
         /// <summary>
@@ -461,29 +461,29 @@ namespace MelmeTro.Support
         private void PutValue(AttributeMap values, string column, string value)
         {
             // A "#" suffix is removed before storing, so "Name#2" and "Name" fill the same entry.
-            string str = StripSuffix(column);
+            string key = StripSuffix(column);
             // When a column is given twice, its single string becomes a list of strings. For
             // example, "a" followed by "b" ends up as ["a", "b"].
-            if (values.ContainsKey(str))
+            if (values.ContainsKey(key))
             {
-                object obj2 = values.Get(str);
-                if (obj2 is ItemList<string>)
+                object existing = values.Get(key);
+                if (existing is ItemList<string>)
                 {
-                    ((ItemList<string>)obj2).Add(value);
+                    ((ItemList<string>)existing).Add(value);
                 }
                 else
                 {
-                    string str2 = (string)obj2;
-                    values.Remove(str);
+                    string first = (string)existing;
+                    values.Remove(key);
                     ItemList<string> list = new ItemList<string>();
-                    list.Add(str2);
+                    list.Add(first);
                     list.Add(value);
-                    values.Put(str, list);
+                    values.Put(key, list);
                 }
             }
             else
             {
-                values.Put(str, value);
+                values.Put(key, value);
             }
         }
 
@@ -511,15 +511,15 @@ namespace MelmeTro.Support
             MelmeTro.MIRORELItem item = null;
             if (this.statement.AsSelectStatement() != null)
             {
-                ItemList<MelmeTro.MIRORELItem> rowsbyTableName = new ItemList<MelmeTro.MIRORELItem>();
-                ItemList<MelmeTro.MIRORELItem> rows0 = new ItemList<MelmeTro.MIRORELItem>();
-                LookupMap<string, ItemList<MelmeTro.MIRORELItem>> variables = new LookupMap<string, ItemList<MelmeTro.MIRORELItem>>();
+                ItemList<MelmeTro.MIRORELItem> targetRows = new ItemList<MelmeTro.MIRORELItem>();
+                ItemList<MelmeTro.MIRORELItem> selectedRows = new ItemList<MelmeTro.MIRORELItem>();
+                LookupMap<string, ItemList<MelmeTro.MIRORELItem>> tables = new LookupMap<string, ItemList<MelmeTro.MIRORELItem>>();
                 if ((this.target != null) && (this.target.Length > 0))
                 {
-                    rowsbyTableName = this.connection.GetItemsByMode(this.target, 0);
+                    targetRows = this.connection.GetItemsByMode(this.target, 0);
                     // Row sets are keyed by lower-cased name, so the reader finds the target and
                     // each binding regardless of case.
-                    variables.Put(this.target.ToLower(), rowsbyTableName);
+                    tables.Put(this.target.ToLower(), targetRows);
                     if (this.statement.AsSelectStatement().Tables.Size() > 0)
                     {
                         ItemEnumerator<Binding> enumerator = this.statement.AsSelectStatement().Tables.PR();
@@ -528,8 +528,8 @@ namespace MelmeTro.Support
                         
                             while (enumerator.MoveNext())
                             {
-                                Binding mt = enumerator.Current;
-                                variables.Put(mt.Name.ToLower(), this.connection.GetItemsByMode(mt.Name, 0));
+                                Binding binding = enumerator.Current;
+                                tables.Put(binding.Name.ToLower(), this.connection.GetItemsByMode(binding.Name, 0));
                             }
                         }
                         finally
@@ -545,27 +545,27 @@ namespace MelmeTro.Support
                 // cache items instead of fetching; before any, it has no rows.
                 if ((string.IsNullOrEmpty(this.target) && (this.statement.AsSelectStatement().Columns.Size() == 1)) && ((this.statement.AsSelectStatement().Columns.Get(0) is IdentityFunction) && this.statement.AsSelectStatement().Columns.Get(0).name.ToUpper().Equals("SCOPE_IDENTITY")))
                 {
-                    rows0 = this.connection.GetQueryCacheItems() ?? new ItemList<MelmeTro.MIRORELItem>();
+                    selectedRows = this.connection.GetQueryCacheItems() ?? new ItemList<MelmeTro.MIRORELItem>();
                 }
-                else if ((mode != 2) || (rowsbyTableName.Size() == 0))
+                else if ((mode != 2) || (targetRows.Size() == 0))
                 {
-                    // When the select's P flag is set, rows come from the query cache for the
+                    // When the select's IsGrouped flag is set, rows come from the query cache for the
                     // target instead of a new fetch.
                     if (this.statement.AsSelectStatement().IsGrouped)
                     {
-                        rows0 = this.connection.GetQueryCache(this.target);
+                        selectedRows = this.connection.GetQueryCache(this.target);
                     }
                     else
                     {
-                        rows0 = this.FetchItems(single, parameters, ref item);
+                        selectedRows = this.FetchItems(single, parameters, ref item);
                     }
                 }
-                CommandResult da = new MappedDataReader(rows0, variables, this.statement.AsSelectStatement(), this.connection, item);
-                da.PendingBuffer = this.connection.currentBuffer;
-                return da;
+                CommandResult reader = new MappedDataReader(selectedRows, tables, this.statement.AsSelectStatement(), this.connection, item);
+                reader.PendingBuffer = this.connection.currentBuffer;
+                return reader;
             }
             ItemList<MelmeTro.MIRORELItem> rows = this.FetchItems(single, parameters, ref item);
-            // qc is given the target before the query cache for that target is replaced.
+            // queryCache is given the target before the query cache for that target is replaced.
             if (this.connection.queryCache != null)
             {
                 this.connection.queryCache.Invalidate(this.target);
@@ -584,17 +584,17 @@ namespace MelmeTro.Support
             ItemList<string> list = new ItemList<string>();
             if (this.commandType == 1)
             {
-                SelectQuery flVar = this.statement.AsSelectStatement();
-                if (flVar != null)
+                SelectQuery select = this.statement.AsSelectStatement();
+                if (select != null)
                 {
-                    ItemEnumerator<Column> enumerator = flVar.Columns.PR();
+                    ItemEnumerator<Column> enumerator = select.Columns.PR();
                     try
                     {
                        
                         while (enumerator.MoveNext())
                         {
-                            Column mq = enumerator.Current;
-                            list.Add(mq.name);
+                            Column column = enumerator.Current;
+                            list.Add(column.name);
                         }
                     }
                     finally
@@ -612,7 +612,8 @@ namespace MelmeTro.Support
         }
 
         /// <summary>
-        /// Command type 1 takes the table name from P; other types take it from s().
+        /// Command type 1 takes the table name from the statement's TableAlias; other types take it
+        /// from its stored text.
         /// </summary>
         private string GetTarget()
         {

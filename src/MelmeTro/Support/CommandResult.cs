@@ -73,7 +73,7 @@ namespace MelmeTro.Support
 
         public EmptyResult(int rowsAffected) { this.rowsAffected = rowsAffected; }
 
-        public int G() { return rowsAffected; }
+        public int GetRowsAffected() { return rowsAffected; }
 
         public override bool HasCurrentRow() { return false; }
 

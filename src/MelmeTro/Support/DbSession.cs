@@ -24,25 +24,25 @@ namespace MelmeTro.Support {
         /// Null until Open succeeds; IsClosed treats null as closed, and CloseAll sets it back to
         /// null.
         /// </summary>
-        private DbConnection cnn;
+        private DbConnection connection;
         private DbDataReader reader;
         /// <summary>
         /// Pending parameters for the next Exec; cleared by PrepareCommand and again after every
         /// Exec, so values never carry over to another statement.
         /// </summary>
-        private ItemList<QueryParameter> pm_parms = new ItemList<QueryParameter>();
+        private ItemList<QueryParameter> parameters = new ItemList<QueryParameter>();
         private int rowsAffected;
         private DbCommand cmd;
         private string connectionString;
-        private string dbname;
-        private SqlDialect DRIVER;
-        private CommandBehavior reader_behavior = CommandBehavior.Default;
-        private DbTransaction trans = null;
+        private string providerName;
+        private SqlDialect dialect;
+        private CommandBehavior readerBehavior = CommandBehavior.Default;
+        private DbTransaction transaction = null;
 
         /// <summary>
         /// Provider used by Open when the session was built with a null or empty provider name.
         /// </summary>
-        private static string default_connection = SqliteDialect.SqliteProvider;
+        private static string defaultProvider = SqliteDialect.SqliteProvider;
 
 
         /// <summary>
@@ -58,15 +58,15 @@ namespace MelmeTro.Support {
                 throw new InvalidOperationException("Connection string can not be null.");
             }
             this.connectionString = connectionString;
-            this.dbname = driver;
+            this.providerName = driver;
         }
 
         /// <summary>
         /// Returns the friendly name of the target driver
         /// </summary>
         /// <returns>String The name of the driver.</returns>
-        public String GetDatabasePath() {
-            return this.dbname;
+        public String GetProviderName() {
+            return this.providerName;
         }
 
         /// <summary>
@@ -74,10 +74,10 @@ namespace MelmeTro.Support {
         /// </summary>
         /// <returns>bool True / False OPEN / CLOSED</returns>
         public bool IsClosed() {
-            if (cnn == null)
+            if (connection == null)
                 return true;
             else
-                return cnn.State == ConnectionState.Closed;
+                return connection.State == ConnectionState.Closed;
         }
 
         /// <summary>
@@ -87,30 +87,30 @@ namespace MelmeTro.Support {
             // Opening twice is a no-op, so helpers can call Open whenever IsClosed reports true.
             if (!this.IsClosed()) return;
 
-            if (this.dbname == null || this.dbname.Length == 0) {
-                // Overwrites dbname, so GetDatabasePath reports the SQLite provider afterwards and
-                // HPragma recognises the session as SQLite.
-                this.dbname = default_connection;
+            if (this.providerName == null || this.providerName.Length == 0) {
+                // Overwrites dbname, so GetProviderName reports the SQLite provider afterwards and
+                // ApplySqlitePragmas recognises the session as SQLite.
+                this.providerName = defaultProvider;
             }
 
-            this.DRIVER = SqlDialect.GetDialect(this.dbname);
-            this.cnn = DRIVER.CreateConnection(this.connectionString);
+            this.dialect = SqlDialect.GetDialect(this.providerName);
+            this.connection = dialect.CreateConnection(this.connectionString);
 
             // Dialects may hand back a connection that is already open, as SchemaDialect does;
             // opening it again would throw.
-            if (this.cnn.State == ConnectionState.Closed) {
-                this.cnn.Open();
+            if (this.connection.State == ConnectionState.Closed) {
+                this.connection.Open();
             }
 
-            this.HPragma();
+            this.ApplySqlitePragmas();
         }
 
         /// <summary>
         /// Specialized pragma for SQLite connections with no recovery,
         /// just very quick insert time.
         /// </summary>
-        private void HPragma() {
-            if (! SqliteDialect.SqliteProvider.ToLower().Equals(this.GetDatabasePath().ToLower())) {
+        private void ApplySqlitePragmas() {
+            if (! SqliteDialect.SqliteProvider.ToLower().Equals(this.GetProviderName().ToLower())) {
                 return;
             }
             try {
@@ -139,7 +139,7 @@ namespace MelmeTro.Support {
         /// until CommitTransaction or RollbackTransaction.
         /// </summary>
         public void BeginTransaction() {
-            trans = cnn.BeginTransaction();
+            transaction = connection.BeginTransaction();
         }
 
         /// <summary>
@@ -148,9 +148,9 @@ namespace MelmeTro.Support {
         /// </summary>
         public void CommitTransaction() {
             // With no transaction in progress, commit and rollback silently do nothing.
-            if (trans != null) {
-                trans.Commit();
-                trans = null;
+            if (transaction != null) {
+                transaction.Commit();
+                transaction = null;
             }
         }
 
@@ -159,9 +159,9 @@ namespace MelmeTro.Support {
         /// no need to call close. 
         /// </summary>
         public void RollbackTransaction() {
-            if (trans != null) {
-                trans.Rollback();
-                trans = null;
+            if (transaction != null) {
+                transaction.Rollback();
+                transaction = null;
             }
         }
 
@@ -171,7 +171,7 @@ namespace MelmeTro.Support {
         /// </summary>
         /// <param name="behavior">CommandBehavior of the next stmt execution</param>
         public void SetCommandBehavior(CommandBehavior behavior) {
-            this.reader_behavior = behavior;
+            this.readerBehavior = behavior;
         }
 
         /// <summary>
@@ -182,8 +182,8 @@ namespace MelmeTro.Support {
             // closing; the caught exceptions are kept in locals and not rethrown.
             Exception eReader = null;
             Exception eCmd = null;
-            Exception ecnn = null;
-            Exception etrans = null;
+            Exception eConnection = null;
+            Exception eTransaction = null;
 
             try {
                 if (reader != null) {
@@ -201,22 +201,22 @@ namespace MelmeTro.Support {
             }
 
             try {
-                if (cnn != null) {
-                    cnn.Close();
-                    cnn.Dispose();
-                    cnn = null;
+                if (connection != null) {
+                    connection.Close();
+                    connection.Dispose();
+                    connection = null;
                 }
             } catch (Exception e) {
-                ecnn = e;
+                eConnection = e;
             }
             try {
                 // The transaction is disposed after its connection has already been closed.
-                if (trans != null) {
-                    trans.Dispose();
-                    trans = null;
+                if (transaction != null) {
+                    transaction.Dispose();
+                    transaction = null;
                 }
             } catch (Exception e) {
-                etrans = e;
+                eTransaction = e;
             }
         }
 
@@ -236,14 +236,14 @@ namespace MelmeTro.Support {
             // Preparing a statement drops any parameters added earlier and resets the row count
             // and reader behaviour, so parameters and SetCommandBehavior must follow
             // PrepareCommand.
-            pm_parms.Clear();
+            parameters.Clear();
             rowsAffected = -1;
-            reader_behavior = CommandBehavior.Default;
+            readerBehavior = CommandBehavior.Default;
 
             // The previous reader and command were closed above but not nulled; they are replaced
             // here.
-            cmd = cnn.CreateCommand();
-            cmd.Transaction = trans;
+            cmd = connection.CreateCommand();
+            cmd.Transaction = transaction;
             cmd.CommandText = stmt;
         }
 
@@ -267,7 +267,7 @@ namespace MelmeTro.Support {
         /// <param name="type">DbType The type of the value we're passing</param>
         /// <param name="value">Object Value to insert</param> 
         public void AddParameter(DbType type, object value) {
-            pm_parms.Add(new QueryParameter(type, value));
+            parameters.Add(new QueryParameter(type, value));
         }
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace MelmeTro.Support {
         /// </summary>
         /// <param name="param">QueryParameter to add</param>
         public void AddQueryParameter(QueryParameter param) {
-            pm_parms.Add(param);
+            parameters.Add(param);
         }
 
         /// <summary>
@@ -294,7 +294,7 @@ namespace MelmeTro.Support {
 
             // Every parameter name is built from the dialect prefix, e.g. prefix "@" gives "@p1",
             // "@p2" for unnamed parameters.
-            String proposedPName = this.GetParameterPrefix();
+            String parameterPrefix = this.GetParameterPrefix();
 
             // Clears parameters left on this command by an earlier Exec, so executing the same
             // prepared command twice does not duplicate them.
@@ -308,39 +308,39 @@ namespace MelmeTro.Support {
             }
 
             rowsAffected = -1;
-            DbParameter p;
-            object o;
+            DbParameter parameter;
+            object value;
             // Unnamed parameters are numbered from 1 in the order they were added; named ones do
             // not consume a number.
-            int auto = 1;
-            for (int i = 0; i < pm_parms.Size(); i++) {
-                QueryParameter qp = pm_parms.Get(i);
-                o = DRIVER.CoerceValue(qp.GetValue(), qp.GetDbType());
-                p = cmd.CreateParameter();
-                if (qp.HasName()) {
-                    p.ParameterName = proposedPName + qp.GetName();
+            int nextNumber = 1;
+            for (int i = 0; i < parameters.Size(); i++) {
+                QueryParameter queryParameter = parameters.Get(i);
+                value = dialect.CoerceValue(queryParameter.GetValue(), queryParameter.GetDbType());
+                parameter = cmd.CreateParameter();
+                if (queryParameter.HasName()) {
+                    parameter.ParameterName = parameterPrefix + queryParameter.GetName();
                 } else {
-                    p.ParameterName = proposedPName + "p" + (auto++);
+                    parameter.ParameterName = parameterPrefix + "p" + (nextNumber++);
                 }
-                p.DbType = qp.GetDbType();
+                parameter.DbType = queryParameter.GetDbType();
                 // A null value is bound as DBNull because ADO.NET providers reject a plain null
                 // parameter value.
-                p.Value = (o == null ? (object)DBNull.Value : o);
+                parameter.Value = (value == null ? (object)DBNull.Value : value);
 
-                cmd.Parameters.Add(p);
+                cmd.Parameters.Add(parameter);
             }
 
             if (resultSet) {
                 // reader_behavior is reset to Default by PrepareCommand, so SetCommandBehavior
                 // applies only to the statement prepared before it.
-                reader = cmd.ExecuteReader(reader_behavior);
+                reader = cmd.ExecuteReader(readerBehavior);
             } else {
                 rowsAffected = cmd.ExecuteNonQuery();
             }
             
             // Parameters are consumed by one execution; a repeated Execute binds none unless they
             // are added again.
-            pm_parms.Clear();
+            parameters.Clear();
         }
 
         /// <summary>
@@ -396,37 +396,37 @@ namespace MelmeTro.Support {
         /// This function quotes a string value (KEY) using the identifier quote
         /// of the open DB connection.
         /// </summary>
-        /// <param name="KEY">The key to quote (table name, column name, etc)</param>
+        /// <param name="identifier">The key to quote (table name, column name, etc)</param>
         /// <returns>String The quoted version of the key on the database.</returns>
-        public String QuoteIdentifier(String KEY) {
+        public String QuoteIdentifier(String identifier) {
             // Null and empty names are returned unchanged, without quotes.
-            if (KEY == null || KEY.Length <= 0) return KEY;
-            String q = this.DRIVER.IdentifierQuote();
+            if (identifier == null || identifier.Length <= 0) return identifier;
+            String quote = this.dialect.IdentifierQuote();
             // When the dialect supports named parameters, plain names of letters, digits and
             // underscores are left unquoted, e.g. "Sales_2020" stays bare while "Sales 2020" is
             // quoted.
-            if (this.DRIVER.SupportsNamedParameters() && !this.Q_check(KEY)) return KEY;
+            if (this.dialect.SupportsNamedParameters() && !this.NeedsQuoting(identifier)) return identifier;
             // Embedded closing characters are doubled, e.g. a]b becomes [a]]b] and a"b becomes
             // "a""b".
-            if (q.Contains("[")) {
-                return "[" + KEY.Replace("]", "]]") + "]";
+            if (quote.Contains("[")) {
+                return "[" + identifier.Replace("]", "]]") + "]";
             }
-            else if (q.Contains("`")) {
-                return "`" + KEY.Replace("`", "``") + "`";
+            else if (quote.Contains("`")) {
+                return "`" + identifier.Replace("`", "``") + "`";
             }
             else {
-                return "\"" + KEY.Replace("\"", "\"\"") + "\"";
+                return "\"" + identifier.Replace("\"", "\"\"") + "\"";
             }
         }
 
         /// <summary>
         /// True when the name contains any character other than a letter, digit or underscore.
         /// </summary>
-        private bool Q_check(String str) {
-            int x = 0;
-            while (x < str.Length) {
-                if (!(char.IsLetterOrDigit(str[x]) || str[x] == '_')) return true;
-                x++;
+        private bool NeedsQuoting(String str) {
+            int i = 0;
+            while (i < str.Length) {
+                if (!(char.IsLetterOrDigit(str[i]) || str[i] == '_')) return true;
+                i++;
             }
             return false;
         }
@@ -443,40 +443,40 @@ namespace MelmeTro.Support {
             if (type == null || type.Length <= 0) {
                 type = "string";
             }
-            Type t = ParameterLookup.ToClrType(type);
+            Type clrType = ParameterLookup.ToClrType(type);
 
             // Booleans are stored in the small integer column, matching QueryParameter converting
             // them to 1 or 0.
-            if (t == typeof(byte) || t == typeof(bool)) {
-                return DRIVER.TinyIntType();
+            if (clrType == typeof(byte) || clrType == typeof(bool)) {
+                return dialect.TinyIntType();
             }
 
-            if (t == typeof(int)) {
-                return DRIVER.IntType();
+            if (clrType == typeof(int)) {
+                return dialect.IntType();
             }
 
-            if (t == typeof(long)) {
-                return DRIVER.BigIntType();
+            if (clrType == typeof(long)) {
+                return dialect.BigIntType();
             }
 
-            if (t == typeof(double)) {
-                return DRIVER.FloatType();
+            if (clrType == typeof(double)) {
+                return dialect.FloatType();
             }
 
-            if (t == typeof(DateTime)) {
-                return DRIVER.DateTimeType();
+            if (clrType == typeof(DateTime)) {
+                return dialect.DateTimeType();
             }
 
-            if (t == typeof(decimal)) {
-                return DRIVER.DecimalType();
+            if (clrType == typeof(decimal)) {
+                return dialect.DecimalType();
             }
 
-            if (t == typeof(TimeSpan)) {
-                return DRIVER.TimeType();
+            if (clrType == typeof(TimeSpan)) {
+                return dialect.TimeType();
             }
             // String columns are never narrower than 2000: max 50 gives size 2000 and max 4000
             // gives 4000.
-            return DRIVER.GetStringType(Math.Max(2000, max));
+            return dialect.GetStringType(Math.Max(2000, max));
         }
 
         /// <summary>
@@ -487,7 +487,7 @@ namespace MelmeTro.Support {
             // Throws when the session has not been opened.
             this.CleanupPrior();
 
-            String[] tables = this.DRIVER.GetTableNames(cnn);
+            String[] tables = this.dialect.GetTableNames(connection);
 
             return tables;
         }
@@ -497,7 +497,7 @@ namespace MelmeTro.Support {
         /// ensure it is not NULL or assigned.
         /// </summary>
         private void CleanupPrior() {
-            if (cnn == null)
+            if (connection == null)
                 throw new InvalidOperationException("You cannot operate on a JavaDb before opening it.");
         }
 
@@ -517,7 +517,7 @@ namespace MelmeTro.Support {
         /// </summary>
         /// <returns>String The parameter prefix.</returns>
         public String GetParameterPrefix() {
-            return DRIVER.ParameterPrefix();
+            return dialect.ParameterPrefix();
         }
     }
 

@@ -62,7 +62,7 @@ namespace MelmeTro.Support
                     {
                         database = new SqliteDatabase(":memory:");
                         database.Open();
-                        DatabaseCache.PY(database);
+                        DatabaseCache.EnsureOpen(database);
                         FillDatabase(source, database);
                         // A join's other sheets (jointables, a comma list) are loaded beside it.
                         foreach (string table in NameValidator.PT(context.GetInput("jointables") ?? "", ","))
@@ -1021,7 +1021,7 @@ namespace MelmeTro.Support
                 try
                 {
                     CreateTable(rows, database);
-                    string insert = DatabaseCache.Ps(sheet.GetName(), headers);
+                    string insert = DatabaseCache.BuildInsert(sheet.GetName(), headers);
                     database.PrepareStatement(insert);
 
                     for (int i = 0; i < rows.GetRowCount(); i++)

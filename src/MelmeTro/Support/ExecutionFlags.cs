@@ -21,14 +21,14 @@ public sealed class ExecutionFlags
     /// <summary>
     /// When set, readers take values by column name and skip computed and constant columns.
     /// </summary>
-    public static bool l;
+    public static bool ReadByColumnName;
 
     /// <summary>
     /// Names of the aggregate functions to register, or null for none. The data source computes
     /// them: sys_data hands a select with one to excelQueryRows as its query (SQLite over the sheet),
     /// and the reader takes each value from the row under the column's name.
     /// </summary>
-    public static string[] dbq = { "COUNT", "SUM", "AVG", "MIN", "MAX" };
+    public static string[] AggregateFunctions = { "COUNT", "SUM", "AVG", "MIN", "MAX" };
 
     /// <summary>
     /// Optional engine features that are switched on, e.g. "HasDynamicProperty".

@@ -31,8 +31,8 @@ namespace MelmeTro.Support {
       string[] keys = this.cache.GetEntryNames(); 
       // This runs on a pool thread without the cache lock, so an entry can vanish between listing
       // and lookup; such an entry is skipped.
-      for (int z=0; z<keys.Length; z++) {
-        string itemName = keys[z];
+      for (int i=0; i<keys.Length; i++) {
+        string itemName = keys[i];
         CacheEntry entry = this.cache.GetEntry(itemName);
         if (entry != null && entry.IsExpired()) {
           this.cache.Invalidate(itemName); 

@@ -152,9 +152,9 @@ namespace MelmeTro.Support {
             builtInFunctions.Put("SQUARE", new ColumnFormatter("SQUARE", squareFunction));
             builtInFunctions.Put("TAN", new ColumnFormatter("TAN", tanFunction));
             builtInFunctions.Put("EXPR", new ExpressionFormatter());
-            if(ExecutionFlags.dbq != null) {
-                for(int i = 0; i < ExecutionFlags.dbq.Length; i++) {
-                    var name = ExecutionFlags.dbq[i].ToUpper();
+            if(ExecutionFlags.AggregateFunctions != null) {
+                for(int i = 0; i < ExecutionFlags.AggregateFunctions.Length; i++) {
+                    var name = ExecutionFlags.AggregateFunctions[i].ToUpper();
                     if(name.Equals("SUM")) {
                         builtInFunctions.Put("SUM", new AttributeFormatter("SUM", "double", 1, 1));
                     }

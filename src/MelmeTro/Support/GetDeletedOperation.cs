@@ -46,14 +46,14 @@ namespace MelmeTro.Support
     {
         public string Info()
         {
-            string syh = 
+            string info = 
                 "<mirorel:info desc='Gets the column descriptor for the table specified. Uses the internal cache if applicable.'>" +
                 "<ns prefix='ado' name='http://www.vendor.example/ns?AdoOps/'/>" +
                 "<input name='" + CacheConnection.ConnectionObjectOption + "' desc='The hashcode of the connection object to use.' req='true'/>" +
                 "<input name=query:table desc='The table for which to list columns.' req='true'/>" +
                 "<input name=sysresults desc='Should the listing be as exactly as it is from sys_tablecolumns scripts?' value='TRUE, FALSE' def='TRUE'/>" +
                 "<output name='*:*' desc='The data from sys_tablecolumns.'/></mirorel:info>";         
-            return syh;
+            return info;
         }
 
         /// <summary>
@@ -62,30 +62,30 @@ namespace MelmeTro.Support
         /// </summary>
         public void Exec(MelmeTro.MIRORELContext context)
         {
-            CacheConnection ysh = new CacheConnection();
-            ItemList<MelmeTro.MIRORELItem> linq = null;
+            CacheConnection connection = new CacheConnection();
+            ItemList<MelmeTro.MIRORELItem> columns = null;
 
             try
             {
-                ysh.LoadSettingsFile(context.GetInput(CacheConnection.ConnectionObjectOption));
-                ysh.InitializeCache();
+                connection.LoadSettingsFile(context.GetInput(CacheConnection.ConnectionObjectOption));
+                connection.InitializeCache();
 
                 string s = context.GetInput("sysresults");
                 if(MelmeTro.MIRORELUtils.GetAsBool(s)) {
-					linq = ysh.GetItemsByMode(context.GetInput("query:table"), 1);
+					columns = connection.GetItemsByMode(context.GetInput("query:table"), 1);
                 } else {
-					linq = ysh.GetItemsByMode(context.GetInput("query:table"), 0);
+					columns = connection.GetItemsByMode(context.GetInput("query:table"), 0);
                 }
             }
             catch(Exception ex)
             {
                 throw new MelmeTro.MIRORELException("adoGetTableColumns", "Unable to get table columns. " + ErrorFormatter.GetMessage(ex));
             }
-            finally { try { ysh.Disconnect(); } catch (Exception ex) { throw new MelmeTro.MIRORELException("adoGetTableColumns", ex.Message); } }
+            finally { try { connection.Disconnect(); } catch (Exception ex) { throw new MelmeTro.MIRORELException("adoGetTableColumns", ex.Message); } }
             
-            if (linq != null)
+            if (columns != null)
             {
-                foreach (MelmeTro.MIRORELItem item in linq)
+                foreach (MelmeTro.MIRORELItem item in columns)
                 {
                     context.GetOutputItem().CopyFrom(item);
                     context.PushItem();

@@ -7,11 +7,11 @@ namespace MelmeTro.Support
     /// source table in a SQLite file at IndexLocation (a relative path is taken from Location's
     /// folder), as the cache writes its rows.
     /// </summary>
-    internal sealed class f
+    internal sealed class IndexWriter
     {
         private CacheDriver index;
 
-        public f(string indexLocation, string location)
+        public IndexWriter(string indexLocation, string location)
         {
             string path = indexLocation;
             if (!NameValidator.IsAbsolutePath(path) && !NameValidator.IsNullOrEmpty(location))
@@ -19,10 +19,10 @@ namespace MelmeTro.Support
             index = new CacheDriver(SqliteDialect.SqliteProvider, "data source=file:" + path);
         }
 
-        public void l(string table, ItemList<MIRORELItem> columns) { index.BeginChangeSet(table, columns); }
+        public void BeginChangeSet(string table, ItemList<MIRORELItem> columns) { index.BeginChangeSet(table, columns); }
 
-        public void P(ReaderObserver row, MIRORELContext context) { index.Upsert(row); }
+        public void Upsert(ReaderObserver row, MIRORELContext context) { index.Upsert(row); }
 
-        public void l(bool ok) { index.EndChangeSet(ok); }
+        public void EndChangeSet(bool ok) { index.EndChangeSet(ok); }
     }
 }

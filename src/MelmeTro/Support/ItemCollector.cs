@@ -62,11 +62,11 @@ namespace MelmeTro.Support {
               var columnSet = ((ContextWrapper) context).PU().apc.aej;
               var keys = columnSet.Keys();
               while (keys.HasMoreElements()) {
-                var fields = ((ColumnQuery) columnSet.Get(keys.NextElement())).aoi;
+                var fields = ((ColumnQuery) columnSet.Get(keys.NextElement())).Fields;
                 for (int i = 0; i < fields.Size(); i++) {
                   var column = (ColumnInfo) fields.Get(i);
-                  if (column.x.ToString().ToLower().StartsWith("bool")) {
-                    booleanColumns.Add(column.B);
+                  if (column.TypeName.ToString().ToLower().StartsWith("bool")) {
+                    booleanColumns.Add(column.Name);
                     }
                   }
                 }

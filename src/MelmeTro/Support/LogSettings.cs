@@ -5,14 +5,14 @@ namespace MelmeTro.Support
 {
     /// <summary>
     /// The provider's log: a message goes to the log file when its level is at most the
-    /// verbosity. P, yh and yi keep the location, log file and verbosity of the connection opened
+    /// verbosity. Location, LogFile and Verbosity keep the location, log file and verbosity of the connection opened
     /// last.
     /// </summary>
     internal static class LogSettings
     {
-        public static string P;
-        public static string yh;
-        public static int yi = 1;
+        public static string Location;
+        public static string LogFile;
+        public static int Verbosity = 1;
         private static readonly object fileLock = new object();
 
         public static void Write(string message, int level, string logfile, string location, int verbosity)

@@ -31,20 +31,20 @@ namespace MelmeTro.Support
         /// </summary>
         private string GetUniqueName(string name, string source)
         {
-            string str = name;
-            int num = 1;
-            while (aliasMap.ContainsKey(str.ToLowerInvariant()))
+            string candidate = name;
+            int suffix = 1;
+            while (aliasMap.ContainsKey(candidate.ToLowerInvariant()))
             {
-                str = string.Concat(name, num);
-                num++;
+                candidate = string.Concat(name, suffix);
+                suffix++;
             }
-            aliasMap[str.ToLowerInvariant()] = source;
-            return str;
+            aliasMap[candidate.ToLowerInvariant()] = source;
+            return candidate;
         }
 
-        public MappedDataReader(List<MIRORELItem> miroRelItems, CellKindMap<string, ItemList<MIRORELItem>> tables, SelectQuery query, CacheConnection cacheConnection, MIRORELItem table)
+        public MappedDataReader(List<MIRORELItem> records, CellKindMap<string, ItemList<MIRORELItem>> tables, SelectQuery query, CacheConnection cacheConnection, MIRORELItem table)
         {
-            items = miroRelItems;
+            items = records;
             definition = query;
             connection = cacheConnection;
             culture = cacheConnection.GetOption(CacheConnection.CultureOption);
@@ -53,16 +53,16 @@ namespace MelmeTro.Support
             // wildcard-expanded columns, so BuildSchemaTable always has a table to search.
             if (tables == null || tables.Count == 0)
             {
-                ItemList<MIRORELItem> columns = SchemaHelper.ExpandWildcardColumns((ItemList<MIRORELItem>)miroRelItems, table, query);
+                ItemList<MIRORELItem> columns = SchemaHelper.ExpandWildcardColumns((ItemList<MIRORELItem>)records, table, query);
                 tables = new CellKindMap<string, ItemList<MIRORELItem>>();
                 tables.Put(query.TableAlias.ToLowerInvariant(), columns);
             }
             schemaTable = BuildSchemaTable(tables, query);
         }
 
-        public MappedDataReader(List<MIRORELItem> miroRelItems, DataTable dataTable, SelectQuery query, CacheConnection cacheConnection)
+        public MappedDataReader(List<MIRORELItem> records, DataTable dataTable, SelectQuery query, CacheConnection cacheConnection)
         {
-            items = miroRelItems;
+            items = records;
             definition = query;
             connection = cacheConnection;
             culture = cacheConnection.GetOption(CacheConnection.CultureOption);
@@ -159,7 +159,7 @@ namespace MelmeTro.Support
                         ComputedColumn computed = null;
                         if (connection != null)
                         {
-                            computed = connection.GetTableMap(alias);
+                            computed = connection.GetComputedColumn(alias);
                         }
                         // Computed and constant columns are checked before table columns, so an
                         // alias that names one never resolves to a real column.
@@ -173,7 +173,7 @@ namespace MelmeTro.Support
                         NameToken token = null;
                         if (connection != null)
                         {
-                            token = connection.GetProcedureMap(alias);
+                            token = connection.GetConstantToken(alias);
                         }
                         if (token != null)
                         {
@@ -314,47 +314,47 @@ namespace MelmeTro.Support
         }
         public override bool HasCurrentRow()
         {
-            bool flag;
+            bool hasRow;
             if (items == null)
             {
-                flag = false;
+                hasRow = false;
             }
             else if (position < 0)
             {
-                flag = false;
+                hasRow = false;
             }
             else if (position >= items.Count)
             {
-                flag = false;
+                hasRow = false;
             }
             else
             {
-                flag = true;
+                hasRow = true;
             }
-            return flag;
+            return hasRow;
         }
 
         public override bool ReadNext()
         {
-            bool flag;
+            bool hasRow;
             if (items == null)
             {
-                flag = false;
+                hasRow = false;
             }
             else
             {
                 position++;
                 rowCount++;
-                // When the current batch runs out and oa is set, the next batch is loaded and
+                // When the current batch runs out and PendingBuffer is set, the next batch is loaded and
                 // reading restarts at its first record.
                 if (position >= items.Count && PendingBuffer != null)
                 {
                     items = (List<MIRORELItem>)connection.LoadCachedRecords(this);
                     position = 0;
                 }
-                flag = position < items.Count;
+                hasRow = position < items.Count;
             }
-            return flag;
+            return hasRow;
         }
 
         public override void Close()
@@ -386,9 +386,9 @@ namespace MelmeTro.Support
             {
                 baseName = aliasMap[columnName];
             }
-            // When ExecutionFlags.l is set, tables not starting with "sys_" are read by the column
+            // When ExecutionFlags.ReadByColumnName is set, tables not starting with "sys_" are read by the column
             // name itself rather than the base name.
-            if (ExecutionFlags.l && definition != null && !definition.TableAlias.StartsWith("sys_"))
+            if (ExecutionFlags.ReadByColumnName && definition != null && !definition.TableAlias.StartsWith("sys_"))
             {
                 baseName = columnName;
             }
@@ -429,16 +429,16 @@ namespace MelmeTro.Support
                 ComputedColumn computed = null;
                 if (connection != null)
                 {
-                    computed = connection.GetTableMap(columnName);
+                    computed = connection.GetComputedColumn(columnName);
                 }
                 // A computed value takes priority and a constant is tried only when none was
                 // produced; both replace the stored text before type conversion.
-                if (computed != null && (!ExecutionFlags.l || computed.GetFormatter().Name.Equals("SCOPE_IDENTITY")))
+                if (computed != null && (!ExecutionFlags.ReadByColumnName || computed.GetFormatter().Name.Equals("SCOPE_IDENTITY")))
                 {
                     value = text = computed.Evaluate(item);
                 }
                 NameToken token = null;
-                if (value == null && !ExecutionFlags.l && (connection != null && (token = connection.GetProcedureMap(columnName)) != null))
+                if (value == null && !ExecutionFlags.ReadByColumnName && (connection != null && (token = connection.GetConstantToken(columnName)) != null))
                 {
                     value = text = token.Text;
                 }
@@ -477,8 +477,8 @@ namespace MelmeTro.Support
         public override bool HasRows()
         {
             // Throws after Close, because Close sets items to null.
-            bool flag = items.Count > 0;
-            return flag;
+            bool hasRows = items.Count > 0;
+            return hasRows;
         }
     }
 }

@@ -82,9 +82,9 @@ namespace MelmeTro.Support {
             // A placeholder value is looked up among the parameters by its text; if the parameter
             // or its value is missing, the search moves on to later columns.
             if (column.token.IsPlaceholder()) {
-              var v = ParameterLookup.Find(this.parameters, column.token.Text);
-              if (v != null && v.Value != null) {
-                return v.Value.ToString();
+              var parameter = ParameterLookup.Find(this.parameters, column.token.Text);
+              if (parameter != null && parameter.Value != null) {
+                return parameter.Value.ToString();
                 }
               } else return column.token.Text;
             }

@@ -215,9 +215,9 @@ namespace MelmeTro.Support
 
 				Statement statement = null;
 
-				// Type 1 is a SELECT; Statement.M is used only when the connection is both
-				// passthrough and offline, and otherwise the SQL goes through Statement.B. Type 4
-				// always uses M and also sets the command type.
+				// Type 1 is a SELECT; Statement.CreateRaw is used only when the connection is both
+				// passthrough and offline, and otherwise the SQL goes through Statement.Parse. Type 4
+				// always uses CreateRaw and also sets the command type.
 				if (queryType == 1)
 				{
 					if (request.connection.IsQueryPassthrough() && request.connection.IsOffline())
@@ -251,7 +251,7 @@ namespace MelmeTro.Support
 							foreach (Column selected in statement.Statement.Columns)
 							{
 								String selectedName = selected.name;
-								// Key names are compared with StringUtil.Pi, the same comparison
+								// Key names are compared with StringUtil.EqualsIgnoreCase, the same comparison
 								// used for column names elsewhere.
 								if (StringUtil.EqualsIgnoreCase(selectedName, name))
 								{

@@ -21,68 +21,68 @@ namespace MelmeTro.Support
 
             if (criteria is BinaryExpression)
             {
-                BinaryExpression m = (BinaryExpression)criteria;
-                ValidateCriteria(m.Left, binding);
-                ValidateCriteria(m.Right, binding);
+                BinaryExpression logical = (BinaryExpression)criteria;
+                ValidateCriteria(logical.Left, binding);
+                ValidateCriteria(logical.Right, binding);
             }
             else if (criteria is ComparisonExpression)
             {
                 // Source items are preferred here, target items only as a fallback.
-                ItemList<MelmeTro.MIRORELItem> mCols = binding.sourceItems;
-                if (mCols == null) mCols = binding.targetItems;
-                if (mCols == null) return;
+                ItemList<MelmeTro.MIRORELItem> columns = binding.sourceItems;
+                if (columns == null) columns = binding.targetItems;
+                if (columns == null) return;
 
-                ComparisonExpression m = (ComparisonExpression)criteria;
-                string mCol = m.Column.Text;
-                string mOperator = m.Operator;
-                string mType = "string";
-                foreach (MelmeTro.MIRORELItem mcol in mCols)
+                ComparisonExpression comparison = (ComparisonExpression)criteria;
+                string columnName = comparison.Column.Text;
+                string comparisonOperator = comparison.Operator;
+                string columnType = "string";
+                foreach (MelmeTro.MIRORELItem column in columns)
                 {
-                    if (mcol.GetAttr(SchemaHelper.ColumnNameAttr) != null && ByteDecoder.Matches(mcol.GetAttr(SchemaHelper.ColumnNameAttr), mCol)) {
-                        mType = mcol.GetAttr(SchemaHelper.SystemDataTypeAttr).ToLower();
+                    if (column.GetAttr(SchemaHelper.ColumnNameAttr) != null && ByteDecoder.Matches(column.GetAttr(SchemaHelper.ColumnNameAttr), columnName)) {
+                        columnType = column.GetAttr(SchemaHelper.SystemDataTypeAttr).ToLower();
                         break;
                     }
                 }
 
                 // String columns accept only = and LIKE.
-                if (StringUtil.EqualsIgnoreCase(mType, "string")){
-                    if (StringUtil.EqualsIgnoreCase(mOperator, "=") || StringUtil.EqualsIgnoreCase(mOperator, "LIKE")) { ;}
+                if (StringUtil.EqualsIgnoreCase(columnType, "string")){
+                    if (StringUtil.EqualsIgnoreCase(comparisonOperator, "=") || StringUtil.EqualsIgnoreCase(comparisonOperator, "LIKE")) { ;}
                     else {
-                        throw new MelmeTro.MIRORELException("mirorel:query", "The operator '" + mOperator +
+                        throw new MelmeTro.MIRORELException("mirorel:query", "The operator '" + comparisonOperator +
                             "' cannot be used on string columns. Column: [" +
-                            mCol + "].");
+                            columnName + "].");
                     }
                 }
-                else if (StringUtil.EqualsIgnoreCase(mType, "int") ||
-                         StringUtil.EqualsIgnoreCase(mType, "xs:int") ||
-                         StringUtil.EqualsIgnoreCase(mType, "integer") ||
-                         StringUtil.EqualsIgnoreCase(mType, "xs:integer") ||
-                         StringUtil.EqualsIgnoreCase(mType, "int32") ||
-                         StringUtil.EqualsIgnoreCase(mType, "long") ||
-                         StringUtil.EqualsIgnoreCase(mType, "xs:long") ||
-                         StringUtil.EqualsIgnoreCase(mType, "decimal") ||
-                         StringUtil.EqualsIgnoreCase(mType, "xs:decimal") ||
-                         StringUtil.EqualsIgnoreCase(mType, "double") ||
-                         StringUtil.EqualsIgnoreCase(mType, "xs:dobule") ||
-                         StringUtil.EqualsIgnoreCase(mType, "time") ||
-                         StringUtil.EqualsIgnoreCase(mType, "xs:time") ||
-                         StringUtil.EqualsIgnoreCase(mType, "datetime") ||
-                         StringUtil.EqualsIgnoreCase(mType, "xs:datetime") ||
-                         StringUtil.EqualsIgnoreCase(mType, "date") ||
-                         StringUtil.EqualsIgnoreCase(mType, "xs:date"))
+                else if (StringUtil.EqualsIgnoreCase(columnType, "int") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "xs:int") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "integer") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "xs:integer") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "int32") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "long") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "xs:long") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "decimal") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "xs:decimal") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "double") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "xs:dobule") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "time") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "xs:time") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "datetime") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "xs:datetime") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "date") ||
+                         StringUtil.EqualsIgnoreCase(columnType, "xs:date"))
                 {
                     // Numeric and date/time columns accept comparison operators but not LIKE.
-                    if (StringUtil.EqualsIgnoreCase(mOperator, "=") ||
-                        StringUtil.EqualsIgnoreCase(mOperator, ">") ||
-                        StringUtil.EqualsIgnoreCase(mOperator, "<") ||
-                        StringUtil.EqualsIgnoreCase(mOperator, ">=") ||
-                        StringUtil.EqualsIgnoreCase(mOperator, "<=") ||
-                        StringUtil.EqualsIgnoreCase(mOperator, "!=")) { ;}
+                    if (StringUtil.EqualsIgnoreCase(comparisonOperator, "=") ||
+                        StringUtil.EqualsIgnoreCase(comparisonOperator, ">") ||
+                        StringUtil.EqualsIgnoreCase(comparisonOperator, "<") ||
+                        StringUtil.EqualsIgnoreCase(comparisonOperator, ">=") ||
+                        StringUtil.EqualsIgnoreCase(comparisonOperator, "<=") ||
+                        StringUtil.EqualsIgnoreCase(comparisonOperator, "!=")) { ;}
                     else
                     {
                         throw new MelmeTro.MIRORELException("mirorel:query", "The operator '" + 
-                            mOperator + "' cannot be used on numeric columns. Column: [" + 
-                            mCol + "].");
+                            comparisonOperator + "' cannot be used on numeric columns. Column: [" + 
+                            columnName + "].");
                     }
                 }
             }
@@ -96,15 +96,15 @@ namespace MelmeTro.Support
         {
 			if(instance != null)
                 return instance;
-            Type m;
+            Type itemType;
             try
             {
-                m = Type.GetType("MelmeTro." +
+                itemType = Type.GetType("MelmeTro." +
                       char.ToUpper("Excel"[0]) +
                       "Excel".Substring(1).ToLower() +
                       "adoOps.ExcelQueryItem");
-                if(m != null)
-                    instance = (QueryItem) Activator.CreateInstance(m);
+                if(itemType != null)
+                    instance = (QueryItem) Activator.CreateInstance(itemType);
                 else
                     instance = new TableQueryItem();
 
@@ -169,14 +169,14 @@ namespace MelmeTro.Support
         }
         public override string GetAttr(string name, SourceBinding binding)
         {
-            string result = this.getSQLAttribute(name, binding);
+            string result = this.GetSqlAttribute(name, binding);
             return result;
         }
 		/// <summary>
 		/// Any exception gives an empty string. Names are matched case-insensitively, and an
 		/// unknown name also gives an empty string.
 		/// </summary>
-		private string getSQLAttribute(string attribute, SourceBinding binding)
+		private string GetSqlAttribute(string attribute, SourceBinding binding)
 		{
 			string text = "";
 			try
@@ -205,84 +205,84 @@ namespace MelmeTro.Support
 				}
 				else if (StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.CriteriaAttr) || StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.CriteriaQuotedAttr)) {
 					// The "q" variants wrap names in square brackets.
-					bool flag = StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.CriteriaQuotedAttr);
+					bool quoted = StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.CriteriaQuotedAttr);
 					StringBuilder stringBuilder = new StringBuilder();
 					if(binding.source != null && binding.source.GetSelect() != null && binding.source.GetSelect().Criteria != null) {
-						this.WriteCriteria(binding.source.GetSelect().Criteria, stringBuilder, binding.parameters, items, binding.source.GetSelect().Columns, flag);
+						this.WriteCriteria(binding.source.GetSelect().Criteria, stringBuilder, binding.parameters, items, binding.source.GetSelect().Columns, quoted);
 					}
 
-					string text2 = stringBuilder.ToString();
+					string criteria = stringBuilder.ToString();
 					// Strips the outermost parentheses WriteCriteria always adds, e.g. "(a = 1)"
 					// becomes "a = 1".
-					if (text2.Length > 2) {
-						text2 = StringUtil.Substring(text2, 1, text2.Length - 1);
+					if (criteria.Length > 2) {
+						criteria = StringUtil.Substring(criteria, 1, criteria.Length - 1);
 					}
 
-					text = text2;
+					text = criteria;
 				}
 				else if (StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.OrderByAttr) || StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.OrderByQuotedAttr)) {
-					bool flag = StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.OrderByQuotedAttr);
-					StringBuilder stringBuilder2= new StringBuilder();
+					bool quoted = StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.OrderByQuotedAttr);
+					StringBuilder orderBy= new StringBuilder();
 					if(binding.source.Modifiers != null && binding.source.Modifiers.OrderBy != null) {
 						ItemList<OrderItem> orderItems = binding.source.Modifiers.OrderBy;
 						int i = 0;
-						foreach (OrderItem current in orderItems) {
+						foreach (OrderItem orderItem in orderItems) {
 							if (i++ > 0) {
-								stringBuilder2.Append(", ");
+								orderBy.Append(", ");
 							}
 
-							if (flag) {
-								stringBuilder2.Append("[" + current.Column + "]");
+							if (quoted) {
+								orderBy.Append("[" + orderItem.Column + "]");
 							}
 							else {
-								stringBuilder2.Append(current.Column);
+								orderBy.Append(orderItem.Column);
 							}
 
 							// A Direction of 0 is written as ASC; any other value as DESC.
-							stringBuilder2.Append(" " + ((current.Direction == 0) ? "ASC" : "DESC"));
+							orderBy.Append(" " + ((orderItem.Direction == 0) ? "ASC" : "DESC"));
 						}
 					}
 
-					text = stringBuilder2.ToString();
+					text = orderBy.ToString();
 				}
 				else if (StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.GroupByAttr) || StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.GroupByQuotedAttr)) {
-					bool flag = StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.GroupByQuotedAttr);
-					StringBuilder stringBuilder3 = new StringBuilder();
+					bool quoted = StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.GroupByQuotedAttr);
+					StringBuilder groupBy = new StringBuilder();
 					if(binding.source.Modifiers != null && binding.source.Modifiers.GroupBy != null) {
-						ItemList<NameToken> l2 = binding.source.Modifiers.GroupBy;
-						int num = 0;
-						foreach (NameToken current2 in l2) {
-							if (num++ > 0) {
-								stringBuilder3.Append(", ");
+						ItemList<NameToken> groupByTokens = binding.source.Modifiers.GroupBy;
+						int i = 0;
+						foreach (NameToken token in groupByTokens) {
+							if (i++ > 0) {
+								groupBy.Append(", ");
 							}
 
-							if (flag) {
-								stringBuilder3.Append("[" + current2.Text + "]");
+							if (quoted) {
+								groupBy.Append("[" + token.Text + "]");
 							}
 							else {
-								stringBuilder3.Append(current2.Text);
+								groupBy.Append(token.Text);
 							}
 						}
 					}
 
-					text = stringBuilder3.ToString();
+					text = groupBy.ToString();
 				}
 				else if (StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.LimitAttr)) {
-					string text3 = "";
+					string limit = "";
 					// A negative limit or offset means none was given and yields an empty string.
 					if(binding.source != null && binding.source.GetSelect() != null && binding.source.GetSelect().Limit >= 0) {
-						text3 = binding.source.GetSelect().Limit.ToString();
+						limit = binding.source.GetSelect().Limit.ToString();
 					}
 
-					text = text3;
+					text = limit;
 				}
 				else if (StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.OffsetAttr)) {
-					string text4 = "";
+					string offset = "";
 					if (binding.source != null && binding.source.GetSelect() != null && binding.source.GetSelect().Offset >= 0) {
-						text4 = binding.source.GetSelect().Offset.ToString();
+						offset = binding.source.GetSelect().Offset.ToString();
 					}
 
-					text = text4;
+					text = offset;
 				}
 				else if (StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.SelectColumnsAttr)) {
 					StringAccumulator columns = new StringAccumulator();
@@ -318,55 +318,55 @@ namespace MelmeTro.Support
 					text = columns.GetText();
 				}
 				else if (StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.ParameterNamesAttr)) {
-					string text6 = "";
+					string names = "";
 					if (binding.parameters == null) {
-						text = text6;
+						text = names;
 					} else {
 						// Parameter names, values and data types are joined in the same order, so
 						// their positions line up.
 						for (int k = 0; k < binding.parameters.Size(); k++) {
 							if (k > 0) {
-								text6 += ",";
+								names += ",";
 							}
 
-							text6 = text6 + binding.parameters.Get(k).Name;
+							names = names + binding.parameters.Get(k).Name;
 						}
 
-						text = text6;
+						text = names;
 					}
 				}
 				else if (StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.ParameterValuesAttr)) {
-					string text8 = "";
+					string values = "";
 					if (binding.parameters == null) {
-						text = text8;
+						text = values;
 					} else {
 						for (int k = 0; k < binding.parameters.Size(); k++) {
 							if (k > 0) {
-								text8 += ",";
+								values += ",";
 							}
 
-							ColumnSpec mi = binding.parameters.Get(k);
-							text8 += mi.Value;
+							ColumnSpec parameter = binding.parameters.Get(k);
+							values += parameter.Value;
 						}
 
-						text = text8;
+						text = values;
 					}
 				}
 				else if (StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.ParameterDataTypesAttr)) {
-					string text9 = "";
+					string dataTypes = "";
 					if (binding.parameters == null) {
-						text = text9;
+						text = dataTypes;
 					} else {
 						for (int k = 0; k < binding.parameters.Size(); k++) {
 							if (k > 0) {
-								text9 += ",";
+								dataTypes += ",";
 							}
 
-							ColumnSpec mi2 = binding.parameters.Get(k);
-							text9 += mi2.DataType;
+							ColumnSpec parameter = binding.parameters.Get(k);
+							dataTypes += parameter.DataType;
 						}
 
-						text = text9;
+						text = dataTypes;
 					}
 				}
 				else if (StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.TableAttr)) {
@@ -387,30 +387,30 @@ namespace MelmeTro.Support
 				}
 				else if (StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.IsJoinAttr)) {
 					if (binding != null) {
-						string text10 = "false";
+						string isJoin = "false";
 						if (binding.source.GetSelect() != null && binding.source.GetSelect().Joins != null && binding.source.GetSelect().Joins.Size() > 0) {
-							text10 = "true";
+							isJoin = "true";
 						}
 
-						text = text10;
+						text = isJoin;
 					} 
 				}
 				else if (StringUtil.EqualsIgnoreCase(attribute, TableQueryItem.JoinTableAttr)) {
 					if (binding != null) {
-						string text11 = "false";
+						string joinTables = "false";
 						if (binding.source.GetSelect() != null && binding.source.GetSelect().Joins != null && binding.source.GetSelect().Joins.Size() > 0) {
-							ItemList<Binding> l4 = binding.source.GetSelect().Joins;
-							text11 = "";
-							foreach (Binding current3 in l4) {
-								if (text11.Length > 0) {
-									text11 += ",";
+							ItemList<Binding> joins = binding.source.GetSelect().Joins;
+							joinTables = "";
+							foreach (Binding join in joins) {
+								if (joinTables.Length > 0) {
+									joinTables += ",";
 								}
 
-								text11 += current3.Table;
+								joinTables += join.Table;
 							}
 						}
 
-						text = text11;
+						text = joinTables;
 					}
 				}
 			}
@@ -484,78 +484,78 @@ namespace MelmeTro.Support
 		{
             if (criteria is BinaryExpression)
 			{
-                BinaryExpression mV = (BinaryExpression)criteria;
+                BinaryExpression logical = (BinaryExpression)criteria;
                 output.Append("(");
-                this.WriteCriteria(mV.Left, output, parameters, items, columns, quoted);
+                this.WriteCriteria(logical.Left, output, parameters, items, columns, quoted);
                 output.Append(" ");
-                switch (mV.Operator)
+                switch (logical.Operator)
                 {
                     case LogicOp.And: output.Append("AND "); 
                         break;
                     case LogicOp.Or: output.Append("OR ");
                         break;
                 }
-                this.WriteCriteria(mV.Right, output, parameters, items, columns, quoted);
+                this.WriteCriteria(logical.Right, output, parameters, items, columns, quoted);
                 output.Append(")");
             }
             else
             {
-                ComparisonExpression mR = (ComparisonExpression)criteria;
-                string text = mR.Column.Text;
+                ComparisonExpression comparison = (ComparisonExpression)criteria;
+                string columnName = comparison.Column.Text;
                 foreach (Column column in columns)
                 {
-                    if (column.Alias.Equals(text))
+                    if (column.Alias.Equals(columnName))
                     {
-                        text = column.Name;
+                        columnName = column.Name;
                     }
                 }
                 output.Append("(");
                 if (quoted)
                 {
-                    output.Append("[" + text + "]");
+                    output.Append("[" + columnName + "]");
                 }
                 else
                 {
-                    output.Append(text);
+                    output.Append(columnName);
                 }
-                output.Append(" ").Append(mR.Operator.ToUpper()).Append(" ");
-                NameToken o = mR.Value;
+                output.Append(" ").Append(comparison.Operator.ToUpper()).Append(" ");
+                NameToken value = comparison.Value;
                 // A bound placeholder is replaced by its value, typed as a number unless the
                 // column's schema type is string or datetime (stored as text like
                 // 2024-01-15T00:00:00.0, as a DateTime value is written), so FormatValue decides
                 // the quoting. Unbound placeholders are written as they are.
-                if (mR.Value.IsPlaceholder() && parameters != null)
+                if (comparison.Value.IsPlaceholder() && parameters != null)
                 {
-                    ColumnSpec mi = ParameterLookup.Find(parameters, mR.Value.Text);
-					if (mi != null && mi.Value != null)
+                    ColumnSpec parameter = ParameterLookup.Find(parameters, comparison.Value.Text);
+					if (parameter != null && parameter.Value != null)
 					{
-						ValueKind m = ValueKind.String;
+						ValueKind valueKind = ValueKind.String;
 						
-						string syh = "string";
-						foreach (MelmeTro.MIRORELItem mcol in items)
+						string columnType = "string";
+						foreach (MelmeTro.MIRORELItem item in items)
 						{
-							if (mcol.GetAttr(SchemaHelper.ColumnNameAttr) != null && ByteDecoder.Matches(mcol.GetAttr(SchemaHelper.ColumnNameAttr), text)) {
-								syh = mcol.GetAttr(SchemaHelper.SystemDataTypeAttr).ToLower();
+							if (item.GetAttr(SchemaHelper.ColumnNameAttr) != null && ByteDecoder.Matches(item.GetAttr(SchemaHelper.ColumnNameAttr), columnName)) {
+								columnType = item.GetAttr(SchemaHelper.SystemDataTypeAttr).ToLower();
 								break;
 							}
 						}
 
-						if (!syh.Equals("string") && !syh.Equals("datetime"))
+						if (!columnType.Equals("string") && !columnType.Equals("datetime"))
 						{
-							m = ValueKind.Number;
+							valueKind = ValueKind.Number;
 						}
 
-						o = new NameToken(mi.Value is DateTime ? ExcelOperations.dateFormat.Pi((DateTime)mi.Value) : NameValidator.MM(mi.Value), m);
+						value = new NameToken(parameter.Value is DateTime ? ExcelOperations.dateFormat.Pi((DateTime)parameter.Value) : NameValidator.MM(parameter.Value), valueKind);
 					}
                 }
 
-                if (o.IsPlaceholder())
+                if (value.IsPlaceholder())
                 {
-                    output.Append(o.Text);
+                    output.Append(value.Text);
                 }
                 else
                 {
-                    output.Append(ExpressionWriter.FormatValue(o));
+                    output.Append(ExpressionWriter.FormatValue(value));
                 }
                 output.Append(")");
             }

@@ -157,8 +157,7 @@ namespace MelmeTro.Support {
 
                         // An attribute with several values gets a base column named name#,
                         // followed by one column per value. For example, three values of tag give
-                        // tag#, then tag#1, tag#2 and tag#3, assuming NameValidator.MB writes the
-                        // number as shown.
+                        // tag#, then tag#1, tag#2 and tag#3.
                         if (count > 1) {
                             String baseName = name + "#"; //$NON-NLS-1$
                             if (!added.Contains(baseName)) {
@@ -249,7 +248,7 @@ namespace MelmeTro.Support {
         }
 
         public override System.Data.DataTable ToDataTable() {
-            System.Data.DataTable table = ColumnFlags.P((System.Collections.Generic.List<MIRORELItem>)columns);
+            System.Data.DataTable table = ColumnFlags.ToSchemaTable((System.Collections.Generic.List<MIRORELItem>)columns);
             return table;
         }
 
@@ -293,10 +292,10 @@ namespace MelmeTro.Support {
 
             // A column name#n holds value n of the attribute name, and the column name# all of
             // its values.
-            int hash = name.LastIndexOf('#');
+            int hashIndex = name.LastIndexOf('#');
             int number = 0;
-            if (hash >= 0 && (hash == name.Length - 1 || int.TryParse(name.Substring(hash + 1), out number))) {
-                name = name.Substring(0, hash);
+            if (hashIndex >= 0 && (hashIndex == name.Length - 1 || int.TryParse(name.Substring(hashIndex + 1), out number))) {
+                name = name.Substring(0, hashIndex);
             }
 
             // This must only be called after MoveNextRow has returned true; otherwise rowIndex is

@@ -28,7 +28,7 @@ namespace MelmeTro.Support
             items = CreateItems(dataReader.GetSchemaTable());
             schemaTable = dataReader.GetSchemaTable();
         }
-        internal SchemaAwareReader(CacheDriver cacheDriver, IDataReader dataReader, List<MIRORELItem> miroRelItems, CacheConnection connection)
+        internal SchemaAwareReader(CacheDriver cacheDriver, IDataReader dataReader, List<MIRORELItem> columns, CacheConnection connection)
         {
             reader = dataReader;
             driver = cacheDriver;
@@ -38,17 +38,17 @@ namespace MelmeTro.Support
             // The schema table is passed by ref and its rows are rewritten in place, so the table
             // returned by GetSchemaTable reflects the matched item attributes rather than the raw
             // reader schema.
-            items = MapSchema(connection, ref schemaTable, miroRelItems);
+            items = MapSchema(connection, ref schemaTable, columns);
         }
         /// <summary>
         /// Resolves each reader column to an item: first by a case-insensitive name match against
         /// the supplied items, then against the cached items of its base table, and only then by
         /// describing the raw schema row.
         /// </summary>
-        private List<MIRORELItem> MapSchema(CacheConnection connection, ref DataTable dataTable, List<MIRORELItem> miroRelItems)
+        private List<MIRORELItem> MapSchema(CacheConnection connection, ref DataTable dataTable, List<MIRORELItem> columns)
         {
-            List<MIRORELItem> miroRelItems1 = new List<MIRORELItem>();
-            Dictionary<string, List<MIRORELItem>> strs = new Dictionary<string, List<MIRORELItem>>();
+            List<MIRORELItem> mapped = new List<MIRORELItem>();
+            Dictionary<string, List<MIRORELItem>> tableColumnsByName = new Dictionary<string, List<MIRORELItem>>();
             foreach (DataColumn column in dataTable.Columns)
             {
                 // Schema tables from a reader can mark their columns read-only; writing ColumnSize
@@ -57,119 +57,119 @@ namespace MelmeTro.Support
             }
             foreach (DataRow row in dataTable.Rows)
             {
-                string str = (row["BaseColumnName"] == DBNull.Value ? "" : (string)row["BaseColumnName"]);
-                string str1 = (row["BaseTableName"] == DBNull.Value ? "" : (string)row["BaseTableName"]);
-                MIRORELItem rSItem = null;
-                foreach (MIRORELItem miroRelItem in miroRelItems)
+                string baseColumnName = (row["BaseColumnName"] == DBNull.Value ? "" : (string)row["BaseColumnName"]);
+                string baseTableName = (row["BaseTableName"] == DBNull.Value ? "" : (string)row["BaseTableName"]);
+                MIRORELItem match = null;
+                foreach (MIRORELItem item in columns)
                 {
-                    if (!miroRelItem.GetAttr(SchemaHelper.ColumnNameAttr).ToLower().Equals(str.ToLower()))
+                    if (!item.GetAttr(SchemaHelper.ColumnNameAttr).ToLower().Equals(baseColumnName.ToLower()))
                     {
                         continue;
                     }
-                    rSItem = ItemFactory.CloneItem(miroRelItem);
+                    match = ItemFactory.CloneItem(item);
                     break;
                 }
-                if (rSItem == null && !string.IsNullOrEmpty(str1))
+                if (match == null && !string.IsNullOrEmpty(baseTableName))
                 {
-                    string upper = str1.ToUpper();
-                    List<MIRORELItem> cs = null;
+                    string upper = baseTableName.ToUpper();
+                    List<MIRORELItem> tableColumns = null;
                     // Table items are fetched once per upper-cased table name and reused for later
                     // columns of the same table.
-                    if (!strs.ContainsKey(upper))
+                    if (!tableColumnsByName.ContainsKey(upper))
                     {
-                        cs = (List<MIRORELItem>)connection.GetTableItems(upper);
-                        strs[upper] = cs;
+                        tableColumns = (List<MIRORELItem>)connection.GetTableItems(upper);
+                        tableColumnsByName[upper] = tableColumns;
                     }
                     else
                     {
-                        cs = strs[upper];
+                        tableColumns = tableColumnsByName[upper];
                     }
-                    foreach (MIRORELItem miroRelItem1 in cs)
+                    foreach (MIRORELItem tableItem in tableColumns)
                     {
-                        if (!miroRelItem1.GetAttr(SchemaHelper.ColumnNameAttr).ToLower().Equals(str.ToLower()))
+                        if (!tableItem.GetAttr(SchemaHelper.ColumnNameAttr).ToLower().Equals(baseColumnName.ToLower()))
                         {
                             continue;
                         }
-                        rSItem = ItemFactory.CloneItem(miroRelItem1);
+                        match = ItemFactory.CloneItem(tableItem);
                         break;
                     }
                 }
-                if (rSItem == null)
+                if (match == null)
                 {
                     // An item described from the schema row leaves that row as the reader gave it.
-                    miroRelItems1.Add(CreateItem(row));
+                    mapped.Add(CreateItem(row));
                     continue;
                 }
                 else
                 {
                     // A cloned item keeps the reader's own column name, so an aliased column is
                     // reported under its alias and not under the base name.
-                    rSItem.SetAttr(SchemaHelper.ColumnNameAttr, row["ColumnName"].ToString());
+                    match.SetAttr(SchemaHelper.ColumnNameAttr, row["ColumnName"].ToString());
                 }
                 // Each attribute is copied only if the schema table has that column, since readers
                 // differ in which schema columns they return.
                 if (dataTable.Columns.Contains("ColumnSize"))
                 {
-                    row["ColumnSize"] = MIRORELUtils.GetAsInt(rSItem.GetAttr("ColumnSize"));
+                    row["ColumnSize"] = MIRORELUtils.GetAsInt(match.GetAttr("ColumnSize"));
                 }
                 if (dataTable.Columns.Contains("NumericPrecision"))
                 {
-                    row["NumericPrecision"] = MIRORELUtils.GetAsInt(rSItem.GetAttr("NumericPrecision"));
+                    row["NumericPrecision"] = MIRORELUtils.GetAsInt(match.GetAttr("NumericPrecision"));
                 }
                 if (dataTable.Columns.Contains("NumericScale"))
                 {
-                    row["NumericScale"] = MIRORELUtils.GetAsInt(rSItem.GetAttr("NumericScale"));
+                    row["NumericScale"] = MIRORELUtils.GetAsInt(match.GetAttr("NumericScale"));
                 }
                 if (dataTable.Columns.Contains("IsUnique"))
                 {
-                    row["IsUnique"] = MIRORELUtils.GetAsBool(rSItem.GetAttr("IsUnique"));
+                    row["IsUnique"] = MIRORELUtils.GetAsBool(match.GetAttr("IsUnique"));
                 }
                 if (dataTable.Columns.Contains("IsKey"))
                 {
-                    row["IsKey"] = MIRORELUtils.GetAsBool(rSItem.GetAttr("IsKey"));
+                    row["IsKey"] = MIRORELUtils.GetAsBool(match.GetAttr("IsKey"));
                 }
                 if (dataTable.Columns.Contains("BaseCatalogName"))
                 {
-                    row["BaseCatalogName"] = rSItem.GetAttr("BaseCatalogName");
+                    row["BaseCatalogName"] = match.GetAttr("BaseCatalogName");
                 }
                 if (dataTable.Columns.Contains("BaseSchemaName"))
                 {
-                    row["BaseSchemaName"] = rSItem.GetAttr("BaseSchemaName");
+                    row["BaseSchemaName"] = match.GetAttr("BaseSchemaName");
                 }
                 if (dataTable.Columns.Contains("DataType"))
                 {
-                    row["DataType"] = ParameterLookup.ToClrType(rSItem.GetAttr("DataType"));
+                    row["DataType"] = ParameterLookup.ToClrType(match.GetAttr("DataType"));
                 }
                 if (dataTable.Columns.Contains("AllowDBNull"))
                 {
-                    row["AllowDBNull"] = MIRORELUtils.GetAsBool(rSItem.GetAttr("AllowDBNull"));
+                    row["AllowDBNull"] = MIRORELUtils.GetAsBool(match.GetAttr("AllowDBNull"));
                 }
-                miroRelItems1.Add(rSItem);
+                mapped.Add(match);
             }
-            return miroRelItems1;
+            return mapped;
         }
         private List<MIRORELItem> CreateItems(DataTable dataTable)
         {
-            List<MIRORELItem> miroRelItems = new List<MIRORELItem>();
+            List<MIRORELItem> columns = new List<MIRORELItem>();
             foreach (DataRow row in dataTable.Rows)
             {
-                miroRelItems.Add(CreateItem(row));
+                columns.Add(CreateItem(row));
             }
-            return miroRelItems;
+            return columns;
         }
         private MIRORELItem CreateItem(DataRow row)
         {
             // ColumnName and ColumnOrdinal are cast without a DBNull check, so a schema row
             // missing either throws here; BaseTableName and IsKey fall back to empty and false.
-            string _ColumnName = (string)row["ColumnName"];
-            string str = (row["BaseTableName"] == DBNull.Value ? "" : (string)row["BaseTableName"]);
-            bool flag = (row["IsKey"] == DBNull.Value ? false : (bool)row["IsKey"]);
-            int num = (int)row["ColumnOrdinal"];
-            string str1 = ParameterLookup.GetTypeName((Type)row["DataType"]);
+            string columnName = (string)row["ColumnName"];
+            string baseTableName = (row["BaseTableName"] == DBNull.Value ? "" : (string)row["BaseTableName"]);
+            bool isKey = (row["IsKey"] == DBNull.Value ? false : (bool)row["IsKey"]);
+            int ordinal = (int)row["ColumnOrdinal"];
+            string typeName = ParameterLookup.GetTypeName((Type)row["DataType"]);
             // Concatenating turns a DBNull or missing IsReadOnly into an empty string instead of throwing.
-            bool asBool = MIRORELUtils.GetAsBool(string.Concat(row.Table.Columns.Contains("IsReadOnly") ? row["IsReadOnly"] : null).ToLowerInvariant());
-            string str2 = "";
-            MIRORELItem item = SchemaHelper.CreateDescribedColumnItem(str, _ColumnName, num, str1, flag, asBool, str2);
+            bool isReadOnly = MIRORELUtils.GetAsBool(string.Concat(row.Table.Columns.Contains("IsReadOnly") ? row["IsReadOnly"] : null).ToLowerInvariant());
+            string description = "";
+            MIRORELItem item = SchemaHelper.CreateDescribedColumnItem(baseTableName, columnName, ordinal, typeName, isKey, isReadOnly, description);
             item.SetAttr(SchemaHelper.IsExpressionAttr, string.Concat(row["IsExpression"]).ToLowerInvariant());
 
             return item;
@@ -203,40 +203,40 @@ namespace MelmeTro.Support
 
         private object ConvertValue(object value, MIRORELItem item)
         {
-            object obj;
+            object result;
             if (value != DBNull.Value)
             {
-                string str = value as string;
+                string text = value as string;
                 // These marker strings stand for stored booleans and are turned into bool even
                 // when conversion is switched off.
-                if (str != null && str == "__0_false__")
+                if (text != null && text == "__0_false__")
                 {
-                    obj = false;
+                    result = false;
                 }
-                else if (str != null && str == "__1_true__")
+                else if (text != null && text == "__1_true__")
                 {
-                    obj = true;
+                    result = true;
                 }
                 else if (!convertValues)
                 {
-                    obj = value;
+                    result = value;
                 }
                 else
                 {
                     if (value != null)
                     {
-                        string attr = item.GetAttr(SchemaHelper.SystemDataTypeAttr);
+                        string systemType = item.GetAttr(SchemaHelper.SystemDataTypeAttr);
                         // Non-boolean targets go through Convert.ChangeType, which throws if the
                         // value cannot become the declared system type.
-                        if (typeof(bool) != ParameterLookup.ToClrType(attr))
+                        if (typeof(bool) != ParameterLookup.ToClrType(systemType))
                         {
-                            value = Convert.ChangeType(value, ParameterLookup.ToClrType(attr));
+                            value = Convert.ChangeType(value, ParameterLookup.ToClrType(systemType));
                         }
-                        else if (str != null)
+                        else if (text != null)
                         {
                             // For a boolean column, only "true" and "1" read as true; any other
                             // string, including "True", reads as false.
-                            if (str != "true" && str != "1" && str != "__1_true__")
+                            if (text != "true" && text != "1" && text != "__1_true__")
                             {
                                 value = false;
                             }
@@ -250,14 +250,14 @@ namespace MelmeTro.Support
                             value = Convert.ToBoolean(value);
                         }
                     }
-                    obj = value;
+                    result = value;
                 }
             } else
             {
                 // DBNull is handed to callers as null.
-                obj = null;
+                result = null;
             }
-            return obj;
+            return result;
         }
 
         public override bool HasCurrentRow()

@@ -10,28 +10,28 @@ namespace MelmeTro.Support {
     /// from the schema information of the connection it opens.
     /// </summary>
     internal sealed class SchemaDialect : SqlDialect {
-        private string tstamp;
-        private string normal;
-        private string integer;
-        private string real;
-        private string bigint;
-        private string varchar;
-        private string dcml;
-        private string quote_char;
-        private string tm;
-        private string sf_txt = "";
+        private string dateTimeTypeName;
+        private string decimalTypeName;
+        private string intTypeName;
+        private string floatTypeName;
+        private string bigIntTypeName;
+        private string stringTypeName;
+        private string tinyIntTypeName;
+        private string quoteSymbol;
+        private string timeTypeName;
+        private string provider = "";
         /// <summary>
         /// Definitions are loaded once, on the first connection this dialect opens, and reused for
         /// later connections.
         /// </summary>
-        private Boolean initalized = false;
+        private Boolean definitionsLoaded = false;
         private ItemList<String> types = null;
-        public SchemaDialect(String sf_txt) {
-            this.sf_txt = sf_txt;
+        public SchemaDialect(String provider) {
+            this.provider = provider;
         }
 
         public override String ProviderName() {
-            String result = this.sf_txt;
+            String result = this.provider;
             return result;
         }
 
@@ -41,7 +41,7 @@ namespace MelmeTro.Support {
          */
         public override String DateTimeType() {
             
-            String result = tstamp;
+            String result = dateTimeTypeName;
         
             return result;
         }
@@ -53,7 +53,7 @@ namespace MelmeTro.Support {
     	 */
         public override String FloatType() {
             
-            String result = real;
+            String result = floatTypeName;
         
             return result;
         }
@@ -65,7 +65,7 @@ namespace MelmeTro.Support {
          */
         public override String DecimalType() {
             
-            String result = normal;
+            String result = decimalTypeName;
 
             return result;
 
@@ -78,18 +78,18 @@ namespace MelmeTro.Support {
          */
         public override String BigIntType() {
 
-            String result = bigint;
+            String result = bigIntTypeName;
 
             return result;
         }
 
         public override String IntType() {
-            String result = integer;
+            String result = intTypeName;
             return result;
         }
 
         public override String TinyIntType() {
-            String result = dcml;
+            String result = tinyIntTypeName;
             return result;
         }
 
@@ -99,7 +99,7 @@ namespace MelmeTro.Support {
          */
         public override String TimeType() {
             
-            String result = tm;
+            String result = timeTypeName;
         
             return result;
         }
@@ -107,29 +107,29 @@ namespace MelmeTro.Support {
         public override String GetStringType(int size) {
             // The size is appended in parentheses, e.g. varchar with size 2000 gives
             // "varchar(2000)".
-            String result = varchar + "(" + size + ")";
+            String result = stringTypeName + "(" + size + ")";
             return result;
         }
         
         private String GetQuoteSymbol(DbConnection cnn) {
             String result = "\"";
-            DataTable tbl = cnn.GetSchema("DataSourceInformation");
+            DataTable info = cnn.GetSchema("DataSourceInformation");
             // The pattern matches the text of a quoted identifier, so the quote is the character
             // it cannot match whole. Double quote is the result when the provider reports no
             // pattern or the pattern matches all three characters checked.
-            if (tbl.Rows.Count > 0) {
-                object pat = tbl.Rows[0]["QuotedIdentifierPattern"];
-                if (pat != DBNull.Value) {
-                    Regex rxp = new Regex("^(?:" + pat.ToString() + ")$");
-                    if (!rxp.IsMatch("[")) {
+            if (info.Rows.Count > 0) {
+                object pattern = info.Rows[0]["QuotedIdentifierPattern"];
+                if (pattern != DBNull.Value) {
+                    Regex regex = new Regex("^(?:" + pattern.ToString() + ")$");
+                    if (!regex.IsMatch("[")) {
                         // Returns "[]" so QuoteIdentifier, which tests for "[", picks bracket
                         // quoting.
                         result = "[]";
                     }
-                    else if (!rxp.IsMatch("`")) {
+                    else if (!regex.IsMatch("`")) {
                         result = "`";
                     }
-                    else if (!rxp.IsMatch("\"")) {
+                    else if (!regex.IsMatch("\"")) {
                         result = "\"";
                     }
                 }
@@ -141,46 +141,46 @@ namespace MelmeTro.Support {
             // nvarchar is preferred over varchar; with neither reported by the provider, the
             // connection cannot be used by this dialect and loading throws.
             if (this.HasType(cnn, "nvarchar")) {
-                varchar = "nvarchar";
+                stringTypeName = "nvarchar";
             }
             else if (this.HasType(cnn, "varchar")) {
-                varchar = "varchar";
+                stringTypeName = "varchar";
             }
             else {
-                throw new Exception("No suitable text column type can be loaded with driver: " + this.sf_txt);
+                throw new Exception("No suitable text column type can be loaded with driver: " + this.provider);
             }
 
             if (this.HasType (cnn, "tinyint")) {
-                dcml = "tinyint";
+                tinyIntTypeName = "tinyint";
             } else if (this.HasType (cnn, "smallint")) {
-                dcml = "smallint";
+                tinyIntTypeName = "smallint";
             } else {
                 // Falls back through tinyint and smallint to int for byte and bool columns.
-                dcml = "int";
+                tinyIntTypeName = "int";
             }
             if (this.HasType(cnn, "int")) {
-                integer = "int";
+                intTypeName = "int";
             } else {
-                integer = "integer";
+                intTypeName = "integer";
             }
 
             // bigint, decimal and time are used without checking that the provider reports them.
-            bigint = "bigint";
-            normal = "decimal";
-            tm = "time";
+            bigIntTypeName = "bigint";
+            decimalTypeName = "decimal";
+            timeTypeName = "time";
             if (this.HasType(cnn, "float")) {
-                real = "float";
+                floatTypeName = "float";
             } else {
-                real = "double";
+                floatTypeName = "double";
             }
 
             if (this.HasType(cnn, "datetime")) {
-                tstamp = "datetime";
+                dateTimeTypeName = "datetime";
             } else {
-                tstamp = "timestamp";
+                dateTimeTypeName = "timestamp";
             }
 
-            quote_char = this.GetQuoteSymbol(cnn);
+            quoteSymbol = this.GetQuoteSymbol(cnn);
         }
 
         private bool HasType(DbConnection cnn, string type) {
@@ -215,23 +215,23 @@ namespace MelmeTro.Support {
             return names;
         }
 
-        public override DbConnection CreateConnection(String conn) {
-            DbConnection cnn = base.CreateConnection(conn);
+        public override DbConnection CreateConnection(String connectionString) {
+            DbConnection connection = base.CreateConnection(connectionString);
             
             // The connection is opened here because schema queries need an open connection;
             // DbSession.Open checks the state before opening again.
-            cnn.Open();
+            connection.Open();
 
-            if (!initalized) {
-                this.LoadDefinitions(cnn);
-                initalized = true;
+            if (!definitionsLoaded) {
+                this.LoadDefinitions(connection);
+                definitionsLoaded = true;
             }
 
-            return cnn;
+            return connection;
         }
 
         public override String IdentifierQuote() {
-            String result = quote_char;
+            String result = quoteSymbol;
             return result;
         }
     }

@@ -126,140 +126,140 @@ namespace MelmeTro.Support
 		public static string RsdExtension = "rsd";
 		public static string InDirectionName = "IN";
 
-		public static MIRORELItem CreateTableItem( string col_name, TableKind istable, string info )
+		public static MIRORELItem CreateTableItem( string tableName, TableKind kind, string properties )
 		{
 			// Catalog and schema are always empty; any kind other than TABLE or VIEW is reported
 			// as STORED_PROCEDURE.
-			MIRORELItem infos = ItemFactory.NewItem();
-			infos.SetAttr(MetaIdAttr, col_name);
-			infos.SetAttr(MetaTableNameAttr, col_name);
-			infos.SetAttr(MetaCatalogNameAttr, "");
-			infos.SetAttr(MetaSchemaNameAttr, "");
-			if (istable == TableKind.TABLE)
+			MIRORELItem item = ItemFactory.NewItem();
+			item.SetAttr(MetaIdAttr, tableName);
+			item.SetAttr(MetaTableNameAttr, tableName);
+			item.SetAttr(MetaCatalogNameAttr, "");
+			item.SetAttr(MetaSchemaNameAttr, "");
+			if (kind == TableKind.TABLE)
 			{
-				infos.SetAttr(MetaTypeAttr, "TABLE");
+				item.SetAttr(MetaTypeAttr, "TABLE");
 			}
-			else if (istable == TableKind.VIEW)
+			else if (kind == TableKind.VIEW)
 			{
-				infos.SetAttr(MetaTypeAttr, "VIEW");
+				item.SetAttr(MetaTypeAttr, "VIEW");
 			}
 			else
 			{
-				infos.SetAttr(MetaTypeAttr, "STORED_PROCEDURE");
+				item.SetAttr(MetaTypeAttr, "STORED_PROCEDURE");
 			}
-			infos.SetAttr(MetaPropertiesKey, info);
-			return infos;
+			item.SetAttr(MetaPropertiesKey, properties);
+			return item;
 		}
 
-		public static MIRORELItem CreateProcedureItem( string col_name )
+		public static MIRORELItem CreateProcedureItem( string procedureName )
 		{
-			MIRORELItem infos = ItemFactory.NewItem();
-			infos.SetAttr(MetaProcedureIdAttr, col_name);
-			infos.SetAttr(MetaProcedureNameAttr, col_name);
-			infos.SetAttr(MetaProcedureCatalogAttr, "");
-			infos.SetAttr(MetaProcedureSchemaAttr, "");
-			return infos;
+			MIRORELItem item = ItemFactory.NewItem();
+			item.SetAttr(MetaProcedureIdAttr, procedureName);
+			item.SetAttr(MetaProcedureNameAttr, procedureName);
+			item.SetAttr(MetaProcedureCatalogAttr, "");
+			item.SetAttr(MetaProcedureSchemaAttr, "");
+			return item;
 		}
 
-		public static MIRORELItem CreateColumnItem(string tn, string cn, int i, string dt, bool isKey, bool isReadOnly)
+		public static MIRORELItem CreateColumnItem(string tableName, string columnName, int ordinal, string dataType, bool isKey, bool isReadOnly)
 		{
-			return BuildColumnItem(tn, cn, SchemaHelper.DefaultLength, i, dt, isKey, isReadOnly, null, "", "", "");
+			return BuildColumnItem(tableName, columnName, SchemaHelper.DefaultLength, ordinal, dataType, isKey, isReadOnly, null, "", "", "");
 		}
 
-		public static MIRORELItem CreateDescribedColumnItem(string tn, string cn, int i, string dt, bool isKey, bool isReadOnly, string sDescription)
+		public static MIRORELItem CreateDescribedColumnItem(string tableName, string columnName, int ordinal, string dataType, bool isKey, bool isReadOnly, string sDescription)
 		{
-			return BuildColumnItem(tn, cn, SchemaHelper.DefaultLength, i, dt, isKey, isReadOnly, null, sDescription, "", "");
+			return BuildColumnItem(tableName, columnName, SchemaHelper.DefaultLength, ordinal, dataType, isKey, isReadOnly, null, sDescription, "", "");
 		}
 
 		/// <summary>
 		/// Builds one column description record holding every name in ColumnAttrNames; numeric and
 		/// other types get different size, precision and scale values.
 		/// </summary>
-		public static MIRORELItem BuildColumnItem( string tn, string cn, string p, int i, string dt, bool isKey, bool isReadOnly, string sNullable, string sDescription, string sProperties, string sScale)
+		public static MIRORELItem BuildColumnItem( string tableName, string columnName, string length, int ordinal, string dataType, bool isKey, bool isReadOnly, string sNullable, string sDescription, string sProperties, string sScale)
 		{
-			ItemCopy ht = new ItemCopy();
-			ColumnItem chtm = new ColumnItem(ht);
-			chtm.SetPersistent(true);
-			MIRORELItem col = chtm;
+			ItemCopy attributes = new ItemCopy();
+			ColumnItem columnItem = new ColumnItem(attributes);
+			columnItem.SetPersistent(true);
+			MIRORELItem col = columnItem;
 
-			int param_prec;
-			if (p == null || p.Length <= 0)
+			int precision;
+			if (length == null || length.Length <= 0)
 			{
-				p = DefaultLength;
+				length = DefaultLength;
 			}
 
 			// Throws if the length text is not an integer; an empty or null length has already
 			// been replaced by DefaultLength, "2000".
-			param_prec = int.Parse(p);
+			precision = int.Parse(length);
 			// An empty or missing scale falls back to 18; any other text must parse as an integer
 			// or this throws.
-			int p_scale = NameValidator.IsNullOrEmpty(sScale) ? 18 : int.Parse(sScale);
+			int scale = NameValidator.IsNullOrEmpty(sScale) ? 18 : int.Parse(sScale);
 
 			// When no nullable text is given, a non-key column is nullable and a key column is
 			// nullable only if it is read-only.
-			bool b_nullable = sNullable != null ? MelmeTro.MIRORELUtils.GetAsBool(sNullable) : (!isKey ? true : isReadOnly);
+			bool isNullable = sNullable != null ? MelmeTro.MIRORELUtils.GetAsBool(sNullable) : (!isKey ? true : isReadOnly);
 			col.SetAttr(IsKeyAttr, NameValidator.Mf(isKey));
 			col.SetAttr(IsReadOnlyAttr, NameValidator.Mf(isReadOnly));
-			System.Data.DbType qtype = ParameterLookup.ToDbType(ParameterLookup.ToClrType(dt));
-			string start_seriesand = b_nullable ? "true" : "false";
+			System.Data.DbType dbType = ParameterLookup.ToDbType(ParameterLookup.ToClrType(dataType));
+			string nullableText = isNullable ? "true" : "false";
 
 			// The row id joins table and column in brackets, e.g. table "Sheet1" and column "A"
 			// give "[Sheet1][A]".
-			col.SetAttr(RowIdAttr, string.Format("[{0}][{1}]", tn, cn));
-			col.SetAttr(ColumnNameAttr, cn);
-			col.SetAttr(ColumnOrdinalAttr, "" + i);
-			col.SetAttr(OrdinalAttr, "" + i);
-			col.SetAttr(TableNameAttr, tn);
+			col.SetAttr(RowIdAttr, string.Format("[{0}][{1}]", tableName, columnName));
+			col.SetAttr(ColumnNameAttr, columnName);
+			col.SetAttr(ColumnOrdinalAttr, "" + ordinal);
+			col.SetAttr(OrdinalAttr, "" + ordinal);
+			col.SetAttr(TableNameAttr, tableName);
 			col.SetAttr(BaseServerNameAttr, "");
 			col.SetAttr(BaseSchemaNameAttr, "Excel");
 			col.SetAttr(BaseCatalogNameAttr, "MelmeTro");
-			col.SetAttr(BaseTableNameAttr, tn);
-			col.SetAttr(BaseColumnNameAttr, cn);
+			col.SetAttr(BaseTableNameAttr, tableName);
+			col.SetAttr(BaseColumnNameAttr, columnName);
 			col.SetAttr(IsDbGeneratedAttr, NameValidator.Mf(isKey));
 			col.SetAttr(IsLongAttr, "false");
 			col.SetAttr(IsRowVersionAttr, "false");
-			col.SetAttr(SystemDataTypeAttr, dt);
-			col.SetAttr(DataTypeAttr, dt);
-			col.SetAttr(IsNullableAttr, start_seriesand);
+			col.SetAttr(SystemDataTypeAttr, dataType);
+			col.SetAttr(DataTypeAttr, dataType);
+			col.SetAttr(IsNullableAttr, nullableText);
 			col.SetAttr(IsExpressionAttr, "false");
 			col.SetAttr(IsHiddenAttr, "false");
 			col.SetAttr(DescriptionAttr, sDescription);
 
 			col.SetAttr(IsAutoIncrementAttr, NameValidator.Mf(isKey));
 			col.SetAttr(IsUniqueAttr, NameValidator.Mf(isKey));
-			col.SetAttr(NonVersionedProviderTypeAttr, "" + ((int)ParameterLookup.ToDbType(ParameterLookup.ToClrType(dt))));
-			col.SetAttr(AllowDbNullAttr, start_seriesand);
-			col.SetAttr(ProviderTypeAttr, "" + ((int)ParameterLookup.ToDbType(ParameterLookup.ToClrType(dt))));
+			col.SetAttr(NonVersionedProviderTypeAttr, "" + ((int)ParameterLookup.ToDbType(ParameterLookup.ToClrType(dataType))));
+			col.SetAttr(AllowDbNullAttr, nullableText);
+			col.SetAttr(ProviderTypeAttr, "" + ((int)ParameterLookup.ToDbType(ParameterLookup.ToClrType(dataType))));
 
 			col.SetAttr(PropertiesAttr, sProperties);
 
 			// ORDINAL_POSITION is one-based while ColumnOrdinal and Ordinal are zero-based, so
 			// column 0 gets position 1.
-			col.SetAttr(OrdinalPositionKey, "" + (i + 1));
+			col.SetAttr(OrdinalPositionKey, "" + (ordinal + 1));
 
-			switch (qtype)
+			switch (dbType)
 			{
 				case System.Data.DbType.Int32:
 					col.SetAttr(ColumnSizeAttr, "4");
 					// Precision is capped at 18, so the default length of 2000 reports a precision
 					// of 18.
-					col.SetAttr(NumericPrecisionAttr, "" + Math.Min(18, param_prec));
-					col.SetAttr(NumericScaleAttr, "" + p_scale);
+					col.SetAttr(NumericPrecisionAttr, "" + Math.Min(18, precision));
+					col.SetAttr(NumericScaleAttr, "" + scale);
 					break;
 				case System.Data.DbType.Double:
 					col.SetAttr(ColumnSizeAttr, "8");
-					col.SetAttr(NumericPrecisionAttr, "" + Math.Min(18, param_prec));
-					col.SetAttr(NumericScaleAttr, "" + p_scale);
+					col.SetAttr(NumericPrecisionAttr, "" + Math.Min(18, precision));
+					col.SetAttr(NumericScaleAttr, "" + scale);
 					break;
 				case System.Data.DbType.Decimal:
 					col.SetAttr(ColumnSizeAttr, "8");
-					col.SetAttr(NumericPrecisionAttr, "" + Math.Min(18, param_prec));
-					col.SetAttr(NumericScaleAttr, "" + p_scale);
+					col.SetAttr(NumericPrecisionAttr, "" + Math.Min(18, precision));
+					col.SetAttr(NumericScaleAttr, "" + scale);
 					break;
 				default:
 					// Non-numeric types report the raw length text as their size and 255 for both
 					// precision and scale.
-					col.SetAttr(ColumnSizeAttr, p);
+					col.SetAttr(ColumnSizeAttr, length);
 					col.SetAttr(NumericPrecisionAttr, "" + 255);
 					col.SetAttr(NumericScaleAttr, "" + 255); 
 					break;
@@ -268,16 +268,16 @@ namespace MelmeTro.Support
 		}
 
 
-		public static bool IsCacheName(string tn)
+		public static bool IsCacheName(string tableName)
 		{
 			// Case-insensitive, so "Orders#CACHE" also counts as a cache name. Throws on a null
 			// name.
-			return (tn.ToLower().EndsWith(CacheSuffix.ToLower()));
+			return (tableName.ToLower().EndsWith(CacheSuffix.ToLower()));
 		}
 
-		public static bool IsDeletedName(string tn)
+		public static bool IsDeletedName(string tableName)
 		{
-			return (tn.ToLower().EndsWith(DeletedSuffix.ToLower()));
+			return (tableName.ToLower().EndsWith(DeletedSuffix.ToLower()));
 		}
 
 		/// <summary>
@@ -318,14 +318,14 @@ namespace MelmeTro.Support
 		{
 			ItemList<ColumnRule> list = ParseRules(rules);
 			ItemList<ColumnRule> results = new ItemList<ColumnRule>();
-			using (ItemEnumerator<ColumnRule> e = list.PR())
+			using (ItemEnumerator<ColumnRule> enumerator = list.PR())
 			{
-				while (e.MoveNext())
+				while (enumerator.MoveNext())
 				{
-					ColumnRule solution = e.Current;
-					if ((ByteDecoder.EqualsIgnoreCase(tablename, solution.Table) || solution.Table.Equals("*")))
+					ColumnRule rule = enumerator.Current;
+					if ((ByteDecoder.EqualsIgnoreCase(tablename, rule.Table) || rule.Table.Equals("*")))
 					{
-						results.Add(solution);
+						results.Add(rule);
 					}
 				}
 			}
@@ -337,33 +337,33 @@ namespace MelmeTro.Support
 		/// containing "-" gives INC_UD with the dashes removed, and any other column gives
 		/// INC_ONLY.
 		/// </summary>
-		public static ItemList<ColumnRule> ParseRules(string parms)
+		public static ItemList<ColumnRule> ParseRules(string rules)
 		{
 			ItemList<ColumnRule> list = new ItemList<ColumnRule>();
 
 			// Empty or missing rule text gives an empty list.
-			if (NameValidator.IsNullOrEmpty(parms))
+			if (NameValidator.IsNullOrEmpty(rules))
 			{
 				return list;
 			}
 
-			string[] sDOT_AS_ARRAY = NameValidator.Split(parms, true, new string(ListSeparators));
+			string[] entries = NameValidator.Split(rules, true, new string(ListSeparators));
 
-			foreach (var s in sDOT_AS_ARRAY)
+			foreach (var s in entries)
 			{
-				var s__ = StringUtil.PH(s, "=");
+				var parts = StringUtil.PH(s, "=");
 
 				// A bare "*" entry means full access to every table; parsing stops here, so later
 				// entries are ignored and earlier ones are kept.
-				if (s__[0].Equals("*"))
+				if (parts[0].Equals("*"))
 				{
-					var fcn = new ColumnRule(); fcn.Column = "*"; fcn.Access = RuleAccess.FULL; fcn.Table = "*";
-					list.Add(fcn);
+					var fullRule = new ColumnRule(); fullRule.Column = "*"; fullRule.Access = RuleAccess.FULL; fullRule.Table = "*";
+					list.Add(fullRule);
 					return list;
 				}
 
 				// Assumes every entry other than "*" has an "=" part.
-				var columns = NameValidator.PT(s__[1], ",");
+				var columns = NameValidator.PT(parts[1], ",");
 
 				foreach (var col in columns)
 				{
@@ -372,13 +372,13 @@ namespace MelmeTro.Support
 					else if (col.Contains("-")) { cacheType = RuleAccess.INC_UD; }
 					else { cacheType = RuleAccess.INC_ONLY; }
 
-					var fc = new ColumnRule();
+					var rule = new ColumnRule();
 
-					fc.Column = col.IndexOf('-') > -1 ? col.Replace("-", "") : col;
+					rule.Column = col.IndexOf('-') > -1 ? col.Replace("-", "") : col;
 
-					fc.Access = cacheType;
-					fc.Table = s__[0];
-					list.Add(fc);
+					rule.Access = cacheType;
+					rule.Table = parts[0];
+					list.Add(rule);
 				}
 			}
 			return list;
@@ -401,51 +401,51 @@ namespace MelmeTro.Support
 		/// True when the query selects "*" or names every schema column; false on a special value
 		/// or when only some columns are named. An unknown column throws a 400 error.
 		/// </summary>
-		public static bool ColumnsMatchQuery(SelectQuery q_info, ItemList<MIRORELItem> schema)
+		public static bool ColumnsMatchQuery(SelectQuery query, ItemList<MIRORELItem> schema)
 		{
-			AttributeMap ct = new AttributeMap();
+			AttributeMap matched = new AttributeMap();
 
-			using (ItemEnumerator<Column> e = q_info.Columns.PR())
+			using (ItemEnumerator<Column> enumerator = query.Columns.PR())
 			{
-				while (e.MoveNext())
+				while (enumerator.MoveNext())
 				{
-					Column v = e.Current;
-					if (v.name.Equals("*"))
+					Column queryColumn = enumerator.Current;
+					if (queryColumn.name.Equals("*"))
 					{
 						return true;
 					}
-					else if (v.kind == ValueFlag.SPECIAL_VALUE)
+					else if (queryColumn.kind == ValueFlag.SPECIAL_VALUE)
 					{
 						return false;
 					}
 
-					MIRORELItem col = SchemaHelper.FindColumnByName(schema, v.name);
+					MIRORELItem col = SchemaHelper.FindColumnByName(schema, queryColumn.name);
 					if (col == null)
 					{
-						throw DataErrors.CreateErrorWithDetail(400, "Column '" + v.name + "' is invalid.");
+						throw DataErrors.CreateErrorWithDetail(400, "Column '" + queryColumn.name + "' is invalid.");
 					}
 					// Keyed by column name, so naming one column twice counts it once toward the
 					// total.
-					ct.Put(col.GetAttr(ColumnNameAttr), col.GetAttr(ColumnNameAttr));
+					matched.Put(col.GetAttr(ColumnNameAttr), col.GetAttr(ColumnNameAttr));
 				}
 			}
 
-			return ct.Count == schema.Size();
+			return matched.Count == schema.Size();
 		}
 
 		/// <summary>
 		/// A "*" mixed with other columns is rejected with a 400 error.
 		/// </summary>
-		public static bool HasWildcardOnly(SelectQuery q_info)
+		public static bool HasWildcardOnly(SelectQuery query)
 		{
-			using (ItemEnumerator<Column> e = q_info.Columns.PR())
+			using (ItemEnumerator<Column> enumerator = query.Columns.PR())
 			{
-				while (e.MoveNext())
+				while (enumerator.MoveNext())
 				{
-					Column v = e.Current;
-					if (v.name.Equals("*"))
+					Column column = enumerator.Current;
+					if (column.name.Equals("*"))
 					{
-						if (q_info.Columns.Size() > 1)
+						if (query.Columns.Size() > 1)
 						{
 							throw DataErrors.CreateErrorWithDetail(400, "'*' must be the only column in the query when used.");
 						}
@@ -460,67 +460,67 @@ namespace MelmeTro.Support
 		/// Builds string, read-only, non-key columns from the attribute names of the first schema
 		/// record, numbered from zero; an empty schema gives an empty list.
 		/// </summary>
-		public static ItemList<MIRORELItem> ExpandWildcardColumns(ItemList<MIRORELItem> schema, MIRORELItem tableinfo, SelectQuery q_info)
+		public static ItemList<MIRORELItem> ExpandWildcardColumns(ItemList<MIRORELItem> schema, MIRORELItem tableinfo, SelectQuery query)
 		{
-			ItemList<MIRORELItem> specific_schema = new ItemList<MIRORELItem>();
+			ItemList<MIRORELItem> columns = new ItemList<MIRORELItem>();
 
-			if (schema.Size() < 1) { return specific_schema; }
+			if (schema.Size() < 1) { return columns; }
 
-			string[] schema_names = schema.Get(0).ListAttrs();
+			string[] names = schema.Get(0).ListAttrs();
 
-			int col_pos = 0;
+			int ordinal = 0;
 
-			foreach (string header_name in schema_names)
+			foreach (string name in names)
 			{
-				specific_schema.Add(SchemaHelper.CreateColumnItem(q_info.TableAlias, header_name, col_pos++, "string", false, true));
+				columns.Add(SchemaHelper.CreateColumnItem(query.TableAlias, name, ordinal++, "string", false, true));
 			}
 
-			return specific_schema;
+			return columns;
 		}
 
 		/// <summary>
 		/// Works out where a table comes from: a deleted-name local table is virtual, then a local
 		/// table wins, then the system-command file, then a data source, otherwise a user table.
 		/// </summary>
-		public static TableLocation GetTableKind(string tablename, string localtablename)
+		public static TableLocation GetTableKind(string location, string tableName)
 		{
-			if (localtablename != null && localtablename.Length > 0 && IsDeletedName(localtablename))
+			if (tableName != null && tableName.Length > 0 && IsDeletedName(tableName))
 			{
 				return TableLocation.VIRTUAL_TABLE;
 			}
-			string info_path = TableColumnsSysName + "." + RsdExtension;
-			string info_result = NameValidator.Combine(tablename, info_path);
+			string scriptName = TableColumnsSysName + "." + RsdExtension;
+			string scriptPath = NameValidator.Combine(location, scriptName);
 
 			//if not found - check local dir (for the temp tables)
-			if (localtablename != null && localtablename.Length > 0)
+			if (tableName != null && tableName.Length > 0)
 			{
-				string info_path_local = localtablename + "." + RsdExtension;
-				string info_result_local = "";
+				string tableScriptName = tableName + "." + RsdExtension;
+				string tableScriptPath = "";
 				// A failed local lookup is ignored and left empty, so the config check below still
 				// runs.
 				try
 				{
-					info_result_local = NameValidator.Combine(tablename, info_path_local);
+					tableScriptPath = NameValidator.Combine(location, tableScriptName);
 				}
 				catch (Exception) { }
-				if ((info_result_local.Length > 0 && new LocalFile(info_result_local).Exists()) || TableExists(info_path_local))
+				if ((tableScriptPath.Length > 0 && new LocalFile(tableScriptPath).Exists()) || TableExists(tableScriptName))
 				{
 					return TableLocation.USER_TABLE;
 				}
 			}
 
-			if (!NameValidator.IsNullOrEmpty(tablename))
+			if (!NameValidator.IsNullOrEmpty(location))
 			{
-				if (new LocalFile(info_result).Exists()) { return TableLocation.SYS_CMD; }
-				else if (HasDataSource(tablename)) { return TableLocation.VIRTUAL_TABLE; }
+				if (new LocalFile(scriptPath).Exists()) { return TableLocation.SYS_CMD; }
+				else if (HasDataSource(location)) { return TableLocation.VIRTUAL_TABLE; }
 				else { return TableLocation.USER_TABLE; }
 			}
 			else
 			{
 				// With no table name, the lookup falls back to configuration by upper-cased file
 				// name.
-				if (TableExists(info_path.ToUpper())) { return TableLocation.SYS_CMD; }
-				else if (HasDataSource(tablename)) { return TableLocation.VIRTUAL_TABLE; }
+				if (TableExists(scriptName.ToUpper())) { return TableLocation.SYS_CMD; }
+				else if (HasDataSource(location)) { return TableLocation.VIRTUAL_TABLE; }
 				else { return TableLocation.USER_TABLE; }
 			}
 		}
@@ -528,19 +528,19 @@ namespace MelmeTro.Support
 		/// <summary>
 		/// With a table name, checks for the data file on disk; without one, checks configuration.
 		/// </summary>
-		public static bool HasDataSource(string tablename)
+		public static bool HasDataSource(string location)
 		{
-			string info_path = DataSysName + "." + RsdExtension;
-			string info_result = NameValidator.Combine(tablename, info_path);
+			string scriptName = DataSysName + "." + RsdExtension;
+			string scriptPath = NameValidator.Combine(location, scriptName);
 
-			if (tablename != null && !tablename.Equals(""))
+			if (location != null && !location.Equals(""))
 			{
-				if (new LocalFile(info_result).Exists()) { return true; }
+				if (new LocalFile(scriptPath).Exists()) { return true; }
 				return false;
 			}
 			else
 			{
-				return TableExists(info_path.ToUpper());
+				return TableExists(scriptName.ToUpper());
 			}
 		}
 
@@ -560,18 +560,18 @@ namespace MelmeTro.Support
 		/// Prefers SystemDataType over DataType and falls back to string when neither holds a Type
 		/// or reading fails.
 		/// </summary>
-		public static Type GetColumnType(DataRow reader)
+		public static Type GetColumnType(DataRow row)
 		{
 			Type type = null;
 			try
 			{
-				if (reader.Table.Columns.Contains(SystemDataTypeAttr))
+				if (row.Table.Columns.Contains(SystemDataTypeAttr))
 				{
-					type = reader[SystemDataTypeAttr] as Type;
+					type = row[SystemDataTypeAttr] as Type;
 				}
-				else if (reader.Table.Columns.Contains(DataTypeAttr))
+				else if (row.Table.Columns.Contains(DataTypeAttr))
 				{
-					type = reader[DataTypeAttr] as Type;
+					type = row[DataTypeAttr] as Type;
 				}
 			}
 			catch (Exception)
@@ -585,105 +585,105 @@ namespace MelmeTro.Support
 			return typeof(string);
 		}
 
-		internal static string GetTableName(MIRORELItem i)
+		internal static string GetTableName(MIRORELItem item)
 		{
-			return i.GetAttr(TableNameAttr);
+			return item.GetAttr(TableNameAttr);
 		}
 
-		internal static string ErrorFactory(MIRORELItem i)
+		internal static string GetRowId(MIRORELItem item)
 		{
-			return i.GetAttr(RowIdAttr);
+			return item.GetAttr(RowIdAttr);
 		}
 
-		internal static string GetColumnName(MIRORELItem i)
+		internal static string GetColumnName(MIRORELItem item)
 		{
-			return i.GetAttr(ColumnNameAttr);
+			return item.GetAttr(ColumnNameAttr);
 		}
 
-		internal static int GetOrdinal(MIRORELItem i)
+		internal static int GetOrdinal(MIRORELItem item)
 		{
-			return NameValidator.MP(i.GetAttr(OrdinalAttr));
+			return NameValidator.MP(item.GetAttr(OrdinalAttr));
 		}
 
-		internal static bool IsNullable(MIRORELItem i)
+		internal static bool IsNullable(MIRORELItem item)
 		{
-			object v = ParameterLookup.ConvertText(i.GetAttr(IsNullableAttr), typeof(bool), "");
-			return NameValidator.ParseBool(NameValidator.MM(v), false);
+			object value = ParameterLookup.ConvertText(item.GetAttr(IsNullableAttr), typeof(bool), "");
+			return NameValidator.ParseBool(NameValidator.MM(value), false);
 		}
 
-		internal static int GetColumnSize(MIRORELItem i)
+		internal static int GetColumnSize(MIRORELItem item)
 		{
-			return NameValidator.MP(i.GetAttr(ColumnSizeAttr));
+			return NameValidator.MP(item.GetAttr(ColumnSizeAttr));
 		}
 
-		internal static string GetSystemDataType(MIRORELItem i)
+		internal static string GetSystemDataType(MIRORELItem item)
 		{
-			return i.GetAttr(SystemDataTypeAttr);
+			return item.GetAttr(SystemDataTypeAttr);
 		}
 
-		internal static Type GetDataType(MIRORELItem i)
+		internal static Type GetDataType(MIRORELItem item)
 		{
-			object v = ParameterLookup.ConvertText(i.GetAttr(SystemDataTypeAttr), typeof(Type), "");
-			return (Type)v;
+			object value = ParameterLookup.ConvertText(item.GetAttr(SystemDataTypeAttr), typeof(Type), "");
+			return (Type)value;
 		}
 
-		internal static bool IsDbGenerated(MIRORELItem i)
+		internal static bool IsDbGenerated(MIRORELItem item)
 		{
-			object v = ParameterLookup.ConvertText(i.GetAttr(IsDbGeneratedAttr), typeof(bool), "");
-			return NameValidator.ParseBool(NameValidator.MM(v), false);
+			object value = ParameterLookup.ConvertText(item.GetAttr(IsDbGeneratedAttr), typeof(bool), "");
+			return NameValidator.ParseBool(NameValidator.MM(value), false);
 		}
 
-		internal static bool IsKey(MIRORELItem i)
+		internal static bool IsKey(MIRORELItem item)
 		{
-			object v = ParameterLookup.ConvertText(i.GetAttr(IsKeyAttr), typeof(bool), "");
-			return NameValidator.ParseBool(NameValidator.MM(v), false);
+			object value = ParameterLookup.ConvertText(item.GetAttr(IsKeyAttr), typeof(bool), "");
+			return NameValidator.ParseBool(NameValidator.MM(value), false);
 		}
 
 		/// <summary>
 		/// True only for key columns that are also read-only.
 		/// </summary>
-		internal static bool IsEditableKey(MIRORELItem i)
+		internal static bool IsEditableKey(MIRORELItem item)
 		{
-			return (IsKey(i) && IsReadOnly(i));
+			return (IsKey(item) && IsReadOnly(item));
 		}
-		internal static string GetBaseServerName(MIRORELItem i)
+		internal static string GetBaseServerName(MIRORELItem item)
 		{
-			return i.GetAttr(BaseServerNameAttr);
+			return item.GetAttr(BaseServerNameAttr);
 		}
-		internal static string GetBaseSchemaName(MIRORELItem i)
+		internal static string GetBaseSchemaName(MIRORELItem item)
 		{
-			return i.GetAttr(BaseSchemaNameAttr);
+			return item.GetAttr(BaseSchemaNameAttr);
 		}
-		internal static string GetBaseCatalogName(MIRORELItem i)
+		internal static string GetBaseCatalogName(MIRORELItem item)
 		{
-			return i.GetAttr(BaseCatalogNameAttr);
+			return item.GetAttr(BaseCatalogNameAttr);
 		}
-		internal static string GetBaseTableName(MIRORELItem i)
+		internal static string GetBaseTableName(MIRORELItem item)
 		{
-			return i.GetAttr(BaseTableNameAttr);
+			return item.GetAttr(BaseTableNameAttr);
 		}
-		internal static string GetBaseColumnName(MIRORELItem i)
+		internal static string GetBaseColumnName(MIRORELItem item)
 		{
-			return i.GetAttr(BaseColumnNameAttr);
+			return item.GetAttr(BaseColumnNameAttr);
 		}
-		internal static string GetDescription(MIRORELItem i)
+		internal static string GetDescription(MIRORELItem item)
 		{
-			return i.GetAttr(DescriptionAttr);
+			return item.GetAttr(DescriptionAttr);
 		}
-		internal static bool IsExpression(MIRORELItem i)
+		internal static bool IsExpression(MIRORELItem item)
 		{
-			object v = ParameterLookup.ConvertText(i.GetAttr(IsExpressionAttr), typeof(bool), "");
-			return NameValidator.ParseBool(NameValidator.MM(v), false);
+			object value = ParameterLookup.ConvertText(item.GetAttr(IsExpressionAttr), typeof(bool), "");
+			return NameValidator.ParseBool(NameValidator.MM(value), false);
 		}
-		internal static bool IsReadOnly(MIRORELItem i)
+		internal static bool IsReadOnly(MIRORELItem item)
 		{
-			object v = ParameterLookup.ConvertText(i.GetAttr(IsReadOnlyAttr), typeof(bool), "");
-			return NameValidator.ParseBool(NameValidator.MM(v), false);
+			object value = ParameterLookup.ConvertText(item.GetAttr(IsReadOnlyAttr), typeof(bool), "");
+			return NameValidator.ParseBool(NameValidator.MM(value), false);
 		}
-		internal static bool IsUnique(MIRORELItem i)
+		internal static bool IsUnique(MIRORELItem item)
 		{
-			object v = ParameterLookup.ConvertText(i.GetAttr(IsUniqueAttr), typeof(bool), "");
-			return NameValidator.ParseBool(NameValidator.MM(v), false);
+			object value = ParameterLookup.ConvertText(item.GetAttr(IsUniqueAttr), typeof(bool), "");
+			return NameValidator.ParseBool(NameValidator.MM(value), false);
 		}
 
 		/// <summary>
@@ -692,11 +692,11 @@ namespace MelmeTro.Support
 		public static bool MatchesRule(ItemList<ColumnRule> rules, MIRORELItem item)
 		{
 			string name = item.GetAttr("info:name");
-			using (ItemEnumerator<ColumnRule> e = rules.PR())
+			using (ItemEnumerator<ColumnRule> enumerator = rules.PR())
 			{
-				while (e.MoveNext())
+				while (enumerator.MoveNext())
 				{
-					ColumnRule rule = e.Current;
+					ColumnRule rule = enumerator.Current;
 					if (ByteDecoder.EqualsIgnoreCase(rule.Column, name) || rule.Access == RuleAccess.FULL)
 					{
 						return true;
@@ -709,9 +709,9 @@ namespace MelmeTro.Support
 		/// <summary>
 		/// Decimal and double columns get 6; every other type gets 0.
 		/// </summary>
-		internal static int GetFixedLength(MIRORELItem i)
+		internal static int GetFixedLength(MIRORELItem item)
 		{
-			if (GetSystemDataType(i).Equals("decimal") || GetSystemDataType(i).Equals("double")) 
+			if (GetSystemDataType(item).Equals("decimal") || GetSystemDataType(item).Equals("double")) 
 			{
 				return 6;
 			}

@@ -4,24 +4,24 @@ using MelmeTro;
 namespace MelmeTro.Support {
   internal class StatementRunner {
 
-    public static void ExecuteStatement(AdoAction statement, MIRORELContext context, string filename) {
+    public static void ExecuteStatement(AdoAction action, MIRORELContext context, string connectionName) {
       // Getting the connection is outside the try, so its failure is not wrapped as an
       // "executestatement" error.
-      CacheConnection connref = QueryHelper.GetConnection(filename, context);
+      CacheConnection connection = QueryHelper.GetConnection(connectionName, context);
       DataReader queryResult = null;
       try {
-        statement.Run(connref);
-        connref.Initialize();
+        action.Run(connection);
+        connection.Initialize();
         string query = context.GetInput("query");
         var paramValues = QueryHelper.BuildParameters(context);
-        queryResult = QueryHelper.ExecuteQuery(connref, query, paramValues, 1);
+        queryResult = QueryHelper.ExecuteQuery(connection, query, paramValues, 1);
         // Zero is reported when the result carries no affected-row count.
         int rows = 0;
         if (queryResult is CountResult) {
-          rows = (queryResult as CountResult).G();
+          rows = (queryResult as CountResult).GetRowsAffected();
           }
 
-        var items = connref.GetQueryCacheItems();
+        var items = connection.GetQueryCacheItems();
         var item = context.GetOutputItem();
 
         item.SetAttr("rows", "" + rows); //Stick number of rows modified on item
@@ -37,7 +37,7 @@ namespace MelmeTro.Support {
         try {
           // The reader is released before the connection is reset; a failure in either is ignored.
           if (queryResult != null) queryResult.Close();
-          connref.Reset();
+          connection.Reset();
           } catch (Exception) {}
         }
       }

@@ -3,18 +3,18 @@ using MelmeTro;
 
 namespace MelmeTro.Support {
   internal class StoredProcedureRunner {
-    public static void ExecuteProcedure(AdoAction statement, MIRORELContext context, string filename) {
-      CacheConnection connref = null;
+    public static void ExecuteProcedure(AdoAction action, MIRORELContext context, string connectionName) {
+      CacheConnection connection = null;
       try {
         // The connection is set up before the statement runs against it and is reset in every
         // case.
-        connref = QueryHelper.GetConnection(filename, context);
-        statement.Run(connref);
-        connref.Initialize();
+        connection = QueryHelper.GetConnection(connectionName, context);
+        action.Run(connection);
+        connection.Initialize();
         string procedureName = context.GetInput("procedure");
         var paramValues = QueryHelper.BuildParameters(context);
         // Each result row is written out to the context as an item.
-        var result = QueryHelper.ExecuteQuery(connref, procedureName, paramValues, 4);
+        var result = QueryHelper.ExecuteQuery(connection, procedureName, paramValues, 4);
         QueryHelper.WriteRows(result, context);
         return;
         } catch (Exception ex) {
@@ -22,7 +22,7 @@ namespace MelmeTro.Support {
         throw new MIRORELException("executesp", ex.Message);
         } finally {
         try {
-          if (connref != null) connref.Reset();
+          if (connection != null) connection.Reset();
           } catch (Exception) {}
         }
       }

@@ -20,8 +20,8 @@ namespace MelmeTro.Support
                 action.Run(connection);
                 connection.Initialize();
 
-                ItemList<MelmeTro.MIRORELItem> linq = connection.GetCachedItemsByMode(context.GetInput("table"), ColumnFlags.Mode.Default);
-                foreach (MelmeTro.MIRORELItem item in linq)
+                ItemList<MelmeTro.MIRORELItem> columns = connection.GetCachedItemsByMode(context.GetInput("table"), ColumnFlags.Mode.Default);
+                foreach (MelmeTro.MIRORELItem item in columns)
                 {
                     TableColumnsWriter.WriteColumn(context, item);
                 }
@@ -76,8 +76,8 @@ namespace MelmeTro.Support
                 {
                     // Items for "table" come from the procedures listing and items for "view" from
                     // the tables listing.
-                    ItemList<MelmeTro.MIRORELItem> linq = connection.GetProceduresOnly(null);
-                    foreach (MelmeTro.MIRORELItem item in linq)
+                    ItemList<MelmeTro.MIRORELItem> tables = connection.GetProceduresOnly(null);
+                    foreach (MelmeTro.MIRORELItem item in tables)
                     {
                         item.SetAttr("type", "table");
                         QueryHelper.CopyAttributes(item, context.GetOutputItem());
@@ -87,8 +87,8 @@ namespace MelmeTro.Support
 
                 if (text.Equals("VIEWS") || text.Equals("ALL"))
                 {
-                    ItemList<MelmeTro.MIRORELItem> linq = connection.GetTablesOnly(null);
-                    foreach (MelmeTro.MIRORELItem item in linq)
+                    ItemList<MelmeTro.MIRORELItem> views = connection.GetTablesOnly(null);
+                    foreach (MelmeTro.MIRORELItem item in views)
                     {
                         item.SetAttr("type", "view");
                         QueryHelper.CopyAttributes(item, context.GetOutputItem());

@@ -9,21 +9,21 @@ namespace MelmeTro.oputils.sqlite
     /// </summary>
     public static class DatabaseCache
     {
-        public static SqliteDatabase Pc(string name) { return new SqliteDatabase(":memory:"); }
+        public static SqliteDatabase CreateDatabase(string name) { return new SqliteDatabase(":memory:"); }
 
-        public static void PA(SqliteDatabase db)
+        public static void CloseDatabase(SqliteDatabase db)
         {
             if (db != null)
                 db.Close();
         }
 
-        public static void PY(SqliteDatabase db)
+        public static void EnsureOpen(SqliteDatabase db)
         {
             if (db.IsClosed())
                 db.Open();
         }
 
-        public static void U(SqliteDatabase db, StringList columns, string table)
+        public static void CreateTable(SqliteDatabase db, StringList columns, string table)
         {
             string sql = "CREATE TABLE " + Quote(table) + " (";
             for (int i = 0; i < columns.Count; i++)
@@ -34,7 +34,7 @@ namespace MelmeTro.oputils.sqlite
         /// <summary>
         /// INSERT INTO table (columns) VALUES (@p1, @p2, ...).
         /// </summary>
-        public static string Ps(string table, StringList columns)
+        public static string BuildInsert(string table, StringList columns)
         {
             string names = "", values = "";
             for (int i = 0; i < columns.Count; i++)
@@ -53,12 +53,12 @@ namespace MelmeTro.oputils.sqlite
         /// <summary>
         /// The columns of a feed's table: the attribute names of its first item.
         /// </summary>
-        public static StringList PU(FeedResponse item, bool unused) { return item.GetAttrNames("*"); }
+        public static StringList GetColumnNames(FeedResponse item, bool unused) { return item.GetAttrNames("*"); }
 
         /// <summary>
         /// Binds the item's values of the columns, several values joined by separator.
         /// </summary>
-        public static void x(SqliteDatabase db, FeedResponse item, StringList columns, string separator)
+        public static void BindValues(SqliteDatabase db, FeedResponse item, StringList columns, string separator)
         {
             foreach (string column in columns)
             {

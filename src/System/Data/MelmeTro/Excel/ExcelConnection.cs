@@ -52,53 +52,53 @@ namespace System.Data.MelmeTro.Excel
     internal override DataTable BuildDataSourceInformation()
     {
       DataTable schemaTable = new DataTable ();
-      schemaTable.Columns.Add(ExcelConnectionBase.nm, typeof(System.Boolean));
-      schemaTable.Columns.Add(ExcelConnectionBase.np, typeof(System.Boolean));
-      schemaTable.Columns.Add(ExcelConnectionBase.nq, typeof(string));
-      schemaTable.Columns.Add(ExcelConnectionBase.nr, typeof(string));
-      schemaTable.Columns.Add(ExcelConnectionBase.nt, typeof(string));
-      schemaTable.Columns.Add(ExcelConnectionBase.nu, typeof(bool));
-      schemaTable.Columns.Add(ExcelConnectionBase.nv, typeof(bool));
-      schemaTable.Columns.Add(ExcelConnectionBase.nw, typeof(bool));
-      schemaTable.Columns.Add(ExcelConnectionBase.ny, typeof(bool));
-      schemaTable.Columns.Add(ExcelConnectionBase.o, typeof(bool));
-      schemaTable.Columns.Add(ExcelConnectionBase.U, typeof(bool));
-      schemaTable.Columns.Add(ExcelConnectionBase.H, typeof(bool));
-      schemaTable.Columns.Add(ExcelConnectionBase.K, typeof(bool));
-      schemaTable.Columns.Add(ExcelConnectionBase.i, typeof(int));
-      schemaTable.Columns.Add(ExcelConnectionBase.J, typeof(string));
-      schemaTable.Columns.Add(ExcelConnectionBase.Q, typeof(string));
-      schemaTable.Columns.Add(ExcelConnectionBase.s, typeof(int));
-      schemaTable.Columns.Add(ExcelConnectionBase.c, typeof(string));
-      schemaTable.Columns.Add(ExcelConnectionBase.A, typeof(string));
+      schemaTable.Columns.Add(ExcelConnectionBase.OrderByColumnsInSelectColumn, typeof(System.Boolean));
+      schemaTable.Columns.Add(ExcelConnectionBase.SupportsNamedParametersColumn, typeof(System.Boolean));
+      schemaTable.Columns.Add(ExcelConnectionBase.QuotePrefixColumn, typeof(string));
+      schemaTable.Columns.Add(ExcelConnectionBase.QuoteSuffixColumn, typeof(string));
+      schemaTable.Columns.Add(ExcelConnectionBase.ParameterMarkerColumn, typeof(string));
+      schemaTable.Columns.Add(ExcelConnectionBase.SupportsPositionalParametersColumn, typeof(bool));
+      schemaTable.Columns.Add(ExcelConnectionBase.SupportsBatchQueriesColumn, typeof(bool));
+      schemaTable.Columns.Add(ExcelConnectionBase.SupportsMultipleResultsColumn, typeof(bool));
+      schemaTable.Columns.Add(ExcelConnectionBase.SupportsTransactionsColumn, typeof(bool));
+      schemaTable.Columns.Add(ExcelConnectionBase.SupportsSchemasColumn, typeof(bool));
+      schemaTable.Columns.Add(ExcelConnectionBase.SupportsCatalogsColumn, typeof(bool));
+      schemaTable.Columns.Add(ExcelConnectionBase.IsCaseSensitiveColumn, typeof(bool));
+      schemaTable.Columns.Add(ExcelConnectionBase.SupportsSavepointsColumn, typeof(bool));
+      schemaTable.Columns.Add(ExcelConnectionBase.GroupByBehaviorColumn, typeof(int));
+      schemaTable.Columns.Add(ExcelConnectionBase.ParameterNamePatternColumn, typeof(string));
+      schemaTable.Columns.Add(ExcelConnectionBase.ParameterMarkerFormatColumn, typeof(string));
+      schemaTable.Columns.Add(ExcelConnectionBase.ParameterNameMaxLengthColumn, typeof(int));
+      schemaTable.Columns.Add(ExcelConnectionBase.DataSourceProductNameColumn, typeof(string));
+      schemaTable.Columns.Add(ExcelConnectionBase.DataSourceProductVersionColumn, typeof(string));
       schemaTable.Columns.Add(DbMetaDataColumnNames.NumberOfIdentifierParts, typeof(int));
       
       DataRow dr = schemaTable.NewRow();
-      dr[ExcelConnectionBase.nm] = false;
-      dr[ExcelConnectionBase.np] = true;
+      dr[ExcelConnectionBase.OrderByColumnsInSelectColumn] = false;
+      dr[ExcelConnectionBase.SupportsNamedParametersColumn] = true;
       // Identifiers are quoted with square brackets, so a table named My Sheet is written as [My
       // Sheet].
-      dr[ExcelConnectionBase.nq] = "[";
-      dr[ExcelConnectionBase.nr] = "]";
-      dr[ExcelConnectionBase.nt] = "@";
-      dr[ExcelConnectionBase.nu] = true;
-      dr[ExcelConnectionBase.nv] = false;
-      dr[ExcelConnectionBase.nw] = false;
-      dr[ExcelConnectionBase.ny] = false;
-      dr[ExcelConnectionBase.o] = false;
-      dr[ExcelConnectionBase.U] = false;
-      dr[ExcelConnectionBase.H] = false;
-      dr[ExcelConnectionBase.K] = false;
-      dr[ExcelConnectionBase.i] = 0;
+      dr[ExcelConnectionBase.QuotePrefixColumn] = "[";
+      dr[ExcelConnectionBase.QuoteSuffixColumn] = "]";
+      dr[ExcelConnectionBase.ParameterMarkerColumn] = "@";
+      dr[ExcelConnectionBase.SupportsPositionalParametersColumn] = true;
+      dr[ExcelConnectionBase.SupportsBatchQueriesColumn] = false;
+      dr[ExcelConnectionBase.SupportsMultipleResultsColumn] = false;
+      dr[ExcelConnectionBase.SupportsTransactionsColumn] = false;
+      dr[ExcelConnectionBase.SupportsSchemasColumn] = false;
+      dr[ExcelConnectionBase.SupportsCatalogsColumn] = false;
+      dr[ExcelConnectionBase.IsCaseSensitiveColumn] = false;
+      dr[ExcelConnectionBase.SupportsSavepointsColumn] = false;
+      dr[ExcelConnectionBase.GroupByBehaviorColumn] = 0;
       // Parameter names start with @, then a letter, underscore, @ or #. They must be followed by
       // whitespace or the end of the text.
-      dr[ExcelConnectionBase.J] = @"@[\p{Lo}\p{Lu}\p{Ll}\p{Lm}_@#][\p{Lo}\p{Lu}\p{Ll}\p{Lm}\p{Nd}\uff3f_@#\$]*(?=\s+|$)";
+      dr[ExcelConnectionBase.ParameterNamePatternColumn] = @"@[\p{Lo}\p{Lu}\p{Ll}\p{Lm}_@#][\p{Lo}\p{Lu}\p{Ll}\p{Lm}\p{Nd}\uff3f_@#\$]*(?=\s+|$)";
       // The parameter marker format puts @ before the name, so a parameter named id is written
       // @id.
-      dr[ExcelConnectionBase.Q] = "@{0}";
-      dr[ExcelConnectionBase.s] = 180;
-      dr[ExcelConnectionBase.c] = "RSSBus ADO.NET Provider for Excel";
-      dr[ExcelConnectionBase.A] = "1.0.4829.0";
+      dr[ExcelConnectionBase.ParameterMarkerFormatColumn] = "@{0}";
+      dr[ExcelConnectionBase.ParameterNameMaxLengthColumn] = 180;
+      dr[ExcelConnectionBase.DataSourceProductNameColumn] = "RSSBus ADO.NET Provider for Excel";
+      dr[ExcelConnectionBase.DataSourceProductVersionColumn] = "1.0.4829.0";
       // Identifiers have one part only, with no schema or catalog prefix.
       dr[DbMetaDataColumnNames.NumberOfIdentifierParts] = 1;
       
@@ -260,9 +260,9 @@ namespace System.Data.MelmeTro.Excel
       }
       set
       {
-        // M() is called before the builder is updated. Keep this order if M depends on the old
+        // EnsureClosed() is called before the builder is updated. Keep this order if it depends on the old
         // settings.
-        M();
+        EnsureClosed();
         connectionStringBuilder.ConnectionString = value;
       }
     }
@@ -427,7 +427,7 @@ namespace System.Data.MelmeTro.Excel
 
       try
       {
-        // Every setting is pushed to the engine as a string before PH() runs, so all values must
+        // Every setting is pushed to the engine as a string before Initialize() runs, so all values must
         // be in place first. Booleans become "True" or "False".
         ConnectionEngine.SetConnectionOption("AllowFormula", connectionStringBuilder.AllowFormula.ToString());
         ConnectionEngine.SetConnectionOption("AutoCache", connectionStringBuilder.AutoCache.ToString());
@@ -450,14 +450,14 @@ namespace System.Data.MelmeTro.Excel
         ConnectionEngine.SetConnectionOption("Version", connectionStringBuilder.Version);
         ConnectionEngine.Initialize();
 
-        LogSettings.P = ConnectionEngine.GetLocationOrCurrentDirectory();
-        LogSettings.yh = connectionStringBuilder.Logfile;
+        LogSettings.Location = ConnectionEngine.GetLocationOrCurrentDirectory();
+        LogSettings.LogFile = connectionStringBuilder.Logfile;
         
         // If Verbosity does not parse as a number, for example when empty, the log level falls
         // back to 1.
         int level = 1;
         bool ok = Int32.TryParse(connectionStringBuilder.Verbosity, out level);
-        LogSettings.yi = (ok ? level : 1);
+        LogSettings.Verbosity = (ok ? level : 1);
       }
       catch (ArgumentException)
       {
@@ -502,7 +502,7 @@ namespace System.Data.MelmeTro.Excel
 
     public System.Collections.Hashtable GetLastResult()
     {
-      return P();
+      return GetLastResultAttributes();
     }
 
     /// <summary>
@@ -510,7 +510,7 @@ namespace System.Data.MelmeTro.Excel
     /// </summary>
     public void TestConnection()
     {
-      f();
+      RunTestConnection();
     }
 
     /// <summary>
@@ -543,7 +543,7 @@ namespace System.Data.MelmeTro.Excel
 
       try
       {
-        return l(collection, restrictions);
+        return BuildSchema(collection, restrictions);
       }
       catch (DbException)
       {
@@ -559,11 +559,11 @@ namespace System.Data.MelmeTro.Excel
     {
       // The parameter value is passed as a string. The adapter fills the table the caller passes
       // in and returns that same table.
-      ExcelCommand exc = new ExcelCommand(commandText, this);
-      exc.Parameters.AddWithValue(parameterName, parameterValue);
-      using (ExcelDataAdapter ds = new ExcelDataAdapter(exc))
+      ExcelCommand command = new ExcelCommand(commandText, this);
+      command.Parameters.AddWithValue(parameterName, parameterValue);
+      using (ExcelDataAdapter adapter = new ExcelDataAdapter(command))
       {
-        ds.Fill(table);
+        adapter.Fill(table);
         return table;
       }
     }

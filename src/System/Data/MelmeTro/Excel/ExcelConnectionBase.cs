@@ -14,11 +14,11 @@ namespace System.Data.MelmeTro.Excel
   /// </summary>
   public abstract class ExcelConnectionBase : DbConnection
   {
-    internal static string nm = DbMetaDataColumnNames.OrderByColumnsInSelect, np = "SupportsNamedParameters", nq = "QuotePrefix", nr = "QuoteSuffix", nt = "ParameterMarker";
-    internal static string nu = "SupportsPositionalParameters", nv = "SupportsBatchQueries", nw = "SupportsMultipleResults", ny = "SupportsTransactions", o = "SupportsSchemas";
-    internal static string U = "SupportsCatalogs", H = "IsCaseSensitive", K = "SupportsSavepoints", i = DbMetaDataColumnNames.GroupByBehavior;
-    internal static string J = DbMetaDataColumnNames.ParameterNamePattern, Q = DbMetaDataColumnNames.ParameterMarkerFormat, s = DbMetaDataColumnNames.ParameterNameMaxLength;
-    internal static string c = DbMetaDataColumnNames.DataSourceProductName, A = DbMetaDataColumnNames.DataSourceProductVersion;
+    internal static string OrderByColumnsInSelectColumn = DbMetaDataColumnNames.OrderByColumnsInSelect, SupportsNamedParametersColumn = "SupportsNamedParameters", QuotePrefixColumn = "QuotePrefix", QuoteSuffixColumn = "QuoteSuffix", ParameterMarkerColumn = "ParameterMarker";
+    internal static string SupportsPositionalParametersColumn = "SupportsPositionalParameters", SupportsBatchQueriesColumn = "SupportsBatchQueries", SupportsMultipleResultsColumn = "SupportsMultipleResults", SupportsTransactionsColumn = "SupportsTransactions", SupportsSchemasColumn = "SupportsSchemas";
+    internal static string SupportsCatalogsColumn = "SupportsCatalogs", IsCaseSensitiveColumn = "IsCaseSensitive", SupportsSavepointsColumn = "SupportsSavepoints", GroupByBehaviorColumn = DbMetaDataColumnNames.GroupByBehavior;
+    internal static string ParameterNamePatternColumn = DbMetaDataColumnNames.ParameterNamePattern, ParameterMarkerFormatColumn = DbMetaDataColumnNames.ParameterMarkerFormat, ParameterNameMaxLengthColumn = DbMetaDataColumnNames.ParameterNameMaxLength;
+    internal static string DataSourceProductNameColumn = DbMetaDataColumnNames.DataSourceProductName, DataSourceProductVersionColumn = DbMetaDataColumnNames.DataSourceProductVersion;
 
     /// <summary>
     /// The schema collections: name, the system table that answers it, and the column its one
@@ -42,7 +42,7 @@ namespace System.Data.MelmeTro.Excel
     /// <summary>
     /// Runs before a new connection string is taken: it cannot change under an open connection.
     /// </summary>
-    internal void M()
+    internal void EnsureClosed()
     {
       if (ConnectionEngine.IsInitialized())
         throw ExceptionTranslator.CreateError(200);
@@ -51,7 +51,7 @@ namespace System.Data.MelmeTro.Excel
     /// <summary>
     /// The attributes of the meta item of the last script the engine ran; empty when there is none.
     /// </summary>
-    internal Hashtable P()
+    internal Hashtable GetLastResultAttributes()
     {
       Hashtable result = new Hashtable();
       MIRORELItem last = ConnectionEngine.GetLastItem();
@@ -64,7 +64,7 @@ namespace System.Data.MelmeTro.Excel
     /// <summary>
     /// Runs the connect script; a closed connection is opened for it and closed again.
     /// </summary>
-    internal void f()
+    internal void RunTestConnection()
     {
       bool closed = !ConnectionEngine.IsInitialized();
       if (closed)
@@ -80,7 +80,7 @@ namespace System.Data.MelmeTro.Excel
       }
     }
 
-    internal DataTable l(string collection, string[] restrictions)
+    internal DataTable BuildSchema(string collection, string[] restrictions)
     {
       if (StringUtil.EqualsIgnoreCase(collection, DbMetaDataCollectionNames.DataSourceInformation))
         return BuildDataSourceInformation();
