@@ -24,17 +24,17 @@ namespace MelmeTro.Tests
         {
             public readonly Dictionary<string, MemoryStream> Data = new Dictionary<string, MemoryStream>();
             public Action OnData = () => { };
-            public void i(byte[] data, string name, long done, int percent)
+            public void OnProgress(byte[] data, string name, long done, int percent)
             {
                 if (data == null) return;
                 OnData();
                 if (!Data.ContainsKey(name)) Data[name] = new MemoryStream();
                 Data[name].Write(data, 0, data.Length);
             }
-            public void Mf(string[] names, bool[] overwrite) { }
-            public void x(string message, int code, int index, string file, bool[] ignore) { }
-            public void MB(int index, bool[] skip) { }
-            public void fn(int index) { }
+            public void OnNameClash(string[] names, bool[] overwrite) { }
+            public void OnError(string message, int code, int index, string file, bool[] ignore) { }
+            public void OnBeforeItem(int index, bool[] skip) { }
+            public void OnItemDone(int index) { }
             public void RequestPassword(int index, string[] values) { }
         }
 
@@ -53,7 +53,7 @@ namespace MelmeTro.Tests
             var zip = new ArchiveFile(null, new object());
             zip.SetArchivePath(path);
             foreach (var entry in entries) zip.GetEntries().Add(entry);
-            zip.Close();
+            zip.Compress();
             return path;
         }
 
@@ -63,11 +63,11 @@ namespace MelmeTro.Tests
             var zip = new ArchiveFile(owner, new object());
             zip.SetArchivePath(path);
             zip.Initialize();
-            if (password != null) zip.SetPassword2(password);
+            if (password != null) zip.SetArchivePassword(password);
             zip.SetStreamOutput(true);
             zip.Config("WriteToFile=false");
             foreach (ArchiveItem item in zip.GetEntries()) owner.Data[item.GetArchiveName()] = new MemoryStream();
-            zip.CompressWithExclusions("*");
+            zip.Extract("*");
             return owner.Data.ToDictionary(p => p.Key, p => p.Value.ToArray());
         }
 
@@ -99,7 +99,7 @@ namespace MelmeTro.Tests
             zip.GetEntries().Add(Entry("xl/worksheets/sheet1.xml", text));
             zip.GetEntries().Add(Entry("xl/empty.xml", new byte[0]));
             zip.SetStreamOutput(streamed);
-            zip.Close();
+            zip.Compress();
 
             var data = Extract(path);
             Assert.Equal(small, data["[Content_Types].xml"]);
@@ -138,8 +138,8 @@ namespace MelmeTro.Tests
             zip.SetStreamOutput(true);
             zip.Config("WriteToFile=false");
             foreach (ArchiveItem item in zip.GetEntries()) owner.Data[item.GetArchiveName()] = new MemoryStream();
-            owner.OnData = () => { owner.OnData = () => { }; Assert.Equal(125, Assert.Throws<ArchiveException>(() => zip.CompressWithExclusions("*")).GetCode()); };
-            zip.CompressWithExclusions("*");
+            owner.OnData = () => { owner.OnData = () => { }; Assert.Equal(125, Assert.Throws<ArchiveException>(() => zip.Extract("*")).GetCode()); };
+            zip.Extract("*");
             Assert.Equal(text, owner.Data["b.xml"].ToArray());
         }
 

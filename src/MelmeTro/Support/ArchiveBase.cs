@@ -9,9 +9,9 @@ namespace MelmeTro.Support {
     internal abstract class ArchiveBase : ComponentBase {
         protected internal abstract void ReleaseResources();
 
-        public ArchiveBase(object l)
-            : base(l) {
-            Me(0);
+        public ArchiveBase(object owner)
+            : base(owner) {
+            OnStartup(0);
         }
 
         /// <summary>
@@ -19,41 +19,41 @@ namespace MelmeTro.Support {
         /// returns true.
         /// </summary>
         protected internal bool IsBusy() {
-            bool y = OperationState == 2 || OperationState == 3;
-            return y;
+            bool busy = OperationState == 2 || OperationState == 3;
+            return busy;
         }
 
-        protected internal int GetAttributeFlags(FilePath l, bool P) { return ComputeAttributeFlags(l, P, true); }
+        protected internal int GetAttributeFlags(FilePath path, bool isDirectory) { return ComputeAttributeFlags(path, isDirectory, true); }
         /// <summary>
         /// Maps file-system attributes onto archive attribute bits: 1 read-only, 2 hidden, 4
-        /// system, 16 directory, 32 archive. With M false, the directory flag is read from the file
-        /// and P is ignored. For example, a hidden read-only file gives 2|1 = 3.
+        /// system, 16 directory, 32 archive. With directoryGiven false, the directory flag is read from
+        /// the file and isDirectory is ignored. For example, a hidden read-only file gives 2|1 = 3.
         /// </summary>
-        protected internal int ComputeAttributeFlags(FilePath l, bool P, bool M) {
-            int y = 0;
-            bool by = M;
-            if (!by) { P = l.fx(); }
+        protected internal int ComputeAttributeFlags(FilePath path, bool isDirectory, bool directoryGiven) {
+            int flags = 0;
+            bool skip = directoryGiven;
+            if (!skip) { isDirectory = path.IsDirectory(); }
 
-            by = !P;
-            if (!by) { y |= 16; }
+            skip = !isDirectory;
+            if (!skip) { flags |= 16; }
 
-            System.IO.FileAttributes z = (new System.IO.FileInfo(l.ff())).
+            System.IO.FileAttributes attributes = (new System.IO.FileInfo(path.GetFullPath())).
             Attributes;
-            by = !((z & System.IO.FileAttributes.Hidden) ==
+            skip = !((attributes & System.IO.FileAttributes.Hidden) ==
             System.IO.FileAttributes.Hidden);
-            if (!by) { y |= 2; }
-            by = !((z & System.IO.FileAttributes.ReadOnly) ==
+            if (!skip) { flags |= 2; }
+            skip = !((attributes & System.IO.FileAttributes.ReadOnly) ==
             System.IO.FileAttributes.ReadOnly);
-            if (!by) { y |= 1; }
-            by = !((z & System.IO.FileAttributes.Archive) ==
+            if (!skip) { flags |= 1; }
+            skip = !((attributes & System.IO.FileAttributes.Archive) ==
             System.IO.FileAttributes.Archive);
-            if (!by) { y |= 32; }
-            by = !((z & System.IO.FileAttributes.System) ==
+            if (!skip) { flags |= 32; }
+            skip = !((attributes & System.IO.FileAttributes.System) ==
             System.IO.FileAttributes.System);
-            if (!by) { y |= 4; }
+            if (!skip) { flags |= 4; }
 
-            int @as = y;
-            return @as;
+            int result = flags;
+            return result;
         }
 
         /// <summary>
@@ -61,43 +61,43 @@ namespace MelmeTro.Support {
         /// same values as ReadOnly, Hidden, System, Directory and Archive, so a value from
         /// ComputeAttributeFlags can be written back unchanged.
         /// </summary>
-        protected internal void SetFileAttributes(FilePath l, int P) {
-            new System.IO.FileInfo(l.ff()).Attributes =
-            (System.IO.FileAttributes)P;
+        protected internal void SetFileAttributes(FilePath path, int flags) {
+            new System.IO.FileInfo(path.GetFullPath()).Attributes =
+            (System.IO.FileAttributes)flags;
         }
 
         /// <summary>
         /// Always throws. Code after a call to it never runs.
         /// </summary>
-        protected internal void ThrowError(int l, string P) {
+        protected internal void ThrowError(int code, string message) {
             CleanUp();
-            throw new ArchiveException(l, P);
+            throw new ArchiveException(code, message);
         }
         /// <summary>
         /// Always throws. An ArchiveException is rethrown as it is, so its code is kept. Any other
         /// exception is wrapped.
         /// </summary>
-        protected internal void HandleException(System.Exception l) {
+        protected internal void HandleException(System.Exception error) {
             CleanUp();
-            bool y = !(l is ArchiveException);
-            if (!y) {
-                throw (ArchiveException)l;
+            bool wrap = !(error is ArchiveException);
+            if (!wrap) {
+                throw (ArchiveException)error;
             }
 
-            throw new ArchiveException(l);
+            throw new ArchiveException(error);
         }
 
         /// <summary>
         /// The callback may flip the one-element array to decide whether the error is ignored. It
-        /// starts as IgnoreErrors. If it ends false, the error is thrown with code P.
+        /// starts as IgnoreErrors. If it ends false, the error is thrown with its code.
         /// </summary>
-        protected internal void ReportError(string l, int P, int M, string f) {
-            bool[] y = new bool[1];
-            y[0] = IgnoreErrors;
-            NotifyError(l, P, M, f, y);
-            bool z = y[0];
-            if (!z) {
-                throw new ArchiveException(P, l);
+        protected internal void ReportError(string message, int code, int index, string file) {
+            bool[] ignore = new bool[1];
+            ignore[0] = IgnoreErrors;
+            NotifyError(message, code, index, file, ignore);
+            bool ignored = ignore[0];
+            if (!ignored) {
+                throw new ArchiveException(code, message);
             }
         }
 
@@ -109,8 +109,8 @@ namespace MelmeTro.Support {
         protected internal void ResetOperation() { // Called to clean up
             // Resources are released only when an operation state is set. IOException from release
             // is ignored so the state still returns to 0.
-            bool z = OperationState == 0;
-            if (!z) {
+            bool idle = OperationState == 0;
+            if (!idle) {
                 try {
                     ReleaseResources();
                 }
@@ -119,140 +119,140 @@ namespace MelmeTro.Support {
             }
             OperationState = 0;
         }
-        public override void Dispose(bool l) { // Called to abort any operation in progress and clean up.
-            // Resources are released only on explicit disposal (l true) and only when dfc is
-            // false. Any exception is swallowed so the base disposal still runs.
-            bool z = !l || dfc;
-            if (!z) {
+        public override void Dispose(bool disposing) { // Called to abort any operation in progress and clean up.
+            // Resources are released only on explicit disposal (disposing true) and only when the
+            // component is not yet disposed. Any exception is swallowed so the base disposal still runs.
+            bool skip = !disposing || Disposed;
+            if (!skip) {
                 try {
                     ReleaseResources();
                 }
                 catch (System.Exception) { }
             }
-            base.Dispose(l);
+            base.Dispose(disposing);
         }
         //*********************************************************
 
-        public void SetCompressionLevel(int l) {
+        public void SetCompressionLevel(int level) {
             // The level is clamped to 0..6. For example, 9 becomes 6 and -1 becomes 0.
-            CompressionLevel = l;
-            bool y = CompressionLevel >= 0;
-            if (!y) { CompressionLevel = 0; }
+            CompressionLevel = level;
+            bool inRange = CompressionLevel >= 0;
+            if (!inRange) { CompressionLevel = 0; }
 
-            y = CompressionLevel <= 6;
-            if (!y) { CompressionLevel = 6; }
+            inRange = CompressionLevel <= 6;
+            if (!inRange) { CompressionLevel = 6; }
         }
-        public void SetIgnoreErrors(bool l) {
-            IgnoreErrors = l;
+        public void SetIgnoreErrors(bool value) {
+            IgnoreErrors = value;
         }
-        public void SetStreamOutput(bool l) {
-            bool y = !IsBusy();
-            if (!y) {
+        public void SetStreamOutput(bool value) {
+            bool notBusy = !IsBusy();
+            if (!notBusy) {
                 ThrowError(125, "Component is busy.");
             }
-            StreamOutput = l;
+            StreamOutput = value;
         }
         public bool IsStreamOutput() {
-            bool y = StreamOutput;
-            return y;
+            bool result = StreamOutput;
+            return result;
         }
-        protected internal void SetEncodingName(string l) {
-            TextEncodingName = l;
+        protected internal void SetEncodingName(string name) {
+            TextEncodingName = name;
         }
-        public virtual void SetArchivePath(string l) {
-            bool y = !IsBusy();
-            if (!y) {
+        public virtual void SetArchivePath(string path) {
+            bool notBusy = !IsBusy();
+            if (!notBusy) {
                 ThrowError(125, "Component is busy.");
             }
 
-            ArchivePath = l;
+            ArchivePath = path;
         }
         public string GetArchivePath() {
-            string y = ArchivePath;
-            return y;
+            string path = ArchivePath;
+            return path;
         }
         public virtual void Abort() {
             AbortRequested = true;
         }
 
         // resolves overwrites etc - tests to see that operation can proceed
-        internal bool PrepareOutputFile(string[] l, int P) {
-            bool y = false;
-            string z = l[0];
-            FilePath @as = new FilePath(l[0]);
-            bool dh = @as.Exists();
-            if (!dh) {
+        internal bool PrepareOutputFile(string[] names, int index) {
+            bool write = false;
+            string originalName = names[0];
+            FilePath file = new FilePath(names[0]);
+            bool condition = file.Exists();
+            if (!condition) {
                 // file doesn't currently exist
-                y = true;
+                write = true;
             }
             else {
-                bool[] by = new bool[1];
-                by[0] = PreserveNames;
-                // The callback may replace l[0] with a new name or set by[0] to allow the
+                bool[] overwrite = new bool[1];
+                overwrite[0] = OverwriteFiles;
+                // The callback may replace names[0] with a new name or set overwrite[0] to allow the
                 // overwrite. Writing goes ahead if the name changed or overwriting was allowed.
-                this.QueryFileNames(l, by);
-                y = !z.Equals(l[0]) || by[0];
+                this.QueryFileNames(names, overwrite);
+                write = !originalName.Equals(names[0]) || overwrite[0];
             }
 
             // The path is checked again because the name may have been changed above.
-            @as = new FilePath(l[0]);
-            dh = !@as.Exists() || !y;
-            if (!dh) {
-                System.IO.FileInfo cb = new System.IO.FileInfo(l[0]);
-                dh = !((cb.Attributes & System.IO.FileAttributes.ReadOnly) ==
+            file = new FilePath(names[0]);
+            condition = !file.Exists() || !write;
+            if (!condition) {
+                System.IO.FileInfo info = new System.IO.FileInfo(names[0]);
+                condition = !((info.Attributes & System.IO.FileAttributes.ReadOnly) ==
                 System.IO.FileAttributes.ReadOnly);
-                if (!dh) {
-                    dh = !this.OverwriteReadOnlyFiles;
-                    if (!dh) {
+                if (!condition) {
+                    condition = !this.OverwriteReadOnlyFiles;
+                    if (!condition) {
                         // The read-only bit is cleared before the delete, because deleting a
                         // read-only file would fail.
-                        cb.Attributes &= ~System.IO.FileAttributes.ReadOnly;
-                        @as.Delete();
+                        info.Attributes &= ~System.IO.FileAttributes.ReadOnly;
+                        file.Delete();
                     }
                     else {
-                        // y is set false before ReportError so that, if the callback ignores the
+                        // write is set false before ReportError so that, if the callback ignores the
                         // error, the file is skipped rather than written.
-                        y = false;
-                        this.ReportError("File " + l[0] + " exists and is readonly.", 112,
-                        P, l[0]);
+                        write = false;
+                        this.ReportError("File " + names[0] + " exists and is readonly.", 112,
+                        index, names[0]);
                     }
                 }
             }
 
-            dh = !y;
-            if (!dh) {
+            condition = !write;
+            if (!condition) {
                 try {
                     // The file is opened and closed once to prove it can be written before any
                     // data is streamed to it.
-                    FileWriter dc = new FileWriter(l[0]);
-                    dc.Close();
+                    FileWriter probe = new FileWriter(names[0]);
+                    probe.Close();
                 }
-                catch (System.IO.IOException dd) {
-                    this.ReportError("Unable to write file: " + ArchiveException.MT(dd),
-                    112, P, l[0]);
+                catch (System.IO.IOException error) {
+                    this.ReportError("Unable to write file: " + ArchiveException.GetMessage(error),
+                    112, index, names[0]);
                     return false;
                 }
             }
 
-            return y;
+            return write;
         }
 
         // Called before an operation starts; checks that output can be produced
         // and prepares the archive file.
         protected internal virtual bool ValidateOutput() {
-            bool y = !IsBusy();
-            if (!y) {
+            bool condition = !IsBusy();
+            if (!condition) {
                 ThrowError(125, "Component is busy.");
             }
             BytesDone = 0;
             AbortRequested = false;
 
-            y = !ArchivePath.Equals("");
-            if (!y) {
-                y = !(OutputStream == null);
-                if (!y) {
-                    y = StreamOutput;
-                    if (!y) {
+            condition = !ArchivePath.Equals("");
+            if (!condition) {
+                condition = !(OutputStream == null);
+                if (!condition) {
+                    condition = StreamOutput;
+                    if (!condition) {
                         ThrowError(119, "No output would be produced. Specify an archive or enable streaming.");
                     }
                 }
@@ -261,50 +261,50 @@ namespace MelmeTro.Support {
             }
 
             try {
-                string[] by;
-                bool cb;
-                by = new string[1];
-                by[0] = ArchivePath;
-                cb = PrepareOutputFile(by, 0);
-                ArchivePath = by[0];
+                string[] names;
+                bool ready;
+                names = new string[1];
+                names[0] = ArchivePath;
+                ready = PrepareOutputFile(names, 0);
+                ArchivePath = names[0];
 
-                y = !cb;
-                if (!y) {
+                condition = !ready;
+                if (!condition) {
                     EnsureDirectory(ArchivePath);
                 }
 
-                return cb;
+                return ready;
             }
-            catch (System.IO.IOException dc) {
-                HandleException(dc);
+            catch (System.IO.IOException error) {
+                HandleException(error);
                 return false;
             }
         }
 
-        protected internal void EnsureDirectory(string l) { // Checks and creates target directory.
+        protected internal void EnsureDirectory(string path) { // Checks and creates target directory.
 
-            string y = GetDirectoryPart(l);
+            string directory = GetDirectoryPart(path);
 
             // if the path is local its ok:
-            if (y == null || y.Length == 0) {
+            if (directory == null || directory.Length == 0) {
                 return;
             }
-            FilePath z = new FilePath(y);
+            FilePath directoryPath = new FilePath(directory);
 
-            bool @as = z.Exists();
+            bool exists = directoryPath.Exists();
 
-            if (!@as) { // Directory doesn't exist
-                bool by = CreateDirectories(y); // attempt once
-                if (!by) {
+            if (!exists) { // Directory doesn't exist
+                bool created = CreateDirectories(directory); // attempt once
+                if (!created) {
                     ThrowError(113, "Failed to create necessary directories.");
                 }
             }
         }
 
-        bool CreateDirectories(string l) {
+        bool CreateDirectories(string path) {
             try {
-                string y = new FilePath(l).ff();
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetFullPath(y));
+                string fullPath = new FilePath(path).GetFullPath();
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetFullPath(fullPath));
             }
             catch (System.Exception) {
                 return false;
@@ -314,183 +314,183 @@ namespace MelmeTro.Support {
         }
 
         /// <summary>
-        /// Writes one entry's data from M to file l and reports progress under name P. f is the
-        /// date applied to the file afterwards and B is the item index used in error reports.
-        /// Returns false when nothing was written or the target was refused. An empty l with
+        /// Writes one entry's data from input to file and reports progress under name. modified is
+        /// the date applied to the file afterwards and index is the item index used in error reports.
+        /// Returns false when nothing was written or the target was refused. An empty file with
         /// streaming on only feeds the callback.
         /// </summary>
-        internal bool WriteEntry(string l, string P, DataStream M, long f, int B) {
+        internal bool WriteEntry(string file, string name, DataStream input, long modified, int index) {
             // extracts a file to the target
 
-            bool @do = !l.Equals("") || StreamOutput;
-            if (!@do) {
+            bool condition = !file.Equals("") || StreamOutput;
+            if (!condition) {
                 return false;
             }
-            FileWriter y = null;
+            FileWriter output = null;
 
             // open the file for writing:
-            @do = l.Equals("") || !WriteToFile;
-            if (!@do) {
-                @do = ArchivePath.Equals("");
-                if (!@do) {
+            condition = file.Equals("") || !WriteToFile;
+            if (!condition) {
+                condition = ArchivePath.Equals("");
+                if (!condition) {
                     // do not write to the archive file!
-                    @do = !new FilePath(l).ff().Equals(new FilePath(ArchivePath).ff());
-                    if (!@do) {
+                    condition = !new FilePath(file).GetFullPath().Equals(new FilePath(ArchivePath).GetFullPath());
+                    if (!condition) {
                         // An entry whose full path equals the archive's path is refused, because
                         // writing it would destroy the archive being read.
                         throw new System.IO.IOException("Archive may not be overwritten when decompressing.");
                     }
                 }
 
-                string[] z = new string[1];
-                z[0] = l;
-                @do = PrepareOutputFile(z, B);
-                if (!@do) {
+                string[] names = new string[1];
+                names[0] = file;
+                condition = PrepareOutputFile(names, index);
+                if (!condition) {
                     return false;
                 }
                 // PrepareOutputFile may have renamed the target.
-                l = z[0];
-                y = new FileWriter(l);
+                file = names[0];
+                output = new FileWriter(file);
             }
 
             try {
-                byte[] @as = new byte[BufferSize];
-                int cb = 0, dc = 0;
+                byte[] buffer = new byte[BufferSize];
+                int total = 0, expected = 0;
 
                 // Check known size...
-                @do = !VerifySize;
-                if (!@do) {
-                    dc = M.MA();
+                condition = !VerifySize;
+                if (!condition) {
+                    expected = input.GetIntLength();
                 }
 
-                int by = 0;
-                while ((by = M.Read(@as, 0, @as.Length)) > 0) {
+                int read = 0;
+                while ((read = input.Read(buffer, 0, buffer.Length)) > 0) {
                     // cancel
-                    @do = !AbortRequested;
-                    if (!@do) {
+                    condition = !AbortRequested;
+                    if (!condition) {
                         // On abort the remaining input is still read, but nothing is counted,
-                        // reported or written, so M is left at its end.
+                        // reported or written, so input is left at its end.
                         continue;
                     }
 
                     // A PositionStream reports its absolute position, so progress follows the
                     // compressed input rather than a running sum.
-                    @do = !(M is PositionStream);
-                    if (!@do) {
-                        BytesDone = ((PositionStream)M).fl();
+                    condition = !(input is PositionStream);
+                    if (!condition) {
+                        BytesDone = ((PositionStream)input).GetPosition();
                     }
                     else {
-                        BytesDone += by;
+                        BytesDone += read;
                     }
 
                     // Callback
-                    @do = !StreamOutput;
-                    if (!@do) {
+                    condition = !StreamOutput;
+                    if (!condition) {
                         // Data bytes reach the callback only in streaming mode. Otherwise the
                         // callback gets progress only.
-                        ReportProgress(@as, by, P, BytesDone);
+                        ReportProgress(buffer, read, name, BytesDone);
                     }
                     else {
-                        ReportProgress(null, 0, P, BytesDone);
+                        ReportProgress(null, 0, name, BytesDone);
                     }
 
-                    cb += by;
-                    @do = y == null;
-                    if (!@do) {
-                        y.Write(@as, 0, by);
+                    total += read;
+                    condition = output == null;
+                    if (!condition) {
+                        output.Write(buffer, 0, read);
                     }
                     UpdateProgress(0);
                 }
 
                 // With no known total the percentage can never advance, so a single 100% is sent
                 // at the end.
-                @do = !(TotalBytes == 0);
-                if (!@do) {
-                    NotifyCallback(null, P, 0, 100);
+                condition = !(TotalBytes == 0);
+                if (!condition) {
+                    NotifyCallback(null, name, 0, 100);
                 }
                 // test uncompressed size
-                @do = !VerifySize || cb == dc || AbortRequested;
-                if (!@do) {
-                    bool[] dq = new bool[1];
-                    bool[] dd = dq;
-                    string dg = "Unexpected EOF in archive.";
-                    NotifyError(dg, 156, B, l, dd);
-                    @do = dd[0];
-                    if (!@do) {
-                        ThrowError(156, dg);
+                condition = !VerifySize || total == expected || AbortRequested;
+                if (!condition) {
+                    bool[] ignoreFlags = new bool[1];
+                    bool[] ignore = ignoreFlags;
+                    string message = "Unexpected EOF in archive.";
+                    NotifyError(message, 156, index, file, ignore);
+                    condition = ignore[0];
+                    if (!condition) {
+                        ThrowError(156, message);
                     }
                 }
             }
-            catch (System.Exception dh) { // Handle the exception.  Close the files and then examine the exception.
-                System.Exception di;
+            catch (System.Exception error) { // Handle the exception.  Close the files and then examine the exception.
+                System.Exception closeError;
                 try {
-                    @do = y == null;
-                    if (!@do) {
-                        y.Close();
+                    condition = output == null;
+                    if (!condition) {
+                        output.Close();
                     }
                 }
-                catch (System.Exception dz) {
-                    di = dz;
+                catch (System.Exception ex) {
+                    closeError = ex;
                 }
-                HandleException(dh);
+                HandleException(error);
             }
 
             try {
                 // These stream types are not closed here. For other streams a close may raise a
                 // CRC error, code 127, which is reported unless the run was aborted.
-                @do = (M is PassThroughStream) || (M is CrcCheckedStream);
-                if (!@do) {
-                    M.Close();
+                condition = (input is PassThroughStream) || (input is CrcCheckedStream);
+                if (!condition) {
+                    input.Close();
                 }
             }
-            catch (ArchiveException dj) { // Handle the exception.  Close the files and then examine the exception.
-                System.Exception di;
+            catch (ArchiveException error) { // Handle the exception.  Close the files and then examine the exception.
+                System.Exception closeError;
                 try {
-                    @do = y == null;
-                    if (!@do) {
-                        y.Close();
+                    condition = output == null;
+                    if (!condition) {
+                        output.Close();
                     }
                 }
-                catch (System.Exception gg) {
-                    di = gg;
+                catch (System.Exception ex) {
+                    closeError = ex;
                 }
-                @do = !(dj.GetCode() == 127);
-                if (!@do) {
-                    @do = AbortRequested;
-                    if (!@do) {
-                        ReportError("The CRC checksum is incorrect.", 127, B, l);
+                condition = !(error.GetCode() == 127);
+                if (!condition) {
+                    condition = AbortRequested;
+                    if (!condition) {
+                        ReportError("The CRC checksum is incorrect.", 127, index, file);
                     }
                 }
                 else {
-                    throw dj;
+                    throw error;
                 }
             }
 
-            @do = l.Equals("") || !WriteToFile;
-            if (!@do) {
-                y.Close();
+            condition = file.Equals("") || !WriteToFile;
+            if (!condition) {
+                output.Close();
 
                 // Aborted output is deleted only when DeleteOnAbort is set. Delete failures are
-                // ignored. Otherwise the entry date f is applied.
-                @do = !AbortRequested || !DeleteOnAbort;
+                // ignored. Otherwise the entry date is applied.
+                condition = !AbortRequested || !DeleteOnAbort;
 
-                if (!@do) {
+                if (!condition) {
                     try {
-                        new FilePath(l).Delete();
+                        new FilePath(file).Delete();
                     }
                     catch (System.Exception) {
                     }
                 }
                 else {
                     try {
-                        bool dl = new FilePath(l).ff(f);
-                        @do = dl;
-                        if (!@do) {
-                            ReportError("Unable to set file date.", 128, B, l);
+                        bool dateSet = new FilePath(file).SetLastModified(modified);
+                        condition = dateSet;
+                        if (!condition) {
+                            ReportError("Unable to set file date.", 128, index, file);
                         }
                     }
                     catch (System.Exception) {
-                        ReportError("Unable to set file date.", 128, B, l);
+                        ReportError("Unable to set file date.", 128, index, file);
                     }
                 }
             }
@@ -501,203 +501,203 @@ namespace MelmeTro.Support {
         /// Property names are matched in this order, and anything not matched is passed to the
         /// base. A query returns the value as text, and a set returns "".
         /// </summary>
-        protected internal override string HandleProperty(PropertySet l) {
-            string y;
-            bool z = !l.Matches("encoding");
-            if (!z) {
-                z = !l.IsQuery();
-                if (!z) {
-                    y = TextEncodingName;
+        protected internal override string HandleProperty(PropertySet property) {
+            string result;
+            bool condition = !property.Matches("encoding");
+            if (!condition) {
+                condition = !property.IsQuery();
+                if (!condition) {
+                    result = TextEncodingName;
                 }
                 else {
-                    SetEncodingName(l.GetString());
-                    y = "";
+                    SetEncodingName(property.GetString());
+                    result = "";
                 }
             }
             else {
-                z = !l.Matches("overwritereadonlyfiles");
-                if (!z) {
-                    z = !l.IsQuery();
-                    if (!z) {
-                        y = "" + (OverwriteReadOnlyFiles);
+                condition = !property.Matches("overwritereadonlyfiles");
+                if (!condition) {
+                    condition = !property.IsQuery();
+                    if (!condition) {
+                        result = "" + (OverwriteReadOnlyFiles);
                     }
                     else {
-                        OverwriteReadOnlyFiles = l.GetBool();
-                        y = "";
+                        OverwriteReadOnlyFiles = property.GetBool();
+                        result = "";
                     }
                 }
                 else {
-                    z = !l.Matches("DeleteOnAbort");
-                    if (!z) {
-                        z = !l.IsQuery();
-                        if (!z) {
-                            y = "" + (DeleteOnAbort);
+                    condition = !property.Matches("DeleteOnAbort");
+                    if (!condition) {
+                        condition = !property.IsQuery();
+                        if (!condition) {
+                            result = "" + (DeleteOnAbort);
                         }
                         else {
-                            DeleteOnAbort = l.GetBool();
-                            y = "";
+                            DeleteOnAbort = property.GetBool();
+                            result = "";
                         }
                     }
                     else {
-                        z = !l.Matches("CloseStreamAfterCompress");
-                        if (!z) {
-                            z = !l.IsQuery();
-                            if (!z) {
-                                y = "" + (CloseStreamAfterCompress);
+                        condition = !property.Matches("CloseStreamAfterCompress");
+                        if (!condition) {
+                            condition = !property.IsQuery();
+                            if (!condition) {
+                                result = "" + (CloseStreamAfterCompress);
                             }
                             else {
-                                CloseStreamAfterCompress = l.GetBool();
-                                y = "";
+                                CloseStreamAfterCompress = property.GetBool();
+                                result = "";
                             }
                         }
                         else {
-                            z = !l.Matches("WriteToFile");
-                            if (!z) {
-                                z = !l.IsQuery();
-                                if (!z) {
-                                    y = "" + (WriteToFile);
+                            condition = !property.Matches("WriteToFile");
+                            if (!condition) {
+                                condition = !property.IsQuery();
+                                if (!condition) {
+                                    result = "" + (WriteToFile);
                                 }
                                 else {
-                                    WriteToFile = l.GetBool();
-                                    y = "";
+                                    WriteToFile = property.GetBool();
+                                    result = "";
                                 }
                             }
                             else {
-                                y = base.HandleProperty(l);
+                                result = base.HandleProperty(property);
                             }
                         }
                     }
                 }
             }
-            return y;
+            return result;
         }
 
-        public void ReportProgress(byte[] l, int P, string M, long f) {
-            long y = 0L;
-            bool @as = TotalBytes == 0L;
-            if (!@as) {
+        public void ReportProgress(byte[] data, int count, string name, long done) {
+            long percent = 0L;
+            bool condition = TotalBytes == 0L;
+            if (!condition) {
                 // Percentage of TotalBytes. For example, 1024 of 4096 gives 25. A zero total gives
                 // 0.
-                y = (100 * f) / TotalBytes;
+                percent = (100 * done) / TotalBytes;
             }
-            // The chunk is copied only when P bytes are fewer than the buffer length, so the
+            // The chunk is copied only when count bytes are fewer than the buffer length, so the
             // callback never sees stale tail bytes. A full buffer is passed as it is.
-            @as = P == 0 || !(P < l.Length);
-            if (!@as) {
-                byte[] z = new byte[P];
+            condition = count == 0 || !(count < data.Length);
+            if (!condition) {
+                byte[] chunk = new byte[count];
                 // make a copy of the data array that's exactly the right size
-                Array.Copy(l, 0, z, 0, P);
-                NotifyCallback(z, M, f, (int)y);
+                Array.Copy(data, 0, chunk, 0, count);
+                NotifyCallback(chunk, name, done, (int)percent);
             }
             else {
-                NotifyCallback(l, M, f, (int)y);
+                NotifyCallback(data, name, done, (int)percent);
             }
         }
 
         protected internal virtual void NotifyCallback(
-        byte[] l, string P, long M, int f) {
-            bool y = Callback == null;
-            if (!y) {
-                Callback.i(l, P, M, f);
+        byte[] data, string name, long done, int percent) {
+            bool noCallback = Callback == null;
+            if (!noCallback) {
+                Callback.OnProgress(data, name, done, percent);
             }
             return;
         }
 
-        public void QueryFileNames(string[] l, bool[] P) {
-            bool y = Callback == null;
-            if (!y) {
-                Callback.Mf(l, P);
+        public void QueryFileNames(string[] names, bool[] overwrite) {
+            bool noCallback = Callback == null;
+            if (!noCallback) {
+                Callback.OnNameClash(names, overwrite);
             }
             return;
         }
-        public void NotifyError(string l, int P, int M, string f, bool[] B) {
-            bool y = Callback == null;
-            if (!y) {
-                Callback.x(l, P, M, f, B);
+        public void NotifyError(string message, int code, int index, string file, bool[] ignore) {
+            bool noCallback = Callback == null;
+            if (!noCallback) {
+                Callback.OnError(message, code, index, file, ignore);
             }
             return;
         }
-        public void QueryItemAction(int l, bool[] P) {
-            bool y = Callback == null;
-            if (!y) {
-                Callback.MB(l, P);
+        public void QueryItemAction(int index, bool[] skip) {
+            bool noCallback = Callback == null;
+            if (!noCallback) {
+                Callback.OnBeforeItem(index, skip);
             }
             return;
         }
-        public void NotifyItemCompleted(int l) {
-            bool y = Callback == null;
-            if (!y) {
-                Callback.fn(l);
+        public void NotifyItemCompleted(int index) {
+            bool noCallback = Callback == null;
+            if (!noCallback) {
+                Callback.OnItemDone(index);
             }
             return;
         }
-        protected internal string ToNativePath(string l) {
-            string y = l.Replace('/', DirectorySeparator);
-            return y;
+        protected internal string ToNativePath(string name) {
+            string path = name.Replace('/', DirectorySeparator);
+            return path;
         }
 
         /// <summary>
         /// Text up to the last ':' is dropped, and native separators become '/'.
         /// </summary>
-        protected internal string ToArchiveName(string l) {
-            int y = l.LastIndexOf(':');
-            bool @as = y == -1;
-            if (!@as) {
-                l = StringUtil.Substring(l, y + 1);
+        protected internal string ToArchiveName(string path) {
+            int colon = path.LastIndexOf(':');
+            bool noColon = colon == -1;
+            if (!noColon) {
+                path = StringUtil.Substring(path, colon + 1);
             }
-            string z = l.Replace(DirectorySeparator, '/');
-            return z;
+            string name = path.Replace(DirectorySeparator, '/');
+            return name;
         }
         /// <summary>
         /// The root separator is kept. "/x" gives "/" and "C:\\x" gives "C:\\", so a drive root is
         /// never cut to "C:". No separator gives "".
         /// </summary>
-        protected internal string GetDirectoryPart(string l) {
-            int y = FindLastSeparator(l);
-            if (y == 0) {
-                string by = StringUtil.Substring(l, 0, 1);
-                return by;
+        protected internal string GetDirectoryPart(string path) {
+            int separator = FindLastSeparator(path);
+            if (separator == 0) {
+                string result = StringUtil.Substring(path, 0, 1);
+                return result;
             }
 
-            if (y == -1) {
-                string by = "";
-                return by;
+            if (separator == -1) {
+                string result = "";
+                return result;
             }
-            if (y > 1 && l[y - 1] == ':') {
-                string by = StringUtil.Substring(l, 0, y + 1);
-                return by;
+            if (separator > 1 && path[separator - 1] == ':') {
+                string result = StringUtil.Substring(path, 0, separator + 1);
+                return result;
             }
 
-            string @do = StringUtil.Substring(l, 0, y);
-            return @do;
+            string directory = StringUtil.Substring(path, 0, separator);
+            return directory;
         }
 
-        protected internal string GetFileNamePart(string l) {
-            int y = FindLastSeparator(l);
-            if (y == -1) {
-                string by = l;
-                return by;
+        protected internal string GetFileNamePart(string path) {
+            int separator = FindLastSeparator(path);
+            if (separator == -1) {
+                string result = path;
+                return result;
             }
 
-            string @do = StringUtil.Substring(l, y + 1);
-            return @do;
+            string name = StringUtil.Substring(path, separator + 1);
+            return name;
         }
 
         /// <summary>
         /// Returns the later of '\\' and '/', or -1 if there is neither.
         /// </summary>
-        protected internal int FindLastSeparator(string l) {
-            int y = l.LastIndexOf('\\');
-            int z = l.LastIndexOf('/');
+        protected internal int FindLastSeparator(string path) {
+            int backslash = path.LastIndexOf('\\');
+            int slash = path.LastIndexOf('/');
 
-            int @as;
-            bool by = y <= z;
-            if (!by) {
-                z = y;
+            int result;
+            bool condition = backslash <= slash;
+            if (!condition) {
+                slash = backslash;
             }
 
-            @as = z;
-            return @as;
+            result = slash;
+            return result;
         }
 
         // I N S T A N C E   V A R I A B L E S
@@ -705,7 +705,7 @@ namespace MelmeTro.Support {
         // The callback
         internal ArchiveCallback Callback = null;
 
-        protected internal bool PreserveNames = true;         // whether to overwrite existing files
+        protected internal bool OverwriteFiles = true;         // whether to overwrite existing files
 
         protected internal int CompressionLevel = 4;          // Active compression level.
         protected internal long ByteCounter = 0L;
@@ -730,7 +730,7 @@ namespace MelmeTro.Support {
         protected internal long TotalBytes = 0L;          // progress total
         protected internal string ArchivePath = "";        // archive name
         protected internal static int BufferSize = 4096;       // default buffersize
-        protected internal static char DirectorySeparator = FilePath.fG();     // default filesystem delimiter
+        protected internal static char DirectorySeparator = FilePath.GetSeparator();     // default filesystem delimiter
         /// <summary>
         /// Unix-style file systems are treated as case-sensitive for path matching.
         /// </summary>

@@ -1,21 +1,21 @@
 namespace MelmeTro.Support
 {
 	/// <summary>
-	/// Events of an archive component: i progress (data is set only when streaming output), Mf
-	/// a name clash (change names[0] or set overwrite[0]), x an error (set ignore[0] to go on), MB
-	/// before an item (set skip[0] to skip it) and fn after an item.
+	/// Events of an archive component: OnProgress (data is set only when streaming output),
+	/// OnNameClash (change names[0] or set overwrite[0]), OnError (set ignore[0] to go on),
+	/// OnBeforeItem (set skip[0] to skip it) and OnItemDone after an item.
 	/// </summary>
 	internal interface ArchiveCallback
 	{
-		void i(byte[] data, string name, long done, int percent);
+		void OnProgress(byte[] data, string name, long done, int percent);
 
-		void Mf(string[] names, bool[] overwrite);
+		void OnNameClash(string[] names, bool[] overwrite);
 
-		void x(string message, int code, int index, string file, bool[] ignore);
+		void OnError(string message, int code, int index, string file, bool[] ignore);
 
-		void MB(int index, bool[] skip);
+		void OnBeforeItem(int index, bool[] skip);
 
-		void fn(int index);
+		void OnItemDone(int index);
 	}
 
 	/// <summary>

@@ -23,7 +23,7 @@ namespace MelmeTro.Support
 			return code;
 		}
 
-		public static string MT(Exception error)
+		public static string GetMessage(Exception error)
 		{
 			return error.Message;
 		}

@@ -10,7 +10,7 @@ namespace MelmeTro.Support
 	/// </summary>
 	internal sealed class ArchiveFile : FileListArchive, IDataSink
 	{
-		protected internal ArchiveWriter writer;
+		protected internal ArchiveWriter archiveReader;
 
 		protected internal string Comment = "";
 
@@ -74,12 +74,12 @@ namespace MelmeTro.Support
 			startingOffset = value;
 		}
 
-		public long IsBusy()
+		public long GetStreamOffset()
 		{
 			return startingOffset;
 		}
 
-		public bool GetAttributeString()
+		public bool GetInheritPermissions()
 		{
 			return inheritPermissions;
 		}
@@ -89,7 +89,7 @@ namespace MelmeTro.Support
 			inheritPermissions = value;
 		}
 
-		internal bool ResetOperation()
+		internal bool IsAbortRequested()
 		{
 			return AbortRequested;
 		}
@@ -98,7 +98,7 @@ namespace MelmeTro.Support
 		/// A null password is stored as empty, and the value is pushed to every current item, so
 		/// items added later do not receive it here.
 		/// </summary>
-		public void SetPassword2(string value)
+		public void SetArchivePassword(string value)
 		{
 			password = value;
 			if(password == null)
@@ -113,17 +113,17 @@ namespace MelmeTro.Support
 			}
 		}
 
-		public int IsStreamOutput()
+		public int GetCompressionMethod()
 		{
 			return compressionMethod;
 		}
 
-		public void SetCompressionLevel2(int value)
+		public void SetCompressionMethod(int value)
 		{
 			compressionMethod = value;
 		}
 
-		public int GetArchivePath()
+		public int GetSubAllocSize()
 		{
 			return subAllocSize;
 		}
@@ -133,7 +133,7 @@ namespace MelmeTro.Support
 			subAllocSize = value;
 		}
 
-		public int Abort()
+		public int GetMaxModelOrder()
 		{
 			return maxModelOrder;
 		}
@@ -162,7 +162,7 @@ namespace MelmeTro.Support
 			Comment = value;
 		}
 
-		public ItemList2 GetEntries()
+		public ArchiveItemList GetEntries()
 		{
 			return Items;
 		}
@@ -216,7 +216,7 @@ namespace MelmeTro.Support
 		}
 
 		/// <summary>
-		/// Like SetPassword2, this copies the flag only onto items that already exist.
+		/// Like SetArchivePassword, this copies the flag only onto items that already exist.
 		/// </summary>
 		public void SetUniqueAesKeys(bool value)
 		{
@@ -254,7 +254,7 @@ namespace MelmeTro.Support
 			{
 				if(property.IsQuery())
 				{
-					return IsBusy().ToString();
+					return GetStreamOffset().ToString();
 				}
 				else
 				{
@@ -392,11 +392,11 @@ namespace MelmeTro.Support
 													{
 														if(property.IsQuery())
 														{
-															return IsStreamOutput().ToString();
+															return GetCompressionMethod().ToString();
 														}
 														else
 														{
-															SetCompressionLevel2(property.GetInt());
+															SetCompressionMethod(property.GetInt());
 														}
 													}
 													else
@@ -405,7 +405,7 @@ namespace MelmeTro.Support
 														{
 															if(property.IsQuery())
 															{
-																return GetArchivePath().ToString();
+																return GetSubAllocSize().ToString();
 															}
 															else
 															{
@@ -418,7 +418,7 @@ namespace MelmeTro.Support
 															{
 																if(property.IsQuery())
 																{
-																	return Abort().ToString();
+																	return GetMaxModelOrder().ToString();
 																}
 																else
 																{
@@ -701,9 +701,9 @@ namespace MelmeTro.Support
 		}
 
 		/// <summary>
-		/// Despite its name, this returns true when an item already has exactly this archive name.
+		/// Returns true when an item already has exactly this archive name.
 		/// </summary>
-		public bool EndsWithSeparator(string name)
+		public bool HasEntry(string name)
 		{
 			int index = 0;
 			while(index < Items.Size())
@@ -763,8 +763,8 @@ namespace MelmeTro.Support
 				// A temporary component reads the existing entries so that name clashes are
 				// checked against the archive on disk, not against the items being added.
 				ArchiveFile temp = new ArchiveFile(Callback, new object());
-				temp.SetInheritPermissions(GetAttributeString());
-				((FileListArchive)temp).SetAllowUpdate(base.IsStreamOutput());
+				temp.SetInheritPermissions(GetInheritPermissions());
+				((FileListArchive)temp).SetRecurseSubdirectories(base.GetRecurseSubdirectories());
 				temp.SetArchivePath(((ArchiveBase)this).GetArchivePath());
 
 				if(((ArchiveBase)this).IsBusy())
@@ -772,21 +772,21 @@ namespace MelmeTro.Support
 					ThrowError(125, "Component is busy.");
 				}
 
-				if(OperationState == 1 && writer.CanAppend() == false)
+				if(OperationState == 1 && archiveReader.CanAppend() == false)
 				{
-					writer = new StreamingArchiveWriter(ArchivePath, CreateEncoder(), TextEncodingName, Callback);
-					temp.PopulateItems(writer);
+					archiveReader = new StreamingArchiveWriter(ArchivePath, CreateEncoder(), TextEncodingName, Callback);
+					temp.PopulateItems(archiveReader);
 				}
 				else
 				{
 					OperationState = 1;
 
-					writer = new StreamingArchiveWriter(ArchivePath, CreateEncoder(), TextEncodingName, Callback);
-					temp.PopulateItems(writer);
+					archiveReader = new StreamingArchiveWriter(ArchivePath, CreateEncoder(), TextEncodingName, Callback);
+					temp.PopulateItems(archiveReader);
 				}
 
 				bool[] selected = new bool[Items.Size()];
-				bool[] replaced = new bool[writer.EntryCount];
+				bool[] replaced = new bool[archiveReader.EntryCount];
 				bool hasReplaced = false;
 				int selectedCount = 0;
 
@@ -808,7 +808,7 @@ namespace MelmeTro.Support
 
 					bool add = false;
 
-					if(temp.EndsWithSeparator(item.GetArchiveName()) == false)
+					if(temp.HasEntry(item.GetArchiveName()) == false)
 					{
 						// file does not exist in the archive (we are checking the temp archive here)
 						add = true;
@@ -822,7 +822,7 @@ namespace MelmeTro.Support
 						bool[] overwrite = new bool[1];
 						// PreserveNames starts as the default overwrite answer; QueryFileNames may
 						// change the name, the flag, or both.
-						overwrite[0] = PreserveNames;
+						overwrite[0] = OverwriteFiles;
 
 						QueryFileNames(names, overwrite);
 
@@ -849,9 +849,9 @@ namespace MelmeTro.Support
 
 								// Only the first archive entry with the same name is marked for
 								// removal.
-								for(int entry = 0; entry < writer.EntryCount; ++entry)
+								for(int entry = 0; entry < archiveReader.EntryCount; ++entry)
 								{
-									if( name.Equals(writer.GetEntry(entry).GetName()))
+									if( name.Equals(archiveReader.GetEntry(entry).GetName()))
 									{
 										replaced[entry] = true;
 										break;
@@ -881,11 +881,11 @@ namespace MelmeTro.Support
 				{
 					OperationState = 2;
 
-					writer.RemoveEntries(replaced, temp);
+					archiveReader.RemoveEntries(replaced, temp);
 
-					CommitWriter();
+					CloseReader();
 
-					writer = new StreamingArchiveWriter(ArchivePath, CreateEncoder(), TextEncodingName, Callback);
+					archiveReader = new StreamingArchiveWriter(ArchivePath, CreateEncoder(), TextEncodingName, Callback);
 					OperationState = 1;
 				}
 
@@ -893,18 +893,18 @@ namespace MelmeTro.Support
 				{
 					// add archived files
 
-					((StreamingArchiveWriter)writer).SetComment(GetComment());
+					((StreamingArchiveWriter)archiveReader).SetComment(GetComment());
 
 					// Zip64 is forced when the existing size plus the new bytes would pass the
 					// limit, or when the doubled item count goes over 65534.
 					if(new FilePath(ArchivePath).Length() + TotalBytes > Zip64Limits.MaxSize)
 					{
-						((StreamingArchiveWriter)writer).SetZip64(true);
+						((StreamingArchiveWriter)archiveReader).SetZip64(true);
 					}
 
 					if(Items.Size() + Items.Size() > 65534)
 					{
-						((StreamingArchiveWriter)writer).SetZip64(true);
+						((StreamingArchiveWriter)archiveReader).SetZip64(true);
 					}
 
 					OperationState = 2;
@@ -927,7 +927,7 @@ namespace MelmeTro.Support
 						ArchiveItem item = (ArchiveItem)Items.ItemAt(index);
 						int attributes = item.GetExternalAttributes();
 
-						CreateEntry(item.GetArchiveName(), item.GetFilePath(), attributes, "", item.GetStream(), DateTimeConverter.ToDosTime(item.GetModified()), (StreamingArchiveWriter)writer, item.GetKeyStrength(), item.GetPassword(), item.GetUniqueAesKeys(), item.GetCompressionLevel(), item.GetSalt());
+						CreateEntry(item.GetArchiveName(), item.GetFilePath(), attributes, "", item.GetStream(), DateTimeConverter.ToDosTime(item.GetModified()), (StreamingArchiveWriter)archiveReader, item.GetKeyStrength(), item.GetPassword(), item.GetUniqueAesKeys(), item.GetCompressionLevel(), item.GetSalt());
 
 						if(AbortRequested == false)
 						{
@@ -938,15 +938,15 @@ namespace MelmeTro.Support
 					// On abort the appended data is discarded instead of being finished.
 					if(AbortRequested)
 					{
-						((StreamingArchiveWriter)writer).Discard();
+						((StreamingArchiveWriter)archiveReader).Discard();
 					}
 					else
 					{
-						((StreamingArchiveWriter)writer).Finish();
+						((StreamingArchiveWriter)archiveReader).Finish();
 					}
 				}
 
-				CommitWriter();
+				CloseReader();
 
 				completed = true;
 
@@ -977,7 +977,7 @@ namespace MelmeTro.Support
 				{
 					try
 					{
-						CommitWriter();
+						CloseReader();
 					}
 					catch(System.IO.IOException closeError)
 					{
@@ -988,7 +988,7 @@ namespace MelmeTro.Support
 		}
 
 		/// <summary>
-		/// Removes entries matching pattern, except those that also match the Password pattern
+		/// Removes entries matching pattern, except those that also match the ExcludedFiles pattern
 		/// list, and then reloads the items.
 		/// </summary>
 		public void DeleteEntries(string pattern)
@@ -1007,16 +1007,16 @@ namespace MelmeTro.Support
 			{
 				Initialize();
 
-				writer.OpenRead();
+				archiveReader.OpenRead();
 
 				OperationState = 2;
 				bool[] marked = new bool[Items.Size()];
 				for (int index = 0; index < Items.Size(); index++)
 				{
-					marked[index] = MatchesPatternList(((ArchiveItem)Items.ItemAt(index)).GetArchiveName(), pattern, false) && !MatchesPatternList(((ArchiveItem)Items.ItemAt(index)).GetArchiveName(), Password, false);
+					marked[index] = MatchesPatternList(((ArchiveItem)Items.ItemAt(index)).GetArchiveName(), pattern, false) && !MatchesPatternList(((ArchiveItem)Items.ItemAt(index)).GetArchiveName(), ExcludedFiles, false);
 				}
 
-				writer.RemoveEntries(marked, this);
+				archiveReader.RemoveEntries(marked, this);
 
 				OperationState = 1;
 
@@ -1035,8 +1035,8 @@ namespace MelmeTro.Support
 		}
 
 		/// <summary>
-		/// Encoder for appended data; this mapping differs from CreateEntry's method codes and
-		/// passes the model order and suballocation size to DeflateEncoder.
+		/// Encoder for appended data; it passes the model order and suballocation size to
+		/// DeflateEncoder.
 		/// </summary>
 		public StreamCodec CreateEncoder()
 		{
@@ -1045,7 +1045,7 @@ namespace MelmeTro.Support
 				case 0 :
 					return new StoredEncoder();
 				case 1 :
-					return new DeflateEncoder(Abort(), GetArchivePath());
+					return new DeflateEncoder(GetMaxModelOrder(), GetSubAllocSize());
 				case 2 :
 					return new ModelEncoder(blockSize);
 				default :
@@ -1057,7 +1057,7 @@ namespace MelmeTro.Support
 		/// Builds a new archive from all items. The output goes to OutputStream, a streamed file,
 		/// or a random-access file, depending on StreamOutput and whether a path is set.
 		/// </summary>
-		public override void Close()
+		public override void Compress()
 		{
 			EntryWriter output = null;
 			FilePath archiveFile = null;
@@ -1110,7 +1110,7 @@ namespace MelmeTro.Support
 
 					// Data begins at the configured starting offset, so bytes can come before the
 					// archive.
-					output.SetStartOffset(IsBusy());
+					output.SetStartOffset(GetStreamOffset());
 					output.SetWriteHeaders(true);
 					output.SetComment(Comment);
 
@@ -1136,8 +1136,8 @@ namespace MelmeTro.Support
 
 					for (int index = 0; index < Items.Size(); index++)
 					{
-						// Only items flagged in SkippedItems are written, and none after an abort.
-						if(SkippedItems[index] && !AbortRequested)
+						// Only items flagged in SelectedItems are written, and none after an abort.
+						if(SelectedItems[index] && !AbortRequested)
 						{
 							UpdateEntry(index, output);
 						}
@@ -1251,14 +1251,14 @@ namespace MelmeTro.Support
 
 			try
 			{
-				if(writer != null)
+				if(archiveReader != null)
 				{
-					CommitWriter();
+					CloseReader();
 				}
 
 				if(FallbackStream != null)
 				{
-					writer = new ArchiveWriter(FallbackStream, TextEncodingName, Callback, ignoreVersion);
+					archiveReader = new ArchiveWriter(FallbackStream, TextEncodingName, Callback, ignoreVersion);
 				}
 				else
 				{
@@ -1269,17 +1269,17 @@ namespace MelmeTro.Support
 							ThrowError(119, "A valid archive filename must be specified.");
 						}
 
-						writer = new ArchiveWriter(ArchivePath, TextEncodingName, Callback, ignoreVersion);
+						archiveReader = new ArchiveWriter(ArchivePath, TextEncodingName, Callback, ignoreVersion);
 					}
 					else
 					{
-						writer = new ArchiveWriter(archiveData, TextEncodingName, Callback, ignoreVersion);
+						archiveReader = new ArchiveWriter(archiveData, TextEncodingName, Callback, ignoreVersion);
 					}
 				}
 
-				PopulateItems(writer);
+				PopulateItems(archiveReader);
 
-				writer.CloseRead();
+				archiveReader.CloseRead();
 			}
 			catch (System.Exception error)
 			{
@@ -1299,23 +1299,23 @@ namespace MelmeTro.Support
 			string itemPassword = ((ArchiveItem)Items.GetItem(index)).GetPassword();
 			if(!itemPassword.Equals(""))
 			{
-				writer.SetPassword(GetPasswordBytes(itemPassword));
+				archiveReader.SetPassword(GetPasswordBytes(itemPassword));
 			}
 		}
 
 		protected internal override void Prepare()
 		{
-			writer.OpenRead();
+			archiveReader.OpenRead();
 		}
 
 		protected internal override void CompleteOperation()
 		{
-			writer.CloseRead();
+			archiveReader.CloseRead();
 		}
 
-		protected internal void CommitWriter()
+		protected internal void CloseReader()
 		{
-			writer.Close();
+			archiveReader.Close();
 		}
 		/// <summary>
 		/// Extracts one entry. Attribute bit 16 marks a directory. Paths containing a ".." segment
@@ -1325,7 +1325,7 @@ namespace MelmeTro.Support
 		{
 			try
 			{
-				EntryHeader header = writer.GetEntry(index);
+				EntryHeader header = archiveReader.GetEntry(index);
 
 				if((header.GetAttributeFlags() & 16) != 0)
 				{
@@ -1358,7 +1358,7 @@ namespace MelmeTro.Support
 					{
 						ThrowError(113, "Entry path points outside the extraction directory.");
 					}
-					bool written = WriteEntry(((ArchiveItem)Items.ItemAt(index)).GetFilePath(), ((ArchiveItem)Items.ItemAt(index)).GetArchiveName(), writer.GetEntryStream(index), writer.GetEntry(index).GetLastModified(), index);
+					bool written = WriteEntry(((ArchiveItem)Items.ItemAt(index)).GetFilePath(), ((ArchiveItem)Items.ItemAt(index)).GetArchiveName(), archiveReader.GetEntryStream(index), archiveReader.GetEntry(index).GetLastModified(), index);
 
 					if(written == true && AbortRequested == false)
 					{
@@ -1381,7 +1381,7 @@ namespace MelmeTro.Support
 				{
 					string[] values = new string[1];
 					values[0] = EmptyStrings.Empty;
-					ReportError(index, values);
+					RequestPassword(index, values);
 					if(values[0].Length == 0)
 					{
 						// Ignore / Abort
@@ -1420,10 +1420,10 @@ namespace MelmeTro.Support
 
 		protected internal override void ReleaseResources()
 		{
-			bool open = writer == null? false : true;
+			bool open = archiveReader == null? false : true;
 			if(open)
 			{
-				CommitWriter();
+				CloseReader();
 			}
 		}
 
@@ -1434,13 +1434,13 @@ namespace MelmeTro.Support
 		public override void Reset()
 		{
 			base.Reset();
-			SetPassword2("");
+			SetArchivePassword("");
 			SetComment("");
 			SetTextMode(false);
 			startingOffset = 0;
 		}
 
-		public void ReportError(int index, string[] values)
+		public void RequestPassword(int index, string[] values)
 		{
 			if(Callback != null && (Callback is IArchiveOwner))
 			{

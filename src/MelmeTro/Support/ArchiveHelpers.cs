@@ -89,7 +89,7 @@ namespace MelmeTro.Support
 	}
 
 	/// <summary>
-	/// Splits on any of the delimiter characters and skips empty tokens: fP() has more, fM() next.
+	/// Splits on any of the delimiter characters and skips empty tokens.
 	/// </summary>
 	internal sealed class StringTokenizer
 	{
@@ -101,12 +101,12 @@ namespace MelmeTro.Support
 			tokens = value.Split(delimiters.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 		}
 
-		public bool fP()
+		public bool HasMoreTokens()
 		{
 			return next < tokens.Length;
 		}
 
-		public string fM()
+		public string NextToken()
 		{
 			return tokens[next++];
 		}

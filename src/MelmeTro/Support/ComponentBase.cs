@@ -10,7 +10,7 @@ namespace MelmeTro.Support
 		protected internal object Owner;
 
 		// true once disposed
-		protected internal bool dfc = false;
+		protected internal bool Disposed = false;
 
 		private bool guiAvailable = false;
 
@@ -21,7 +21,7 @@ namespace MelmeTro.Support
 
 		public virtual void Dispose(bool disposing)
 		{
-			dfc = true;
+			Disposed = true;
 		}
 
 		/// <summary>
@@ -40,7 +40,7 @@ namespace MelmeTro.Support
 
 		// The component calls these hooks at start-up and for each buffer; a component without a
 		// message loop has nothing to do in them.
-		protected internal void Me(int value)
+		protected internal void OnStartup(int value)
 		{
 		}
 
@@ -48,12 +48,12 @@ namespace MelmeTro.Support
 		{
 		}
 
-		public bool fo()
+		public bool IsGuiAvailable()
 		{
 			return guiAvailable;
 		}
 
-		public void MA(bool value)
+		public void SetGuiAvailable(bool value)
 		{
 			guiAvailable = value;
 		}

@@ -21,7 +21,7 @@ namespace MelmeTro.Support
         /// Shows the dialog (0: About, the only one, which shows the property's text) and returns
         /// the value unchanged.
         /// </summary>
-        protected object J(int dialog, ITypeDescriptorContext context, IServiceProvider provider, object value)
+        protected object ShowEditorDialog(int dialog, ITypeDescriptorContext context, IServiceProvider provider, object value)
         {
             using (Form form = new Form())
             {

@@ -23,7 +23,7 @@ namespace MelmeTro.Support
 			return -1;
 		}
 
-		public int MA() { return (int)GetLength(); }
+		public int GetIntLength() { return (int)GetLength(); }
 
 		/// <summary>
 		/// Returns the new position, or -1 when the stream cannot seek.
@@ -96,7 +96,7 @@ namespace MelmeTro.Support
 		{
 		}
 
-		public FileWriter(FilePath path) : this(path.ff())
+		public FileWriter(FilePath path) : this(path.GetFullPath())
 		{
 		}
 	}
@@ -107,7 +107,7 @@ namespace MelmeTro.Support
 	internal sealed class RandomAccessFile : PassThroughStream
 	{
 		public RandomAccessFile(FilePath path, string mode)
-			: base(mode == "r" ? new FileStream(path.ff(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite) : new FileStream(path.ff(), FileMode.OpenOrCreate, FileAccess.ReadWrite))
+			: base(mode == "r" ? new FileStream(path.GetFullPath(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite) : new FileStream(path.GetFullPath(), FileMode.OpenOrCreate, FileAccess.ReadWrite))
 		{
 		}
 	}
@@ -151,7 +151,7 @@ namespace MelmeTro.Support
 	}
 
 	/// <summary>
-	/// Counts the bytes read through it; fl() is that position.
+	/// Counts the bytes read through it; GetPosition() is that position.
 	/// </summary>
 	internal sealed class PositionStream : DataStream
 	{
@@ -178,7 +178,7 @@ namespace MelmeTro.Support
 			inner.Close();
 		}
 
-		public long fl()
+		public long GetPosition()
 		{
 			return position;
 		}

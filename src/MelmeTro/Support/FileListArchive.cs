@@ -6,287 +6,286 @@ namespace MelmeTro.Support {
     /// attributes and per-item skip flags.
     /// </summary>
     internal abstract class FileListArchive : ArchiveBase {
-        protected internal abstract void WriteItem(int l);
-        public abstract void Close();
+        protected internal abstract void WriteItem(int index);
+        public abstract void Compress();
         public abstract void Initialize();
         protected internal abstract void Prepare();
         protected internal abstract void CompleteOperation();
 
-        public FileListArchive(object l)
-            : base(l) {
-            PreserveNames = true;
-            AllowUpdate = true;
+        public FileListArchive(object owner)
+            : base(owner) {
+            OverwriteFiles = true;
+            RecurseSubdirectories = true;
         }
-        public override void SetArchivePath(string l) {
-            bool z = !base.IsBusy();
-            if (!z) {
+        public override void SetArchivePath(string path) {
+            bool notBusy = !base.IsBusy();
+            if (!notBusy) {
                 ThrowError(125, "Component is busy.");
             }
             try {
-                // This calls the new IsBusy, which resets both stored values of every item to -1
-                // before the path changes.
-                this.IsBusy();
+                // This resets both stored values of every item to -1 before the path changes.
+                this.ResetItemCrcAndSize();
                 base.ResetOperation();
-                base.SetArchivePath(l);
+                base.SetArchivePath(path);
             }
-            catch (System.IO.IOException y) {
-                HandleException(y);
-            }
-        }
-        protected internal new void IsBusy() {
-            int y = 0;
-            while (y < Items.Count) {
-                ((ArchiveItem)Items.fW(y)).fi(-1L);
-                ((ArchiveItem)Items.fW(y)).fc(-1L);
-                y++;
+            catch (System.IO.IOException error) {
+                HandleException(error);
             }
         }
-        public void SetPassword(string l) {
-            bool y = !base.IsBusy();
-            if (!y) {
+        protected internal void ResetItemCrcAndSize() {
+            int index = 0;
+            while (index < Items.Count) {
+                ((ArchiveItem)Items.GetArchiveItem(index)).SetCompressedLength(-1L);
+                ((ArchiveItem)Items.GetArchiveItem(index)).SetChecksum(-1L);
+                index++;
+            }
+        }
+        public void SetExcludedFiles(string patterns) {
+            bool notBusy = !base.IsBusy();
+            if (!notBusy) {
                 ThrowError(125, "Component is busy.");
             }
-            Password = l;
+            ExcludedFiles = patterns;
         }
 
-        void SetExcludedAttributes(int l) {
-            bool y = !base.IsBusy();
-            if (!y) {
+        void SetExcludedAttributes(int flags) {
+            bool notBusy = !base.IsBusy();
+            if (!notBusy) {
                 ThrowError(125, "Component is busy.");
             }
-            AttributeFlags = l;
+            ExcludedAttributes = flags;
         }
         /// <summary>
         /// A numeric value is tried first. Otherwise letters H, S, A and R set bits 2, 4, 32 and 1,
         /// so "hr" gives 3.
         /// </summary>
-        void ParseExcludedAttributes(string l) { // used for convenience converting a string to a number
-            int y;
+        void ParseExcludedAttributes(string value) { // used for convenience converting a string to a number
+            int number;
             try {
-                y = int.Parse(l);
-                SetExcludedAttributes(y);
+                number = int.Parse(value);
+                SetExcludedAttributes(number);
                 return;
             }
             catch (System.Exception) { }
-            int @as = 0;
+            int flags = 0;
 
-            l = l.ToUpper();
-            bool by = l.IndexOf('H') == -1;
-            if (!by) {
-                @as |= 2;
+            value = value.ToUpper();
+            bool missing = value.IndexOf('H') == -1;
+            if (!missing) {
+                flags |= 2;
             }
-            by = l.IndexOf('S') == -1;
-            if (!by) {
-                @as |= 4;
+            missing = value.IndexOf('S') == -1;
+            if (!missing) {
+                flags |= 4;
             }
-            by = l.IndexOf('A') == -1;
-            if (!by) {
-                @as |= 32;
+            missing = value.IndexOf('A') == -1;
+            if (!missing) {
+                flags |= 32;
             }
-            by = l.IndexOf('R') == -1;
-            if (!by) {
-                @as |= 1;
+            missing = value.IndexOf('R') == -1;
+            if (!missing) {
+                flags |= 1;
             }
 
-            SetExcludedAttributes(@as);
+            SetExcludedAttributes(flags);
         }
         public string GetAttributeString() {
-            string y = "";
-            bool @as = !((AttributeFlags & 2) == 2);
-            if (!@as) {
-                y += "H";
+            string letters = "";
+            bool missing = !((ExcludedAttributes & 2) == 2);
+            if (!missing) {
+                letters += "H";
             }
-            @as = !((AttributeFlags & 4) == 4);
-            if (!@as) {
-                y += "S";
+            missing = !((ExcludedAttributes & 4) == 4);
+            if (!missing) {
+                letters += "S";
             }
-            @as = !((AttributeFlags & 32) == 32);
-            if (!@as) {
-                y += "A";
+            missing = !((ExcludedAttributes & 32) == 32);
+            if (!missing) {
+                letters += "A";
             }
-            @as = !((AttributeFlags & 1) == 1);
-            if (!@as) {
-                y += "R";
+            missing = !((ExcludedAttributes & 1) == 1);
+            if (!missing) {
+                letters += "R";
             }
-            string cb = y;
-            return cb;
+            string result = letters;
+            return result;
         }
 
         /// <summary>
-        /// This hides the base ResetOperation and only reports the ExtractFilesOnly setting.
+        /// Reports the ExtractFilesOnly setting.
         /// </summary>
-        public new bool ResetOperation() {
-            bool y = extractFilesOnly;
-            return y;
+        public bool IsExtractFilesOnly() {
+            bool result = extractFilesOnly;
+            return result;
         }
-        public void SetModified(bool l) {
-            extractFilesOnly = l;
+        public void SetExtractFilesOnly(bool value) {
+            extractFilesOnly = value;
         }
-        public void SetPreserveNames(bool l) {
-            PreserveNames = l;
+        public void SetOverwriteFiles(bool value) {
+            OverwriteFiles = value;
         }
-        public void SetAllowUpdate(bool l) {
-            bool y = !base.IsBusy();
-            if (!y) {
+        public void SetRecurseSubdirectories(bool value) {
+            bool notBusy = !base.IsBusy();
+            if (!notBusy) {
                 ThrowError(125, "Component is busy.");
             }
-            AllowUpdate = l;
+            RecurseSubdirectories = value;
         }
         /// <summary>
-        /// This hides the base IsStreamOutput and returns AllowUpdate.
+        /// Reports the RecurseSubdirectories setting.
         /// </summary>
-        public new bool IsStreamOutput() {
-            bool y = AllowUpdate;
-            return y;
+        public bool GetRecurseSubdirectories() {
+            bool result = RecurseSubdirectories;
+            return result;
         }
-        public virtual void SetBaseDirectory(string l) {
-            this.BaseDirectory = ToNativePath(l);
+        public virtual void SetBaseDirectory(string path) {
+            this.BaseDirectory = ToNativePath(path);
             // A trailing separator is added so that plain concatenation with entry names works.
             // For example, "out" becomes "out/".
-            bool y = l.Equals("") || EndsWithSeparator(l);
-            if (!y) {
+            bool condition = path.Equals("") || EndsWithSeparator(path);
+            if (!condition) {
                 this.BaseDirectory = this.BaseDirectory + ArchiveBase.DirectorySeparator;
             }
         }
-        protected internal override string HandleProperty(PropertySet l) {
-            string y;
-            bool z = !l.Matches("excludedattributes");
-            if (!z) {
-                z = !l.IsQuery();
-                if (!z) {
-                    y = GetAttributeString() ?? "";
+        protected internal override string HandleProperty(PropertySet property) {
+            string result;
+            bool condition = !property.Matches("excludedattributes");
+            if (!condition) {
+                condition = !property.IsQuery();
+                if (!condition) {
+                    result = GetAttributeString() ?? "";
                 }
                 else {
-                    ParseExcludedAttributes(l.GetString());
-                    y = "";
+                    ParseExcludedAttributes(property.GetString());
+                    result = "";
                 }
             }
             else {
-                z = !l.Matches("GuiAvailable");
-                if (!z) {
-                    z = !l.IsQuery();
-                    if (!z) {
-                        y = "" + (((ComponentBase)this).fo());
+                condition = !property.Matches("GuiAvailable");
+                if (!condition) {
+                    condition = !property.IsQuery();
+                    if (!condition) {
+                        result = "" + (((ComponentBase)this).IsGuiAvailable());
                     }
                     else {
-                        MA(l.GetBool());
-                        y = "";
+                        SetGuiAvailable(property.GetBool());
+                        result = "";
                     }
                 }
                 else {
-                    z = !l.Matches("ExtractFilesOnly");
-                    if (!z) {
-                        z = !l.IsQuery();
-                        if (!z) {
-                            y = "" + (ResetOperation());
+                    condition = !property.Matches("ExtractFilesOnly");
+                    if (!condition) {
+                        condition = !property.IsQuery();
+                        if (!condition) {
+                            result = "" + (IsExtractFilesOnly());
                         }
                         else {
-                            SetModified(l.GetBool());
-                            y = "";
+                            SetExtractFilesOnly(property.GetBool());
+                            result = "";
                         }
                     }
                     else {
-                        y = base.HandleProperty(l);
+                        result = base.HandleProperty(property);
                     }
                 }
             }
-            return y;
+            return result;
         }
 
-        protected internal new bool WriteEntry(string l, string P, DataStream M, long f, int B) {
+        protected internal new bool WriteEntry(string file, string name, DataStream input, long modified, int index) {
             // extracts a file to the target
-            bool y;
-            bool by = l.Equals("") || !this.WriteToFile;
+            bool dateSet;
+            bool condition = file.Equals("") || !this.WriteToFile;
 
-            if (!by) {
+            if (!condition) {
 
                 // The entry name is joined to BaseDirectory, and the result must stay inside it.
                 // This blocks names such as "../x".
-                l = this.BaseDirectory + l;
+                file = this.BaseDirectory + file;
 
-                by = IsWithinBaseDirectory(l);
-                if (!by) {
-                    throw new ArchiveException(112, "Can't write file " + l + ": the path lies outside the target directory.");
+                condition = IsWithinBaseDirectory(file);
+                if (!condition) {
+                    throw new ArchiveException(112, "Can't write file " + file + ": the path lies outside the target directory.");
                 }
 
-                EnsureDirectory(l);
+                EnsureDirectory(file);
 
                 //  Ensure we're not trying to write over a directory
-                by = !IsDirectory(l);
-                if (!by) {
-                    by = P.EndsWith("/");
-                    if (!by) {
-                        throw new ArchiveException(112, "Can't write file " + l + ": a directory of that name already exists.");
+                condition = !IsDirectory(file);
+                if (!condition) {
+                    condition = name.EndsWith("/");
+                    if (!condition) {
+                        throw new ArchiveException(112, "Can't write file " + file + ": a directory of that name already exists.");
                     }
                     else {
                         // Just set the date and be done.
-                        y = new FilePath(l).ff(f);
+                        dateSet = new FilePath(file).SetLastModified(modified);
                         return true;
                     }
                 }
             }
 
             try {
-                return base.WriteEntry(l, P, M, f, B);
+                return base.WriteEntry(file, name, input, modified, index);
             }
-            catch (System.IO.IOException dd) {
-                this.HandleException(dd);
+            catch (System.IO.IOException error) {
+                this.HandleException(error);
                 return false;
             }
         }
 
         // Checks to see if file that is to be compressed/encrypted actually
         // needs to be compressed or encrypted
-        protected internal bool ShouldSkipItem(int l) {
-            bool by;
-            by = !((ArchiveItem)Items.fW(l)).fQ().Equals("");
-            if (!by) {
+        protected internal bool ShouldSkipItem(int index) {
+            bool condition;
+            condition = !((ArchiveItem)Items.GetArchiveItem(index)).GetLocalPath().Equals("");
+            if (!condition) {
                 return false;
             }
-            by = (AttributeFlags & ((ArchiveItem)Items.fW(l)).fU()) == 0;
-            if (!by) {
+            condition = (ExcludedAttributes & ((ArchiveItem)Items.GetArchiveItem(index)).GetAttributes()) == 0;
+            if (!condition) {
                 return true;
             }
-            by = ArchivePath.Equals("");
-            if (!by) {
-                string y = (new FilePath(((ArchiveItem)Items.fW(l)).fQ())).ff();
-                string z = (new FilePath(ArchivePath)).ff();
-                by = !y.Equals(z);
-                if (!by) {
+            condition = ArchivePath.Equals("");
+            if (!condition) {
+                string itemPath = (new FilePath(((ArchiveItem)Items.GetArchiveItem(index)).GetLocalPath())).GetFullPath();
+                string archivePath = (new FilePath(ArchivePath)).GetFullPath();
+                condition = !itemPath.Equals(archivePath);
+                if (!condition) {
                     return true;
                 }
             }
 
-            return this.MatchesPatternList(((ArchiveItem)Items.fW(l)).fQ(), this.Password, true);
+            return this.MatchesPatternList(((ArchiveItem)Items.GetArchiveItem(index)).GetLocalPath(), this.ExcludedFiles, true);
         }
 
         // Checks to see if file is valid to open
-        protected internal bool CheckInputFile(string l, int P) {
-            bool by = ((ArchiveItem)Items.fW(P)).fA() == null;
-            if (!by) {
-                by = !(((ArchiveItem)Items.fW(P)).fi().Length == 0);
-                if (!by) {
+        protected internal bool CheckInputFile(string file, int index) {
+            bool condition = ((ArchiveItem)Items.GetArchiveItem(index)).GetDataStream() == null;
+            if (!condition) {
+                condition = !(((ArchiveItem)Items.GetArchiveItem(index)).GetEntryName().Length == 0);
+                if (!condition) {
                     throw new ArchiveException(124, "Must specify a compressed name when using the InputStream functionality.");
                 }
                 return false;
             }
 
-            by = !l.Equals("");
-            if (!by) {
+            condition = !file.Equals("");
+            if (!condition) {
                 return true;
             }
-            by = !(new FilePath(l)).fx();
-            if (!by) {
+            condition = !(new FilePath(file)).IsDirectory();
+            if (!condition) {
                 return false;
             }
 
             try {
-                string y = l;
+                string path = file;
 
-                new FileReader(y).Close();
+                new FileReader(path).Close();
             }
             catch (System.IO.IOException) {
-                ReportError("Could not open file for read.", 111, P, l);
+                ReportError("Could not open file for read.", 111, index, file);
                 return true;
             }
             return false;
@@ -295,116 +294,116 @@ namespace MelmeTro.Support {
 
         // Called before compress, decompress, and extract.
         protected internal override bool ValidateOutput() {
-            bool by;
-            by = !base.IsBusy();
-            if (!by) {
+            bool condition;
+            condition = !base.IsBusy();
+            if (!condition) {
                 ThrowError(125, "Component is busy.");
             }
             base.ResetOperation();
             TotalBytes = 0;
-            by = SkippedItems.Length >= Items.Count;
-            if (!by) {
-                SkippedItems = new bool[Items.Count];
+            condition = SelectedItems.Length >= Items.Count;
+            if (!condition) {
+                SelectedItems = new bool[Items.Count];
             }
-            by = base.ValidateOutput();
-            if (!by) {
+            condition = base.ValidateOutput();
+            if (!condition) {
                 return false;
             }
 
-            int y = 0;
-            while (y < Items.Count) {
-                by = !((ArchiveItem)Items.fW(y)).fi().Equals("");
-                if (!by) {
-                    ((ArchiveItem)Items.fW(y)).fK(GetFileNamePart(((ArchiveItem)Items.fW(y)).fQ()));
+            int index = 0;
+            while (index < Items.Count) {
+                condition = !((ArchiveItem)Items.GetArchiveItem(index)).GetEntryName().Equals("");
+                if (!condition) {
+                    ((ArchiveItem)Items.GetArchiveItem(index)).SetEntryName(GetFileNamePart(((ArchiveItem)Items.GetArchiveItem(index)).GetLocalPath()));
                 }
                 // Files to be added
-                bool z = ShouldSkipItem(y);
-                // SkippedItems holds the opposite of ShouldSkipItem, so true means the item is
+                bool skip = ShouldSkipItem(index);
+                // SelectedItems holds the opposite of ShouldSkipItem, so true means the item is
                 // processed. Only processed items add to TotalBytes.
-                SkippedItems[y] = !z;
-                by = z;
-                if (!by) {
-                    by = ((ArchiveItem)Items.fW(y)).fA() == null;
-                    if (!by) {
-                        TotalBytes += ((ArchiveItem)Items.fW(y)).fA().MA();
+                SelectedItems[index] = !skip;
+                condition = skip;
+                if (!condition) {
+                    condition = ((ArchiveItem)Items.GetArchiveItem(index)).GetDataStream() == null;
+                    if (!condition) {
+                        TotalBytes += ((ArchiveItem)Items.GetArchiveItem(index)).GetDataStream().GetIntLength();
                     }
                     else {
-                        TotalBytes += ((ArchiveItem)Items.fW(y)).fs();
+                        TotalBytes += ((ArchiveItem)Items.GetArchiveItem(index)).GetUncompressedSize();
                     }
                 }
-                y++;
+                index++;
             }
             return true;
         }
-        void ProcessItems(bool l) {
+        void ProcessItems(bool filtered) {
 
             OperationState = 3; // ADD operation
 
-            int y = 0;
-            while (y < Items.Count && !AbortRequested) {
-                bool[] z;
-                z = new bool[1];
-                bool[] cb = z;
-                int dc = 0;
+            int index = 0;
+            while (index < Items.Count && !AbortRequested) {
+                bool[] skip;
+                skip = new bool[1];
+                bool[] skipFlags = skip;
+                int first = 0;
                 // The callback may change the default. Without filtering, the default is false and
                 // the item is processed.
-                cb[dc] = l ? !SkippedItems[y] : false;
-                this.QueryItemAction(y, z);
-                bool by = !z[0];
-                if (!by) {
-                    y++;
+                skipFlags[first] = filtered ? !SelectedItems[index] : false;
+                this.QueryItemAction(index, skip);
+                bool condition = !skip[0];
+                if (!condition) {
+                    index++;
                     continue;
                 }
 
-                by = (((ArchiveItem)Items.fW(y)).fU() & AttributeFlags) == 0;
-                if (!by) {
-                    y++;
+                condition = (((ArchiveItem)Items.GetArchiveItem(index)).GetAttributes() & ExcludedAttributes) == 0;
+                if (!condition) {
+                    index++;
                     continue;
                 }
 
-                PrepareItem(y);
+                PrepareItem(index);
                 try {
-                    by = !ResetOperation();
-                    if (!by) {
-                        ((ArchiveItem)Items.fW(y)).fs(GetFileNamePart(((ArchiveItem)Items.fW(y)).fQ()));
+                    condition = !IsExtractFilesOnly();
+                    if (!condition) {
+                        ((ArchiveItem)Items.GetArchiveItem(index)).SetLocalPath(GetFileNamePart(((ArchiveItem)Items.GetArchiveItem(index)).GetLocalPath()));
                     }
-                    WriteItem(y);
+                    WriteItem(index);
                 }
-                catch (ArchiveException @as) {
+                catch (ArchiveException error) {
                     // The state is set to ready while the error is reported, so the callback can
                     // query state. It is then set back to adding.
                     OperationState = 1;
-                    ReportError(@as.Message, @as.GetCode(), y, ((ArchiveItem)Items.fW(y)).fQ());
+                    ReportError(error.Message, error.GetCode(), index, ((ArchiveItem)Items.GetArchiveItem(index)).GetLocalPath());
                     OperationState = 3;
                 }
 
-                NotifyItemCompleted(y);
+                NotifyItemCompleted(index);
 
-                y = y + 1;
+                index = index + 1;
             }
             OperationState = 1; // Ready
         }
 
-        protected internal virtual void PrepareItem(int l) {
+        protected internal virtual void PrepareItem(int index) {
         }
 
         /// <summary>
-        /// An item is skipped when it matches pattern list P and does not match the Password list.
+        /// An item is skipped when it matches the pattern list patterns and does not match the ExcludedFiles list.
         /// TotalBytes counts only the items that are kept. A busy component is refused with its
         /// running operation left as it is; on any other failure the list is cleared and the state
         /// reset before the error is thrown.
         /// </summary>
-        void RunOperation(bool l, string P) { // Setup
-            bool @as = !base.IsBusy();
-            if (!@as) {
+        void RunOperation(bool filtered, string patterns) { // Setup
+            bool condition = !base.IsBusy();
+            if (!condition) {
                 ThrowError(125, "Component is busy.");
             }
             try {
                 AbortRequested = false;
-                int y;
+                int index;
 
-                @as = OperationState == 1;
-                if (!@as) {
+                condition = OperationState == 1;
+                if (!condition) {
                     Initialize();
                 }
                 Prepare();
@@ -412,53 +411,53 @@ namespace MelmeTro.Support {
                 BytesDone = 0L;
                 TotalBytes = 0L;
 
-                @as = !l;
-                if (!@as) {
-                    @as = SkippedItems.Length >= Items.Count;
-                    if (!@as) {
-                        SkippedItems = new bool[Items.Count];
+                condition = !filtered;
+                if (!condition) {
+                    condition = SelectedItems.Length >= Items.Count;
+                    if (!condition) {
+                        SelectedItems = new bool[Items.Count];
                     }
-                    y = 0;
-                    while (y < Items.Count) {
-                        bool[] by = SkippedItems;
-                        int cb = y;
-                        bool dc;
-                        if (this.MatchesPatternList(((ArchiveItem)Items.fW(y)).fi(), P, false)) {
-                            dc = !this.MatchesPatternList(((ArchiveItem)Items.fW(y)).fi(), this.Password, false);
+                    index = 0;
+                    while (index < Items.Count) {
+                        bool[] selected = SelectedItems;
+                        int slot = index;
+                        bool match;
+                        if (this.MatchesPatternList(((ArchiveItem)Items.GetArchiveItem(index)).GetEntryName(), patterns, false)) {
+                            match = !this.MatchesPatternList(((ArchiveItem)Items.GetArchiveItem(index)).GetEntryName(), this.ExcludedFiles, false);
                         }
                         else {
-                            dc = false;
+                            match = false;
                         }
-                        by[cb] = dc;
-                        @as = !SkippedItems[y];
-                        if (!@as) {
-                            TotalBytes = TotalBytes + ((ArchiveItem)Items.fW(y)).fs();
+                        selected[slot] = match;
+                        condition = !SelectedItems[index];
+                        if (!condition) {
+                            TotalBytes = TotalBytes + ((ArchiveItem)Items.GetArchiveItem(index)).GetUncompressedSize();
                         }
-                        y = y + 1;
+                        index = index + 1;
                     }
                 }
                 else {
-                    y = 0;
-                    while (y < Items.Count) {
-                        TotalBytes = TotalBytes + ((ArchiveItem)Items.fW(y)).fs();
-                        y = y + 1;
+                    index = 0;
+                    while (index < Items.Count) {
+                        TotalBytes = TotalBytes + ((ArchiveItem)Items.GetArchiveItem(index)).GetUncompressedSize();
+                        index = index + 1;
                     }
                 }
 
-                ProcessItems(l);
+                ProcessItems(filtered);
                 CompleteOperation();
             }
-            catch (System.Exception z) {
+            catch (System.Exception error) {
                 Items.Clear();
                 base.ResetOperation();
-                HandleException(z);
+                HandleException(error);
             }
         }
-        public new virtual void GetArchivePath() {
+        public virtual void ExtractAll() {
             RunOperation(false, "");
         }
-        public virtual void CompressWithExclusions(string l) {
-            RunOperation(true, l);
+        public virtual void Extract(string patterns) {
+            RunOperation(true, patterns);
         }
         protected internal virtual void AddItem() {
             Items.Add(new ArchiveItem());
@@ -471,81 +470,81 @@ namespace MelmeTro.Support {
             SetIgnoreErrors(false);
             SetStreamOutput(false);
 
-            SetPassword("");
+            SetExcludedFiles("");
             SetBaseDirectory("");
-            SetPreserveNames(true);
-            SetAllowUpdate(true);
+            SetOverwriteFiles(true);
+            SetRecurseSubdirectories(true);
 
             SetEncodingName("");
             AbortRequested = false;
         }
-        public override void Dispose(bool l) {
+        public override void Dispose(bool disposing) {
             Reset();
-            base.Dispose(l);
+            base.Dispose(disposing);
         }
         // returns true if the inclusion test(s) are satisfied
-        protected internal bool MatchesPatternList(string k, string i, bool l) {
-            bool dd = false;
-            StringTokenizer y = new StringTokenizer(i, "|");
-            while (y.fP()) {
-                string z = y.fM().Trim(); // Eliminate whitespace
-                string @as;
-                System.IO.IOException by;
-                string cb, dc;
-                if (z.Length == 0) {
+        protected internal bool MatchesPatternList(string name, string patterns, bool resolvePaths) {
+            bool matched = false;
+            StringTokenizer tokenizer = new StringTokenizer(patterns, "|");
+            while (tokenizer.HasMoreTokens()) {
+                string pattern = tokenizer.NextToken().Trim(); // Eliminate whitespace
+                string directory;
+                System.IO.IOException ignoredError;
+                string patternFile, nameFile;
+                if (pattern.Length == 0) {
                     continue;
                 }
 
-                if (l) {
-                    if (!GetDirectoryPart(z).Equals("")) {
+                if (resolvePaths) {
+                    if (!GetDirectoryPart(pattern).Equals("")) {
                         try {
-                            @as = new FilePath(GetDirectoryPart(z)).ff();
-                            if (!this.EndsWithSeparator(@as)) {
-                                @as += ArchiveBase.DirectorySeparator;
+                            directory = new FilePath(GetDirectoryPart(pattern)).GetFullPath();
+                            if (!this.EndsWithSeparator(directory)) {
+                                directory += ArchiveBase.DirectorySeparator;
                             }
-                            z = @as + GetFileNamePart(z);
+                            pattern = directory + GetFileNamePart(pattern);
                         }
-                        catch (System.IO.IOException dh) {
-                            by = dh;
+                        catch (System.IO.IOException ex) {
+                            ignoredError = ex;
                             continue;
                         }
                     }
-                    if (!GetDirectoryPart(k).Equals("")) {
+                    if (!GetDirectoryPart(name).Equals("")) {
                         try {
-                            @as = new FilePath(GetDirectoryPart(k)).ff();
-                            if (!this.EndsWithSeparator(@as)) {
-                                @as += ArchiveBase.DirectorySeparator;
+                            directory = new FilePath(GetDirectoryPart(name)).GetFullPath();
+                            if (!this.EndsWithSeparator(directory)) {
+                                directory += ArchiveBase.DirectorySeparator;
                             }
-                            k = @as + GetFileNamePart(k);
+                            name = directory + GetFileNamePart(name);
                         }
-                        catch (System.IO.IOException di) {
-                            by = di;
+                        catch (System.IO.IOException ex) {
+                            ignoredError = ex;
                             continue;
                         }
                     }
                 }
 
                 // Test Option I: Identical paths
-                if (this.EqualsPath(k, z)) {
-                    dd = true;
+                if (this.EqualsPath(name, pattern)) {
+                    matched = true;
                     break;
                 }
 
                 // Test Option II: Path is entire directory, and name is a file within the directory
                 // test if the input path is a directory's name
-                if (this.EndsWithSeparator(z)) {
+                if (this.EndsWithSeparator(pattern)) {
 
                     // test if file is within the directory path?
-                    if (z.Length <= k.Length) {
-                        if (this.EqualsPath(StringUtil.Substring(k, 0, z.Length), z)) {
-                            dd = true;
+                    if (pattern.Length <= name.Length) {
+                        if (this.EqualsPath(StringUtil.Substring(name, 0, pattern.Length), pattern)) {
+                            matched = true;
                             break;
                         }
                     }
                     else {
-                        if (!this.EndsWithSeparator(k)) {
-                            if (this.EqualsPath(k + "\\", z) || this.EqualsPath(k + "/", z)) {
-                                dd = true;
+                        if (!this.EndsWithSeparator(name)) {
+                            if (this.EqualsPath(name + "\\", pattern) || this.EqualsPath(name + "/", pattern)) {
+                                matched = true;
                                 break;
                             }
                         }
@@ -553,117 +552,116 @@ namespace MelmeTro.Support {
                 }
 
                 // Test Option III: File names match, and the file is within directory
-                cb = this.GetFileNamePart(z);
+                patternFile = this.GetFileNamePart(pattern);
 
-                if (!cb.Equals(z)) {
-                    if (this.EqualsPath(GetDirectoryPart(z), GetDirectoryPart(k)) ||
-                    (AllowUpdate && this.StartsWithPath(GetDirectoryPart(k), GetDirectoryPart(z)) && this.HasNoWildcards(z))) {
+                if (!patternFile.Equals(pattern)) {
+                    if (this.EqualsPath(GetDirectoryPart(pattern), GetDirectoryPart(name)) ||
+                    (RecurseSubdirectories && this.StartsWithPath(GetDirectoryPart(name), GetDirectoryPart(pattern)) && this.HasWildcards(pattern))) {
 
-                        dc = GetFileNamePart(k);
-                        if (dc.Length > 0) {
-                            if (this.MatchesWildcard(dc, cb)) {
-                                dd = true;
+                        nameFile = GetFileNamePart(name);
+                        if (nameFile.Length > 0) {
+                            if (this.MatchesWildcard(nameFile, patternFile)) {
+                                matched = true;
                                 break;
                             }
                         }
                     }
                 }
                 else {
-                    if (this.HasNoWildcards(z) && this.MatchesWildcard(GetFileNamePart(k), z)) {
-                        dd = true;
+                    if (this.HasWildcards(pattern) && this.MatchesWildcard(GetFileNamePart(name), pattern)) {
+                        matched = true;
                         break;
                     }
                 }
             }
-            return dd;
+            return matched;
         }
 
-        protected internal bool EqualsPath(string l, string P) {
-            l = l.Replace(ArchiveBase.DirectorySeparator, '/');
-            P = P.Replace(ArchiveBase.DirectorySeparator, '/');
-            bool y;
-            bool z = ArchiveBase.SlashIsSeparator;
-            if (!z) { // case insensitive
-                l = l.ToUpper();
-                P = P.ToUpper();
+        protected internal bool EqualsPath(string first, string second) {
+            first = first.Replace(ArchiveBase.DirectorySeparator, '/');
+            second = second.Replace(ArchiveBase.DirectorySeparator, '/');
+            bool result;
+            bool caseSensitive = ArchiveBase.SlashIsSeparator;
+            if (!caseSensitive) { // case insensitive
+                first = first.ToUpper();
+                second = second.ToUpper();
             }
-            y = l.Equals(P);
-            return y;
+            result = first.Equals(second);
+            return result;
         }
-        protected internal bool StartsWithPath(string l, string P) {
+        protected internal bool StartsWithPath(string path, string prefix) {
 
-            bool y;
-            bool z = ArchiveBase.SlashIsSeparator;
-            if (!z) { // case insensitive
-                l = l.ToUpper();
-                P = P.ToUpper();
+            bool result;
+            bool caseSensitive = ArchiveBase.SlashIsSeparator;
+            if (!caseSensitive) { // case insensitive
+                path = path.ToUpper();
+                prefix = prefix.ToUpper();
             }
-            y = l.StartsWith(P);
-            return y;
+            result = path.StartsWith(prefix);
+            return result;
         }
-        protected internal bool MatchesWildcard(string l, string P) {
-            bool y;
-            bool z = ArchiveBase.SlashIsSeparator;
-            if (!z) { // case insensitive
-                l = l.ToUpper();
-                P = P.ToUpper();
+        protected internal bool MatchesWildcard(string name, string pattern) {
+            bool result;
+            bool caseSensitive = ArchiveBase.SlashIsSeparator;
+            if (!caseSensitive) { // case insensitive
+                name = name.ToUpper();
+                pattern = pattern.ToUpper();
             }
-            y = WildcardMatcher.MatchesPattern(l, P);
-            return y;
+            result = WildcardMatcher.MatchesPattern(name, pattern);
+            return result;
         }
-        protected internal bool HasNoWildcards(string l) {
-            int y = 0;
-            while (y < l.Length) {
-                char z = l[y];
-                // Returns true when the string contains a wildcard character, the reverse of what
-                // the name says.
-                bool by = z != '?' && z != '*' && z != '<';
-                if (!by) {
+        protected internal bool HasWildcards(string pattern) {
+            int index = 0;
+            while (index < pattern.Length) {
+                char c = pattern[index];
+                // Returns true when the string contains a wildcard character.
+                bool plain = c != '?' && c != '*' && c != '<';
+                if (!plain) {
                     return true;
                 }
-                y++;
+                index++;
             }
             return false;
         }
 
-        protected internal bool IsDirectory(string l) {
-            bool y = new FilePath(l).fx();
-            return y;
+        protected internal bool IsDirectory(string path) {
+            bool result = new FilePath(path).IsDirectory();
+            return result;
         }
 
-        private bool IsWithinBaseDirectory(string l) {
-            string y = System.IO.Path.GetFullPath(this.BaseDirectory.Length == 0 ? "." : this.BaseDirectory);
-            if (!EndsWithSeparator(y)) {
-                y += System.IO.Path.DirectorySeparatorChar;
+        private bool IsWithinBaseDirectory(string path) {
+            string basePath = System.IO.Path.GetFullPath(this.BaseDirectory.Length == 0 ? "." : this.BaseDirectory);
+            if (!EndsWithSeparator(basePath)) {
+                basePath += System.IO.Path.DirectorySeparatorChar;
             }
-            string z = System.IO.Path.GetFullPath(l);
+            string fullPath = System.IO.Path.GetFullPath(path);
             // The base path ends with a separator so that "out2" does not count as inside "out".
-            return z.StartsWith(y, ArchiveBase.SlashIsSeparator ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
+            return fullPath.StartsWith(basePath, ArchiveBase.SlashIsSeparator ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
         }
 
-        protected internal bool EndsWithSeparator(string l) {
-            char y;
-            bool @as = !(l.Length == 0);
-            if (!@as) {
+        protected internal bool EndsWithSeparator(string path) {
+            char last;
+            bool notEmpty = !(path.Length == 0);
+            if (!notEmpty) {
                 return false;
             }
-            y = l[l.Length - 1];
-            return (y == '/' || y == '\\');
+            last = path[path.Length - 1];
+            return (last == '/' || last == '\\');
         }
 
         // I N S T A N C E   V A R I A B L E S
 
         protected internal string BaseDirectory = "";
-        protected internal ItemList2 Items = new ItemList2();
+        protected internal ArchiveItemList Items = new ArchiveItemList();
 
-        protected internal bool[] SkippedItems = new bool[0]; // array of flags, one per item
+        protected internal bool[] SelectedItems = new bool[0]; // array of flags, one per item
 
-        protected internal string Password = ""; // pattern list
-        protected internal int AttributeFlags = 0; // This attribute exclude flag based on Windows attributes
+        protected internal string ExcludedFiles = ""; // pattern list
+        protected internal int ExcludedAttributes = 0; // This attribute exclude flag based on Windows attributes
 
         protected internal static int ChunkSize = 256;     // default filereadsize
 
         private bool extractFilesOnly = false;
-        protected internal bool AllowUpdate;
+        protected internal bool RecurseSubdirectories;
     }
 }

@@ -33,12 +33,12 @@ namespace MelmeTro.Support
 			return true;
 		}
 
-		public bool fx()
+		public bool IsDirectory()
 		{
 			return Directory.Exists(path);
 		}
 
-		public string ff()
+		public string GetFullPath()
 		{
 			return Path.GetFullPath(path);
 		}
@@ -46,14 +46,14 @@ namespace MelmeTro.Support
 		/// <summary>
 		/// Sets the modified time; false when the path does not exist.
 		/// </summary>
-		public bool ff(long dosTime)
+		public bool SetLastModified(long dosTime)
 		{
 			if(!Exists())
 			{
 				return false;
 			}
 			DateTime time = DateTimeConverter.FromDosTime(dosTime);
-			if(fx())
+			if(IsDirectory())
 			{
 				Directory.SetLastWriteTime(path, time);
 			}
@@ -66,7 +66,7 @@ namespace MelmeTro.Support
 
 		public long LastModified()
 		{
-			return DateTimeConverter.ToDosTime(fx() ? Directory.GetLastWriteTime(path) : File.GetLastWriteTime(path));
+			return DateTimeConverter.ToDosTime(IsDirectory() ? Directory.GetLastWriteTime(path) : File.GetLastWriteTime(path));
 		}
 
 		/// <summary>
@@ -83,7 +83,7 @@ namespace MelmeTro.Support
 			return true;
 		}
 
-		public static char fG()
+		public static char GetSeparator()
 		{
 			return Path.DirectorySeparatorChar;
 		}

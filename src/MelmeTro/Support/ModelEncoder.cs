@@ -9,13 +9,13 @@ namespace MelmeTro.Support
 	/// </summary>
 	internal sealed class ModelEncoder : StreamCodec, IStreamSink, IDataSink
 	{
-		private int order = 16;
+		private int blockSize = 16;
 		private EncoderCore encoder = null;
 		private IDataSink sink = null;
 
-		public ModelEncoder(int order)
+		public ModelEncoder(int blockSize)
 		{
-			this.order = order;
+			this.blockSize = blockSize;
 			State = 0;
 			BitWriter = new BitStream();
 			Reset();
@@ -35,7 +35,7 @@ namespace MelmeTro.Support
 					if(State == 0)
 					{
 						State = 3;
-						encoder = new EncoderCore(null, this.order, this, count > 0? count : 4096);
+						encoder = new EncoderCore(null, this.blockSize, this, count > 0? count : 4096);
 					}
 					while (!IsInputExhausted())
 					{
@@ -53,7 +53,7 @@ namespace MelmeTro.Support
 				case 1 :
 					if(encoder == null)
 					{
-						encoder = new EncoderCore(null, this.order, this, count);
+						encoder = new EncoderCore(null, this.blockSize, this, count);
 					}
 					encoder.Finish();
 					State = 2;

@@ -83,7 +83,7 @@ namespace MelmeTro.ExcelOps.calc
 				partNames.Add(item.GetArchiveName());
 				collector.Data[item.GetArchiveName()] = new MemoryStream();
 			}
-			zip.CompressWithExclusions("*");
+			zip.Extract("*");
 			foreach (string name in partNames)
 				parts[name] = collector.Data[name].ToArray();
 
@@ -289,7 +289,7 @@ namespace MelmeTro.ExcelOps.calc
 			zip.SetArchivePath(temp);
 			foreach (KeyValuePair<string, byte[]> entry in entries)
 				zip.GetEntries().Add(new ArchiveEntry(entry.Key, new PassThroughStream(new MemoryStream(entry.Value))));
-			zip.Close();
+			zip.Compress();
 			File.Copy(temp, file, true);
 			File.Delete(temp);
 		}
@@ -351,19 +351,19 @@ namespace MelmeTro.ExcelOps.calc
 		{
 			internal readonly Dictionary<string, MemoryStream> Data = new Dictionary<string, MemoryStream>();
 
-			public void i(byte[] data, string name, long done, int percent)
+			public void OnProgress(byte[] data, string name, long done, int percent)
 			{
 				if (data != null)
 					Data[name].Write(data, 0, data.Length);
 			}
 
-			public void Mf(string[] names, bool[] overwrite) { }
+			public void OnNameClash(string[] names, bool[] overwrite) { }
 
-			public void x(string message, int code, int index, string file, bool[] ignore) { }
+			public void OnError(string message, int code, int index, string file, bool[] ignore) { }
 
-			public void MB(int index, bool[] skip) { }
+			public void OnBeforeItem(int index, bool[] skip) { }
 
-			public void fn(int index) { }
+			public void OnItemDone(int index) { }
 
 			public void RequestPassword(int index, string[] values) { }
 		}

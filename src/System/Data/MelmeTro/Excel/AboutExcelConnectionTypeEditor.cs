@@ -14,7 +14,7 @@ namespace System.Data.MelmeTro.Excel
     {
       // The editor works through the shared base class. The argument 0 picks which dialog that
       // base class shows.
-      return J(0, context, provider, value);
+      return ShowEditorDialog(0, context, provider, value);
     }
   }
 }
