@@ -134,10 +134,10 @@ namespace MelmeTro.Tests
         [Fact]
         public void JoinOfTwoSheets()
         {
-            var book = new MelmeTro.ExcelOps.calc.Workbook(); book.Ms(file); book.MG(2); book.Mn(1).SetName("Depts");
-            book.Mn(1).ParseSheetXml("<worksheet xmlns='http://schemas.openxmlformats.org/spreadsheetml/2006/main'><sheetData>" + string.Concat(new[] { "Code,Title", "A,Sales", "B,Stock" }.Select((r, i) =>
+            var book = new MelmeTro.ExcelOps.calc.Workbook(); book.Open(file); book.EnsureSheetCount(2); book.GetSheet(1).SetName("Depts");
+            book.GetSheet(1).ParseSheetXml("<worksheet xmlns='http://schemas.openxmlformats.org/spreadsheetml/2006/main'><sheetData>" + string.Concat(new[] { "Code,Title", "A,Sales", "B,Stock" }.Select((r, i) =>
                 "<row r='" + (i + 1) + "'>" + string.Concat(r.Split(',').Select((v, j) => "<c r='" + (char)('A' + j) + (i + 1) + "' t='inlineStr'><is><t>" + v + "</t></is></c>")) + "</row>")) + "</sheetData></worksheet>");
-            book.Mc();
+            book.SaveFile();
             Assert.Equal(new[] { "Name=Ann,Title=Sales", "Name=Bob,Title=Stock", "Name=Di,Title=Stock" },
                 Select("SELECT p.Name, d.Title FROM People p JOIN Depts d ON p.Dept = d.Code WHERE p.Qty > @min ORDER BY p.Name", "@min", 2));
         }

@@ -272,8 +272,8 @@ namespace MelmeTro.Tests
         public void TheTablesOptionListsOnlyTheSheetsItNames()
         {
             string file = Book("Ann=3");
-            var book = new MelmeTro.ExcelOps.calc.Workbook(); book.Ms(file); book.MG(2); book.Mn(1).SetName("Orders");
-            book.Mn(1).ParseSheetXml("<worksheet xmlns='http://schemas.openxmlformats.org/spreadsheetml/2006/main'><sheetData/></worksheet>"); book.Mc();
+            var book = new MelmeTro.ExcelOps.calc.Workbook(); book.Open(file); book.EnsureSheetCount(2); book.GetSheet(1).SetName("Orders");
+            book.GetSheet(1).ParseSheetXml("<worksheet xmlns='http://schemas.openxmlformats.org/spreadsheetml/2006/main'><sheetData/></worksheet>"); book.SaveFile();
             using (ExcelConnection connection = Connect(file, ";Tables=Orders"))
                 Assert.Equal(new[] { "Orders" }, connection.GetSchema("Tables").Select().Select(r => (string)r["TableName"]));
             using (ExcelConnection connection = Connect(file))

@@ -137,11 +137,11 @@ namespace MelmeTro.ExcelOps
             }
 
         }
-        private void CreateSqlParameter(string p, string value)
+        private void CreateSqlParameter(string parameterName, string value)
         {
 
             IDbDataParameter param = _cmd.CreateParameter();
-            param.ParameterName = _paramToken + p;
+            param.ParameterName = _paramToken + parameterName;
             int int32value;
             double doublevalue;
             DateTime dtvalue;

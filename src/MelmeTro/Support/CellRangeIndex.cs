@@ -40,7 +40,7 @@ namespace MelmeTro.Support
 			for (int i = 0; i < ranges.Size(); i++)
 			{
 				CellRange range = ranges.Get(i);
-				if (range.PT() != cell.Pe() || range.Pe() != firstRow || range.PZ() != firstColumn || range.Ml() != lastRow || range.MP() != lastColumn)
+				if (range.GetSheet() != cell.GetSheet() || range.GetFirstRow() != firstRow || range.GetFirstColumn() != firstColumn || range.GetLastRow() != lastRow || range.GetLastColumn() != lastColumn)
 				{
 					continue;
 				}
@@ -48,7 +48,7 @@ namespace MelmeTro.Support
 				return ;
 			}
 
-			CellRange added = new CellRange(cell.Pe(), firstRow, firstColumn, lastRow, lastColumn);
+			CellRange added = new CellRange(cell.GetSheet(), firstRow, firstColumn, lastRow, lastColumn);
 			ranges.Add(added);
 		}
 
@@ -68,7 +68,7 @@ namespace MelmeTro.Support
 					while (enumerator.MoveNext())
 					{
 						CellRange range = enumerator.get_Current();
-						if (range.U(sheet, row, column))
+						if (range.Contains(sheet, row, column))
 						{
 							cells.Add(cell);
 						}

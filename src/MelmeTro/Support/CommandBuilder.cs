@@ -166,7 +166,7 @@ namespace MelmeTro.Support
                 for (int k = 0; parameters != null && k < parameters.Size(); k++)
                 {
                     object value = parameters.Get(k).Value;
-                    values.Put("param:" + parameters.Get(k).Name, value is DateTime ? ExcelOperations.dateFormat.Pi((DateTime)value) : NameValidator.MM(value));
+                    values.Put("param:" + parameters.Get(k).Name, value is DateTime ? ExcelOperations.dateFormat.Format((DateTime)value) : NameValidator.MM(value));
                 }
             }
 

@@ -46,7 +46,7 @@ namespace MelmeTro.Support
 
                     if (!NameValidator.IsNullOrEmpty(criteria) || !NameValidator.IsNullOrEmpty(orderBy))
                     {
-                        query = "SELECT * FROM [" + source.GetWorkbook().GetName() + "]";
+                        query = "SELECT * FROM [" + source.GetSheet().GetName() + "]";
                         if (!NameValidator.IsNullOrEmpty(criteria)) query += " WHERE " + criteria;
                         if (!NameValidator.IsNullOrEmpty(orderBy)) query += " ORDER BY " + orderBy;
                         string limit = context.GetInput("limit");
@@ -141,7 +141,7 @@ namespace MelmeTro.Support
                             string text = values[j].ToString();
                             if (values[j] is DateTime)
                             {
-                                text = dateFormat.Pi((DateTime)values[j]);
+                                text = dateFormat.Format((DateTime)values[j]);
                             }
                             else if (values[j] is bool) 
                             {
@@ -197,17 +197,17 @@ namespace MelmeTro.Support
                 try
                 {
                     Workbook workbook = new Workbook();
-                    workbook.MJ("LoadSheet=false");
-                    workbook.Ms(file);
-                    for (int i = 0; i < workbook.Mo(); i++)
+                    workbook.Configure("LoadSheet=false");
+                    workbook.Open(file);
+                    for (int i = 0; i < workbook.GetSheetCount(); i++)
                     {
-                        context.SetOutput("sheet", workbook.Mn(i).GetName());
+                        context.SetOutput("sheet", workbook.GetSheet(i).GetName());
                         context.PushItem();
                     }
 
                     if (includeCustomNames)
                     {
-                        DefinedName[] names = workbook.MH();
+                        DefinedName[] names = workbook.GetDefinedNames();
                         foreach (DefinedName name in names)
                         {
                             context.SetOutput("customname", name.Name);
@@ -252,17 +252,17 @@ namespace MelmeTro.Support
                 try
                 {
                     Workbook workbook = new Workbook();
-                    workbook.MJ("LoadSheet=false");
-                    workbook.Ms(file);
+                    workbook.Configure("LoadSheet=false");
+                    workbook.Open(file);
                     SheetLocation location = ResolveSheetLocation(workbook, sheet);
-                    sheet = location.l;
+                    sheet = location.SheetName;
 
                     if (range.IndexOf('!') == -1)
                     {
                         range = sheet+"!"+range;
                     }
-                    workbook.H(name, range, true);
-                    workbook.Mc();
+                    workbook.DefineName(name, range, true);
+                    workbook.SaveFile();
 
                     context.SetOutput("file", file);
                     context.SetOutput("sheet", sheet);
@@ -295,10 +295,10 @@ namespace MelmeTro.Support
                 try
                 {
                     Workbook workbook = new Workbook();
-                    workbook.MJ("LoadSheet=false");
-                    workbook.Ms(file);
-                    workbook.MQ(name);
-                    workbook.Mc();
+                    workbook.Configure("LoadSheet=false");
+                    workbook.Open(file);
+                    workbook.RemoveName(name);
+                    workbook.SaveFile();
 
                     context.SetOutput("file", file);
                     context.SetOutput("name", name);
@@ -321,7 +321,7 @@ namespace MelmeTro.Support
                 }
 
                 string id = context.GetInput("ID");
-                Worksheet sheet = source.GetWorkbook();
+                Worksheet sheet = source.GetSheet();
                 int row = 0;
 
                 try
@@ -335,11 +335,11 @@ namespace MelmeTro.Support
                         {
                             case HeaderLocation.left:
                             case HeaderLocation.none_vertical:
-                            sheet.NotifyDelete(row, 1);
+                            sheet.InsertColumns(row, 1);
                             break;
                             case HeaderLocation.top:
                             case HeaderLocation.none:
-                            sheet.NotifyMove(row, 1);
+                            sheet.InsertRows(row, 1);
                             break;
                             default:
                             throw new MissingParameterException("The header location is not supported.");
@@ -351,35 +351,35 @@ namespace MelmeTro.Support
                         {
                             case HeaderLocation.left:
                             case HeaderLocation.none_vertical:
-                            row = source.GetRange().MP()+1;
-                            sheet.NotifyDelete(row, 1);
+                            row = source.GetRange().GetLastColumn()+1;
+                            sheet.InsertColumns(row, 1);
                             break;
                             case HeaderLocation.top:
                             case HeaderLocation.none:
-                            row = source.GetRange().Ml()+1;
-                            sheet.NotifyMove(row, 1);
+                            row = source.GetRange().GetLastRow()+1;
+                            sheet.InsertRows(row, 1);
                             break;
                         }
 
                         if (source.HasName())
                         {
                             String name = source.GetName();
-                            CellRange range = sheet.GetWorkbook().MK(name);
-                            if (!object.ReferenceEquals(range, CellRange.cta))
+                            CellRange range = sheet.GetWorkbook().GetNamedRange(name);
+                            if (!object.ReferenceEquals(range, CellRange.Empty))
                             {
                                 switch (source.GetRangeKind())
                                 {
                                     case HeaderLocation.left:
                                     case HeaderLocation.none_vertical:
-                                    range = new CellRange(range.PT(), range.Pe(), range.PZ(), range.Ml(), Math.Min(Worksheet.MaxColumnIndex, range.MP()+1));
+                                    range = new CellRange(range.GetSheet(), range.GetFirstRow(), range.GetFirstColumn(), range.GetLastRow(), Math.Min(Worksheet.MaxColumnIndex, range.GetLastColumn()+1));
                                     break;
                                     case HeaderLocation.top:
                                     case HeaderLocation.none:
-                                    range = new CellRange(range.PT(), range.Pe(), range.PZ(), Math.Min(Worksheet.MaxRowIndex, range.Ml()+1), range.MP());
+                                    range = new CellRange(range.GetSheet(), range.GetFirstRow(), range.GetFirstColumn(), Math.Min(Worksheet.MaxRowIndex, range.GetLastRow()+1), range.GetLastColumn());
                                     break;
                                 }
-                                sheet.GetWorkbook().H(name, range.MB(), true);
-                                sheet.GetWorkbook().Mc();
+                                sheet.GetWorkbook().DefineName(name, range.ToAbsoluteReference(), true);
+                                sheet.GetWorkbook().SaveFile();
                             }
                         }
                     }
@@ -423,18 +423,18 @@ namespace MelmeTro.Support
                     throw new MissingParameterException("You must specify a positive number for row count to delete from the document.");
                 }
 
-                Worksheet sheet = source.GetWorkbook();
+                Worksheet sheet = source.GetSheet();
                 try
                 {
                     switch (source.GetRangeKind())
                     {
                         case HeaderLocation.left:
                         case HeaderLocation.none_vertical:
-                        sheet.NotifyUpdate(row, count);
+                        sheet.DeleteColumns(row, count);
                         break;
                         case HeaderLocation.top:
                         case HeaderLocation.none:
-                        sheet.NotifyAdd(row, count);
+                        sheet.DeleteRows(row, count);
                         break;
                     }
                 }
@@ -448,7 +448,7 @@ namespace MelmeTro.Support
                 { 
                     try
                     {
-                        sheet.GetWorkbook().MU();
+                        sheet.GetWorkbook().Recalculate();
                     }
                     catch (Exception e)
                     {
@@ -459,7 +459,7 @@ namespace MelmeTro.Support
                 try
                 {
                     String file = context.GetInput(OptionKeys.FileKey);
-                    sheet.RegisterSheetName();
+                    sheet.SaveWorkbook();
 
                     context.SetOutput("file", file);
                     context.SetOutput("sheet", sheet.GetName());
@@ -503,18 +503,18 @@ namespace MelmeTro.Support
                 try
                 {
                     Workbook workbook = new Workbook();
-                    workbook.MJ("LoadSheet=false");
-                    workbook.Ms(file);
+                    workbook.Configure("LoadSheet=false");
+                    workbook.Open(file);
                     
-                    workbook.MG(workbook.Mo()+1);
-                    Worksheet sheet = workbook.Mn(workbook.Mo()-1);
+                    workbook.EnsureSheetCount(workbook.GetSheetCount()+1);
+                    Worksheet sheet = workbook.GetSheet(workbook.GetSheetCount()-1);
                     
                     sheet.SetName(sheetName);
 
-                    string[] sheetNames = new string[workbook.Mo()];
-                    for (int i = 0; i < workbook.Mo(); i++)
+                    string[] sheetNames = new string[workbook.GetSheetCount()];
+                    for (int i = 0; i < workbook.GetSheetCount(); i++)
                     {
-                        sheetNames[i] = workbook.Mn(i).GetName();
+                        sheetNames[i] = workbook.GetSheet(i).GetName();
                     }
 
                     sheetNames = ColumnNameNormalizer.PY(sheetNames);
@@ -546,12 +546,12 @@ namespace MelmeTro.Support
 
                         for (int i = 0; i < columns.Length; i++)
                         {
-                            headerRow.GetOrAddCell(i, true).PQ(columns[i], false);
+                            headerRow.GetOrAddCell(i, true).SetValue(columns[i], false);
                         }
                     }
 
-                    sheet.RegisterSheetName();
-                    workbook.Mc();
+                    sheet.SaveWorkbook();
+                    workbook.SaveFile();
                 }
                 catch (Exception e)
                 {
@@ -569,7 +569,7 @@ namespace MelmeTro.Support
                 string range = context.GetInput("range");
                 string[] cells = ResolveCellNames(source, GetInputArray(context, "cell"), row);
                 string[] values = GetInputArray(context, "value");
-                Worksheet sheet = source.GetWorkbook();
+                Worksheet sheet = source.GetSheet();
 
                 if (cells.Length == 0)
                 {
@@ -607,15 +607,15 @@ namespace MelmeTro.Support
                     try
                     {
                         CellRange cellRange = new CellRange(sheet, range);
-                        if (values.Length != cellRange.MM() * cellRange.Mf())
+                        if (values.Length != cellRange.GetRowCount() * cellRange.GetColumnCount())
                         {
                             throw new MissingParameterException("The cells in the range and values must match.");
                         }
 
                         int index = 0;
-                        for (int rowIndex = cellRange.Pe(); rowIndex <= cellRange.Ml(); rowIndex++)
+                        for (int rowIndex = cellRange.GetFirstRow(); rowIndex <= cellRange.GetLastRow(); rowIndex++)
                         {
-                            for (int columnIndex = cellRange.PZ(); columnIndex <= cellRange.MP(); columnIndex++)
+                            for (int columnIndex = cellRange.GetFirstColumn(); columnIndex <= cellRange.GetLastColumn(); columnIndex++)
                             {
                                 string value = values[index++];
                                 if (value != null && value.StartsWith("=") && allowFormula)
@@ -640,7 +640,7 @@ namespace MelmeTro.Support
                 {
                     try
                     {
-                        sheet.GetWorkbook().MU();
+                        sheet.GetWorkbook().Recalculate();
                     }
                     catch (Exception e)
                     {
@@ -651,7 +651,7 @@ namespace MelmeTro.Support
                 try
                 {
                     string file = context.GetInput(OptionKeys.FileKey);
-                    sheet.RegisterSheetName();
+                    sheet.SaveWorkbook();
 
                     context.SetOutput("file", file);
                     context.SetOutput("sheet", sheet.GetName());
@@ -711,7 +711,7 @@ namespace MelmeTro.Support
                         Row row = sheet.GetRowData().GetOrAddRow(0, true);
                         for (int i = 0; i < columns.Length; i++)
                         {
-                            row.GetOrAddCell(i, true).PQ(CleanColumnName(columns[i]), false);
+                            row.GetOrAddCell(i, true).SetValue(CleanColumnName(columns[i]), false);
                         }
 
                         for (int i = 0; i < items.Length; i++)
@@ -720,7 +720,7 @@ namespace MelmeTro.Support
                             for (int j = 0; j < columns.Length; j++)
                             {
                                 String attributeName = columnMap.Get(columns[j]);
-                                row.GetOrAddCell(j, true).PQ(items[i].GetAttr(attributeName), false);
+                                row.GetOrAddCell(j, true).SetValue(items[i].GetAttr(attributeName), false);
                             }
                         }
                     }
@@ -776,7 +776,7 @@ namespace MelmeTro.Support
                 switch (location)
                 {
                     case HeaderLocation.none :
-                    if (CellAddress.MU(cell))
+                    if (CellAddress.IsCellReference(cell))
                     {
                         result = cell;
                     }
@@ -791,10 +791,10 @@ namespace MelmeTro.Support
                     {
                         throw new MissingParameterException("The cell [" + cell + "] could not be found.");
                     }
-                    result = CellAddress.MB(range.PZ()+index) + (row+1);
+                    result = CellAddress.ToColumnLetters(range.GetFirstColumn()+index) + (row+1);
                     break;
                     case HeaderLocation.none_vertical :
-                    result = CellAddress.MB(row) + StringUtil.Substring(cell, 1);
+                    result = CellAddress.ToColumnLetters(row) + StringUtil.Substring(cell, 1);
                     break;
                     case HeaderLocation.left :
                     index = FindHeaderIndex(columnNames, cell, true, true);
@@ -802,7 +802,7 @@ namespace MelmeTro.Support
                     {
                         throw new MissingParameterException("The cell [" + cell + "] could not be found.");
                     }
-                    result = CellAddress.MB(row) + (range.Pe()+index+1);
+                    result = CellAddress.ToColumnLetters(row) + (range.GetFirstRow()+index+1);
                     break;
                     default:
                     throw new MissingParameterException("The headerlocation is not supported.");
@@ -891,35 +891,35 @@ namespace MelmeTro.Support
 
                 try
                 {
-                    workbook.MJ("LoadSheet=false");
-                    workbook.Ms(file);
+                    workbook.Configure("LoadSheet=false");
+                    workbook.Open(file);
 
                     if (logFile != null && logFile.Length > 0)
                     {
-                        workbook.MW(new DefaultLogger(context, logFile));
+                        workbook.SetLogger(new DefaultLogger(context, logFile));
                     }
 
                     sheetLocation = ResolveSheetLocation(workbook, sheetName);
-                    sheetName = sheetLocation.l;
+                    sheetName = sheetLocation.SheetName;
 
-                    if (sheetLocation.P != null && sheetLocation.P.Length > 0)
+                    if (sheetLocation.Range != null && sheetLocation.Range.Length > 0)
                     {
-                        range = new CellRange(sheet, sheetLocation.P);
+                        range = new CellRange(sheet, sheetLocation.Range);
                     }
 
-                    source.SetName(sheetLocation.M);
-                    source.SetHasHeaderRow(recalculate);
+                    source.SetName(sheetLocation.RangeName);
+                    source.SetRecalculate(recalculate);
                     source.SetCriteria(context.GetInput(OptionKeys.CriteriaKey));
                     source.SetRangeKind(location);
                     source.SetLastRow(lastRow);
-                    source.AttachWorkbook(workbook.Mo(sheetName));
+                    source.AttachSheet(workbook.GetSheet(sheetName));
                     source.SetRange(range);
                     source.SetHeaderNames(headerNames);
                     source.InitializeRowState();
 
-                    workbook.MY(sheetName);
+                    workbook.LoadSheet(sheetName);
 
-                    sheet = workbook.Mo(sheetName);
+                    sheet = workbook.GetSheet(sheetName);
                 }
                 catch (Exception e)
                 {
@@ -929,7 +929,7 @@ namespace MelmeTro.Support
                 // Find the bounds for the document
                 CellRange bounds = sheet.Dimension;
 
-                if (bounds.MM() <= 0 || bounds.Mf() <= 0)
+                if (bounds.GetRowCount() <= 0 || bounds.GetColumnCount() <= 0)
                 {
                     return null;
                 }
@@ -939,22 +939,22 @@ namespace MelmeTro.Support
 
                 if (range != null)
                 {
-                    startRow = Math.Min(Math.Max(range.Pe(), bounds.Pe()),bounds.Ml());
-                    startColumn = Math.Min(Math.Max(range.PZ(), bounds.PZ()),bounds.MP());
-                    endRow = Math.Max(Math.Min(range.Ml(), bounds.Ml()),bounds.Pe());
-                    endColumn = Math.Max(Math.Min(range.MP(), bounds.MP()),bounds.PZ());
+                    startRow = Math.Min(Math.Max(range.GetFirstRow(), bounds.GetFirstRow()),bounds.GetLastRow());
+                    startColumn = Math.Min(Math.Max(range.GetFirstColumn(), bounds.GetFirstColumn()),bounds.GetLastColumn());
+                    endRow = Math.Max(Math.Min(range.GetLastRow(), bounds.GetLastRow()),bounds.GetFirstRow());
+                    endColumn = Math.Max(Math.Min(range.GetLastColumn(), bounds.GetLastColumn()),bounds.GetFirstColumn());
                 }
                 else
                 {
-                    startRow = bounds.Pe();
-                    startColumn = bounds.PZ();
-                    endRow = bounds.Ml();
-                    endColumn = bounds.MP();
+                    startRow = bounds.GetFirstRow();
+                    startColumn = bounds.GetFirstColumn();
+                    endRow = bounds.GetLastRow();
+                    endColumn = bounds.GetLastColumn();
                 }
 
                 range = new CellRange(sheet, startRow, startColumn, endRow, endColumn);
 
-                if (range.MM() <= 0 || range.Mf() <= 0)
+                if (range.GetRowCount() <= 0 || range.GetColumnCount() <= 0)
                 {
                     return null;
                 }
@@ -965,15 +965,15 @@ namespace MelmeTro.Support
 
                     if (recalculate)
                     {
-                        workbook.MU(!isSelect);
+                        workbook.Recalculate(!isSelect);
                     }
 
                     if (isSelect && source.Dirty)
                     {
                         try
                         {
-                            sheet.RegisterSheetName();
-                            workbook.Mc();
+                            sheet.SaveWorkbook();
+                            workbook.SaveFile();
                         }
                         catch (Exception)
                         {
@@ -1012,7 +1012,7 @@ namespace MelmeTro.Support
             private static void  FillDatabase(SheetRowSource source, SqliteDatabase database)
             {
                 RowSet rows = source.BuildRowSet();
-                Worksheet sheet = source.GetWorkbook();
+                Worksheet sheet = source.GetSheet();
                 CellKind[] kinds = rows.GetCellKinds();
 
                 StringList headers = new StringList();
@@ -1054,7 +1054,7 @@ namespace MelmeTro.Support
                                     database.AddParameter(((bool)value) ? 1 : 0);
                                     break;
                                     case CellKind.DateTime:
-                                    database.AddParameter(dateFormat.Pi((DateTime)value));
+                                    database.AddParameter(dateFormat.Format((DateTime)value));
                                     break;
                                     default:
                                     database.AddParameter(value);
@@ -1075,7 +1075,7 @@ namespace MelmeTro.Support
             private static void  CreateTable(RowSet rows, SqliteDatabase database)
             {
                 StringBuilder sql = new StringBuilder();
-                Worksheet sheet = rows.Source.GetWorkbook();
+                Worksheet sheet = rows.Source.GetSheet();
                 string[] headers = rows.GetHeaders();
                 CellKind[] kinds = rows.GetCellKinds();
 
@@ -1148,23 +1148,23 @@ namespace MelmeTro.Support
             {
                 int index = -1;
                 SheetLocation location = new SheetLocation();
-                location.l = sheetName;
+                location.SheetName = sheetName;
                 if ((index = sheetName.IndexOf('#')) > -1)
                 {
-                    location.l = StringUtil.Substring(sheetName, 0, index);
-                    location.P = StringUtil.Substring(sheetName, index+1);
+                    location.SheetName = StringUtil.Substring(sheetName, 0, index);
+                    location.Range = StringUtil.Substring(sheetName, index+1);
                 }
                 else
                 {
-                    DefinedName[] names = workbook.MH();
+                    DefinedName[] names = workbook.GetDefinedNames();
                     foreach (DefinedName definedName in names)
                     {
                         String name = definedName.Name;
                         if (name.ToLower().Equals(sheetName.ToLower()))
                         {
                             String value = definedName.Value;
-                            location.M = name;
-                            location.cqr = true;
+                            location.RangeName = name;
+                            location.IsNamedRange = true;
                             if ((index = value.IndexOf('!')) > -1)
                             {
                                 String sheetPart = StringUtil.Substring(value, 0, index);
@@ -1173,9 +1173,9 @@ namespace MelmeTro.Support
                                     sheetPart = StringUtil.Substring(sheetPart, 1, sheetPart.Length-1);
                                 }
 
-                                location.l = sheetPart;
-                                location.P = value.Substring(index+1).Replace("$", "");
-                                if (!CellAddress.Mo(location.P))
+                                location.SheetName = sheetPart;
+                                location.Range = value.Substring(index+1).Replace("$", "");
+                                if (!CellAddress.IsRangeReference(location.Range))
                                 {
                                     throw new MissingParameterException("Bad cell range encountered. Range: [" + value + "].");
                                 }
@@ -1187,12 +1187,12 @@ namespace MelmeTro.Support
                 }
 
                 bool found = false;
-                for (int i = 0; i < workbook.Mo(); i++)
+                for (int i = 0; i < workbook.GetSheetCount(); i++)
                 {
                     try
                     {
-                        Worksheet sheet = workbook.Mn(i);
-                        if (NameValidator.IsNullOrEmpty(location.l) || !sheet.GetName().ToLower().Equals(location.l.ToLower()))
+                        Worksheet sheet = workbook.GetSheet(i);
+                        if (NameValidator.IsNullOrEmpty(location.SheetName) || !sheet.GetName().ToLower().Equals(location.SheetName.ToLower()))
                             continue;
 
                         found = true;
@@ -1206,9 +1206,9 @@ namespace MelmeTro.Support
 
                 if (!found)
                 {
-                    String message = "The sheet " + location.l + " does not exist.";
+                    String message = "The sheet " + location.SheetName + " does not exist.";
 
-                    if (NameValidator.IsNullOrEmpty(location.P) == false || location.cqr)
+                    if (NameValidator.IsNullOrEmpty(location.Range) == false || location.IsNamedRange)
                         message += "You can only specify a range within an existing Sheet.";
 
                     throw new MissingParameterException(message);

@@ -388,7 +388,8 @@ namespace MelmeTro.Support {
         }
 
         /// <summary>
-        /// An item is skipped when it matches the pattern list patterns and does not match the ExcludedFiles list.
+        /// An item is skipped when it matches the pattern list patterns and does not match the
+        /// ExcludedFiles list.
         /// TotalBytes counts only the items that are kept. A busy component is refused with its
         /// running operation left as it is; on any other failure the list is cleared and the state
         /// reset before the error is thrown.

@@ -5,8 +5,8 @@ namespace MelmeTro.Support
 {
     /// <summary>
     /// The provider's log: a message goes to the log file when its level is at most the
-    /// verbosity. Location, LogFile and Verbosity keep the location, log file and verbosity of the connection opened
-    /// last.
+    /// verbosity. Location, LogFile and Verbosity keep the location, log file and verbosity of
+    /// the connection opened last.
     /// </summary>
     internal static class LogSettings
     {

@@ -386,8 +386,8 @@ namespace MelmeTro.Support
             {
                 baseName = aliasMap[columnName];
             }
-            // When ExecutionFlags.ReadByColumnName is set, tables not starting with "sys_" are read by the column
-            // name itself rather than the base name.
+            // When ExecutionFlags.ReadByColumnName is set, tables not starting with "sys_" are read
+            // by the column name itself rather than the base name.
             if (ExecutionFlags.ReadByColumnName && definition != null && !definition.TableAlias.StartsWith("sys_"))
             {
                 baseName = columnName;

@@ -43,12 +43,12 @@ namespace MelmeTro.Support
 
 			int high = this.cells.Count - 1;
 			cell = this.cells[high];
-			if (column == cell.csv)
+			if (column == cell.ColumnIndex)
 			{
 				return cell;
 			}
 
-			if (column > cell.csv)
+			if (column > cell.ColumnIndex)
 			{
 				if (!create)
 				{
@@ -65,7 +65,7 @@ namespace MelmeTro.Support
 			if (worksheet.GetRowData().CursorColumn < high)
 			{
 				cell = this.cells[worksheet.GetRowData().CursorColumn];
-				if (cell.csv == column)
+				if (cell.ColumnIndex == column)
 				{
 					worksheet.GetRowData().CursorColumn += 1;
 					return cell;
@@ -78,13 +78,13 @@ namespace MelmeTro.Support
 			{
 				mid = (low + high) / 2;
 				cell = this.cells[mid];
-				if (cell.csv == column)
+				if (cell.ColumnIndex == column)
 				{
 					worksheet.GetRowData().CursorColumn = mid + 1;
 					return cell;
 				}
 
-				if (cell.csv > column)
+				if (cell.ColumnIndex > column)
 				{
 					high = mid - 1;
 				}
@@ -101,7 +101,7 @@ namespace MelmeTro.Support
 
 			// After a failed search mid points next to the gap; stepping past a smaller column
 			// keeps the list sorted, e.g. columns 2,5 and column 4 inserts at index 1.
-			if (column > this.cells[mid].csv)
+			if (column > this.cells[mid].ColumnIndex)
 			{
 				mid += 1;
 			}
@@ -133,7 +133,7 @@ namespace MelmeTro.Support
 			bool blank = true;
 			foreach (Cell cell in this.cells)
 			{
-				if (!cell.Mi())
+				if (!cell.IsBlank())
 				{
 					blank = false;
 					break;
@@ -179,7 +179,7 @@ namespace MelmeTro.Support
 			builder.Mn(attributes.ToXml());
 			foreach (Cell cell in this.cells)
 			{
-				builder.Mn(cell.PV());
+				builder.Mn(cell.ToXml());
 			}
 			builder.Mo();
 			string xml = builder.ToString();

@@ -10,10 +10,10 @@ namespace MelmeTro.Support
         private MelmeTro.ExcelOps.calc.CellKind[] m_typeCodes;
         internal SheetRowSource Source;
         internal bool IsTransposed = false;
-        public RowSet(SheetRowSource cellValues, object[][] values)
+        public RowSet(SheetRowSource source, object[][] values)
         {
             this.m_values = values;
-            Source = cellValues;
+            Source = source;
         }
         public int GetRowCount()
         {
@@ -84,15 +84,15 @@ namespace MelmeTro.Support
             }
 
             object[] returnValues = new object[currentValues.Length + 1];
-            CellRange table = Source.GetRange();
+            CellRange range = Source.GetRange();
             int currentTableRow = -1;
             if (IsTransposed)
             {
-                currentTableRow = i + table.PZ() + 1;
+                currentTableRow = i + range.GetFirstColumn() + 1;
             }
             else
             {
-                currentTableRow = i + table.Pe() + 1;
+                currentTableRow = i + range.GetFirstRow() + 1;
             }
             switch (Source.GetRangeKind())
             {
@@ -111,15 +111,15 @@ namespace MelmeTro.Support
         private object ConvertValue(int colIndex, object value)
         {
             MelmeTro.ExcelOps.calc.CellKind typeCode = m_typeCodes[colIndex];
-            Worksheet table = Source.GetWorkbook();
-            bool allowNumericAccuracyLoss = table.GetWorkbook().Mi().Mn();
+            Worksheet sheet = Source.GetSheet();
+            bool date1904 = sheet.GetWorkbook().GetOptions().IsDate1904();
             bool result = false;
             if (value != null)
             {
                 switch (typeCode)
                 {
                     case CellKind.Number:
-                        if (CellAddress.Pe(value))
+                        if (CellAddress.IsNumber(value))
                         {
                             return value;
                         }
@@ -127,8 +127,8 @@ namespace MelmeTro.Support
                         {
 
                             double[] converted = new double[1];
-                            result = CellAddress.l(value,
-                                    converted, allowNumericAccuracyLoss,
+                            result = CellAddress.TryGetNumber(value,
+                                    converted, date1904,
                                     false, true, false, false, false);
                             if (result)
                             {
@@ -144,16 +144,16 @@ namespace MelmeTro.Support
                         }
                         else
                         {
-                            double[] tmpDouble = new double[1];
+                            double[] serial = new double[1];
                             DateTime[] converted = new DateTime[1];
-                            if (CellAddress.PT(value.ToString()))
+                            if (CellAddress.IsNumericText(value.ToString()))
                             {
-                                CellAddress.l((object)value.ToString(), tmpDouble, allowNumericAccuracyLoss, false, true, false, false, false);
-                                result = CellAddress.x(tmpDouble[0], converted, allowNumericAccuracyLoss, false);
+                                CellAddress.TryGetNumber((object)value.ToString(), serial, date1904, false, true, false, false, false);
+                                result = CellAddress.TryGetDateFromSerial(serial[0], converted, date1904, false);
                             }
                             else
                             {
-                                result = CellAddress.x(value.ToString(), converted, allowNumericAccuracyLoss, false);
+                                result = CellAddress.TryGetDate(value.ToString(), converted, date1904, false);
                             }
                             if (result)
                             {
@@ -165,7 +165,7 @@ namespace MelmeTro.Support
                     case CellKind.Boolean:
                         {
                             bool[] converted = new bool[1];
-                            result = CellAddress.l(value, converted, allowNumericAccuracyLoss, false, true, false, true);
+                            result = CellAddress.TryGetBoolean(value, converted, date1904, false, true, false, true);
                             if (result)
                             {
                                 return converted[0];

@@ -144,14 +144,14 @@ namespace MelmeTro.Support
 				for (int j = 0; j < row.CellCount(); j++)
 				{
 					Cell cell = row.CellAt(j);
-					if (cell.csv >= firstColumn && cell.csv <= lastColumn)
+					if (cell.ColumnIndex >= firstColumn && cell.ColumnIndex <= lastColumn)
 					{
 						// j-- offsets the removal so the following cell is not skipped.
 						row.RemoveCellAt(j--);
 						continue;
 					}
 
-					cell.Pi(firstColumn, -count);
+					cell.ShiftColumn(firstColumn, -count);
 				}
 			}
 		}
@@ -166,13 +166,13 @@ namespace MelmeTro.Support
 					Cell cell = row.CellAt(j);
 					// Cells that would be pushed past the last column are discarded rather than
 					// wrapped; cells before firstColumn stay where they are.
-					if (cell.csv >= firstColumn && cell.csv + count > Worksheet.MaxColumnIndex)
+					if (cell.ColumnIndex >= firstColumn && cell.ColumnIndex + count > Worksheet.MaxColumnIndex)
 					{
 						row.RemoveCellAt(j--);
 						continue;
 					}
 
-					cell.Pi(firstColumn, count);
+					cell.ShiftColumn(firstColumn, count);
 				}
 			}
 		}
@@ -205,7 +205,7 @@ namespace MelmeTro.Support
 					for (int j = 0; j < row.CellCount(); j++)
 					{
 						Cell cell = row.CellAt(j);
-						cell.PJ(firstRow, -count);
+						cell.ShiftRow(firstRow, -count);
 					}
 					i++;
 					continue;
@@ -248,7 +248,7 @@ namespace MelmeTro.Support
 				for (int j = 0; j < row.CellCount(); j++)
 				{
 					Cell cell = row.CellAt(j);
-					cell.PJ(firstRow, count);
+					cell.ShiftRow(firstRow, count);
 				}
 			}
 		}

@@ -6,11 +6,11 @@ namespace MelmeTro.Support
     internal sealed class SheetRowSource : RowSourceBase
     {
         private int m_lastRow = -1;
-        private Worksheet m_table;
+        private Worksheet m_sheet;
         private CellRange bounds;
         private HeaderLocation excelQueryHeaders;
         private CellKind[] m_columnKinds;
-        private bool m_hasHeaderRow;
+        private bool m_recalculate;
         private string m_criteria;
         private string m_name;
         internal bool Dirty = false;
@@ -31,7 +31,7 @@ namespace MelmeTro.Support
                 m_rowsRead++;
                 if (m_rowsRead > m_lastRow)
                 {
-                    m_table.ResetReader();
+                    m_sheet.StopReading();
                 }
             }
         }
@@ -41,117 +41,117 @@ namespace MelmeTro.Support
             m_rowsRead = 0;
             if (bounds != null)
             {
-                m_firstRow = bounds.Pe();
+                m_firstRow = bounds.GetFirstRow();
                 if (m_lastRow == -1)
                 {
-                    m_lastRow = bounds.MM();
+                    m_lastRow = bounds.GetRowCount();
                 }
             }
-            Worksheet m_tableRef = m_table;
+            Worksheet sheet = m_sheet;
             bool trackRowChanges = false;
             if (excelQueryHeaders == HeaderLocation.None || excelQueryHeaders == HeaderLocation.Second)
             {
                 if (m_lastRow != -1)
                 {
-                    if (!m_hasHeaderRow || m_table.GetWorkbook().Mi().B)
+                    if (!m_recalculate || m_sheet.GetWorkbook().GetOptions().TrackRowsWhenRecalculating)
                     {
                         trackRowChanges = string.IsNullOrEmpty(m_criteria);
                     }
                 }
             }
-            m_tableRef.TrackRowChanges = trackRowChanges;
+            sheet.TrackRowChanges = trackRowChanges;
         }
-        public void AttachWorkbook(Worksheet table)
+        public void AttachSheet(Worksheet sheet)
         {
-            m_table = table;
-            m_table.SetChangeListener(this);
+            m_sheet = sheet;
+            m_sheet.SetChangeListener(this);
         }
-        public Worksheet GetWorkbook()
+        public Worksheet GetSheet()
         {
-            Worksheet m_tableRef = m_table;
-            return m_tableRef;
+            Worksheet sheet = m_sheet;
+            return sheet;
         }
         private void DetectColumnKinds()
         {
             int row;
-            Row q;
+            Row dataRow;
             int col;
-            Cell c;
-            int jCol, iCol;
+            Cell cell;
+            int jCol, iRow;
             if (m_columnKinds == null)
             {
                 if (excelQueryHeaders == HeaderLocation.Second || excelQueryHeaders == HeaderLocation.None)
                 {
-                    m_columnKinds = new CellKind[bounds.MP() - bounds.PZ() + 1];
+                    m_columnKinds = new CellKind[bounds.GetLastColumn() - bounds.GetFirstColumn() + 1];
                     if (!Enabled)
                     {
                         return;
                     }
-                    row = bounds.Pe();
+                    row = bounds.GetFirstRow();
                     if (excelQueryHeaders == HeaderLocation.None)
                     {
                         row++;
                     }
-                    q = m_table.GetRowData().GetOrAddRow(row, false);
-                    if (q == null)
+                    dataRow = m_sheet.GetRowData().GetOrAddRow(row, false);
+                    if (dataRow == null)
                     {
                         return;
                     }
-                    col = bounds.PZ();
-                    while (col <= bounds.MP())
+                    col = bounds.GetFirstColumn();
+                    while (col <= bounds.GetLastColumn())
                     {
-                        c = q.GetOrAddCell(col, false);
-                        m_columnKinds[col - bounds.PZ()] = DetectCellKind(c);
+                        cell = dataRow.GetOrAddCell(col, false);
+                        m_columnKinds[col - bounds.GetFirstColumn()] = DetectCellKind(cell);
                         col++;
                     }
                 }
                 else
                 {
-                    m_columnKinds = new CellKind[bounds.Ml() - bounds.Pe() + 1];
+                    m_columnKinds = new CellKind[bounds.GetLastRow() - bounds.GetFirstRow() + 1];
                     if (!Enabled)
                     {
                         return;
                     }
-                    jCol = bounds.PZ();
+                    jCol = bounds.GetFirstColumn();
                     if (excelQueryHeaders == HeaderLocation.FirstAndSecond)
                     {
                         jCol++;
                     }
-                    for (iCol = bounds.Pe(); iCol <= bounds.Ml(); iCol++)
+                    for (iRow = bounds.GetFirstRow(); iRow <= bounds.GetLastRow(); iRow++)
                     {
-                        q = m_table.GetRowData().GetOrAddRow(iCol, false);
-                        c = null;
-                        if (q != null)
+                        dataRow = m_sheet.GetRowData().GetOrAddRow(iRow, false);
+                        cell = null;
+                        if (dataRow != null)
                         {
-                            c = q.GetOrAddCell(jCol, false);
+                            cell = dataRow.GetOrAddCell(jCol, false);
                         }
-                        m_columnKinds[iCol - bounds.Pe()] = DetectCellKind(c);
+                        m_columnKinds[iRow - bounds.GetFirstRow()] = DetectCellKind(cell);
                     }
                 }
             }
         }
         private CellKind DetectCellKind(Cell cell)
         {
-            bool allowNumericAccuracyLoss;
+            bool date1904;
             CellKind kind;
-            if (cell == null || cell.PZ() == null || cell.PZ().Equals(""))
+            if (cell == null || cell.GetValue() == null || cell.GetValue().Equals(""))
             {
                 kind = CellKind.Str;
             }
             else
             {
-                allowNumericAccuracyLoss = m_table.GetWorkbook().Mi().Mn();
-                if (cell.MH() == CellKind.General)
+                date1904 = m_sheet.GetWorkbook().GetOptions().IsDate1904();
+                if (cell.GetKind() == CellKind.General)
                 {
-                    if (CellAddress.l(cell.PZ(), new double[1], allowNumericAccuracyLoss, false, true, false, false, false))
+                    if (CellAddress.TryGetNumber(cell.GetValue(), new double[1], date1904, false, true, false, false, false))
                     {
                         kind = CellKind.Number;
                     }
-                    else if (CellAddress.x(cell.PZ(), new DateTime[1], allowNumericAccuracyLoss, false))
+                    else if (CellAddress.TryGetDate(cell.GetValue(), new DateTime[1], date1904, false))
                     {
                         kind = CellKind.DateTime;
                     }
-                    else if (CellAddress.l(cell.PZ(), new bool[1], allowNumericAccuracyLoss, false, false, false, true))
+                    else if (CellAddress.TryGetBoolean(cell.GetValue(), new bool[1], date1904, false, false, false, true))
                     {
                         kind = CellKind.Boolean;
                     }
@@ -162,7 +162,7 @@ namespace MelmeTro.Support
                 }
                 else
                 {
-                    kind = cell.MH();
+                    kind = cell.GetKind();
                 }
             }
             return kind;
@@ -170,19 +170,19 @@ namespace MelmeTro.Support
         public RowSet BuildRowSet()
         {
             this.DetectColumnKinds();
-            int rowMin = bounds.Pe();
-            int colMin = bounds.PZ();
-            int rowMax = bounds.Ml();
-            int colMax = bounds.MP();
-            bool autoDiscoverType = false;
+            int rowMin = bounds.GetFirstRow();
+            int colMin = bounds.GetFirstColumn();
+            int rowMax = bounds.GetLastRow();
+            int colMax = bounds.GetLastColumn();
+            bool transposed = false;
             switch (excelQueryHeaders)
             {
                 case HeaderLocation.FirstAndSecond:
                     colMin++;
-                    autoDiscoverType = true;
+                    transposed = true;
                     break;
                 case HeaderLocation.First:
-                    autoDiscoverType = true;
+                    transposed = true;
                     break;
                 case HeaderLocation.None:
                     rowMin++;
@@ -197,7 +197,7 @@ namespace MelmeTro.Support
             for (int iRow = rowMin; iRow <= rowMax; iRow++)
             {
                 Row row;
-                row = this.m_table.GetRowData().GetOrAddRow(iRow, false);
+                row = this.m_sheet.GetRowData().GetOrAddRow(iRow, false);
                 if (row == null)
                 {
                     continue;
@@ -211,18 +211,18 @@ namespace MelmeTro.Support
                     {
                         continue;
                     }
-                    values[iRow - rowMin][jCol - colMin] = cell.PZ();
+                    values[iRow - rowMin][jCol - colMin] = cell.GetValue();
                 }
             }
 
-            RowSet dataReader = new RowSet(this, values);
-            dataReader.SetHeaders(this.GetColumnNames());
-            dataReader.SetCellKinds(this.m_columnKinds);
-            dataReader.IsTransposed = autoDiscoverType;
+            RowSet rowSet = new RowSet(this, values);
+            rowSet.SetHeaders(this.GetColumnNames());
+            rowSet.SetCellKinds(this.m_columnKinds);
+            rowSet.IsTransposed = transposed;
 
-            return dataReader;
+            return rowSet;
         }
-        public void WriteColumnSchema(MelmeTro.MIRORELContext item)
+        public void WriteColumnSchema(MelmeTro.MIRORELContext context)
         {
             this.DetectColumnKinds();
             string[] columnNames = this.GetColumnNames();
@@ -231,30 +231,30 @@ namespace MelmeTro.Support
             string keyColumnName = "ColumnName";
             string keyDataType = "DataType";
 
-            item.SetOutput(keyColumnName, "Id");
-            item.SetOutput(keyDataType, "int");
-            item.PushItem();
+            context.SetOutput(keyColumnName, "Id");
+            context.SetOutput(keyDataType, "int");
+            context.PushItem();
 
             for (int i = 0; i < columnNames.Length; i++)
             {
-                item.SetOutput(keyColumnName, columnNames[i]);
+                context.SetOutput(keyColumnName, columnNames[i]);
 
                 switch (this.m_columnKinds[i])
                 {
                     case MelmeTro.ExcelOps.calc.CellKind.Boolean:
-                        item.SetOutput(keyDataType, "bool");
+                        context.SetOutput(keyDataType, "bool");
                         break;
                     case MelmeTro.ExcelOps.calc.CellKind.Number:
-                        item.SetOutput(keyDataType, "double");
+                        context.SetOutput(keyDataType, "double");
                         break;
                     case MelmeTro.ExcelOps.calc.CellKind.DateTime:
-                        item.SetOutput(keyDataType, "datetime");
+                        context.SetOutput(keyDataType, "datetime");
                         break;
                     default:
-                        item.SetOutput(keyDataType, "string");
+                        context.SetOutput(keyDataType, "string");
                         break;
                 }
-                item.PushItem();
+                context.PushItem();
             }
         }
         public string[] GetColumnNames()
@@ -264,10 +264,10 @@ namespace MelmeTro.Support
                 return m_columnNames;
             }
 
-            int rowMin = bounds.Pe();
-            int colMin = bounds.PZ();
-            int rowMax = bounds.Ml();
-            int colMax = bounds.MP();
+            int rowMin = bounds.GetFirstRow();
+            int colMin = bounds.GetFirstColumn();
+            int rowMax = bounds.GetLastRow();
+            int colMax = bounds.GetLastColumn();
 
             switch (excelQueryHeaders)
             {
@@ -276,7 +276,7 @@ namespace MelmeTro.Support
                     if (excelQueryHeaders == HeaderLocation.None)
                     {
                         m_columnNames = new string[colMax - colMin + 1];
-                        Row firstRow = this.m_table.GetRowData().GetOrAddRow(rowMin, false);
+                        Row firstRow = this.m_sheet.GetRowData().GetOrAddRow(rowMin, false);
                         for (int iCol = colMin; iCol <= colMax; ++iCol)
                         {
                             int colIndex = iCol - colMin;
@@ -284,13 +284,13 @@ namespace MelmeTro.Support
                             {
                                 Cell firstRowCell = firstRow == null ? null : firstRow.GetOrAddCell(iCol, false);
 
-                                if (firstRowCell != null && !NameValidator.IsNullOrEmpty(firstRowCell.Ml()))
+                                if (firstRowCell != null && !NameValidator.IsNullOrEmpty(firstRowCell.GetText()))
                                 {
-                                    m_columnNames[colIndex] = firstRowCell.Ml();
+                                    m_columnNames[colIndex] = firstRowCell.GetText();
                                 }
                                 else
                                 {
-                                    m_columnNames[colIndex] = CellAddress.MB(iCol);
+                                    m_columnNames[colIndex] = CellAddress.ToColumnLetters(iCol);
                                 }
                             }
                             else
@@ -304,7 +304,7 @@ namespace MelmeTro.Support
                         m_columnNames = new string[colMax - colMin + 1];
                         for (int iCol = colMin; iCol <= colMax; ++iCol)
                         {
-                            m_columnNames[iCol - colMin] = CellAddress.MB(iCol);
+                            m_columnNames[iCol - colMin] = CellAddress.ToColumnLetters(iCol);
                         }
                     }
                     break;
@@ -321,14 +321,14 @@ namespace MelmeTro.Support
                                 m_columnNames[rowIndex] = m_headerNames[rowIndex];
                                 continue;
                             }
-                            Row row = this.m_table.GetRowData().GetOrAddRow(iRow, false);
+                            Row row = this.m_sheet.GetRowData().GetOrAddRow(iRow, false);
                             string proposedCellValue = null;
                             if (row != null)
                             {
                                 Cell cell = row.GetOrAddCell(colMin, false);
                                 if (cell != null)
                                 {
-                                    string cellValue = cell.Ml();
+                                    string cellValue = cell.GetText();
                                     if (!string.IsNullOrEmpty(cellValue))
                                     {
                                         proposedCellValue = cellValue;
@@ -395,9 +395,9 @@ namespace MelmeTro.Support
         {
             this.m_lastRow = lastRow;
         }
-        public void SetHasHeaderRow(bool hasHeaderRow)
+        public void SetRecalculate(bool recalculate)
         {
-            this.m_hasHeaderRow = hasHeaderRow;
+            this.m_recalculate = recalculate;
         }
         public void SetCriteria(string criteria)
         {

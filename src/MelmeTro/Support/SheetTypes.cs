@@ -27,15 +27,15 @@ namespace MelmeTro.Support
 	internal enum AccessMode { select, update }
 
 	/// <summary>
-	/// A sheet input resolved: l the sheet, P the range in it, M the defined name it came from,
-	/// cqr whether it came from one.
+	/// A sheet input resolved: the sheet, the range in it, the defined name it came from, and
+	/// whether it came from one.
 	/// </summary>
 	internal sealed class SheetLocation
 	{
-		public string l;
-		public string P;
-		public string M;
-		public bool cqr;
+		public string SheetName;
+		public string Range;
+		public string RangeName;
+		public bool IsNamedRange;
 	}
 
 	/// <summary>
@@ -70,7 +70,7 @@ namespace MelmeTro.Support
 			format = Regex.Replace(pattern, "S+", m => "\u0001" + m.Length + "\u0001");
 		}
 
-		public string Pi(DateTime date)
+		public string Format(DateTime date)
 		{
 			string text = date.ToString(Regex.Replace(format, "\u0001\\d+\u0001", "'$0'"), CultureInfo.InvariantCulture);
 			return Regex.Replace(text, "\u0001(\\d+)\u0001", m => date.Millisecond.ToString(new string('0', int.Parse(m.Groups[1].Value))));

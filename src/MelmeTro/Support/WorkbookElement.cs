@@ -14,14 +14,14 @@ namespace MelmeTro.Support
 		/// </summary>
 		public int GetOrder()
 		{
-			int order = CreateWithAttributes(Tag);
+			int order = GetOrder(Tag);
 			return order;
 		}
 
 		/// <summary>
-		/// Hides the base factory; this variant returns a position, not an element.
+		/// The position of tag in elementOrder, or -1 for an unknown tag.
 		/// </summary>
-		public static new int CreateWithAttributes(string tag)
+		public static int GetOrder(string tag)
 		{
 			for (int i = 0; i < WorkbookElement.elementOrder.Length; i++)
 			{

@@ -30,7 +30,7 @@ namespace MelmeTro.Support
 		private StringAccumulator textBuffer = new StringAccumulator();
 		private MyHashtable<int, SharedFormula> sharedFormulas = new MyHashtable<int, SharedFormula>();
 		private XmlPullReader reader;
-		internal bool IsParsing = true;
+		internal bool IsLoaded = true;
 		public bool TrackRowChanges = false;
 		private string relationshipId;
 		private bool collectingText;
@@ -61,7 +61,7 @@ namespace MelmeTro.Support
 
 		public void SetCellValue(int row, int column, object value)
 		{
-			bool valid = CellAddress.PJ(row, column);
+			bool valid = CellAddress.IsValidCell(row, column);
 			if (!valid)
 			{
 				// Only coordinates rejected by the range check raise; values are stored without
@@ -70,14 +70,14 @@ namespace MelmeTro.Support
 			}
 
 			Cell cell = sheetData.GetOrAddCell(row, column, true);
-			cell.PQ(value, true);
+			cell.SetValue(value, true);
 		}
 
 		public void SetCellValueByRef(string reference, object value)
 		{
 			int[] row = new int[1];
 			int[] column = new int[1];
-			CellAddress.J(reference, row, column);
+			CellAddress.ParseReference(reference, row, column);
 			this.SetCellValue(row[0], column[0], value);
 		}
 
@@ -90,35 +90,35 @@ namespace MelmeTro.Support
 			}
 
 			Cell cell = sheetData.GetOrAddCell(row, column, true);
-			cell.Ps(formula, true);
+			cell.SetFormula(formula, true);
 		}
 
 		public void SetCellFormulaByRef(string reference, string formula)
 		{
 			int[] row = new int[1];
 			int[] column = new int[1];
-			CellAddress.J(reference, row, column);
+			CellAddress.ParseReference(reference, row, column);
 			this.SetCellFormula(row[0], column[0], formula);
 		}
 
-		public void NotifyUpdate(int row, int column)
+		public void DeleteColumns(int firstColumn, int count)
 		{
-			workbook.MJ().U(this, row, column);
+			workbook.GetSheetStructure().DeleteColumns(this, firstColumn, count);
 		}
 
-		public void NotifyDelete(int row, int column)
+		public void InsertColumns(int firstColumn, int count)
 		{
-			workbook.MJ().H(this, row, column);
+			workbook.GetSheetStructure().InsertColumns(this, firstColumn, count);
 		}
 
-		public void NotifyMove(int row, int column)
+		public void InsertRows(int firstRow, int count)
 		{
-			workbook.MJ().i(this, row, column);
+			workbook.GetSheetStructure().InsertRows(this, firstRow, count);
 		}
 
-		public void NotifyAdd(int row, int column)
+		public void DeleteRows(int firstRow, int count)
 		{
-			workbook.MJ().K(this, row, column);
+			workbook.GetSheetStructure().DeleteRows(this, firstRow, count);
 		}
 
 		public string GetName()
@@ -146,15 +146,15 @@ namespace MelmeTro.Support
 
 		public void ParseSheetXml(string xml)
 		{
-			// IsParsing is false while reading and is restored only if parsing completes; an
+			// IsLoaded is false while reading and is restored only if parsing completes; an
 			// exception leaves it false.
-			IsParsing = false;
+			IsLoaded = false;
 			reader = new XmlPullReader(xml);
 			while (reader.Mo())
 			{
 				parser.fZ(reader.MU());
 			}
-			IsParsing = true;
+			IsLoaded = true;
 		}
 
 		public string ToXml()
@@ -194,9 +194,9 @@ namespace MelmeTro.Support
 			return xml;
 		}
 
-		public void RegisterSheetName()
+		public void SaveWorkbook()
 		{
-			workbook.Mc(name);
+			workbook.SaveFile(name);
 		}
 
 		internal void SetChangeListener(RowSourceBase listener)
@@ -208,7 +208,7 @@ namespace MelmeTro.Support
 		{
 			int[] row = new int[1];
 			int[] column = new int[1];
-			CellAddress.J(reference, row, column);
+			CellAddress.ParseReference(reference, row, column);
 			Cell cell = sheetData.GetOrAddCell(row[0], column[0], true);
 			return cell;
 		}
@@ -219,7 +219,7 @@ namespace MelmeTro.Support
 			return result;
 		}
 
-		internal void ResetReader()
+		internal void StopReading()
 		{
 			reader.Mn();
 		}
@@ -266,14 +266,14 @@ namespace MelmeTro.Support
 				for (int j = 0; j < row.CellCount(); j++)
 				{
 					Cell cell = row.CellAt(j);
-					if (cell.Mi())
+					if (cell.IsBlank())
 					{
 						continue;
 					}
 
-					if (cell.csv < minColumn || minColumn < 0)
+					if (cell.ColumnIndex < minColumn || minColumn < 0)
 					{
-						minColumn = cell.csv;
+						minColumn = cell.ColumnIndex;
 					}
 				}
 			}
@@ -291,14 +291,14 @@ namespace MelmeTro.Support
 				for (int j = 0; j < row.CellCount(); j++)
 				{
 					Cell cell = row.CellAt(j);
-					if (cell.Mi())
+					if (cell.IsBlank())
 					{
 						continue;
 					}
 
-					if (cell.csv > maxColumn)
+					if (cell.ColumnIndex > maxColumn)
 					{
-						maxColumn = cell.csv;
+						maxColumn = cell.ColumnIndex;
 					}
 				}
 			}
@@ -415,73 +415,73 @@ namespace MelmeTro.Support
 			{
 				collectingText = false;
 				string text = textBuffer.ToText();
-				switch (currentCell.MH())
+				switch (currentCell.GetKind())
 				{
 					case CellKind.Boolean:
-						currentCell.PQ("1".Equals(text), false);
+						currentCell.SetValue("1".Equals(text), false);
 						break;
 					case CellKind.Error:
 						break;
 					case CellKind.InlineString:
-						currentCell.PQ(text, false);
+						currentCell.SetValue(text, false);
 						break;
 					case CellKind.SharedString:
 						// The cell keeps the raw index text and is given the resolved shared
 						// string as its value.
 						int stringIndex = int.Parse(text);
-						currentCell.PD(text);
-						currentCell.PQ(workbook.Mi(stringIndex), false);
+						currentCell.SetRawText(text);
+						currentCell.SetValue(workbook.GetSharedString(stringIndex), false);
 						break;
 					case CellKind.Str:
 					default:
-						int formatIndex = currentCell.MK();
-						CellKind kind = currentCell.MH();
+						int formatIndex = currentCell.GetStyle();
+						CellKind kind = currentCell.GetKind();
 						bool isDate = kind == CellKind.DateTime;
 						bool isNumber = kind == CellKind.Number || kind == CellKind.General;
 						CellFormat format = null;
 						if (formatIndex > -1)
 						{
-							format = workbook.Ms().MG(formatIndex);
+							format = workbook.GetStyles().GetCellFormat(formatIndex);
 						}
 
 						// Cells without a date type still count as dates when their number format
 						// is marked as a date format.
-						isDate = isDate || (format != null && format.l && format.dbi != null && format.dbi.Mn());
+						isDate = isDate || (format != null && format.HasNumberFormat && format.NumberFormat != null && format.NumberFormat.IsDateFormat());
 						bool converted = false;
 						if (isDate)
 						{
 							System.DateTime[] date = new System.DateTime[1];
 							// Numeric text is converted to a serial number and then to a date;
 							// other text is parsed as a date directly.
-							if (CellAddress.PT(text))
+							if (CellAddress.IsNumericText(text))
 							{
 								double[] number = new double[1];
-								CellAddress.l(text, number, workbook.Mi().Mn(), false, true, false, false, false);
-								converted = CellAddress.x(number[0], date, workbook.Mi().Mn(), false);
+								CellAddress.TryGetNumber(text, number, workbook.GetOptions().IsDate1904(), false, true, false, false, false);
+								converted = CellAddress.TryGetDateFromSerial(number[0], date, workbook.GetOptions().IsDate1904(), false);
 							}
 							else
 							{
-								converted = CellAddress.x(text, date, workbook.Mi().Mn(), false);
+								converted = CellAddress.TryGetDate(text, date, workbook.GetOptions().IsDate1904(), false);
 							}
 
 							if (converted)
 							{
-								currentCell.PQ(date[0], false);
-								currentCell.PD(text);
-								currentCell.csz = true;
+								currentCell.SetValue(date[0], false);
+								currentCell.SetRawText(text);
+								currentCell.ParsedAsDate = true;
 							}
 						}
 						else
 						{
-							if (isNumber || (format != null && format.l))
+							if (isNumber || (format != null && format.HasNumberFormat))
 							{
 								double[] number = new double[1];
-								converted = CellAddress.l(text, number, workbook.Mi().Mn(), false, true, false, false, false);
+								converted = CellAddress.TryGetNumber(text, number, workbook.GetOptions().IsDate1904(), false, true, false, false, false);
 								if (converted)
 								{
-									currentCell.PQ(number[0], false);
-									currentCell.PD(text);
-									currentCell.csy = true;
+									currentCell.SetValue(number[0], false);
+									currentCell.SetRawText(text);
+									currentCell.ParsedAsNumber = true;
 								}
 							}
 						}
@@ -489,7 +489,7 @@ namespace MelmeTro.Support
 						// Text that converts to neither keeps its raw string so no value is lost.
 						if (!converted)
 						{
-							currentCell.PQ(text, false);
+							currentCell.SetValue(text, false);
 						}
 
 						break;
@@ -500,7 +500,7 @@ namespace MelmeTro.Support
 			}
 			else if (element.Equals("is"))
 			{
-				currentCell.PD(reader.MH());
+				currentCell.SetRawText(reader.MH());
 				return ;
 			}
 
@@ -513,7 +513,7 @@ namespace MelmeTro.Support
 					// value.
 					try
 					{
-						currentCell.Pe(formula);
+						currentCell.SetFormulaText(formula);
 					}
 					catch (Exception)
 					{
@@ -528,7 +528,7 @@ namespace MelmeTro.Support
 					{
 						try
 						{
-							SharedFormula sharedFormula = currentCell.MB();
+							SharedFormula sharedFormula = currentCell.ToSharedFormula();
 							sharedFormulas.Put(this.sharedFormulaIndex, sharedFormula);
 						}
 						catch (Exception)
@@ -542,7 +542,7 @@ namespace MelmeTro.Support
 						{
 							try
 							{
-								currentCell.PT(sharedFormula);
+								currentCell.ApplySharedFormula(sharedFormula);
 							}
 							catch (Exception)
 							{
@@ -593,17 +593,17 @@ namespace MelmeTro.Support
 					currentCell = this.GetCell(reference);
 					if (type.Length > 0)
 					{
-						currentCell.PZ(Worksheet.cellKinds.Get(type));
+						currentCell.SetKind(Worksheet.cellKinds.Get(type));
 					}
 
 					if (style.Length > 0)
 					{
-						currentCell.MP(int.Parse(style));
+						currentCell.SetStyle(int.Parse(style));
 					}
 
 					XmlElement attributes = XmlElement.CreateWithAttributes("c");
 					attributes.ReadAttributes(parser);
-					currentCell.Ml(attributes);
+					currentCell.SetAttributes(attributes);
 				}
 				catch (Exception)
 				{

@@ -29,9 +29,9 @@ namespace MelmeTro.ExcelOps.calc
 	/// </summary>
 	internal sealed class Cell
 	{
-		internal int csv;
-		internal bool csy;
-		internal bool csz;
+		internal int ColumnIndex;
+		internal bool ParsedAsNumber;
+		internal bool ParsedAsDate;
 		private int row;
 		private Worksheet sheet;
 		private CellKind kind = CellKind.General;
@@ -45,33 +45,33 @@ namespace MelmeTro.ExcelOps.calc
 		{
 			this.sheet = sheet;
 			this.row = row;
-			csv = column;
+			ColumnIndex = column;
 		}
 
 		internal int Row { get { return row; } }
 
 		internal string Formula { get { return formula; } }
 
-		public Worksheet Pe() { return sheet; }
+		public Worksheet GetSheet() { return sheet; }
 
 		// A date value is a date cell, whatever its t says (t="n" with a date number format).
-		public CellKind MH() { return value is DateTime ? CellKind.DateTime : kind; }
+		public CellKind GetKind() { return value is DateTime ? CellKind.DateTime : kind; }
 
-		public void PZ(CellKind kind) { this.kind = kind; }
+		public void SetKind(CellKind kind) { this.kind = kind; }
 
-		public object PZ() { return value; }
+		public object GetValue() { return value; }
 
-		public int MK() { return style; }
+		public int GetStyle() { return style; }
 
-		public void MP(int style) { this.style = style; }
+		public void SetStyle(int style) { this.style = style; }
 
-		public void Ml(XmlElement attributes) { this.attributes = attributes; }
+		public void SetAttributes(XmlElement attributes) { this.attributes = attributes; }
 
 		/// <summary>
 		/// Sets the value. A user's text that is a number is stored as a number, and empty text
 		/// clears the cell; a user's value replaces the formula.
 		/// </summary>
-		public void PQ(object value, bool userEdit)
+		public void SetValue(object value, bool userEdit)
 		{
 			if (userEdit)
 			{
@@ -87,7 +87,7 @@ namespace MelmeTro.ExcelOps.calc
 
 			bool changed = !object.Equals(this.value, value);
 			this.value = value;
-			if (sheet.IsParsing)
+			if (sheet.IsLoaded)
 			{
 				raw = null;
 				if (changed || userEdit)
@@ -99,15 +99,15 @@ namespace MelmeTro.ExcelOps.calc
 		/// The text the value was read from; for an inline string, the raw cell text whose
 		/// &lt;t&gt; elements give the value.
 		/// </summary>
-		public void PD(string text)
+		public void SetRawText(string text)
 		{
 			raw = text;
 			if (kind == CellKind.InlineString)
 			{
-				StringBuilder s = new StringBuilder();
+				StringBuilder sb = new StringBuilder();
 				foreach (Match m in Regex.Matches(text, "<(?:\\w+:)?t(?:\\s[^>]*)?>([^<]*)</(?:\\w+:)?t>"))
-					s.Append(m.Groups[1].Value);
-				value = System.Net.WebUtility.HtmlDecode(s.ToString());
+					sb.Append(m.Groups[1].Value);
+				value = System.Net.WebUtility.HtmlDecode(sb.ToString());
 				raw = null;
 			}
 		}
@@ -115,7 +115,7 @@ namespace MelmeTro.ExcelOps.calc
 		/// <summary>
 		/// The value as text (numbers invariant, booleans TRUE/FALSE), or null.
 		/// </summary>
-		public string Ml()
+		public string GetText()
 		{
 			if (value is bool)
 				return (bool)value ? "TRUE" : "FALSE";
@@ -128,7 +128,7 @@ namespace MelmeTro.ExcelOps.calc
 			return value == null ? null : value.ToString();
 		}
 
-		public void Ps(string formula, bool userEdit)
+		public void SetFormula(string formula, bool userEdit)
 		{
 			this.formula = NameValidator.IsNullOrEmpty(formula) ? null : formula;
 			value = null;
@@ -137,37 +137,37 @@ namespace MelmeTro.ExcelOps.calc
 				Changed();
 		}
 
-		public void Pe(string formula)
+		public void SetFormulaText(string formula)
 		{
 			this.formula = formula;
 		}
 
-		public SharedFormula MB()
+		public SharedFormula ToSharedFormula()
 		{
 			SharedFormula shared = new SharedFormula();
 			shared.Formula = formula;
 			shared.Row = row;
-			shared.Column = csv;
+			shared.Column = ColumnIndex;
 			return shared;
 		}
 
-		public void PT(SharedFormula shared)
+		public void ApplySharedFormula(SharedFormula shared)
 		{
-			formula = FormulaEngine.Offset(shared.Formula, row - shared.Row, csv - shared.Column);
+			formula = FormulaEngine.Offset(shared.Formula, row - shared.Row, ColumnIndex - shared.Column);
 		}
 
-		public bool Mi()
+		public bool IsBlank()
 		{
 			return formula == null && (value == null || "".Equals(value));
 		}
 
-		public void Pi(int firstColumn, int delta)
+		public void ShiftColumn(int firstColumn, int delta)
 		{
-			if (csv >= firstColumn)
-				csv += delta;
+			if (ColumnIndex >= firstColumn)
+				ColumnIndex += delta;
 		}
 
-		public void PJ(int firstRow, int delta)
+		public void ShiftRow(int firstRow, int delta)
 		{
 			if (row >= firstRow)
 				row += delta;
@@ -175,7 +175,7 @@ namespace MelmeTro.ExcelOps.calc
 
 		private void Changed()
 		{
-			sheet.NotifyChanged(row, csv);
+			sheet.NotifyChanged(row, ColumnIndex);
 			sheet.GetWorkbook().CellChanged(this);
 		}
 
@@ -183,12 +183,12 @@ namespace MelmeTro.ExcelOps.calc
 		/// The c element: the read attributes with r and t rewritten, the formula, and the value
 		/// (text as an inline string unless it is the unchanged shared string it was read as).
 		/// </summary>
-		public string PV()
+		public string ToXml()
 		{
 			XmlElement element = XmlElement.CreateWithAttributes("c");
 			if (attributes != null)
 				element.Attributes.AddRange(attributes.Attributes);
-			element.SetAttribute("r", CellAddress.MB(csv) + (row + 1));
+			element.SetAttribute("r", CellAddress.ToColumnLetters(ColumnIndex) + (row + 1));
 			element.RemoveAttribute("t");
 			if (style >= 0)
 				element.SetAttribute("s", "" + style);
@@ -212,7 +212,7 @@ namespace MelmeTro.ExcelOps.calc
 				if (text == null)
 				{
 					text = value is bool ? ((bool)value ? "1" : "0") : value is double ? ((double)value).ToString("R", CultureInfo.InvariantCulture)
-						: value is DateTime ? CellAddress.ToSerial((DateTime)value, sheet.GetWorkbook().Mi().Mn()).ToString("R", CultureInfo.InvariantCulture) : Ml();
+						: value is DateTime ? CellAddress.ToSerial((DateTime)value, sheet.GetWorkbook().GetOptions().IsDate1904()).ToString("R", CultureInfo.InvariantCulture) : GetText();
 				}
 				content.Append("<v>").Append(FeedHelper.W(text)).Append("</v>");
 			}

@@ -14,7 +14,7 @@ namespace MelmeTro.ExcelOps.calc
 		/// <summary>
 		/// The range returned when a name does not give one.
 		/// </summary>
-		public static readonly CellRange cta = new CellRange(null, -1, -1, -1, -1);
+		public static readonly CellRange Empty = new CellRange(null, -1, -1, -1, -1);
 		private Worksheet sheet;
 		private int firstRow, firstColumn, lastRow, lastColumn;
 
@@ -28,15 +28,15 @@ namespace MelmeTro.ExcelOps.calc
 			string[] parts = reference.Split(':');
 			if (parts.Length > 2)
 				throw new WorksheetException(ErrorCode.B, "Bad cell range: " + reference);
-			int[] r = new int[1], c = new int[1];
-			CellAddress.J(parts[0], r, c);
-			firstRow = lastRow = r[0];
-			firstColumn = lastColumn = c[0];
+			int[] row = new int[1], column = new int[1];
+			CellAddress.ParseReference(parts[0], row, column);
+			firstRow = lastRow = row[0];
+			firstColumn = lastColumn = column[0];
 			if (parts.Length == 2)
 			{
-				CellAddress.J(parts[1], r, c);
-				lastRow = r[0];
-				lastColumn = c[0];
+				CellAddress.ParseReference(parts[1], row, column);
+				lastRow = row[0];
+				lastColumn = column[0];
 			}
 		}
 
@@ -49,21 +49,21 @@ namespace MelmeTro.ExcelOps.calc
 			this.lastColumn = lastColumn;
 		}
 
-		public Worksheet PT() { return sheet; }
+		public Worksheet GetSheet() { return sheet; }
 
-		public int Pe() { return firstRow; }
+		public int GetFirstRow() { return firstRow; }
 
-		public int PZ() { return firstColumn; }
+		public int GetFirstColumn() { return firstColumn; }
 
-		public int Ml() { return lastRow; }
+		public int GetLastRow() { return lastRow; }
 
-		public int MP() { return lastColumn; }
+		public int GetLastColumn() { return lastColumn; }
 
-		public int MM() { return lastRow - firstRow + 1; }
+		public int GetRowCount() { return lastRow - firstRow + 1; }
 
-		public int Mf() { return lastColumn - firstColumn + 1; }
+		public int GetColumnCount() { return lastColumn - firstColumn + 1; }
 
-		public bool U(Worksheet sheet, int row, int column)
+		public bool Contains(Worksheet sheet, int row, int column)
 		{
 			return sheet == this.sheet && row >= firstRow && row <= lastRow && column >= firstColumn && column <= lastColumn;
 		}
@@ -71,18 +71,18 @@ namespace MelmeTro.ExcelOps.calc
 		/// <summary>
 		/// The absolute reference with the sheet name, e.g. 'My Sheet'!$A$1:$C$5.
 		/// </summary>
-		public string MB()
+		public string ToAbsoluteReference()
 		{
-			string a = "$" + CellAddress.MB(firstColumn) + "$" + (firstRow + 1), b = "$" + CellAddress.MB(lastColumn) + "$" + (lastRow + 1);
-			return CellAddress.QuoteSheet(sheet.GetName()) + "!" + a + (a == b ? "" : ":" + b);
+			string first = "$" + CellAddress.ToColumnLetters(firstColumn) + "$" + (firstRow + 1), last = "$" + CellAddress.ToColumnLetters(lastColumn) + "$" + (lastRow + 1);
+			return CellAddress.QuoteSheet(sheet.GetName()) + "!" + first + (first == last ? "" : ":" + last);
 		}
 
 		public override string ToString()
 		{
 			if (firstRow < 0 || firstColumn < 0)
 				return "A1";
-			string a = CellAddress.MB(firstColumn) + (firstRow + 1), b = CellAddress.MB(lastColumn) + (lastRow + 1);
-			return a == b ? a : a + ":" + b;
+			string first = CellAddress.ToColumnLetters(firstColumn) + (firstRow + 1), last = CellAddress.ToColumnLetters(lastColumn) + (lastRow + 1);
+			return first == last ? first : first + ":" + last;
 		}
 	}
 
@@ -93,19 +93,19 @@ namespace MelmeTro.ExcelOps.calc
 	{
 		private static readonly Regex Reference = new Regex("^\\$?([A-Za-z]{1,3})\\$?([0-9]{1,7})$");
 
-		public static void J(string reference, int[] row, int[] column)
+		public static void ParseReference(string reference, int[] row, int[] column)
 		{
 			Match m = Reference.Match(reference == null ? "" : reference.Trim());
 			if (!m.Success)
 				throw new WorksheetException(ErrorCode.B, "Bad cell reference: " + reference);
-			int c = 0;
+			int columnNumber = 0;
 			foreach (char ch in m.Groups[1].Value.ToUpperInvariant())
-				c = c * 26 + ch - 'A' + 1;
+				columnNumber = columnNumber * 26 + ch - 'A' + 1;
 			row[0] = int.Parse(m.Groups[2].Value) - 1;
-			column[0] = c - 1;
+			column[0] = columnNumber - 1;
 		}
 
-		public static string MB(int column)
+		public static string ToColumnLetters(int column)
 		{
 			string letters = "";
 			for (column++; column > 0; column = (column - 1) / 26)
@@ -113,48 +113,48 @@ namespace MelmeTro.ExcelOps.calc
 			return letters;
 		}
 
-		public static bool MU(string reference)
+		public static bool IsCellReference(string reference)
 		{
 			return reference != null && Reference.IsMatch(reference);
 		}
 
-		public static bool Mo(string range)
+		public static bool IsRangeReference(string range)
 		{
 			if (string.IsNullOrEmpty(range))
 				return false;
 			foreach (string part in range.Split(':'))
-				if (!MU(part))
+				if (!IsCellReference(part))
 					return false;
 			return range.Split(':').Length <= 2;
 		}
 
-		public static bool PJ(int row, int column)
+		public static bool IsValidCell(int row, int column)
 		{
 			return row >= 0 && row <= Worksheet.MaxRowIndex && column >= 0 && column <= Worksheet.MaxColumnIndex;
 		}
 
-		public static bool PT(string s)
+		public static bool IsNumericText(string s)
 		{
-			double d;
-			return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d);
+			double number;
+			return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out number);
 		}
 
-		public static bool Pe(object value)
+		public static bool IsNumber(object value)
 		{
 			return value is double || value is int || value is long || value is float || value is decimal || value is short;
 		}
 
 		internal static string QuoteSheet(string name)
 		{
-			return Regex.IsMatch(name, "^[A-Za-z_][A-Za-z0-9_.]*$") && !MU(name) ? name : "'" + name.Replace("'", "''") + "'";
+			return Regex.IsMatch(name, "^[A-Za-z_][A-Za-z0-9_.]*$") && !IsCellReference(name) ? name : "'" + name.Replace("'", "''") + "'";
 		}
 
 		/// <summary>
 		/// A number from a numeric value or numeric text.
 		/// </summary>
-		public static bool l(object value, double[] result, bool date1904, bool a, bool b, bool c, bool d, bool e)
+		public static bool TryGetNumber(object value, double[] result, bool date1904, bool a, bool b, bool c, bool d, bool e)
 		{
-			if (Pe(value))
+			if (IsNumber(value))
 			{
 				result[0] = Convert.ToDouble(value, CultureInfo.InvariantCulture);
 				return true;
@@ -166,14 +166,14 @@ namespace MelmeTro.ExcelOps.calc
 		/// <summary>
 		/// A boolean from a bool, TRUE/FALSE text or a number (non-zero is true).
 		/// </summary>
-		public static bool l(object value, bool[] result, bool date1904, bool a, bool b, bool c, bool d)
+		public static bool TryGetBoolean(object value, bool[] result, bool date1904, bool a, bool b, bool c, bool d)
 		{
 			double[] number = new double[1];
 			if (value is bool)
 				result[0] = (bool)value;
 			else if (value is string && bool.TryParse(((string)value).Trim(), out result[0]))
 				return true;
-			else if (l(value, number, date1904, a, b, c, d, false))
+			else if (TryGetNumber(value, number, date1904, a, b, c, d, false))
 				result[0] = number[0] != 0;
 			else
 				return false;
@@ -183,7 +183,7 @@ namespace MelmeTro.ExcelOps.calc
 		/// <summary>
 		/// A date from a DateTime or date text.
 		/// </summary>
-		public static bool x(object value, DateTime[] result, bool date1904, bool a)
+		public static bool TryGetDate(object value, DateTime[] result, bool date1904, bool a)
 		{
 			if (value is DateTime)
 			{
@@ -191,13 +191,13 @@ namespace MelmeTro.ExcelOps.calc
 				return true;
 			}
 			string text = value as string;
-			return text != null && !PT(text) && DateTime.TryParse(text.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.None, out result[0]);
+			return text != null && !IsNumericText(text) && DateTime.TryParse(text.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.None, out result[0]);
 		}
 
 		/// <summary>
 		/// A date from a serial number (days since 1900, or since 1904).
 		/// </summary>
-		public static bool x(double serial, DateTime[] result, bool date1904, bool a)
+		public static bool TryGetDateFromSerial(double serial, DateTime[] result, bool date1904, bool a)
 		{
 			if (serial < 0 || serial > 2958465)
 				return false;

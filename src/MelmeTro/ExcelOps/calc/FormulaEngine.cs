@@ -133,9 +133,9 @@ namespace MelmeTro.ExcelOps.calc
 			{
 				if (token.Kind == 'r')
 				{
-					Ref r = (Ref)token.Value;
-					ranges.Add(new[] { r.P[0], r.P[1], r.P[2], r.P[3] });
-					sheets.Add(r.Sheet);
+					Ref reference = (Ref)token.Value;
+					ranges.Add(new[] { reference.Bounds[0], reference.Bounds[1], reference.Bounds[2], reference.Bounds[3] });
+					sheets.Add(reference.Sheet);
 				}
 				else if (token.Kind == 'n' && source != null && depth < 16)
 				{
@@ -200,7 +200,7 @@ namespace MelmeTro.ExcelOps.calc
 				Token token = new Token { Start = i, Kind = 'c' };
 				char ch = formula[i];
 				Match m;
-				Ref r = null;
+				Ref reference = null;
 				if (ch == '"')
 				{
 					StringBuilder text = new StringBuilder();
@@ -232,10 +232,10 @@ namespace MelmeTro.ExcelOps.calc
 					token.Value = FormulaError.Get(m.Value);
 					i += m.Length;
 				}
-				else if ((m = refPattern.Match(formula, i)).Success && (r = Ref.From(m)) != null)
+				else if ((m = refPattern.Match(formula, i)).Success && (reference = Ref.From(m)) != null)
 				{
 					token.Kind = 'r';
-					token.Value = r;
+					token.Value = reference;
 					i += m.Length;
 				}
 				else if ((m = numberPattern.Match(formula, i)).Success)
@@ -268,67 +268,67 @@ namespace MelmeTro.ExcelOps.calc
 		}
 
 		/// <summary>
-		/// A reference: P holds firstRow, firstColumn, lastRow, lastColumn (1-based) and Abs their $
+		/// A reference: Bounds holds firstRow, firstColumn, lastRow, lastColumn (1-based) and Abs their $
 		/// marks. Kind 0 is a cell or an area, 1 whole columns (A:C), 2 whole rows (1:3).
 		/// </summary>
 		private sealed class Ref
 		{
 			public string Sheet, Prefix = "";
-			public int[] P = new int[4];
+			public int[] Bounds = new int[4];
 			public bool[] Abs = new bool[4];
 			public int Kind;
 			public bool IsArea;
 
 			public static Ref From(Match m)
 			{
-				Ref r = new Ref();
+				Ref reference = new Ref();
 				Group sheet = m.Groups["s"];
 				if (sheet.Success)
 				{
-					r.Prefix = sheet.Value + "!";
-					r.Sheet = sheet.Value[0] == '\'' ? sheet.Value.Substring(1, sheet.Value.Length - 2).Replace("''", "'") : sheet.Value;
+					reference.Prefix = sheet.Value + "!";
+					reference.Sheet = sheet.Value[0] == '\'' ? sheet.Value.Substring(1, sheet.Value.Length - 2).Replace("''", "'") : sheet.Value;
 				}
 
-				r.Kind = !m.Groups["r1"].Success ? 1 : !m.Groups["c1"].Success ? 2 : 0;
-				r.IsArea = r.Kind != 0 || m.Groups["c2"].Success;
+				reference.Kind = !m.Groups["r1"].Success ? 1 : !m.Groups["c1"].Success ? 2 : 0;
+				reference.IsArea = reference.Kind != 0 || m.Groups["c2"].Success;
 				string[] parts = { m.Groups["r1"].Value, m.Groups["c1"].Value, m.Groups["r2"].Value, m.Groups["c2"].Value };
 				for (int i = 0; i < 4; i++)
 				{
 					// A single cell ends where it starts; a missing part of a whole row or column spans the sheet.
-					string part = parts[i].Length == 0 && i >= 2 && r.Kind == 0 ? parts[i - 2] : parts[i];
-					r.Abs[i] = part.StartsWith("$");
+					string part = parts[i].Length == 0 && i >= 2 && reference.Kind == 0 ? parts[i - 2] : parts[i];
+					reference.Abs[i] = part.StartsWith("$");
 					part = part.TrimStart('$');
 					int row;
-					r.P[i] = part.Length == 0 ? (i < 2 ? 1 : i == 2 ? MaxRow : MaxColumn) : i % 2 == 1 ? ColumnNumber(part)
+					reference.Bounds[i] = part.Length == 0 ? (i < 2 ? 1 : i == 2 ? MaxRow : MaxColumn) : i % 2 == 1 ? ColumnNumber(part)
 						: int.TryParse(part, NumberStyles.None, CultureInfo.InvariantCulture, out row) ? row : int.MaxValue;
 				}
 
-				for (int a = 0; a < 2; a++)
+				for (int axis = 0; axis < 2; axis++)
 				{
-					if (r.P[a] > r.P[a + 2])
+					if (reference.Bounds[axis] > reference.Bounds[axis + 2])
 					{
-						int p = r.P[a];
-						r.P[a] = r.P[a + 2];
-						r.P[a + 2] = p;
-						bool abs = r.Abs[a];
-						r.Abs[a] = r.Abs[a + 2];
-						r.Abs[a + 2] = abs;
+						int swap = reference.Bounds[axis];
+						reference.Bounds[axis] = reference.Bounds[axis + 2];
+						reference.Bounds[axis + 2] = swap;
+						bool abs = reference.Abs[axis];
+						reference.Abs[axis] = reference.Abs[axis + 2];
+						reference.Abs[axis + 2] = abs;
 					}
 				}
 
-				return r.Valid() ? r : null;
+				return reference.Valid() ? reference : null;
 			}
 
 			public static Ref Area(string sheet, int firstRow, int firstColumn, int lastRow, int lastColumn)
 			{
-				Ref r = new Ref { Sheet = sheet, IsArea = true };
-				r.P = new[] { firstRow, firstColumn, lastRow, lastColumn };
-				return r;
+				Ref reference = new Ref { Sheet = sheet, IsArea = true };
+				reference.Bounds = new[] { firstRow, firstColumn, lastRow, lastColumn };
+				return reference;
 			}
 
 			private bool Valid()
 			{
-				return P[0] >= 1 && P[1] >= 1 && P[2] <= MaxRow && P[3] <= MaxColumn && P[0] <= P[2] && P[1] <= P[3];
+				return Bounds[0] >= 1 && Bounds[1] >= 1 && Bounds[2] <= MaxRow && Bounds[3] <= MaxColumn && Bounds[0] <= Bounds[2] && Bounds[1] <= Bounds[3];
 			}
 
 			/// <summary>
@@ -341,23 +341,23 @@ namespace MelmeTro.ExcelOps.calc
 
 			public bool Shift(bool rows, int first, int delta)
 			{
-				int a = rows ? 0 : 1;
-				if (Whole(a))
+				int axis = rows ? 0 : 1;
+				if (Whole(axis))
 				{
 					return true;
 				}
 
 				int last = first - delta - 1;
-				for (int i = a; i < 4; i += 2)
+				for (int i = axis; i < 4; i += 2)
 				{
-					int p = P[i];
+					int position = Bounds[i];
 					if (delta > 0)
 					{
-						P[i] = p >= first ? p + delta : p;
+						Bounds[i] = position >= first ? position + delta : position;
 					}
 					else
 					{
-						P[i] = p < first ? p : p > last ? p + delta : i < 2 ? first : first - 1;
+						Bounds[i] = position < first ? position : position > last ? position + delta : i < 2 ? first : first - 1;
 					}
 				}
 
@@ -370,7 +370,7 @@ namespace MelmeTro.ExcelOps.calc
 				{
 					if (!Abs[i] && !Whole(i % 2))
 					{
-						P[i] += i % 2 == 0 ? rowDelta : columnDelta;
+						Bounds[i] += i % 2 == 0 ? rowDelta : columnDelta;
 					}
 				}
 
@@ -379,7 +379,7 @@ namespace MelmeTro.ExcelOps.calc
 
 			private string Part(int i)
 			{
-				return (Abs[i] ? "$" : "") + (i % 2 == 0 ? P[i].ToString(CultureInfo.InvariantCulture) : CellAddress.MB(P[i] - 1));
+				return (Abs[i] ? "$" : "") + (i % 2 == 0 ? Bounds[i].ToString(CultureInfo.InvariantCulture) : CellAddress.ToColumnLetters(Bounds[i] - 1));
 			}
 
 			public override string ToString()

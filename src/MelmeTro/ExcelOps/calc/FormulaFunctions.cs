@@ -106,10 +106,10 @@ namespace MelmeTro.ExcelOps.calc
 		{
 			try
 			{
-				decimal scale = (decimal)Math.Pow(10, Math.Min(Math.Abs(digits), 28)), v = (decimal)value;
-				v = digits >= 0 ? v * scale : v / scale;
-				v = mode == 0 ? Math.Round(v, MidpointRounding.AwayFromZero) : mode > 0 ? (v < 0 ? Math.Floor(v) : Math.Ceiling(v)) : decimal.Truncate(v);
-				return (double)(digits >= 0 ? v / scale : v * scale);
+				decimal scale = (decimal)Math.Pow(10, Math.Min(Math.Abs(digits), 28)), scaled = (decimal)value;
+				scaled = digits >= 0 ? scaled * scale : scaled / scale;
+				scaled = mode == 0 ? Math.Round(scaled, MidpointRounding.AwayFromZero) : mode > 0 ? (scaled < 0 ? Math.Floor(scaled) : Math.Ceiling(scaled)) : decimal.Truncate(scaled);
+				return (double)(digits >= 0 ? scaled / scale : scaled * scale);
 			}
 			catch (OverflowException)
 			{
@@ -234,8 +234,8 @@ namespace MelmeTro.ExcelOps.calc
 						case 'n':
 							return Name(node.Name);
 						case 'u':
-							double x = Num(Eval(node.Args[0]));
-							return node.Name == "%" ? x / 100 : -x;
+							double operand = Num(Eval(node.Args[0]));
+							return node.Name == "%" ? operand / 100 : -operand;
 						case 'b':
 							return Binary(node.Name, Scalar(Eval(node.Args[0])), Scalar(Eval(node.Args[1])));
 					}
@@ -278,16 +278,16 @@ namespace MelmeTro.ExcelOps.calc
 				}
 			}
 
-			public object Binary(string op, object a, object b)
+			public object Binary(string op, object left, object right)
 			{
 				if (op == "&")
 				{
-					return Text(a) + Text(b);
+					return Text(left) + Text(right);
 				}
 
 				if ("+-*/^".Contains(op))
 				{
-					double x = Num(a), y = Num(b);
+					double x = Num(left), y = Num(right);
 					if (op == "/" && y == 0 || op == "^" && x == 0 && y < 0)
 					{
 						throw Fail(FormulaError.Div0);
@@ -296,27 +296,27 @@ namespace MelmeTro.ExcelOps.calc
 					return Finite(op == "+" ? x + y : op == "-" ? x - y : op == "*" ? x * y : op == "/" ? x / y : x == 0 && y == 0 ? double.NaN : Math.Pow(x, y));
 				}
 
-				if (a is FormulaError || b is FormulaError)
+				if (left is FormulaError || right is FormulaError)
 				{
-					return a as FormulaError ?? b;
+					return left as FormulaError ?? right;
 				}
 
-				int order = Compare(a, b);
+				int order = Compare(left, right);
 				return op == "=" ? order == 0 : op == "<>" ? order != 0 : op == "<" ? order < 0 : op == ">" ? order > 0 : op == "<=" ? order <= 0 : order >= 0;
 			}
 
-			public object Cell(Ref r, int row, int column)
+			public object Cell(Ref range, int row, int column)
 			{
-				return Source.GetCellValue(r.Sheet ?? Sheet, row, column);
+				return Source.GetCellValue(range.Sheet ?? Sheet, row, column);
 			}
 
-			public IEnumerable<object> Values(Ref r)
+			public IEnumerable<object> Values(Ref range)
 			{
-				for (int row = r.P[0]; row <= r.P[2]; row++)
+				for (int row = range.Bounds[0]; row <= range.Bounds[2]; row++)
 				{
-					for (int column = r.P[1]; column <= r.P[3]; column++)
+					for (int column = range.Bounds[1]; column <= range.Bounds[3]; column++)
 					{
-						yield return Cell(r, row, column);
+						yield return Cell(range, row, column);
 					}
 				}
 			}
@@ -327,19 +327,19 @@ namespace MelmeTro.ExcelOps.calc
 			/// </summary>
 			public object Scalar(object value)
 			{
-				Ref r = value as Ref;
-				if (r == null)
+				Ref range = value as Ref;
+				if (range == null)
 				{
 					return value;
 				}
 
-				bool oneRow = r.P[0] == r.P[2], oneColumn = r.P[1] == r.P[3];
-				if (!oneRow && (!oneColumn || Row < r.P[0] || Row > r.P[2]) || oneRow && !oneColumn && (Column < r.P[1] || Column > r.P[3]))
+				bool oneRow = range.Bounds[0] == range.Bounds[2], oneColumn = range.Bounds[1] == range.Bounds[3];
+				if (!oneRow && (!oneColumn || Row < range.Bounds[0] || Row > range.Bounds[2]) || oneRow && !oneColumn && (Column < range.Bounds[1] || Column > range.Bounds[3]))
 				{
 					return FormulaError.Value;
 				}
 
-				return Cell(r, oneRow ? r.P[0] : Row, oneColumn ? r.P[1] : Column);
+				return Cell(range, oneRow ? range.Bounds[0] : Row, oneColumn ? range.Bounds[1] : Column);
 			}
 
 			public Ref Area(object value)
@@ -399,18 +399,18 @@ namespace MelmeTro.ExcelOps.calc
 			{
 				foreach (object arg in args)
 				{
-					if (arg is Ref r)
+					if (arg is Ref range)
 					{
-						foreach (object value in Values(r))
+						foreach (object value in Values(range))
 						{
 							if (value is FormulaError e)
 							{
 								throw Fail(e);
 							}
 
-							if (value is double d)
+							if (value is double number)
 							{
-								yield return d;
+								yield return number;
 							}
 						}
 					}
@@ -429,7 +429,7 @@ namespace MelmeTro.ExcelOps.calc
 				List<bool> values = new List<bool>();
 				foreach (object arg in args)
 				{
-					IEnumerable<object> items = arg is Ref r ? Values(r).Where(v => !(v is string) && v != null) : new[] { arg };
+					IEnumerable<object> items = arg is Ref range ? Values(range).Where(v => !(v is string) && v != null) : new[] { arg };
 					values.AddRange(items.Where(v => v != null).Select(Bool));
 				}
 
@@ -453,7 +453,7 @@ namespace MelmeTro.ExcelOps.calc
 			/// an exact match (wildcards in text), 1 the last value not above it in ascending data,
 			/// -1 the last value not below it in descending data; #N/A when there is none.
 			/// </summary>
-			private int Find(object value, Ref r, int axis, int type)
+			private int Find(object value, Ref range, int axis, int type)
 			{
 				value = Scalar(value);
 				if (value is FormulaError)
@@ -462,9 +462,9 @@ namespace MelmeTro.ExcelOps.calc
 				}
 
 				int found = -1;
-				for (int i = 0; i <= r.P[axis + 2] - r.P[axis]; i++)
+				for (int i = 0; i <= range.Bounds[axis + 2] - range.Bounds[axis]; i++)
 				{
-					object cell = Cell(r, r.P[0] + (axis == 0 ? i : 0), r.P[1] + (axis == 1 ? i : 0));
+					object cell = Cell(range, range.Bounds[0] + (axis == 0 ? i : 0), range.Bounds[1] + (axis == 1 ? i : 0));
 					if (type == 0)
 					{
 						if (value is string text ? cell is string s && Like(s, text) : cell != null && Compare(cell, value) == 0)
@@ -494,24 +494,24 @@ namespace MelmeTro.ExcelOps.calc
 			{
 				Ref table = Area(args[1]);
 				int index = Int(args[2], 1) - 1, across = 1 - axis;
-				if (index > table.P[across + 2] - table.P[across])
+				if (index > table.Bounds[across + 2] - table.Bounds[across])
 				{
 					throw Fail(FormulaError.Ref);
 				}
 
 				int found = Find(args[0], table, axis, args.Length < 4 || Bool(args[3]) ? 1 : 0);
-				return Cell(table, table.P[0] + (axis == 0 ? found : index), table.P[1] + (axis == 0 ? index : found));
+				return Cell(table, table.Bounds[0] + (axis == 0 ? found : index), table.Bounds[1] + (axis == 0 ? index : found));
 			}
 
 			public object Match(object[] args)
 			{
-				Ref r = Area(args[1]);
-				if (r.P[0] != r.P[2] && r.P[1] != r.P[3])
+				Ref range = Area(args[1]);
+				if (range.Bounds[0] != range.Bounds[2] && range.Bounds[1] != range.Bounds[3])
 				{
 					throw Fail(FormulaError.NA);
 				}
 
-				return (double)Find(args[0], r, r.P[0] == r.P[2] ? 1 : 0, args.Length > 2 ? Math.Sign(Num(args[2])) : 1) + 1;
+				return (double)Find(args[0], range, range.Bounds[0] == range.Bounds[2] ? 1 : 0, args.Length > 2 ? Math.Sign(Num(args[2])) : 1) + 1;
 			}
 
 			/// <summary>
@@ -520,35 +520,35 @@ namespace MelmeTro.ExcelOps.calc
 			/// </summary>
 			public object Index(object[] args)
 			{
-				Ref r = Area(args[0]);
+				Ref range = Area(args[0]);
 				int row = Int(args[1], 0), column = args.Length > 2 ? Int(args[2], 0) : 0;
-				if (args.Length == 2 && r.P[0] == r.P[2])
+				if (args.Length == 2 && range.Bounds[0] == range.Bounds[2])
 				{
 					column = row;
 					row = 1;
 				}
 
-				if (row > r.P[2] - r.P[0] + 1 || column > r.P[3] - r.P[1] + 1)
+				if (row > range.Bounds[2] - range.Bounds[0] + 1 || column > range.Bounds[3] - range.Bounds[1] + 1)
 				{
 					throw Fail(FormulaError.Ref);
 				}
 
-				int firstRow = row == 0 ? r.P[0] : r.P[0] + row - 1, firstColumn = column == 0 ? r.P[1] : r.P[1] + column - 1;
-				return Ref.Area(r.Sheet, firstRow, firstColumn, row == 0 ? r.P[2] : firstRow, column == 0 ? r.P[3] : firstColumn);
+				int firstRow = row == 0 ? range.Bounds[0] : range.Bounds[0] + row - 1, firstColumn = column == 0 ? range.Bounds[1] : range.Bounds[1] + column - 1;
+				return Ref.Area(range.Sheet, firstRow, firstColumn, row == 0 ? range.Bounds[2] : firstRow, column == 0 ? range.Bounds[3] : firstColumn);
 			}
 
 			public object SumIf(object[] args)
 			{
-				Ref r = Area(args[0]), sum = args.Length > 2 ? Area(args[2]) : r;
+				Ref range = Area(args[0]), sum = args.Length > 2 ? Area(args[2]) : range;
 				Func<object, bool> test = Criteria(args[1]);
 				double total = 0;
-				for (int row = 0; row <= r.P[2] - r.P[0]; row++)
+				for (int row = 0; row <= range.Bounds[2] - range.Bounds[0]; row++)
 				{
-					for (int column = 0; column <= r.P[3] - r.P[1]; column++)
+					for (int column = 0; column <= range.Bounds[3] - range.Bounds[1]; column++)
 					{
-						if (test(Cell(r, r.P[0] + row, r.P[1] + column)) && Cell(sum, sum.P[0] + row, sum.P[1] + column) is double d)
+						if (test(Cell(range, range.Bounds[0] + row, range.Bounds[1] + column)) && Cell(sum, sum.Bounds[0] + row, sum.Bounds[1] + column) is double number)
 						{
-							total += d;
+							total += number;
 						}
 					}
 				}

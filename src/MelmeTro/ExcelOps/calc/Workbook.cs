@@ -40,28 +40,28 @@ namespace MelmeTro.ExcelOps.calc
 		/// <summary>
 		/// A setting "name=value": LoadSheet=false parses each sheet only when it is asked for.
 		/// </summary>
-		public void MJ(string config)
+		public void Configure(string config)
 		{
 			string[] pair = config.Split('=');
 			if (StringUtil.EqualsIgnoreCase(pair[0].Trim(), "LoadSheet"))
 				loadSheets = MIRORELUtils.GetAsBool(pair[1].Trim());
 		}
 
-		public SheetStructure MJ() { return new SheetStructure(this); }
+		public SheetStructure GetSheetStructure() { return new SheetStructure(this); }
 
-		public void MW(DefaultLogger logger) { this.logger = logger; }
+		public void SetLogger(DefaultLogger logger) { this.logger = logger; }
 
-		public Styles Ms() { return styles; }
+		public Styles GetStyles() { return styles; }
 
-		public WorkbookOptions Mi() { return options; }
+		public WorkbookOptions GetOptions() { return options; }
 
-		public string Mi(int index) { return sharedStrings[index]; }
+		public string GetSharedString(int index) { return sharedStrings[index]; }
 
-		public int Mo() { return sheets.Count; }
+		public int GetSheetCount() { return sheets.Count; }
 
-		public Worksheet Mn(int index) { return sheets[index]; }
+		public Worksheet GetSheet(int index) { return sheets[index]; }
 
-		public Worksheet Mo(string name)
+		public Worksheet GetSheet(string name)
 		{
 			foreach (Worksheet sheet in sheets)
 				if (StringUtil.EqualsIgnoreCase(sheet.GetName(), name))
@@ -69,7 +69,7 @@ namespace MelmeTro.ExcelOps.calc
 			throw new WorksheetException(ErrorCode.B, "The sheet " + name + " does not exist.");
 		}
 
-		public void Ms(string file)
+		public void Open(string file)
 		{
 			path = file;
 			Collector collector = new Collector();
@@ -95,9 +95,9 @@ namespace MelmeTro.ExcelOps.calc
 			XElement properties = book.Root.Element(Main + "workbookPr");
 			options.date1904 = properties != null && MIRORELUtils.GetAsBool((string)properties.Attribute("date1904") == "1" ? "true" : (string)properties.Attribute("date1904"));
 
-			foreach (XElement r in Relations(bookRelations))
+			foreach (XElement relation in Relations(bookRelations))
 			{
-				string type = (string)r.Attribute("Type"), part = Resolve(bookPart, (string)r.Attribute("Target"));
+				string type = (string)relation.Attribute("Type"), part = Resolve(bookPart, (string)relation.Attribute("Target"));
 				if (type.EndsWith("/sharedStrings") && parts.ContainsKey(part))
 					foreach (XElement si in Load(part).Root.Elements(Main + "si"))
 						sharedStrings.Add(string.Concat(si.Descendants(Main + "t").Where(t => t.Parent.Name != Main + "rPh").Select(t => t.Value)));
@@ -106,30 +106,30 @@ namespace MelmeTro.ExcelOps.calc
 			}
 
 			XElement sheetList = book.Root.Element(Main + "sheets");
-			foreach (XElement e in sheetList == null ? new XElement[0] : sheetList.Elements(Main + "sheet"))
+			foreach (XElement sheetElement in sheetList == null ? new XElement[0] : sheetList.Elements(Main + "sheet"))
 			{
-				string id = (string)e.Attribute(XName.Get("id", DocumentRelationships));
-				XElement r = Relations(bookRelations).FirstOrDefault(x => (string)x.Attribute("Id") == id);
-				if (r == null)
+				string id = (string)sheetElement.Attribute(XName.Get("id", DocumentRelationships));
+				XElement relation = Relations(bookRelations).FirstOrDefault(x => (string)x.Attribute("Id") == id);
+				if (relation == null)
 					continue;
 				Worksheet sheet = new Worksheet(this);
-				sheet.SetName((string)e.Attribute("name"));
+				sheet.SetName((string)sheetElement.Attribute("name"));
 				sheet.SetRelationshipId(id);
 				sheets.Add(sheet);
-				sheetParts[sheet] = Resolve(bookPart, (string)r.Attribute("Target"));
+				sheetParts[sheet] = Resolve(bookPart, (string)relation.Attribute("Target"));
 			}
 
 			if (loadSheets)
 				foreach (Worksheet sheet in sheets)
-					MY(sheet.GetName());
+					LoadSheet(sheet.GetName());
 		}
 
 		/// <summary>
 		/// Parses the sheet once; a sheet without a dimension gets one from its cells.
 		/// </summary>
-		public void MY(string name)
+		public void LoadSheet(string name)
 		{
-			Worksheet sheet = Mo(name);
+			Worksheet sheet = GetSheet(name);
 			if (!parsed.Add(sheet))
 				return;
 			byte[] data;
@@ -142,23 +142,23 @@ namespace MelmeTro.ExcelOps.calc
 		/// <summary>
 		/// Adds empty sheets (Sheet1, Sheet2, ...) until there are count; the caller fills them in.
 		/// </summary>
-		public void MG(int count)
+		public void EnsureSheetCount(int count)
 		{
 			while (sheets.Count < count)
 			{
-				int n = 1;
-				while (sheets.Any(s => StringUtil.EqualsIgnoreCase(s.GetName(), "Sheet" + n)) || parts.ContainsKey(Resolve(bookPart, "worksheets/sheet" + n + ".xml")))
-					n++;
-				string id = "rId" + n;
-				for (int k = n; Relations(bookRelations).Any(r => (string)r.Attribute("Id") == id); k++)
+				int sheetNumber = 1;
+				while (sheets.Any(s => StringUtil.EqualsIgnoreCase(s.GetName(), "Sheet" + sheetNumber)) || parts.ContainsKey(Resolve(bookPart, "worksheets/sheet" + sheetNumber + ".xml")))
+					sheetNumber++;
+				string id = "rId" + sheetNumber;
+				for (int k = sheetNumber; Relations(bookRelations).Any(r => (string)r.Attribute("Id") == id); k++)
 					id = "rId" + k;
 				Worksheet sheet = new Worksheet(this);
-				sheet.SetName("Sheet" + n);
+				sheet.SetName("Sheet" + sheetNumber);
 				sheet.SetRelationshipId(id);
 				sheets.Add(sheet);
 				parsed.Add(sheet);
-				sheetParts[sheet] = Resolve(bookPart, "worksheets/sheet" + n + ".xml");
-				bookRelations.Root.Add(new XElement(Relationships + "Relationship", new XAttribute("Id", id), new XAttribute("Type", DocumentRelationships + "/worksheet"), new XAttribute("Target", "worksheets/sheet" + n + ".xml")));
+				sheetParts[sheet] = Resolve(bookPart, "worksheets/sheet" + sheetNumber + ".xml");
+				bookRelations.Root.Add(new XElement(Relationships + "Relationship", new XAttribute("Id", id), new XAttribute("Type", DocumentRelationships + "/worksheet"), new XAttribute("Target", "worksheets/sheet" + sheetNumber + ".xml")));
 				types.Root.Add(new XElement(ContentTypes + "Override", new XAttribute("PartName", "/" + sheetParts[sheet]), new XAttribute("ContentType", SheetType)));
 				XElement list = book.Root.Element(Main + "sheets");
 				int sheetId = list.Elements().Select(e => (int?)e.Attribute("sheetId") ?? 0).DefaultIfEmpty(0).Max() + 1;
@@ -166,7 +166,7 @@ namespace MelmeTro.ExcelOps.calc
 			}
 		}
 
-		public DefinedName[] MH()
+		public DefinedName[] GetDefinedNames()
 		{
 			return NameElements().Select(e => new DefinedName((string)e.Attribute("name"), e.Value)).ToArray();
 		}
@@ -180,7 +180,7 @@ namespace MelmeTro.ExcelOps.calc
 		/// <summary>
 		/// Defines a name for a reference, or changes it when overwrite is set.
 		/// </summary>
-		public void H(string name, string reference, bool overwrite)
+		public void DefineName(string name, string reference, bool overwrite)
 		{
 			XElement element = NameElements().FirstOrDefault(e => StringUtil.EqualsIgnoreCase((string)e.Attribute("name"), name));
 			if (element != null && !overwrite)
@@ -192,8 +192,8 @@ namespace MelmeTro.ExcelOps.calc
 				{
 					// definedNames goes before the first child that the schema puts after it.
 					names = new XElement(Main + "definedNames");
-					int order = WorkbookElement.CreateWithAttributes("definedNames");
-					XElement next = book.Root.Elements().FirstOrDefault(e => WorkbookElement.CreateWithAttributes(e.Name.LocalName) > order);
+					int order = WorkbookElement.GetOrder("definedNames");
+					XElement next = book.Root.Elements().FirstOrDefault(e => WorkbookElement.GetOrder(e.Name.LocalName) > order);
 					if (next == null)
 						book.Root.Add(names);
 					else
@@ -205,7 +205,7 @@ namespace MelmeTro.ExcelOps.calc
 			element.Value = reference;
 		}
 
-		public void MQ(string name)
+		public void RemoveName(string name)
 		{
 			XElement element = NameElements().FirstOrDefault(e => StringUtil.EqualsIgnoreCase((string)e.Attribute("name"), name));
 			if (element == null)
@@ -217,31 +217,31 @@ namespace MelmeTro.ExcelOps.calc
 		}
 
 		/// <summary>
-		/// The range a defined name refers to, or CellRange.cta.
+		/// The range a defined name refers to, or CellRange.Empty.
 		/// </summary>
-		public CellRange MK(string name)
+		public CellRange GetNamedRange(string name)
 		{
 			string value = GetNameReference(name);
 			int bang = value == null ? -1 : value.LastIndexOf('!');
 			if (bang < 0)
-				return CellRange.cta;
+				return CellRange.Empty;
 			string sheet = value.Substring(0, bang).Trim('\'').Replace("''", "'"), range = value.Substring(bang + 1).Replace("$", "");
-			if (!CellAddress.Mo(range) || !sheets.Any(s => StringUtil.EqualsIgnoreCase(s.GetName(), sheet)))
-				return CellRange.cta;
-			return new CellRange(Mo(sheet), range);
+			if (!CellAddress.IsRangeReference(range) || !sheets.Any(s => StringUtil.EqualsIgnoreCase(s.GetName(), sheet)))
+				return CellRange.Empty;
+			return new CellRange(GetSheet(sheet), range);
 		}
 
-		public void Mc(string sheet)
+		public void SaveFile(string sheet)
 		{
-			Mo(sheet);
-			Mc();
+			GetSheet(sheet);
+			SaveFile();
 		}
 
 		/// <summary>
 		/// Writes the file: every parsed sheet, the workbook part, its relationships and the
 		/// content types. The calculation chain is dropped (Excel rebuilds it).
 		/// </summary>
-		public void Mc()
+		public void SaveFile()
 		{
 			foreach (Worksheet sheet in parsed)
 				Put(sheetParts[sheet], Encoding.UTF8.GetBytes(sheet.ToXml()));
@@ -382,14 +382,15 @@ namespace MelmeTro.ExcelOps.calc
 	}
 
 	/// <summary>
-	/// Mn(): dates count from 1904. B is a setting the row source reads; it is never set here.
+	/// IsDate1904(): dates count from 1904. TrackRowsWhenRecalculating is a setting the row source
+	/// reads; it is never set here.
 	/// </summary>
 	internal sealed class WorkbookOptions
 	{
 		internal bool date1904;
-		public bool B;
+		public bool TrackRowsWhenRecalculating;
 
-		public bool Mn() { return date1904; }
+		public bool IsDate1904() { return date1904; }
 	}
 
 	/// <summary>
@@ -405,8 +406,8 @@ namespace MelmeTro.ExcelOps.calc
 			Dictionary<int, string> codes = new Dictionary<int, string>();
 			XElement numFmts = root.Element(main + "numFmts"), cellXfs = root.Element(main + "cellXfs");
 			if (numFmts != null)
-				foreach (XElement f in numFmts.Elements(main + "numFmt"))
-					codes[(int)f.Attribute("numFmtId")] = (string)f.Attribute("formatCode");
+				foreach (XElement numFmt in numFmts.Elements(main + "numFmt"))
+					codes[(int)numFmt.Attribute("numFmtId")] = (string)numFmt.Attribute("formatCode");
 			if (cellXfs != null)
 				foreach (XElement xf in cellXfs.Elements(main + "xf"))
 				{
@@ -417,24 +418,24 @@ namespace MelmeTro.ExcelOps.calc
 				}
 		}
 
-		public CellFormat MG(int index)
+		public CellFormat GetCellFormat(int index)
 		{
 			return index >= 0 && index < formats.Count ? formats[index] : null;
 		}
 	}
 
 	/// <summary>
-	/// l: the format has a number format; dbi: that number format.
+	/// HasNumberFormat: the format has a number format; NumberFormat: that number format.
 	/// </summary>
 	internal sealed class CellFormat
 	{
-		public bool l;
-		public NumberFormat dbi;
+		public bool HasNumberFormat;
+		public NumberFormat NumberFormat;
 
 		public CellFormat(bool hasNumberFormat, NumberFormat format)
 		{
-			l = hasNumberFormat;
-			dbi = format;
+			HasNumberFormat = hasNumberFormat;
+			NumberFormat = format;
 		}
 	}
 
@@ -453,7 +454,7 @@ namespace MelmeTro.ExcelOps.calc
 		/// A date or time format: a built-in one (14-22, 27-36, 45-47, 50-58) or a code with d, m,
 		/// y, h or s outside quotes, escapes and [..] sections.
 		/// </summary>
-		public bool Mn()
+		public bool IsDateFormat()
 		{
 			if (code == null)
 				return (id >= 14 && id <= 22) || (id >= 27 && id <= 36) || (id >= 45 && id <= 47) || (id >= 50 && id <= 58);

@@ -18,14 +18,14 @@ namespace MelmeTro.ExcelOps.calc
 		private Exception calcError;
 
 		/// <summary>
-		/// Recalculates: after MU(true), only the formulas that the cells changed since then reach
-		/// (and those reading other sheets or names); otherwise every formula.
+		/// Recalculates: after Recalculate(true), only the formulas that the cells changed since
+		/// then reach (and those reading other sheets or names); otherwise every formula.
 		/// </summary>
-		public void MU()
+		public void Recalculate()
 		{
 			if (index == null)
 			{
-				MU(false);
+				Recalculate(false);
 				return;
 			}
 			HashSet<Cell> todo = new HashSet<Cell>(indexedAlways);
@@ -43,7 +43,7 @@ namespace MelmeTro.ExcelOps.calc
 					if (!index.GetIndex().ContainsKey(cell))
 						Index(cell);
 				}
-				foreach (Cell affected in index.FindAffectedCells(cell.Pe(), cell.Row, cell.csv))
+				foreach (Cell affected in index.FindAffectedCells(cell.GetSheet(), cell.Row, cell.ColumnIndex))
 					queue.Enqueue(affected);
 			}
 			Calculate(todo);
@@ -51,14 +51,14 @@ namespace MelmeTro.ExcelOps.calc
 
 		/// <summary>
 		/// Recalculates every formula of every sheet; with index set, also notes what each formula
-		/// reads so that the next MU() recalculates only what a change reaches.
+		/// reads so that the next Recalculate() recalculates only what a change reaches.
 		/// </summary>
-		public void MU(bool index)
+		public void Recalculate(bool index)
 		{
 			List<Cell> formulas = new List<Cell>();
 			foreach (Worksheet sheet in sheets.ToArray())
 			{
-				MY(sheet.GetName());
+				LoadSheet(sheet.GetName());
 				SheetData data = sheet.GetRowData();
 				for (int i = 0; i < data.RowCount(); i++)
 					for (int j = 0; j < data.GetRow(i).CellCount(); j++)
@@ -92,7 +92,7 @@ namespace MelmeTro.ExcelOps.calc
 			for (int i = 0; i < ranges.Count; i++)
 			{
 				// The index holds ranges on the formula's own sheet only.
-				if (names[i] != null && !StringUtil.EqualsIgnoreCase(names[i], cell.Pe().GetName()))
+				if (names[i] != null && !StringUtil.EqualsIgnoreCase(names[i], cell.GetSheet().GetName()))
 				{
 					indexedAlways.Add(cell);
 					continue;
@@ -131,11 +131,11 @@ namespace MelmeTro.ExcelOps.calc
 			pending.Remove(cell);
 			try
 			{
-				cell.PQ(FormulaEngine.Evaluate(cell.Formula, cell.Pe().GetName(), cell.Row + 1, cell.csv + 1, this), false);
+				cell.SetValue(FormulaEngine.Evaluate(cell.Formula, cell.GetSheet().GetName(), cell.Row + 1, cell.ColumnIndex + 1, this), false);
 			}
 			catch (FormulaException e)
 			{
-				string message = cell.Pe().GetName() + "!" + CellAddress.MB(cell.csv) + (cell.Row + 1) + ": " + e.Message;
+				string message = cell.GetSheet().GetName() + "!" + CellAddress.ToColumnLetters(cell.ColumnIndex) + (cell.Row + 1) + ": " + e.Message;
 				if (logger != null)
 					logger.Log(message);
 				if (calcError == null)
@@ -148,19 +148,19 @@ namespace MelmeTro.ExcelOps.calc
 			Worksheet found = sheets.FirstOrDefault(s => StringUtil.EqualsIgnoreCase(s.GetName(), sheet));
 			if (found == null)
 				return FormulaError.Ref;
-			MY(found.GetName());
+			LoadSheet(found.GetName());
 			Cell cell = found.GetRowData().GetOrAddCell(row - 1, column - 1, false);
 			if (cell == null)
 				return null;
 			if (pending != null && pending.Contains(cell))
 				Calculate(cell);
-			object value = cell.PZ();
+			object value = cell.GetValue();
 			return value is DateTime ? CellAddress.ToSerial((DateTime)value, options.date1904) : value;
 		}
 
 		public string GetNameReference(string name)
 		{
-			DefinedName found = MH().FirstOrDefault(n => StringUtil.EqualsIgnoreCase(n.Name, name));
+			DefinedName found = GetDefinedNames().FirstOrDefault(n => StringUtil.EqualsIgnoreCase(n.Name, name));
 			return found == null ? null : found.Value;
 		}
 
@@ -172,14 +172,14 @@ namespace MelmeTro.ExcelOps.calc
 		{
 			foreach (Worksheet other in sheets.ToArray())
 			{
-				MY(other.GetName());
+				LoadSheet(other.GetName());
 				SheetData data = other.GetRowData();
 				for (int i = 0; i < data.RowCount(); i++)
 					for (int j = 0; j < data.GetRow(i).CellCount(); j++)
 					{
 						Cell cell = data.GetRow(i).CellAt(j);
 						if (cell.Formula != null)
-							cell.Pe(FormulaEngine.Shift(cell.Formula, other.GetName(), sheet.GetName(), rows, first + 1, delta));
+							cell.SetFormulaText(FormulaEngine.Shift(cell.Formula, other.GetName(), sheet.GetName(), rows, first + 1, delta));
 					}
 			}
 			foreach (System.Xml.Linq.XElement name in NameElements())

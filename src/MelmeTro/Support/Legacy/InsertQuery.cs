@@ -157,8 +157,8 @@ namespace MelmeTro.Support.Legacy
                     throw parser.CreateMalformedException("VALUE clause has more values than the column list.");
                 }
 
-                // Each unnamed placeholder gets a sequential name "@1", "@2", ... from NextParameterIndex, shared
-                // with other numbering in the same statement.
+                // Each unnamed placeholder gets a sequential name "@1", "@2", ... from
+                // NextParameterIndex, shared with other numbering in the same statement.
                 if (token.Equals(NameToken.Unknown))
                 {
                     token = new NameToken("@" + NextParameterIndex++, ValueKind.Identifier);

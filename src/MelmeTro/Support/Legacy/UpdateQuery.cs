@@ -84,8 +84,8 @@ namespace MelmeTro.Support.Legacy
                     throw parser.CreateMalformedException("Expected column=value expression but statement ended prematurely.");
                 }
 
-                // Unnamed placeholders become "@n" from the shared NextParameterIndex counter, the same scheme as
-                // INSERT.
+                // Unnamed placeholders become "@n" from the shared NextParameterIndex counter, the
+                // same scheme as INSERT.
                 if (value.Equals(NameToken.Unknown))
                 {
                     value = new NameToken("@" + NextParameterIndex++, ValueKind.Identifier);
