@@ -58,7 +58,7 @@ namespace MelmeTro.Example
                 Console.Error.WriteLine(e.GetMessage());
                 return 1;
             }
-            foreach (MIRORELItem item in engine.PA())
+            foreach (MIRORELItem item in engine.GetItems())
             {
                 foreach (string name in item.ListAttrs())
                     for (int i = 0; i < item.GetAttrCount(name); i++)

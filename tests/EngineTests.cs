@@ -31,7 +31,7 @@ namespace MelmeTro.Tests
                     item.SetAttr(pair.Substring(0, pair.IndexOf('=')), pair.Substring(pair.IndexOf('=') + 1));
             engine.SetInput(item);
             engine.Call(call);
-            return engine.PA();
+            return engine.GetItems();
         }
 
         private static MIRORELItem Find(MIRORELItem[] items, string name, string value)

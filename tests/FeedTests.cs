@@ -185,7 +185,7 @@ namespace MelmeTro.Tests
         [Fact]
         public void FileServiceWritesAndReadsHttpPaths()
         {
-            var fs = (MIRORELFileService)((ContextAccess)new ProfileRequest(EngineTests.Root, null).GetContext()).PU().Pc(ServiceNames.PH);
+            var fs = (MIRORELFileService)((ContextAccess)new ProfileRequest(EngineTests.Root, null).GetContext()).GetEngineState().GetService(ServiceNames.FileService);
             for (byte i = 1; i <= 3; i++)
                 using (Stream s = fs.OpenWrite(Url + "store", "", true))
                     s.Write(new byte[] { 1, 2, i }, 0, 3);

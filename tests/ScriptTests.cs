@@ -30,7 +30,7 @@ namespace MelmeTro.Tests
             ProfileRequest engine = new ProfileRequest(EngineTests.Root, null);
             engine.GetInputItem().SetAttr("prefix", "as");
             engine.Execute(file);
-            MIRORELItem[] items = engine.PA();
+            MIRORELItem[] items = engine.GetItems();
             Assert.Equal(new[] { "ascii", "asin" }, items.Select(i => i.GetAttr("mirorel:shortname")).OrderBy(n => n).ToArray());
             Assert.All(items, i => Assert.Equal("Attribute as", i.GetAttr("kind")));
             Assert.Empty(EngineTests.Run("scripts/formatters.mirorel"));
@@ -55,7 +55,7 @@ namespace MelmeTro.Tests
             engine.SetScopes(new MIRORELBasicItem[] { new AttributeItem(options, "h") });
             engine.SetParameters(parameters);
             engine.Execute(file);
-            Assert.Equal(expected, engine.PA().Select(i => i.GetAttr("v") ?? i.GetAttr("name")).SingleOrDefault());
+            Assert.Equal(expected, engine.GetItems().Select(i => i.GetAttr("v") ?? i.GetAttr("name")).SingleOrDefault());
         }
 
         [Fact]

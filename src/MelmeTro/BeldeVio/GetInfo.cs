@@ -16,47 +16,47 @@ namespace MelmeTro.BeldeVio
 	{
         public void Exec(MIRORELContext ctx)
         {
-            EngineState cx = ((ContextAccess)ctx).PU();
-            int type = OperationDescriptor.l;
+            EngineState state = ((ContextAccess)ctx).GetEngineState();
+            int type = OperationDescriptor.ListAll;
             OperationEntry op = null;
             string name = ctx.GetInput("name");
-            string type1 = ctx.GetInput("type");
+            string typeInput = ctx.GetInput("type");
             string assembly = ctx.GetInput("assembly");
-            string mask2 = name;
+            string descriptorName = name;
             string info_xml = ctx.GetInput("info_xml");
             string info_file = ctx.MapPath(ctx.GetInput("info_file"));
-            if (type1.ToLower().Equals("input"))
+            if (typeInput.ToLower().Equals("input"))
             {
-                type = OperationDescriptor.P;
+                type = OperationDescriptor.ListInputs;
             }
-            else if (type1.ToLower().Equals("output"))
+            else if (typeInput.ToLower().Equals("output"))
             {
-                type = OperationDescriptor.B;
+                type = OperationDescriptor.ListOutputs;
             }
-            else if (type1.ToLower().Equals("namespace"))
+            else if (typeInput.ToLower().Equals("namespace"))
             {
-                type = OperationDescriptor.f;
+                type = OperationDescriptor.ListNamespaces;
             }
             // is this a resource
             bool isResource = false;
             Boolean.TryParse(ctx.GetInput("isresource"), out isResource);
             if (isResource)
             {
-                Assembly jar = Assembly.GetExecutingAssembly();
+                Assembly executingAssembly = Assembly.GetExecutingAssembly();
                 try
                 {
-                    StreamReader rdr = new StreamReader(jar.GetManifestResourceStream(name));
-                    if (rdr == null)
+                    StreamReader reader = new StreamReader(executingAssembly.GetManifestResourceStream(name));
+                    if (reader == null)
                     {
                         throw new MIRORELException( "getinfo:invalid_resource", "The resource '" + name + "' was not found or it has syntactical errors." );
                     }
-                    string rsdLines = rdr.ReadToEnd();
-                    rdr.Close();
-                    ScriptLoader so = new ScriptLoader(null);
-                    so.Load(null, name, rsdLines, null, null);
-                    OperationDescriptor rsdi = so.ang.GetOperation();
-                    rsdi.aof = ctx.GetInput("mask");
-                    rsdi.Px(cx);
+                    string scriptText = reader.ReadToEnd();
+                    reader.Close();
+                    ScriptLoader loader = new ScriptLoader(null);
+                    loader.Load(null, name, scriptText, null, null);
+                    OperationDescriptor descriptor = loader.header.GetOperation();
+                    descriptor.Mask = ctx.GetInput("mask");
+                    descriptor.PushAttributes(state);
                 }
                 catch (Exception)
                 {
@@ -65,90 +65,90 @@ namespace MelmeTro.BeldeVio
             }
             else
             {
-                string cacheDir = cx.apc.R;
+                string cacheDir = state.Config.BinDirectory;
                 if (info_xml == null || ((info_xml == "")))
                 {
-                    OpCache opc = null;
+                    OpCache cache = null;
                     if (assembly == null)
                     {
                         if (info_file != null && ((info_file != "")))
                         {
-                            opc = new OpCache();
-                            opc.updateFromFile(info_file);
+                            cache = new OpCache();
+                            cache.updateFromFile(info_file);
                         }
                         else
                         {
-                            opc = new OpCache(null, cx.PR(), cx.apn, cacheDir);
-                            if (!opc.updateFromMem())
+                            cache = new OpCache(null, state.GetCatalog(), state.ErrorSink, cacheDir);
+                            if (!cache.updateFromMem())
                             {
-                                opc.generateCache();
-                                opc.cacheToMem();
+                                cache.generateCache();
+                                cache.cacheToMem();
                             }
                         }
                         //it might be an alias, check if it is.
-                        string mask = InfoHelper.Px( name );
-                        if (mask != null)
+                        string qualifiedName = InfoHelper.ResolveAlias( name );
+                        if (qualifiedName != null)
                         {
-                            name = mask;
+                            name = qualifiedName;
                         }
-                        op = ( OperationEntry )opc.olist[ "MelmeTro." + name ];
+                        op = ( OperationEntry )cache.operations[ "MelmeTro." + name ];
                         if (op == null)
                         {
-                            op = ( OperationEntry )opc.olist[ name ];
+                            op = ( OperationEntry )cache.operations[ name ];
                         }
                     }
                     else
                     {
                         string dir = System.IO.Path.GetDirectoryName(assembly);
-                        ConnectorCatalog jsc = new ConnectorCatalog(dir, cx.apn);
-                        OperationMatch mjo = jsc.PW( name, 1 );
-                        if (mjo != null)
+                        ConnectorCatalog catalog = new ConnectorCatalog(dir, state.ErrorSink);
+                        OperationMatch match = catalog.FindType( name, 1 );
+                        if (match != null)
                         {
-                            if (mjo.l != null)
+                            if (match.ImplementationType != null)
                             {
                                 op = new OperationEntry();
-                                op.f = mjo.l.FullName;
-                                op.M = InfoHelper.Pn(mjo.l.FullName, 1);
+                                op.FullName = match.ImplementationType.FullName;
+                                op.ShortName = InfoHelper.GetShortName(match.ImplementationType.FullName, 1);
                                 // get the info expected
-                                Object o1 = Activator.CreateInstance(mjo.l);
-                                op.l = (string)mjo.l.GetMethod( "Info" ).Invoke( o1, null );
-                                op.P = System.IO.Path.GetFileName(mjo.l.Assembly.Location).ToLower();
+                                Object instance = Activator.CreateInstance(match.ImplementationType);
+                                op.InfoXml = (string)match.ImplementationType.GetMethod( "Info" ).Invoke( instance, null );
+                                op.Library = System.IO.Path.GetFileName(match.ImplementationType.Assembly.Location).ToLower();
                             }
-                            else if (mjo.P != null && mjo.arg != null)
+                            else if (match.ScriptPath != null && match.OperationName != null)
                             {
                                 op = new OperationEntry();
-                                ScriptOperation sao = new ScriptOperation(mjo.P, mjo.arg);
-                                string fileName = System.IO.Path.GetFileName(mjo.P);
-                                op.f = fileName.Substring(0, fileName.Length - 4) + "." + mjo.arg;
-                                op.M = InfoHelper.Pn(op.f, 1);
-                                op.l = sao.Info();
-                                op.P = fileName;
+                                ScriptOperation scriptOperation = new ScriptOperation(match.ScriptPath, match.OperationName);
+                                string fileName = System.IO.Path.GetFileName(match.ScriptPath);
+                                op.FullName = fileName.Substring(0, fileName.Length - 4) + "." + match.OperationName;
+                                op.ShortName = InfoHelper.GetShortName(op.FullName, 1);
+                                op.InfoXml = scriptOperation.Info();
+                                op.Library = fileName;
                             }
                         }
                     }
                     if (op == null)
                     {
-                        ScriptLoader fc = null;
+                        ScriptLoader loader = null;
                         try
                         {
-                            fc = new ScriptLoader(ctx.MapPath(name));
-                            fc.Parse();
+                            loader = new ScriptLoader(ctx.MapPath(name));
+                            loader.Parse();
                         }
                         catch (Exception e1)
                         {
                             throw new MIRORELException("mirorel:getinfo", "Could not get the Info for the script '" + name + "' because of the following error. " + e1.Message);
                         }
-                        if (fc != null && fc.ang != null)
+                        if (loader != null && loader.header != null)
                         {
-                            OperationDescriptor rsdi = fc.ang.GetOperation();
-                            if (rsdi == null)
+                            OperationDescriptor scriptDescriptor = loader.header.GetOperation();
+                            if (scriptDescriptor == null)
                             {
-                                rsdi = new OperationDescriptor(Path.GetFileNameWithoutExtension(ctx.MapPath(name)));
-                                rsdi.aot = true;
+                                scriptDescriptor = new OperationDescriptor(Path.GetFileNameWithoutExtension(ctx.MapPath(name)));
+                                scriptDescriptor.HasNoInfo = true;
                             }
-                            rsdi.aor = type;
-                            rsdi.aof = ctx.GetInput("mask");
-                            rsdi.Px(cx);
+                            scriptDescriptor.ListType = type;
+                            scriptDescriptor.Mask = ctx.GetInput("mask");
+                            scriptDescriptor.PushAttributes(state);
                             return;
                         }
                         else
@@ -158,21 +158,21 @@ namespace MelmeTro.BeldeVio
                     }
                     else
                     {
-                        info_xml = op.l;
-                        mask2 = op.P;
+                        info_xml = op.InfoXml;
+                        descriptorName = op.Library;
                     }
                 }
-                OperationDescriptor rsdi2 = new OperationDescriptor(mask2);
-                rsdi2.aor = type;
-                rsdi2.aof = ctx.GetInput("mask");
-                rsdi2.PB(info_xml);
-                rsdi2.Px(cx);
+                OperationDescriptor descriptor = new OperationDescriptor(descriptorName);
+                descriptor.ListType = type;
+                descriptor.Mask = ctx.GetInput("mask");
+                descriptor.ParseInfo(info_xml);
+                descriptor.PushAttributes(state);
             }
         }
 		public string Info()
 		{
 			string r = @"
-				<mirorel:info desc='Gets the usage information for an operation.' treatas='list'>" + InfoHelper.M + @"
+				<mirorel:info desc='Gets the usage information for an operation.' treatas='list'>" + InfoHelper.NamespaceInfoAlias + @"
 					<input name=name desc='Name of the operation.' required='true'/>
                     <input name=info_xml desc='If info_xml is specified the operation simply generates a feed out of it.' default='' style='multi-line'/>
                     <input name=info_file desc='If info_file (contains info of the entire connector) is specified the named operation is searched and its info is retrieved.'/>

@@ -18,7 +18,7 @@ namespace MelmeTro.BeldeVio
 			string r = 
 				@"
 				<mirorel:info desc='Shows the attributes held in the profile.'>
-                     " + InfoHelper.P + @"
+                     " + InfoHelper.NamespaceInfo + @"
 					<input name=mask desc='The pattern to use to filter profile attributes.' default='*'/>
                     <input name=source desc='The profile to be listed. Options are set and missing.' default='set'/>
 					<output name=name desc='The name of the profile attribute.'/>
@@ -32,20 +32,20 @@ namespace MelmeTro.BeldeVio
 		private SortedList presentEntries = new SortedList();
 		public void Exec( MIRORELContext ctx )
 		{
-			EngineState cx = ( ( ContextAccess )ctx ).PU();
+			EngineState state = ( ( ContextAccess )ctx ).GetEngineState();
 			string mask = ctx.GetInput( "mask" );
 			string source = ctx.GetInput( "source" );
-			FeedResponse rs = cx.PJ( ProfileSource.l );
+			FeedResponse profile = state.LoadProfile( ProfileSource.l );
 			presentEntries = new SortedList();
 			// First get all entries
-			StringList SDi = rs.GetAttrNames( "*" );
-			for ( int i = 0; i < SDi.Size(); i++ )
+			StringList names = profile.GetAttrNames( "*" );
+			for ( int i = 0; i < names.Size(); i++ )
 			{
-				ProfileEntry pe = new ProfileEntry();
-				string name = ( string )SDi.GetAt( i );
-				pe.name = name;
-				pe.value = rs.Get( name );
-				presentEntries.Add( name, pe );
+				ProfileEntry entry = new ProfileEntry();
+				string name = ( string )names.GetAt( i );
+				entry.name = name;
+				entry.value = profile.Get( name );
+				presentEntries.Add( name, entry );
 			}
 			// Then go through all the connectors to get their names
 			ctx.Call( "mirorelListOperations?listsource=true", null, this, null );
@@ -59,16 +59,16 @@ namespace MelmeTro.BeldeVio
 				string key = ( string )keys.Current;
 				if ( FeedHelper.c( key, mask ) )
 				{
-					ProfileEntry pe = ( ProfileEntry )( presentEntries[ key ] );
-					ctx.SetOutput( "name", pe.name );
-					ctx.SetOutput( "value", pe.value );
-					for ( int i = 0; i < pe.connectors.Count; i++ )
+					ProfileEntry entry = ( ProfileEntry )( presentEntries[ key ] );
+					ctx.SetOutput( "name", entry.name );
+					ctx.SetOutput( "value", entry.value );
+					for ( int i = 0; i < entry.connectors.Count; i++ )
 					{
-						ctx.SetOutput( "connector#", ( string )( pe.connectors[ i ] ) );
+						ctx.SetOutput( "connector#", ( string )( entry.connectors[ i ] ) );
 					}
-                    for ( int i = 0; i < pe.operations.Count; i++ )
+                    for ( int i = 0; i < entry.operations.Count; i++ )
                     {
-                        ctx.SetOutput("operation#", (string)(pe.operations[i]));
+                        ctx.SetOutput("operation#", (string)(entry.operations[i]));
                     }
 					ctx.PushItem();
 				}
@@ -76,23 +76,23 @@ namespace MelmeTro.BeldeVio
 		}
 		public void FireItem( MIRORELItem item )
 		{
-			ProfileEntry pe;
+			ProfileEntry entry;
 			string source = item.GetAttr( "mirorel:source" );
 			if ( source != null )
 			{
-				StringList ri = FeedHelper.Split( source, null );
-				for ( int i = 0; i < ri.Size(); i++ )
+				StringList sources = FeedHelper.Split( source, null );
+				for ( int i = 0; i < sources.Size(); i++ )
 				{
-					pe = ( ProfileEntry )presentEntries[ ( string )ri.GetAt( i ) ];
-					pe = pe != null ? pe : ( ProfileEntry )missingEntries[ ( string )ri.GetAt( i ) ];
-					if ( pe == null )
+					entry = ( ProfileEntry )presentEntries[ ( string )sources.GetAt( i ) ];
+					entry = entry != null ? entry : ( ProfileEntry )missingEntries[ ( string )sources.GetAt( i ) ];
+					if ( entry == null )
 					{
-						pe = new ProfileEntry();
-						missingEntries[ ( string )ri.GetAt( i ) ] = pe;
+						entry = new ProfileEntry();
+						missingEntries[ ( string )sources.GetAt( i ) ] = entry;
 					}
-					pe.name = ( string )ri.GetAt( i );
-					pe.connectors.Add( item.GetAttr( "mirorel:connector" ) );
-					pe.operations.Add( item.GetAttr( "mirorel:shortname" ) );
+					entry.name = ( string )sources.GetAt( i );
+					entry.connectors.Add( item.GetAttr( "mirorel:connector" ) );
+					entry.operations.Add( item.GetAttr( "mirorel:shortname" ) );
 				}
 			}
 		}

@@ -11,7 +11,7 @@ namespace MelmeTro.BeldeVio
 		{
 			string info = @"
 				<mirorel:info desc='Lists the feeds currently installed in MelmeTro.' treatas='list'>
-                    " + InfoHelper.P + InfoHelper.l + @"
+                    " + InfoHelper.NamespaceInfo + InfoHelper.ListFeedsNamespaceInfo + @"
                     <input name=recurse desc='To selectively recurse through sub-directories.' default='false' values='true, false'/>
                     <input name=listinfo desc='To optionally list the info of the script.' def='true' values='false, true'/>
                     <input name=path desc='List the feeds at the path specified. Ideally you should leave the default unchanged so that the path changes as you drop the .mirorel in different directories.' def='.'/>
@@ -39,32 +39,32 @@ namespace MelmeTro.BeldeVio
 			recurse = MIRORELUtils.GetAsBool( ctx.GetInput( "recurse" ) );
 			listInfo = MIRORELUtils.GetAsBool( ctx.GetInput( "listinfo" ) );
 			siteURL = ctx.GetInput( "siteurl" );
-			EngineState state = ( ( ContextAccess )ctx ).PU();
-			connectorURL = state.apc.Y;
+			EngineState state = ( ( ContextAccess )ctx ).GetEngineState();
+			connectorURL = state.Config.RootDirectory;
 			Dump( path );
 		}
 		private void Dump( string path )
 		{
 			DirectoryInfo di = new DirectoryInfo( path );
-			FileInfo[] fis = di.GetFiles( "*.mirorel" );
-            for (int i = 0; i < fis.Length; i++)
+			FileInfo[] files = di.GetFiles( "*.mirorel" );
+            for (int i = 0; i < files.Length; i++)
             {
-                FileInfo fi = fis[i];
+                FileInfo fi = files[i];
                 FeedHelper.x(fi.FullName, mycontext, listInfo);
             }
-            fis = di.GetFiles("*.rsd");
-            for (int i = 0; i < fis.Length; i++)
+            files = di.GetFiles("*.rsd");
+            for (int i = 0; i < files.Length; i++)
             {
-                FileInfo fi = fis[i];
+                FileInfo fi = files[i];
                 FeedHelper.x(fi.FullName, mycontext, listInfo);
             }
 			if ( recurse )
 			{
-				DirectoryInfo[] dis = di.GetDirectories();
-                for (int i = 0; i < dis.Length; i++)
+				DirectoryInfo[] subDirectories = di.GetDirectories();
+                for (int i = 0; i < subDirectories.Length; i++)
                 {
-                    DirectoryInfo di2 = dis[i];
-                    Dump(di2.FullName);
+                    DirectoryInfo subDirectory = subDirectories[i];
+                    Dump(subDirectory.FullName);
                 }
 			}
 		}

@@ -7,13 +7,13 @@ namespace MelmeTro.BeldeVio
 {
 	public class ListFormatters : MIRORELOperation
 	{
-        public string fType;
+        public string formatterType;
 
 		public string Info()
 		{
 			return @"
 				<mirorel:info desc='Lists the formatters, and their usage information if available.'>
-                     "+ InfoHelper.P +@"
+                     "+ InfoHelper.NamespaceInfo +@"
 					<input name=assembly desc='The name of the assembly to probe for formatters.'/>
                     <input name=mask desc='The pattern to use to list formatters.' default='*'/>
                     <input name=type desc='The type of formatters to list.' values='attribute, item, feed, all' default='all'/>
@@ -37,84 +37,84 @@ namespace MelmeTro.BeldeVio
 		/// </summary>
 		private void formatWrite( MIRORELContext ctx, OperationEntry entry )
 		{
-			string opname = entry.f;
-			OperationDescriptor fio = new OperationDescriptor(opname);
-			EngineState myob = ((ContextAccess)ctx).PU();
+			string opname = entry.FullName;
+			OperationDescriptor descriptor = new OperationDescriptor(opname);
+			EngineState state = ((ContextAccess)ctx).GetEngineState();
 
 			// fType is compared lowercased to entry.B ("Attribute", "Item", "Feed"). A null
 			// entry.B throws here.
-			if ( fType != "all" && fType != entry.B.ToLower() )
+			if ( formatterType != "all" && formatterType != entry.Kind.ToLower() )
 				return;
 
-            fio.PB(entry.l);
+            descriptor.ParseInfo(entry.InfoXml);
 
 			ctx.SetOutput("mirorel:name", opname );
-			ctx.SetOutput("mirorel:shortname", InfoHelper.Pn(opname, 2) );
-			ctx.SetOutput("mirorel:description", fio.Pc() );
-			ctx.SetOutput("mirorel:usage", fio.aol );
+			ctx.SetOutput("mirorel:shortname", InfoHelper.GetShortName(opname, 2) );
+			ctx.SetOutput("mirorel:description", descriptor.GetDescription() );
+			ctx.SetOutput("mirorel:usage", descriptor.Title );
 
-            if ( fio.PD().Size() > 0 )
-                ctx.SetOutput("mirorel:group", (string)fio.PD().Get(0));
+            if ( descriptor.GetGroups().Size() > 0 )
+                ctx.SetOutput("mirorel:group", (string)descriptor.GetGroups().Get(0));
 
-            ctx.SetOutput("mirorel:type", entry.B);
+            ctx.SetOutput("mirorel:type", entry.Kind);
 
 			int i;
 
-			for ( i=0;i<fio.aog.Size();i++)
+			for ( i=0;i<descriptor.Inputs.Size();i++)
 			{
-				ParamInfo vo = (ParamInfo) fio.aog.Get(i);
-				StringList kh = vo.adk;
+				ParamInfo input = (ParamInfo) descriptor.Inputs.Get(i);
+				StringList allowedValues = input.Values;
 
-				string str = "";
+				string valuesText = "";
 				int m;
 
 				// Allowed values are joined as "a, b, c".
-				for (m=0;m<kh.Size();m++)
+				for (m=0;m<allowedValues.Size();m++)
 				{
 					if ( m != 0 )
 					{
-						str = str + ", ";
+						valuesText = valuesText + ", ";
 					}
 
-					str = str + (string) kh.Get(m);
+					valuesText = valuesText + (string) allowedValues.Get(m);
 				}
 				
-				ctx.SetOutput("mirorel:input_name", vo.B, i );
-				ctx.SetOutput("mirorel:input_desc", vo.P, i );
-				ctx.SetOutput("mirorel:input_required", "" + vo.adj, i);
-				ctx.SetOutput("mirorel:input_values", str, i );
-				ctx.SetOutput("mirorel:input_default", vo.l ?? "", i );
+				ctx.SetOutput("mirorel:input_name", input.ParamName, i );
+				ctx.SetOutput("mirorel:input_desc", input.Description, i );
+				ctx.SetOutput("mirorel:input_required", "" + input.IsRequired, i);
+				ctx.SetOutput("mirorel:input_values", valuesText, i );
+				ctx.SetOutput("mirorel:input_default", input.DefaultValue ?? "", i );
 			}
 
-            for (i = 0; i < fio.aoh.Size(); i++)
+            for (i = 0; i < descriptor.Outputs.Size(); i++)
             {
-                ParamInfo fo = (ParamInfo)fio.aoh.Get(i);
+                ParamInfo output = (ParamInfo)descriptor.Outputs.Get(i);
                 // Each output is written to the same non-indexed attribute, so only the last one
                 // remains.
-                ctx.SetOutput("mirorel:output", fo.P );
+                ctx.SetOutput("mirorel:output", output.Description );
             }
 			
-				ctx.SetOutput("mirorel:library", entry.P);
+				ctx.SetOutput("mirorel:library", entry.Library);
 			
-				if ( fio.aol == "" )
+				if ( descriptor.Title == "" )
 					ctx.PushItem("Formatter " + opname, null );
 				else
-					ctx.PushItem( fio.aol, null );
+					ctx.PushItem( descriptor.Title, null );
 		}
 		
-		private void formatWrite2( MIRORELContext ctx, TypeEntry te, string kind )
+		private void formatWriteTypeEntry( MIRORELContext ctx, TypeEntry typeEntry, string kind )
 		{
-			string info = te.ResolveInfoXml();
+			string info = typeEntry.ResolveInfoXml();
 			// TypeName must resolve through Type.GetType, which generally needs an
 			// assembly-qualified name, otherwise it returns null and this line throws.
-			string assemblyLoc = Path.GetFileName(Type.GetType(te.TypeName).Assembly.Location).ToLower();
+			string assemblyLoc = Path.GetFileName(Type.GetType(typeEntry.TypeName).Assembly.Location).ToLower();
 			OperationEntry entry = new OperationEntry();
 
-			entry.f = te.Name;
-			entry.M = InfoHelper.Pn(te.Name, te.ShortNameLength);
-			entry.l = info;
-			entry.P = assemblyLoc;
-			entry.B = kind;
+			entry.FullName = typeEntry.Name;
+			entry.ShortName = InfoHelper.GetShortName(typeEntry.Name, typeEntry.ShortNameLength);
+			entry.InfoXml = info;
+			entry.Library = assemblyLoc;
+			entry.Kind = kind;
 
 			formatWrite(ctx, entry);
 		}
@@ -125,33 +125,33 @@ namespace MelmeTro.BeldeVio
 		/// </summary>
 		public void Exec(MIRORELContext ctx)
 		{
-			EngineState myob = ((ContextAccess)ctx).PU();
+			EngineState state = ((ContextAccess)ctx).GetEngineState();
 			
 			string mask = ctx.GetInput("mask");
 			string assemblyName = ctx.GetInput("assembly");
-            fType = ctx.GetInput("type");
+            formatterType = ctx.GetInput("type");
 
 			if ( assemblyName == null )
 			{		
-				OpCache ropc = new OpCache(null, myob.PR(), myob.apn, myob.apc.R);
+				OpCache cache = new OpCache(null, state.GetCatalog(), state.ErrorSink, state.Config.BinDirectory);
 			
-                bool iresult;
+                bool isCached;
 				
-				if ( (iresult = ropc.updateFromMem()) == false)
+				if ( (isCached = cache.updateFromMem()) == false)
 				{
-					ropc.generateCache();
-					ropc.cacheToMem();
+					cache.generateCache();
+					cache.cacheToMem();
 				}
 
-				IEnumerator myEnumerator = ropc.elist.Keys.GetEnumerator();
+				IEnumerator keys = cache.formatters.Keys.GetEnumerator();
 
-				while ( myEnumerator.MoveNext())
+				while ( keys.MoveNext())
 				{
-					string info = (string)myEnumerator.Current;
-					OperationEntry oInfo = (OperationEntry) ropc.elist[info];
+					string info = (string)keys.Current;
+					OperationEntry oInfo = (OperationEntry) cache.formatters[info];
 
-					if ( FeedHelper.c(oInfo.f, mask) || 
-						FeedHelper.c(oInfo.M, mask) )
+					if ( FeedHelper.c(oInfo.FullName, mask) || 
+						FeedHelper.c(oInfo.ShortName, mask) )
 					{
 						// Clears the previous item's mirorel attributes so indexed inputs do not carry
 						// over between formatters.
@@ -164,21 +164,21 @@ namespace MelmeTro.BeldeVio
 			{
 				string dir = Path.GetDirectoryName(assemblyName);
 
-				ConnectorCatalog catalog = new ConnectorCatalog(dir, myob.apn);
+				ConnectorCatalog catalog = new ConnectorCatalog(dir, state.ErrorSink);
 
-				ConnectorAssembly ce = catalog.Po(assemblyName);
+				ConnectorAssembly connectorAssembly = catalog.LoadAssembly(assemblyName);
 
-                if (fType == "all" || fType == "attribute")
-                    foreach (TypeEntry myEnumerator3 in ce.Px(2))
-                        formatWrite2(ctx, myEnumerator3, "Attribute");
+                if (formatterType == "all" || formatterType == "attribute")
+                    foreach (TypeEntry typeEntry in connectorAssembly.GetTypeEntries(2))
+                        formatWriteTypeEntry(ctx, typeEntry, "Attribute");
 
-                if (fType == "all" || fType == "item")
-                    foreach (TypeEntry myEnumerator3 in ce.Px(3))
-                        formatWrite2(ctx, myEnumerator3, "Item");
+                if (formatterType == "all" || formatterType == "item")
+                    foreach (TypeEntry typeEntry in connectorAssembly.GetTypeEntries(3))
+                        formatWriteTypeEntry(ctx, typeEntry, "Item");
 
-                if (fType == "all" || fType == "feed")
-                    foreach (TypeEntry myEnumerator3 in ce.Px(4))
-                        formatWrite2(ctx, myEnumerator3, "Feed");
+                if (formatterType == "all" || formatterType == "feed")
+                    foreach (TypeEntry typeEntry in connectorAssembly.GetTypeEntries(4))
+                        formatWriteTypeEntry(ctx, typeEntry, "Feed");
 			}
 		}
 	}

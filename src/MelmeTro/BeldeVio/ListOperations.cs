@@ -17,34 +17,34 @@ namespace MelmeTro.BeldeVio
 		private bool listSource = false;
 		public void Exec( MIRORELContext ctx )
 		{
-			EngineState cx = ( ( ContextAccess )ctx ).PU();
+			EngineState state = ( ( ContextAccess )ctx ).GetEngineState();
 			string mask = ctx.GetInput( "mask" );
 			string conn = ctx.GetInput( "connector" );
 			string assembly = ctx.GetInput( "assembly" );
             string connector_info = ctx.GetInput("connector_info");
             string info_file = ctx.MapPath(ctx.GetInput("info_file"));
 			listSource = ctx.GetInput( "listsource" ) != null;
-			string cachePath = cx.apc.R;
+			string cachePath = state.Config.BinDirectory;
 			if ( assembly == null && connector_info == null && info_file == null )
 			{
 				OpCache opc =
-					new OpCache(null, cx.PR(), cx.apn, cachePath);
+					new OpCache(null, state.GetCatalog(), state.ErrorSink, cachePath);
 				if ( !opc.updateFromMem() )
 				{
 					opc.generateCache();
 					opc.cacheToMem();
 				}
-				IEnumerator keys = opc.olist.Keys.GetEnumerator();
+				IEnumerator keys = opc.operations.Keys.GetEnumerator();
 				while ( keys.MoveNext() )
 				{
 					string key = ( string )keys.Current;
-					OperationEntry op = ( OperationEntry )( opc.olist[ key ] );
+					OperationEntry op = ( OperationEntry )( opc.operations[ key ] );
                     PushOperation(ctx, op, mask, conn);
 				}
 			}
 			else if ( connector_info != null || info_file != null )
 			{
-				OpCache opc = new OpCache(null, ( CacheSource )null, cx.apn, cachePath);
+				OpCache opc = new OpCache(null, ( CacheSource )null, state.ErrorSink, cachePath);
 				if ( connector_info != null )
 				{
 					opc.updateFromString( connector_info );
@@ -53,28 +53,28 @@ namespace MelmeTro.BeldeVio
 				{
 					opc.updateFromFile( info_file );
 				}
-				IEnumerator keys = opc.olist.Keys.GetEnumerator();
+				IEnumerator keys = opc.operations.Keys.GetEnumerator();
 				while ( keys.MoveNext() )
 				{
 					string key = ( string )keys.Current;
-					OperationEntry op = ( OperationEntry )( opc.olist[ key ] );
+					OperationEntry op = ( OperationEntry )( opc.operations[ key ] );
                     PushOperation(ctx, op, mask, conn);
 				}
 			}
 			else
 			{
 				string dir = System.IO.Path.GetDirectoryName( assembly );
-				ConnectorCatalog jsc = new ConnectorCatalog(dir, cx.apn);
-				ConnectorAssembly jsa = jsc.Po( assembly );
-				System.Collections.Generic.IEnumerator<TypeEntry> objs = jsa.Px( 1 ).GetEnumerator();
-				while ( objs.MoveNext() )
+				ConnectorCatalog catalog = new ConnectorCatalog(dir, state.ErrorSink);
+				ConnectorAssembly connectorAssembly = catalog.LoadAssembly( assembly );
+				System.Collections.Generic.IEnumerator<TypeEntry> typeEntries = connectorAssembly.GetTypeEntries( 1 ).GetEnumerator();
+				while ( typeEntries.MoveNext() )
 				{
-					TypeEntry mjo = objs.Current;
+					TypeEntry typeEntry = typeEntries.Current;
 					OperationEntry op = new OperationEntry();
-					op.f = mjo.Name;
-					op.M = mjo.Description;
-					op.l = mjo.ResolveInfoXml();
-					op.P = jsa.PJ().FullName;
+					op.FullName = typeEntry.Name;
+					op.ShortName = typeEntry.Description;
+					op.InfoXml = typeEntry.ResolveInfoXml();
+					op.Library = connectorAssembly.GetAssembly().FullName;
                     PushOperation(ctx, op, mask, conn);
 				}
 			}
@@ -82,32 +82,32 @@ namespace MelmeTro.BeldeVio
         private void PushOperation(MIRORELContext ctx, OperationEntry op, string mask, string connector)
         {
             string conn = "";
-            int hashPos = op.f.LastIndexOf('.');
+            int hashPos = op.FullName.LastIndexOf('.');
             if (hashPos != -1)
             {
-                conn = op.f.Substring(0, hashPos);
+                conn = op.FullName.Substring(0, hashPos);
             }
-            if ((FeedHelper.c(op.f, mask) || FeedHelper.c(op.M, mask)) && (FeedHelper.c(conn, connector) || conn.Equals("MelmeTro." + connector, StringComparison.OrdinalIgnoreCase) || conn.Equals("MelmeTro." + connector + "ops", StringComparison.OrdinalIgnoreCase)))
+            if ((FeedHelper.c(op.FullName, mask) || FeedHelper.c(op.ShortName, mask)) && (FeedHelper.c(conn, connector) || conn.Equals("MelmeTro." + connector, StringComparison.OrdinalIgnoreCase) || conn.Equals("MelmeTro." + connector + "ops", StringComparison.OrdinalIgnoreCase)))
             {
-                OperationDescriptor rsdi = new OperationDescriptor(op.f);
-                rsdi.PB(op.l);
-                ctx.SetOutput("mirorel:name", op.f);
-                ctx.SetOutput("mirorel:shortname", op.M);
-                ctx.SetOutput("mirorel:description", rsdi.Pc());
+                OperationDescriptor rsdi = new OperationDescriptor(op.FullName);
+                rsdi.ParseInfo(op.InfoXml);
+                ctx.SetOutput("mirorel:name", op.FullName);
+                ctx.SetOutput("mirorel:shortname", op.ShortName);
+                ctx.SetOutput("mirorel:description", rsdi.GetDescription());
                 ctx.SetOutput("mirorel:connector", conn);
-                ctx.SetOutput("mirorel:library", op.P);
+                ctx.SetOutput("mirorel:library", op.Library);
                 if (MIRORELUtils.GetAsBool(ctx.GetInput("listinfo")))
                 {
-                    string info = InfoHelper.PW(rsdi);
+                    string info = InfoHelper.ToInfoXml(rsdi);
                     ctx.SetOutput("mirorel:info", info);
                 }
                 // Set the include info
                 if (this.listSource)
                 {
                     string includeList = "";
-                    for (int inc = 0; inc < rsdi.aog.Size(); inc++)
+                    for (int inc = 0; inc < rsdi.Inputs.Size(); inc++)
                     {
-                        string includePath = ((ParamInfo)rsdi.aog.GetAt(inc)).W;
+                        string includePath = ((ParamInfo)rsdi.Inputs.GetAt(inc)).Source;
                         if (includePath != "")
                         {
                             includeList = includeList + " " + includePath;
@@ -115,13 +115,13 @@ namespace MelmeTro.BeldeVio
                     }
                     ctx.SetOutput("mirorel:source", includeList);
                 }
-                ctx.PushItem("Operation: " + op.M, rsdi.Pc());
+                ctx.PushItem("Operation: " + op.ShortName, rsdi.GetDescription());
             }
         }
 		public string Info()
 		{
 			string r = @"
-				<mirorel:info desc='Lists the operations available to the engine or in the specified assembly.' treatas='list'>" + InfoHelper.P + @"
+				<mirorel:info desc='Lists the operations available to the engine or in the specified assembly.' treatas='list'>" + InfoHelper.NamespaceInfo + @"
                     <input name=mask desc='To select the operations listed based on name.' default='*' />
                     <input name=connector desc='To select the operations listed based on connector.' default='*' />
                     <input name=connector_info desc='The complete info of a connector.' style='multi-line'/>

@@ -8,9 +8,9 @@ using MelmeTro.Support;
 namespace MelmeTro.BeldeVio
 {
 	/// <summary>
-	/// In-memory catalog of connector libraries (mlist, keyed by library), operations (olist) and
-	/// formatters (elist), both keyed by full type name. It is filled by scanning assemblies, from
-	/// a process-wide memory cache, or by parsing info XML.
+	/// In-memory catalog of connector libraries (keyed by library), operations and formatters
+	/// (both keyed by full type name). It is filled by scanning assemblies, from a process-wide
+	/// memory cache, or by parsing info XML.
 	/// </summary>
 	public class OpCache : ConnectorBase
 	{
@@ -21,55 +21,55 @@ namespace MelmeTro.BeldeVio
 		/// </summary>
 		public string serialize(string conname)
 		{
-			string xstr = "<mirorel:connector xmlns:mirorel=\"" + ProfileNames.aps + "\"";
-			bool tf = false;
+			string xml = "<mirorel:connector xmlns:mirorel=\"" + ProfileNames.aps + "\"";
+			bool found = false;
 			string key;
 			ConnectorInfo cInfo;
 			OperationEntry oInfo;
-			string pname;
+			string modulePrefix;
 			
-			if ( mlist.Count > 0 )
+			if ( libraries.Count > 0 )
 			{
-				IEnumerator myEnumerator = mlist.Keys.GetEnumerator();
+				IEnumerator myEnumerator = libraries.Keys.GetEnumerator();
 				while ( myEnumerator.MoveNext() )
 				{
 					key = (string)myEnumerator.Current;
-					cInfo = (ConnectorInfo) mlist[key];
+					cInfo = (ConnectorInfo) libraries[key];
 					
-					IEnumerator myEnumerator2 = cInfo.akg.Keys.GetEnumerator();
+					IEnumerator myEnumerator2 = cInfo.ModulePrefixes.Keys.GetEnumerator();
 					while ( myEnumerator2.MoveNext() )
 					{
-						pname = (string) myEnumerator2.Current;
+						modulePrefix = (string) myEnumerator2.Current;
 						// Prefix match, not equality, so a conname of "a" also matches modules
 						// such as "abc".
-						if ( pname.ToLower().StartsWith( conname.ToLower() ) )
+						if ( modulePrefix.ToLower().StartsWith( conname.ToLower() ) )
 						{
-							xstr += " company=\"" + FeedHelper.W( cInfo.l ) + "\"";
-							xstr += " configuration=\"" + FeedHelper.W( cInfo.P ) + "\"";
-							xstr += " copyright=\"" + FeedHelper.W( cInfo.M ) + "\"";
-							xstr += " description=\"" + FeedHelper.W( cInfo.f ) + "\"";
-							xstr += " product=\"" + FeedHelper.W( cInfo.G ) + "\"";
-							xstr += " title=\"" + FeedHelper.W( cInfo.n ) + "\"";
-							xstr += " version=\"" + FeedHelper.W( cInfo.U ) + "\"";
-							xstr += " platforms=\"" + FeedHelper.W( cInfo.H ) + "\"";
+							xml += " company=\"" + FeedHelper.W( cInfo.Company ) + "\"";
+							xml += " configuration=\"" + FeedHelper.W( cInfo.Configuration ) + "\"";
+							xml += " copyright=\"" + FeedHelper.W( cInfo.Copyright ) + "\"";
+							xml += " description=\"" + FeedHelper.W( cInfo.Description ) + "\"";
+							xml += " product=\"" + FeedHelper.W( cInfo.Product ) + "\"";
+							xml += " title=\"" + FeedHelper.W( cInfo.Title ) + "\"";
+							xml += " version=\"" + FeedHelper.W( cInfo.Version ) + "\"";
+							xml += " platforms=\"" + FeedHelper.W( cInfo.Platforms ) + "\"";
 						
 							// The jar path is the library path with its last ".dll" and anything
 							// after it replaced by ".jar". A W with no ".dll" (read from a jar
 							// attribute) is the jar path itself.
-							if ( cInfo.H.IndexOf("JAVA") >= 0 )
+							if ( cInfo.Platforms.IndexOf("JAVA") >= 0 )
 							{
-								int dll = cInfo.W.LastIndexOf(".dll");
-								xstr += " jar=\"" + FeedHelper.W(
-									dll < 0 ? cInfo.W : cInfo.W.Substring(0, dll) + ".jar") +
+								int dll = cInfo.Library.LastIndexOf(".dll");
+								xml += " jar=\"" + FeedHelper.W(
+									dll < 0 ? cInfo.Library : cInfo.Library.Substring(0, dll) + ".jar") +
 									"\"";
 							}
 
-							xstr += " library=\"" + FeedHelper.W( cInfo.W ) + "\"";
-							xstr += " keywords=\"" + FeedHelper.W( cInfo.x ) + "\"";
-							xstr += " url=\"" + FeedHelper.W( cInfo.o ) + "\"";
+							xml += " library=\"" + FeedHelper.W( cInfo.Library ) + "\"";
+							xml += " keywords=\"" + FeedHelper.W( cInfo.Keywords ) + "\"";
+							xml += " url=\"" + FeedHelper.W( cInfo.Url ) + "\"";
 
-							xstr += ">\n";
-							tf = true;
+							xml += ">\n";
+							found = true;
 
 							// Only the first matching library supplies the connector attributes;
 							// the flag below then ends the outer loop too.
@@ -79,104 +79,104 @@ namespace MelmeTro.BeldeVio
 							continue;
 					}
 
-					if ( tf )
+					if ( found )
 						break;		
 				}	
 			}
 
-			if ( !tf )
+			if ( !found )
 				return null;
 
-			if ( olist.Count > 0 )
+			if ( operations.Count > 0 )
 			{
 				string info;
-				IEnumerator myEnumerator = olist.Keys.GetEnumerator();
+				IEnumerator myEnumerator = operations.Keys.GetEnumerator();
 				while ( myEnumerator.MoveNext() )
 				{
 					info = (string)myEnumerator.Current;
-					oInfo = (OperationEntry) olist[info];
+					oInfo = (OperationEntry) operations[info];
 					
 					// Operations are filtered by name prefix alone, not by which library they came
 					// from.
-					if ( oInfo.f.ToLower().StartsWith(conname.ToLower()) == false )
+					if ( oInfo.FullName.ToLower().StartsWith(conname.ToLower()) == false )
 						continue;
 				
-					xstr += "<mirorel:operation name=\"" + 
-						FeedHelper.W( oInfo.f ) +
+					xml += "<mirorel:operation name=\"" + 
+						FeedHelper.W( oInfo.FullName ) +
 						"\" shortname=\"" +
-						FeedHelper.W( oInfo.M ) +
+						FeedHelper.W( oInfo.ShortName ) +
 						"\" modname=\"" +
-						FeedHelper.W( oInfo.P ) + 
+						FeedHelper.W( oInfo.Library ) + 
 						"\">\n";
 				
-					OperationDescriptor io = new OperationDescriptor(oInfo.f);					
+					OperationDescriptor io = new OperationDescriptor(oInfo.FullName);					
 					// Operation info is parsed and written back out through InfoHelper, while
 					// formatter info below is appended as the raw stored XML.
-					io.PB(oInfo.l);
-					xstr += InfoHelper.PW( io );		
+					io.ParseInfo(oInfo.InfoXml);
+					xml += InfoHelper.ToInfoXml( io );		
 
-					xstr += "\n</mirorel:operation>\n";
+					xml += "\n</mirorel:operation>\n";
 				}			
 			}
 			
-			if ( elist.Count > 0 )
+			if ( formatters.Count > 0 )
 			{
 				string info;
-				IEnumerator myEnumerator = elist.Keys.GetEnumerator();
+				IEnumerator myEnumerator = formatters.Keys.GetEnumerator();
 				while ( myEnumerator.MoveNext() )
 				{
 					info = (string)myEnumerator.Current;
-					oInfo = (OperationEntry) elist[info];
+					oInfo = (OperationEntry) formatters[info];
 					
-					if ( oInfo.f.ToLower().StartsWith(conname.ToLower()) == false )
+					if ( oInfo.FullName.ToLower().StartsWith(conname.ToLower()) == false )
 						continue;
 
-						xstr += "<mirorel:formatter name=\"" + 
-							FeedHelper.W( oInfo.f ) +
+						xml += "<mirorel:formatter name=\"" + 
+							FeedHelper.W( oInfo.FullName ) +
 							"\" shortname=\"" +
-							FeedHelper.W( oInfo.M ) +
+							FeedHelper.W( oInfo.ShortName ) +
 							"\" modname=\"" +
-							FeedHelper.W( oInfo.P ) +
+							FeedHelper.W( oInfo.Library ) +
 							"\" type=\"" +
-							FeedHelper.W( oInfo.B ) +
+							FeedHelper.W( oInfo.Kind ) +
 							"\">\n";
 				
-						xstr += oInfo.l;
+						xml += oInfo.InfoXml;
 
-						xstr += "\n</mirorel:formatter>\n";
+						xml += "\n</mirorel:formatter>\n";
 				}			
 			}			
 
-			xstr += "</mirorel:connector>\n\n";		
+			xml += "</mirorel:connector>\n\n";		
 
-			return xstr;
+			return xml;
 		}
 		
 		/// <summary>
 		/// Writes serialize(conname) to "&lt;pat&gt;/&lt;conname&gt;.info", replacing any existing
 		/// file, and creates the directory first. When nothing matches, no file is created.
 		/// </summary>
-		private void save2Path(string pat, string conname)
+		private void save2Path(string directory, string conname)
 		{
 			FileStream fs = null;
 			string info;
-			byte[] thebytes;
+			byte[] bytes;
 			
 			try
 			{
-				if ( !Directory.Exists( pat ) )
-					Directory.CreateDirectory( pat );
+				if ( !Directory.Exists( directory ) )
+					Directory.CreateDirectory( directory );
 
 				info = serialize(conname);
 
 				if ( info == null )
 					return;
 				
-				fs = new FileStream( Path.Combine(pat, conname+".info") , FileMode.Create, FileAccess.Write);
+				fs = new FileStream( Path.Combine(directory, conname+".info") , FileMode.Create, FileAccess.Write);
 				
-				thebytes = encoding.GetBytes( info );
+				bytes = encoding.GetBytes( info );
 			
-				fs.Write( thebytes, 0, thebytes.Length );
+				fs.Write( bytes, 0, bytes.Length );
 			}
 			catch (Exception exc)
 			{
@@ -195,7 +195,7 @@ namespace MelmeTro.BeldeVio
 		/// </summary>
 		public bool updateFromFile(string file)
 		{
-			bool isuccess = false;
+			bool success = false;
 			int n = 0;
 			
 			try
@@ -213,7 +213,7 @@ namespace MelmeTro.BeldeVio
 					reader.PR( new string( chars, 0, decoder.GetChars( buffer, 0, n, chars, 0 ) ) );
 				}	
 				
-				isuccess = true;
+				success = true;
 				
 			}
 			catch (Exception)
@@ -225,12 +225,12 @@ namespace MelmeTro.BeldeVio
 					fileStream.Close();
 			}	
 			
-			return isuccess;		
+			return success;		
 		}
 
-		public OpCache(string cpath)
+		public OpCache(string cacheDir)
 		{
-			cachePath = cpath;			
+			cachePath = cacheDir;			
 		}
 
 		public OpCache()
@@ -241,18 +241,18 @@ namespace MelmeTro.BeldeVio
 		/// <summary>
 		/// The source must actually be a ConnectorCatalog or the cast throws.
 		/// </summary>
-		internal OpCache( string cpath, CacheSource source)
+		internal OpCache( string cacheDir, CacheSource source)
 		{
-			cachePath = cpath;
+			cachePath = cacheDir;
 			catalog = (ConnectorCatalog) source;			
 		}
 
-		internal OpCache(string cpath, CacheSource source, IErrorSink sink) : this(cpath, source)
+		internal OpCache(string cacheDir, CacheSource source, IErrorSink sink) : this(cacheDir, source)
 		{
 			errorSink = sink;
 		}
 
-		internal OpCache(string cpath, CacheSource source, IErrorSink sink, string key) : this(cpath, source, sink)
+		internal OpCache(string cacheDir, CacheSource source, IErrorSink sink, string key) : this(cacheDir, source, sink)
 		{
 			this.cacheKey = key;
 		}
@@ -263,9 +263,9 @@ namespace MelmeTro.BeldeVio
 		private string cachePath = null;	
 		
 		private string cacheKey = "";
-		public  SortedList olist = new SortedList();
-		public  SortedList elist = new SortedList();
-		public  SortedList mlist = new SortedList();
+		public  SortedList operations = new SortedList();
+		public  SortedList formatters = new SortedList();
+		public  SortedList libraries = new SortedList();
 		/// <summary>
 		/// Shared by every instance in the process and keyed by cacheKey; access it only under
 		/// memLock.
@@ -287,27 +287,27 @@ namespace MelmeTro.BeldeVio
 		{
 			int cnt = 0;
 			IEnumerator<ConnectorAssembly> myEnumerator = 
-                this.catalog.PQ().GetEnumerator();
-			ConnectorAssembly oentry;
+                this.catalog.GetAssemblies().GetEnumerator();
+			ConnectorAssembly connectorAssembly;
 			int i;
 			
 			while ( myEnumerator.MoveNext() )
 			{
-				oentry = myEnumerator.Current;					
+				connectorAssembly = myEnumerator.Current;					
 				
-                ConnectorInfo temp2 = null;
+                ConnectorInfo connectorInfo = null;
 
                 try 
                 {
-                    temp2 = oentry.Pi();
+                    connectorInfo = connectorAssembly.GetConnectorInfo();
                     // Libraries are keyed by lowercased path. A later assembly with the same key,
                     // or the same type name, overwrites the earlier entry.
-                    mlist[temp2.W.ToLower()] = temp2;
+                    libraries[connectorInfo.Library.ToLower()] = connectorInfo;
                 }
 				catch (Exception exc)
 				{
 					if ( errorSink!= null )
-						errorSink.PG("error", "Failed to get the assembly information of a connector assembly." +
+						errorSink.Log("error", "Failed to get the assembly information of a connector assembly." +
 							exc.Message );
                     // Without assembly information there is no module name to record, so the whole
                     // assembly is skipped.
@@ -315,119 +315,119 @@ namespace MelmeTro.BeldeVio
 				}
 
 				IEnumerator<TypeEntry> myEnumerator2 = 
-                    oentry.Px(1).GetEnumerator();
+                    connectorAssembly.GetTypeEntries(1).GetEnumerator();
 
-                OperationEntry x1;
+                OperationEntry entry;
 
                 while (myEnumerator2.MoveNext())
                 {
-                    TypeEntry thet = myEnumerator2.Current;
+                    TypeEntry typeEntry = myEnumerator2.Current;
 
                     try
                     {
-                        x1 = new OperationEntry();
+                        entry = new OperationEntry();
 
-                        x1.f = thet.Name;
-                        x1.M = thet.Description;
-                        x1.l = thet.ResolveInfoXml();
-                        x1.P = Path.GetFileName(temp2.B).ToLower();
+                        entry.FullName = typeEntry.Name;
+                        entry.ShortName = typeEntry.Description;
+                        entry.InfoXml = typeEntry.ResolveInfoXml();
+                        entry.Library = Path.GetFileName(connectorInfo.AssemblyPath).ToLower();
 
-                        olist[x1.f] = x1;
+                        operations[entry.FullName] = entry;
 
                         // The module prefix is the name before its last dot: "a.b.c" registers
                         // "a.b". serialize and cacheToFile rely on these prefixes.
-                        i = thet.Name.LastIndexOf('.');
+                        i = typeEntry.Name.LastIndexOf('.');
                         if (i != -1)
-                            temp2.akg[thet.Name.Substring(0, i)] = thet.Name.Substring(0, i);
+                            connectorInfo.ModulePrefixes[typeEntry.Name.Substring(0, i)] = typeEntry.Name.Substring(0, i);
 
                         cnt++;
                     }
-                    catch (Exception rexc)
+                    catch (Exception ex)
                     {
                         if (errorSink != null)
-                            errorSink.PG("error", "Failed to get the meta data for the type:" + thet.Name +
-                                ". Error: " + rexc.Message);
+                            errorSink.Log("error", "Failed to get the meta data for the type:" + typeEntry.Name +
+                                ". Error: " + ex.Message);
 
                     }
                 }
-                myEnumerator2 = oentry.Px(2).GetEnumerator();
+                myEnumerator2 = connectorAssembly.GetTypeEntries(2).GetEnumerator();
 
                 while (myEnumerator2.MoveNext())
                 {
-                    TypeEntry thet = myEnumerator2.Current;
+                    TypeEntry typeEntry = myEnumerator2.Current;
 
                     try
                     {
-                        x1 = new OperationEntry();
+                        entry = new OperationEntry();
 
-                        x1.f = thet.Name;
-                        x1.M = thet.Description;
-                        x1.l = thet.ResolveInfoXml();
-                        x1.P = Path.GetFileName(temp2.B).ToLower();
-                        x1.B = "Attribute";
-                        elist[x1.f] = x1;
+                        entry.FullName = typeEntry.Name;
+                        entry.ShortName = typeEntry.Description;
+                        entry.InfoXml = typeEntry.ResolveInfoXml();
+                        entry.Library = Path.GetFileName(connectorInfo.AssemblyPath).ToLower();
+                        entry.Kind = "Attribute";
+                        formatters[entry.FullName] = entry;
                         cnt++;
                     }
-                    catch (Exception rexc)
+                    catch (Exception ex)
                     {
                         if (errorSink != null)
-                            errorSink.PG("error", "Failed to get the meta data for the type:" + thet.Name +
-                                ". Error: " + rexc.Message);
+                            errorSink.Log("error", "Failed to get the meta data for the type:" + typeEntry.Name +
+                                ". Error: " + ex.Message);
 
                     }
                 }
 
-                myEnumerator2 = oentry.Px(3).GetEnumerator();
+                myEnumerator2 = connectorAssembly.GetTypeEntries(3).GetEnumerator();
 
                 while (myEnumerator2.MoveNext())
                 {
-                    TypeEntry thet = myEnumerator2.Current;
+                    TypeEntry typeEntry = myEnumerator2.Current;
 
                     try
                     {
 
-                        x1 = new OperationEntry();
+                        entry = new OperationEntry();
 
-                        x1.f = thet.Name;
-                        x1.M = thet.Description;
-                        x1.l = thet.ResolveInfoXml();
-                        x1.P = Path.GetFileName(temp2.B).ToLower();
-                        x1.B = "Item";
-                        elist[x1.f] = x1;
+                        entry.FullName = typeEntry.Name;
+                        entry.ShortName = typeEntry.Description;
+                        entry.InfoXml = typeEntry.ResolveInfoXml();
+                        entry.Library = Path.GetFileName(connectorInfo.AssemblyPath).ToLower();
+                        entry.Kind = "Item";
+                        formatters[entry.FullName] = entry;
                         cnt++;
                     }
-                    catch (Exception rexc)
+                    catch (Exception ex)
                     {
                         if (errorSink != null)
-                            errorSink.PG("error", "Failed to get the meta data for the type:" + thet.Name +
-                                ". Error: " + rexc.Message);
+                            errorSink.Log("error", "Failed to get the meta data for the type:" + typeEntry.Name +
+                                ". Error: " + ex.Message);
 
                     }
                 }
 
-                myEnumerator2 = oentry.Px(4).GetEnumerator();
+                myEnumerator2 = connectorAssembly.GetTypeEntries(4).GetEnumerator();
                 while ( myEnumerator2.MoveNext() )
 				{
-                    TypeEntry thet = myEnumerator2.Current;
+                    TypeEntry typeEntry = myEnumerator2.Current;
 						
 					try
 					{
 
-                        x1 = new OperationEntry();
+                        entry = new OperationEntry();
                         
-                        x1.f = thet.Name;
-                        x1.M = thet.Description;
-                        x1.l = thet.ResolveInfoXml();
-                        x1.P = Path.GetFileName(temp2.B).ToLower();
-                        x1.B = "Feed";
-                        elist[x1.f] = x1;
+                        entry.FullName = typeEntry.Name;
+                        entry.ShortName = typeEntry.Description;
+                        entry.InfoXml = typeEntry.ResolveInfoXml();
+                        entry.Library = Path.GetFileName(connectorInfo.AssemblyPath).ToLower();
+                        entry.Kind = "Feed";
+                        formatters[entry.FullName] = entry;
                         cnt++;
                     }
-					catch (Exception rexc)
+					catch (Exception ex)
 					{
 						if ( errorSink!= null )
-							errorSink.PG("error", "Failed to get the meta data for the type:" + thet.Name + 
-								". Error: " + rexc.Message );
+							errorSink.Log("error", "Failed to get the meta data for the type:" + typeEntry.Name + 
+								". Error: " + ex.Message );
 													
 					}
 				}
@@ -441,14 +441,14 @@ namespace MelmeTro.BeldeVio
 		/// Writes one info file per module prefix of each library. The pat argument is ignored and
 		/// cachePath is used, so it must be set.
 		/// </summary>
-		public  void cacheToFile(string pat)
+		public  void cacheToFile(string directory)
 		{
-			IEnumerator enume = this.mlist.Values.GetEnumerator();
+			IEnumerator libraryEnum = this.libraries.Values.GetEnumerator();
             
-			while ( enume.MoveNext() )
+			while ( libraryEnum.MoveNext() )
 			{
-                ConnectorInfo oInfo = (ConnectorInfo)enume.Current;
-				IEnumerator modEnum = oInfo.akg.Keys.GetEnumerator();
+                ConnectorInfo oInfo = (ConnectorInfo)libraryEnum.Current;
+				IEnumerator modEnum = oInfo.ModulePrefixes.Keys.GetEnumerator();
 				string conname;
 				while ( modEnum.MoveNext() )
 				{
@@ -469,9 +469,9 @@ namespace MelmeTro.BeldeVio
 			{	
 				lock (memLock)
 				{
-                    memCache.Add("_opcache" + cacheKey, olist);
-				    memCache.Add("_formatcache" + cacheKey, elist);
-				    memCache.Add("_modcache" + cacheKey, mlist);
+                    memCache.Add("_opcache" + cacheKey, operations);
+				    memCache.Add("_formatcache" + cacheKey, formatters);
+				    memCache.Add("_modcache" + cacheKey, libraries);
 				}					
 			}
 			catch (Exception)
@@ -486,38 +486,38 @@ namespace MelmeTro.BeldeVio
 		/// </summary>
 		public bool updateFromMem()
 		{
-			olist = new SortedList();
-			elist = new SortedList();
-			mlist = new SortedList();			
-			SortedList temp;
-			int x = 0;
+			operations = new SortedList();
+			formatters = new SortedList();
+			libraries = new SortedList();			
+			SortedList cached;
+			int foundCount = 0;
 			
 			try
 			{	
 				lock (memLock)
 				{
-                    temp = (SortedList)memCache["_modcache" + cacheKey];
+                    cached = (SortedList)memCache["_modcache" + cacheKey];
 
-					if ( temp != null )
+					if ( cached != null )
 					{
-						mlist = temp;
-						x++;
+						libraries = cached;
+						foundCount++;
 					}
 
-                    temp = (SortedList)memCache["_opcache" + cacheKey];
+                    cached = (SortedList)memCache["_opcache" + cacheKey];
 
-					if ( temp != null )
+					if ( cached != null )
 					{
-						olist = temp;
-						x++;
+						operations = cached;
+						foundCount++;
 					}
 
-                    temp = (SortedList)memCache["_formatcache" + cacheKey];
+                    cached = (SortedList)memCache["_formatcache" + cacheKey];
 
-					if ( temp != null )
+					if ( cached != null )
 					{
-						elist = temp;
-						x++;
+						formatters = cached;
+						foundCount++;
 					}
 				}					
 			}
@@ -525,11 +525,11 @@ namespace MelmeTro.BeldeVio
 			{
 			}
 
-			if ( x != 3)
+			if ( foundCount != 3)
 			{
-				olist = new SortedList();
-				elist = new SortedList();
-				mlist = new SortedList();			
+				operations = new SortedList();
+				formatters = new SortedList();
+				libraries = new SortedList();			
 				return false;
 			}
 
@@ -538,7 +538,7 @@ namespace MelmeTro.BeldeVio
 
 		public bool updateFromString(string info_xml)
 		{
-			bool isuccess=false;
+			bool success=false;
 			
 			try
 			{
@@ -547,13 +547,13 @@ namespace MelmeTro.BeldeVio
 				reader.PV(true);
 				reader.PR( info_xml );
 
-				isuccess=true;	
+				success=true;	
 			}
 			catch (Exception)
 			{
 			}	
 			
-			return isuccess;		
+			return success;		
 		}
 		
 		#region IInfoHandler Members
@@ -565,7 +565,7 @@ namespace MelmeTro.BeldeVio
 		public void FireCharacters(byte[] text)
 		{
 			if ( currentEntry != null )
-				currentEntry.l += encoding.GetString(text);
+				currentEntry.InfoXml += encoding.GetString(text);
 		}
 
 		public void FireComment(string text)
@@ -578,93 +578,93 @@ namespace MelmeTro.BeldeVio
 		/// </summary>
 		public void FireEndElement(string nameSpace, string element, string QName, bool isEmpty)
 		{		
-            ParseState keys = reader.cob;
-            StringList r = new StringList();
+            ParseState parseState = reader.cob;
+            StringList names = new StringList();
             StringList values = new StringList();
 			int idx;
 			
-			for (idx = 0;idx<keys.cmu.Size();idx++)
+			for (idx = 0;idx<parseState.cmu.Size();idx++)
 			{
-                ElementEntry ab = (ElementEntry)keys.cmu.Get(idx);
-                r.Add(ab.PD());
-				values.Add( ab.PT() );
+                ElementEntry attribute = (ElementEntry)parseState.cmu.Get(idx);
+                names.Add(attribute.PD());
+				values.Add( attribute.PT() );
 			}
 			
 			if ( element.Equals("connector") )
 			{
 				ConnectorInfo oInfo = new ConnectorInfo();
-				int si = -1;
+				int index = -1;
 
                 // "library" is read after "jar", so when both are present the library value wins.
-                if ((si = r.IndexOf("jar")) != -1)
-                        oInfo.W = (string)values.Get(si);
+                if ((index = names.IndexOf("jar")) != -1)
+                        oInfo.Library = (string)values.Get(index);
 
-                if ((si = r.IndexOf("library")) != -1)
-					oInfo.W = (string) values.Get( si );
+                if ((index = names.IndexOf("library")) != -1)
+					oInfo.Library = (string) values.Get( index );
 
-                if ((si = r.IndexOf("product")) != -1)
-					oInfo.G = (string) values.Get( si );
+                if ((index = names.IndexOf("product")) != -1)
+					oInfo.Product = (string) values.Get( index );
 
-                if ((si = r.IndexOf("configuration")) != -1)
-					oInfo.P = (string) values.Get( si );
+                if ((index = names.IndexOf("configuration")) != -1)
+					oInfo.Configuration = (string) values.Get( index );
 
-                if ((si = r.IndexOf("company")) != -1)
-					oInfo.l = (string) values.Get( si );
+                if ((index = names.IndexOf("company")) != -1)
+					oInfo.Company = (string) values.Get( index );
 
-                if ((si = r.IndexOf("copyright")) != -1)
-					oInfo.M = (string) values.Get( si );
+                if ((index = names.IndexOf("copyright")) != -1)
+					oInfo.Copyright = (string) values.Get( index );
 
-                if ((si = r.IndexOf("description")) != -1)
-					oInfo.f = (string) values.Get( si );
+                if ((index = names.IndexOf("description")) != -1)
+					oInfo.Description = (string) values.Get( index );
 
-                if ((si = r.IndexOf("title")) != -1)
-					oInfo.n = (string) values.Get( si );
+                if ((index = names.IndexOf("title")) != -1)
+					oInfo.Title = (string) values.Get( index );
 
-                if ((si = r.IndexOf("version")) != -1)
-					oInfo.U = (string) values.Get( si );
+                if ((index = names.IndexOf("version")) != -1)
+					oInfo.Version = (string) values.Get( index );
 
-                if ((si = r.IndexOf("keywords")) != -1)
-					oInfo.x = (string) values.Get( si );
+                if ((index = names.IndexOf("keywords")) != -1)
+					oInfo.Keywords = (string) values.Get( index );
 
-                if ((si = r.IndexOf("url")) != -1)
-					oInfo.o = (string) values.Get( si );
+                if ((index = names.IndexOf("url")) != -1)
+					oInfo.Url = (string) values.Get( index );
 
-                if ((si = r.IndexOf("platforms")) != -1)
-					oInfo.H = (string) values.Get( si );
+                if ((index = names.IndexOf("platforms")) != -1)
+					oInfo.Platforms = (string) values.Get( index );
 
 				// The comparison is with the empty string only. A null W passes the check, and
 				// null is not a valid SortedList key.
-				if ( oInfo.W != "" )
-					mlist[oInfo.W] = oInfo;
+				if ( oInfo.Library != "" )
+					libraries[oInfo.Library] = oInfo;
 
             }
 			else if ( element.Equals("operation") || element.EndsWith("formatter") )
 			{
-				int si = -1;
+				int index = -1;
 
-                if ((si = r.IndexOf("name")) != -1)
-					currentEntry.f = (string) values.Get( si );
+                if ((index = names.IndexOf("name")) != -1)
+					currentEntry.FullName = (string) values.Get( index );
 
-                if ((si = r.IndexOf("shortname")) != -1)
-					currentEntry.M = (string) values.Get( si );
+                if ((index = names.IndexOf("shortname")) != -1)
+					currentEntry.ShortName = (string) values.Get( index );
 
-                if ((si = r.IndexOf("modname")) != -1)
-					currentEntry.P = (string) values.Get( si );
+                if ((index = names.IndexOf("modname")) != -1)
+					currentEntry.Library = (string) values.Get( index );
 
-                if ((si =r.IndexOf("type")) != -1)
-					currentEntry.B = (string) values.Get( si );
+                if ((index =names.IndexOf("type")) != -1)
+					currentEntry.Kind = (string) values.Get( index );
 
-				ParseState sitem = null;
+				ParseState infoState = null;
 
                 // A nested info element replaces any text gathered from characters or CDATA with
                 // the raw source slice.
-                if ((sitem = keys.Ml("info")) != null)
-                    currentEntry.l = sitem.cnf.PK(sitem.cmx, sitem.cmy);
+                if ((infoState = parseState.Ml("info")) != null)
+                    currentEntry.InfoXml = infoState.cnf.PK(infoState.cmx, infoState.cmy);
 
 				if ( element.Equals("operation") )
-					olist[currentEntry.f] = currentEntry;
+					operations[currentEntry.FullName] = currentEntry;
 				else
-					elist[currentEntry.f] = currentEntry;
+					formatters[currentEntry.FullName] = currentEntry;
 				
 				currentEntry = null;
             }
@@ -699,7 +699,7 @@ namespace MelmeTro.BeldeVio
 			// Assumes a CDATA section only appears inside an operation or formatter. Elsewhere
 			// currentEntry is null.
 			if ( sectionId.Equals("CDATA") )
-				currentEntry.l += text;
+				currentEntry.InfoXml += text;
 		}
 
 		public void FireStartElement(string nameSpace, string element, string QName, bool isEmpty)

@@ -31,8 +31,8 @@ namespace MelmeTro.BeldeVio
 
         public void Exec(MIRORELContext ctx)
         {
-            EngineState ga = ((ContextAccess) ctx).PU();
-            ProfileConfigReader configReader = new ProfileConfigReader(ga.apc.Y);
+            EngineState state = ((ContextAccess) ctx).GetEngineState();
+            ProfileConfigReader configReader = new ProfileConfigReader(state.Config.RootDirectory);
             Hashtable globalprofile = configReader.LoadSettings();
 
             MIRORELItem output = ctx.GetOutputItem();
@@ -49,16 +49,16 @@ namespace MelmeTro.BeldeVio
                     user.Length > 0 &&
                     glprofile.Contains(user))
                 {
-                    MIRORELItem cp = (MIRORELItem)glprofile[user];
-                    output.CopyFrom(cp);
+                    MIRORELItem profileCopy = (MIRORELItem)glprofile[user];
+                    output.CopyFrom(profileCopy);
                     didOutput = true;
                 }
                 else if (action.ToLower().Equals("get") &&
                     (user == null || user.Length == 0) &&
                     glprofile.Contains("_global"))
                 {
-                    MIRORELItem cp = (MIRORELItem)glprofile["_global"];
-                    output.CopyFrom(cp);
+                    MIRORELItem profileCopy = (MIRORELItem)glprofile["_global"];
+                    output.CopyFrom(profileCopy);
 
                     didOutput = true;
                 }
@@ -70,33 +70,33 @@ namespace MelmeTro.BeldeVio
 
             if (!didOutput)
             {
-                ProfileRequest feed = new ProfileRequest(ga.apc.Y, ga.apc.R);
-                MIRORELItem item = feed.CreateItem();
+                ProfileRequest engine = new ProfileRequest(state.Config.RootDirectory, state.Config.BinDirectory);
+                MIRORELItem item = engine.CreateItem();
                 item.CopyFrom(ctx.GetInputItem());
                 item.SetAttr("user", user);
                 item.SetAttr("action", action);
-                feed.Po("profile", item);
-                MIRORELItem[] pitems = feed.PA();
+                engine.CallWithInput("profile", item);
+                MIRORELItem[] results = engine.GetItems();
 
-                if (pitems == null)
+                if (results == null)
                 {
                     throw new MIRORELException("mirorelProfile", "An unexpected exception happened in profile event.");
                 }
 
-                if (pitems != null && pitems.Length > 0)
+                if (results != null && results.Length > 0)
                 {
-                    MIRORELItem p1 = pitems[0];
-                    String[] attrs = p1.ListAttrs();
+                    MIRORELItem first = results[0];
+                    String[] attrs = first.ListAttrs();
 
                     for (int i = 0; i < attrs.Length; i++)
                     {
-                        string aName = attrs[i];
+                        string attrName = attrs[i];
 
-                        if (aName.StartsWith("profile:"))
+                        if (attrName.StartsWith("profile:"))
                         {
                             output.SetAttr(
-                                aName,
-                                p1.GetAttr(aName)
+                                attrName,
+                                first.GetAttr(attrName)
                             );
                         }
                     }
@@ -108,16 +108,16 @@ namespace MelmeTro.BeldeVio
                     if (user == null ||
                         user.Length == 0)
                     {
-                        MIRORELItem cp = ctx.CreateItem();
-                        cp.CopyFrom(output);
-                        glprofile["_global"] = cp;
+                        MIRORELItem profileCopy = ctx.CreateItem();
+                        profileCopy.CopyFrom(output);
+                        glprofile["_global"] = profileCopy;
                     }
                     else if (user != null &&
                         user.Length > 0)
                     {
-                        MIRORELItem cp = ctx.CreateItem();
-                        cp.CopyFrom(output);
-                        glprofile[user] = cp;
+                        MIRORELItem profileCopy = ctx.CreateItem();
+                        profileCopy.CopyFrom(output);
+                        glprofile[user] = profileCopy;
                     }
                 }
                 finally

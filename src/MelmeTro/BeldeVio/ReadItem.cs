@@ -12,7 +12,7 @@ namespace MelmeTro.BeldeVio
 		public String Info()
 		{
 			return @"<mirorel:info desc='Reads an mirorel item from a file.'>"
-				+ MelmeTro.Support.InfoHelper.P
+				+ MelmeTro.Support.InfoHelper.NamespaceInfo
                 + @"<input name=file desc='The path of the file from which to read the item.' required='true'/>"
                 + @"<input name=format desc='The format of the file.' values='XML,JSON,RSS,ATOM,VCARD' def='XML'/>"
                 + @"<input name=cardpropertyonly desc='Indicates whether to output vCard pre-defined properties only.' def='false'/>"

@@ -7,7 +7,7 @@ namespace MelmeTro.BeldeVio {
 	
 	  public string Info() {
 		string info = "<mirorel:info desc='Adds a digital signature to the MIRORELScript.' treatas='list'>" +
-	  MelmeTro.Support.InfoHelper.P +
+	  MelmeTro.Support.InfoHelper.NamespaceInfo +
 	   "<input name=key desc='The key used to be used to sign.' req='true'/>" +
 		"<input name=sigtype desc='The type of the signature.' def='hash-exact'/>" +
 		"<input name=file desc='The filename of the script. If data is specified the filename is ignored.'/>" +
@@ -36,13 +36,13 @@ namespace MelmeTro.BeldeVio {
 			data = MelmeTro.Support.FeedHelper.n(ctx, file);
 		}
 
-		MelmeTro.Support.ScriptLoader psp = new MelmeTro.Support.ScriptLoader(null);
-		psp.Load(null, null, data, null, null);
-		string re = psp.W(sigtype, key, other);
+		MelmeTro.Support.ScriptLoader loader = new MelmeTro.Support.ScriptLoader(null);
+		loader.Load(null, null, data, null, null);
+		string signedScript = loader.Sign(sigtype, key, other);
 		// Each call pushes exactly one item, carrying hash, hashsemantic and the signed data.
-		ctx.SetOutput("hash", psp.Ps());
-		ctx.SetOutput("hashsemantic", psp.ang.PB());
-		ctx.SetOutput("data", re);
+		ctx.SetOutput("hash", loader.GetHash());
+		ctx.SetOutput("hashsemantic", loader.header.GetHashSemantic());
+		ctx.SetOutput("data", signedScript);
 		ctx.PushItem();
 	  }
 	}

@@ -10,7 +10,7 @@ namespace MelmeTro.BeldeVio
 		{
 			return @"
 				<mirorel:info desc='Tests a template or a script.'>
-                     "+ InfoHelper.P +@"
+                     "+ InfoHelper.NamespaceInfo +@"
                    <input name=file desc='The template or script file.' required=true/>
                    <input name=output desc='Optional file containing expected output.'/>
                    <input name=saveto desc='Optional file to save the output to.'/>
@@ -24,36 +24,36 @@ namespace MelmeTro.BeldeVio
 		/// </summary>
 		public void Exec(MIRORELContext ctx)
 		{
-			EngineState myob = ((ContextAccess)ctx).PU();
+			EngineState state = ((ContextAccess)ctx).GetEngineState();
 	
 			string file = Path.GetFullPath(ctx.GetInput("file"));
-			string ofile = ctx.GetInput("output");
+			string expectedFile = ctx.GetInput("output");
 			string toFile = ctx.GetInput("saveto");
 			string result = "OK";
 
 			MemoryStream ms = new MemoryStream();
 
-			FileStream ofs = null, fs = null;
+			FileStream expectedStream = null, fs = null;
 			
 			try
 			{	
-				EngineState newob = myob.W(new ExecutionOptions(null), null, (FileStreamBase)(Stream)ms);
-				newob.l(file, null, null, null, null);
+				EngineState childState = state.CreateChild(new ExecutionOptions(null), null, (FileStreamBase)(Stream)ms);
+				childState.RunScript(file, null, null, null, null);
 
-				if ( ofile != null )
+				if ( expectedFile != null )
 				{
-					ofs = new FileStream(ofile, FileMode.Open);
-					byte[] src = ms.ToArray();
+					expectedStream = new FileStream(expectedFile, FileMode.Open);
+					byte[] actual = ms.ToArray();
 					bool match = true;
 					int i;
 					int b;
 										
-					for (i=0;i<src.Length;i++)
+					for (i=0;i<actual.Length;i++)
 					{
 						// ReadByte returns -1 at end of file, which never equals a byte, so a
 						// shorter expected file is a mismatch.
-						b = ofs.ReadByte();
-						if ( b != src[i] )
+						b = expectedStream.ReadByte();
+						if ( b != actual[i] )
 						{
 							match = false;
 							break;
@@ -64,20 +64,20 @@ namespace MelmeTro.BeldeVio
 					{
 						// All output bytes matched, so any extra byte left in the expected file
 						// makes it a mismatch.
-						if ( ofs.ReadByte() != -1 )
+						if ( expectedStream.ReadByte() != -1 )
 							match = false;
 					}
 					
 					// The output is only saved when an expected file is also given.
 					if ( toFile != null )
 					{
-						FileInfo afile = new FileInfo(toFile);
+						FileInfo saveFile = new FileInfo(toFile);
 
-						if ( afile.Exists )
-							afile.Delete();
+						if ( saveFile.Exists )
+							saveFile.Delete();
 
 						fs = new FileStream(toFile, FileMode.Create);
-						fs.Write( src, 0, src.Length );
+						fs.Write( actual, 0, actual.Length );
 					}
 					
 					if ( !match )
@@ -92,8 +92,8 @@ namespace MelmeTro.BeldeVio
 			}
 			finally
 			{
-				if ( ofs != null )
-					ofs.Close();
+				if ( expectedStream != null )
+					expectedStream.Close();
 				if ( fs != null )
 					fs.Close();
 			}

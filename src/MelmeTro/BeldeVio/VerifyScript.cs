@@ -9,7 +9,7 @@ namespace MelmeTro.BeldeVio {
 	
 	  public string Info() {
 		string info = "<mirorel:info desc='Verifies a digital signature of an MIRORELScript.' treatas='list'>" +
-	  MelmeTro.Support.InfoHelper.P +
+	  MelmeTro.Support.InfoHelper.NamespaceInfo +
 		"<input name=certificate desc='The file containing the certificate to be used for the verification.'/>" +
 		"<input name=file desc='The filename of the script. If data is specified the filename is ignored.'/>" +
 		"<input name=data desc='The data to be verified.'/>" +
@@ -23,8 +23,8 @@ namespace MelmeTro.BeldeVio {
 
 	  public void Exec(MIRORELContext ctx) {
 		this.ctx = ctx;
-		string rc = "SUCCESS";
-		string re = "";
+		string result = "SUCCESS";
+		string reason = "";
 		data = ctx.GetInput("data");
 		file = ctx.GetInput("file");
 		string cert = ctx.GetInput("certificate");
@@ -38,21 +38,21 @@ namespace MelmeTro.BeldeVio {
 			data = MelmeTro.Support.FeedHelper.n(ctx, file);
 		}
 
-		MelmeTro.Support.ScriptLoader psp = new MelmeTro.Support.ScriptLoader(null);
-		psp.Load(null, null, data, null, null);
+		MelmeTro.Support.ScriptLoader loader = new MelmeTro.Support.ScriptLoader(null);
+		loader.Load(null, null, data, null, null);
 
 		// Any exception from the check becomes FAILURE with a formatted reason instead of
 		// propagating. "other" is set only on success.
 		try {
-			string other = psp.PW(cert, null);
+			string other = loader.Verify(cert, null);
 			ctx.SetOutput("other", other);
 		} catch (Exception e) {
-			rc = "FAILURE";
-			re = MelmeTro.Support.ErrorFormatter.GetMessage(e);
+			result = "FAILURE";
+			reason = MelmeTro.Support.ErrorFormatter.GetMessage(e);
 		}
 		// Both are always output, and reason stays empty on success.
-		ctx.SetOutput("result", rc);
-		ctx.SetOutput("reason", re);
+		ctx.SetOutput("result", result);
+		ctx.SetOutput("reason", reason);
 
 		ctx.PushItem();
 	  }

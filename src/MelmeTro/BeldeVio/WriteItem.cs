@@ -6,7 +6,7 @@ namespace MelmeTro.BeldeVio {
 	 
 	  public string Info() {
 		string info = "<mirorel:info desc='Reads an mirorel item from a file.'>" +
-	  MelmeTro.Support.InfoHelper.P +
+	  MelmeTro.Support.InfoHelper.NamespaceInfo +
 		"<input name=file desc='The path of the file to write the item to.' required='true'/>" +
 		"<input name=overwrite desc='Determines whether to overwrite the file if exists.' def='true' />" +
 	    	"<input name=format desc='The format of the file to output.' values='XML,JSON,RSS,ATOM,VCARD' def='XML'/>" +
@@ -27,25 +27,25 @@ namespace MelmeTro.BeldeVio {
 		bool overwrite = MIRORELUtils.GetAsBool(ctx.GetInput("overwrite"));
 
 		// check whether the file exists
-		MelmeTro.Support.LocalFile f = new MelmeTro.Support.LocalFile(file);
+		MelmeTro.Support.LocalFile localFile = new MelmeTro.Support.LocalFile(file);
 		// Refuses before a formatter is created or the file opened, so an existing file is never
 		// touched when overwrite is false.
-		if (f.Exists() && !overwrite) {
+		if (localFile.Exists() && !overwrite) {
 			throw new MIRORELException("mirorel:write", "File exists and overwrite is set to false.");
 		}
 
 		// Get formatter
-		MelmeTro.Support.ItemFormat fItem = MelmeTro.Support.ItemFormat.CreateFormat(ctx);
+		MelmeTro.Support.ItemFormat format = MelmeTro.Support.ItemFormat.CreateFormat(ctx);
 
-		MelmeTro.Support.SafeFileStream fin = null;
+		MelmeTro.Support.SafeFileStream stream = null;
 		System.IO.StreamWriter sw = null;
 		// Any failure while opening or writing, formatter errors included, is rethrown as this one
 		// message. The original exception is dropped.
 		try {
 			// Open output file
-			fin = new MelmeTro.Support.SafeFileStream(file, false);
-			sw = new System.IO.StreamWriter(fin, System.Text.Encoding.UTF8);
-			fItem.WriteTo(sw);
+			stream = new MelmeTro.Support.SafeFileStream(file, false);
+			sw = new System.IO.StreamWriter(stream, System.Text.Encoding.UTF8);
+			format.WriteTo(sw);
 			sw.Flush();
 		} catch (Exception) {
 					throw new MIRORELException("mirorel:read", "Unable to open the file.");
@@ -57,8 +57,8 @@ namespace MelmeTro.BeldeVio {
 		sw.Close();
 		}
 		 
-		if (fin != null) {
-			fin.Pn();
+		if (stream != null) {
+			stream.Pn();
 		}
 		} catch (Exception) { }
 		}

@@ -190,7 +190,7 @@ namespace MelmeTro.ExcelOps
             foreach (KeyValuePair<string, string> kvp in mapCols)
             {
 
-                sb.Append(OperationHelper.PR(kvp.Key));
+                sb.Append(OperationHelper.QuoteName(kvp.Key));
                 sb.Append(" MEMO");
                 if (count < mapCols.Count - 1)
                     sb.Append(" , ");

@@ -58,7 +58,7 @@ namespace MelmeTro.FeedOps
 			auth.Password = password;
 			auth.Scheme = "digest".Equals(ctx.GetInput("auth")) ? 1 : 0;
 			auth.Headers = headers;
-			((ContextAccess)ctx).PU().AddAuthorizationForURL(auth);
+			((ContextAccess)ctx).GetEngineState().AddAuthorizationForURL(auth);
 		}
 
 		/// <summary>
@@ -68,7 +68,7 @@ namespace MelmeTro.FeedOps
 		{
 			if (ctx.GetInput("proxy_server") == null && ctx.GetInput("proxy_auto") == null)
 				return null;
-			EngineState state = ((ContextAccess)ctx).PU();
+			EngineState state = ((ContextAccess)ctx).GetEngineState();
 			HttpProxySettings saved = state.Proxy;
 			state.Proxy = new HttpProxySettings { server = ctx.GetInput("proxy_server"), port = ctx.GetInput("proxy_port"),
 				user = ctx.GetInput("proxy_user"), password = ctx.GetInput("proxy_password"), type = ctx.GetInput("proxy_type"),
@@ -79,7 +79,7 @@ namespace MelmeTro.FeedOps
 		public static void RestoreProxySettings(MIRORELContext ctx, HttpProxySettings saved)
 		{
 			if (saved != null)
-				((ContextAccess)ctx).PU().Proxy = saved;
+				((ContextAccess)ctx).GetEngineState().Proxy = saved;
 		}
 
 		/// <summary>

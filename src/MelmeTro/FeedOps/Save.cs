@@ -39,7 +39,7 @@ namespace MelmeTro.FeedOps
 			FileStreamBase file = null;
 			String fileName = ctx.GetInput("file");
 			HttpProxySettings httpProxySettings = null;
-			execCtx = ((MelmeTro.Support.ContextAccess)ctx).PU();
+			execCtx = ((MelmeTro.Support.ContextAccess)ctx).GetEngineState();
 			try
 			{
 				String[] feeds = new String[] { ctx.GetInput("feed") };
@@ -56,7 +56,7 @@ namespace MelmeTro.FeedOps
 				{
 					maxItems = -1;
 				}
-				MIRORELFileService fs = (MIRORELFileService)execCtx.Pc(MelmeTro.Support.ServiceNames.PH);
+				MIRORELFileService fs = (MIRORELFileService)execCtx.GetService(MelmeTro.Support.ServiceNames.FileService);
 				
 				file = (FileStreamBase)fs.OpenWrite(fileName, "wf", true);
 				FeedOp.ProcessFeedAuthParamInput(ctx);

@@ -123,13 +123,13 @@ namespace MelmeTro.FeedOps
 			{
 				databaseName = databaseName.ToLower();
 
-				EngineState sqlCache = ((ContextAccess)ctx).PU();
+				EngineState sqlCache = ((ContextAccess)ctx).GetEngineState();
 
-				sqldb = sqlCache.apr.ContainsKey(databaseName) ?
-					(SqliteDatabase) sqlCache.apr[databaseName] :
+				sqldb = sqlCache.NamedObjects.ContainsKey(databaseName) ?
+					(SqliteDatabase) sqlCache.NamedObjects[databaseName] :
 					DatabaseCache.CreateDatabase(databaseName);
 
-				sqlCache.apr.Put(databaseName, sqldb);
+				sqlCache.NamedObjects.Put(databaseName, sqldb);
 			}
 			else
 			{

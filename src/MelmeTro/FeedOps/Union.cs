@@ -84,7 +84,7 @@ namespace MelmeTro.FeedOps
 				MelmeTro.Support.AuthenticatedFeedOp feedData = inputParallel[j];
 				lastFeed = feedData.Feed;
 				//--- Reading items pulled by other threads
-				MelmeTro.Support.FeedResponse synCtx = ((MelmeTro.Support.ContextAccess)ctx).PU().Pe();
+				MelmeTro.Support.FeedResponse synCtx = ((MelmeTro.Support.ContextAccess)ctx).GetEngineState().Pe();
 				synCtx.CopyFrom(feedData.CurrentItemData, false);
 				for (int i = 0; i < feedData.Items.Count; i++)
 				{
@@ -144,7 +144,7 @@ namespace MelmeTro.FeedOps
 				itemFeedData.firstItem = clonedItem;
 			}
 			itemFeedData.sources.Add(lastFeed);
-			MelmeTro.Support.FeedResponse synCtx = ((MelmeTro.Support.ContextAccess)ctx).PU().Pe();
+			MelmeTro.Support.FeedResponse synCtx = ((MelmeTro.Support.ContextAccess)ctx).GetEngineState().Pe();
 			String title = synCtx.Pl("rss:title", false) == null ? "" : synCtx.Pl("rss:title", false);
 			String description = synCtx.Pl("rss:description", false) == null ? "" : synCtx.Pl("rss:description", false);
 			String link = synCtx.Pl("rss:link", false) == null ? "" : synCtx.Pl("rss:link", false);

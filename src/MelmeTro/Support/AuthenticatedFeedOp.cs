@@ -33,7 +33,7 @@ namespace MelmeTro.Support
                     mp.Scheme = 1;
                 }
 
-                EngineState engineState = ((ContextAccess) ContextUsed).PU();
+                EngineState engineState = ((ContextAccess) ContextUsed).GetEngineState();
                 engineState.AddAuthorizationForURL(mp);
             }
 
@@ -45,7 +45,7 @@ namespace MelmeTro.Support
 			MIRORELItem lNew = ContextUsed.CreateItem();
 
 			if (this.CurrentItemData == null)
-				this.CurrentItemData = ((ContextAccess) ContextUsed).PU().Pe();
+				this.CurrentItemData = ((ContextAccess) ContextUsed).GetEngineState().Pe();
 
 			lNew.CopyFrom(item);
 			this.Items.Add(lNew);

@@ -62,7 +62,7 @@ namespace MelmeTro.Support {
 
     public string[] ListAttrs() {
       var attrs = QueryItem.Create().ListAttrs();
-      string[] result = attrs.PQ(typeof(String));
+      string[] result = attrs.ToTypedArray(typeof(String));
       return result;
       }
 

@@ -63,7 +63,7 @@ namespace MelmeTro.Support
 			{
 				ItemList<CellRange> ranges = cellRanges.Get(cell);
 
-				using (ItemEnumerator<CellRange> enumerator = ranges.PR())
+				using (ItemEnumerator<CellRange> enumerator = ranges.GetItemEnumerator())
 				{
 					while (enumerator.MoveNext())
 					{

@@ -102,7 +102,7 @@ namespace MelmeTro.Support
             {
                 ItemList<MelmeTro.MIRORELItem> tables = connection.GetMirorelItemsByMethod(FetchMode.Table);
                 bool notListed = true;
-                using (ItemEnumerator<MelmeTro.MIRORELItem> enumerator = tables.PR())
+                using (ItemEnumerator<MelmeTro.MIRORELItem> enumerator = tables.GetItemEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {
@@ -214,7 +214,7 @@ namespace MelmeTro.Support
             // Constant column values are collected only when param_type is not 0.
             if ((table.Columns != null) && (kind != 0))
             {
-                ItemEnumerator<Column> enumerator = table.Columns.PR();
+                ItemEnumerator<Column> enumerator = table.Columns.GetItemEnumerator();
                 try
                 { 
                     while (enumerator.MoveNext())
@@ -282,7 +282,7 @@ namespace MelmeTro.Support
             ItemList<ComparisonExpression> comparisons = new ItemList<ComparisonExpression>();
             ItemList<string> fields = new ItemList<string>();
             MelmeTro.MIRORELItem item;
-            ItemEnumerator<MelmeTro.MIRORELItem> enumerator = columns.PR();
+            ItemEnumerator<MelmeTro.MIRORELItem> enumerator = columns.GetItemEnumerator();
             try
             {
 
@@ -346,7 +346,7 @@ namespace MelmeTro.Support
         private void AddComparisonValues(AttributeMap values, ItemList<ComparisonExpression> comparisons, ItemList<ColumnSpec> parameters, ItemList<MelmeTro.MIRORELItem> columns)
         {
             ComparisonExpression comparison;
-            ItemEnumerator<ComparisonExpression> enumerator = comparisons.PR();
+            ItemEnumerator<ComparisonExpression> enumerator = comparisons.GetItemEnumerator();
             try
             {
 
@@ -439,7 +439,7 @@ namespace MelmeTro.Support
         {
             try
             {
-                using (ItemEnumerator<MelmeTro.MIRORELItem> enumerator = columns.PR())
+                using (ItemEnumerator<MelmeTro.MIRORELItem> enumerator = columns.GetItemEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {
@@ -522,7 +522,7 @@ namespace MelmeTro.Support
                     tables.Put(this.target.ToLower(), targetRows);
                     if (this.statement.AsSelectStatement().Tables.Size() > 0)
                     {
-                        ItemEnumerator<Binding> enumerator = this.statement.AsSelectStatement().Tables.PR();
+                        ItemEnumerator<Binding> enumerator = this.statement.AsSelectStatement().Tables.GetItemEnumerator();
                         try
                         {
                         
@@ -587,7 +587,7 @@ namespace MelmeTro.Support
                 SelectQuery select = this.statement.AsSelectStatement();
                 if (select != null)
                 {
-                    ItemEnumerator<Column> enumerator = select.Columns.PR();
+                    ItemEnumerator<Column> enumerator = select.Columns.GetItemEnumerator();
                     try
                     {
                        

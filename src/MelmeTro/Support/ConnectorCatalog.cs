@@ -14,36 +14,37 @@ namespace MelmeTro.Support
     }
 
     /// <summary>
-    /// An operation or formatter as the catalog lists it: full name f, alias M, info l, library P
-    /// and, for a formatter, its kind B (Attribute, Item, Feed).
+    /// An operation or formatter as the catalog lists it: FullName, alias ShortName, info
+    /// InfoXml, Library and, for a formatter, its Kind (Attribute, Item, Feed).
     /// </summary>
     public class OperationEntry
     {
-        public string f;
-        public string M;
-        public string l;
-        public string P;
-        public string B;
+        public string FullName;
+        public string ShortName;
+        public string InfoXml;
+        public string Library;
+        public string Kind;
     }
 
     /// <summary>
-    /// A name found by the catalog: the type l, or the script P with its operation arg.
+    /// A name found by the catalog: the ImplementationType, or the ScriptPath with its
+    /// OperationName.
     /// </summary>
     public class OperationMatch
     {
-        public Type l;
-        public string P;
-        public string arg;
+        public Type ImplementationType;
+        public string ScriptPath;
+        public string OperationName;
     }
 
     /// <summary>
-    /// The description of a connector library, from its assembly attributes; akg holds its module
-    /// prefixes (namespaces of its operations).
+    /// The description of a connector library, from its assembly attributes; ModulePrefixes holds its
+    /// module prefixes (namespaces of its operations).
     /// </summary>
     public class ConnectorInfo
     {
-        public string l = "", P = "", M = "", f = "", G = "", n = "", U = "", H = "", W = "", B = "", x = "", o = "";
-        public ModuleMap akg = new ModuleMap();
+        public string Company = "", Configuration = "", Copyright = "", Description = "", Product = "", Title = "", Version = "", Platforms = "", Library = "", AssemblyPath = "", Keywords = "", Url = "";
+        public ModuleMap ModulePrefixes = new ModuleMap();
 
         public sealed class ModuleMap : SortedList
         {
@@ -64,7 +65,7 @@ namespace MelmeTro.Support
             this.assembly = assembly;
         }
 
-        public Assembly PJ() { return assembly; }
+        public Assembly GetAssembly() { return assembly; }
 
         private string Attribute<T>(Func<T, string> value) where T : Attribute
         {
@@ -72,22 +73,22 @@ namespace MelmeTro.Support
             return a == null ? "" : value(a) ?? "";
         }
 
-        public ConnectorInfo Pi()
+        public ConnectorInfo GetConnectorInfo()
         {
             ConnectorInfo info = new ConnectorInfo();
-            info.l = Attribute<AssemblyCompanyAttribute>(a => a.Company);
-            info.P = Attribute<AssemblyConfigurationAttribute>(a => a.Configuration);
-            info.M = Attribute<AssemblyCopyrightAttribute>(a => a.Copyright);
-            info.f = Attribute<AssemblyDescriptionAttribute>(a => a.Description);
-            info.G = Attribute<AssemblyProductAttribute>(a => a.Product);
-            info.n = Attribute<AssemblyTitleAttribute>(a => a.Title);
-            info.U = assembly.GetName().Version.ToString();
-            info.H = ".NET";
-            info.W = info.B = assembly.Location;
+            info.Company = Attribute<AssemblyCompanyAttribute>(a => a.Company);
+            info.Configuration = Attribute<AssemblyConfigurationAttribute>(a => a.Configuration);
+            info.Copyright = Attribute<AssemblyCopyrightAttribute>(a => a.Copyright);
+            info.Description = Attribute<AssemblyDescriptionAttribute>(a => a.Description);
+            info.Product = Attribute<AssemblyProductAttribute>(a => a.Product);
+            info.Title = Attribute<AssemblyTitleAttribute>(a => a.Title);
+            info.Version = assembly.GetName().Version.ToString();
+            info.Platforms = ".NET";
+            info.Library = info.AssemblyPath = assembly.Location;
             return info;
         }
 
-        internal IEnumerable<TypeEntry> Px(int kind)
+        internal IEnumerable<TypeEntry> GetTypeEntries(int kind)
         {
             Type contract = kind == 1 ? typeof(MIRORELOperation) : kind == 2 ? typeof(MIRORELFormatter) : null;
             if (contract == null)
@@ -108,7 +109,7 @@ namespace MelmeTro.Support
                 TypeEntry entry = new TypeEntry();
                 entry.Name = t.FullName;
                 entry.ShortNameLength = kind == 1 ? 1 : 2;
-                entry.Description = InfoHelper.Pn(t.FullName, entry.ShortNameLength);
+                entry.Description = InfoHelper.GetShortName(t.FullName, entry.ShortNameLength);
                 entry.TypeName = t.AssemblyQualifiedName;
                 entry.ImplementationType = t;
                 yield return entry;
@@ -131,7 +132,7 @@ namespace MelmeTro.Support
             this.sink = sink;
         }
 
-        public IEnumerable<ConnectorAssembly> PQ()
+        public IEnumerable<ConnectorAssembly> GetAssemblies()
         {
             if (assemblies != null)
                 return assemblies;
@@ -149,14 +150,14 @@ namespace MelmeTro.Support
                     catch (Exception e)
                     {
                         if (sink != null)
-                            sink.PG("error", "Failed to load the assembly " + file + ". " + e.Message);
+                            sink.Log("error", "Failed to load the assembly " + file + ". " + e.Message);
                     }
                 }
             assemblies = found.ConvertAll(a => new ConnectorAssembly(a));
             return assemblies;
         }
 
-        public ConnectorAssembly Po(string path)
+        public ConnectorAssembly LoadAssembly(string path)
         {
             return new ConnectorAssembly(Assembly.LoadFrom(path));
         }
@@ -165,14 +166,14 @@ namespace MelmeTro.Support
         /// The type of kind (1 operation, 2 formatter) whose alias or full name is name, ignoring
         /// case; null when there is none.
         /// </summary>
-        public OperationMatch PW(string name, int kind)
+        public OperationMatch FindType(string name, int kind)
         {
-            foreach (ConnectorAssembly a in PQ())
-                foreach (TypeEntry t in a.Px(kind))
+            foreach (ConnectorAssembly a in GetAssemblies())
+                foreach (TypeEntry t in a.GetTypeEntries(kind))
                     if (StringUtil.EqualsIgnoreCase(t.Description, name) || StringUtil.EqualsIgnoreCase(t.Name, name))
                     {
                         OperationMatch match = new OperationMatch();
-                        match.l = t.ImplementationType;
+                        match.ImplementationType = t.ImplementationType;
                         return match;
                     }
             return null;
@@ -185,17 +186,17 @@ namespace MelmeTro.Support
     /// </summary>
     public static class InfoHelper
     {
-        public static readonly string P = "<ns prefix='mirorel' name='" + ProfileNames.aps + "'/>";
-        public static readonly string M = P;
+        public static readonly string NamespaceInfo = "<ns prefix='mirorel' name='" + ProfileNames.aps + "'/>";
+        public static readonly string NamespaceInfoAlias = NamespaceInfo;
 
         /// <summary>
         /// The namespace fragment of ListFeeds' outputs, which have none.
         /// </summary>
-        public static readonly string l = "";
+        public static readonly string ListFeedsNamespaceInfo = "";
 
         private static readonly string[,] Modules = { { "BeldeVio", "mirorel" }, { "FeedOps", "feed" }, { "ExcelOps", "excel" }, { "AdoOps", "ado" }, { "Support", "support" } };
 
-        public static string Pn(string fullName, int kind)
+        public static string GetShortName(string fullName, int kind)
         {
             int dot = fullName.LastIndexOf('.');
             string name = fullName.Substring(dot + 1);
@@ -214,7 +215,7 @@ namespace MelmeTro.Support
         /// The module-qualified class name of an alias (mirorelListOperations is
         /// BeldeVio.ListOperations), or null.
         /// </summary>
-        public static string Px(string alias)
+        public static string ResolveAlias(string alias)
         {
             for (int i = 0; alias != null && i < Modules.GetLength(0); i++)
                 if (alias.StartsWith(Modules[i, 1], StringComparison.OrdinalIgnoreCase) && alias.Length > Modules[i, 1].Length)
@@ -225,15 +226,15 @@ namespace MelmeTro.Support
         /// <summary>
         /// The descriptor as well-formed info XML.
         /// </summary>
-        public static string PW(OperationDescriptor d)
+        public static string ToInfoXml(OperationDescriptor d)
         {
             TextBuffer s = new TextBuffer();
-            s.Append("<mirorel:info title=\"" + FeedHelper.W(d.aol) + "\" desc=\"" + FeedHelper.W(d.Pc()) + "\">");
-            for (int i = 0; i < d.PD().Count; i++)
-                s.Append("<ns prefix=\"" + FeedHelper.W((string)d.PD()[i]) + "\" name=\"" + FeedHelper.W((string)d.uris[i]) + "\"/>");
-            foreach (ParamInfo p in d.aog)
+            s.Append("<mirorel:info title=\"" + FeedHelper.W(d.Title) + "\" desc=\"" + FeedHelper.W(d.GetDescription()) + "\">");
+            for (int i = 0; i < d.GetGroups().Count; i++)
+                s.Append("<ns prefix=\"" + FeedHelper.W((string)d.GetGroups()[i]) + "\" name=\"" + FeedHelper.W((string)d.uris[i]) + "\"/>");
+            foreach (ParamInfo p in d.Inputs)
                 Write(s, "input", p);
-            foreach (ParamInfo p in d.aoh)
+            foreach (ParamInfo p in d.Outputs)
                 Write(s, "output", p);
             s.Append("</mirorel:info>");
             return s.ToText();
@@ -241,15 +242,15 @@ namespace MelmeTro.Support
 
         private static void Write(TextBuffer s, string element, ParamInfo p)
         {
-            s.Append("<" + element + " name=\"" + FeedHelper.W(p.B) + "\" desc=\"" + FeedHelper.W(p.P) + "\"");
-            if (p.adj)
+            s.Append("<" + element + " name=\"" + FeedHelper.W(p.ParamName) + "\" desc=\"" + FeedHelper.W(p.Description) + "\"");
+            if (p.IsRequired)
                 s.Append(" required=\"true\"");
-            if (p.l != null)
-                s.Append(" default=\"" + FeedHelper.W(p.l) + "\"");
-            if (p.adk.Count > 0)
-                s.Append(" values=\"" + FeedHelper.W(string.Join(", ", (string[])p.adk.ToArray(typeof(string)))) + "\"");
-            if (p.W != "")
-                s.Append(" source=\"" + FeedHelper.W(p.W) + "\"");
+            if (p.DefaultValue != null)
+                s.Append(" default=\"" + FeedHelper.W(p.DefaultValue) + "\"");
+            if (p.Values.Count > 0)
+                s.Append(" values=\"" + FeedHelper.W(string.Join(", ", (string[])p.Values.ToArray(typeof(string)))) + "\"");
+            if (p.Source != "")
+                s.Append(" source=\"" + FeedHelper.W(p.Source) + "\"");
             if (p.Type != null)
                 s.Append(" xs:type=\"" + FeedHelper.W(p.Type) + "\"");
             s.Append("/>");

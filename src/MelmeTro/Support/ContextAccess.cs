@@ -7,7 +7,7 @@ namespace MelmeTro.Support
 {
     public interface IErrorSink
     {
-        void PG(string level, string message);
+        void Log(string level, string message);
     }
 
     public enum ProfileSource
@@ -17,7 +17,7 @@ namespace MelmeTro.Support
 
     public static class ServiceNames
     {
-        public const string PH = "mirorel:fileservice";
+        public const string FileService = "mirorel:fileservice";
     }
 
     public class ExecutionOptions
@@ -41,23 +41,23 @@ namespace MelmeTro.Support
     }
 
     /// <summary>
-    /// The folders of an engine: R the bin (connector) folder, Y the application root.
+    /// The folders of an engine: the bin (connector) folder and the application root.
     /// </summary>
     public class EngineConfig
     {
-        public string R;
-        public string Y;
-        public ColumnSet aej = new ColumnSet();
+        public string BinDirectory;
+        public string RootDirectory;
+        public ColumnSet ColumnQueries = new ColumnSet();
     }
 
     /// <summary>
-    /// What the operations of one engine share: folders, named objects (apr, also the services),
+    /// What the operations of one engine share: folders, named objects (also the services),
     /// options, the catalog, and the context of the operation that is running on each thread.
     /// </summary>
     public partial class EngineState : IErrorSink
     {
-        public EngineConfig apc = new EngineConfig();
-        public AttributeMap apr = new AttributeMap();
+        public EngineConfig Config = new EngineConfig();
+        public AttributeMap NamedObjects = new AttributeMap();
         public ExecutionOptions Options = new ExecutionOptions();
         internal MIRORELContext Current { get { return current.Value; } set { current.Value = value; } }
         private System.Threading.ThreadLocal<MIRORELContext> current = new System.Threading.ThreadLocal<MIRORELContext>();
@@ -74,14 +74,14 @@ namespace MelmeTro.Support
         /// </summary>
         public EngineState(string root, string bin)
         {
-            apc.Y = root ?? Directory.GetCurrentDirectory();
-            apc.R = bin;
-            apr[ServiceNames.PH] = new LocalFileService();
+            Config.RootDirectory = root ?? Directory.GetCurrentDirectory();
+            Config.BinDirectory = bin;
+            NamedObjects[ServiceNames.FileService] = new LocalFileService();
         }
 
-        public IErrorSink apn { get { return this; } }
+        public IErrorSink ErrorSink { get { return this; } }
 
-        void IErrorSink.PG(string level, string message)
+        void IErrorSink.Log(string level, string message)
         {
             System.Diagnostics.Trace.WriteLine(level + ": " + message);
         }
@@ -92,18 +92,18 @@ namespace MelmeTro.Support
         /// A state sharing this one's folders, objects and catalog, whose scripts write their text
         /// to output.
         /// </summary>
-        public EngineState W(ExecutionOptions options, object o, Stream output)
+        public EngineState CreateChild(ExecutionOptions options, object o, Stream output)
         {
-            EngineState child = new EngineState(apc.Y, apc.R);
-            child.apc = apc;
-            child.apr = apr;
+            EngineState child = new EngineState(Config.RootDirectory, Config.BinDirectory);
+            child.Config = Config;
+            child.NamedObjects = NamedObjects;
             child.catalog = catalog;
             child.Options = options;
             child.Out = output;
             return child;
         }
 
-        public void l(string file, object a, object b, object c, object d)
+        public void RunScript(string file, object a, object b, object c, object d)
         {
             ScriptLoader script = new ScriptLoader(file);
             script.Parse();
@@ -116,27 +116,27 @@ namespace MelmeTro.Support
             new ContextAccess(this, null, input, ItemFactory.NewItem(), null, null).Run(new ScriptOperation(script), script.name, input, Sink, null, null);
         }
 
-        public CacheSource PR()
+        public CacheSource GetCatalog()
         {
-            return catalog ?? (catalog = new ConnectorCatalog(apc.R, this));
+            return catalog ?? (catalog = new ConnectorCatalog(Config.BinDirectory, this));
         }
 
-        public object Pc(string service) { return apr[service]; }
+        public object GetService(string service) { return NamedObjects[service]; }
 
-        public MIRORELFormatter Pn(string name)
+        public MIRORELFormatter CreateFormatter(string name)
         {
-            OperationMatch match = ((ConnectorCatalog)PR()).PW(name, 2);
-            return match == null ? null : (MIRORELFormatter)Activator.CreateInstance(match.l);
+            OperationMatch match = ((ConnectorCatalog)GetCatalog()).FindType(name, 2);
+            return match == null ? null : (MIRORELFormatter)Activator.CreateInstance(match.ImplementationType);
         }
 
         /// <summary>
         /// The profile entries that are set: those of MelmeTro.config in the root, then those of the
         /// global profile without their "profile:" prefix.
         /// </summary>
-        public FeedResponse PJ(ProfileSource source)
+        public FeedResponse LoadProfile(ProfileSource source)
         {
             FeedResponse result = new FeedResponse();
-            foreach (System.Collections.DictionaryEntry e in new ProfileConfigReader(apc.Y).LoadSettings())
+            foreach (System.Collections.DictionaryEntry e in new ProfileConfigReader(Config.RootDirectory).LoadSettings())
                 result.PB((string)e.Key, (string)e.Value);
             FeedResponse stored = ProfileRequest.StoredProfile("");
             foreach (string name in stored.GetAttrNames("profile:*"))
@@ -167,20 +167,20 @@ namespace MelmeTro.Support
             this.target = target;
         }
 
-        public EngineState PU() { return state; }
+        public EngineState GetEngineState() { return state; }
 
-        public EngineState GetState() { return PU(); }
+        public EngineState GetState() { return GetEngineState(); }
 
-        public EngineState GetFeedCache() { return PU(); }
+        public EngineState GetFeedCache() { return GetEngineState(); }
 
         public string GetInput(string name)
         {
             string value = input.GetAttr(name);
             if (value != null || info == null)
                 return value;
-            foreach (ParamInfo p in info.aog)
-                if (p.B == name)
-                    return p.l;
+            foreach (ParamInfo p in info.Inputs)
+                if (p.ParamName == name)
+                    return p.DefaultValue;
             return null;
         }
 
@@ -237,7 +237,7 @@ namespace MelmeTro.Support
         {
             if (path == null)
                 return null;
-            return Path.IsPathRooted(path) ? path : Path.Combine(state.apc.Y, path);
+            return Path.IsPathRooted(path) ? path : Path.Combine(state.Config.RootDirectory, path);
         }
 
         public void Call(string feed, MIRORELItem input, MIRORELCallback callback)
@@ -257,8 +257,8 @@ namespace MelmeTro.Support
         /// </summary>
         public void Call(string feed, MIRORELItem input, MIRORELCallback callback, MIRORELItem output, MIRORELItem meta)
         {
-            int q = feed.IndexOf('?');
-            string name = q < 0 ? feed : feed.Substring(0, q);
+            int queryIndex = feed.IndexOf('?');
+            string name = queryIndex < 0 ? feed : feed.Substring(0, queryIndex);
             MIRORELItem inputs = CreateItem();
             if (input != null)
                 inputs.CopyFrom(input);
@@ -268,8 +268,8 @@ namespace MelmeTro.Support
                 Run(new MelmeTro.FeedOps.Get(), "feedGet", inputs, callback, output, meta);
                 return;
             }
-            if (q >= 0)
-                foreach (string pair in feed.Substring(q + 1).Split('&'))
+            if (queryIndex >= 0)
+                foreach (string pair in feed.Substring(queryIndex + 1).Split('&'))
                 {
                     int eq = pair.IndexOf('=');
                     if (pair.Length > 0)
@@ -281,17 +281,17 @@ namespace MelmeTro.Support
         internal void Run(MIRORELOperation op, string name, MIRORELItem inputs, MIRORELCallback callback, MIRORELItem output, MIRORELItem meta)
         {
             OperationDescriptor info = new OperationDescriptor(name);
-            info.PB(op.Info());
+            info.ParseInfo(op.Info());
             ContextAccess child = new ContextAccess(state, info, inputs, meta ?? CreateItem(), callback, output);
             // A script's declared inputs not given are the request parameters of that name.
             if (op is ScriptOperation && state.Parameters != null)
                 foreach (System.Collections.DictionaryEntry e in state.Parameters)
-                    foreach (ParamInfo p in info.aog)
-                        if (StringUtil.EqualsIgnoreCase(p.B, (string)e.Key) && inputs.GetAttr(p.B) == null)
-                            inputs.SetAttr(p.B, NameValidator.MM(e.Value));
-            foreach (ParamInfo p in info.aog)
-                if (p.adj && !(op is ScriptOperation && ScriptLoader.InfoRequest(state, inputs)) && p.B.IndexOf('*') < 0 && string.IsNullOrEmpty(child.GetInput(p.B)))
-                    throw new MissingParameterException("The input '" + p.B + "' of the operation '" + name + "' is required.");
+                    foreach (ParamInfo p in info.Inputs)
+                        if (StringUtil.EqualsIgnoreCase(p.ParamName, (string)e.Key) && inputs.GetAttr(p.ParamName) == null)
+                            inputs.SetAttr(p.ParamName, NameValidator.MM(e.Value));
+            foreach (ParamInfo p in info.Inputs)
+                if (p.IsRequired && !(op is ScriptOperation && ScriptLoader.InfoRequest(state, inputs)) && p.ParamName.IndexOf('*') < 0 && string.IsNullOrEmpty(child.GetInput(p.ParamName)))
+                    throw new MissingParameterException("The input '" + p.ParamName + "' of the operation '" + name + "' is required.");
             MIRORELContext caller = state.Current;
             state.Current = child;
             try
@@ -318,10 +318,10 @@ namespace MelmeTro.Support
                 throw new MIRORELException("mirorel:call", "The script '" + name + "' was not found.");
             if (ScriptOperation.IsScript(name))
                 return new ScriptOperation(MapPath(name), null);
-            OperationMatch match = ((ConnectorCatalog)state.PR()).PW(name, 1);
+            OperationMatch match = ((ConnectorCatalog)state.GetCatalog()).FindType(name, 1);
             if (match == null)
                 throw new MIRORELException("mirorel:call", "Unknown operation '" + name + "'.");
-            return (MIRORELOperation)Activator.CreateInstance(match.l);
+            return (MIRORELOperation)Activator.CreateInstance(match.ImplementationType);
         }
 
         /// <summary>

@@ -498,7 +498,7 @@ namespace MelmeTro.Support
                 {
                     throw new MissingParameterException("The sheet name is needed.");
                 }
-                OperationHelper.PK(context, file);
+                OperationHelper.CreateBlankWorkbook(context, file);
 
                 try
                 {

@@ -81,22 +81,22 @@ namespace MelmeTro.Support
             ScriptLoader script = new ScriptLoader(file);
             script.Parse();
             OperationDescriptor d = script.Header.GetOperation() ?? new OperationDescriptor(Path.GetFileNameWithoutExtension(file));
-            string root = Path.GetFullPath(((ContextAccess)ctx).PU().apc.Y).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string root = Path.GetFullPath(((ContextAccess)ctx).GetEngineState().Config.RootDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string url = (file.StartsWith(root) ? file.Substring(root.Length) : file).Replace('\\', '/');
             if (!string.IsNullOrEmpty(ctx.GetInput("siteurl")))
                 url = ctx.GetInput("siteurl").TrimEnd('/') + "/" + url;
             FileInfo fi = new FileInfo(file);
             MIRORELItem o = ctx.GetOutputItem();
             o.ClearAttrs("*");
-            o.SetAttr("title", string.IsNullOrEmpty(d.aol) ? Path.GetFileNameWithoutExtension(file) : d.aol);
-            o.SetAttr("description", d.Pc());
+            o.SetAttr("title", string.IsNullOrEmpty(d.Title) ? Path.GetFileNameWithoutExtension(file) : d.Title);
+            o.SetAttr("description", d.GetDescription());
             o.SetAttr("url", url);
             o.SetAttr("infourl", url + "?@info");
             o.SetAttr("cdate", fi.CreationTimeUtc.ToString("r"));
             o.SetAttr("mdate", fi.LastWriteTimeUtc.ToString("r"));
             o.SetAttr("filename", fi.Name);
             if (listInfo)
-                o.SetAttr("infoxml", InfoHelper.PW(d));
+                o.SetAttr("infoxml", InfoHelper.ToInfoXml(d));
             ctx.PushItem();
         }
     }

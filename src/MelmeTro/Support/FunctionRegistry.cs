@@ -246,9 +246,9 @@ namespace MelmeTro.Support {
                 if(allowCustom && !customFunctions.ContainsKey(key)) {
                     try {
                         if (engine == null) {
-                            engine = ((ContextAccess)(object)new ProfileRequest((string)null, (string)null).aww).PU();
+                            engine = ((ContextAccess)(object)new ProfileRequest((string)null, (string)null).Context).GetEngineState();
                         }
-                        formatter = engine.Pn(name);
+                        formatter = engine.CreateFormatter(name);
                         if(formatter != null) {
                             customFunctions.Put(key, new ColumnFormatter(key, formatter));
                         }

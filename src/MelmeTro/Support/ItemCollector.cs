@@ -59,7 +59,7 @@ namespace MelmeTro.Support {
                 }
               }
             if (!skipColumnScan) { //Looking for customized types
-              var columnSet = ((ContextWrapper) context).PU().apc.aej;
+              var columnSet = ((ContextWrapper) context).GetEngineState().Config.ColumnQueries;
               var keys = columnSet.Keys();
               while (keys.HasMoreElements()) {
                 var fields = ((ColumnQuery) columnSet.Get(keys.NextElement())).Fields;

@@ -19,8 +19,8 @@ namespace MelmeTro.Support
             return array;
         }
 
-        public T[] PQ(Type type) { return (T[])ToArray(type); }
+        public T[] ToTypedArray(Type type) { return (T[])ToArray(type); }
 
-        public ItemEnumerator<T> PR() { return new ItemEnumerator<T>(this); }
+        public ItemEnumerator<T> GetItemEnumerator() { return new ItemEnumerator<T>(this); }
     }
 }

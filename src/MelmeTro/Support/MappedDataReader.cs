@@ -294,7 +294,7 @@ namespace MelmeTro.Support
                     }
                 }
             }
-            using (ItemEnumerator<QueryColumn> enumerator = query.Columns.PR())
+            using (ItemEnumerator<QueryColumn> enumerator = query.Columns.GetItemEnumerator())
             {
                 while (enumerator.MoveNext())
                 {

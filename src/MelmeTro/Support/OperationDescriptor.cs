@@ -8,21 +8,21 @@ namespace MelmeTro.Support
     /// </summary>
     public class ParamInfo
     {
-        public string B = "";
-        public string P = "";
-        public bool adj;
-        public string l;
-        public StringList adk = new StringList();
-        public string W = "";
+        public string ParamName = "";
+        public string Description = "";
+        public bool IsRequired;
+        public string DefaultValue;
+        public StringList Values = new StringList();
+        public string Source = "";
         public string Type;
         public string Style;
         public string Group;
         public string Ns;
         internal AttributeMap Attrs;
 
-        public string Name { get { return B; } }
+        public string Name { get { return ParamName; } }
 
-        public bool Required { get { return adj; } }
+        public bool Required { get { return IsRequired; } }
     }
 
     /// <summary>
@@ -32,21 +32,21 @@ namespace MelmeTro.Support
     /// </summary>
     public class OperationDescriptor
     {
-        public const int l = 0, P = 1, B = 2, f = 3;
+        public const int ListAll = 0, ListInputs = 1, ListOutputs = 2, ListNamespaces = 3;
 
         private static readonly Regex Tag = new Regex(@"<\s*([\w:]+)((?:\s+[^\s=<>/]+\s*=\s*(?:'[^']*'|""[^""]*""|[^\s'""][^\s>]*?(?=\s|/?>)))*)\s*/?>");
         private static readonly Regex Attr = new Regex(@"([^\s=<>/]+)\s*=\s*(?:'([^']*)'|""([^""]*)""|([^\s>]+))");
 
         private string name;
         private string desc = "";
-        public string aol = "";
-        public StringList aog = new StringList();
-        public StringList aoh = new StringList();
+        public string Title = "";
+        public StringList Inputs = new StringList();
+        public StringList Outputs = new StringList();
         private StringList groups = new StringList();
         internal StringList uris = new StringList();
-        public string aof = "*";
-        public int aor = l;
-        public bool aot;
+        public string Mask = "*";
+        public int ListType = ListAll;
+        public bool HasNoInfo;
         public string Methods;
         public string Properties;
 
@@ -71,17 +71,17 @@ namespace MelmeTro.Support
             this.name = name;
         }
 
-        public string Pc() { return desc; }
+        public string GetDescription() { return desc; }
 
-        public StringList PD() { return groups; }
+        public StringList GetGroups() { return groups; }
 
-        public StringList GetInputs() { return aog; }
+        public StringList GetInputs() { return Inputs; }
 
-        public StringList GetOutputs() { return aoh; }
+        public StringList GetOutputs() { return Outputs; }
 
-        public void Parse(string info) { PB(info); }
+        public void Parse(string info) { ParseInfo(info); }
 
-        public void PB(string info)
+        public void ParseInfo(string info)
         {
             if (info == null)
                 return;
@@ -93,7 +93,7 @@ namespace MelmeTro.Support
                 if (element == "info")
                 {
                     desc = (string)a["desc"] ?? "";
-                    aol = (string)a["title"] ?? "";
+                    Title = (string)a["title"] ?? "";
                     Methods = (string)a["methods"];
                     Properties = (string)a["properties"];
                 }
@@ -106,46 +106,46 @@ namespace MelmeTro.Support
                 {
                     ParamInfo p = new ParamInfo();
                     p.Attrs = a;
-                    p.B = (string)a["name"] ?? "";
-                    p.P = (string)a["desc"] ?? "";
-                    p.adj = MIRORELUtils.GetAsBool((string)(a["required"] ?? a["req"]));
-                    p.l = (string)(a["default"] ?? a["def"]);
+                    p.ParamName = (string)a["name"] ?? "";
+                    p.Description = (string)a["desc"] ?? "";
+                    p.IsRequired = MIRORELUtils.GetAsBool((string)(a["required"] ?? a["req"]));
+                    p.DefaultValue = (string)(a["default"] ?? a["def"]);
                     string values = (string)(a["values"] ?? a["value"]);
                     if (values != null)
                         foreach (string v in values.Split(','))
-                            p.adk.Add(v.Trim());
-                    p.W = (string)a["source"] ?? "";
+                            p.Values.Add(v.Trim());
+                    p.Source = (string)a["source"] ?? "";
                     p.Type = (string)a["xs:type"];
                     p.Style = (string)a["style"];
                     p.Group = (string)a["group"];
-                    int colon = p.B.IndexOf(':');
-                    p.Ns = colon > 0 ? p.B.Substring(0, colon) : null;
-                    (element == "input" ? aog : aoh).Add(p);
+                    int colon = p.ParamName.IndexOf(':');
+                    p.Ns = colon > 0 ? p.ParamName.Substring(0, colon) : null;
+                    (element == "input" ? Inputs : Outputs).Add(p);
                 }
             }
         }
 
         /// <summary>
-        /// Pushes one item per declared attribute that matches aor (all, inputs, outputs or
-        /// namespaces) and the mask aof, through the operation that is running.
+        /// Pushes one item per declared attribute that matches ListType (all, inputs, outputs
+        /// or namespaces) and the Mask, through the operation that is running.
         /// </summary>
-        public void Px(EngineState state)
+        public void PushAttributes(EngineState state)
         {
             MIRORELContext ctx = state.Current;
-            if (aor == l || aor == f)
+            if (ListType == ListAll || ListType == ListNamespaces)
                 for (int i = 0; i < groups.Count; i++)
                     Push(ctx, (string)groups[i], "namespace", (string)uris[i], null, (string)uris[i]);
-            if (aor == l || aor == P)
-                foreach (ParamInfo p in aog)
-                    Push(ctx, p.B, "input", p.P, p, p.Ns);
-            if (aor == l || aor == B)
-                foreach (ParamInfo p in aoh)
-                    Push(ctx, p.B, "output", p.P, p, p.Ns);
+            if (ListType == ListAll || ListType == ListInputs)
+                foreach (ParamInfo p in Inputs)
+                    Push(ctx, p.ParamName, "input", p.Description, p, p.Ns);
+            if (ListType == ListAll || ListType == ListOutputs)
+                foreach (ParamInfo p in Outputs)
+                    Push(ctx, p.ParamName, "output", p.Description, p, p.Ns);
         }
 
         private void Push(MIRORELContext ctx, string name, string type, string description, ParamInfo p, string ns)
         {
-            if (!FeedHelper.c(name, aof))
+            if (!FeedHelper.c(name, Mask))
                 return;
             MIRORELItem output = ctx.GetOutputItem();
             output.ClearAttrs("*");
@@ -156,14 +156,14 @@ namespace MelmeTro.Support
                 output.SetAttr("ns", ns);
             if (p != null)
             {
-                output.SetAttr("source", p.W);
+                output.SetAttr("source", p.Source);
                 if (type == "input")
-                    output.SetAttr("required", p.adj ? "true" : "false");
-                if (p.l != null)
-                    output.SetAttr("default", p.l);
+                    output.SetAttr("required", p.IsRequired ? "true" : "false");
+                if (p.DefaultValue != null)
+                    output.SetAttr("default", p.DefaultValue);
                 if (p.Group != null)
                     output.SetAttr("group", p.Group);
-                foreach (string v in p.adk)
+                foreach (string v in p.Values)
                     output.SetAttr("value#", v);
                 if (p.Style != null)
                     output.SetAttr("style", p.Style);

@@ -10,24 +10,24 @@ namespace MelmeTro.Support
 	/// </summary>
 	internal static class OperationHelper
 	{
-		public static readonly string cps = "<input name=file desc='The Excel workbook (.xlsx).' required='true'/>";
-		public static readonly string P = "<input name=headerlocation desc='Where the column names are: top, none (column letters), left or nonevertical (records are columns).' values='top,none,left,nonevertical' def='top'/>";
-		public static readonly string G = "<input name=headernames desc='Comma-separated column names to use instead of the ones found.'/><input name=autodiscovercolumntype desc='Whether to detect the column types from the first record.' values='true,false' def='true'/><input name=emptytextmode desc='How empty text reads: AsIs, EmptyAsNull or NullAsEmpty.' values='AsIs,EmptyAsNull,NullAsEmpty' def='AsIs'/>";
-		public static readonly string n = "<input name=sheet desc='The sheet: its name, Sheet#A1:D20 for a range in it, or a defined name.' required='true'/>";
-		public static readonly string W = "Only Excel workbooks in the xlsx format are supported.";
+		public static readonly string FileInput = "<input name=file desc='The Excel workbook (.xlsx).' required='true'/>";
+		public static readonly string HeaderLocationInput = "<input name=headerlocation desc='Where the column names are: top, none (column letters), left or nonevertical (records are columns).' values='top,none,left,nonevertical' def='top'/>";
+		public static readonly string HeaderOptionsInput = "<input name=headernames desc='Comma-separated column names to use instead of the ones found.'/><input name=autodiscovercolumntype desc='Whether to detect the column types from the first record.' values='true,false' def='true'/><input name=emptytextmode desc='How empty text reads: AsIs, EmptyAsNull or NullAsEmpty.' values='AsIs,EmptyAsNull,NullAsEmpty' def='AsIs'/>";
+		public static readonly string SheetInput = "<input name=sheet desc='The sheet: its name, Sheet#A1:D20 for a range in it, or a defined name.' required='true'/>";
+		public static readonly string XlsxOnlyMessage = "Only Excel workbooks in the xlsx format are supported.";
 
-		public static bool PD(MIRORELContext context)
+		public static bool IsXlsxFile(MIRORELContext context)
 		{
 			string file = context.GetInput(OptionKeys.FileKey);
 			return file != null && (file.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase) || file.EndsWith(".xlsm", StringComparison.OrdinalIgnoreCase));
 		}
 
-		public static void PK(MIRORELContext context, string file)
+		public static void CreateBlankWorkbook(MIRORELContext context, string file)
 		{
 			Workbook.WriteBlank(file);
 		}
 
-		public static string PR(string name)
+		public static string QuoteName(string name)
 		{
 			return "[" + name.Replace("]", "]]") + "]";
 		}
@@ -38,9 +38,9 @@ namespace MelmeTro.Support
 	/// </summary>
 	internal static class SheetCreator
 	{
-		public static void PT(MIRORELContext context)
+		public static void CreateSheet(MIRORELContext context)
 		{
-			throw new MissingParameterException(OperationHelper.W);
+			throw new MissingParameterException(OperationHelper.XlsxOnlyMessage);
 		}
 	}
 }

@@ -18,17 +18,17 @@ namespace MelmeTro.Support
             configPath = Path.Combine(storeDir, "MelmeTro.config");
         }
 
-        public String GetSetting(String http)
+        public String GetSetting(String name)
         {
             Hashtable profile = this.LoadSettings();
-            String value = (String) profile[http.ToLower()];
+            String value = (String) profile[name.ToLower()];
             return value;
         }
 
         public Hashtable LoadSettings()
         {
             Hashtable profile = new Hashtable();
-            FileStream mIo = null;
+            FileStream stream = null;
 
             try
             {
@@ -37,9 +37,9 @@ namespace MelmeTro.Support
                     ProfileXmlReader profileXml = new ProfileXmlReader(this,this);
                     profileXml.PV(true);
 
-                    mIo = new FileStream(this.configPath, FileMode.Open, FileAccess.Read);
-                    byte[] bytes = new byte[mIo.Length];
-                    mIo.Read(bytes, 0, bytes.Length);
+                    stream = new FileStream(this.configPath, FileMode.Open, FileAccess.Read);
+                    byte[] bytes = new byte[stream.Length];
+                    stream.Read(bytes, 0, bytes.Length);
 
                     profileXml.PR(ByteDecoder.PD(bytes));
 
@@ -60,9 +60,9 @@ namespace MelmeTro.Support
             { }
             finally
             {
-                if (mIo != null)
+                if (stream != null)
                 {
-                    mIo.Close();
+                    stream.Close();
                 }
             }
 

@@ -6,7 +6,7 @@ namespace MelmeTro.Support
 {
     /// <summary>
     /// The engine: runs operations by alias ("alias?k=v") with an input item and keeps the items
-    /// they push (PA), handing each one to the collector too when one is set.
+    /// they push (GetItems), handing each one to the collector too when one is set.
     /// </summary>
     public class ProfileRequest
     {
@@ -22,7 +22,7 @@ namespace MelmeTro.Support
             Reset();
         }
 
-        public object aww { get { return context; } }
+        public object Context { get { return context; } }
 
         public MIRORELItem CreateItem() { return ItemFactory.NewItem(); }
 
@@ -47,9 +47,9 @@ namespace MelmeTro.Support
         /// Runs an operation ("alias?k=v") with the input item; it writes its meta item (a feed's
         /// channel) into the context's.
         /// </summary>
-        public void Call(string operation) { Po(operation, input); }
+        public void Call(string operation) { CallWithInput(operation, input); }
 
-        public void Po(string operation, MIRORELItem item)
+        public void CallWithInput(string operation, MIRORELItem item)
         {
             items.Items.Clear();
             context.Call(operation, item, items, context.GetMetaItem());
@@ -63,7 +63,7 @@ namespace MelmeTro.Support
         /// <summary>
         /// The items the last call pushed.
         /// </summary>
-        public MIRORELItem[] PA() { return items.Items.ToArray(); }
+        public MIRORELItem[] GetItems() { return items.Items.ToArray(); }
 
         public void Reset()
         {

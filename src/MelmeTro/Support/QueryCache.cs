@@ -65,7 +65,7 @@ namespace MelmeTro.Support {
       while (it.HasMoreElements()) {
         names.Add((string) it.NextElement());
         }
-      string[] result = names.PQ(typeof(string));
+      string[] result = names.ToTypedArray(typeof(string));
       return result;
       }
 

@@ -42,7 +42,7 @@ namespace MelmeTro.Support {
         } else {
 
         ItemList<String> attrs = new ItemList<String>();
-        using (var it = statement.AsUpdateStatement().Columns.PR()) {
+        using (var it = statement.AsUpdateStatement().Columns.GetItemEnumerator()) {
           while (it.MoveNext()) {
             var column = it.Current;
             attrs.Add(column.name);
@@ -54,7 +54,7 @@ namespace MelmeTro.Support {
               }
             }
           }
-        return attrs.PQ(typeof(String));
+        return attrs.ToTypedArray(typeof(String));
         }
       }
 
@@ -74,7 +74,7 @@ namespace MelmeTro.Support {
       if (this.statement.AsUpdateStatement() == null || name == null || name.Length == 0) {
         return null;
         }
-      using (var it = this.statement.AsUpdateStatement().Columns.PR()) {
+      using (var it = this.statement.AsUpdateStatement().Columns.GetItemEnumerator()) {
         while (it.MoveNext()) {
           QueryColumn column = it.Current;
           // Names match case-insensitively and the first matching column wins.

@@ -190,7 +190,7 @@ namespace MelmeTro.Support {
             }
 
             type = type.ToLower();
-            using (ItemEnumerator<String> it = types.PR()) {
+            using (ItemEnumerator<String> it = types.GetItemEnumerator()) {
                 while (it.MoveNext()) {
                     if (StringUtil.EqualsIgnoreCase(it.Current, type))
                         return true;

@@ -318,7 +318,7 @@ namespace MelmeTro.Support
 		{
 			ItemList<ColumnRule> list = ParseRules(rules);
 			ItemList<ColumnRule> results = new ItemList<ColumnRule>();
-			using (ItemEnumerator<ColumnRule> enumerator = list.PR())
+			using (ItemEnumerator<ColumnRule> enumerator = list.GetItemEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
@@ -405,7 +405,7 @@ namespace MelmeTro.Support
 		{
 			AttributeMap matched = new AttributeMap();
 
-			using (ItemEnumerator<Column> enumerator = query.Columns.PR())
+			using (ItemEnumerator<Column> enumerator = query.Columns.GetItemEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
@@ -438,7 +438,7 @@ namespace MelmeTro.Support
 		/// </summary>
 		public static bool HasWildcardOnly(SelectQuery query)
 		{
-			using (ItemEnumerator<Column> enumerator = query.Columns.PR())
+			using (ItemEnumerator<Column> enumerator = query.Columns.GetItemEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
@@ -692,7 +692,7 @@ namespace MelmeTro.Support
 		public static bool MatchesRule(ItemList<ColumnRule> rules, MIRORELItem item)
 		{
 			string name = item.GetAttr("info:name");
-			using (ItemEnumerator<ColumnRule> enumerator = rules.PR())
+			using (ItemEnumerator<ColumnRule> enumerator = rules.GetItemEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{

@@ -23,21 +23,21 @@ namespace MelmeTro.Support
         internal string dir, name;
         private string text;
         private List<Node> body;
-        public ScriptHeader ang;
+        public ScriptHeader header;
 
         public ScriptLoader(string path)
         {
             this.path = path;
         }
 
-        public ScriptHeader Header { get { return ang; } }
+        public ScriptHeader Header { get { return header; } }
 
         public void Load(string dir, string name, string text, object a, object b)
         {
             this.dir = dir;
             this.name = Path.GetFileNameWithoutExtension(name);
             this.text = text ?? "";
-            ang = new ScriptHeader(this.name, this.text);
+            header = new ScriptHeader(this.name, this.text);
         }
 
         public void Parse() { Load(Path.GetDirectoryName(Path.GetFullPath(path)), path, File.ReadAllText(path), null, null); }
@@ -58,7 +58,7 @@ namespace MelmeTro.Support
         /// <summary>
         /// The SHA-256 (base64) of the text before the signature.
         /// </summary>
-        public string Ps()
+        public string GetHash()
         {
             using (SHA256 sha = SHA256.Create())
                 return Convert.ToBase64String(sha.ComputeHash(Utf8(Unsigned())));
@@ -68,7 +68,7 @@ namespace MelmeTro.Support
         /// The script with a signature element over its text (without any earlier signature) and
         /// other, signed with the RSA key of the XML key file.
         /// </summary>
-        public string W(string sigtype, string key, string other)
+        public string Sign(string sigtype, string key, string other)
         {
             if (sigtype != "hash-exact")
                 throw new MIRORELException("mirorel:sign", "Unknown signature type '" + sigtype + "'.");
@@ -76,8 +76,8 @@ namespace MelmeTro.Support
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
             {
                 rsa.FromXmlString(File.ReadAllText(key));
-                byte[] value = rsa.SignData(Utf8(Ps() + "\n" + other), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                return Unsigned() + SignatureTag + " type=\"" + sigtype + "\" hash=\"" + Ps() + "\" other=\"" + FeedHelper.W(other) + "\" value=\"" + Convert.ToBase64String(value) + "\"/>";
+                byte[] value = rsa.SignData(Utf8(GetHash() + "\n" + other), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                return Unsigned() + SignatureTag + " type=\"" + sigtype + "\" hash=\"" + GetHash() + "\" other=\"" + FeedHelper.W(other) + "\" value=\"" + Convert.ToBase64String(value) + "\"/>";
             }
         }
 
@@ -85,7 +85,7 @@ namespace MelmeTro.Support
         /// Checks the signature against the X.509 certificate file and returns its other data;
         /// throws when the script is unsigned, changed or signed with another key.
         /// </summary>
-        public string PW(string certificate, object options)
+        public string Verify(string certificate, object options)
         {
             int i = text.LastIndexOf(SignatureTag);
             if (i < 0)
@@ -93,7 +93,7 @@ namespace MelmeTro.Support
             AttributeMap a = OperationDescriptor.Attributes(text.Substring(i + SignatureTag.Length));
             if ((string)a["type"] != "hash-exact")
                 throw new MIRORELException("mirorel:verify", "Unknown signature type '" + a["type"] + "'.");
-            if (Ps() != (string)a["hash"])
+            if (GetHash() != (string)a["hash"])
                 throw new MIRORELException("mirorel:verify", "The script was changed after it was signed.");
             string other = (string)a["other"] ?? "";
             using (RSA rsa = new X509Certificate2(certificate).GetRSAPublicKey())
@@ -160,8 +160,8 @@ namespace MelmeTro.Support
         /// </summary>
         internal void Exec(ContextAccess ctx)
         {
-            if (InfoRequest(ctx.PU(), ctx.GetInputItem()))
-                ang.Push(ctx);
+            if (InfoRequest(ctx.GetEngineState(), ctx.GetInputItem()))
+                header.Push(ctx);
             else
                 Exec(ctx, Body(), ctx.GetOutputItem());
         }
@@ -177,7 +177,7 @@ namespace MelmeTro.Support
             {
                 if (n.Tag == null)
                 {
-                    Stream output = ctx.PU().Out;
+                    Stream output = ctx.GetEngineState().Out;
                     if (output != null)
                     {
                         byte[] bytes = Utf8(Substitute(n.Text, ctx, current));
@@ -193,7 +193,7 @@ namespace MelmeTro.Support
                 else if (n.Tag == "enum")
                 {
                     // Runs the content once per request parameter, with [_attr] and [_value] set.
-                    AttributeMap parameters = ctx.PU().Parameters ?? new AttributeMap();
+                    AttributeMap parameters = ctx.GetEngineState().Parameters ?? new AttributeMap();
                     foreach (DictionaryEntry e in new Hashtable(parameters))
                     {
                         current.SetAttr("_attr", (string)e.Key);
@@ -218,7 +218,7 @@ namespace MelmeTro.Support
                     foreach (DictionaryEntry e in n.Attrs)
                         if ((string)e.Key != "op")
                             input.SetAttr((string)e.Key, Substitute((string)e.Value, ctx, current));
-                    foreach (MIRORELItem item in ctx.GetFeed(Resolve(Substitute((string)n.Attrs["op"], ctx, current), ctx.PU()), input))
+                    foreach (MIRORELItem item in ctx.GetFeed(Resolve(Substitute((string)n.Attrs["op"], ctx, current), ctx.GetEngineState()), input))
                         if (n.Children.Count == 0)
                             Push(ctx, item);
                         else
@@ -263,7 +263,7 @@ namespace MelmeTro.Support
         {
             if (s == null)
                 return null;
-            EngineState state = ctx.PU();
+            EngineState state = ctx.GetEngineState();
             return Name.Replace(s, m =>
             {
                 string key = m.Groups[1].Value;
@@ -301,14 +301,14 @@ namespace MelmeTro.Support
                 return null;
             int end = text.IndexOf("</mirorel:info>", start);
             OperationDescriptor d = new OperationDescriptor(name);
-            d.PB(end < 0 ? text.Substring(start) : text.Substring(start, end - start));
+            d.ParseInfo(end < 0 ? text.Substring(start) : text.Substring(start, end - start));
             return d;
         }
 
         /// <summary>
         /// What the signature's hash is taken over.
         /// </summary>
-        public string PB() { return "hash-exact: SHA-256 of the exact script text before the signature"; }
+        public string GetHashSemantic() { return "hash-exact: SHA-256 of the exact script text before the signature"; }
 
         /// <summary>
         /// Pushes the header as items: first the script (info:type script, info:name its title or
@@ -322,23 +322,23 @@ namespace MelmeTro.Support
             MIRORELItem o = ctx.GetOutputItem();
             o.ClearAttrs("*");
             o.SetAttr("info:type", "script");
-            o.SetAttr("info:name", string.IsNullOrEmpty(d.aol) ? name : d.aol);
-            o.SetAttr("info:description", d.Pc());
+            o.SetAttr("info:name", string.IsNullOrEmpty(d.Title) ? name : d.Title);
+            o.SetAttr("info:description", d.GetDescription());
             if (d.Methods != null)
                 o.SetAttr("info:methods", d.Methods);
             if (d.Properties != null)
                 o.SetAttr("info:properties", d.Properties);
             ctx.PushItem();
-            foreach (StringList list in new StringList[] { d.aog, d.aoh })
+            foreach (StringList list in new StringList[] { d.Inputs, d.Outputs })
                 foreach (ParamInfo p in list)
                 {
                     o.ClearAttrs("*");
                     foreach (DictionaryEntry e in p.Attrs)
                         o.SetAttr("info:" + e.Key, (string)e.Value);
-                    o.SetAttr("info:type", list == d.aog ? "input" : "output");
-                    o.SetAttr("info:description", p.P);
-                    if (p.l != null)
-                        o.SetAttr("info:default", p.l);
+                    o.SetAttr("info:type", list == d.Inputs ? "input" : "output");
+                    o.SetAttr("info:description", p.Description);
+                    if (p.DefaultValue != null)
+                        o.SetAttr("info:default", p.DefaultValue);
                     if (p.Type != null && o.GetAttr("info:datatype") == null)
                         o.SetAttr("info:datatype", p.Type);
                     ctx.PushItem();
@@ -384,7 +384,7 @@ namespace MelmeTro.Support
         public string Info()
         {
             OperationDescriptor d = Script().Header.GetOperation();
-            return d == null ? null : InfoHelper.PW(d);
+            return d == null ? null : InfoHelper.ToInfoXml(d);
         }
 
         public void Exec(MIRORELContext ctx) { Script().Exec((ContextAccess)ctx); }

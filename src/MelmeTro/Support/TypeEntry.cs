@@ -17,18 +17,18 @@ namespace MelmeTro.Support
         /// </summary>
         public string ResolveInfoXml()
         {
-            object d;
-            string g;
+            object instance;
+            string info;
 
             if (InlineInfo == null)
             {
-                d = Activator.CreateInstance(ImplementationType);
-                g = (string)ImplementationType.GetMethod("Info").Invoke(d, null);
+                instance = Activator.CreateInstance(ImplementationType);
+                info = (string)ImplementationType.GetMethod("Info").Invoke(instance, null);
             }
             else
-                g = InlineInfo;
+                info = InlineInfo;
 
-            return g;
+            return info;
         }
     }
 }

@@ -160,7 +160,7 @@ namespace MelmeTro.Support
 		public string ToXml()
 		{
 			XmlBuilder builder = new XmlBuilder("worksheet");
-			using (ItemEnumerator<XmlElement> enumerator = elements.PR())
+			using (ItemEnumerator<XmlElement> enumerator = elements.GetItemEnumerator())
 			{
 				XmlElement element;
 				while (enumerator.MoveNext())

@@ -59,7 +59,7 @@ namespace MelmeTro.Support
 		/// </summary>
 		public void SetAttribute(string name, string value)
 		{
-			using (ItemEnumerator<XmlAttribute> enumerator = this.Attributes.PR())
+			using (ItemEnumerator<XmlAttribute> enumerator = this.Attributes.GetItemEnumerator())
 			{
 				XmlAttribute attribute;
 				while (enumerator.MoveNext())
@@ -110,7 +110,7 @@ namespace MelmeTro.Support
 			StringAccumulator buffer = new StringAccumulator();
 			buffer.Append("<");
 			buffer.Append(Tag);
-			using (ItemEnumerator<XmlAttribute> enumerator = this.Attributes.PR())
+			using (ItemEnumerator<XmlAttribute> enumerator = this.Attributes.GetItemEnumerator())
 			{
 				XmlAttribute attribute;
 				while (enumerator.MoveNext())
