@@ -81,7 +81,7 @@ namespace MelmeTro.Tests
             Assert.Null(item.SetAttr("_hashcode", "x"));
             Assert.Equal("v", item.SetAttr("_Extra", "v"));
             Assert.Equal(new[] { "_extra", "user" }, item.ListAttrs().OrderBy(n => n).ToArray());
-            Assert.Equal(NameConstants.G, item.GetName());
+            Assert.Equal(NameConstants.Connection, item.GetName());
         }
 
         [Theory]

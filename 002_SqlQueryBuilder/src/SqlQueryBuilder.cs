@@ -1314,8 +1314,8 @@ namespace SqlQueryBuilder
         /// </summary>
         public virtual TextBuffer AppendBytes(byte[] bytes,int offset,int count)
         {
-            // The bytes are turned into chars by the encoding that StringUtil.w() returns.
-            buffer.Append(StringUtil.w().GetChars(bytes,offset,count));
+            // The bytes are turned into chars by the encoding that StringUtil.GetEncoding() returns.
+            buffer.Append(StringUtil.GetEncoding().GetChars(bytes,offset,count));
 
             var result = this;
 
@@ -1378,7 +1378,7 @@ namespace SqlQueryBuilder
 
         public virtual byte[] ToBytes()
         {
-            var result=StringUtil.H(ToText());
+            var result=StringUtil.GetBytes(ToText());
 
             return result;
         }

@@ -57,7 +57,7 @@ namespace MelmeTro.BeldeVio
 			while ( keys.MoveNext() )
 			{
 				string key = ( string )keys.Current;
-				if ( FeedHelper.c( key, mask ) )
+				if ( FeedHelper.MatchesMask( key, mask ) )
 				{
 					ProfileEntry entry = ( ProfileEntry )( presentEntries[ key ] );
 					ctx.SetOutput( "name", entry.name );

@@ -50,13 +50,13 @@ namespace MelmeTro.BeldeVio
             for (int i = 0; i < files.Length; i++)
             {
                 FileInfo fi = files[i];
-                FeedHelper.x(fi.FullName, mycontext, listInfo);
+                FeedHelper.PushScriptItem(fi.FullName, mycontext, listInfo);
             }
             files = di.GetFiles("*.rsd");
             for (int i = 0; i < files.Length; i++)
             {
                 FileInfo fi = files[i];
-                FeedHelper.x(fi.FullName, mycontext, listInfo);
+                FeedHelper.PushScriptItem(fi.FullName, mycontext, listInfo);
             }
 			if ( recurse )
 			{

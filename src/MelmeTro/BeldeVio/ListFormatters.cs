@@ -150,8 +150,8 @@ namespace MelmeTro.BeldeVio
 					string info = (string)keys.Current;
 					OperationEntry oInfo = (OperationEntry) cache.formatters[info];
 
-					if ( FeedHelper.c(oInfo.FullName, mask) || 
-						FeedHelper.c(oInfo.ShortName, mask) )
+					if ( FeedHelper.MatchesMask(oInfo.FullName, mask) || 
+						FeedHelper.MatchesMask(oInfo.ShortName, mask) )
 					{
 						// Clears the previous item's mirorel attributes so indexed inputs do not carry
 						// over between formatters.

@@ -87,7 +87,7 @@ namespace MelmeTro.BeldeVio
             {
                 conn = op.FullName.Substring(0, hashPos);
             }
-            if ((FeedHelper.c(op.FullName, mask) || FeedHelper.c(op.ShortName, mask)) && (FeedHelper.c(conn, connector) || conn.Equals("MelmeTro." + connector, StringComparison.OrdinalIgnoreCase) || conn.Equals("MelmeTro." + connector + "ops", StringComparison.OrdinalIgnoreCase)))
+            if ((FeedHelper.MatchesMask(op.FullName, mask) || FeedHelper.MatchesMask(op.ShortName, mask)) && (FeedHelper.MatchesMask(conn, connector) || conn.Equals("MelmeTro." + connector, StringComparison.OrdinalIgnoreCase) || conn.Equals("MelmeTro." + connector + "ops", StringComparison.OrdinalIgnoreCase)))
             {
                 OperationDescriptor rsdi = new OperationDescriptor(op.FullName);
                 rsdi.ParseInfo(op.InfoXml);

@@ -21,7 +21,7 @@ namespace MelmeTro.BeldeVio
 		/// </summary>
 		public string serialize(string conname)
 		{
-			string xml = "<mirorel:connector xmlns:mirorel=\"" + ProfileNames.aps + "\"";
+			string xml = "<mirorel:connector xmlns:mirorel=\"" + ProfileNames.InfoNamespace + "\"";
 			bool found = false;
 			string key;
 			ConnectorInfo cInfo;
@@ -44,14 +44,14 @@ namespace MelmeTro.BeldeVio
 						// such as "abc".
 						if ( modulePrefix.ToLower().StartsWith( conname.ToLower() ) )
 						{
-							xml += " company=\"" + FeedHelper.W( cInfo.Company ) + "\"";
-							xml += " configuration=\"" + FeedHelper.W( cInfo.Configuration ) + "\"";
-							xml += " copyright=\"" + FeedHelper.W( cInfo.Copyright ) + "\"";
-							xml += " description=\"" + FeedHelper.W( cInfo.Description ) + "\"";
-							xml += " product=\"" + FeedHelper.W( cInfo.Product ) + "\"";
-							xml += " title=\"" + FeedHelper.W( cInfo.Title ) + "\"";
-							xml += " version=\"" + FeedHelper.W( cInfo.Version ) + "\"";
-							xml += " platforms=\"" + FeedHelper.W( cInfo.Platforms ) + "\"";
+							xml += " company=\"" + FeedHelper.EscapeXml( cInfo.Company ) + "\"";
+							xml += " configuration=\"" + FeedHelper.EscapeXml( cInfo.Configuration ) + "\"";
+							xml += " copyright=\"" + FeedHelper.EscapeXml( cInfo.Copyright ) + "\"";
+							xml += " description=\"" + FeedHelper.EscapeXml( cInfo.Description ) + "\"";
+							xml += " product=\"" + FeedHelper.EscapeXml( cInfo.Product ) + "\"";
+							xml += " title=\"" + FeedHelper.EscapeXml( cInfo.Title ) + "\"";
+							xml += " version=\"" + FeedHelper.EscapeXml( cInfo.Version ) + "\"";
+							xml += " platforms=\"" + FeedHelper.EscapeXml( cInfo.Platforms ) + "\"";
 						
 							// The jar path is the library path with its last ".dll" and anything
 							// after it replaced by ".jar". A W with no ".dll" (read from a jar
@@ -59,14 +59,14 @@ namespace MelmeTro.BeldeVio
 							if ( cInfo.Platforms.IndexOf("JAVA") >= 0 )
 							{
 								int dll = cInfo.Library.LastIndexOf(".dll");
-								xml += " jar=\"" + FeedHelper.W(
+								xml += " jar=\"" + FeedHelper.EscapeXml(
 									dll < 0 ? cInfo.Library : cInfo.Library.Substring(0, dll) + ".jar") +
 									"\"";
 							}
 
-							xml += " library=\"" + FeedHelper.W( cInfo.Library ) + "\"";
-							xml += " keywords=\"" + FeedHelper.W( cInfo.Keywords ) + "\"";
-							xml += " url=\"" + FeedHelper.W( cInfo.Url ) + "\"";
+							xml += " library=\"" + FeedHelper.EscapeXml( cInfo.Library ) + "\"";
+							xml += " keywords=\"" + FeedHelper.EscapeXml( cInfo.Keywords ) + "\"";
+							xml += " url=\"" + FeedHelper.EscapeXml( cInfo.Url ) + "\"";
 
 							xml += ">\n";
 							found = true;
@@ -102,11 +102,11 @@ namespace MelmeTro.BeldeVio
 						continue;
 				
 					xml += "<mirorel:operation name=\"" + 
-						FeedHelper.W( oInfo.FullName ) +
+						FeedHelper.EscapeXml( oInfo.FullName ) +
 						"\" shortname=\"" +
-						FeedHelper.W( oInfo.ShortName ) +
+						FeedHelper.EscapeXml( oInfo.ShortName ) +
 						"\" modname=\"" +
-						FeedHelper.W( oInfo.Library ) + 
+						FeedHelper.EscapeXml( oInfo.Library ) + 
 						"\">\n";
 				
 					OperationDescriptor io = new OperationDescriptor(oInfo.FullName);					
@@ -132,13 +132,13 @@ namespace MelmeTro.BeldeVio
 						continue;
 
 						xml += "<mirorel:formatter name=\"" + 
-							FeedHelper.W( oInfo.FullName ) +
+							FeedHelper.EscapeXml( oInfo.FullName ) +
 							"\" shortname=\"" +
-							FeedHelper.W( oInfo.ShortName ) +
+							FeedHelper.EscapeXml( oInfo.ShortName ) +
 							"\" modname=\"" +
-							FeedHelper.W( oInfo.Library ) +
+							FeedHelper.EscapeXml( oInfo.Library ) +
 							"\" type=\"" +
-							FeedHelper.W( oInfo.Kind ) +
+							FeedHelper.EscapeXml( oInfo.Kind ) +
 							"\">\n";
 				
 						xml += oInfo.InfoXml;
@@ -201,7 +201,7 @@ namespace MelmeTro.BeldeVio
 			try
 			{
 				reader = new ProfileXmlReader(this, this);
-				reader.PV(true);
+				reader.SetProcessNamespaces(true);
 				fileStream = new FileStream( file, FileMode.Open, FileAccess.Read );
 				Decoder decoder = encoding.GetDecoder();
 				char[] chars = new char[encoding.GetMaxCharCount(buffer.Length)];
@@ -210,7 +210,7 @@ namespace MelmeTro.BeldeVio
 				{		
 					// The decoder keeps the bytes of a multi-byte UTF-8 character split across a
 					// chunk boundary until the next chunk completes it.
-					reader.PR( new string( chars, 0, decoder.GetChars( buffer, 0, n, chars, 0 ) ) );
+					reader.Parse( new string( chars, 0, decoder.GetChars( buffer, 0, n, chars, 0 ) ) );
 				}	
 				
 				success = true;
@@ -275,7 +275,7 @@ namespace MelmeTro.BeldeVio
 		
 		private ProfileXmlReader reader = null;
 		private byte[] buffer = new byte[1024];
-		private string infoNamespace = ProfileNames.aps;
+		private string infoNamespace = ProfileNames.InfoNamespace;
 		private UTF8Encoding encoding = new UTF8Encoding();
 		private FileStream fileStream = null;
 		
@@ -543,9 +543,9 @@ namespace MelmeTro.BeldeVio
 			try
 			{
 				reader = new ProfileXmlReader(this, this);
-				reader.Pc(true);
-				reader.PV(true);
-				reader.PR( info_xml );
+				reader.SetKeepChildren(true);
+				reader.SetProcessNamespaces(true);
+				reader.Parse( info_xml );
 
 				success=true;	
 			}
@@ -578,16 +578,16 @@ namespace MelmeTro.BeldeVio
 		/// </summary>
 		public void FireEndElement(string nameSpace, string element, string QName, bool isEmpty)
 		{		
-            ParseState parseState = reader.cob;
+            ParseState parseState = reader.Current;
             StringList names = new StringList();
             StringList values = new StringList();
 			int idx;
 			
-			for (idx = 0;idx<parseState.cmu.Size();idx++)
+			for (idx = 0;idx<parseState.Attributes.Size();idx++)
 			{
-                ElementEntry attribute = (ElementEntry)parseState.cmu.Get(idx);
-                names.Add(attribute.PD());
-				values.Add( attribute.PT() );
+                ElementEntry attribute = (ElementEntry)parseState.Attributes.Get(idx);
+                names.Add(attribute.GetName());
+				values.Add( attribute.GetValue() );
 			}
 			
 			if ( element.Equals("connector") )
@@ -658,8 +658,8 @@ namespace MelmeTro.BeldeVio
 
                 // A nested info element replaces any text gathered from characters or CDATA with
                 // the raw source slice.
-                if ((infoState = parseState.Ml("info")) != null)
-                    currentEntry.InfoXml = infoState.cnf.PK(infoState.cmx, infoState.cmy);
+                if ((infoState = parseState.GetChild("info")) != null)
+                    currentEntry.InfoXml = infoState.Reader.GetSource(infoState.Start, infoState.End);
 
 				if ( element.Equals("operation") )
 					operations[currentEntry.FullName] = currentEntry;

@@ -57,7 +57,7 @@ namespace MelmeTro.BeldeVio
 					}
 					if (fs != null)
 					{
-						fs.Pn();
+						fs.CloseStream();
 					}
 				}
 				catch (System.Exception)

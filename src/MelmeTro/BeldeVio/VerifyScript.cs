@@ -35,7 +35,7 @@ namespace MelmeTro.BeldeVio {
 		}
 
 		if (data == null && file != null) {
-			data = MelmeTro.Support.FeedHelper.n(ctx, file);
+			data = MelmeTro.Support.FeedHelper.ReadFile(ctx, file);
 		}
 
 		MelmeTro.Support.ScriptLoader loader = new MelmeTro.Support.ScriptLoader(null);

@@ -58,7 +58,7 @@ namespace MelmeTro.BeldeVio {
 		}
 		 
 		if (stream != null) {
-			stream.Pn();
+			stream.CloseStream();
 		}
 		} catch (Exception) { }
 		}

@@ -111,7 +111,7 @@ namespace MelmeTro.FeedOps
 		/// <summary>
 		/// Waits for all of them and rethrows the first error.
 		/// </summary>
-		public static void PG(AsyncState[] states)
+		public static void WaitAll(AsyncState[] states)
 		{
 			foreach (AsyncState state in states)
 				state.DoneEvent.WaitOne();

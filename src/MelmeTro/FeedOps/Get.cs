@@ -63,33 +63,33 @@ namespace MelmeTro.FeedOps
 				}
 
 				bool useLink = MIRORELUtils.GetAsBool(ctx.GetInput("uselink"));
-				FeedTask feedGet = new FeedTask(feed, feedUrl);
-				feedGet.servlet_response_path = ctx.MapPath(cachefile);
-				feedGet.CacheMode = FeedTask.DefaultCacheMode;
+				FeedTask feedTask = new FeedTask(feed, feedUrl);
+				feedTask.CachePath = ctx.MapPath(cachefile);
+				feedTask.CacheMode = FeedTask.DefaultCacheMode;
 
 				// A push value other than all or new leaves the FeedTask's default push mode in
 				// place.
 				if ("all".Equals(push))
 				{
-					feedGet.PushMode = FeedTask.PushAll;
+					feedTask.PushMode = FeedTask.PushAll;
 				}
 				else if ("new".Equals(push))
 				{
-					feedGet.PushMode = FeedTask.PushNew;
+					feedTask.PushMode = FeedTask.PushNew;
 				}
-				feedGet.InitConvertor(cache);
+				feedTask.InitConvertor(cache);
 				FeedResponse metaData = ((IItemAttributes)ctx.GetMetaItem()).Unwrap();
 				// The meta item is cleared first, so only the attributes of the first response
 				// stay on it.
 				metaData.RemoveAll("*");
-				FeedResponse response = feedGet.FetchFeed(0);
+				FeedResponse response = feedTask.FetchFeed(0);
 				metaData.CopyFrom(response, false);
 				// Index 0 is already copied into the meta item; indexes from 1 upward are stored
 				// in the shared cache instead.
-				for (int i = 1; i < feedGet.GetCount(); i++)
+				for (int i = 1; i < feedTask.GetCount(); i++)
 				{
 					FeedResponse item = cache.CreateResponse();
-					item.CopyFrom(feedGet.FetchFeed(i), false);
+					item.CopyFrom(feedTask.FetchFeed(i), false);
 					cache.AddFeed(item);
 				}
 				string errNs = response.Get("mirorel:ecode");

@@ -118,7 +118,7 @@ namespace MelmeTro.FeedOps
 			AttributeMap detailAttrMap = new AttributeMap();
 			// Shared across all pairs so each distinct string is parsed as a number or date only
 			// once.
-			AttributeMap vlaueCache = new AttributeMap();
+			AttributeMap valueCache = new AttributeMap();
 
 			for (int i=0; i < masterItems.Count; i++)
 			{
@@ -126,7 +126,7 @@ namespace MelmeTro.FeedOps
 				for (int j=0; j < detailItems.Count; j++) 
 				{
 					MIRORELItem detailItem = (MIRORELItem)detailItems.Get(j);
-					if (CheckJoinCondition(masterItem,detailItem,joinType,opList,vlaueCache)) 
+					if (CheckJoinCondition(masterItem,detailItem,joinType,opList,valueCache)) 
 					{
 						joined.Add(CreateJoinedItem(masterItem, detailItem, ctx, detailAttrMap));
 						if (!joinedMaster.Contains(masterItem))
@@ -250,13 +250,13 @@ namespace MelmeTro.FeedOps
 
 			for (int i = 0; i < masterCount; ++i)
 			{
-				string opstr = null;
+				string conditionOp = null;
 				// A missing or empty conditionop defaults to "=".
 				if (opCount > i)
 				{
-					opstr = ctx.GetInput("conditionop", i);
+					conditionOp = ctx.GetInput("conditionop", i);
 				}
-				opList.Add(new JoinCondition(ctx.GetInput("master:attr",i),ctx.GetInput("detail:attr",i),(ConditionHelper.IsEmpty(opstr) ? JoinCondition.Equal : opstr)));
+				opList.Add(new JoinCondition(ctx.GetInput("master:attr",i),ctx.GetInput("detail:attr",i),(ConditionHelper.IsEmpty(conditionOp) ? JoinCondition.Equal : conditionOp)));
 			}
 		}
 	}
@@ -340,7 +340,7 @@ namespace MelmeTro.Support
 
 	internal sealed class AsyncFeedRequest : AsyncState 
 	{
-		private string PREFIX;
+		private string inputPrefix;
 
 		public StringList Items = new StringList();
 
@@ -350,7 +350,7 @@ namespace MelmeTro.Support
 			// made through ContextUsed.
 			this.ContextUsed = this.OriginalContext = ctx;
 			this.Feed = feed;
-			this.PREFIX = prefix;
+			this.inputPrefix = prefix;
 		}
 	
 
@@ -373,26 +373,26 @@ namespace MelmeTro.Support
 			// Associate an authentication object, if present, with the SubRequest
 			lock (OriginalContext)
 			{
-				string user = OriginalContext.GetInput(PREFIX + "user");
-				string password = OriginalContext.GetInput(PREFIX + "password");
-				string method = OriginalContext.GetInput(PREFIX + "auth");
+				string user = OriginalContext.GetInput(inputPrefix + "user");
+				string password = OriginalContext.GetInput(inputPrefix + "password");
+				string method = OriginalContext.GetInput(inputPrefix + "auth");
 				if (user != null && password != null && method != null) 
 				{
-					AuthSettings ac = new AuthSettings();
-					ac.User = user;
-					ac.Password = password;
-					ac.Url = Feed;
+					AuthSettings auth = new AuthSettings();
+					auth.User = user;
+					auth.Password = password;
+					auth.Url = Feed;
 					// An auth value other than basic or digest leaves Scheme at its default.
 					if (method.Equals("basic"))
 					{
-						ac.Scheme = 0;
+						auth.Scheme = 0;
 					}
 					else if (method.Equals("digest"))
 					{
-						ac.Scheme = 1;
+						auth.Scheme = 1;
 					}
 					EngineState cache = ((ContextAccess)ContextUsed).GetFeedCache();
-					cache.AddAuthorizationForURL(ac);
+					cache.AddAuthorizationForURL(auth);
 				}
 			}
 			base.Invoke();

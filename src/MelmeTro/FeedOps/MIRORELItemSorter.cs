@@ -19,21 +19,21 @@ namespace MelmeTro.FeedOps
 		public const  int TEXT_CASE_INSENSITIVE = 3;
 		public const  int NUMBER = 4;
 		
-		private String[] elems;
+		private String[] attributeNames;
 		private bool[] sortAscending = null;
 		private int[] types = null;
 		
-		public MIRORELItemSorter(String[] elem, bool[] sortAscending, int[] type)
+		public MIRORELItemSorter(String[] attributeNames, bool[] sortAscending, int[] types)
 		{
-			this.elems = elem;
+			this.attributeNames = attributeNames;
 			this.sortAscending = sortAscending;
-			this.types = type;
+			this.types = types;
 		}
 		public int  Compare(Object x, Object y)
 		{
 			try
 			{
-				return compare(x, y);
+				return CompareItems(x, y);
 			}
 			catch (MIRORELException)
 			{
@@ -41,15 +41,15 @@ namespace MelmeTro.FeedOps
 			}
 		}
 		
-		private int  compare(Object x, Object y)
+		private int  CompareItems(Object x, Object y)
 		{
 			int result = 0;
 			if (x != null && y != null)
 			{
-				for (int i = 0; i < elems.Length; i++)
+				for (int i = 0; i < attributeNames.Length; i++)
 				{
-					String xVal = ((MIRORELItem) x).GetAttr(elems[i]);
-					String yVal = ((MIRORELItem) y).GetAttr(elems[i]);
+					String xVal = ((MIRORELItem) x).GetAttr(attributeNames[i]);
+					String yVal = ((MIRORELItem) y).GetAttr(attributeNames[i]);
 					
 					if (xVal != null && yVal != null)
 					{
@@ -57,15 +57,15 @@ namespace MelmeTro.FeedOps
 						{
 							
 							case DATE: 
-								System.DateTime d1, d2;
-								bool isxDate = System.DateTime.TryParse(xVal, out d1);
-								bool isyDate = System.DateTime.TryParse(yVal, out d2);
-                                if (isxDate && isyDate)
-								    result = System.DateTime.Compare(d1, d2);
-                                else if (!isxDate && !isyDate)
+								System.DateTime xDate, yDate;
+								bool xIsDate = System.DateTime.TryParse(xVal, out xDate);
+								bool yIsDate = System.DateTime.TryParse(yVal, out yDate);
+                                if (xIsDate && yIsDate)
+								    result = System.DateTime.Compare(xDate, yDate);
+                                else if (!xIsDate && !yIsDate)
                                     result = 0;
                                 else
-                                    result = (isxDate) ? 1 : -1;
+                                    result = (xIsDate) ? 1 : -1;
 								
 								break;
 							
@@ -78,24 +78,24 @@ namespace MelmeTro.FeedOps
 								break;
 							
 							case NUMBER: 
-								float fx, fy;
+								float xNumber, yNumber;
 
-                                bool isx = float.TryParse(xVal, out fx);
-                                bool isy = float.TryParse(yVal, out fy);
+                                bool xIsNumber = float.TryParse(xVal, out xNumber);
+                                bool yIsNumber = float.TryParse(yVal, out yNumber);
 
-                                if(isx && isy)
+                                if(xIsNumber && yIsNumber)
 								{
-									if (fx > fy)
+									if (xNumber > yNumber)
 										result = 1;
-									else if (fx == fy)
+									else if (xNumber == yNumber)
 										result = 0;
 									else
 										result = - 1;
 								}
-                                else if(!isx && !isy)
+                                else if(!xIsNumber && !yIsNumber)
 									result = 0;
 								else
-									result = (isx) ? 1: -1;
+									result = (xIsNumber) ? 1: -1;
 
 								break;
 						}

@@ -45,8 +45,8 @@ namespace MelmeTro.FeedOps
 				// Collect the items via callback
 				ctx.Call(ctx.GetInput("feed"), ctx.CreateItem(), this);
 
-				int items = this.Items.Count;
-				for (int ii=0; ii < items; ii++)
+				int itemCount = this.Items.Count;
+				for (int i=0; i < itemCount; i++)
 				{
 					// Get a random item and push it
 					int itemNum = random.Next(this.Items.Count);
@@ -70,9 +70,9 @@ namespace MelmeTro.FeedOps
 		/// <param name="item">Input MIRORELItem object to add to the list.</param>
 		public void FireItem(MIRORELItem item)
 		{
-			MIRORELItem outputItem_ = ctx.CreateItem();
-			outputItem_.CopyFrom(item);
-			Items.Add(outputItem_);
+			MIRORELItem copy = ctx.CreateItem();
+			copy.CopyFrom(item);
+			Items.Add(copy);
 		}
 
 		internal ObjectList Items = new ObjectList();

@@ -43,9 +43,9 @@ namespace MelmeTro.FeedOps
 		public void Exec(MIRORELContext ctx)
 		{
 			#region FaaS
-			if (MelmeTro.Support.FeedHelper.PB())
+			if (MelmeTro.Support.FeedHelper.IsHosted())
             {
-				MelmeTro.Support.FeedHelper.A(ctx, null);
+				MelmeTro.Support.FeedHelper.InitHosted(ctx, null);
 			} 
 			#endregion
 

@@ -9,7 +9,7 @@ namespace MelmeTro.FeedOps
 		private int itemCount = 0;
 		private long maxItems = -1;
 		private MelmeTro.Support.FeedWriter fileFeedWriter = null;
-		private MelmeTro.Support.EngineState execCtx = null;
+		private MelmeTro.Support.EngineState state = null;
 		
 		public String Info()
 		{
@@ -30,7 +30,7 @@ namespace MelmeTro.FeedOps
 		public void Exec(MIRORELContext ctx)
 		{
 			#region FaaS
-			if (MelmeTro.Support.FeedHelper.PB())
+			if (MelmeTro.Support.FeedHelper.IsHosted())
             {
 				throw new MIRORELException("", "Oops! This operation doesn't work in GAE platform.");
             }
@@ -39,7 +39,7 @@ namespace MelmeTro.FeedOps
 			FileStreamBase file = null;
 			String fileName = ctx.GetInput("file");
 			HttpProxySettings httpProxySettings = null;
-			execCtx = ((MelmeTro.Support.ContextAccess)ctx).GetEngineState();
+			state = ((MelmeTro.Support.ContextAccess)ctx).GetEngineState();
 			try
 			{
 				String[] feeds = new String[] { ctx.GetInput("feed") };
@@ -56,46 +56,46 @@ namespace MelmeTro.FeedOps
 				{
 					maxItems = -1;
 				}
-				MIRORELFileService fs = (MIRORELFileService)execCtx.GetService(MelmeTro.Support.ServiceNames.FileService);
+				MIRORELFileService fs = (MIRORELFileService)state.GetService(MelmeTro.Support.ServiceNames.FileService);
 				
 				file = (FileStreamBase)fs.OpenWrite(fileName, "wf", true);
 				FeedOp.ProcessFeedAuthParamInput(ctx);
 				httpProxySettings = FeedOp.ProcessProxyParamInput(ctx);
 				fileFeedWriter = new MelmeTro.Support.FeedWriter();
-				fileFeedWriter.asw = file;
-				fileFeedWriter.J(execCtx);
+				fileFeedWriter.output = file;
+				fileFeedWriter.WriteStart(state);
 				ctx.Call(ctx.GetInput("feed"), ctx.CreateItem(), this);
-				fileFeedWriter.i(execCtx);
+				fileFeedWriter.WriteEnd(state);
 				fileFeedWriter = null;
-				file.Pn();
+				file.CloseStream();
 				file = null;
 				ctx.GetOutputItem().ClearAttrs("mirorel");
 				MelmeTro.Support.LocalFile saveFile = new MelmeTro.Support.LocalFile(fileName);
 				ctx.SetOutput("file", fileName);
 				ctx.SetOutput("items", "" + (maxItems != -1 && itemCount > maxItems ? maxItems : itemCount));
-				ctx.SetOutput("size", "" + saveFile.PD());
+				ctx.SetOutput("size", "" + saveFile.GetLength());
 				ctx.PushItem("Feed " + ctx.GetInput("feed") + " saved to file " + fileName, null);
 			}
 			catch (System.IO.IOException e)
 			{
 				throw new MIRORELException("mirorel:savefeed", "Could not save the feed to the file '" + fileName + "' because of the following error." + MelmeTro.Support.ErrorFormatter.GetMessage(e));
 			}
-			catch (MIRORELException re)
+			catch (MIRORELException ex)
 			{
-				throw new MIRORELException("mirorel:savefeed", MelmeTro.Support.ErrorFormatter.GetMessage(re));
+				throw new MIRORELException("mirorel:savefeed", MelmeTro.Support.ErrorFormatter.GetMessage(ex));
 			}
 			finally
 			{
 				if (fileFeedWriter != null)
 				{
-					fileFeedWriter.i(execCtx);
+					fileFeedWriter.WriteEnd(state);
 				}
 				
 				if (file != null)
 				{
 					try
 					{
-						file.Pn();
+						file.CloseStream();
 					}
 					catch (System.IO.IOException e)
 					{
@@ -111,8 +111,8 @@ namespace MelmeTro.FeedOps
 			this.itemCount++;
 			if (maxItems == -1 || maxItems >= this.itemCount)
 			{
-				MelmeTro.Support.FeedResponse out_Renamed = ((MelmeTro.Support.IItemAttributes)item).Unwrap();
-				this.fileFeedWriter.K(execCtx, out_Renamed);
+				MelmeTro.Support.FeedResponse data = ((MelmeTro.Support.IItemAttributes)item).Unwrap();
+				this.fileFeedWriter.WriteItem(state, data);
 			}
 		}
 

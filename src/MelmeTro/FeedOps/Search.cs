@@ -29,7 +29,7 @@ namespace MelmeTro.FeedOps
 		/// name of each incoming item.
 		/// </summary>
 		private bool applyToAll = false;
-        bool strip_xml=false;
+        bool stripXml=false;
 		private StringList searchFields;
 
 		/// <summary>
@@ -74,7 +74,7 @@ namespace MelmeTro.FeedOps
 				String scheme = null;
 
 				scheme = ctx.GetInput("scheme");
-				strip_xml = MIRORELUtils.GetAsBool(ctx.GetInput("removexml"));
+				stripXml = MIRORELUtils.GetAsBool(ctx.GetInput("removexml"));
 
 				// A scheme outside these four values leaves searchType at its current value, which
 				// starts as CASE_INSENSITIVE.
@@ -103,16 +103,16 @@ namespace MelmeTro.FeedOps
 				searchFields = FeedHelper.Split(ctx.GetInput("attrs")," ,");
 				// Scans for "*" anywhere in the list; one "*" makes all other listed names
 				// irrelevant.
-				int t = 0;
-				while (t<searchFields.Count)
+				int i = 0;
+				while (i<searchFields.Count)
 				{
-					string temp = (string) searchFields[t];
-					if (temp.Equals("*"))
+					string field = (string) searchFields[i];
+					if (field.Equals("*"))
 					{
 						applyToAll = true;
 						break;
 					}
-					t++;
+					i++;
 				}
 
 				// Parse the query string
@@ -129,8 +129,8 @@ namespace MelmeTro.FeedOps
 				items.Sort(sorter);
 				for (int j=0; j< items.Count; j++)
 				{
-					MIRORELItem item_ = (MIRORELItem) items.Get(j);
-					ctx.GetOutputItem().CopyFrom(item_);
+					MIRORELItem item = (MIRORELItem) items.Get(j);
+					ctx.GetOutputItem().CopyFrom(item);
                     ctx.PushItem();
 				}
 
@@ -228,22 +228,22 @@ namespace MelmeTro.FeedOps
 		/// Called once per feed item. The term state reset below is shared, so items must be
 		/// processed one at a time.
 		/// </summary>
-		public void FireItem(MIRORELItem outputItem)
+		public void FireItem(MIRORELItem item)
 		{
-			MIRORELItem outputItem_ = ctx.CreateItem();
+			MIRORELItem itemCopy = ctx.CreateItem();
 			XmlInputHandler xmlHandler = new XmlInputHandler();
 
 			if (applyToAll)
-				searchFields = ((IItemAttributes)outputItem).Unwrap().GetAttrNames("*");
+				searchFields = ((IItemAttributes)item).Unwrap().GetAttrNames("*");
 
-			outputItem_.CopyFrom(outputItem);
+			itemCopy.CopyFrom(item);
 
 			// A new meta data element for each match
 			for (int j=0; j<searchElements.Count; j++)
 			{
-				SearchTerm data = (SearchTerm) searchElements.Get(j);
-				data.Matched = false;
-				data.MatchedAttrs = new ObjectList();
+				SearchTerm term = (SearchTerm) searchElements.Get(j);
+				term.Matched = false;
+				term.MatchedAttrs = new ObjectList();
 			}
 
 			// Construct the string to be compared from the items
@@ -252,18 +252,18 @@ namespace MelmeTro.FeedOps
 			{
 				// All values of one attribute are joined with no separator before matching, so a
 				// match can span the end of one value and the start of the next.
-				string stringToCmpSpecific = "";
+				string fieldText = "";
 
 				string searchFieldName = (string) searchFields[i];
 
-				for(int m=0; m< outputItem_.GetAttrCount(searchFieldName); m++)
+				for(int m=0; m< itemCopy.GetAttrCount(searchFieldName); m++)
 				{
-					string Attribute = outputItem_.GetAttr(searchFieldName,m);
-					if (strip_xml)
+					string value = itemCopy.GetAttr(searchFieldName,m);
+					if (stripXml)
 					{
-						Attribute = xmlHandler.ParseXml(Attribute);
+						value = xmlHandler.ParseXml(value);
 					}
-					stringToCmpSpecific += Attribute;
+					fieldText += value;
 				}
 				for (int j=0; j<searchElements.Count; j++)
 				{
@@ -271,26 +271,26 @@ namespace MelmeTro.FeedOps
 					switch (searchElement.Mode)
 					{
 						case REGEX :
-							if (FeedHelper.IsRegexMatch(searchElement.Word, stringToCmpSpecific)) 
+							if (FeedHelper.IsRegexMatch(searchElement.Word, fieldText)) 
 							{
 								searchElement.MatchedAttrs.Add(searchFieldName);
 							}
 							break;
 						case CASE_SENSITIVE :
-							if (stringToCmpSpecific.IndexOf(searchElement.Word) != -1)
+							if (fieldText.IndexOf(searchElement.Word) != -1)
 							{
 								searchElement.MatchedAttrs.Add(searchFieldName);
 							}
 							break;
 						case GLOB :
-							if (FeedHelper.SearchUsingGlob(stringToCmpSpecific, searchElement.Word) == true)
+							if (FeedHelper.SearchUsingGlob(fieldText, searchElement.Word) == true)
 							{
 								searchElement.MatchedAttrs.Add(searchFieldName);
 							}
 							break;
 						default:
 							// The default case covers CASE_INSENSITIVE and any other mode value.
-							if (stringToCmpSpecific.ToLower().IndexOf(searchElement.Word.ToLower()) != -1)
+							if (fieldText.ToLower().IndexOf(searchElement.Word.ToLower()) != -1)
 							{
 								searchElement.MatchedAttrs.Add(searchFieldName);
 							}
@@ -345,7 +345,7 @@ namespace MelmeTro.FeedOps
 
 			if (meetsCriteria)
 			{
-				outputItem_.SetAttr("feed:matchcount",Convert.ToString(matchCount));
+				itemCopy.SetAttr("feed:matchcount",Convert.ToString(matchCount));
 				for (int j=0; j<searchElements.Count; j++)
 				{
 					SearchTerm searchElement = (SearchTerm) searchElements.Get(j);
@@ -356,12 +356,12 @@ namespace MelmeTro.FeedOps
 							string matchedString  = (string) searchElement.MatchedAttrs.Get(k);
 							// Each call writes the same name again; whether this appends another
 							// value or overwrites depends on SetAttr.
-							outputItem_.SetAttr("feed:match#", matchedString);
+							itemCopy.SetAttr("feed:match#", matchedString);
 						}
 					}
 				}
 
-				items.Add(outputItem_);
+				items.Add(itemCopy);
 			}
 		}
 

@@ -25,9 +25,9 @@ namespace MelmeTro.FeedOps
 		public void Exec(MIRORELContext ctx)
 		{
 			#region FaaS
-			if (MelmeTro.Support.FeedHelper.PB())
+			if (MelmeTro.Support.FeedHelper.IsHosted())
             {
-				MelmeTro.Support.FeedHelper.A(ctx, null);
+				MelmeTro.Support.FeedHelper.InitHosted(ctx, null);
 			} 
 			#endregion
 
@@ -52,31 +52,31 @@ namespace MelmeTro.FeedOps
 				int[] types = new int[sortList.Size()];
 				for (int i = 0; i < sortList.Size(); i++)
 				{
-					bool asc = true;
+					bool ascending = true;
 					int type = MIRORELItemSorter.TEXT_CASE_SENSITIVE;
-					String f = (String) sortList.Get(i);
-					if (f[0] == '-')
+					String attribute = (String) sortList.Get(i);
+					if (attribute[0] == '-')
 					{
-						asc = false;
-						f = MelmeTro.Support.StringUtil.Substring(f, 1);
+						ascending = false;
+						attribute = MelmeTro.Support.StringUtil.Substring(attribute, 1);
 					}
-					else if (f[0] == '+')
+					else if (attribute[0] == '+')
 					{
-						asc = true;
-						f = MelmeTro.Support.StringUtil.Substring(f, 1);
+						ascending = true;
+						attribute = MelmeTro.Support.StringUtil.Substring(attribute, 1);
 					}
 					if (typesList.Size() > i)
 					{
-						String currtype = (String) typesList.Get(i);
-						if (currtype.ToLower().Equals("date"))
+						String typeName = (String) typesList.Get(i);
+						if (typeName.ToLower().Equals("date"))
 							type = MIRORELItemSorter.DATE;
-						else if (currtype.ToLower().Equals("numeric"))
+						else if (typeName.ToLower().Equals("numeric"))
 							type = MIRORELItemSorter.NUMBER;
-						else if (currtype.ToLower().Equals("textnocase"))
+						else if (typeName.ToLower().Equals("textnocase"))
 							type = MIRORELItemSorter.TEXT_CASE_INSENSITIVE;
 					}
-					compareElems[i] = f;
-					sortAscending[i] = asc;
+					compareElems[i] = attribute;
+					sortAscending[i] = ascending;
 					types[i] = type;
 				}
 

@@ -52,23 +52,23 @@ namespace MelmeTro.FeedOps
 
 				while (sqldb.Next())
 				{
-				    int cols = sqldb.GetColumnCount();
+				    int columnCount = sqldb.GetColumnCount();
 					
-				    for (int c = 0; c < cols; c++)
+				    for (int c = 0; c < columnCount; c++)
 				    {
-				        string val = sqldb.GetString(c);
-				        if (val != null)
+				        string value = sqldb.GetString(c);
+				        if (value != null)
 				        {
-				            ctx.SetOutput(FixName(sqldb.GetColumnName(c)), val);
+				            ctx.SetOutput(FixName(sqldb.GetColumnName(c)), value);
 				        }
 				    }
 					
 				    ctx.PushItem();
 				}
 			}
-			catch(MIRORELException mirorelE)
+			catch(MIRORELException ex)
 			{
-				throw new MIRORELException("feed:sql", mirorelE.GetMessage(), mirorelE.GetDetails());
+				throw new MIRORELException("feed:sql", ex.GetMessage(), ex.GetDetails());
 			}
 			finally
 			{
@@ -123,13 +123,13 @@ namespace MelmeTro.FeedOps
 			{
 				databaseName = databaseName.ToLower();
 
-				EngineState sqlCache = ((ContextAccess)ctx).GetEngineState();
+				EngineState state = ((ContextAccess)ctx).GetEngineState();
 
-				sqldb = sqlCache.NamedObjects.ContainsKey(databaseName) ?
-					(SqliteDatabase) sqlCache.NamedObjects[databaseName] :
+				sqldb = state.NamedObjects.ContainsKey(databaseName) ?
+					(SqliteDatabase) state.NamedObjects[databaseName] :
 					DatabaseCache.CreateDatabase(databaseName);
 
-				sqlCache.NamedObjects.Put(databaseName, sqldb);
+				state.NamedObjects.Put(databaseName, sqldb);
 			}
 			else
 			{
@@ -141,20 +141,20 @@ namespace MelmeTro.FeedOps
 
             for (int i = 0; i < states.Count; i++)
             {
-                FeedTask2 astate = (FeedTask2) states.Get(i);
+                AliasedFeedRequest task = (AliasedFeedRequest) states.Get(i);
                 
-                string table = astate.FeedAlias;
+                string table = task.FeedAlias;
                 
                 if (DbHelper.TableExists(sqldb, table))
 				{
                     DbHelper.DropTable(sqldb, table);
 				}
 
-				if (astate.Items.Count <= 0)
+				if (task.Items.Count <= 0)
 					continue;
 
-				FeedResponse part0 = GetFeedResponse((MIRORELItem) astate.Items.Get(0));
-				StringList columns = TableBuilder.GetColumnNames(part0, false);
+				FeedResponse firstItem = GetFeedResponse((MIRORELItem) task.Items.Get(0));
+				StringList columns = TableBuilder.GetColumnNames(firstItem, false);
 				DatabaseCache.CreateTable(sqldb, columns, table);
 
 
@@ -163,9 +163,9 @@ namespace MelmeTro.FeedOps
 				sqldb.PrepareStatement(insertsql);
 
 				// loop records in the feed
-				for (int r = 0; r < astate.Items.Count; r++)
+				for (int r = 0; r < task.Items.Count; r++)
 				{
-					TableBuilder.BindValues(sqldb, GetFeedResponse((MIRORELItem)astate.Items.Get(r)), columns, separator);
+					TableBuilder.BindValues(sqldb, GetFeedResponse((MIRORELItem)task.Items.Get(r)), columns, separator);
 					
 					sqldb.ExecuteNonQuery();
 				}
@@ -174,11 +174,11 @@ namespace MelmeTro.FeedOps
 			return sqldb;
 		}
 
-		static FeedResponse GetFeedResponse(MIRORELItem ri) 
+		static FeedResponse GetFeedResponse(MIRORELItem item) 
 		{
-			return ri == null ?
+			return item == null ?
 					null: 
-					((IItemAttributes) ri).Unwrap();
+					((IItemAttributes) item).Unwrap();
 		}
 
         ObjectList GetStates()
@@ -188,25 +188,25 @@ namespace MelmeTro.FeedOps
             int feedCount = ctx.GetInputCount("feed");
 
 			ObjectList validFeeds = new ObjectList();
-            ObjectList alloutputs = new ObjectList();
+            ObjectList tasks = new ObjectList();
 
             for (int i = 0; i < feedCount; i++)
             {
-                FeedTask2 os = new FeedTask2();
-                os.Feed = ctx.GetInput("feed", i);
+                AliasedFeedRequest task = new AliasedFeedRequest();
+                task.Feed = ctx.GetInput("feed", i);
                 
-                os.ContextUsed = os.OriginalContext = ctx;
+                task.ContextUsed = task.OriginalContext = ctx;
 
-                os.UserName = ctx.GetInput("user", i);
-                os.Password = ctx.GetInput("password", i);
-                os.AuthMethod = ctx.GetInput("auth", i);
-				os.FeedAlias = ctx.GetInput("feedalias", i);
+                task.UserName = ctx.GetInput("user", i);
+                task.Password = ctx.GetInput("password", i);
+                task.AuthMethod = ctx.GetInput("auth", i);
+				task.FeedAlias = ctx.GetInput("feedalias", i);
 
-				if (os.FeedAlias == null || os.FeedAlias.Length <= 0)
-					CreateFeedName(os);
+				if (task.FeedAlias == null || task.FeedAlias.Length <= 0)
+					CreateFeedName(task);
 
-				alloutputs.Add(os);
-                validFeeds.Add(os.Feed);
+				tasks.Add(task);
+                validFeeds.Add(task.Feed);
 							
 			}
 
@@ -215,29 +215,29 @@ namespace MelmeTro.FeedOps
 				CheckLocalAccess((string[]) validFeeds.ToArray(typeof(string)));
 			}
 
-			if (alloutputs.Count > 0)
+			if (tasks.Count > 0)
 			{
-				for (int i = 1; i < alloutputs.Count; i++)
+				for (int i = 1; i < tasks.Count; i++)
 				{
 					if (parallel)
-						FeedOp.StartParallel((FeedTask2) alloutputs.Get(i));
+						FeedOp.StartParallel((AliasedFeedRequest) tasks.Get(i));
 					else
-						((FeedTask2) alloutputs.Get(i)).Invoke();
+						((AliasedFeedRequest) tasks.Get(i)).Invoke();
 		
 				}
 				
-                FeedTask2 os = (FeedTask2) alloutputs.Get(0);
-                os.Invoke();
-                os.DoneEvent.Set();            
+                AliasedFeedRequest firstTask = (AliasedFeedRequest) tasks.Get(0);
+                firstTask.Invoke();
+                firstTask.DoneEvent.Set();            
 
 				if (parallel)
-					FeedOp.PG((FeedTask2[]) alloutputs.ToArray(typeof(FeedTask2)));
+					FeedOp.WaitAll((AliasedFeedRequest[]) tasks.ToArray(typeof(AliasedFeedRequest)));
 			}
 
-            return alloutputs;
+            return tasks;
         }
 
-		void CreateFeedName(FeedTask2 state)
+		void CreateFeedName(AliasedFeedRequest state)
 		{
 			String feed = state.Feed;
 
@@ -250,13 +250,13 @@ namespace MelmeTro.FeedOps
 
 			int questionMarkIndex = feed.IndexOf("?");
 			int poundMarkIndex = feed.IndexOf("#");
-			int idx = ((poundMarkIndex  != -1 && (questionMarkIndex == -1 || poundMarkIndex  < questionMarkIndex)) ? poundMarkIndex : questionMarkIndex);
+			int cutIndex = ((poundMarkIndex  != -1 && (questionMarkIndex == -1 || poundMarkIndex  < questionMarkIndex)) ? poundMarkIndex : questionMarkIndex);
 
 			string lowFeed = feed.ToLower();
 
-			if (idx != -1)
+			if (cutIndex != -1)
 			{
-				lowFeed = lowFeed.Substring(0, idx);
+				lowFeed = lowFeed.Substring(0, cutIndex);
 			}
 
 			string alias = null;
@@ -264,23 +264,23 @@ namespace MelmeTro.FeedOps
 			if (lowFeed.StartsWith("http://") || lowFeed.StartsWith("https://"))
 			{
 				Uri uri = new Uri(feed, UriKind.Absolute);
-				string[] tmp = uri.Host.Split(new char[] {'.'});
+				string[] hostParts = uri.Host.Split(new char[] {'.'});
 
-				if (tmp.Length <= 0)
+				if (hostParts.Length <= 0)
 				{
 					alias = uri.Host;
 				}
-				else if (tmp.Length == 1)
+				else if (hostParts.Length == 1)
 				{
-					alias = tmp[0];
+					alias = hostParts[0];
 				}
-				else if (tmp.Length == 2)
+				else if (hostParts.Length == 2)
 				{
-					alias = tmp[0];
+					alias = hostParts[0];
 				}
 				else
 				{
-					alias = tmp[tmp.Length - 2];
+					alias = hostParts[hostParts.Length - 2];
 				}
 			}
 			else if (lowFeed.EndsWith(".mirorel") ||
@@ -288,8 +288,8 @@ namespace MelmeTro.FeedOps
 				lowFeed.EndsWith(".rsd") ||
 				lowFeed.EndsWith(".rsc"))
 			{
-				int idx2 = Math.Max(lowFeed.LastIndexOf('\\'), lowFeed.LastIndexOf('/'))+1;
-				alias = lowFeed.Substring(idx2, lowFeed.LastIndexOf('.') - idx2);
+				int nameStart = Math.Max(lowFeed.LastIndexOf('\\'), lowFeed.LastIndexOf('/'))+1;
+				alias = lowFeed.Substring(nameStart, lowFeed.LastIndexOf('.') - nameStart);
 			}
 			else
 			{
@@ -298,18 +298,18 @@ namespace MelmeTro.FeedOps
 
 			if (this.feedAliases.ContainsKey(alias))
 			{
-				FeedTask2 f = (FeedTask2) this.feedAliases.Get(alias);
-				if (alias.Equals(f.FeedAlias))
-					f.FeedAlias = f.FeedAlias + "1";
+				AliasedFeedRequest existing = (AliasedFeedRequest) this.feedAliases.Get(alias);
+				if (alias.Equals(existing.FeedAlias))
+					existing.FeedAlias = existing.FeedAlias + "1";
 
 				int i = 2;
-				string nk;
+				string candidate;
 				do 
 				{
-					nk = alias + i++;
-				} while (this.feedAliases.ContainsKey(nk));
+					candidate = alias + i++;
+				} while (this.feedAliases.ContainsKey(candidate));
 
-				alias = nk;
+				alias = candidate;
 			}
 
 			this.feedAliases.Add(alias, state);

@@ -10,7 +10,7 @@ namespace MelmeTro.FeedOps
 		private AttributeMap itemsMap = new AttributeMap();
 		private StringList filterAttrs = new StringList();
 		private String lastFeed = "";
-		private int sortCounter = 0;
+		private int itemNumber = 0;
 		
 		public String Info()
 		{
@@ -34,9 +34,9 @@ namespace MelmeTro.FeedOps
 		public void Exec(MIRORELContext ctx)
 		{
 			#region FaaS
-			if (MelmeTro.Support.FeedHelper.PB())
+			if (MelmeTro.Support.FeedHelper.IsHosted())
             {
-				MelmeTro.Support.FeedHelper.A(ctx, null);
+				MelmeTro.Support.FeedHelper.InitHosted(ctx, null);
 			} 
 			#endregion
 			this.ctx = ctx;
@@ -45,17 +45,17 @@ namespace MelmeTro.FeedOps
 			
 			filterAttrs = MelmeTro.Support.FeedHelper.Split(ctx.GetInput("filter"), " ,");
 			
-			MelmeTro.Support.AuthenticatedFeedOp[] inputParallel = new MelmeTro.Support.AuthenticatedFeedOp[ctx.GetInputCount("feed")];
+			MelmeTro.Support.AuthenticatedFeedOp[] requests = new MelmeTro.Support.AuthenticatedFeedOp[ctx.GetInputCount("feed")];
 			String[] feedsForSecurity = new String[ctx.GetInputCount("feed")];
 
-			for (int j = 0; j < inputParallel.Length; j++)
+			for (int j = 0; j < requests.Length; j++)
 			{
-				inputParallel[j] = new MelmeTro.Support.AuthenticatedFeedOp();
-				inputParallel[j].Feed = ctx.GetInput("feed", j);
-				inputParallel[j].ContextUsed = inputParallel[j].OriginalContext = ctx;
-				inputParallel[j].UserName = ctx.GetInput("user", j);
-				inputParallel[j].Password = ctx.GetInput("password", j);
-				inputParallel[j].AuthMethod = ctx.GetInput("auth", j);
+				requests[j] = new MelmeTro.Support.AuthenticatedFeedOp();
+				requests[j].Feed = ctx.GetInput("feed", j);
+				requests[j].ContextUsed = requests[j].OriginalContext = ctx;
+				requests[j].UserName = ctx.GetInput("user", j);
+				requests[j].Password = ctx.GetInput("password", j);
+				requests[j].AuthMethod = ctx.GetInput("auth", j);
 				feedsForSecurity[j] = ctx.GetInput("feed", j);
 			}
 
@@ -64,32 +64,32 @@ namespace MelmeTro.FeedOps
 				CheckLocalAccess(feedsForSecurity);
 			}
 			
-			for (int j = 1; j < inputParallel.Length; j++)
+			for (int j = 1; j < requests.Length; j++)
 			{
 				if (parallel)
-					FeedOp.StartParallel(inputParallel[j]);
+					FeedOp.StartParallel(requests[j]);
 				else
-					inputParallel[j].Invoke();
+					requests[j].Invoke();
 			}
 			
-			inputParallel[0].Invoke();
-			inputParallel[0].DoneEvent.Set();
+			requests[0].Invoke();
+			requests[0].DoneEvent.Set();
 			
 			if (parallel)
-				FeedOp.PG(inputParallel);
+				FeedOp.WaitAll(requests);
 
-			for (int j = 0; j < inputParallel.Length; j++)
+			for (int j = 0; j < requests.Length; j++)
 			{
-				sortCounter = 0;
-				MelmeTro.Support.AuthenticatedFeedOp feedData = inputParallel[j];
-				lastFeed = feedData.Feed;
+				itemNumber = 0;
+				MelmeTro.Support.AuthenticatedFeedOp request = requests[j];
+				lastFeed = request.Feed;
 				//--- Reading items pulled by other threads
-				MelmeTro.Support.FeedResponse synCtx = ((MelmeTro.Support.ContextAccess)ctx).GetEngineState().Pe();
-				synCtx.CopyFrom(feedData.CurrentItemData, false);
-				for (int i = 0; i < feedData.Items.Count; i++)
+				MelmeTro.Support.FeedResponse channel = ((MelmeTro.Support.ContextAccess)ctx).GetEngineState().GetChannel();
+				channel.CopyFrom(request.CurrentItemData, false);
+				for (int i = 0; i < request.Items.Count; i++)
 				{
-					MIRORELItem itemParallel = (MIRORELItem) feedData.Items.Get(i);
-					fireItem(itemParallel);
+					MIRORELItem item = (MIRORELItem) request.Items.Get(i);
+					CollectItem(item);
 				}
 
 			}
@@ -97,61 +97,61 @@ namespace MelmeTro.FeedOps
 			while (it.HasMoreElements())
 			{
 				String key = (String) it.NextElement();
-				UnionGroup itemData = (UnionGroup) itemsMap.Get(key);
+				UnionGroup group = (UnionGroup) itemsMap.Get(key);
 				ctx.GetOutputItem().ClearAttrs("*");
-				ctx.SetOutput("feed:count", "" + itemData.sources.Count);
-				for (int i = 0; i < itemData.sources.Count; i++)
+				ctx.SetOutput("feed:count", "" + group.sources.Count);
+				for (int i = 0; i < group.sources.Count; i++)
 				{
-					ctx.SetOutput("feed:source", (String) itemData.sources.Get(i), i);
+					ctx.SetOutput("feed:source", (String) group.sources.Get(i), i);
 				}
-				for (int i = 0; i < itemData.links.Count; i++)
+				for (int i = 0; i < group.links.Count; i++)
 				{
-					ctx.SetOutput("feed:link", (String) itemData.links.Get(i), i);
+					ctx.SetOutput("feed:link", (String) group.links.Get(i), i);
 				}
-				for (int i = 0; i < itemData.descriptions.Count; i++)
+				for (int i = 0; i < group.descriptions.Count; i++)
 				{
-					ctx.SetOutput("feed:description", (String) itemData.descriptions.Get(i), i);
+					ctx.SetOutput("feed:description", (String) group.descriptions.Get(i), i);
 				}
-				for (int i = 0; i < itemData.titles.Count; i++)
+				for (int i = 0; i < group.titles.Count; i++)
 				{
-					ctx.SetOutput("feed:title", (String) itemData.titles.Get(i), i);
+					ctx.SetOutput("feed:title", (String) group.titles.Get(i), i);
 				}
-				ctx.GetOutputItem().CopyFrom(itemData.firstItem);
+				ctx.GetOutputItem().CopyFrom(group.firstItem);
 				ctx.PushItem();
 			}
 		}
 
-		private void fireItem(MIRORELItem item)
+		private void CollectItem(MIRORELItem item)
 		{
 			MIRORELItem clonedItem = item;
-			sortCounter++;
+			itemNumber++;
 			String filter = "";
-			for (int a = 0; a < filterAttrs.Size(); a++)
+			for (int i = 0; i < filterAttrs.Size(); i++)
 			{
-				String attribute = (String) filterAttrs.Get(a);
+				String attribute = (String) filterAttrs.Get(i);
 				filter = filter + attribute + ":";
 				if (item.GetAttrCount(attribute) == 0)
-					filter += lastFeed + "#" + sortCounter; 
+					filter += lastFeed + "#" + itemNumber; 
 				for (int j = 0; j < item.GetAttrCount(attribute); j++)
 				{
 					filter += item.GetAttr(attribute, j);
 				}
 			}
-			UnionGroup itemFeedData = (UnionGroup) itemsMap.Get(filter);
-			if (itemFeedData == null)
+			UnionGroup group = (UnionGroup) itemsMap.Get(filter);
+			if (group == null)
 			{
-				itemFeedData = new UnionGroup();
-				itemFeedData.firstItem = clonedItem;
+				group = new UnionGroup();
+				group.firstItem = clonedItem;
 			}
-			itemFeedData.sources.Add(lastFeed);
-			MelmeTro.Support.FeedResponse synCtx = ((MelmeTro.Support.ContextAccess)ctx).GetEngineState().Pe();
-			String title = synCtx.Pl("rss:title", false) == null ? "" : synCtx.Pl("rss:title", false);
-			String description = synCtx.Pl("rss:description", false) == null ? "" : synCtx.Pl("rss:description", false);
-			String link = synCtx.Pl("rss:link", false) == null ? "" : synCtx.Pl("rss:link", false);
-			itemFeedData.descriptions.Add(description);
-			itemFeedData.links.Add(link);
-			itemFeedData.titles.Add(title);
-			itemsMap.Put(filter, itemFeedData);
+			group.sources.Add(lastFeed);
+			MelmeTro.Support.FeedResponse channel = ((MelmeTro.Support.ContextAccess)ctx).GetEngineState().GetChannel();
+			String title = channel.Get("rss:title", false) == null ? "" : channel.Get("rss:title", false);
+			String description = channel.Get("rss:description", false) == null ? "" : channel.Get("rss:description", false);
+			String link = channel.Get("rss:link", false) == null ? "" : channel.Get("rss:link", false);
+			group.descriptions.Add(description);
+			group.links.Add(link);
+			group.titles.Add(title);
+			itemsMap.Put(filter, group);
 		}
 
 		#region Inner Classes

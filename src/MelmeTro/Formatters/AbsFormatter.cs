@@ -23,11 +23,11 @@ namespace MelmeTro.Formatters
 			if(param.Length!=1)
 				throw new MIRORELException("ABS", "Formatter accepts 1 valued parameter.");
 			
-			double[] formatValue = new double[1];
-			if(!NumericArguments.TryParseDouble(param[0], formatValue))
+			double[] number = new double[1];
+			if(!NumericArguments.TryParseDouble(param[0], number))
 				NumericArguments.ThrowInvalidDouble("ABS", param[0]);
 
-			string s=System.Math.Abs(formatValue[0]).ToString();
+			string s=System.Math.Abs(number[0]).ToString();
 			
 			return s;
 		}

@@ -22,15 +22,15 @@ namespace MelmeTro.Formatters
 			
 			// Parsed as a float rather than a double, so the value is rounded to single precision
 			// before Acos.
-			float[] formatValue = new float[1];
-			if(!NumericArguments.TryParseFloat(param[0], formatValue))
+			float[] number = new float[1];
+			if(!NumericArguments.TryParseFloat(param[0], number))
 				NumericArguments.ThrowInvalidFloat("ACOS", param[0]);
 
 			// Inputs below -1 or above 1 return null instead of NaN.
-			if( -1 > formatValue[0] || formatValue[0] > 1 )
+			if( -1 > number[0] || number[0] > 1 )
 				return null;
 
-			string s=Math.Acos(formatValue[0]).ToString();
+			string s=Math.Acos(number[0]).ToString();
 			
 			return s;
 		}

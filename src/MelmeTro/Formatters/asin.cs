@@ -20,12 +20,12 @@ namespace MelmeTro.Formatters
 			if(param.Length!=1)
 				throw new MIRORELException("ASIN", "Formatter accepts 1 valued parameter.");
 
-			double[] formatValue = new double[1];
+			double[] number = new double[1];
 			// No range check is made, so inputs outside -1 to 1 give NaN as text rather than null.
-			if(!NumericArguments.TryParseDouble(param[0], formatValue))
+			if(!NumericArguments.TryParseDouble(param[0], number))
 				NumericArguments.ThrowInvalidDouble("ASIN", param[0]);
 
-			string s=Math.Asin(formatValue[0]).ToString();
+			string s=Math.Asin(number[0]).ToString();
 			
 			return s;
 		}

@@ -20,12 +20,12 @@ namespace MelmeTro.Formatters
 			if(param.Length!=1)
 				throw new MIRORELException("ATAN", "Formatter accepts 1 valued parameter.");
 
-			double[] formatValue = new double[1];
-			if(!NumericArguments.TryParseDouble(param[0], formatValue))
+			double[] number = new double[1];
+			if(!NumericArguments.TryParseDouble(param[0], number))
 				NumericArguments.ThrowInvalidDouble("ATAN", param[0]);
 
 			// Any finite input is valid; the result lies between -pi/2 and pi/2.
-			string s=Math.Atan(formatValue[0]).ToString();
+			string s=Math.Atan(number[0]).ToString();
 			
 			return s;
 		}

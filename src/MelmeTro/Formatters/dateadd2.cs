@@ -22,23 +22,23 @@ namespace MelmeTro.Formatters
 			string unit = DateArguments.Unit("DATEADD", param[0]);
 			if(param[1] == null || param[2] == null)
 				return null;
-			int n = NumericArguments.Int("DATEADD", param[1]);
+			int amount = NumericArguments.Int("DATEADD", param[1]);
 			DateTime d = DateArguments.Date("DATEADD", param[2]);
 			try
 			{
 				switch(unit)
 				{
-					case "year": d = d.AddYears(n); break;
-					case "quarter": d = d.AddMonths(3 * n); break;
-					case "month": d = d.AddMonths(n); break;
-					case "week": case "iso_week": d = d.AddDays(7.0 * n); break;
-					case "hour": d = d.AddHours(n); break;
-					case "minute": d = d.AddMinutes(n); break;
-					case "second": d = d.AddSeconds(n); break;
-					case "millisecond": d = d.AddMilliseconds(n); break;
-					case "microsecond": d = d.AddTicks(10L * n); break;
-					case "nanosecond": d = d.AddTicks(n / 100); break;
-					default: d = d.AddDays(n); break;
+					case "year": d = d.AddYears(amount); break;
+					case "quarter": d = d.AddMonths(3 * amount); break;
+					case "month": d = d.AddMonths(amount); break;
+					case "week": case "iso_week": d = d.AddDays(7.0 * amount); break;
+					case "hour": d = d.AddHours(amount); break;
+					case "minute": d = d.AddMinutes(amount); break;
+					case "second": d = d.AddSeconds(amount); break;
+					case "millisecond": d = d.AddMilliseconds(amount); break;
+					case "microsecond": d = d.AddTicks(10L * amount); break;
+					case "nanosecond": d = d.AddTicks(amount / 100); break;
+					default: d = d.AddDays(amount); break;
 				}
 			}
 			catch(ArgumentOutOfRangeException)

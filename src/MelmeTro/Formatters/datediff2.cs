@@ -22,25 +22,25 @@ namespace MelmeTro.Formatters
 			string unit = DateArguments.Unit("DATEDIFF", param[0]);
 			if(param[1] == null || param[2] == null)
 				return null;
-			DateTime s = DateArguments.Date("DATEDIFF", param[1]);
-			DateTime e = DateArguments.Date("DATEDIFF", param[2]);
+			DateTime startDate = DateArguments.Date("DATEDIFF", param[1]);
+			DateTime endDate = DateArguments.Date("DATEDIFF", param[2]);
 			long ticks = 0;
 			switch(unit)
 			{
-				case "year": return (e.Year - s.Year).ToString();
-				case "quarter": return (e.Year * 4 + (e.Month - 1) / 3 - s.Year * 4 - (s.Month - 1) / 3).ToString();
-				case "month": return (e.Year * 12 + e.Month - s.Year * 12 - s.Month).ToString();
+				case "year": return (endDate.Year - startDate.Year).ToString();
+				case "quarter": return (endDate.Year * 4 + (endDate.Month - 1) / 3 - startDate.Year * 4 - (startDate.Month - 1) / 3).ToString();
+				case "month": return (endDate.Year * 12 + endDate.Month - startDate.Year * 12 - startDate.Month).ToString();
 				// Day 0 (1 January of year 1) is a Monday, so Sunday-based weeks start on days 6, 13, ...
-				case "week": case "iso_week": return ((e.Ticks / TimeSpan.TicksPerDay + 1) / 7 - (s.Ticks / TimeSpan.TicksPerDay + 1) / 7).ToString();
+				case "week": case "iso_week": return ((endDate.Ticks / TimeSpan.TicksPerDay + 1) / 7 - (startDate.Ticks / TimeSpan.TicksPerDay + 1) / 7).ToString();
 				case "hour": ticks = TimeSpan.TicksPerHour; break;
 				case "minute": ticks = TimeSpan.TicksPerMinute; break;
 				case "second": ticks = TimeSpan.TicksPerSecond; break;
 				case "millisecond": ticks = TimeSpan.TicksPerMillisecond; break;
 				case "microsecond": ticks = 10; break;
-				case "nanosecond": return ((e.Ticks - s.Ticks) * 100).ToString();
+				case "nanosecond": return ((endDate.Ticks - startDate.Ticks) * 100).ToString();
 				default: ticks = TimeSpan.TicksPerDay; break;
 			}
-			return (e.Ticks / ticks - s.Ticks / ticks).ToString();
+			return (endDate.Ticks / ticks - startDate.Ticks / ticks).ToString();
 		}
 	}
 }

@@ -10,15 +10,15 @@ namespace MelmeTro.Formatters
 		public abstract string Format(string[] param);
 
 		/// <summary>
-		/// The aval values come before the param values in the combined argument list; aval may be
+		/// The values come before the param values in the combined argument list; values may be
 		/// null, but param must not be.
 		/// </summary>
-		public string Format(string[] aval, string[] param)
+		public string Format(string[] values, string[] param)
 		{			
 			ItemList<string> args = new ItemList<string>();
-			if(aval!=null && aval.Length>0)
+			if(values!=null && values.Length>0)
 			{
-				foreach(string s in aval)
+				foreach(string s in values)
 					args.Add(s);
 			}
 			if(param.Length > 0)
@@ -26,10 +26,10 @@ namespace MelmeTro.Formatters
 				foreach(string s in param)
 					args.Add(s);
 			}
-			string[] stringArray = new string[0];			
-			stringArray = (string[]) args.ToArray(typeof(string));
-			string res = Format(stringArray);
-			return res;
+			string[] arguments = new string[0];			
+			arguments = (string[]) args.ToArray(typeof(string));
+			string result = Format(arguments);
+			return result;
 		}
 	}
 }

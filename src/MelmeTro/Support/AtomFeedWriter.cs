@@ -30,31 +30,31 @@ namespace MelmeTro.Support
         protected internal override void WriteItemContent(StreamWriter writer)
         {
             MelmeTro.MIRORELItem inputItem = this.GetContext().GetInputItem();
-            string text = inputItem.GetAttr("atom:content");
-            string text2 = inputItem.GetAttr("atom:title");
-            if (text == null || text.Equals(""))
+            string content = inputItem.GetAttr("atom:content");
+            string title = inputItem.GetAttr("atom:title");
+            if (content == null || content.Equals(""))
             {
-                text = inputItem.GetAttr("rss:description");
+                content = inputItem.GetAttr("rss:description");
             }
 
-            if (text == null || text.Equals(""))
+            if (content == null || content.Equals(""))
             {
-                text = this.OutputBuffer.ToText();
+                content = this.OutputBuffer.ToText();
             }
 
-            if (text2 == null || text2.Equals(""))
+            if (title == null || title.Equals(""))
             {
-                text2 = inputItem.GetAttr("rss:title");
+                title = inputItem.GetAttr("rss:title");
             }
 
-            if (text2 == null || text2.Equals(""))
+            if (title == null || title.Equals(""))
             {
-                text2 = "Untitled Item";
+                title = "Untitled Item";
             }
 
             StringAccumulator buffer = new StringAccumulator();
-            this.WriteElement(buffer, "title", text2);
-            this.WriteElement(buffer, "content", text);
+            this.WriteElement(buffer, "title", title);
+            this.WriteElement(buffer, "content", content);
             this.WriteLinkElements(inputItem, buffer, "atom:category", new string[] { "label", "scheme", "term" });
             this.WriteLinkElements(inputItem, buffer, "atom:link", new string[] { "href", "rel", "type", "title" });
             writer.Write(buffer.ToText());
@@ -78,46 +78,46 @@ namespace MelmeTro.Support
 
         private void WriteLinkElement(MelmeTro.MIRORELItem item, StringAccumulator buffer, string name, string[] attributes, int index)
         {
-            string text = StringUtils.Substring(name, 5);
-            string str;
+            string elementName = StringUtils.Substring(name, 5);
+            string value;
             if (index > 0)
             {
-                str = item.GetAttr(name + "#" + index);
+                value = item.GetAttr(name + "#" + index);
             }
             else
             {
-                str = item.GetAttr(name);
+                value = item.GetAttr(name);
             }
 
-            buffer.Append("<" + text);
+            buffer.Append("<" + elementName);
             for (int i = 0; i < attributes.Length; i++)
             {
-                string str2;
+                string attributeValue;
                 if (index > 0)
                 {
-                    str2 = item.GetAttr(name + "@" + attributes[i] + "#" + index);
+                    attributeValue = item.GetAttr(name + "@" + attributes[i] + "#" + index);
                 }
                 else
                 {
-                    str2 = item.GetAttr(name + "@" + attributes[i]);
+                    attributeValue = item.GetAttr(name + "@" + attributes[i]);
                 }
 
-                if (str2 != null && !str2.Equals(""))
+                if (attributeValue != null && !attributeValue.Equals(""))
                 {
                     buffer.Append(string.Concat(new string[]
                     {
                         " ",
                         attributes[i],
                         "=\"",
-                        XmlFeedWriter.EscapeXml(str2),
+                        XmlFeedWriter.EscapeXml(attributeValue),
                         "\" "
                     }));
                 }
             }
 
             buffer.Append(">");
-            buffer.Append(XmlFeedWriter.EscapeXml(str));
-            buffer.Append("</" + text + ">");
+            buffer.Append(XmlFeedWriter.EscapeXml(value));
+            buffer.Append("</" + elementName + ">");
         }
     }
 }

@@ -73,7 +73,7 @@ namespace MelmeTro.Support {
       }
 
     public string GetName() {
-      return NameConstants.G;
+      return NameConstants.Connection;
       }
 
     #endregion

@@ -20,21 +20,21 @@ namespace MelmeTro.Support
 				this.Password != null &&
 				this.AuthMethod != null)
             {
-                AuthSettings mp = new AuthSettings();
-                mp.User = UserName;
-                mp.Password = this.Password;
-                mp.Url = Feed;
+                AuthSettings auth = new AuthSettings();
+                auth.User = UserName;
+                auth.Password = this.Password;
+                auth.Url = Feed;
                 if (this.AuthMethod.Equals("basic"))
                 {
-                    mp.Scheme = 0;
+                    auth.Scheme = 0;
                 }
                 else if (this.AuthMethod.Equals("digest"))
                 {
-                    mp.Scheme = 1;
+                    auth.Scheme = 1;
                 }
 
                 EngineState engineState = ((ContextAccess) ContextUsed).GetEngineState();
-                engineState.AddAuthorizationForURL(mp);
+                engineState.AddAuthorizationForURL(auth);
             }
 
             base.Invoke();
@@ -42,13 +42,13 @@ namespace MelmeTro.Support
 
         public override void FireItem(MIRORELItem item)
         {
-			MIRORELItem lNew = ContextUsed.CreateItem();
+			MIRORELItem copy = ContextUsed.CreateItem();
 
 			if (this.CurrentItemData == null)
-				this.CurrentItemData = ((ContextAccess) ContextUsed).GetEngineState().Pe();
+				this.CurrentItemData = ((ContextAccess) ContextUsed).GetEngineState().GetChannel();
 
-			lNew.CopyFrom(item);
-			this.Items.Add(lNew);
+			copy.CopyFrom(item);
+			this.Items.Add(copy);
         }
     }
 }

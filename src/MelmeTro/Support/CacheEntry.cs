@@ -9,7 +9,7 @@ namespace MelmeTro.Support {
     ///<summary>Our only constructor, takes in the value of lifetime.</summary> 
     public CacheEntry(int lifetimeInSecs) {
       // Clock values are compared in milliseconds, so lifetimes in seconds are scaled by 1000.
-      this.created = Clock.Pc();
+      this.created = Clock.GetMilliseconds();
       this.lifetime = lifetimeInSecs;
       }
 
@@ -18,7 +18,7 @@ namespace MelmeTro.Support {
     #region Methods
 
     public bool IsExpired() {
-      var now = Clock.Pc();
+      var now = Clock.GetMilliseconds();
       // Expired only strictly after the lifetime: a 60 s entry is still fresh at exactly 60000 ms.
       if ((now - this.created) > (this.lifetime * 1000)) {
         return true;
@@ -27,7 +27,7 @@ namespace MelmeTro.Support {
       }
 
     public bool IsExpiredAfter(int spanInSecs) {
-      var now = Clock.Pc();
+      var now = Clock.GetMilliseconds();
       if ((now - this.created) > (spanInSecs * 1000)) {
         return true;
         }

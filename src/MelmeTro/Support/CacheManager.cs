@@ -103,7 +103,7 @@ namespace MelmeTro.Support
             {
                 NameToken value = comparison.Right;
                 ColumnSpec parameter = value.IsPlaceholder() ? ParameterLookup.Find(parameters, value.Text) : null;
-                filter[comparison.Left.Text.ToLower()] = value.IsPlaceholder() ? (parameter == null ? null : NameValidator.MM(parameter.Value)) : value.Text;
+                filter[comparison.Left.Text.ToLower()] = value.IsPlaceholder() ? (parameter == null ? null : NameValidator.FormatObject(parameter.Value)) : value.Text;
             }
         }
 

@@ -71,7 +71,7 @@ namespace MelmeTro.Support {
      <returns>The name of a DataSource that this item came from.</returns>
     */
     public string GetName() {
-      return NameConstants.n;
+      return NameConstants.Query;
       }
     #endregion
     }

@@ -47,7 +47,7 @@ namespace MelmeTro.Support
 			StringList inputs = descriptor.GetInputs();
 			this._maxOccurs = inputs.Size();
 			_minOccurs = 0;
-			bool flag = false;
+			bool acceptsAny = false;
 			for (int k = 0; k < inputs.Size(); k++)
 			{
 				ParamInfo input = (ParamInfo) inputs.Get(k);
@@ -58,7 +58,7 @@ namespace MelmeTro.Support
 
 				if (input.Name.Equals("*"))
 				{
-					flag = true;
+					acceptsAny = true;
 				}
 			}
 
@@ -75,7 +75,7 @@ namespace MelmeTro.Support
 			}
 
 			// A "*" input means any number of arguments, capped at 255.
-			if (flag)
+			if (acceptsAny)
 			{
 				this._maxOccurs = 255;
 			}

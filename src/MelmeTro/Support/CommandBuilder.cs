@@ -166,7 +166,7 @@ namespace MelmeTro.Support
                 for (int k = 0; parameters != null && k < parameters.Size(); k++)
                 {
                     object value = parameters.Get(k).Value;
-                    values.Put("param:" + parameters.Get(k).Name, value is DateTime ? ExcelOperations.dateFormat.Format((DateTime)value) : NameValidator.MM(value));
+                    values.Put("param:" + parameters.Get(k).Name, value is DateTime ? ExcelOperations.dateFormat.Format((DateTime)value) : NameValidator.FormatObject(value));
                 }
             }
 
@@ -201,7 +201,7 @@ namespace MelmeTro.Support
                 ColumnSpec parameter = parameters.Get(index);
                 if ((parameter.Name != null) && (parameter.Value != null))
                 {
-                    values.Put(parameter.Name, NameValidator.MM(parameter.Value));
+                    values.Put(parameter.Name, NameValidator.FormatObject(parameter.Value));
                 }
                 index++;
             }
@@ -388,7 +388,7 @@ namespace MelmeTro.Support
                 // kept.
                 if ((parameter != null) && !values.ContainsKey(column))
                 {
-                    this.PutValue(values, column, NameValidator.MM(parameter.Value));
+                    this.PutValue(values, column, NameValidator.FormatObject(parameter.Value));
                 }
             }
             else if (token.Kind != ValueKind.NameConstant)
@@ -411,7 +411,7 @@ namespace MelmeTro.Support
                 try
                 {
                     double doubleValue = double.Parse(result);
-                    result = NameValidator.MW(doubleValue);
+                    result = NameValidator.FormatDouble(doubleValue);
                 }
                 catch (Exception)
                 {
@@ -423,7 +423,7 @@ namespace MelmeTro.Support
                 try
                 {
                     decimal decimalValue = decimal.Parse(result);
-                    result = NameValidator.MM(decimalValue);
+                    result = NameValidator.FormatObject(decimalValue);
                 }
                 catch (Exception)
                 {

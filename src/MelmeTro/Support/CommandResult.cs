@@ -49,7 +49,7 @@ namespace MelmeTro.Support
                 {
                     object value = row[column];
                     if (value != DBNull.Value)
-                        item.SetAttr(column.ColumnName, value is Type ? ParameterLookup.GetTypeName((Type)value) : NameValidator.MM(value));
+                        item.SetAttr(column.ColumnName, value is Type ? ParameterLookup.GetTypeName((Type)value) : NameValidator.FormatObject(value));
                 }
                 items.Add(item);
             }

@@ -186,7 +186,7 @@ namespace MelmeTro.Support
     /// </summary>
     public static class InfoHelper
     {
-        public static readonly string NamespaceInfo = "<ns prefix='mirorel' name='" + ProfileNames.aps + "'/>";
+        public static readonly string NamespaceInfo = "<ns prefix='mirorel' name='" + ProfileNames.InfoNamespace + "'/>";
         public static readonly string NamespaceInfoAlias = NamespaceInfo;
 
         /// <summary>
@@ -229,9 +229,9 @@ namespace MelmeTro.Support
         public static string ToInfoXml(OperationDescriptor d)
         {
             TextBuffer s = new TextBuffer();
-            s.Append("<mirorel:info title=\"" + FeedHelper.W(d.Title) + "\" desc=\"" + FeedHelper.W(d.GetDescription()) + "\">");
+            s.Append("<mirorel:info title=\"" + FeedHelper.EscapeXml(d.Title) + "\" desc=\"" + FeedHelper.EscapeXml(d.GetDescription()) + "\">");
             for (int i = 0; i < d.GetGroups().Count; i++)
-                s.Append("<ns prefix=\"" + FeedHelper.W((string)d.GetGroups()[i]) + "\" name=\"" + FeedHelper.W((string)d.uris[i]) + "\"/>");
+                s.Append("<ns prefix=\"" + FeedHelper.EscapeXml((string)d.GetGroups()[i]) + "\" name=\"" + FeedHelper.EscapeXml((string)d.uris[i]) + "\"/>");
             foreach (ParamInfo p in d.Inputs)
                 Write(s, "input", p);
             foreach (ParamInfo p in d.Outputs)
@@ -242,17 +242,17 @@ namespace MelmeTro.Support
 
         private static void Write(TextBuffer s, string element, ParamInfo p)
         {
-            s.Append("<" + element + " name=\"" + FeedHelper.W(p.ParamName) + "\" desc=\"" + FeedHelper.W(p.Description) + "\"");
+            s.Append("<" + element + " name=\"" + FeedHelper.EscapeXml(p.ParamName) + "\" desc=\"" + FeedHelper.EscapeXml(p.Description) + "\"");
             if (p.IsRequired)
                 s.Append(" required=\"true\"");
             if (p.DefaultValue != null)
-                s.Append(" default=\"" + FeedHelper.W(p.DefaultValue) + "\"");
+                s.Append(" default=\"" + FeedHelper.EscapeXml(p.DefaultValue) + "\"");
             if (p.Values.Count > 0)
-                s.Append(" values=\"" + FeedHelper.W(string.Join(", ", (string[])p.Values.ToArray(typeof(string)))) + "\"");
+                s.Append(" values=\"" + FeedHelper.EscapeXml(string.Join(", ", (string[])p.Values.ToArray(typeof(string)))) + "\"");
             if (p.Source != "")
-                s.Append(" source=\"" + FeedHelper.W(p.Source) + "\"");
+                s.Append(" source=\"" + FeedHelper.EscapeXml(p.Source) + "\"");
             if (p.Type != null)
-                s.Append(" xs:type=\"" + FeedHelper.W(p.Type) + "\"");
+                s.Append(" xs:type=\"" + FeedHelper.EscapeXml(p.Type) + "\"");
             s.Append("/>");
         }
     }

@@ -137,10 +137,10 @@ namespace MelmeTro.Support
         {
             FeedResponse result = new FeedResponse();
             foreach (System.Collections.DictionaryEntry e in new ProfileConfigReader(Config.RootDirectory).LoadSettings())
-                result.PB((string)e.Key, (string)e.Value);
+                result.Set((string)e.Key, (string)e.Value);
             FeedResponse stored = ProfileRequest.StoredProfile("");
             foreach (string name in stored.GetAttrNames("profile:*"))
-                result.PB(name.Substring(8), stored.Get(name));
+                result.Set(name.Substring(8), stored.Get(name));
             return result;
         }
     }
@@ -288,7 +288,7 @@ namespace MelmeTro.Support
                 foreach (System.Collections.DictionaryEntry e in state.Parameters)
                     foreach (ParamInfo p in info.Inputs)
                         if (StringUtil.EqualsIgnoreCase(p.ParamName, (string)e.Key) && inputs.GetAttr(p.ParamName) == null)
-                            inputs.SetAttr(p.ParamName, NameValidator.MM(e.Value));
+                            inputs.SetAttr(p.ParamName, NameValidator.FormatObject(e.Value));
             foreach (ParamInfo p in info.Inputs)
                 if (p.IsRequired && !(op is ScriptOperation && ScriptLoader.InfoRequest(state, inputs)) && p.ParamName.IndexOf('*') < 0 && string.IsNullOrEmpty(child.GetInput(p.ParamName)))
                     throw new MissingParameterException("The input '" + p.ParamName + "' of the operation '" + name + "' is required.");

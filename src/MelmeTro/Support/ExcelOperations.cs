@@ -65,7 +65,7 @@ namespace MelmeTro.Support
                         DatabaseCache.EnsureOpen(database);
                         FillDatabase(source, database);
                         // A join's other sheets (jointables, a comma list) are loaded beside it.
-                        foreach (string table in NameValidator.PT(context.GetInput("jointables") ?? "", ","))
+                        foreach (string table in NameValidator.SplitAndTrim(context.GetInput("jointables") ?? "", ","))
                         {
                             context.GetInputItem().SetAttr("sheet", table);
                             if (table.Length > 0) FillDatabase(OpenSheet(context, AccessMode.select), database);
@@ -91,7 +91,7 @@ namespace MelmeTro.Support
                                 object value = database.GetValue(i);
                                 if (value != null)
                                 {
-                                    context.SetOutput(NameValidator.MU(database.GetColumnName(i)), value.ToString());
+                                    context.SetOutput(NameValidator.ToAttributeName(database.GetColumnName(i)), value.ToString());
                                 }
                             }
 
@@ -148,7 +148,7 @@ namespace MelmeTro.Support
                                 text = text.ToUpper();
                             }
 
-                            context.SetOutput(NameValidator.MU(headers[j]), text);
+                            context.SetOutput(NameValidator.ToAttributeName(headers[j]), text);
                         }
 
                         context.PushItem();
@@ -517,7 +517,7 @@ namespace MelmeTro.Support
                         sheetNames[i] = workbook.GetSheet(i).GetName();
                     }
 
-                    sheetNames = ColumnNameNormalizer.PY(sheetNames);
+                    sheetNames = ColumnNameNormalizer.MakeUnique(sheetNames);
 
                     sheet.SetName(sheetNames[sheetNames.Length-1]);
                     sheet.ParseSheetXml("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><dimension ref=\"A1\"/><sheetViews><sheetView tabSelected=\"1\" workbookViewId=\"0\"/></sheetViews><sheetFormatPr defaultRowHeight=\"15\"/><sheetData/><pageMargins left=\"0.7\" right=\"0.7\" top=\"0.75\" bottom=\"0.75\" header=\"0.3\" footer=\"0.3\"/></worksheet>");
@@ -535,7 +535,7 @@ namespace MelmeTro.Support
                     {
                         // if nothing is provided use the columns givens
                         if (!NameValidator.IsNullOrEmpty(columnNames))
-                            columns = NameValidator.PT(columnNames, ",");
+                            columns = NameValidator.SplitAndTrim(columnNames, ",");
 
                         for (int i = 0; i < columns.Length; i++)
                         {
@@ -731,8 +731,8 @@ namespace MelmeTro.Support
 
             private static string CleanColumnName(string name)
             {
-                name = NameValidator.J(name, ":", "");
-                name = NameValidator.J(name, "@", "");
+                name = NameValidator.Replace(name, ":", "");
+                name = NameValidator.Replace(name, "@", "");
                 return name;
             }
 
@@ -818,7 +818,7 @@ namespace MelmeTro.Support
                 {
                     for (int i = 0; i < names.Length; i++)
                     {
-                        normalized[i] = NameValidator.MU(names[i]);
+                        normalized[i] = NameValidator.ToAttributeName(names[i]);
                     }
                 }
 
@@ -1116,7 +1116,7 @@ namespace MelmeTro.Support
                 string[] names = new string[0];
                 if (!NameValidator.IsNullOrEmpty(headerNames))
                 {
-                    names = NameValidator.PT(headerNames, ",");
+                    names = NameValidator.SplitAndTrim(headerNames, ",");
                 }
 
                 return names;

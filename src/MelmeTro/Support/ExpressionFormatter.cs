@@ -30,14 +30,14 @@ namespace MelmeTro.Support
             StringAccumulator builder = new StringAccumulator();
             for (int k = 0; k < function.Tokens.Size(); k++)
             {
-                object o = function.Tokens.Get(k);
-                if (o is Column)
+                object token = function.Tokens.Get(k);
+                if (token is Column)
                 {
                     builder.Append("@p" + index++);
                 }
-                else if (o is NameToken)
+                else if (token is NameToken)
                 {
-                    builder.Append(((NameToken)o).Text);
+                    builder.Append(((NameToken)token).Text);
                 }
             }
 

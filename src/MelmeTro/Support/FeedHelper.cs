@@ -10,7 +10,7 @@ namespace MelmeTro
         /// <summary>
         /// Closes the stream (FileStreamBase, FileReadStream, SafeFileStream).
         /// </summary>
-        internal static void Pn(this Stream stream) { stream.Close(); }
+        internal static void CloseStream(this Stream stream) { stream.Close(); }
     }
 }
 
@@ -24,21 +24,21 @@ namespace MelmeTro.Support
         /// <summary>
         /// Wildcard match ignoring case; a null mask matches everything, a null value nothing.
         /// </summary>
-        public static bool c(string value, string mask)
+        public static bool MatchesMask(string value, string mask)
         {
             if (mask == null)
                 return true;
             return value != null && WildcardMatcher.MatchesPattern(value.ToLower(), mask.ToLower());
         }
 
-        public static string W(string value)
+        public static string EscapeXml(string value)
         {
             if (value == null)
                 return "";
             return value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;");
         }
 
-        public static string n(MIRORELContext ctx, string file) { return File.ReadAllText(ctx.MapPath(file)); }
+        public static string ReadFile(MIRORELContext ctx, string file) { return File.ReadAllText(ctx.MapPath(file)); }
 
         /// <summary>
         /// The non-empty parts of value between any of the separators (space and comma by default).
@@ -54,11 +54,11 @@ namespace MelmeTro.Support
         // Hooks for a hosted platform: locally PB() (hosted) is false, IsInPushMode() is true and Init/A do nothing.
         public static bool IsInPushMode() { return true; }
 
-        public static bool PB() { return false; }
+        public static bool IsHosted() { return false; }
 
         public static void Init(MIRORELContext ctx, string[] inputs) { }
 
-        public static void A(MIRORELContext ctx, string[] inputs) { }
+        public static void InitHosted(MIRORELContext ctx, string[] inputs) { }
 
         public static bool IsRegexMatch(string pattern, string text) { return Regex.IsMatch(text, pattern); }
 
@@ -76,27 +76,27 @@ namespace MelmeTro.Support
         /// url with ?@info, which runs as the script's header), dates, file name and, with
         /// listInfo, its info XML.
         /// </summary>
-        public static void x(string file, MIRORELContext ctx, bool listInfo)
+        public static void PushScriptItem(string file, MIRORELContext ctx, bool listInfo)
         {
             ScriptLoader script = new ScriptLoader(file);
             script.Parse();
-            OperationDescriptor d = script.Header.GetOperation() ?? new OperationDescriptor(Path.GetFileNameWithoutExtension(file));
+            OperationDescriptor descriptor = script.Header.GetOperation() ?? new OperationDescriptor(Path.GetFileNameWithoutExtension(file));
             string root = Path.GetFullPath(((ContextAccess)ctx).GetEngineState().Config.RootDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string url = (file.StartsWith(root) ? file.Substring(root.Length) : file).Replace('\\', '/');
             if (!string.IsNullOrEmpty(ctx.GetInput("siteurl")))
                 url = ctx.GetInput("siteurl").TrimEnd('/') + "/" + url;
             FileInfo fi = new FileInfo(file);
-            MIRORELItem o = ctx.GetOutputItem();
-            o.ClearAttrs("*");
-            o.SetAttr("title", string.IsNullOrEmpty(d.Title) ? Path.GetFileNameWithoutExtension(file) : d.Title);
-            o.SetAttr("description", d.GetDescription());
-            o.SetAttr("url", url);
-            o.SetAttr("infourl", url + "?@info");
-            o.SetAttr("cdate", fi.CreationTimeUtc.ToString("r"));
-            o.SetAttr("mdate", fi.LastWriteTimeUtc.ToString("r"));
-            o.SetAttr("filename", fi.Name);
+            MIRORELItem item = ctx.GetOutputItem();
+            item.ClearAttrs("*");
+            item.SetAttr("title", string.IsNullOrEmpty(descriptor.Title) ? Path.GetFileNameWithoutExtension(file) : descriptor.Title);
+            item.SetAttr("description", descriptor.GetDescription());
+            item.SetAttr("url", url);
+            item.SetAttr("infourl", url + "?@info");
+            item.SetAttr("cdate", fi.CreationTimeUtc.ToString("r"));
+            item.SetAttr("mdate", fi.LastWriteTimeUtc.ToString("r"));
+            item.SetAttr("filename", fi.Name);
             if (listInfo)
-                o.SetAttr("infoxml", InfoHelper.ToInfoXml(d));
+                item.SetAttr("infoxml", InfoHelper.ToInfoXml(descriptor));
             ctx.PushItem();
         }
     }
@@ -112,7 +112,7 @@ namespace MelmeTro.Support
 
         public bool Exists() { return File.Exists(name); }
 
-        public long PD() { return new FileInfo(name).Length; }
+        public long GetLength() { return new FileInfo(name).Length; }
     }
 
     public class FileReadStream : FileStream

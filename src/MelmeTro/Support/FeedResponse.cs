@@ -55,7 +55,7 @@ namespace MelmeTro.Support
         /// <summary>
         /// Value n of "name#n", else the first value; null when absent.
         /// </summary>
-        public string Pl(string name, bool ignoreCase)
+        public string Get(string name, bool ignoreCase)
         {
             int n;
             ObjectList list = Find(Split(name, out n), ignoreCase);
@@ -63,12 +63,12 @@ namespace MelmeTro.Support
             return list == null || index >= list.Count ? null : (string)list[index];
         }
 
-        public string Get(string name) { return Pl(name, false); }
+        public string Get(string name) { return Get(name, false); }
 
         /// <summary>
         /// "name#" appends, "name#n" sets value n, a plain name sets the first value.
         /// </summary>
-        public void PB(string name, string value)
+        public void Set(string name, string value)
         {
             int n;
             name = Split(name, out n);
@@ -95,7 +95,7 @@ namespace MelmeTro.Support
         /// <summary>
         /// Every value of name, or null when it has none and create is false.
         /// </summary>
-        public ObjectList Z(string name, bool create)
+        public ObjectList GetValues(string name, bool create)
         {
             ObjectList list = Find(name, false);
             return list == null && create ? new ObjectList() : list;
@@ -144,7 +144,7 @@ namespace MelmeTro.Support
         /// <summary>
         /// A copy of source.
         /// </summary>
-        public static FeedResponse PW(FeedResponse source, bool clear)
+        public static FeedResponse CreateCopy(FeedResponse source, bool clear)
         {
             FeedResponse copy = new FeedResponse();
             copy.CopyFrom(source, clear);
@@ -178,11 +178,11 @@ namespace MelmeTro.Support
 
         public string SetAttr(string name, string value)
         {
-            data.PB(name, value);
+            data.Set(name, value);
             return value;
         }
 
-        public void SetAttr(string name, string value, int index) { data.PB(name + "#" + (index + 1), value); }
+        public void SetAttr(string name, string value, int index) { data.Set(name + "#" + (index + 1), value); }
 
         public int GetAttrCount(string name) { return data.Count(name); }
 

@@ -42,7 +42,7 @@ namespace MelmeTro.Support
         /// <summary>
         /// The channel of the feed this thread read last.
         /// </summary>
-        public FeedResponse Pe() { return channel.Value ?? (channel.Value = new FeedResponse()); }
+        public FeedResponse GetChannel() { return channel.Value ?? (channel.Value = new FeedResponse()); }
 
         internal void SetChannel(FeedResponse value) { channel.Value = value; }
 
@@ -69,7 +69,7 @@ namespace MelmeTro.Support
         public const int DefaultCacheMode = 0;
         public const int PushAll = 0;
         public const int PushNew = 1;
-        public string servlet_response_path;
+        public string CachePath;
         public int CacheMode;
         public int PushMode = PushAll;
         private string url;
@@ -103,14 +103,14 @@ namespace MelmeTro.Support
             {
                 responses = IsFeed(state.Current, url) ? Parse(Read()) : CallOperation();
                 state.SetChannel(responses[0]);
-                if (servlet_response_path != null)
+                if (CachePath != null)
                     UpdateCache();
             }
             catch (Exception e)
             {
                 FeedResponse error = new FeedResponse();
-                error.PB("mirorel:ecode", "feed:get");
-                error.PB("mirorel:emessage", "Error in retrieving feed " + url + ": " + ErrorFormatter.GetMessage(e));
+                error.Set("mirorel:ecode", "feed:get");
+                error.Set("mirorel:emessage", "Error in retrieving feed " + url + ": " + ErrorFormatter.GetMessage(e));
                 responses = new List<FeedResponse> { error };
                 state.SetChannel(error);
             }
@@ -144,10 +144,10 @@ namespace MelmeTro.Support
             HttpProxySettings proxy = state.Proxy;
             if (!string.IsNullOrEmpty(proxy.server))
             {
-                WebProxy p = new WebProxy(proxy.server, string.IsNullOrEmpty(proxy.port) ? 80 : int.Parse(proxy.port));
+                WebProxy webProxy = new WebProxy(proxy.server, string.IsNullOrEmpty(proxy.port) ? 80 : int.Parse(proxy.port));
                 if (proxy.user != null)
-                    p.Credentials = new NetworkCredential(proxy.user, proxy.password);
-                req.Proxy = p;
+                    webProxy.Credentials = new NetworkCredential(proxy.user, proxy.password);
+                req.Proxy = webProxy;
             }
             else if (!MIRORELUtils.GetAsBool(proxy.auto))
                 req.Proxy = null;
@@ -170,16 +170,16 @@ namespace MelmeTro.Support
         private void UpdateCache()
         {
             List<string> known = new List<string>();
-            if (PushMode == PushNew && File.Exists(servlet_response_path))
-                foreach (FeedResponse item in Parse(File.ReadAllBytes(servlet_response_path)))
+            if (PushMode == PushNew && File.Exists(CachePath))
+                foreach (FeedResponse item in Parse(File.ReadAllBytes(CachePath)))
                     known.Add(Key(item));
             FeedWriter writer = new FeedWriter();
-            using (writer.asw = new FileStream(servlet_response_path, FileMode.Create))
+            using (writer.output = new FileStream(CachePath, FileMode.Create))
             {
-                writer.J(state);
+                writer.WriteStart(state);
                 for (int n = 1; n < responses.Count; n++)
-                    writer.K(state, responses[n]);
-                writer.i(state);
+                    writer.WriteItem(state, responses[n]);
+                writer.WriteEnd(state);
             }
             FeedResponse channel = responses[0];
             responses.RemoveAll(item => item != channel && known.Contains(Key(item)));
@@ -208,7 +208,7 @@ namespace MelmeTro.Support
         /// </summary>
         private static FeedResponse Attributes(System.Xml.XmlElement parent)
         {
-            FeedResponse r = new FeedResponse();
+            FeedResponse result = new FeedResponse();
             foreach (XmlNode n in parent.ChildNodes)
             {
                 System.Xml.XmlElement e = n as System.Xml.XmlElement;
@@ -216,39 +216,40 @@ namespace MelmeTro.Support
                     continue;
                 string ns = e.NamespaceURI;
                 string name = (ns == "" || ns == "http://purl.org/rss/1.0/" ? "rss" : ns == "http://www.w3.org/2005/Atom" ? "atom" : e.Prefix == "" ? "x" : e.Prefix) + ":" + e.LocalName;
-                int index = r.Count(name) + 1;
-                r.PB(name + "#" + index, e.GetAttribute("type") == "xhtml" ? e.InnerXml : e.InnerText);
-                foreach (System.Xml.XmlAttribute a in e.Attributes)
-                    if (a.Prefix != "xmlns" && a.Name != "xmlns")
-                        r.PB(name + "@" + a.LocalName + "#" + index, a.Value);
+                int index = result.Count(name) + 1;
+                result.Set(name + "#" + index, e.GetAttribute("type") == "xhtml" ? e.InnerXml : e.InnerText);
+                foreach (System.Xml.XmlAttribute attribute in e.Attributes)
+                    if (attribute.Prefix != "xmlns" && attribute.Name != "xmlns")
+                        result.Set(name + "@" + attribute.LocalName + "#" + index, attribute.Value);
             }
-            return r;
+            return result;
         }
     }
 
     /// <summary>
-    /// Writes items as an RSS 2.0 document to asw: J starts it, K adds an item, i adds the channel
-    /// of the feed read last and ends it. rss:x attributes are plain elements, others elements of
-    /// their prefix's namespace; x@a attributes are attributes of element x.
+    /// Writes items as an RSS 2.0 document to output: WriteStart starts it, WriteItem adds an item,
+    /// WriteEnd adds the channel of the feed read last and ends it. rss:x attributes are plain
+    /// elements, others elements of their prefix's namespace; x@a attributes are attributes of
+    /// element x.
     /// </summary>
     public class FeedWriter
     {
-        public Stream asw;
+        public Stream output;
 
-        public void J(EngineState state) { Write("<?xml version=\"1.0\" encoding=\"utf-8\"?><rss version=\"2.0\"><channel>"); }
+        public void WriteStart(EngineState state) { Write("<?xml version=\"1.0\" encoding=\"utf-8\"?><rss version=\"2.0\"><channel>"); }
 
-        public void K(EngineState state, FeedResponse item)
+        public void WriteItem(EngineState state, FeedResponse item)
         {
             Write("<item>" + Elements(item) + "</item>");
-            asw.Flush();
+            output.Flush();
         }
 
-        public void i(EngineState state) { Write(Elements(state.Pe()) + "</channel></rss>"); }
+        public void WriteEnd(EngineState state) { Write(Elements(state.GetChannel()) + "</channel></rss>"); }
 
         private void Write(string text)
         {
             byte[] data = Encoding.UTF8.GetBytes(text);
-            asw.Write(data, 0, data.Length);
+            output.Write(data, 0, data.Length);
         }
 
         private static string Elements(FeedResponse item)
@@ -262,14 +263,14 @@ namespace MelmeTro.Support
                 string prefix = XmlConvert.EncodeLocalName(attr.Substring(0, colon)), name = XmlConvert.EncodeLocalName(attr.Substring(colon + 1));
                 string element = prefix == "rss" ? name : prefix + ":" + name;
                 string ns = prefix == "rss" ? "" : " xmlns:" + prefix + "=\"" + (prefix == "atom" ? "http://www.w3.org/2005/Atom" : "http://www.feedengine.example/ns?" + prefix) + "\"";
-                ObjectList values = item.Z(attr, false);
-                for (int v = 0; v < values.Count; v++)
+                ObjectList values = item.GetValues(attr, false);
+                for (int valueIndex = 0; valueIndex < values.Count; valueIndex++)
                 {
                     s.Append("<" + element + ns);
-                    foreach (string a in item.GetAttrNames(attr + "@*"))
-                        if (item.Get(a + "#" + (v + 1)) != null)
-                            s.Append(" " + XmlConvert.EncodeLocalName(a.Substring(attr.Length + 1)) + "=\"" + FeedHelper.W(item.Get(a + "#" + (v + 1))) + "\"");
-                    s.Append(">" + FeedHelper.W((string)values[v]) + "</" + element + ">");
+                    foreach (string subAttr in item.GetAttrNames(attr + "@*"))
+                        if (item.Get(subAttr + "#" + (valueIndex + 1)) != null)
+                            s.Append(" " + XmlConvert.EncodeLocalName(subAttr.Substring(attr.Length + 1)) + "=\"" + FeedHelper.EscapeXml(item.Get(subAttr + "#" + (valueIndex + 1))) + "\"");
+                    s.Append(">" + FeedHelper.EscapeXml((string)values[valueIndex]) + "</" + element + ">");
                 }
             }
             return s.ToString();

@@ -16,19 +16,19 @@ namespace MelmeTro.Support
 
 			HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Filename);
 			req.UseDefaultCredentials = true;
-			Stream io;
+			Stream stream;
 
 			if(Mode.IndexOf('w') >= 0)
 			{
-				io = new HttpUploadStream(req);
+				stream = new HttpUploadStream(req);
 			}
 			else
 			{
 				HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-				io = resp.GetResponseStream();
+				stream = resp.GetResponseStream();
 			}
 
-			return io;
+			return stream;
 		}
 		public void Move(string From, string To)
 		{

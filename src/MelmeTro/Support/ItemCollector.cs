@@ -29,10 +29,10 @@ namespace MelmeTro.Support {
       items = null;
       }
 
-    public void FireItem(MIRORELItem pItem) {
+    public void FireItem(MIRORELItem incomingItem) {
       if (!convertBooleans) {
-        ((ColumnItem) pItem).SetPersistent(true);
-        items.Add(pItem);
+        ((ColumnItem) incomingItem).SetPersistent(true);
+        items.Add(incomingItem);
         count++;
         } else {
         if (context != null && items != null) {
@@ -45,8 +45,8 @@ namespace MelmeTro.Support {
             metaItem = context.CreateItem();
             metaItem.CopyFrom(context.GetMetaItem());
             var attrs = ((ColumnItem) metaItem).Unwrap();
-            types = attrs.Z("info:attr@xs:type", false);
-            names = attrs.Z("info:attr@name", false);
+            types = attrs.GetValues("info:attr@xs:type", false);
+            names = attrs.GetValues("info:attr@name", false);
             booleanColumns = new ObjectList();
             // Types and names are paired by position, so mismatched lengths would pair the wrong
             // column with a type; then no column is marked.
@@ -75,7 +75,7 @@ namespace MelmeTro.Support {
 
           //We need to do the copy, vs. just putting pItem into the list, otherwise all the MIRORELItems have the same value in them.
           var item = context.CreateItem();
-          var source = ((ColumnItem) pItem).Unwrap();
+          var source = ((ColumnItem) incomingItem).Unwrap();
           var target = ((ColumnItem) item).Unwrap();
           target.CopyFrom(source, false);
           // Every listed Boolean column gets a value: "1" for a case-insensitive "true" match,
@@ -84,9 +84,9 @@ namespace MelmeTro.Support {
             String name = (string) booleanColumns.Get(i);
             var value = target.Get(name);
             if (value != null && StringUtils.EqualsIgnoreCase(value, "true")) {
-              target.PB(name, "1");
+              target.Set(name, "1");
               } else {
-              target.PB(name, "0");
+              target.Set(name, "0");
               }
             }
 

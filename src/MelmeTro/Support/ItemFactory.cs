@@ -11,7 +11,7 @@ namespace MelmeTro.Support {
             FeedResponse data = new FeedResponse();
 
             IItemAttributes item = new IItemAttributes(data);
-            // Both new items and copies get the same PW(true) setting.
+            // Both new items and copies get the same SetPersistent(true) setting.
             item.SetPersistent(true);
             MIRORELItem result = item;
             return result;

@@ -33,17 +33,17 @@ namespace MelmeTro.Support
             this.EnsureContext();
             JsonParseSession session = new JsonParseSession(this, new Object());
 
-            session.Pc(false);
-            session.PA(false);
+            session.SetUnquoteStrings(false);
+            session.SetRejectTrailingText(false);
 
-            Char[] cArr = new char[1024];
+            Char[] chunk = new char[1024];
             StringAccumulator buffer = new StringAccumulator();
-            int num = 0;
+            int length = 0;
             try
             {
-                while ((num = reader.Read(cArr, 0, 1024)) > 0)
+                while ((length = reader.Read(chunk, 0, 1024)) > 0)
                 {
-                    buffer.AppendChars(cArr, 0, num);
+                    buffer.AppendChars(chunk, 0, length);
                 }
             }
             catch (System.Exception )
@@ -51,7 +51,7 @@ namespace MelmeTro.Support
                 throw new MelmeTro.MIRORELException("mirorel:read", "Unable to read from the file.");
             }
 
-            session.PR(buffer.ToText());
+            session.Parse(buffer.ToText());
 
             if (this.parseError != null)
             {
@@ -67,32 +67,32 @@ namespace MelmeTro.Support
             try
             {
                 writer.Write("{");
-                string attr = inputItem.GetAttr("prefix");
-                String[] array = new string[0];
-                if (attr == null || attr.Equals(""))
+                string prefix = inputItem.GetAttr("prefix");
+                String[] names = new string[0];
+                if (prefix == null || prefix.Equals(""))
                 {
-                    array = inputItem.ListAttrs();
+                    names = inputItem.ListAttrs();
                 }
                 else
                 {
-                    if (attr.IndexOf(":") == -1)
+                    if (prefix.IndexOf(":") == -1)
                     {
-                        attr += ":*";
+                        prefix += ":*";
                     }
 
-                    array = inputItem.ListAttrs(attr);
+                    names = inputItem.ListAttrs(prefix);
                 }
 
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < names.Length; i++)
                 {
-                    string text = array[i];
+                    string name = names[i];
                     string value = "";
                     if (i > 0)
                     {
                         writer.Write(',');
                     }
 
-                    int attrCount = inputItem.GetAttrCount(text);
+                    int attrCount = inputItem.GetAttrCount(name);
                     if (attrCount > 1)
                     {
                         for (int j = 0; j < attrCount; j++)
@@ -102,15 +102,15 @@ namespace MelmeTro.Support
                                 writer.Write(',');
                             }
 
-                            string text2 = text + '#' + (j + 1);
-                            value = inputItem.GetAttr(text2);
-                            JsonFeedWriter.WritePair(writer, text2, value);
+                            string indexedName = name + '#' + (j + 1);
+                            value = inputItem.GetAttr(indexedName);
+                            JsonFeedWriter.WritePair(writer, indexedName, value);
                         }
                     }
                     else
                     {
-                        value = inputItem.GetAttr(text);
-                        JsonFeedWriter.WritePair(writer, text, value);
+                        value = inputItem.GetAttr(name);
+                        JsonFeedWriter.WritePair(writer, name, value);
                     }
                 }
 
@@ -144,15 +144,15 @@ namespace MelmeTro.Support
             }
             else
             {
-                int i = 0;
-                int j = 0;
+                int runStart = 0;
+                int runLength = 0;
                 int k = 0;
                 while (k < text.Length)
                 {
                     char c = text[k];
                     if (c != '\r' && c != '\t' && c != '\"' && c != '\'' && c != '<' && c != '>' && c != '\\' && c != '\n' && c != '\b' && c != '\f' && c >= ' ')
                     {
-                        j++;
+                        runLength++;
                     }
                     else
                     {
@@ -161,13 +161,13 @@ namespace MelmeTro.Support
                             buffer = new StringAccumulator();
                         }
 
-                        if (j > 0)
+                        if (runLength > 0)
                         {
-                            buffer.AppendChars(text.ToCharArray(), i, j);
+                            buffer.AppendChars(text.ToCharArray(), runStart, runLength);
                         }
 
-                        i = k + 1;
-                        j = 0;
+                        runStart = k + 1;
+                        runLength = 0;
                         switch (c)
                         {
                             case '\b':
@@ -204,7 +204,7 @@ namespace MelmeTro.Support
                                 }
                                 else
                                 {
-                                    j++;
+                                    runLength++;
                                 }
 
                                 break;
@@ -220,9 +220,9 @@ namespace MelmeTro.Support
                 }
                 else
                 {
-                    if (j > 0)
+                    if (runLength > 0)
                     {
-                        buffer.AppendChars(text.ToCharArray(), i, j);
+                        buffer.AppendChars(text.ToCharArray(), runStart, runLength);
                     }
 
                     result = buffer.ToText();
@@ -237,26 +237,26 @@ namespace MelmeTro.Support
             StringAccumulator buffer = new StringAccumulator();
             if (text.StartsWith("\""))
                 text = StringUtils.Substring(text, 1, text.Length - 1);
-            bool flag = false;
+            bool escaped = false;
             for (int i = 0; i < text.Length; i++)
             {
                 char c = text[i];
                 if (c == '\\')
                 {
-                    if (flag)
+                    if (escaped)
                     {
                         buffer.Append("\\");
-                        flag = false;
+                        escaped = false;
                     }
                     else
                     {
-                        flag = true;
+                        escaped = true;
                     }
 
                     continue;
                 }
 
-                if (flag)
+                if (escaped)
                 {
                     if (c != '\"' && c != '\'' && c != '/')
                     {
@@ -287,8 +287,8 @@ namespace MelmeTro.Support
                                 throw new MelmeTro.MIRORELException("mirorel:read", "Bad escape character.");
                             }
 
-                            string value = StringUtils.Substring(text, i + 1, i + 5);
-                            buffer.Append((Char)int.Parse(value, NumberStyles.HexNumber, CultureInfo.InvariantCulture));
+                            string hex = StringUtils.Substring(text, i + 1, i + 5);
+                            buffer.Append((Char)int.Parse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture));
                             i += 4;
                         }
                     }
@@ -297,7 +297,7 @@ namespace MelmeTro.Support
                         buffer.Append(c);
                     }
 
-                    flag = false;
+                    escaped = false;
                 }
                 else
                 {

@@ -218,7 +218,7 @@ namespace MelmeTro.Support
                                 }
                                 for (int index = 0; index < tableColumns.Count; index++)
                                 {
-                                    column = new ColumnItem(ItemCopy.PW(((ColumnItem)tableColumns[index]).Unwrap(), false));
+                                    column = new ColumnItem(ItemCopy.CreateCopy(((ColumnItem)tableColumns[index]).Unwrap(), false));
                                     ((ColumnItem)column).SetPersistent(true);
                                     string baseName = column.GetAttr(SchemaHelper.ColumnNameAttr);
                                     if (string.Compare(string.Concat(tableAlias, ".", baseName), columnKey, true) == 0)
@@ -272,7 +272,7 @@ namespace MelmeTro.Support
                         }
                         for (int index = 0; index < tableColumns.Count; index++)
                         {
-                            column = new ColumnItem(ItemCopy.PW(((ColumnItem)tableColumns[index]).Unwrap(), false));
+                            column = new ColumnItem(ItemCopy.CreateCopy(((ColumnItem)tableColumns[index]).Unwrap(), false));
                             ((ColumnItem)column).SetPersistent(true);
                             string baseName = column.GetAttr(SchemaHelper.ColumnNameAttr);
                             // With joins, columns of the same name in different tables get
@@ -392,9 +392,9 @@ namespace MelmeTro.Support
             {
                 baseName = columnName;
             }
-            if (NameResolver.D(baseName) == null)
+            if (NameResolver.GetValidAttributeName(baseName) == null)
             {
-                baseName = ColumnParser.MU(baseName);
+                baseName = ColumnParser.ToAttributeName(baseName);
             }
             Type type = typeof(string);
             if (row.Table.Columns.Contains(SchemaHelper.SystemDataTypeAttr))
@@ -425,7 +425,7 @@ namespace MelmeTro.Support
                 MIRORELItem item = items[position];
                 object value = null;
                 // A joined row from a SQL source carries the output name (SQLite names "p.Name" "Name").
-                string text = item.GetAttr(baseName) ?? item.GetAttr(ColumnParser.MU((string)row["columnname"]));
+                string text = item.GetAttr(baseName) ?? item.GetAttr(ColumnParser.ToAttributeName((string)row["columnname"]));
                 ComputedColumn computed = null;
                 if (connection != null)
                 {

@@ -7,7 +7,8 @@ using System.Text.RegularExpressions;
 namespace MelmeTro.Support
 {
     /// <summary>
-    /// Text, number and path helpers. MU turns a column header into an attribute name.
+    /// Text, number and path helpers. ToAttributeName turns a column header into an
+    /// attribute name.
     /// </summary>
     internal static class NameValidator
     {
@@ -17,11 +18,11 @@ namespace MelmeTro.Support
 
         internal static string FormatInt(int value) { return value.ToString(CultureInfo.InvariantCulture); }
 
-        internal static string Mf(bool value) { return value ? "true" : "false"; }
+        internal static string FormatBool(bool value) { return value ? "true" : "false"; }
 
-        internal static string MM(object value) { return Convert.ToString(value, CultureInfo.InvariantCulture); }
+        internal static string FormatObject(object value) { return Convert.ToString(value, CultureInfo.InvariantCulture); }
 
-        internal static string MW(double value) { return value.ToString("R", CultureInfo.InvariantCulture); }
+        internal static string FormatDouble(double value) { return value.ToString("R", CultureInfo.InvariantCulture); }
 
         internal static int ParseInt(string s, int def)
         {
@@ -29,7 +30,7 @@ namespace MelmeTro.Support
             return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : def;
         }
 
-        internal static int MP(string s) { return ParseInt(s, 0); }
+        internal static int ParseInt(string s) { return ParseInt(s, 0); }
 
         internal static bool ParseBool(string s, bool def)
         {
@@ -39,7 +40,7 @@ namespace MelmeTro.Support
 
         internal static string ReplaceAll(string s, string pattern, string replacement) { return Regex.Replace(s, pattern, replacement); }
 
-        internal static string J(string s, string find, string replacement) { return s.Replace(find, replacement); }
+        internal static string Replace(string s, string find, string replacement) { return s.Replace(find, replacement); }
 
         /// <summary>
         /// Splits at any of the separator characters.
@@ -52,9 +53,9 @@ namespace MelmeTro.Support
         /// <summary>
         /// Splits at the separator and trims each part.
         /// </summary>
-        internal static string[] PT(string s, string separator)
+        internal static string[] SplitAndTrim(string s, string separator)
         {
-            string[] parts = StringUtil.PH(s, separator);
+            string[] parts = StringUtil.Split(s, separator);
             for (int k = 0; k < parts.Length; k++)
                 parts[k] = parts[k].Trim();
             return parts;
@@ -64,7 +65,7 @@ namespace MelmeTro.Support
         /// An attribute name for a column header: characters other than letters, digits, '_', '-',
         /// '.' and ':' become '_', and a name that does not start with a letter or '_' gets a '_'.
         /// </summary>
-        internal static string MU(string name)
+        internal static string ToAttributeName(string name)
         {
             StringBuilder result = new StringBuilder(name.Length + 1);
             foreach (char c in name)
@@ -100,7 +101,7 @@ namespace MelmeTro.Support
     /// </summary>
     internal static class NameResolver
     {
-        internal static string D(string name) { return NameValidator.MU(name) == name ? name : null; }
+        internal static string GetValidAttributeName(string name) { return NameValidator.ToAttributeName(name) == name ? name : null; }
     }
 
     internal static class ColumnNameNormalizer
@@ -108,14 +109,14 @@ namespace MelmeTro.Support
         /// <summary>
         /// Makes the names unique, ignoring case: a repeated name gets the first free number appended.
         /// </summary>
-        internal static string[] PY(string[] names)
+        internal static string[] MakeUnique(string[] names)
         {
             string[] result = new string[names.Length];
             for (int k = 0; k < names.Length; k++)
             {
                 string name = names[k];
-                for (int n = 1; Array.FindIndex(result, 0, k, x => StringUtil.EqualsIgnoreCase(x, name)) >= 0; n++)
-                    name = names[k] + n;
+                for (int suffix = 1; Array.FindIndex(result, 0, k, x => StringUtil.EqualsIgnoreCase(x, name)) >= 0; suffix++)
+                    name = names[k] + suffix;
                 result[k] = name;
             }
             return result;
@@ -127,7 +128,7 @@ namespace MelmeTro.Support
     /// </summary>
     internal static class ByteDecoder
     {
-        internal static string PD(byte[] bytes) { return StringUtil.w().GetString(bytes); }
+        internal static string Decode(byte[] bytes) { return StringUtil.GetEncoding().GetString(bytes); }
 
         internal static bool EqualsIgnoreCase(string a, string b) { return StringUtil.EqualsIgnoreCase(a, b); }
 
@@ -139,7 +140,7 @@ namespace MelmeTro.Support
         /// <summary>
         /// Milliseconds, for measuring spans.
         /// </summary>
-        internal static long Pc() { return DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond; }
+        internal static long GetMilliseconds() { return DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond; }
     }
 
     /// <summary>
@@ -147,20 +148,20 @@ namespace MelmeTro.Support
     /// </summary>
     internal static class NameConstants
     {
-        internal const string G = "connection";
-        internal const string n = "query";
-        internal const string o = "columns";
+        internal const string Connection = "connection";
+        internal const string Query = "query";
+        internal const string Columns = "columns";
     }
 
     internal static class ErrorCode
     {
-        internal const int B = 1;
-        internal const int cri = 2;
+        internal const int General = 1;
+        internal const int InvalidName = 2;
     }
 
     internal static class ProfileNames
     {
-        internal const string B = "v1";
-        internal const string aps = "http://www.feedengine.example/ns?Info/v1";
+        internal const string Version = "v1";
+        internal const string InfoNamespace = "http://www.feedengine.example/ns?Info/v1";
     }
 }

@@ -145,7 +145,7 @@ namespace MelmeTro.Support
 
         private void Push(MIRORELContext ctx, string name, string type, string description, ParamInfo p, string ns)
         {
-            if (!FeedHelper.c(name, Mask))
+            if (!FeedHelper.MatchesMask(name, Mask))
                 return;
             MIRORELItem output = ctx.GetOutputItem();
             output.ClearAttrs("*");

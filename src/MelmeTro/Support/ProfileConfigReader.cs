@@ -9,7 +9,7 @@ namespace MelmeTro.Support
 {
     class ProfileConfigReader
     {
-        internal static String ProfileNamespaceUri = "http://www.feedengine.example/ns?Profile/" + ProfileNames.B + "/";
+        internal static String ProfileNamespaceUri = "http://www.feedengine.example/ns?Profile/" + ProfileNames.Version + "/";
 
         String configPath =null;
 
@@ -35,24 +35,24 @@ namespace MelmeTro.Support
                 if (File.Exists(this.configPath))
                 {
                     ProfileXmlReader profileXml = new ProfileXmlReader(this,this);
-                    profileXml.PV(true);
+                    profileXml.SetProcessNamespaces(true);
 
                     stream = new FileStream(this.configPath, FileMode.Open, FileAccess.Read);
                     byte[] bytes = new byte[stream.Length];
                     stream.Read(bytes, 0, bytes.Length);
 
-                    profileXml.PR(ByteDecoder.PD(bytes));
+                    profileXml.Parse(ByteDecoder.Decode(bytes));
 
-                    profileXml.PZ("/MelmeTroGlobalProfile/");
-                    for(int i = 1; i <= profileXml.cob.Ml(); i++)
+                    profileXml.Select("/MelmeTroGlobalProfile/");
+                    for(int i = 1; i <= profileXml.Current.GetChildCount(); i++)
                     {
-                        profileXml.PZ("/MelmeTroGlobalProfile/[" + i + "]");
-                        String key = profileXml.Mf();
-                        String value = profileXml.MB();
+                        profileXml.Select("/MelmeTroGlobalProfile/[" + i + "]");
+                        String key = profileXml.GetName();
+                        String value = profileXml.GetText();
 
                         profile[key.ToLower()] = value;
                         
-                        profileXml.PZ("/MelmeTroGlobalProfile/");
+                        profileXml.Select("/MelmeTroGlobalProfile/");
                     }
                 }
             }

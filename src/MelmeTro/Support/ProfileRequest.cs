@@ -103,7 +103,7 @@ namespace MelmeTro.Support
                 FeedResponse profile;
                 if (!profiles.TryGetValue(user, out profile))
                     profiles[user] = profile = new FeedResponse();
-                return FeedResponse.PW(profile, false);
+                return FeedResponse.CreateCopy(profile, false);
             }
         }
 
@@ -133,7 +133,7 @@ namespace MelmeTro.Support
                         if (action == "delete")
                             profile.RemoveAll(name);
                         else if (action == "update" || action == "replace")
-                            profile.PB(name, ctx.GetInput(name));
+                            profile.Set(name, ctx.GetInput(name));
                     profiles[ctx.GetInput("user") ?? ""] = profile;
                     ctx.GetOutputItem().CopyFrom(new IItemAttributes(profile));
                 }

@@ -212,7 +212,7 @@ namespace MelmeTro.Support {
           while (i < reader.FieldCount) {
             var fieldName = reader.GetName(i);
             var val = reader.GetValue(i);
-            var attrName = ColumnParser.MU(fieldName);
+            var attrName = ColumnParser.ToAttributeName(fieldName);
             // Null values leave the attribute unset instead of storing an empty string.
             if (val != null) item.SetAttr(attrName, val.ToString());
             i++;

@@ -28,7 +28,7 @@ namespace MelmeTro.Support {
      <returns>The name of a DataSource that this item came from.</returns>
     */
     public string GetName() {
-      return NameConstants.o;
+      return NameConstants.Columns;
       }
 
     ///<summary>Returns a list of all the attributes stored in this item.</summary>

@@ -137,7 +137,7 @@ namespace MelmeTro.Support
 			{
 				// The schema row order sets the column order, and the GetValue(i) calls below
 				// depend on that same order.
-				String name = NameValidator.MU((String)row[SchemaHelper.ColumnNameAttr]);
+				String name = NameValidator.ToAttributeName((String)row[SchemaHelper.ColumnNameAttr]);
 				String type = ParameterLookup.GetTypeName((System.Type)row[SchemaHelper.DataTypeAttr]);
 				int ordinal = (int)row[SchemaHelper.ColumnOrdinalAttr];
 				bool isKey = (bool)row[SchemaHelper.IsKeyAttr];

@@ -545,7 +545,7 @@ namespace MelmeTro.Support
 							valueKind = ValueKind.Number;
 						}
 
-						value = new NameToken(parameter.Value is DateTime ? ExcelOperations.dateFormat.Format((DateTime)parameter.Value) : NameValidator.MM(parameter.Value), valueKind);
+						value = new NameToken(parameter.Value is DateTime ? ExcelOperations.dateFormat.Format((DateTime)parameter.Value) : NameValidator.FormatObject(parameter.Value), valueKind);
 					}
                 }
 

@@ -91,9 +91,9 @@ namespace MelmeTro.Support {
             if (procedure != null)
             {
                 FeedResponse response = ((IItemAttributes)procedure).Unwrap();
-                dataTypes = response.Z("info:output@datatype", false); //$NON-NLS-1$
-                outputs = response.Z("info:output", false); //$NON-NLS-1$
-                descriptions = response.Z("info:output@description", false); //$NON-NLS-1$
+                dataTypes = response.GetValues("info:output@datatype", false); //$NON-NLS-1$
+                outputs = response.GetValues("info:output", false); //$NON-NLS-1$
+                descriptions = response.GetValues("info:output@description", false); //$NON-NLS-1$
             }
 
             if (selectAll)

@@ -176,12 +176,12 @@ namespace MelmeTro.Support
 				attributes = XmlElement.CreateWithAttributes("row");
 			}
 			attributes.SetAttribute("r", "" + (RowIndex + 1));
-			builder.Mn(attributes.ToXml());
+			builder.AppendRaw(attributes.ToXml());
 			foreach (Cell cell in this.cells)
 			{
-				builder.Mn(cell.ToXml());
+				builder.AppendRaw(cell.ToXml());
 			}
-			builder.Mo();
+			builder.EndElement();
 			string xml = builder.ToString();
 			return xml;
 		}

@@ -33,45 +33,45 @@ namespace MelmeTro.Support
         protected internal override void WriteItemContent(StreamWriter writer)
         {
             MelmeTro.MIRORELItem inputItem = this.GetContext().GetInputItem();
-            string text = inputItem.GetAttr("rss:description");
-            string text2 = inputItem.GetAttr("rss:title");
+            string description = inputItem.GetAttr("rss:description");
+            string title = inputItem.GetAttr("rss:title");
 
-            if (text == null || text.Equals(""))
+            if (description == null || description.Equals(""))
             {
-                text = inputItem.GetAttr("atom:content");
+                description = inputItem.GetAttr("atom:content");
             }
 
-            if (text == null || text.Equals(""))
+            if (description == null || description.Equals(""))
             {
-                text = this.OutputBuffer.ToText();
+                description = this.OutputBuffer.ToText();
             }
 
-            if (text2 == null || text2.Equals(""))
+            if (title == null || title.Equals(""))
             {
-                text2 = inputItem.GetAttr("atom:title");
+                title = inputItem.GetAttr("atom:title");
             }
 
-            if (text2 == null || text2.Equals(""))
+            if (title == null || title.Equals(""))
             {
-                text2 = "Untitled Item";
+                title = "Untitled Item";
             }
 
             StringAccumulator buffer = new StringAccumulator();
-            this.WriteElement(buffer, "title", text2);
-            this.WriteElement(buffer, "description", text);
+            this.WriteElement(buffer, "title", title);
+            this.WriteElement(buffer, "description", description);
             writer.Write(buffer.ToText());
         }
 
         protected internal override bool IsContentElement(string name)
         {
-            int num = 0;
-            while (num < this.ContentElements.Size())
+            int i = 0;
+            while (i < this.ContentElements.Size())
             {
-                if (name.StartsWith((string)this.ContentElements.GetAt(num)))
+                if (name.StartsWith((string)this.ContentElements.GetAt(i)))
                 {
                     return true;
                 }
-                num++;
+                i++;
             }
 
             return false;

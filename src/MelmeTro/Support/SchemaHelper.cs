@@ -198,8 +198,8 @@ namespace MelmeTro.Support
 			// When no nullable text is given, a non-key column is nullable and a key column is
 			// nullable only if it is read-only.
 			bool isNullable = sNullable != null ? MelmeTro.MIRORELUtils.GetAsBool(sNullable) : (!isKey ? true : isReadOnly);
-			col.SetAttr(IsKeyAttr, NameValidator.Mf(isKey));
-			col.SetAttr(IsReadOnlyAttr, NameValidator.Mf(isReadOnly));
+			col.SetAttr(IsKeyAttr, NameValidator.FormatBool(isKey));
+			col.SetAttr(IsReadOnlyAttr, NameValidator.FormatBool(isReadOnly));
 			System.Data.DbType dbType = ParameterLookup.ToDbType(ParameterLookup.ToClrType(dataType));
 			string nullableText = isNullable ? "true" : "false";
 
@@ -215,7 +215,7 @@ namespace MelmeTro.Support
 			col.SetAttr(BaseCatalogNameAttr, "MelmeTro");
 			col.SetAttr(BaseTableNameAttr, tableName);
 			col.SetAttr(BaseColumnNameAttr, columnName);
-			col.SetAttr(IsDbGeneratedAttr, NameValidator.Mf(isKey));
+			col.SetAttr(IsDbGeneratedAttr, NameValidator.FormatBool(isKey));
 			col.SetAttr(IsLongAttr, "false");
 			col.SetAttr(IsRowVersionAttr, "false");
 			col.SetAttr(SystemDataTypeAttr, dataType);
@@ -225,8 +225,8 @@ namespace MelmeTro.Support
 			col.SetAttr(IsHiddenAttr, "false");
 			col.SetAttr(DescriptionAttr, sDescription);
 
-			col.SetAttr(IsAutoIncrementAttr, NameValidator.Mf(isKey));
-			col.SetAttr(IsUniqueAttr, NameValidator.Mf(isKey));
+			col.SetAttr(IsAutoIncrementAttr, NameValidator.FormatBool(isKey));
+			col.SetAttr(IsUniqueAttr, NameValidator.FormatBool(isKey));
 			col.SetAttr(NonVersionedProviderTypeAttr, "" + ((int)ParameterLookup.ToDbType(ParameterLookup.ToClrType(dataType))));
 			col.SetAttr(AllowDbNullAttr, nullableText);
 			col.SetAttr(ProviderTypeAttr, "" + ((int)ParameterLookup.ToDbType(ParameterLookup.ToClrType(dataType))));
@@ -351,7 +351,7 @@ namespace MelmeTro.Support
 
 			foreach (var s in entries)
 			{
-				var parts = StringUtil.PH(s, "=");
+				var parts = StringUtil.Split(s, "=");
 
 				// A bare "*" entry means full access to every table; parsing stops here, so later
 				// entries are ignored and earlier ones are kept.
@@ -363,7 +363,7 @@ namespace MelmeTro.Support
 				}
 
 				// Assumes every entry other than "*" has an "=" part.
-				var columns = NameValidator.PT(parts[1], ",");
+				var columns = NameValidator.SplitAndTrim(parts[1], ",");
 
 				foreach (var col in columns)
 				{
@@ -602,18 +602,18 @@ namespace MelmeTro.Support
 
 		internal static int GetOrdinal(MIRORELItem item)
 		{
-			return NameValidator.MP(item.GetAttr(OrdinalAttr));
+			return NameValidator.ParseInt(item.GetAttr(OrdinalAttr));
 		}
 
 		internal static bool IsNullable(MIRORELItem item)
 		{
 			object value = ParameterLookup.ConvertText(item.GetAttr(IsNullableAttr), typeof(bool), "");
-			return NameValidator.ParseBool(NameValidator.MM(value), false);
+			return NameValidator.ParseBool(NameValidator.FormatObject(value), false);
 		}
 
 		internal static int GetColumnSize(MIRORELItem item)
 		{
-			return NameValidator.MP(item.GetAttr(ColumnSizeAttr));
+			return NameValidator.ParseInt(item.GetAttr(ColumnSizeAttr));
 		}
 
 		internal static string GetSystemDataType(MIRORELItem item)
@@ -630,13 +630,13 @@ namespace MelmeTro.Support
 		internal static bool IsDbGenerated(MIRORELItem item)
 		{
 			object value = ParameterLookup.ConvertText(item.GetAttr(IsDbGeneratedAttr), typeof(bool), "");
-			return NameValidator.ParseBool(NameValidator.MM(value), false);
+			return NameValidator.ParseBool(NameValidator.FormatObject(value), false);
 		}
 
 		internal static bool IsKey(MIRORELItem item)
 		{
 			object value = ParameterLookup.ConvertText(item.GetAttr(IsKeyAttr), typeof(bool), "");
-			return NameValidator.ParseBool(NameValidator.MM(value), false);
+			return NameValidator.ParseBool(NameValidator.FormatObject(value), false);
 		}
 
 		/// <summary>
@@ -673,17 +673,17 @@ namespace MelmeTro.Support
 		internal static bool IsExpression(MIRORELItem item)
 		{
 			object value = ParameterLookup.ConvertText(item.GetAttr(IsExpressionAttr), typeof(bool), "");
-			return NameValidator.ParseBool(NameValidator.MM(value), false);
+			return NameValidator.ParseBool(NameValidator.FormatObject(value), false);
 		}
 		internal static bool IsReadOnly(MIRORELItem item)
 		{
 			object value = ParameterLookup.ConvertText(item.GetAttr(IsReadOnlyAttr), typeof(bool), "");
-			return NameValidator.ParseBool(NameValidator.MM(value), false);
+			return NameValidator.ParseBool(NameValidator.FormatObject(value), false);
 		}
 		internal static bool IsUnique(MIRORELItem item)
 		{
 			object value = ParameterLookup.ConvertText(item.GetAttr(IsUniqueAttr), typeof(bool), "");
-			return NameValidator.ParseBool(NameValidator.MM(value), false);
+			return NameValidator.ParseBool(NameValidator.FormatObject(value), false);
 		}
 
 		/// <summary>

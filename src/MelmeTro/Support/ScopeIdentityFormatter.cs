@@ -16,22 +16,22 @@ namespace MelmeTro.Support
         /// </summary>
         public override string Format(MelmeTro.MIRORELItem item, IdentityFunction function, string[] values, string[] parameters)
         {
-            string syh = connection.LastInsertTable;
-            if(syh == null || syh.Length <= 0)
+            string tableName = connection.LastInsertTable;
+            if(tableName == null || tableName.Length <= 0)
                 return null;
 
 			try {
             	// Only the first key column found is used, read from the first row of the query
             	// cache.
-            	ItemList<MelmeTro.MIRORELItem> linq = connection.GetItemsByMode(syh, 0);
-				foreach (MelmeTro.MIRORELItem message in linq)
+            	ItemList<MelmeTro.MIRORELItem> columns = connection.GetItemsByMode(tableName, 0);
+				foreach (MelmeTro.MIRORELItem column in columns)
 				{
-					if (SNUtils.GetAsBool(message.GetAttr(SchemaHelper.IsKeyAttr)))
+					if (SNUtils.GetAsBool(column.GetAttr(SchemaHelper.IsKeyAttr)))
 					{
-						string syh2 = message.GetAttr(SchemaHelper.ColumnNameAttr);
-						ItemList<MelmeTro.MIRORELItem> linq2 = connection.GetQueryCacheItems();
-						if (linq2 != null && linq2.Size() > 0) {
-							return linq2.Get(0).GetAttr(syh2);
+						string keyColumn = column.GetAttr(SchemaHelper.ColumnNameAttr);
+						ItemList<MelmeTro.MIRORELItem> cachedRows = connection.GetQueryCacheItems();
+						if (cachedRows != null && cachedRows.Size() > 0) {
+							return cachedRows.Get(0).GetAttr(keyColumn);
 						}
 					}
 				}

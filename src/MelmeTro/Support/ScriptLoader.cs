@@ -77,7 +77,7 @@ namespace MelmeTro.Support
             {
                 rsa.FromXmlString(File.ReadAllText(key));
                 byte[] value = rsa.SignData(Utf8(GetHash() + "\n" + other), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                return Unsigned() + SignatureTag + " type=\"" + sigtype + "\" hash=\"" + GetHash() + "\" other=\"" + FeedHelper.W(other) + "\" value=\"" + Convert.ToBase64String(value) + "\"/>";
+                return Unsigned() + SignatureTag + " type=\"" + sigtype + "\" hash=\"" + GetHash() + "\" other=\"" + FeedHelper.EscapeXml(other) + "\" value=\"" + Convert.ToBase64String(value) + "\"/>";
             }
         }
 

@@ -364,7 +364,7 @@ namespace MelmeTro.Support
             string[] colNames = new string[headerString.Length + 1];
             colNames[0] = "Id";
             Array.Copy(headerString, 0, colNames, 1, headerString.Length);
-            colNames = ColumnNameNormalizer.PY(colNames);
+            colNames = ColumnNameNormalizer.MakeUnique(colNames);
             Array.Copy(colNames, 1, headerString, 0, headerString.Length);
             return headerString;
         }

@@ -23,19 +23,19 @@ namespace MelmeTro.Support
             return s.Substring(start, end - start);
         }
 
-        public static string[] PH(string s, string separator)
+        public static string[] Split(string s, string separator)
         {
             return s.Split(new string[] { separator }, StringSplitOptions.None);
         }
 
-        public static Encoding w()
+        public static Encoding GetEncoding()
         {
             return Encoding.UTF8;
         }
 
-        public static byte[] H(string s)
+        public static byte[] GetBytes(string s)
         {
-            return w().GetBytes(s);
+            return GetEncoding().GetBytes(s);
         }
     }
 }

@@ -15,9 +15,9 @@ namespace MelmeTro.Support {
 
                   private MIRORELException exc;
 
-                  private bool isCustom;
-                  private string formatversion;
-                  private string id_regardless_vcard_def;
+                  private bool cardPropertyOnly;
+                  private string currentProperty;
+                  private string itemName;
 
 		  static string NL = "\r\n";
 
@@ -76,12 +76,12 @@ namespace MelmeTro.Support {
 		  /// </summary>
 		  public override void Initialize() {
 			sb = new TextBuffer();
-			names.Clear();
-			count.Clear();
+			propertyCounters.Clear();
+			parameterLists.Clear();
 			exc = null;
-			formatversion = "";
-			isCustom = false;
-			id_regardless_vcard_def = "unnamed";
+			currentProperty = "";
+			cardPropertyOnly = false;
+			itemName = "unnamed";
 		  }
 
 		  //
@@ -108,32 +108,32 @@ namespace MelmeTro.Support {
 			// Iterate through all the variables
 			string[] allkeys = ctx.GetInputItem().ListAttrs(prefix);
 			
-			StringList vitems = new StringList();
-			StringList vitems_custom = new StringList();
+			StringList standardKeys = new StringList();
+			StringList customKeys = new StringList();
 
 			for (int i = 0; i < allkeys.Length; i++) {
 			string key = allkeys[i];
 			if (VCardText.IsBlank(key)) continue;
 			
-			string keylc = "";
+			string keyPrefix = "";
 			string value = "";
 			value = allkeys[i];
 			// Keys of the form "params:<rest>" are not written as properties. Their values are
 			// collected as parameter lists for the properties they name.
-			int pknamepos = allkeys[i].IndexOf(':');
-			if (pknamepos > -1) {
-				keylc = allkeys[i].Substring(0, pknamepos).ToLower();
-				value = allkeys[i].Substring(pknamepos + 1);
+			int colonIndex = allkeys[i].IndexOf(':');
+			if (colonIndex > -1) {
+				keyPrefix = allkeys[i].Substring(0, colonIndex).ToLower();
+				value = allkeys[i].Substring(colonIndex + 1);
 			}
 
 			// The whole key is tested, so a key containing a colon is never treated as standard.
 			if (cardProperties.ContainsKey(key.ToUpper())) {
-				vitems.Add(key);
-			} else if (keylc.Equals("params")) {
+				standardKeys.Add(key);
+			} else if (keyPrefix.Equals("params")) {
 
 				// collect the parameter objects
 				int size = ctx.GetInputCount(key);
-				StringList someitems = new StringList(size);
+				StringList parameterValues = new StringList(size);
 
 				// A params key with nothing after the colon is still registered, with an empty
 				// list.
@@ -141,26 +141,26 @@ namespace MelmeTro.Support {
 				   for (int j = 0; j < size; j++) {
 					   // Reads key#1..key#size, one value per property instance, in the same order
 					   // WriteProperty reads the instances.
-					   someitems.Add(ctx.GetInput(key + "#" + (j + 1)));
+					   parameterValues.Add(ctx.GetInput(key + "#" + (j + 1)));
 				   }
 				}
-				count.Put(value, someitems);
+				parameterLists.Put(value, parameterValues);
 			} else {
 				if (!cardpropertyonly) {
-				vitems_custom.Add(key);
+				customKeys.Add(key);
 				}
 			}
 			}
 
 			// Standard properties are written before custom ones, whatever order the attributes
 			// come in.
-			for (int i = 0; i < vitems.Size(); i++) {
-				WriteProperty(stream, (string)vitems.GetAt(i), true);
+			for (int i = 0; i < standardKeys.Size(); i++) {
+				WriteProperty(stream, (string)standardKeys.GetAt(i), true);
 			}
 
 			if (!cardpropertyonly) {
-			for (int i = 0; i < vitems_custom.Size(); i++) {
-				WriteProperty(stream, (string)vitems_custom.GetAt(i), false);
+			for (int i = 0; i < customKeys.Size(); i++) {
+				WriteProperty(stream, (string)customKeys.GetAt(i), false);
 			}
 			}
 
@@ -173,7 +173,7 @@ namespace MelmeTro.Support {
 				throw exc;
 		  }  
    
-		  private void WriteProperty(System.IO.StreamWriter stream, string key, bool isRFC211) {
+		  private void WriteProperty(System.IO.StreamWriter stream, string key, bool isStandard) {
 			MIRORELContext ctx = GetContext();
 
 			// Instance 0 reads the bare key and later ones read key#2, key#3… Example: a count of
@@ -181,54 +181,54 @@ namespace MelmeTro.Support {
 			int count = ctx.GetInputCount(key);
 			if (count > 1) {
 				for (int idx = 0; idx < count; idx++) {
-					WritePropertyInstance(stream, key, idx, isRFC211);
+					WritePropertyInstance(stream, key, idx, isStandard);
 				}
 			} else {
-				WritePropertyInstance(stream, key, 0, isRFC211);
+				WritePropertyInstance(stream, key, 0, isStandard);
 			}
 		  }
 
-		  private void WritePropertyInstance(System.IO.StreamWriter stream, string key, int idx, bool isRFC211) {
+		  private void WritePropertyInstance(System.IO.StreamWriter stream, string key, int idx, bool isStandard) {
 			MIRORELContext ctx = GetContext();
 
 			// Get the key
-			string origkey = key;
-			string uckey = key.ToUpper();
+			string inputKey = key;
+			string propertyName = key.ToUpper();
 
-			int clonesep = uckey.IndexOf(':');
-			if (clonesep > -1) {
-				uckey = StringUtil.Substring(uckey, clonesep + 1);
+			int colonIndex = propertyName.IndexOf(':');
+			if (colonIndex > -1) {
+				propertyName = StringUtil.Substring(propertyName, colonIndex + 1);
 			}
 
 			if (idx > 0) {
-				origkey = origkey + "#" + (idx + 1);
+				inputKey = inputKey + "#" + (idx + 1);
 			}
 
-			if (!isRFC211) {
+			if (!isStandard) {
 				// The test is on the original key and is case-sensitive, so a key beginning with
 				// lower-case "x-" still gets the prefix.
 				if (!key.StartsWith("X-")) {
-					uckey = "X-CUSTOM-" + uckey;
+					propertyName = "X-CUSTOM-" + propertyName;
 				}
 			}
 
-			StringList ep = new StringList();
+			StringList parameters = new StringList();
 			// The same idx selects the parameter value, so the nth value of each params list goes
 			// with the nth instance.
-			CollectParameters(key, idx, ep);
+			CollectParameters(key, idx, parameters);
 
-			string value = ctx.GetInput(origkey);
+			string value = ctx.GetInput(inputKey);
 			
-			stream.Write(uckey);
+			stream.Write(propertyName);
 
 			// Params
-			if (ep.Size() > 0) {
-			  for (int i = 0; i < ep.Size(); i++) {
-				VCardParameter wkv = (VCardParameter)ep.GetAt(i);
+			if (parameters.Size() > 0) {
+			  for (int i = 0; i < parameters.Size(); i++) {
+				VCardParameter parameter = (VCardParameter)parameters.GetAt(i);
 				stream.Write(";");
-				stream.Write(wkv.Name);
+				stream.Write(parameter.Name);
 				stream.Write("=");
-				stream.Write(wkv.ToQuotedString());
+				stream.Write(parameter.ToQuotedString());
 			  }
 			}
 			// The value is written unescaped and unfolded. A missing value yields an empty value
@@ -242,20 +242,20 @@ namespace MelmeTro.Support {
 		  /// value for this instance, or when its key has nothing beyond the name plus one
 		  /// character.
 		  /// </summary>
-		  private void CollectParameters(string name, int idx, StringList all) {
-			KeyEnumerator it = count.Keys();
+		  private void CollectParameters(string name, int idx, StringList parameters) {
+			KeyEnumerator it = parameterLists.Keys();
 			while (it.HasMoreElements()) {
 
-			string k = (string)it.NextElement();
-			if (k.StartsWith(name) && k.Length > name.Length && !char.IsLetterOrDigit(k[name.Length])) {
+			string paramKey = (string)it.NextElement();
+			if (paramKey.StartsWith(name) && paramKey.Length > name.Length && !char.IsLetterOrDigit(paramKey[name.Length])) {
 
-			StringList v = (StringList)count.Get(k);
+			StringList values = (StringList)parameterLists.Get(paramKey);
 
-			if (idx < v.Size() && name.Length + 1 < k.Length) {
-				VCardParameter wkv = new VCardParameter();
-				wkv.Name = StringUtil.Substring(k, name.Length + 1).ToUpper();
-				wkv.Value = (string)v.GetAt(idx);
-				all.Add(wkv);
+			if (idx < values.Size() && name.Length + 1 < paramKey.Length) {
+				VCardParameter parameter = new VCardParameter();
+				parameter.Name = StringUtil.Substring(paramKey, name.Length + 1).ToUpper();
+				parameter.Value = (string)values.GetAt(idx);
+				parameters.Add(parameter);
 			}
 			}
 			}
@@ -267,23 +267,23 @@ namespace MelmeTro.Support {
 		  //
 		  public override void ReadFrom(System.IO.StreamReader stream) {
 			EnsureContext();
-			isCustom = MelmeTro.MIRORELUtils.GetAsBool(GetContext().GetInput("cardpropertyonly"));
+			cardPropertyOnly = MelmeTro.MIRORELUtils.GetAsBool(GetContext().GetInput("cardpropertyonly"));
 			VCardLineReader parser = new VCardLineReader(this);
 
 			// The whole stream is read before parsing because line unfolding needs the full text.
 			// Any read failure is reported with the same fixed message.
 			char[] buffer = new char[1024];
-			TextBuffer acc = new TextBuffer();
+			TextBuffer text = new TextBuffer();
 
-			int r = 0;
+			int length = 0;
 			try {
-			while ((r = stream.Read(buffer, 0, 1024)) > 0) {
-				acc.AppendChars(buffer, 0, r);
+			while ((length = stream.Read(buffer, 0, 1024)) > 0) {
+				text.AppendChars(buffer, 0, length);
 			}
 			} catch (Exception) {
 			throw new MIRORELException("mirorel:read", "Unable to read from the file.");
 			} 
-			parser.ParseLines(acc.ToText());
+			parser.ParseLines(text.ToText());
 			if (exc != null)
 				throw exc;
 		  }
@@ -291,107 +291,107 @@ namespace MelmeTro.Support {
 		  //
 		  // Handles a card item.
 		  //
-		  public void ParseProperty(string first, string rest) {
+		  public void ParseProperty(string name, string value) {
 			// Per-name counters number repeats within a card: the first TEL gets Index 1 and the
 			// third gives "tel#3". They are cleared on BEGIN, so numbering restarts per card.
-			formatversion = first.ToLower();
-			first = first.ToUpper();
+			currentProperty = name.ToLower();
+			name = name.ToUpper();
 
-			PropertyCounter wkf = null;
-			if (!names.ContainsKey(formatversion)) {
-				wkf = new PropertyCounter();
-				names.Put(formatversion, wkf);
+			PropertyCounter counter = null;
+			if (!propertyCounters.ContainsKey(currentProperty)) {
+				counter = new PropertyCounter();
+				propertyCounters.Put(currentProperty, counter);
 			} else {
-				wkf = (PropertyCounter)names.Get(formatversion);
-				wkf.Increment();
+				counter = (PropertyCounter)propertyCounters.Get(currentProperty);
+				counter.Increment();
 			}
 
 			MIRORELContext ctx = GetContext();
-			VCardTokenizer csv = new VCardTokenizer();
+			VCardTokenizer tokenizer = new VCardTokenizer();
 
 			// Without a context the counter is still bumped but nothing is output.
 			if (ctx == null)
 				return;
 
 			try {
-			if (first.Equals("BEGIN")) {
+			if (name.Equals("BEGIN")) {
 				// The cardpropertyonly option and an error of an earlier card outlast the reset.
-				bool custom = isCustom;
+				bool savedCardPropertyOnly = cardPropertyOnly;
 				MIRORELException error = exc;
 				Initialize();
-				isCustom = custom;
+				cardPropertyOnly = savedCardPropertyOnly;
 				exc = error;
 				sb.Append("<table>");
 				// Clears leftover attributes so values from the previous card do not leak into
 				// this one.
 				ctx.GetOutputItem().ClearAttrs("*");
-			} else if (first.Equals("END")) {
+			} else if (name.Equals("END")) {
 				sb.Append("</table>");
-				ctx.PushItem(id_regardless_vcard_def, sb.ToText());
-			} else if (first.Equals("SOURCE") || first.Equals("KIND") || first.Equals("BDAY") || first.Equals("ANNIVERSARY") || first.Equals("PRODID") || first.Equals("REV") || first.Equals("UID") || first.Equals("VERSION") || first.Equals("TITLE") || first.Equals("ROLE") || first.Equals("LANG") || first.Equals("TZ") || first.Equals("EMAIL") || first.Equals("XML") || first.Equals("NICKNAME") || first.Equals("ORG") || first.Equals("MEMBER") || first.Equals("RELATED") || first.Equals("CATEGORIES") || first.Equals("NOTE") || first.Equals("URL") || first.Equals("FBURL") || first.Equals("CALADRURI") || first.Equals("CALURI")) {
-				AddOutput(ctx, formatversion + "#" + wkf.Index, rest);
-			} else if (first.Equals("FN")) {
+				ctx.PushItem(itemName, sb.ToText());
+			} else if (name.Equals("SOURCE") || name.Equals("KIND") || name.Equals("BDAY") || name.Equals("ANNIVERSARY") || name.Equals("PRODID") || name.Equals("REV") || name.Equals("UID") || name.Equals("VERSION") || name.Equals("TITLE") || name.Equals("ROLE") || name.Equals("LANG") || name.Equals("TZ") || name.Equals("EMAIL") || name.Equals("XML") || name.Equals("NICKNAME") || name.Equals("ORG") || name.Equals("MEMBER") || name.Equals("RELATED") || name.Equals("CATEGORIES") || name.Equals("NOTE") || name.Equals("URL") || name.Equals("FBURL") || name.Equals("CALADRURI") || name.Equals("CALURI")) {
+				AddOutput(ctx, currentProperty + "#" + counter.Index, value);
+			} else if (name.Equals("FN")) {
 				// FN also names the pushed item. If the card has several FN lines, the last one
 				// wins.
-				id_regardless_vcard_def = rest;
-				AddOutput(ctx, formatversion + "#" + wkf.Index, rest);
-			} else if (first.Equals("N")) {
+				itemName = value;
+				AddOutput(ctx, currentProperty + "#" + counter.Index, value);
+			} else if (name.Equals("N")) {
 				
 				// Components are positional and trailing ones may be missing. These outputs carry
 				// no index, so a second N line overwrites the first.
-				StringList elems = new StringList(5);
-				csv.SetSeparator(';');
-				csv.SetText(rest);
-				while (csv.HasMore()) {
-					elems.Add(csv.NextToken());
+				StringList components = new StringList(5);
+				tokenizer.SetSeparator(';');
+				tokenizer.SetText(value);
+				while (tokenizer.HasMore()) {
+					components.Add(tokenizer.NextToken());
 				};
-				int size = elems.Size();
+				int size = components.Size();
 				if (size > 0) {
-					AddOutput(ctx, "familyname", VCardText.ToText(elems.GetAt(0)));
+					AddOutput(ctx, "familyname", VCardText.ToText(components.GetAt(0)));
 				if (size > 1) {
-					AddOutput(ctx, "givenname", VCardText.ToText(elems.GetAt(1)));
+					AddOutput(ctx, "givenname", VCardText.ToText(components.GetAt(1)));
 				if (size > 2) {
-					AddOutput(ctx, "additionalnames", VCardText.ToText(elems.GetAt(2)));
+					AddOutput(ctx, "additionalnames", VCardText.ToText(components.GetAt(2)));
 				if (size > 3) {
-					AddOutput(ctx, "honorificprefixes", VCardText.ToText(elems.GetAt(3)));
+					AddOutput(ctx, "honorificprefixes", VCardText.ToText(components.GetAt(3)));
 				if (size > 4) {
-					AddOutput(ctx, "honorificsuffixes", VCardText.ToText(elems.GetAt(4)));
+					AddOutput(ctx, "honorificsuffixes", VCardText.ToText(components.GetAt(4)));
 				}
 				}
 				}
 				}
 				}
-			} else if (first.Equals("PHOTO") || first.Equals("LOGO") || first.Equals("SOUND") || first.Equals("KEY")) {
+			} else if (name.Equals("PHOTO") || name.Equals("LOGO") || name.Equals("SOUND") || name.Equals("KEY")) {
 
 				// A "data:" value is split into media type, optional encoding before a comma, and
 				// payload. Example: "data:image/png;base64,AAAA" gives type "image/png", encoding
 				// "base64" and value "AAAA".
-				csv.SetSeparator(':');
-				csv.SetText(rest);
-				if (csv.HasMore() && csv.NextToken().ToLower().Equals("data")) { // inline
-				csv.SetSeparator(';');
-				if (csv.HasMore()) {
-					AddOutput(ctx, (formatversion + "_type#") + wkf.Index, csv.NextToken());
+				tokenizer.SetSeparator(':');
+				tokenizer.SetText(value);
+				if (tokenizer.HasMore() && tokenizer.NextToken().ToLower().Equals("data")) { // inline
+				tokenizer.SetSeparator(';');
+				if (tokenizer.HasMore()) {
+					AddOutput(ctx, (currentProperty + "_type#") + counter.Index, tokenizer.NextToken());
 				}
-				if (csv.Remainder().IndexOf(",") > -1) {
-					csv.SetSeparator(',');
-					if (csv.HasMore()) {
-					AddOutput(ctx, (formatversion + "_encoding#") + wkf.Index, csv.NextToken());
+				if (tokenizer.Remainder().IndexOf(",") > -1) {
+					tokenizer.SetSeparator(',');
+					if (tokenizer.HasMore()) {
+					AddOutput(ctx, (currentProperty + "_encoding#") + counter.Index, tokenizer.NextToken());
 					}
 				}
-				AddOutput(ctx, formatversion + "#" + wkf.Index, csv.Remainder());
+				AddOutput(ctx, currentProperty + "#" + counter.Index, tokenizer.Remainder());
 				} else {
 				// Any value not starting with "data:" is kept whole and typed as URI.
-				AddOutput(ctx, (formatversion + "_type#") + wkf.Index, "URI");
-				AddOutput(ctx, formatversion + "#" + wkf.Index, rest);
+				AddOutput(ctx, (currentProperty + "_type#") + counter.Index, "URI");
+				AddOutput(ctx, currentProperty + "#" + counter.Index, value);
 				}
-			}  else if (first.Equals("GENDER")) {
+			}  else if (name.Equals("GENDER")) {
 				// Only the first character counts, case-insensitively. Blank or unrecognised
 				// values map to "unknown".
 				string gender = "unknown";
-				if (!VCardText.IsBlank(rest)) {
-					char test = rest.ToUpper()[0];
-					switch (test) { 
+				if (!VCardText.IsBlank(value)) {
+					char genderCode = value.ToUpper()[0];
+					switch (genderCode) { 
 					case 'M':
 						gender = "male";
 						break;
@@ -413,29 +413,29 @@ namespace MelmeTro.Support {
 					}
 				} 
 				AddOutput(ctx, "gender", gender); 
-			} else if (first.Equals("ADR")) {
+			} else if (name.Equals("ADR")) {
 				// The seven positional components map to pobox, ext, street, locality, region,
 				// code and country, all sharing the property's index.
-				StringList elems = new StringList(5);
-				csv.SetSeparator(';');
-				csv.SetText(rest);
-				while (csv.HasMore()) {
-					elems.Add(csv.NextToken());
+				StringList components = new StringList(5);
+				tokenizer.SetSeparator(';');
+				tokenizer.SetText(value);
+				while (tokenizer.HasMore()) {
+					components.Add(tokenizer.NextToken());
 				};
-				if (0 < elems.Size()) {
-					AddOutput(ctx, "adr_pobox#" + wkf.Index, VCardText.ToText(elems.GetAt(0)));
-				if (1 < elems.Size()) {
-					AddOutput(ctx, "adr_ext#" + wkf.Index, VCardText.ToText(elems.GetAt(1)));
-				if (2 < elems.Size()) {
-					AddOutput(ctx, "adr_street#" + wkf.Index, VCardText.ToText(elems.GetAt(2)));
-				if (3 < elems.Size()) {
-					AddOutput(ctx, "adr_locality#" + wkf.Index, VCardText.ToText(elems.GetAt(3)));
-				if (4 < elems.Size()) {
-					AddOutput(ctx, "adr_region#" + wkf.Index, VCardText.ToText(elems.GetAt(4)));
-				if (5 < elems.Size()) {
-					AddOutput(ctx, "adr_code#" + wkf.Index, VCardText.ToText(elems.GetAt(5)));
-				if (6 < elems.Size()) {
-					AddOutput(ctx, "adr_country#" + wkf.Index, VCardText.ToText(elems.GetAt(6)));
+				if (0 < components.Size()) {
+					AddOutput(ctx, "adr_pobox#" + counter.Index, VCardText.ToText(components.GetAt(0)));
+				if (1 < components.Size()) {
+					AddOutput(ctx, "adr_ext#" + counter.Index, VCardText.ToText(components.GetAt(1)));
+				if (2 < components.Size()) {
+					AddOutput(ctx, "adr_street#" + counter.Index, VCardText.ToText(components.GetAt(2)));
+				if (3 < components.Size()) {
+					AddOutput(ctx, "adr_locality#" + counter.Index, VCardText.ToText(components.GetAt(3)));
+				if (4 < components.Size()) {
+					AddOutput(ctx, "adr_region#" + counter.Index, VCardText.ToText(components.GetAt(4)));
+				if (5 < components.Size()) {
+					AddOutput(ctx, "adr_code#" + counter.Index, VCardText.ToText(components.GetAt(5)));
+				if (6 < components.Size()) {
+					AddOutput(ctx, "adr_country#" + counter.Index, VCardText.ToText(components.GetAt(6)));
 				}
 				}
 				}
@@ -443,54 +443,54 @@ namespace MelmeTro.Support {
 				}
 				}
 				} 
-			} else if (first.Equals("TEL")) {
+			} else if (name.Equals("TEL")) {
 
 				// A scheme up to the first colon is dropped. Example: "tel:+1-555-0100;ext=42"
 				// gives tel "+1-555-0100" and ext "42"; "+1-555-0100" stays as it is.
-				csv.SetText(rest);
-				csv.SetSeparator(':');
-				if (rest.IndexOf(':') > -1) {
-					csv.NextToken();
+				tokenizer.SetText(value);
+				tokenizer.SetSeparator(':');
+				if (value.IndexOf(':') > -1) {
+					tokenizer.NextToken();
 				}
-				string rawv = VCardText.ToText(csv.Remainder());
-				if (rawv.IndexOf("ext") > -1) {
-				csv.SetSeparator(';');
-				rawv = csv.NextToken();
-				csv.SetSeparator('=');
-				csv.NextToken();
-				AddOutput(ctx, "ext#" + wkf.Index, VCardText.ToText(csv.Remainder()));
+				string number = VCardText.ToText(tokenizer.Remainder());
+				if (number.IndexOf("ext") > -1) {
+				tokenizer.SetSeparator(';');
+				number = tokenizer.NextToken();
+				tokenizer.SetSeparator('=');
+				tokenizer.NextToken();
+				AddOutput(ctx, "ext#" + counter.Index, VCardText.ToText(tokenizer.Remainder()));
 				}
-				AddOutput(ctx, "tel#" + wkf.Index, rawv);
+				AddOutput(ctx, "tel#" + counter.Index, number);
 
-			} else if (first.Equals("IMPP")) {
+			} else if (name.Equals("IMPP")) {
 
 				// Example: "sip:x" gives protocol "sip" and address "x".
-				csv.SetSeparator(':');
-				csv.SetText(rest);
-				AddOutput(ctx, "impp_protocol#" + wkf.Index, VCardText.ToText(csv.NextToken()));
-				AddOutput(ctx, "impp#" + wkf.Index, VCardText.ToText(csv.NextToken()));
-			} else if (first.Equals("GEO")) {
+				tokenizer.SetSeparator(':');
+				tokenizer.SetText(value);
+				AddOutput(ctx, "impp_protocol#" + counter.Index, VCardText.ToText(tokenizer.NextToken()));
+				AddOutput(ctx, "impp#" + counter.Index, VCardText.ToText(tokenizer.NextToken()));
+			} else if (name.Equals("GEO")) {
 
 				// A "geo:" scheme is dropped, so the coordinates remain.
-				csv.SetSeparator(':');
-				csv.SetText(rest);
-				if (rest.IndexOf(':') > -1) {
-					csv.NextToken();
+				tokenizer.SetSeparator(':');
+				tokenizer.SetText(value);
+				if (value.IndexOf(':') > -1) {
+					tokenizer.NextToken();
 				}
-				AddOutput(ctx, "geo#" + wkf.Index, VCardText.ToText(csv.Remainder()));
-			} else if (first.Equals("CLIENTPIDMAP")) {
+				AddOutput(ctx, "geo#" + counter.Index, VCardText.ToText(tokenizer.Remainder()));
+			} else if (name.Equals("CLIENTPIDMAP")) {
 
-				csv.SetSeparator(';');
-				csv.SetText(rest);
+				tokenizer.SetSeparator(';');
+				tokenizer.SetText(value);
 				// The first ';' field becomes part of the output name and the second is the value.
 				// Example: "1;v" gives "clientpidmap_1" = "v".
-				AddOutput(ctx, formatversion + "_" + VCardText.ToText(csv.NextToken()), VCardText.ToText(csv.NextToken()));
-			} else if (!isCustom) {
-				AddOutput(ctx, first + "#" + wkf.Index, rest);
+				AddOutput(ctx, currentProperty + "_" + VCardText.ToText(tokenizer.NextToken()), VCardText.ToText(tokenizer.NextToken()));
+			} else if (!cardPropertyOnly) {
+				AddOutput(ctx, name + "#" + counter.Index, value);
 			}
 
-			} catch (MIRORELException re) {
-				exc = re;
+			} catch (MIRORELException ex) {
+				exc = ex;
 			} 
 		  }
 
@@ -508,8 +508,8 @@ namespace MelmeTro.Support {
 
 				ctx.SetOutput(name, cell);
 			}	
-			} catch (MIRORELException re) {
-				exc = re;
+			} catch (MIRORELException ex) {
+				exc = ex;
 			}
 		  }
 
@@ -520,20 +520,20 @@ namespace MelmeTro.Support {
 			MIRORELContext ctx = GetContext();
 			if (ctx != null) {
 
-			PropertyCounter wkf = (PropertyCounter)names.Get(formatversion);
+			PropertyCounter counter = (PropertyCounter)propertyCounters.Get(currentProperty);
 				try {
-				ctx.SetOutput(formatversion + "_" + key + "#" + wkf.Index, value);
-				} catch (MIRORELException re) {
-					exc = re;
+				ctx.SetOutput(currentProperty + "_" + key + "#" + counter.Index, value);
+				} catch (MIRORELException ex) {
+					exc = ex;
 				}
 			}
 		  }
 
 	  /// <summary>
-	  /// names holds the per-property counters used when reading. count holds the parameter value
-	  /// lists used when writing.
+	  /// propertyCounters holds the per-property counters used when reading. parameterLists holds
+	  /// the parameter value lists used when writing.
 	  /// </summary>
-	  private AttributeMap names = new AttributeMap();
-	  private AttributeMap count = new AttributeMap();
+	  private AttributeMap propertyCounters = new AttributeMap();
+	  private AttributeMap parameterLists = new AttributeMap();
 	}
 }

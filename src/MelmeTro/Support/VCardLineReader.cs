@@ -2,12 +2,12 @@ namespace MelmeTro.Support {
 
 	internal sealed class VCardLineReader {
 
-		IVCardConsumer pc;
-		VCardTokenizer ser;
+		IVCardConsumer consumer;
+		VCardTokenizer tokenizer;
 
-		public VCardLineReader(IVCardConsumer pc) {
-			this.pc = pc;
-			ser = new VCardTokenizer();
+		public VCardLineReader(IVCardConsumer consumer) {
+			this.consumer = consumer;
+			tokenizer = new VCardTokenizer();
 		}
 
 		public void ParseLines(string s) {
@@ -15,17 +15,17 @@ namespace MelmeTro.Support {
 			// so input separated by bare LF is read as a single line.
 			s = s.Replace("\r\n ", "");
 			int pos = 0;
-			int newpos = 0;
+			int lineEnd = 0;
 			while(pos < s.Length) {
-				newpos = s.IndexOf("\r\n", pos);
-				if (newpos == -1) {
-					newpos = s.Length;
+				lineEnd = s.IndexOf("\r\n", pos);
+				if (lineEnd == -1) {
+					lineEnd = s.Length;
 				}
-				string wkl = StringUtil.Substring(s, pos, newpos);
-				wkl = wkl.Trim();
-				ParseLine(wkl);
+				string line = StringUtil.Substring(s, pos, lineEnd);
+				line = line.Trim();
+				ParseLine(line);
 				// Skips the CRLF. A final line without one ends at the text's end.
-				pos = newpos + 2;
+				pos = lineEnd + 2;
 			}
 		}
 
@@ -34,23 +34,23 @@ namespace MelmeTro.Support {
 		/// reported before its parameters. Example: "TEL;TYPE=work:+1" gives ParseProperty("TEL",
 		/// "+1") and then SetIndexedOutput("TYPE", "work").
 		/// </summary>
-		private void ParseLine(string code) {
-			ser.SetSeparator(':');
-			ser.SetText(code);
-			string k = ser.NextToken();
-			string v = ser.Remainder();
+		private void ParseLine(string line) {
+			tokenizer.SetSeparator(':');
+			tokenizer.SetText(line);
+			string nameAndParameters = tokenizer.NextToken();
+			string value = tokenizer.Remainder();
 
-			ser.SetSeparator(';');
-			ser.SetText(k);
+			tokenizer.SetSeparator(';');
+			tokenizer.SetText(nameAndParameters);
 
-			if (pc != null) {
-				if (ser.HasMore()) {
-					pc.ParseProperty(ser.NextToken(), v);
+			if (consumer != null) {
+				if (tokenizer.HasMore()) {
+					consumer.ParseProperty(tokenizer.NextToken(), value);
 				}
 
-				while (ser.HasMore()) {
-					VCardParameter wkv = ParseParameter(ser.NextToken(), '=');
-					pc.SetIndexedOutput(wkv.Name, wkv.GetDecodedValue());
+				while (tokenizer.HasMore()) {
+					VCardParameter parameter = ParseParameter(tokenizer.NextToken(), '=');
+					consumer.SetIndexedOutput(parameter.Name, parameter.GetDecodedValue());
 				}
 			}
 		}
@@ -59,16 +59,16 @@ namespace MelmeTro.Support {
 		/// The name is the text before the first '='. Without '=' the whole string becomes the name
 		/// and the value is "", which decodes to null.
 		/// </summary>
-		private VCardParameter ParseParameter(string s, char c) {
-			VCardTokenizer ser = new VCardTokenizer();
-			VCardParameter R = new VCardParameter();
-			ser.SetSeparator(c);
-			ser.SetText(s);
-			if (ser.HasMore()) {
-				R.Name = ser.NextToken();
+		private VCardParameter ParseParameter(string s, char separator) {
+			VCardTokenizer parameterTokenizer = new VCardTokenizer();
+			VCardParameter parameter = new VCardParameter();
+			parameterTokenizer.SetSeparator(separator);
+			parameterTokenizer.SetText(s);
+			if (parameterTokenizer.HasMore()) {
+				parameter.Name = parameterTokenizer.NextToken();
 			}
-			R.Value = ser.Remainder();
-			return R;
+			parameter.Value = parameterTokenizer.Remainder();
+			return parameter;
 		}
 	}
 }

@@ -11,41 +11,41 @@ namespace MelmeTro.Support {
 	  /// </summary>
 	  public string GetDecodedValue() {
 		if (VCardText.IsBlank(Value)) return null;
-		TextBuffer jst = new TextBuffer(Value.Length);
-		bool qc = false;
+		TextBuffer result = new TextBuffer(Value.Length);
+		bool escaped = false;
 		for (int i = 0; i < Value.Length; i++) {
-		char t = Value[i];
-		switch (t) {
+		char ch = Value[i];
+		switch (ch) {
 			case '\\':
-				if (qc) {
-					jst.Append(t);
-				   qc = false;
+				if (escaped) {
+					result.Append(ch);
+				   escaped = false;
 				} else 
-					qc = true;
+					escaped = true;
 				break;
 			case '"':
-				if (qc) {
-					jst.Append(t);
-				qc = false;
+				if (escaped) {
+					result.Append(ch);
+				escaped = false;
 				}
 				break;
 			case 'n':
-				if (qc) {
-					jst.Append('\n');
-					qc = false;
+				if (escaped) {
+					result.Append('\n');
+					escaped = false;
 				} else {
-					jst.Append(t);
+					result.Append(ch);
 				}
 				break;
 			default:
-				if (qc) {
-					qc = false;
+				if (escaped) {
+					escaped = false;
 				}
-				jst.Append(t);
+				result.Append(ch);
 				break;
 		}
 		}
-		return jst.ToText();
+		return result.ToText();
 	  }
 
 	  /// <summary>
@@ -53,12 +53,12 @@ namespace MelmeTro.Support {
 	  /// returned as-is.
 	  /// </summary>
 	  public string ToQuotedString() {
-		string R = VCardText.ToText(Value);
-		if (R.IndexOf(',') > -1) {
-			R = R.Replace("\"", "\\\"");
-			R = "\"" + R + "\"";
+		string result = VCardText.ToText(Value);
+		if (result.IndexOf(',') > -1) {
+			result = result.Replace("\"", "\\\"");
+			result = "\"" + result + "\"";
 		}
-		return R;
+		return result;
 	  }
 	}
 }

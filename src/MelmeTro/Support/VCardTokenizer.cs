@@ -34,29 +34,29 @@ namespace MelmeTro.Support {
 		}
 
 		public string NextToken() {
-			string R = "";
-			bool qt = false;
+			string token = "";
+			bool inQuotes = false;
 			start += length;
 			length = 0;
 			while ((start + length) < text.Length) {
 			   char c = text[start + length];
 			   // Separators inside double quotes do not split. The quotes stay in the token.
 			   if (c == '"')
-		  	      qt = !qt;
-			   if (c == separator && !qt) {
+		  	      inQuotes = !inQuotes;
+			   if (c == separator && !inQuotes) {
 				// An empty field returns "" and its separator is still consumed.
 				if (length > 0) {
-					R = StringUtil.Substring(text, start, start + length);
+					token = StringUtil.Substring(text, start, start + length);
 				}
 				length++;
-				return R;
+				return token;
 			   } else 
 				length++;
 			}
 			if (length > 0) {
-				R = StringUtil.Substring(text, start, start + length);
+				token = StringUtil.Substring(text, start, start + length);
 			}
-			return R;
+			return token;
 		}
 	
 		/// <summary>

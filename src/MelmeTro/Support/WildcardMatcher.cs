@@ -4,103 +4,103 @@ namespace MelmeTro.Support {
     /// class with ranges such as &lt;a-z&gt;.
     /// </summary>
     internal sealed class WildcardMatcher {
-        internal static bool MatchesPattern(string l, string P) {
-            int g = 0, h = 0;
+        internal static bool MatchesPattern(string text, string pattern) {
+            int patternIndex = 0, textIndex = 0;
             while (true) {
-                bool k = !(P.Length == g);
-                if (!k) {
-                    return l.Length == h;
+                bool test = !(pattern.Length == patternIndex);
+                if (!test) {
+                    return text.Length == textIndex;
                 }
-                k = (l.Length != h || P[g] == '*');
-                if (!k) {
+                test = (text.Length != textIndex || pattern[patternIndex] == '*');
+                if (!test) {
                     return false;
                 }
 
-                k = !(P[g] == '*');
-                if (!k) {
-                    g++;
-                    k = !(P.Length == g);
-                    if (!k) {
+                test = !(pattern[patternIndex] == '*');
+                if (!test) {
+                    patternIndex++;
+                    test = !(pattern.Length == patternIndex);
+                    if (!test) {
                         return true;
                     }
 
                     while (true) {
                         // Backtracks by trying the rest of the pattern at each remaining suffix of
                         // l.
-                        k = !MatchesPattern(StringUtil.Substring(l, h), StringUtil.Substring(P, g));
-                        if (!k) {
+                        test = !MatchesPattern(StringUtil.Substring(text, textIndex), StringUtil.Substring(pattern, patternIndex));
+                        if (!test) {
                             return true;
                         }
-                        k = !(l.Length == h);
-                        if (!k) {
+                        test = !(text.Length == textIndex);
+                        if (!test) {
                             return false;
                         }
-                        h++;
+                        textIndex++;
                     }
                 }
                 else {
-                    k = !(P[g] == '?');
-                    if (!k) {
-                        g++;
-                        h++;
+                    test = !(pattern[patternIndex] == '?');
+                    if (!test) {
+                        patternIndex++;
+                        textIndex++;
                     }
                     else {
-                        k = !(P[g] == ClassStartChar);
-                        if (!k) {
-                            g++;
+                        test = !(pattern[patternIndex] == ClassStartChar);
+                        if (!test) {
+                            patternIndex++;
                             while (true) {
-                                k = P[g] != ClassEndChar && !(P.Length == g);
-                                if (!k) {
+                                test = pattern[patternIndex] != ClassEndChar && !(pattern.Length == patternIndex);
+                                if (!test) {
                                     return false;
                                 }
-                                k = !(P[g] == l[h]);
-                                if (!k) {
+                                test = !(pattern[patternIndex] == text[textIndex]);
+                                if (!test) {
                                     break;
                                 }
-                                k = !(P[g + 1] == '-');
-                                if (!k) {
-                                    k = P.Length > g + 2;
-                                    if (!k) {
+                                test = !(pattern[patternIndex + 1] == '-');
+                                if (!test) {
+                                    test = pattern.Length > patternIndex + 2;
+                                    if (!test) {
                                         return false;
                                     }
-                                    char d = P[g + 2];
-                                    k = P[g] > l[h] || d < l[h];
-                                    if (!k) {
+                                    char rangeEnd = pattern[patternIndex + 2];
+                                    test = pattern[patternIndex] > text[textIndex] || rangeEnd < text[textIndex];
+                                    if (!test) {
                                         break;
                                     }
-                                    k = P[g] < l[h] || d > l[h];
-                                    if (!k) {
+                                    test = pattern[patternIndex] < text[textIndex] || rangeEnd > text[textIndex];
+                                    if (!test) {
                                         break;
                                     }
-                                    g += 2;
+                                    patternIndex += 2;
                                 }
-                                g++;
+                                patternIndex++;
                             }
 
                             // Skips to the closing '>', so matching continues after the class.
                             while (true) {
-                                k = !(P.Length == g);
-                                if (!k) {
-                                    g--;
+                                test = !(pattern.Length == patternIndex);
+                                if (!test) {
+                                    patternIndex--;
                                     break;
                                 }
-                                g++;
-                                k = !(P[g] == ClassEndChar);
-                                if (!k) {
+                                patternIndex++;
+                                test = !(pattern[patternIndex] == ClassEndChar);
+                                if (!test) {
                                     break;
                                 }
                             }
 
-                            g++;
-                            h++;
+                            patternIndex++;
+                            textIndex++;
                         }
                         else {
-                            k = P[g] == l[h];
-                            if (!k) {
+                            test = pattern[patternIndex] == text[textIndex];
+                            if (!test) {
                                 return false;
                             }
-                            g++;
-                            h++;
+                            patternIndex++;
+                            textIndex++;
                         }
                     }
                 }

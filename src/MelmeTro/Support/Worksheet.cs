@@ -66,7 +66,7 @@ namespace MelmeTro.Support
 			{
 				// Only coordinates rejected by the range check raise; values are stored without
 				// further checks.
-				throw new WorksheetException(ErrorCode.B, "Index out of range.");
+				throw new WorksheetException(ErrorCode.General, "Index out of range.");
 			}
 
 			Cell cell = sheetData.GetOrAddCell(row, column, true);
@@ -132,7 +132,7 @@ namespace MelmeTro.Support
 			bool empty = string.IsNullOrEmpty(name);
 			if (empty)
 			{
-				throw new WorksheetException(ErrorCode.cri, "The name cannot be null or empty.");
+				throw new WorksheetException(ErrorCode.InvalidName, "The name cannot be null or empty.");
 			}
 
 			this.name = name;
@@ -150,9 +150,9 @@ namespace MelmeTro.Support
 			// exception leaves it false.
 			IsLoaded = false;
 			reader = new XmlPullReader(xml);
-			while (reader.Mo())
+			while (reader.HasMore())
 			{
-				parser.fZ(reader.MU());
+				parser.fZ(reader.NextToken());
 			}
 			IsLoaded = true;
 		}
@@ -168,9 +168,9 @@ namespace MelmeTro.Support
 					element = enumerator.get_Current();
 					if (element.Tag.Equals("sheetData"))
 					{
-						builder.MG("sheetData");
-						builder.Mn(sheetData.ToXml());
-						builder.Mo();
+						builder.StartElement("sheetData");
+						builder.AppendRaw(sheetData.ToXml());
+						builder.EndElement();
 						continue;
 					}
 
@@ -179,17 +179,17 @@ namespace MelmeTro.Support
 						// The dimension is recomputed from the non-blank cells on every write
 						// instead of reusing the parsed value.
 						Dimension = new CellRange(this, this.GetMinRow(), this.GetMinColumn(), this.GetMaxRow(), this.GetMaxColumn());
-						builder.MG("dimension");
-						builder.PT("ref", Dimension.ToString());
-						builder.Mn();
+						builder.StartElement("dimension");
+						builder.AddAttribute("ref", Dimension.ToString());
+						builder.EndEmptyElement();
 						continue;
 					}
 
-					builder.Mn(element.ToXml());
+					builder.AppendRaw(element.ToXml());
 				}
 			}
 
-			builder.Mo();
+			builder.EndElement();
 			string xml = builder.ToString();
 			return xml;
 		}
@@ -221,7 +221,7 @@ namespace MelmeTro.Support
 
 		internal void StopReading()
 		{
-			reader.Mn();
+			reader.Stop();
 		}
 
 		internal void NotifyChanged(int row, int column)
@@ -407,7 +407,7 @@ namespace MelmeTro.Support
 		{
 			if (element.Equals("c"))
 			{
-				reader.MH();
+				reader.TakeText();
 				return ;
 			}
 
@@ -495,12 +495,12 @@ namespace MelmeTro.Support
 						break;
 				}
 
-				reader.MH();
+				reader.TakeText();
 				return ;
 			}
 			else if (element.Equals("is"))
 			{
-				currentCell.SetRawText(reader.MH());
+				currentCell.SetRawText(reader.TakeText());
 				return ;
 			}
 
@@ -551,12 +551,12 @@ namespace MelmeTro.Support
 					}
 				}
 
-				reader.MH();
+				reader.TakeText();
 				return ;
 			}
 			else if (element.Equals("row"))
 			{
-				reader.MH();
+				reader.TakeText();
 				if (TrackRowChanges && changeListener != null)
 				{
 					changeListener.AdvanceRow(currentRow.RowIndex);
@@ -567,7 +567,7 @@ namespace MelmeTro.Support
 
 			if (element.Equals("sheetData"))
 			{
-				reader.MH();
+				reader.TakeText();
 				return ;
 			}
 
@@ -575,7 +575,7 @@ namespace MelmeTro.Support
 			// unchanged.
 			if (element.Equals("autoFilter") || element.Equals("dimension") || element.Equals("cellWatches") || element.Equals("colBreaks") || element.Equals("cols") || element.Equals("conditionalFormatting") || element.Equals("controls") || element.Equals("customProperties") || element.Equals("customSheetViews") || element.Equals("dataConsolidate") || element.Equals("dataValidations") || element.Equals("drawing") || element.Equals("drawingHF") || element.Equals("headerFooter") || element.Equals("hyperlinks") || element.Equals("ignoredErrors") || element.Equals("legacyDrawing") || element.Equals("legacyDrawingHF") || element.Equals("mergeCells") || element.Equals("oleObjects") || element.Equals("pageMargins") || element.Equals("pageSetup") || element.Equals("phoneticPr") || element.Equals("picture") || element.Equals("printOptions") || element.Equals("protectedRanges") || element.Equals("rowBreaks") || element.Equals("scenarios") || element.Equals("sheetCalcPr") || element.Equals("sheetFormatPr") || element.Equals("sheetPr") || element.Equals("sheetProtection") || element.Equals("sheetViews") || element.Equals("sortState") || element.Equals("tableParts") || element.Equals("webPublishItems"))
 			{
-				elements.Add(XmlElement.CreateWithText(element, reader.MH()));
+				elements.Add(XmlElement.CreateWithText(element, reader.TakeText()));
 			}
 		}
 
@@ -631,11 +631,11 @@ namespace MelmeTro.Support
 			}
 			else if (element.Equals("worksheet"))
 			{
-				elements.Add(XmlElement.CreateWithText("worksheet", reader.MH()));
+				elements.Add(XmlElement.CreateWithText("worksheet", reader.TakeText()));
 			}
 			else if (element.Equals("sheetData"))
 			{
-				elements.Add(XmlElement.CreateWithText("sheetData", reader.MH()));
+				elements.Add(XmlElement.CreateWithText("sheetData", reader.TakeText()));
 			}
 			else if (element.Equals("dimension"))
 			{

@@ -4,51 +4,51 @@ namespace MelmeTro.Support
 	using System.Text;
 
 	/// <summary>
-	/// Writes XML under a root whose start tag the caller supplies as raw text: MG opens a child,
-	/// PT adds an attribute, Mn() ends the open tag as empty, Mn(text) appends raw text, Mo() closes
-	/// the innermost open element (the root last).
+	/// Writes XML under a root whose start tag the caller supplies as raw text: StartElement opens a child,
+	/// AddAttribute adds an attribute, EndEmptyElement ends the open tag as empty, AppendRaw appends
+	/// raw text, EndElement closes the innermost open element (the root last).
 	/// </summary>
 	internal sealed class XmlBuilder
 	{
 		private StringBuilder text = new StringBuilder();
-		private Stack<string> open = new Stack<string>();
+		private Stack<string> openElements = new Stack<string>();
 		private bool tagOpen;
 
 		public XmlBuilder(string root)
 		{
-			open.Push(root);
+			openElements.Push(root);
 		}
 
-		public void MG(string tag)
+		public void StartElement(string tag)
 		{
 			EndTag();
 			text.Append('<').Append(tag);
-			open.Push(tag);
+			openElements.Push(tag);
 			tagOpen = true;
 		}
 
-		public void PT(string name, string value)
+		public void AddAttribute(string name, string value)
 		{
-			text.Append(' ').Append(name).Append("=\"").Append(FeedHelper.W(value)).Append('"');
+			text.Append(' ').Append(name).Append("=\"").Append(FeedHelper.EscapeXml(value)).Append('"');
 		}
 
-		public void Mn()
+		public void EndEmptyElement()
 		{
 			text.Append("/>");
-			open.Pop();
+			openElements.Pop();
 			tagOpen = false;
 		}
 
-		public void Mn(string raw)
+		public void AppendRaw(string raw)
 		{
 			EndTag();
 			text.Append(raw);
 		}
 
-		public void Mo()
+		public void EndElement()
 		{
 			EndTag();
-			text.Append("</").Append(open.Pop()).Append('>');
+			text.Append("</").Append(openElements.Pop()).Append('>');
 		}
 
 		public override string ToString()

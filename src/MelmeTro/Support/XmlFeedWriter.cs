@@ -40,18 +40,18 @@ namespace MelmeTro.Support
             this.EnsureContext();
             XmlParseSession session = new XmlParseSession(this, new object());
 
-            session.PV(false);
-            session.Pc(false);
+            session.SetProcessNamespaces(false);
+            session.SetKeepChildren(false);
             this.ParseSession = session;
 
-            char[] array = new char[1024];
+            char[] chunk = new char[1024];
             StringAccumulator buffer = new StringAccumulator();
             int length = 0;
             try
             {
-                while ((length = reader.Read(array, 0, 1024)) > 0)
+                while ((length = reader.Read(chunk, 0, 1024)) > 0)
                 {
-                    buffer.AppendChars(array, 0, length);
+                    buffer.AppendChars(chunk, 0, length);
                 }
             }
             catch (System.Exception )
@@ -59,7 +59,7 @@ namespace MelmeTro.Support
                 throw new MelmeTro.MIRORELException("mirorel:read", "Unable to read from the file.");
             }
 
-            session.PR(buffer.ToText());
+            session.Parse(buffer.ToText());
             if (this.parseError != null)
             {
                 throw new MelmeTro.MIRORELException("mirorel:read", this.parseError.Message);
@@ -75,43 +75,43 @@ namespace MelmeTro.Support
 
             try
             {
-                string attr = inputItem.GetAttr("prefix");
-                string[] array = new string[0];
-                if (attr == null || attr.Equals(""))
+                string prefix = inputItem.GetAttr("prefix");
+                string[] names = new string[0];
+                if (prefix == null || prefix.Equals(""))
                 {
-                    array = inputItem.ListAttrs();
+                    names = inputItem.ListAttrs();
                 }
                 else
                 {
-                    if (attr.IndexOf(":") == -1)
+                    if (prefix.IndexOf(":") == -1)
                     {
-                        attr += ":*";
+                        prefix += ":*";
                     }
 
-                    array = inputItem.ListAttrs(attr);
+                    names = inputItem.ListAttrs(prefix);
                 }
 
                 StringAccumulator content = new StringAccumulator();
                 this.OutputBuffer.Append("<table>");
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < names.Length; i++)
                 {
-                    string text = array[i];
+                    string name = names[i];
                     string value = "";
                     this.OutputBuffer.Append("<tr>");
-                    int attrCount = inputItem.GetAttrCount(text);
+                    int attrCount = inputItem.GetAttrCount(name);
                     if (attrCount > 1)
                     {
                         for (int j = 0; j < attrCount; j++)
                         {
-                            string key = text + "#" + (j + 1);
+                            string key = name + "#" + (j + 1);
                             value = inputItem.GetAttr(key);
                             this.WriteElement(content, key, value);
                         }
                     }
                     else
                     {
-                        value = inputItem.GetAttr(text);
-                        this.WriteElement(content, text, value);
+                        value = inputItem.GetAttr(name);
+                        this.WriteElement(content, name, value);
                     }
 
                     this.OutputBuffer.Append("");
@@ -152,10 +152,10 @@ namespace MelmeTro.Support
             if (!this.IsContentElement(name))
             {
                 name = name.Replace('@', '_');
-                int num = name.IndexOf('#');
-                if (num > -1)
+                int hashIndex = name.IndexOf('#');
+                if (hashIndex > -1)
                 {
-                    name = StringUtils.Substring(name, 0, num);
+                    name = StringUtils.Substring(name, 0, hashIndex);
                 }
 
                 if (name.StartsWith(this.NamespacePrefix() + ":"))
@@ -183,8 +183,8 @@ namespace MelmeTro.Support
                 int i = 0;
                 while (true)
                 {
-                    int num = text.IndexOfAny(XmlFeedWriter.SpecialChars, i);
-                    if (num == -1)
+                    int specialIndex = text.IndexOfAny(XmlFeedWriter.SpecialChars, i);
+                    if (specialIndex == -1)
                     {
                         if (buffer == null)
                         {
@@ -202,9 +202,9 @@ namespace MelmeTro.Support
                         buffer = new StringAccumulator();
                     }
 
-                    buffer.AppendChars(text.ToCharArray(), i, num - i);
-                    buffer.Append(XmlFeedWriter.GetEntity(text[num]));
-                    i = num + 1;
+                    buffer.AppendChars(text.ToCharArray(), i, specialIndex - i);
+                    buffer.Append(XmlFeedWriter.GetEntity(text[specialIndex]));
+                    i = specialIndex + 1;
                 }
             }
 
@@ -225,8 +225,8 @@ namespace MelmeTro.Support
                 int i = 0;
                 while (true)
                 {
-                    int num = text.IndexOf('&', i);
-                    if (num == -1)
+                    int ampIndex = text.IndexOf('&', i);
+                    if (ampIndex == -1)
                     {
                         if (buffer == null)
                         {
@@ -244,8 +244,8 @@ namespace MelmeTro.Support
                         buffer = new StringAccumulator();
                     }
 
-                    buffer.AppendChars(text.ToCharArray(), i, num - i);
-                    buffer.Append(XmlFeedWriter.ReadEntity(text, num, out i));
+                    buffer.AppendChars(text.ToCharArray(), i, ampIndex - i);
+                    buffer.Append(XmlFeedWriter.ReadEntity(text, ampIndex, out i));
                 }
             }
 
@@ -254,16 +254,16 @@ namespace MelmeTro.Support
 
         private static string GetEntity(char c)
         {
-            int num = XmlFeedWriter.EntityPairs.Length;
+            int pairCount = XmlFeedWriter.EntityPairs.Length;
             int i = 0;
-            while (i < num)
+            while (i < pairCount)
             {
-                string text = XmlFeedWriter.EntityPairs[i];
-                string value = XmlFeedWriter.EntityPairs[i + 1];
+                string character = XmlFeedWriter.EntityPairs[i];
+                string entity = XmlFeedWriter.EntityPairs[i + 1];
                 string result;
-                if (text[0] == c)
+                if (character[0] == c)
                 {
-                    result = value;
+                    result = entity;
                 }
                 else
                 {
@@ -285,18 +285,18 @@ namespace MelmeTro.Support
 
         private static string ReadEntity(string text, int index, out int next)
         {
-            int num = text.Length - index;
-            int i = XmlFeedWriter.EntityPairs.Length;
+            int remaining = text.Length - index;
+            int pairCount = XmlFeedWriter.EntityPairs.Length;
             int j = 0;
-            while (j < i)
+            while (j < pairCount)
             {
-                string text1 = XmlFeedWriter.EntityPairs[j];
-                string text2 = XmlFeedWriter.EntityPairs[j + 1];
-                int length = text2.Length;
-                if (length <= num && string.Compare(text2, 0, text, index, length, System.StringComparison.Ordinal) == 0)
+                string character = XmlFeedWriter.EntityPairs[j];
+                string entity = XmlFeedWriter.EntityPairs[j + 1];
+                int length = entity.Length;
+                if (length <= remaining && string.Compare(entity, 0, text, index, length, System.StringComparison.Ordinal) == 0)
                 {
-                    next = index + text2.Length;
-                    return text1;
+                    next = index + entity.Length;
+                    return character;
                 }
 
                 j += 2;
@@ -331,10 +331,10 @@ namespace MelmeTro.Support
             MelmeTro.MIRORELContext context = this.GetContext();
             try
             {
-                int value = (int)this.elementCounts.Get(element);
+                int occurrence = (int)this.elementCounts.Get(element);
                 if (this.OutputBuffer != null)
                 {
-                    context.SetOutput(element + "#" + value, XmlFeedWriter.UnescapeXml(this.OutputBuffer.ToText()));
+                    context.SetOutput(element + "#" + occurrence, XmlFeedWriter.UnescapeXml(this.OutputBuffer.ToText()));
                 }
 
                 this.OutputBuffer = null;
@@ -385,26 +385,26 @@ namespace MelmeTro.Support
             {
                 if (!element.ToLower().Equals("StartTag"))
                 {
-                    int num = 1;
+                    int occurrence = 1;
                     if (!this.elementCounts.ContainsKey(element))
                     {
                         this.elementCounts.Put(element, 1);
                     }
                     else
                     {
-                        num = (int)this.elementCounts.Get(element) + 1;
+                        occurrence = (int)this.elementCounts.Get(element) + 1;
                         this.elementCounts.Remove(element);
-                        this.elementCounts.Put(element, num);
+                        this.elementCounts.Put(element, occurrence);
                     }
 
-                    ObjectList attributes = this.ParseSession.Ml();
+                    ObjectList attributes = this.ParseSession.GetAttributes();
                     if (attributes.Size() > 0)
                     {
                         for (int i = 0; i < attributes.Size(); i++)
                         {
                             ElementValue attribute = (ElementValue)attributes.GetAt(i);
-                            string text = element + "_" + attribute.PD() + "#" + num;
-                            context.SetOutput(text, attribute.PT());
+                            string name = element + "_" + attribute.GetName() + "#" + occurrence;
+                            context.SetOutput(name, attribute.GetValue());
                         }
                     }
                 }

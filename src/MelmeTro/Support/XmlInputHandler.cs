@@ -13,7 +13,7 @@ namespace MelmeTro.Support
 			try
 			{
 				ProfileXmlReader parser = new ProfileXmlReader(this, this);			
-				parser.PR("<xmlInput>" + input + "</xmlInput>");						
+				parser.Parse("<xmlInput>" + input + "</xmlInput>");						
 			}
 			catch(System.Exception)
 			{
@@ -24,7 +24,7 @@ namespace MelmeTro.Support
 
 		public void FireCharacters(byte[] chars)
 		{
-		    value += ByteDecoder.PD(chars);
+		    value += ByteDecoder.Decode(chars);
 		}
 
 		public void FireComment(String text)

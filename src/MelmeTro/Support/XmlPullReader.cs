@@ -3,8 +3,9 @@ namespace MelmeTro.Support
 	using System;
 
 	/// <summary>
-	/// Hands sheet XML to the push parser one token at a time: Mo() there is more (and Mn() was not
-	/// called), MU() the next tag or text run, MH() the raw text read since the previous MH().
+	/// Hands sheet XML to the push parser one token at a time: HasMore() there is more (and Stop()
+	/// was not called), NextToken() the next tag or text run, TakeText() the raw text read since the
+	/// previous TakeText().
 	/// </summary>
 	internal sealed class XmlPullReader
 	{
@@ -18,26 +19,26 @@ namespace MelmeTro.Support
 			this.xml = xml;
 		}
 
-		public bool Mo()
+		public bool HasMore()
 		{
 			return !stopped && position < xml.Length;
 		}
 
-		public string MU()
+		public string NextToken()
 		{
 			int start = position, end = TokenEnd(xml, start);
 			position = end < 0 ? xml.Length : end;
 			return xml.Substring(start, position - start);
 		}
 
-		public string MH()
+		public string TakeText()
 		{
 			string text = xml.Substring(mark, position - mark);
 			mark = position;
 			return text;
 		}
 
-		public void Mn()
+		public void Stop()
 		{
 			stopped = true;
 		}

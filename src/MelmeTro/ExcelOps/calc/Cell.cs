@@ -194,12 +194,12 @@ namespace MelmeTro.ExcelOps.calc
 				element.SetAttribute("s", "" + style);
 			StringBuilder content = new StringBuilder();
 			if (formula != null)
-				content.Append("<f>").Append(FeedHelper.W(formula)).Append("</f>");
+				content.Append("<f>").Append(FeedHelper.EscapeXml(formula)).Append("</f>");
 			string type = null, text = raw;
 			if (value is string && formula == null && !(kind == CellKind.SharedString && raw != null))
 			{
 				type = "inlineStr";
-				content.Append("<is><t xml:space=\"preserve\">").Append(FeedHelper.W((string)value)).Append("</t></is>");
+				content.Append("<is><t xml:space=\"preserve\">").Append(FeedHelper.EscapeXml((string)value)).Append("</t></is>");
 			}
 			else if (value != null)
 			{
@@ -214,7 +214,7 @@ namespace MelmeTro.ExcelOps.calc
 					text = value is bool ? ((bool)value ? "1" : "0") : value is double ? ((double)value).ToString("R", CultureInfo.InvariantCulture)
 						: value is DateTime ? CellAddress.ToSerial((DateTime)value, sheet.GetWorkbook().GetOptions().IsDate1904()).ToString("R", CultureInfo.InvariantCulture) : GetText();
 				}
-				content.Append("<v>").Append(FeedHelper.W(text)).Append("</v>");
+				content.Append("<v>").Append(FeedHelper.EscapeXml(text)).Append("</v>");
 			}
 			if (type != null)
 				element.SetAttribute("t", type);

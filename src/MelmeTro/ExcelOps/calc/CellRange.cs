@@ -27,7 +27,7 @@ namespace MelmeTro.ExcelOps.calc
 			reference = reference.Substring(reference.LastIndexOf('!') + 1);
 			string[] parts = reference.Split(':');
 			if (parts.Length > 2)
-				throw new WorksheetException(ErrorCode.B, "Bad cell range: " + reference);
+				throw new WorksheetException(ErrorCode.General, "Bad cell range: " + reference);
 			int[] row = new int[1], column = new int[1];
 			CellAddress.ParseReference(parts[0], row, column);
 			firstRow = lastRow = row[0];
@@ -97,7 +97,7 @@ namespace MelmeTro.ExcelOps.calc
 		{
 			Match m = Reference.Match(reference == null ? "" : reference.Trim());
 			if (!m.Success)
-				throw new WorksheetException(ErrorCode.B, "Bad cell reference: " + reference);
+				throw new WorksheetException(ErrorCode.General, "Bad cell reference: " + reference);
 			int columnNumber = 0;
 			foreach (char ch in m.Groups[1].Value.ToUpperInvariant())
 				columnNumber = columnNumber * 26 + ch - 'A' + 1;

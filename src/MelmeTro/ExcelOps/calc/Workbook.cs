@@ -66,7 +66,7 @@ namespace MelmeTro.ExcelOps.calc
 			foreach (Worksheet sheet in sheets)
 				if (StringUtil.EqualsIgnoreCase(sheet.GetName(), name))
 					return sheet;
-			throw new WorksheetException(ErrorCode.B, "The sheet " + name + " does not exist.");
+			throw new WorksheetException(ErrorCode.General, "The sheet " + name + " does not exist.");
 		}
 
 		public void Open(string file)
@@ -184,7 +184,7 @@ namespace MelmeTro.ExcelOps.calc
 		{
 			XElement element = NameElements().FirstOrDefault(e => StringUtil.EqualsIgnoreCase((string)e.Attribute("name"), name));
 			if (element != null && !overwrite)
-				throw new WorksheetException(ErrorCode.cri, "The name " + name + " already exists.");
+				throw new WorksheetException(ErrorCode.InvalidName, "The name " + name + " already exists.");
 			if (element == null)
 			{
 				XElement names = book.Root.Element(Main + "definedNames");
@@ -209,7 +209,7 @@ namespace MelmeTro.ExcelOps.calc
 		{
 			XElement element = NameElements().FirstOrDefault(e => StringUtil.EqualsIgnoreCase((string)e.Attribute("name"), name));
 			if (element == null)
-				throw new WorksheetException(ErrorCode.cri, "The name " + name + " does not exist.");
+				throw new WorksheetException(ErrorCode.InvalidName, "The name " + name + " does not exist.");
 			XElement names = element.Parent;
 			element.Remove();
 			if (!names.HasElements)
@@ -305,7 +305,7 @@ namespace MelmeTro.ExcelOps.calc
 		{
 			byte[] data;
 			if (!parts.TryGetValue(part, out data))
-				throw new WorksheetException(ErrorCode.B, "The workbook has no part " + part + ".");
+				throw new WorksheetException(ErrorCode.General, "The workbook has no part " + part + ".");
 			return XDocument.Load(new MemoryStream(data));
 		}
 

@@ -139,7 +139,7 @@ namespace MelmeTro.ExcelOps.calc
 				if (logger != null)
 					logger.Log(message);
 				if (calcError == null)
-					calcError = new WorksheetException(ErrorCode.B, message);
+					calcError = new WorksheetException(ErrorCode.General, message);
 			}
 		}
 

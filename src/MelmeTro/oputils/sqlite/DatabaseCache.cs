@@ -62,7 +62,7 @@ namespace MelmeTro.oputils.sqlite
         {
             foreach (string column in columns)
             {
-                ObjectList values = item.Z(column, false);
+                ObjectList values = item.GetValues(column, false);
                 db.AddParameter(DbSession.StringType, values == null ? null : string.Join(separator, values.ToArray()));
             }
         }

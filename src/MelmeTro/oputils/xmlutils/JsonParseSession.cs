@@ -44,14 +44,14 @@ namespace MelmeTro.oputils.xmlutils
         /// <summary>
         /// true: a string's text is passed without its quotes, escapes decoded.
         /// </summary>
-        public void Pc(bool unquoteStrings) { unquote = unquoteStrings; }
+        public void SetUnquoteStrings(bool unquoteStrings) { unquote = unquoteStrings; }
 
         /// <summary>
         /// true: text after the document's value is an error; false: it is ignored.
         /// </summary>
-        public void PA(bool rejectTrailingText) { strict = rejectTrailingText; }
+        public void SetRejectTrailingText(bool rejectTrailingText) { strict = rejectTrailingText; }
 
-        public void PR(string json)
+        public void Parse(string json)
         {
             text = json.TrimStart('\uFEFF');
             pos = 0;

@@ -36,7 +36,7 @@ namespace MelmeTro.oputils.xmlutils
     }
 
     /// <summary>
-    /// An attribute: PD() is its name, PT() its value.
+    /// An attribute: GetName() is its name, GetValue() its value.
     /// </summary>
     public sealed class ElementEntry
     {
@@ -49,40 +49,40 @@ namespace MelmeTro.oputils.xmlutils
             this.value = value;
         }
 
-        public string PD() { return name; }
+        public string GetName() { return name; }
 
-        public string PT() { return value; }
+        public string GetValue() { return value; }
     }
 
     /// <summary>
-    /// An element the reader has read: its attributes (cmu), its children and its text, and where it
-    /// stands in the source (cnf.PK(cmx, cmy) is the element as written, tags included).
+    /// An element the reader has read: its attributes, its children and its text, and where it stands
+    /// in the source (Reader.GetSource(Start, End) is the element as written, tags included).
     /// </summary>
     public sealed class ParseState
     {
         internal string Name;
         internal TextBuffer Text = new TextBuffer();
         internal List<ParseState> Children = new List<ParseState>();
-        public ObjectList cmu = new ObjectList();
-        public ProfileXmlReader cnf;
-        public int cmx;
-        public int cmy;
+        public ObjectList Attributes = new ObjectList();
+        public ProfileXmlReader Reader;
+        public int Start;
+        public int End;
 
         /// <summary>
         /// The number of child elements.
         /// </summary>
-        public int Ml() { return Children.Count; }
+        public int GetChildCount() { return Children.Count; }
 
         /// <summary>
         /// The first child element of that name, or null.
         /// </summary>
-        public ParseState Ml(string name) { return Children.Find(c => c.Name == name); }
+        public ParseState GetChild(string name) { return Children.Find(c => c.Name == name); }
     }
 
     /// <summary>
-    /// A push reader over System.Xml: PR(text) reads a document (it may come in several pieces: the
-    /// events are fired once the document is complete) and fires the handler's events; cob is the
-    /// element an event is about, and after reading, the element PZ(path) selects.
+    /// A push reader over System.Xml: Parse(text) reads a document (it may come in several pieces: the
+    /// events are fired once the document is complete) and fires the handler's events; Current is the
+    /// element an event is about, and after reading, the element Select(path) selects.
     /// </summary>
     public sealed class ProfileXmlReader
     {
@@ -92,7 +92,7 @@ namespace MelmeTro.oputils.xmlutils
         private bool done;
         private string source = "";
         private ParseState root;
-        public ParseState cob;
+        public ParseState Current;
 
         /// <summary>
         /// handler gets the events when it is an IXmlContentHandler; owner is not used.
@@ -106,48 +106,48 @@ namespace MelmeTro.oputils.xmlutils
         /// true: prefixes must be declared and events carry local names and namespace URIs; false
         /// (the default): names as written.
         /// </summary>
-        public void PV(bool processNamespaces) { namespaces = processNamespaces; }
+        public void SetProcessNamespaces(bool processNamespaces) { namespaces = processNamespaces; }
 
         /// <summary>
-        /// false: child elements are not kept (PZ and ParseState.Ml then find none).
+        /// false: child elements are not kept (Select and ParseState.GetChild then find none).
         /// </summary>
-        public void Pc(bool keepChildren) { buildDom = keepChildren; }
+        public void SetKeepChildren(bool keepChildren) { buildDom = keepChildren; }
 
         /// <summary>
         /// The attributes (ElementEntry) of the current element.
         /// </summary>
-        public ObjectList Ml() { return cob.cmu; }
+        public ObjectList GetAttributes() { return Current.Attributes; }
 
         /// <summary>
         /// The name and the text of the current element.
         /// </summary>
-        public string Mf() { return cob.Name; }
+        public string GetName() { return Current.Name; }
 
-        public string MB() { return cob.Text.ToText(); }
+        public string GetText() { return Current.Text.ToText(); }
 
         /// <summary>
         /// The source between two offsets.
         /// </summary>
-        public string PK(int start, int end) { return source.Substring(start, end - start); }
+        public string GetSource(int start, int end) { return source.Substring(start, end - start); }
 
         /// <summary>
         /// Selects an element: "/root/child/" by names, "[n]" for the n-th child (1-based).
         /// </summary>
-        public void PZ(string path)
+        public void Select(string path)
         {
-            ParseState at = null;
+            ParseState current = null;
             foreach (string step in path.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int n = step[0] == '[' ? int.Parse(step.Trim('[', ']')) - 1 : -1;
-                at = at == null ? (root != null && root.Name == step ? root : null)
-                    : n < 0 ? at.Ml(step) : n < at.Children.Count ? at.Children[n] : null;
-                if (at == null)
+                current = current == null ? (root != null && root.Name == step ? root : null)
+                    : n < 0 ? current.GetChild(step) : n < current.Children.Count ? current.Children[n] : null;
+                if (current == null)
                     throw new MIRORELException("xml:path", "No element at " + path);
             }
-            cob = at;
+            Current = current;
         }
 
-        public void PR(string text)
+        public void Parse(string text)
         {
             if (done)
                 return;
@@ -173,29 +173,29 @@ namespace MelmeTro.oputils.xmlutils
                     switch (reader.NodeType)
                     {
                         case XmlNodeType.Element:
-                            ParseState e = new ParseState { Name = reader.LocalName, cnf = this, cmx = offset(reader.LineNumber, reader.LinePosition) - 1 };
+                            ParseState element = new ParseState { Name = reader.LocalName, Reader = this, Start = offset(reader.LineNumber, reader.LinePosition) - 1 };
                             string uri = reader.NamespaceURI, qname = reader.Name;
                             bool empty = reader.IsEmptyElement;
                             if (top == null)
-                                root = e;
+                                root = element;
                             else if (buildDom)
-                                top.Children.Add(e);
+                                top.Children.Add(element);
                             while (reader.MoveToNextAttribute())
-                                e.cmu.Add(new ElementEntry(reader.LocalName, reader.Value));
-                            events.Add(() => { cob = e; handler.FireStartElement(uri, e.Name, qname, empty); });
+                                element.Attributes.Add(new ElementEntry(reader.LocalName, reader.Value));
+                            events.Add(() => { Current = element; handler.FireStartElement(uri, element.Name, qname, empty); });
                             if (empty)
                             {
-                                e.cmy = TagEnd(e.cmx);
-                                events.Add(() => { cob = e; handler.FireEndElement(uri, e.Name, qname, true); });
+                                element.End = TagEnd(element.Start);
+                                events.Add(() => { Current = element; handler.FireEndElement(uri, element.Name, qname, true); });
                             }
                             else
-                                open.Push(e);
+                                open.Push(element);
                             break;
                         case XmlNodeType.EndElement:
                             ParseState end = open.Pop();
                             string endUri = reader.NamespaceURI, endName = reader.Name;
-                            end.cmy = TagEnd(offset(reader.LineNumber, reader.LinePosition));
-                            events.Add(() => { cob = end; handler.FireEndElement(endUri, end.Name, endName, false); });
+                            end.End = TagEnd(offset(reader.LineNumber, reader.LinePosition));
+                            events.Add(() => { Current = end; handler.FireEndElement(endUri, end.Name, endName, false); });
                             break;
                         case XmlNodeType.Text:
                             top.Text.Append(value);

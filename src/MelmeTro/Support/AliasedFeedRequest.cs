@@ -3,7 +3,7 @@ using MelmeTro;
 
 namespace MelmeTro.Support
 {
-    internal sealed class FeedTask2 : AuthenticatedFeedOp
+    internal sealed class AliasedFeedRequest : AuthenticatedFeedOp
     {
         public String FeedAlias;
     }
