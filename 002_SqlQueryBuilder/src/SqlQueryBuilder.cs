@@ -112,7 +112,7 @@ namespace SqlQueryBuilder
                     }
                     // Each item keeps the column name and its sort direction; DirectionText writes
                     // the direction out.
-                    sql.Append(QuoteIdentifier(OrderByItems.ItemAt(i).name)).Append(" ").Append(DirectionText(OrderByItems.ItemAt(i).direction));
+                    sql.Append(QuoteIdentifier(OrderByItems.Get(i).name)).Append(" ").Append(DirectionText(OrderByItems.Get(i).direction));
                 }
             }
 
@@ -123,7 +123,7 @@ namespace SqlQueryBuilder
                     if(i > 0) {
                         sql.Append(", ");
                     }
-                    sql.Append(QuoteIdentifier(Values.ItemAt(i).text));
+                    sql.Append(QuoteIdentifier(Values.Get(i).text));
                 }
             }
 
@@ -618,7 +618,7 @@ namespace SqlQueryBuilder
                         sql.Append(", ");
                     }
 
-                    sql.Append(QuoteIdentifier(Columns.ItemAt(i).name));
+                    sql.Append(QuoteIdentifier(Columns.Get(i).name));
                 }
 
                 sql.Append(")");
@@ -638,10 +638,10 @@ namespace SqlQueryBuilder
 
                     // Parameter tokens are written as their raw text, such as @0. Other values go
                     // through FormatToken.
-                    if(Columns.ItemAt(i).token.IsPlaceholder()) {
-                        sql.Append(Columns.ItemAt(i).token.text);
+                    if(Columns.Get(i).token.IsPlaceholder()) {
+                        sql.Append(Columns.Get(i).token.text);
                     } else {
-                        sql.Append(SqlTokenizer.FormatToken(Columns.ItemAt(i).token));
+                        sql.Append(SqlTokenizer.FormatToken(Columns.Get(i).token));
                     }
                 }
 
@@ -735,7 +735,7 @@ namespace SqlQueryBuilder
                     value = new Token(prefix + number,TokenKind.Identifier);
                 }
 
-                Columns.ItemAt(index).token = value;
+                Columns.Get(index).token = value;
 
                 index++;
 
@@ -800,12 +800,12 @@ namespace SqlQueryBuilder
                     sql.Append(", ");
                 }
 
-                sql.Append(QuoteIdentifier(Columns.ItemAt(i).name)).Append(" = ");
+                sql.Append(QuoteIdentifier(Columns.Get(i).name)).Append(" = ");
 
-                if(Columns.ItemAt(i).token.IsPlaceholder()) {
-                    sql.Append(Columns.ItemAt(i).token.text);
+                if(Columns.Get(i).token.IsPlaceholder()) {
+                    sql.Append(Columns.Get(i).token.text);
                 } else {
-                    sql.Append(SqlTokenizer.FormatToken(Columns.ItemAt(i).token));
+                    sql.Append(SqlTokenizer.FormatToken(Columns.Get(i).token));
                 }
             }
 

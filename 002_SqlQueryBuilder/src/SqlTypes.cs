@@ -54,7 +54,6 @@ namespace SqlQueryBuilder
 
     public class ObjectList<T> : MelmeTro.Support.ItemList<T>
     {
-        public T ItemAt(int index) { return this[index]; }
     }
 
     public class CriteriaStack<T> : Stack<T>

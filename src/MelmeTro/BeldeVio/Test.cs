@@ -37,7 +37,7 @@ namespace MelmeTro.BeldeVio
 			
 			try
 			{	
-				EngineState childState = state.CreateChild(new ExecutionOptions(null), null, (FileStreamBase)(Stream)ms);
+				EngineState childState = state.CreateChild(new ExecutionOptions(null), null, ms);
 				childState.RunScript(file, null, null, null, null);
 
 				if ( expectedFile != null )

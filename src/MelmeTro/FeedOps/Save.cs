@@ -58,7 +58,7 @@ namespace MelmeTro.FeedOps
 				}
 				MIRORELFileService fs = (MIRORELFileService)state.GetService(MelmeTro.Support.ServiceNames.FileService);
 				
-				file = (FileStreamBase)fs.OpenWrite(fileName, "wf", true);
+				file = fs.OpenWrite(fileName, "wf", true);
 				FeedOp.ProcessFeedAuthParamInput(ctx);
 				httpProxySettings = FeedOp.ProcessProxyParamInput(ctx);
 				fileFeedWriter = new MelmeTro.Support.FeedWriter();

@@ -108,7 +108,7 @@ namespace MelmeTro.Support
 			int index = 0;
 			while(index < Items.Size())
 			{
-				((ArchiveItem)Items.GetItem(index)).SetPassword(password);
+				Items.Get(index).SetPassword(password);
 				index++;
 			}
 		}
@@ -224,7 +224,7 @@ namespace MelmeTro.Support
 			int index = 0;
 			while(index < Items.Size())
 			{
-				((ArchiveItem)Items.GetItem(index)).SetUniqueAesKeys(value);
+				Items.Get(index).SetUniqueAesKeys(value);
 				index++;
 			}
 		}
@@ -280,7 +280,7 @@ namespace MelmeTro.Support
 					{
 						if(property.IsQuery())
 						{
-							return ((ArchiveBase)this).IsStreamOutput().ToString();
+							return IsStreamOutput().ToString();
 						}
 						else
 						{
@@ -332,14 +332,14 @@ namespace MelmeTro.Support
 									{
 										// Per-item options check the index only for queries (one past
 										// the item count gives ""); a set with an index past the item
-										// count reaches GetItem unchecked.
+										// count reaches Get unchecked.
 										if(property.IsQuery() && property.GetIndex() < Items.Size())
 										{
-											return ((ArchiveEntry)Items.GetItem(property.GetIndex())).GetCompressionLevel().ToString();
+											return ((ArchiveEntry)Items.Get(property.GetIndex())).GetCompressionLevel().ToString();
 										}
 										else if(!property.IsQuery())
 										{
-											((ArchiveEntry)Items.GetItem(property.GetIndex())).SetCompressionLevel(property.GetInt());
+											((ArchiveEntry)Items.Get(property.GetIndex())).SetCompressionLevel(property.GetInt());
 										}
 									}
 									else
@@ -351,13 +351,13 @@ namespace MelmeTro.Support
 												// Salt is shown as at most 8 bytes in hex; a set
 												// value is padded to 8 bytes before being stored as
 												// the item's custom salt.
-												byte[] salt = ((ArchiveEntry)Items.GetItem(property.GetIndex())).GetSalt();
+												byte[] salt = ((ArchiveEntry)Items.Get(property.GetIndex())).GetSalt();
 												return PasswordUtil.ToHex(PasswordUtil.Truncate(8, salt));
 											}
 											else if(!property.IsQuery())
 											{
 												byte[] salt = PasswordUtil.PadTo(8, PasswordUtil.FromHex(property.GetString()));
-												((ArchiveEntry)Items.GetItem(property.GetIndex())).SetCustomSalt(salt);
+												((ArchiveEntry)Items.Get(property.GetIndex())).SetCustomSalt(salt);
 											}
 										}
 										else
@@ -670,7 +670,7 @@ namespace MelmeTro.Support
 		{
 			// One-element arrays act as out-parameters that the callback can change.
 			bool[] skip = new bool[1];
-			skip[0] = CheckInputFile(((ArchiveItem)Items.ItemAt(index)).GetFilePath(), index);
+			skip[0] = CheckInputFile(Items.Get(index).GetFilePath(), index);
 			QueryItemAction(index, skip);
 
 			if(skip[0])
@@ -678,24 +678,24 @@ namespace MelmeTro.Support
 				return;
 			}
 
-			if(((ArchiveItem)Items.ItemAt(index)).GetStream() == null && IsDirectory(((ArchiveItem)Items.ItemAt(index)).GetFilePath()))
+			if(Items.Get(index).GetStream() == null && IsDirectory(Items.Get(index).GetFilePath()))
 			{
-				int flags = GetAttributeFlags(new FilePath(((ArchiveItem)Items.ItemAt(index)).GetFilePath()), true);
+				int flags = GetAttributeFlags(new FilePath(Items.Get(index).GetFilePath()), true);
 
-				((ArchiveItem)Items.ItemAt(index)).SetAttributeFlags(flags);
+				Items.Get(index).SetAttributeFlags(flags);
 			}
 
-			int attributes = ((ArchiveItem)Items.ItemAt(index)).GetExternalAttributes();
-			EntryHeader header = CreateEntry(((ArchiveItem)Items.ItemAt(index)).GetArchiveName(), ((ArchiveItem)Items.ItemAt(index)).GetFilePath(), attributes, ((ArchiveItem)Items.ItemAt(index)).GetComment(), ((ArchiveItem)Items.ItemAt(index)).GetStream(), DateTimeConverter.ToDosTime(((ArchiveItem)Items.ItemAt(index)).GetModified()), output, ((ArchiveItem)Items.ItemAt(index)).GetKeyStrength(), ((ArchiveItem)Items.ItemAt(index)).GetPassword(), ((ArchiveItem)Items.GetItem(index)).GetUniqueAesKeys(), ((ArchiveItem)Items.GetItem(index)).GetCompressionLevel(), ((ArchiveItem)Items.GetItem(index)).GetSalt());
+			int attributes = Items.Get(index).GetExternalAttributes();
+			EntryHeader header = CreateEntry(Items.Get(index).GetArchiveName(), Items.Get(index).GetFilePath(), attributes, Items.Get(index).GetComment(), Items.Get(index).GetStream(), DateTimeConverter.ToDosTime(Items.Get(index).GetModified()), output, Items.Get(index).GetKeyStrength(), Items.Get(index).GetPassword(), Items.Get(index).GetUniqueAesKeys(), Items.Get(index).GetCompressionLevel(), Items.Get(index).GetSalt());
 
 			if(AbortRequested == true)
 			{
 				return;
 			}
 
-			((ArchiveItem)Items.GetItem(index)).SetCrc(header.GetCrc());
-			((ArchiveItem)Items.ItemAt(index)).SetCompressedSize(header.GetCompressedSize());
-			((ArchiveItem)Items.ItemAt(index)).SetSize(header.GetSize());
+			Items.Get(index).SetCrc(header.GetCrc());
+			Items.Get(index).SetCompressedSize(header.GetCompressedSize());
+			Items.Get(index).SetSize(header.GetSize());
 
 			NotifyItemCompleted(index);
 		}
@@ -708,7 +708,7 @@ namespace MelmeTro.Support
 			int index = 0;
 			while(index < Items.Size())
 			{
-				if(((ArchiveItem)Items.ItemAt(index)).GetArchiveName().Equals(name))
+				if(Items.Get(index).GetArchiveName().Equals(name))
 				{
 					return true;
 				}
@@ -724,7 +724,7 @@ namespace MelmeTro.Support
 		/// </summary>
 		public void Save()
 		{
-			if(((ArchiveBase)this).IsBusy())
+			if(IsBusy())
 			{
 				ThrowError(125, "Component is busy.");
 			}
@@ -764,10 +764,10 @@ namespace MelmeTro.Support
 				// checked against the archive on disk, not against the items being added.
 				ArchiveFile temp = new ArchiveFile(Callback, new object());
 				temp.SetInheritPermissions(GetInheritPermissions());
-				((FileListArchive)temp).SetRecurseSubdirectories(base.GetRecurseSubdirectories());
-				temp.SetArchivePath(((ArchiveBase)this).GetArchivePath());
+				temp.SetRecurseSubdirectories(base.GetRecurseSubdirectories());
+				temp.SetArchivePath(GetArchivePath());
 
-				if(((ArchiveBase)this).IsBusy())
+				if(IsBusy())
 				{
 					ThrowError(125, "Component is busy.");
 				}
@@ -799,7 +799,7 @@ namespace MelmeTro.Support
 						continue;
 					}
 
-					ArchiveItem item = (ArchiveItem)Items.ItemAt(index);
+					ArchiveItem item = Items.Get(index);
 
 					if(CheckInputFile(item.GetFilePath(), index))
 					{
@@ -924,7 +924,7 @@ namespace MelmeTro.Support
 							continue;
 						}
 
-						ArchiveItem item = (ArchiveItem)Items.ItemAt(index);
+						ArchiveItem item = Items.Get(index);
 						int attributes = item.GetExternalAttributes();
 
 						CreateEntry(item.GetArchiveName(), item.GetFilePath(), attributes, "", item.GetStream(), DateTimeConverter.ToDosTime(item.GetModified()), (StreamingArchiveWriter)archiveReader, item.GetKeyStrength(), item.GetPassword(), item.GetUniqueAesKeys(), item.GetCompressionLevel(), item.GetSalt());
@@ -993,7 +993,7 @@ namespace MelmeTro.Support
 		/// </summary>
 		public void DeleteEntries(string pattern)
 		{
-			if(((ArchiveBase)this).IsBusy())
+			if(IsBusy())
 			{
 				ThrowError(125, "Component is busy.");
 			}
@@ -1013,7 +1013,7 @@ namespace MelmeTro.Support
 				bool[] marked = new bool[Items.Size()];
 				for (int index = 0; index < Items.Size(); index++)
 				{
-					marked[index] = MatchesPatternList(((ArchiveItem)Items.ItemAt(index)).GetArchiveName(), pattern, false) && !MatchesPatternList(((ArchiveItem)Items.ItemAt(index)).GetArchiveName(), ExcludedFiles, false);
+					marked[index] = MatchesPatternList(Items.Get(index).GetArchiveName(), pattern, false) && !MatchesPatternList(Items.Get(index).GetArchiveName(), ExcludedFiles, false);
 				}
 
 				archiveReader.RemoveEntries(marked, this);
@@ -1029,7 +1029,7 @@ namespace MelmeTro.Support
 			}
 			catch(System.IO.IOException error)
 			{
-				((ArchiveBase)this).ResetOperation();
+				ResetOperation();
 				HandleException(error);
 			}
 		}
@@ -1220,17 +1220,17 @@ namespace MelmeTro.Support
 			{
 				EntryHeader header = archive.GetEntry(index);
 				AddItem();
-				((ArchiveItem)Items.ItemAt(index)).SetModified(DateTimeConverter.FromDosTime(header.GetLastModified()));
-				((ArchiveItem)Items.ItemAt(index)).SetArchiveName(ToArchiveName(header.GetName()).Replace('\u00A0', 'á'));
-				((ArchiveItem)Items.ItemAt(index)).SetFilePath(ToNativePath(header.GetName()).Replace('\u00A0', 'á'));
-				((ArchiveItem)Items.ItemAt(index)).SetCompressedSize(header.GetCompressedSize());
-				((ArchiveItem)Items.ItemAt(index)).SetSize(header.GetSize());
-				((ArchiveItem)Items.ItemAt(index)).SetAttributeFlags(header.GetAttributeFlags());
-				((ArchiveItem)Items.ItemAt(index)).SetExternalAttributes(header.GetExternalAttributes());
-				((ArchiveItem)Items.ItemAt(index)).SetPassword(password);
-				((ArchiveItem)Items.ItemAt(index)).SetSalt(header.GetSalt());
-				((ArchiveItem)Items.ItemAt(index)).SetCrc(header.GetCrc());
-				((ArchiveItem)Items.ItemAt(index)).SetKeyStrength((header.IsAes()? header.GetKeyStrength() : 0));
+				Items.Get(index).SetModified(DateTimeConverter.FromDosTime(header.GetLastModified()));
+				Items.Get(index).SetArchiveName(ToArchiveName(header.GetName()).Replace('\u00A0', 'á'));
+				Items.Get(index).SetFilePath(ToNativePath(header.GetName()).Replace('\u00A0', 'á'));
+				Items.Get(index).SetCompressedSize(header.GetCompressedSize());
+				Items.Get(index).SetSize(header.GetSize());
+				Items.Get(index).SetAttributeFlags(header.GetAttributeFlags());
+				Items.Get(index).SetExternalAttributes(header.GetExternalAttributes());
+				Items.Get(index).SetPassword(password);
+				Items.Get(index).SetSalt(header.GetSalt());
+				Items.Get(index).SetCrc(header.GetCrc());
+				Items.Get(index).SetKeyStrength((header.IsAes()? header.GetKeyStrength() : 0));
 				index++;
 			}
 			Comment = archive.Comment;
@@ -1242,7 +1242,7 @@ namespace MelmeTro.Support
 		/// </summary>
 		public override void Initialize()
 		{
-			if(((ArchiveBase)this).IsBusy())
+			if(IsBusy())
 			{
 				ThrowError(125, "Component is busy.");
 			}
@@ -1284,7 +1284,7 @@ namespace MelmeTro.Support
 			catch (System.Exception error)
 			{
 				Items.Clear();
-				((ArchiveBase)this).ResetOperation();
+				ResetOperation();
 
 				HandleException(error);
 			}
@@ -1296,7 +1296,7 @@ namespace MelmeTro.Support
 		/// </summary>
 		protected internal override void PrepareItem(int index)
 		{
-			string itemPassword = ((ArchiveItem)Items.GetItem(index)).GetPassword();
+			string itemPassword = Items.Get(index).GetPassword();
 			if(!itemPassword.Equals(""))
 			{
 				archiveReader.SetPassword(GetPasswordBytes(itemPassword));
@@ -1332,13 +1332,13 @@ namespace MelmeTro.Support
 					/*
 					handle directory
 					*/
-					if (((ArchiveItem)Items.ItemAt(index)).GetFilePath().Length > 0 && WriteToFile)
+					if (Items.Get(index).GetFilePath().Length > 0 && WriteToFile)
 					{
-						if (HasParentSegment(((ArchiveItem)Items.ItemAt(index)).GetFilePath()))
+						if (HasParentSegment(Items.Get(index).GetFilePath()))
 						{
 							ThrowError(113, "Entry path points outside the extraction directory.");
 						}
-						string directory = BaseDirectory + ((ArchiveItem)Items.ItemAt(index)).GetFilePath();
+						string directory = BaseDirectory + Items.Get(index).GetFilePath();
 						if (new FilePath(directory).Exists() == false)
 						{
 							bool created = new FilePath(directory).CreateDirectories();
@@ -1354,17 +1354,17 @@ namespace MelmeTro.Support
 					/*
 					handle file
 					*/
-					if (WriteToFile && HasParentSegment(((ArchiveItem)Items.ItemAt(index)).GetFilePath()))
+					if (WriteToFile && HasParentSegment(Items.Get(index).GetFilePath()))
 					{
 						ThrowError(113, "Entry path points outside the extraction directory.");
 					}
-					bool written = WriteEntry(((ArchiveItem)Items.ItemAt(index)).GetFilePath(), ((ArchiveItem)Items.ItemAt(index)).GetArchiveName(), archiveReader.GetEntryStream(index), archiveReader.GetEntry(index).GetLastModified(), index);
+					bool written = WriteEntry(Items.Get(index).GetFilePath(), Items.Get(index).GetArchiveName(), archiveReader.GetEntryStream(index), archiveReader.GetEntry(index).GetLastModified(), index);
 
 					if(written == true && AbortRequested == false)
 					{
-						if(WriteToFile && !((ArchiveItem)Items.ItemAt(index)).GetFilePath().Equals(""))
+						if(WriteToFile && !Items.Get(index).GetFilePath().Equals(""))
 						{
-							SetFileAttributes(new FilePath(BaseDirectory + ((ArchiveItem)Items.ItemAt(index)).GetFilePath()), ((ArchiveItem)Items.ItemAt(index)).GetExternalAttributes());
+							SetFileAttributes(new FilePath(BaseDirectory + Items.Get(index).GetFilePath()), Items.Get(index).GetExternalAttributes());
 						}
 					}
 				}
@@ -1390,7 +1390,7 @@ namespace MelmeTro.Support
 					else
 					{
 						// Retry
-						((ArchiveItem)Items.GetItem(index)).SetPassword(values[0]);
+						Items.Get(index).SetPassword(values[0]);
 						PrepareItem(index);
 						WriteItem(index);
 					}

@@ -95,10 +95,5 @@ namespace MelmeTro.Support
 
 	internal sealed class ArchiveItemList : ItemList<ArchiveItem>
 	{
-		public ArchiveItem ItemAt(int index) { return this[index]; }
-
-		public ArchiveItem GetItem(int index) { return this[index]; }
-
-		public ArchiveItem GetArchiveItem(int index) { return this[index]; }
 	}
 }

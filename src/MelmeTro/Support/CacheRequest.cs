@@ -249,13 +249,13 @@ namespace MelmeTro.Support {
                 }
                 for(count = 0; reader.ReadNext(); count++) {
                     if(writeCache) {
-                        connection.WriteCacheInsert(cacheName, (SchemaTable)reader);
+                        connection.WriteCacheInsert(cacheName, reader);
                     }
                     if(truncate) {
-                        cache.Insert((SchemaTable)reader);
+                        cache.Insert(reader);
                     }
                     else {
-                        cache.Upsert((SchemaTable)reader);
+                        cache.Upsert(reader);
                     }
                 }
                 if(writeCache) {

@@ -46,7 +46,7 @@ namespace MelmeTro.Support
             {
                 // The inner reader must also be a ReaderObserver, or this cast throws on the first
                 // row read.
-                rowCallback((ReaderObserver)inner);
+                rowCallback(inner);
             }
             return hasRow;
         }

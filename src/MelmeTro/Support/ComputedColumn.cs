@@ -14,7 +14,7 @@ namespace MelmeTro.Support {
             this.function = function;
         }
         public BaseFormatter GetFormatter() {
-            BaseFormatter formatter = registry.GetFunction(((Column)function).name);
+            BaseFormatter formatter = registry.GetFunction(function.name);
             return formatter;
         }
         public string Evaluate(MelmeTro.MIRORELItem item) {
@@ -29,7 +29,7 @@ namespace MelmeTro.Support {
             if(registry == null) {
                 return null;
             }
-            BaseFormatter formatter = registry.GetFunction(((Column)function).name);
+            BaseFormatter formatter = registry.GetFunction(function.name);
             if(formatter == null) {
                 return null;
             }
@@ -58,15 +58,15 @@ namespace MelmeTro.Support {
                 return formatter.Format(item, function, null, new string[0]);
             }
             if(formatter.Name.Equals("EXPR")) {
-                return formatter.Format(item, function, null, (string[])arguments.ToTypedArray(typeof(string)));
+                return formatter.Format(item, function, null, arguments.ToTypedArray(typeof(string)));
             }
             if(arguments.Size() == 1) {
-                return formatter.Format(item, function, (string[])arguments.ToTypedArray(typeof(string)), new string[0]);
+                return formatter.Format(item, function, arguments.ToTypedArray(typeof(string)), new string[0]);
             }
             var first = new string[1];
             first[0] = arguments.Get(0);
             var rest = new string[arguments.Size() - 1];
-            Array.Copy((string[])arguments.ToTypedArray(typeof(string)), 1, rest, 0, rest.Length);
+            Array.Copy(arguments.ToTypedArray(typeof(string)), 1, rest, 0, rest.Length);
             return formatter.Format(item, function, first, rest);
         }
     }

@@ -35,8 +35,8 @@ namespace MelmeTro.Support {
         protected internal void ResetItemCrcAndSize() {
             int index = 0;
             while (index < Items.Count) {
-                ((ArchiveItem)Items.GetArchiveItem(index)).SetCompressedLength(-1L);
-                ((ArchiveItem)Items.GetArchiveItem(index)).SetChecksum(-1L);
+                Items.Get(index).SetCompressedLength(-1L);
+                Items.Get(index).SetChecksum(-1L);
                 index++;
             }
         }
@@ -165,7 +165,7 @@ namespace MelmeTro.Support {
                 if (!condition) {
                     condition = !property.IsQuery();
                     if (!condition) {
-                        result = "" + (((ComponentBase)this).IsGuiAvailable());
+                        result = "" + IsGuiAvailable();
                     }
                     else {
                         SetGuiAvailable(property.GetBool());
@@ -238,17 +238,17 @@ namespace MelmeTro.Support {
         // needs to be compressed or encrypted
         protected internal bool ShouldSkipItem(int index) {
             bool condition;
-            condition = !((ArchiveItem)Items.GetArchiveItem(index)).GetLocalPath().Equals("");
+            condition = !Items.Get(index).GetLocalPath().Equals("");
             if (!condition) {
                 return false;
             }
-            condition = (ExcludedAttributes & ((ArchiveItem)Items.GetArchiveItem(index)).GetAttributes()) == 0;
+            condition = (ExcludedAttributes & Items.Get(index).GetAttributes()) == 0;
             if (!condition) {
                 return true;
             }
             condition = ArchivePath.Equals("");
             if (!condition) {
-                string itemPath = (new FilePath(((ArchiveItem)Items.GetArchiveItem(index)).GetLocalPath())).GetFullPath();
+                string itemPath = (new FilePath(Items.Get(index).GetLocalPath())).GetFullPath();
                 string archivePath = (new FilePath(ArchivePath)).GetFullPath();
                 condition = !itemPath.Equals(archivePath);
                 if (!condition) {
@@ -256,14 +256,14 @@ namespace MelmeTro.Support {
                 }
             }
 
-            return this.MatchesPatternList(((ArchiveItem)Items.GetArchiveItem(index)).GetLocalPath(), this.ExcludedFiles, true);
+            return this.MatchesPatternList(Items.Get(index).GetLocalPath(), this.ExcludedFiles, true);
         }
 
         // Checks to see if file is valid to open
         protected internal bool CheckInputFile(string file, int index) {
-            bool condition = ((ArchiveItem)Items.GetArchiveItem(index)).GetDataStream() == null;
+            bool condition = Items.Get(index).GetDataStream() == null;
             if (!condition) {
-                condition = !(((ArchiveItem)Items.GetArchiveItem(index)).GetEntryName().Length == 0);
+                condition = !(Items.Get(index).GetEntryName().Length == 0);
                 if (!condition) {
                     throw new ArchiveException(124, "Must specify a compressed name when using the InputStream functionality.");
                 }
@@ -312,9 +312,9 @@ namespace MelmeTro.Support {
 
             int index = 0;
             while (index < Items.Count) {
-                condition = !((ArchiveItem)Items.GetArchiveItem(index)).GetEntryName().Equals("");
+                condition = !Items.Get(index).GetEntryName().Equals("");
                 if (!condition) {
-                    ((ArchiveItem)Items.GetArchiveItem(index)).SetEntryName(GetFileNamePart(((ArchiveItem)Items.GetArchiveItem(index)).GetLocalPath()));
+                    Items.Get(index).SetEntryName(GetFileNamePart(Items.Get(index).GetLocalPath()));
                 }
                 // Files to be added
                 bool skip = ShouldSkipItem(index);
@@ -323,12 +323,12 @@ namespace MelmeTro.Support {
                 SelectedItems[index] = !skip;
                 condition = skip;
                 if (!condition) {
-                    condition = ((ArchiveItem)Items.GetArchiveItem(index)).GetDataStream() == null;
+                    condition = Items.Get(index).GetDataStream() == null;
                     if (!condition) {
-                        TotalBytes += ((ArchiveItem)Items.GetArchiveItem(index)).GetDataStream().GetIntLength();
+                        TotalBytes += Items.Get(index).GetDataStream().GetIntLength();
                     }
                     else {
-                        TotalBytes += ((ArchiveItem)Items.GetArchiveItem(index)).GetUncompressedSize();
+                        TotalBytes += Items.Get(index).GetUncompressedSize();
                     }
                 }
                 index++;
@@ -355,7 +355,7 @@ namespace MelmeTro.Support {
                     continue;
                 }
 
-                condition = (((ArchiveItem)Items.GetArchiveItem(index)).GetAttributes() & ExcludedAttributes) == 0;
+                condition = (Items.Get(index).GetAttributes() & ExcludedAttributes) == 0;
                 if (!condition) {
                     index++;
                     continue;
@@ -365,7 +365,7 @@ namespace MelmeTro.Support {
                 try {
                     condition = !IsExtractFilesOnly();
                     if (!condition) {
-                        ((ArchiveItem)Items.GetArchiveItem(index)).SetLocalPath(GetFileNamePart(((ArchiveItem)Items.GetArchiveItem(index)).GetLocalPath()));
+                        Items.Get(index).SetLocalPath(GetFileNamePart(Items.Get(index).GetLocalPath()));
                     }
                     WriteItem(index);
                 }
@@ -373,7 +373,7 @@ namespace MelmeTro.Support {
                     // The state is set to ready while the error is reported, so the callback can
                     // query state. It is then set back to adding.
                     OperationState = 1;
-                    ReportError(error.Message, error.GetCode(), index, ((ArchiveItem)Items.GetArchiveItem(index)).GetLocalPath());
+                    ReportError(error.Message, error.GetCode(), index, Items.Get(index).GetLocalPath());
                     OperationState = 3;
                 }
 
@@ -423,8 +423,8 @@ namespace MelmeTro.Support {
                         bool[] selected = SelectedItems;
                         int slot = index;
                         bool match;
-                        if (this.MatchesPatternList(((ArchiveItem)Items.GetArchiveItem(index)).GetEntryName(), patterns, false)) {
-                            match = !this.MatchesPatternList(((ArchiveItem)Items.GetArchiveItem(index)).GetEntryName(), this.ExcludedFiles, false);
+                        if (this.MatchesPatternList(Items.Get(index).GetEntryName(), patterns, false)) {
+                            match = !this.MatchesPatternList(Items.Get(index).GetEntryName(), this.ExcludedFiles, false);
                         }
                         else {
                             match = false;
@@ -432,7 +432,7 @@ namespace MelmeTro.Support {
                         selected[slot] = match;
                         condition = !SelectedItems[index];
                         if (!condition) {
-                            TotalBytes = TotalBytes + ((ArchiveItem)Items.GetArchiveItem(index)).GetUncompressedSize();
+                            TotalBytes = TotalBytes + Items.Get(index).GetUncompressedSize();
                         }
                         index = index + 1;
                     }
@@ -440,7 +440,7 @@ namespace MelmeTro.Support {
                 else {
                     index = 0;
                     while (index < Items.Count) {
-                        TotalBytes = TotalBytes + ((ArchiveItem)Items.GetArchiveItem(index)).GetUncompressedSize();
+                        TotalBytes = TotalBytes + Items.Get(index).GetUncompressedSize();
                         index = index + 1;
                     }
                 }

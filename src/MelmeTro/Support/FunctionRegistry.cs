@@ -190,15 +190,15 @@ namespace MelmeTro.Support {
         /// and maximum.
         /// </summary>
         public void Validate(IdentityFunction function) {
-            BaseFormatter formatter = this.GetFunction(((Column)function).name);
+            BaseFormatter formatter = this.GetFunction(function.name);
             if(formatter == null) {
-                throw new System.Exception("Unknown function encountered. Function: '" + ((Column)function).name + "'.");
+                throw new System.Exception("Unknown function encountered. Function: '" + function.name + "'.");
             }
             else if(function.arguments.Size() > formatter.MaxArguments) {
-                throw new System.Exception("Function '" + ((Column)function).name + "' accepts at most " + formatter.MaxArguments + " arguments.");
+                throw new System.Exception("Function '" + function.name + "' accepts at most " + formatter.MaxArguments + " arguments.");
             }
             else if(function.arguments.Size() < formatter.MinArguments) {
-                throw new System.Exception("Function '" + ((Column)function).name + "' accepts at least " + formatter.MinArguments + " arguments.");
+                throw new System.Exception("Function '" + function.name + "' accepts at least " + formatter.MinArguments + " arguments.");
             }
         }
         /// <summary>
@@ -246,7 +246,7 @@ namespace MelmeTro.Support {
                 if(allowCustom && !customFunctions.ContainsKey(key)) {
                     try {
                         if (engine == null) {
-                            engine = ((ContextAccess)(object)new ProfileRequest((string)null, (string)null).Context).GetEngineState();
+                            engine = ((ContextAccess)new ProfileRequest((string)null, (string)null).Context).GetEngineState();
                         }
                         formatter = engine.CreateFormatter(name);
                         if(formatter != null) {

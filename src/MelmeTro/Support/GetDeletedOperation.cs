@@ -30,7 +30,7 @@ namespace MelmeTro.Support
 
                 // The reader goes forward only, so each row is removed from the cache as it is
                 // written out (a loop of its own before WriteRows left no row to write).
-                QueryHelper.WriteRows(reader, context, row => connection.WriteCacheDelete(table, (SchemaTable)row));
+                QueryHelper.WriteRows(reader, context, row => connection.WriteCacheDelete(table, row));
 
                 connection.WriteCacheEnd(table);
             }

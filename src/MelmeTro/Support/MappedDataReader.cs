@@ -207,7 +207,7 @@ namespace MelmeTro.Support
                                 string tableName = (string)entry.Key;
                                 string tableAlias = tableName;
                                 ItemList<MIRORELItem> tableColumns = (ItemList<MIRORELItem>)entry.Value;
-                                foreach (DictionaryEntry aliasEntry in ((AliasSource)query).Properties)
+                                foreach (DictionaryEntry aliasEntry in query.Properties)
                                 {
                                     // A non-empty alias for a table replaces the table name, so a
                                     // joined column key must be written as alias.column to match.
@@ -239,7 +239,7 @@ namespace MelmeTro.Support
                         {
                             // Without joins, only the query's own table is searched; a column not
                             // found adds no schema row and is caught by the check below.
-                            List<MIRORELItem> columns = (List<MIRORELItem>)tables.Get(query.TableAlias.ToLowerInvariant());
+                            List<MIRORELItem> columns = tables.Get(query.TableAlias.ToLowerInvariant());
                             for (int index = 0; index < columns.Count; index++)
                             {
                                 column = columns[index];
@@ -263,7 +263,7 @@ namespace MelmeTro.Support
                         string tableName = (string)entry.Key;
                         string tableAlias = tableName;
                         ItemList<MIRORELItem> tableColumns = (ItemList<MIRORELItem>)entry.Value;
-                        foreach (DictionaryEntry aliasEntry in ((AliasSource)query).Properties)
+                        foreach (DictionaryEntry aliasEntry in query.Properties)
                         {
                             if (((string)aliasEntry.Key).Equals(tableName, StringComparison.InvariantCultureIgnoreCase) && aliasEntry.Value != null && !((string)aliasEntry.Value).Equals(""))
                             {
@@ -287,7 +287,7 @@ namespace MelmeTro.Support
                 }
                 else
                 {
-                    List<MIRORELItem> columns = (List<MIRORELItem>)tables.Get(query.TableAlias.ToLowerInvariant());
+                    List<MIRORELItem> columns = tables.Get(query.TableAlias.ToLowerInvariant());
                     foreach (MIRORELItem item in columns)
                     {
                         this.AddColumnRow(item.GetAttr(SchemaHelper.ColumnNameAttr), item.GetAttr(SchemaHelper.ColumnNameAttr), table, item);
@@ -349,7 +349,7 @@ namespace MelmeTro.Support
                 // reading restarts at its first record.
                 if (position >= items.Count && PendingBuffer != null)
                 {
-                    items = (List<MIRORELItem>)connection.LoadCachedRecords(this);
+                    items = connection.LoadCachedRecords(this);
                     position = 0;
                 }
                 hasRow = position < items.Count;

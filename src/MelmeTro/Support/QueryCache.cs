@@ -207,7 +207,7 @@ namespace MelmeTro.Support {
           var response = new ItemCopy();
           var columnItem = new ColumnItem(response);
           columnItem.SetPersistent(true);
-          var item = (MIRORELItem) columnItem;
+          var item = columnItem;
           var i = 0;
           while (i < reader.FieldCount) {
             var fieldName = reader.GetName(i);

@@ -449,7 +449,7 @@ namespace MelmeTro.Support
 			}
 
 			bool first = true;
-			output.Append(((Column)function).Name + "(");
+			output.Append(function.Name + "(");
 			foreach (Column argument in function.GetArguments())
 			{
 				if (argument is IdentityFunction)

@@ -243,7 +243,7 @@ namespace MelmeTro.Support {
         public override System.Collections.Generic.List<MIRORELItem> GetItems() {
             // The cast works only while ItemList is a List<MIRORELItem>. The live list is returned, so
             // callers that change it also change this reader.
-            System.Collections.Generic.List<MIRORELItem> items = (System.Collections.Generic.List<MIRORELItem>)columns;
+            System.Collections.Generic.List<MIRORELItem> items = columns;
             return items;
         }
 

@@ -77,7 +77,7 @@ namespace MelmeTro.Support
                     // columns of the same table.
                     if (!tableColumnsByName.ContainsKey(upper))
                     {
-                        tableColumns = (List<MIRORELItem>)connection.GetTableItems(upper);
+                        tableColumns = connection.GetTableItems(upper);
                         tableColumnsByName[upper] = tableColumns;
                     }
                     else
