@@ -19,12 +19,10 @@ namespace SqlQueryBuilder {
             Right = right;
         }
         public override bool IsConstant() {
-            bool result = true;
-            return result;
+            return true;
         }
         public override SqlNode Simplify() {
-            SqlNode result = new ComparisonCriterion(Left, Operator, Right);
-            return result;
+            return new ComparisonCriterion(Left, Operator, Right);
         }
         public override void AppendSql(StringBuilder builder) {
             builder.Append("(");
@@ -99,8 +97,7 @@ namespace SqlQueryBuilder {
             return unknown;
         }
         private bool IsLiteral(Token token) {
-            bool result = token.kind == TokenKind.Number || token.kind == TokenKind.Boolean || token.kind == TokenKind.String || token.kind == TokenKind.Null;
-            return result;
+            return token.kind == TokenKind.Number || token.kind == TokenKind.Boolean || token.kind == TokenKind.String || token.kind == TokenKind.Null;
         }
         private object CompareNumbers(object left, object right, string op) {
             // IS and IS NOT are decided before the sentinel check, so comparing against a
@@ -213,12 +210,10 @@ namespace SqlQueryBuilder {
             this.Right = right;
         }
         public override bool IsConstant() {
-            bool result = false;
-            return result;
+            return false;
         }
         public override SqlNode Simplify() {
-            SqlNode result = new LogicalCriterion(this.Operator, this.Left.Simplify(), this.Right.Simplify());
-            return result;
+            return new LogicalCriterion(this.Operator, this.Left.Simplify(), this.Right.Simplify());
         }
         public override void AppendSql(StringBuilder builder) {
             builder.Append("(");
@@ -307,12 +302,10 @@ namespace SqlQueryBuilder {
         protected internal SelectCore() {
         }
         public virtual string ToStatementText() {
-            string result = "";
-            return result;
+            return "";
         }
         protected internal virtual SelectCore CreateCopy() {
-            SelectCore result = null;
-            return result;
+            return null;
         }
         /// <summary>
         /// Output order and separators follow Columns; a column alias equal to its name is dropped,
@@ -348,8 +341,7 @@ namespace SqlQueryBuilder {
             this.Where.AppendSql(builder);
         }
         protected internal string QuoteIdentifier(string name) {
-            string result = SqlTokenizer.QuoteIdentifier(name);
-            return result;
+            return SqlTokenizer.QuoteIdentifier(name);
         }
         protected internal void ReadColumnNames(SqlTokenizer tokenizer) {
             Token token = tokenizer.CurrentToken();
@@ -733,8 +725,7 @@ namespace SqlQueryBuilder {
         private SelectCore core;
         public SelectCore Statement;
         public SelectQuery AsSelectStatement() {
-            SelectQuery result = core as SelectQuery;
-            return result;
+            return core as SelectQuery;
         }
         private QueryStatement(string text, SelectCore core) {
             this.core = core;
@@ -742,12 +733,10 @@ namespace SqlQueryBuilder {
             this.Statement = core;
         }
         public static QueryStatement CreateRaw(string text) {
-            QueryStatement result = new QueryStatement(text, null);
-            return result;
+            return new QueryStatement(text, null);
         }
         public static QueryStatement FromStatement(SelectCore core) {
-            QueryStatement result = new QueryStatement(core.ToStatementText(), core);
-            return result;
+            return new QueryStatement(core.ToStatementText(), core);
         }
         public static QueryStatement Parse(string sql) {
             SqlTokenizer tokenizer = new SqlTokenizer(sql);

@@ -53,15 +53,11 @@ namespace SqlQueryBuilder
         }
 
         protected internal override SelectCore CreateCopy() {
-            SelectCore copy = new SelectQuery();
-
-            return copy;
+            return new SelectQuery();
         }
 
         public override String ToStatementText() {
-            String text = BuildSql(true);
-
-            return text;
+            return BuildSql(true);
         }
 
         /// <summary>
@@ -407,8 +403,7 @@ namespace SqlQueryBuilder
                 tokenizer.NextToken();
             }
 
-            NamedSource item = new NamedSource(column.text,direction);
-            return item;
+            return new NamedSource(column.text,direction);
         }
 
         private void ParseTop(SqlTokenizer tokenizer) {
@@ -545,9 +540,7 @@ namespace SqlQueryBuilder
         }
 
         protected internal override SelectCore CreateCopy() {
-            SelectCore copy = new DeleteQuery();
-
-            return copy;
+            return new DeleteQuery();
         }
 
         public override String ToStatementText() {
@@ -561,9 +554,7 @@ namespace SqlQueryBuilder
                 AppendWhere(sql);
             }
 
-            String text = sql.ToString();
-
-            return text;
+            return sql.ToString();
         }
 
         public void ParseTableName(SqlTokenizer tokenizer) {
@@ -600,9 +591,7 @@ namespace SqlQueryBuilder
         }
 
         protected internal override SelectCore CreateCopy() {
-            SelectCore copy = new InsertQuery();
-
-            return copy;
+            return new InsertQuery();
         }
 
         public override String ToStatementText() {
@@ -648,9 +637,7 @@ namespace SqlQueryBuilder
                 sql.Append(")");
             }
 
-            String text = sql.ToString();
-
-            return text;
+            return sql.ToString();
         }
 
         public void ParseIntoTable(SqlTokenizer tokenizer) {
@@ -785,9 +772,7 @@ namespace SqlQueryBuilder
         }
 
         protected internal override SelectCore CreateCopy() {
-            SelectCore copy = new UpdateQuery();
-
-            return copy;
+            return new UpdateQuery();
         }
 
         public override String ToStatementText() {
@@ -814,9 +799,7 @@ namespace SqlQueryBuilder
                 AppendWhere(sql);
             }
 
-            String text = sql.ToString();
-
-            return text;
+            return sql.ToString();
         }
 
         public void ParseTableName(SqlTokenizer tokenizer) {
@@ -912,9 +895,7 @@ namespace SqlQueryBuilder
         }
 
         protected internal override SelectCore CreateCopy() {
-            SelectCore copy = new CacheQuery(Truncate);
-
-            return copy;
+            return new CacheQuery(Truncate);
         }
 
         public override String ToStatementText() {
@@ -932,9 +913,7 @@ namespace SqlQueryBuilder
                 Where.AppendSql(sql);
             }
 
-            String text = sql.ToString();
-
-            return text;
+            return sql.ToString();
         }
 
         /// <summary>
@@ -987,15 +966,11 @@ namespace SqlQueryBuilder
         }
 
         public override String ToStatementText() {
-            String text = "METAQUERY " + SqlTokenizer.FormatToken(new Token(Text,TokenKind.StringLiteral));
-
-            return text;
+            return "METAQUERY " + SqlTokenizer.FormatToken(new Token(Text,TokenKind.StringLiteral));
         }
 
         protected internal override SelectCore CreateCopy() {
-            SelectCore copy = new MetaQuery(Text);
-
-            return copy;
+            return new MetaQuery(Text);
         }
     }
 
@@ -1021,17 +996,13 @@ namespace SqlQueryBuilder
         }
 
         public override String ToStatementText() {
-            String text = "MEMORYQUERY " + SqlTokenizer.FormatToken(new Token(TableAlias,TokenKind.Identifier)) + " " + SqlTokenizer.FormatToken(new Token(Body,TokenKind.StringLiteral));
-
-            return text;
+            return "MEMORYQUERY " + SqlTokenizer.FormatToken(new Token(TableAlias,TokenKind.Identifier)) + " " + SqlTokenizer.FormatToken(new Token(Body,TokenKind.StringLiteral));
         }
 
         protected internal override SelectCore CreateCopy() {
             // Table and body are passed to the copy; SELECT, INSERT, UPDATE and DELETE create an
             // empty instance.
-            SelectCore copy = new MemoryQuery(TableAlias,Body);
-
-            return copy;
+            return new MemoryQuery(TableAlias,Body);
         }
     }
 
@@ -1049,15 +1020,11 @@ namespace SqlQueryBuilder
         }
 
         public override String ToStatementText() {
-            String text = "LOADMEMORYQUERY " + SqlTokenizer.FormatToken(new Token(Body,TokenKind.StringLiteral));
-
-            return text;
+            return "LOADMEMORYQUERY " + SqlTokenizer.FormatToken(new Token(Body,TokenKind.StringLiteral));
         }
 
         protected internal override SelectCore CreateCopy() {
-            SelectCore copy = new LoadMemoryQuery() { Body = this.Body };
-
-            return copy;
+            return new LoadMemoryQuery() { Body = this.Body };
         }
     }
     public partial class ValueConverter
@@ -1071,9 +1038,7 @@ namespace SqlQueryBuilder
         /// <param name="value">the string variable to check</param>
         /// <returns>true if the string variable value is empty or null; false otherwise.</returns>
         public static bool IsNullOrEmpty(String value) {
-            bool empty = value==null || !(value.Length > 0);
-
-            return empty;
+            return value==null || !(value.Length > 0);
         }
 
         /// <summary>
@@ -1220,9 +1185,7 @@ namespace SqlQueryBuilder
 
         public int Length()
         {
-            var length = buffer.Length;
-
-            return length;
+            return buffer.Length;
         }
 
         public void SetLength(int length)
@@ -1235,9 +1198,7 @@ namespace SqlQueryBuilder
 
         public char CharAt(int index)
         {
-            var character = buffer[index];
-
-            return character;
+            return buffer[index];
         }
 
         /// <summary>
@@ -1273,9 +1234,7 @@ namespace SqlQueryBuilder
             // character.
             buffer.Append(b);
 
-            var result = this;
-
-            return result;
+            return this;
         }
 
         /// <summary>
@@ -1284,9 +1243,7 @@ namespace SqlQueryBuilder
         public virtual TextBuffer Append(Object value)
         {
             // Throws NullReferenceException on a null value.
-            var result = Append(value.ToString());
-
-            return result;
+            return Append(value.ToString());
         }
 
         /// <summary>
@@ -1294,9 +1251,7 @@ namespace SqlQueryBuilder
         /// </summary>
         public virtual TextBuffer Append(TextBuffer other)
         {
-            var result = Append(other.ToText());
-
-            return result;
+            return Append(other.ToText());
         }
 
         /// <summary>
@@ -1304,9 +1259,7 @@ namespace SqlQueryBuilder
         /// </summary>
         public virtual TextBuffer Append(byte[] bytes)
         {
-            var result = AppendBytes(bytes,0,bytes.Length);
-
-            return result;
+            return AppendBytes(bytes,0,bytes.Length);
         }
 
         /// <summary>
@@ -1317,9 +1270,7 @@ namespace SqlQueryBuilder
             // The bytes are turned into chars by the encoding that StringUtil.GetEncoding() returns.
             buffer.Append(StringUtil.GetEncoding().GetChars(bytes,offset,count));
 
-            var result = this;
-
-            return result;
+            return this;
         }
 
         /// <summary>
@@ -1329,9 +1280,7 @@ namespace SqlQueryBuilder
         {
             buffer.Append(s);
 
-            var result = this;
-
-            return result;
+            return this;
         }
 
         /// <summary>
@@ -1341,18 +1290,14 @@ namespace SqlQueryBuilder
         {
             buffer.Append(c);
 
-            var result = this;
-
-            return result;
+            return this;
         }
 
         public virtual TextBuffer InsertAt(int index,String s)
         {
             buffer.Insert(index,s);
 
-            var result = this;
-
-            return result;
+            return this;
         }
 
         /// <summary>
@@ -1362,25 +1307,19 @@ namespace SqlQueryBuilder
         {
             buffer.Remove(from,to-from);
 
-            var result = this;
-
-            return result;
+            return this;
         }
 
         public virtual TextBuffer AppendChars(char[] chars,int offset,int len)
         {
             buffer.Append(chars,offset,len);
 
-            var result = this;
-
-            return result;
+            return this;
         }
 
         public virtual byte[] ToBytes()
         {
-            var result=StringUtil.GetBytes(ToText());
-
-            return result;
+            return StringUtil.GetBytes(ToText());
         }
 
         /// <summary>
@@ -1405,9 +1344,7 @@ namespace SqlQueryBuilder
         }
 
         internal int Size() {
-            var count = Count;
-
-            return count;
+            return Count;
         }
 
         internal virtual void InsertAt(Object item,int index) {
@@ -1482,18 +1419,14 @@ namespace SqlQueryBuilder
 
             text.Append(']');
 
-            var s = text.ToString();
-
-            return s;
+            return text.ToString();
         }
 
         /// <summary>
         /// Shallow copy: the new list holds the same item references.
         /// </summary>
         public override Object Clone() {
-            var copy = new ValueList(this);
-
-            return copy;
+            return new ValueList(this);
         }
     }
 
@@ -1579,9 +1512,7 @@ namespace SqlQueryBuilder
         /// it.
         /// </summary>
         public ListEnumerator KeyEnumerator() {
-            var keys = new ListEnumerator(new System.Collections.ArrayList(Keys));
-
-            return keys;
+            return new ListEnumerator(new System.Collections.ArrayList(Keys));
         }
 
         /// <summary>
@@ -1606,9 +1537,7 @@ namespace SqlQueryBuilder
         public TValue Put(TKey key,TValue value) {
             var previous = (this as System.Collections.Hashtable)[key];
             (this as System.Collections.Hashtable)[key]=value;
-            TValue result = (previous==null?default(TValue):(TValue)previous);
-
-            return result;
+            return (previous==null?default(TValue):(TValue)previous);
         }
     }
 }

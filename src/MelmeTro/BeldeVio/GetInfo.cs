@@ -171,7 +171,7 @@ namespace MelmeTro.BeldeVio
         }
 		public string Info()
 		{
-			string r = @"
+			return @"
 				<mirorel:info desc='Gets the usage information for an operation.' treatas='list'>" + InfoHelper.NamespaceInfoAlias + @"
 					<input name=name desc='Name of the operation.' required='true'/>
                     <input name=info_xml desc='If info_xml is specified the operation simply generates a feed out of it.' default='' style='multi-line'/>
@@ -190,7 +190,6 @@ namespace MelmeTro.BeldeVio
                     <output name=style desc='The preferred display style for an input attribute. This is to help in designing forms based on inputs to the operation.'/>
                     <output name=ns desc='The namespace the output attribute belongs to.'/>
 				</mirorel:info>";
-			return r;
 		}
 	}
 }

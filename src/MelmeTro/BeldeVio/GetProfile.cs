@@ -15,8 +15,7 @@ namespace MelmeTro.BeldeVio
 	{
 		public string Info()
 		{
-			string r = 
-				@"
+			return @"
 				<mirorel:info desc='Shows the attributes held in the profile.'>
                      " + InfoHelper.NamespaceInfo + @"
 					<input name=mask desc='The pattern to use to filter profile attributes.' default='*'/>
@@ -26,7 +25,6 @@ namespace MelmeTro.BeldeVio
                     <output name=connector# desc='The connectors that use this profile entry.'/>
                     <output name=operation# desc='The operations that use this profile entry.'/>
 				</mirorel:info>";
-			return r;
 		}
 		private SortedList missingEntries = new SortedList();
 		private SortedList presentEntries = new SortedList();

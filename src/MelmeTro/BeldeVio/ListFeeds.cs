@@ -9,7 +9,7 @@ namespace MelmeTro.BeldeVio
 	{
 		public string Info()
 		{
-			string info = @"
+			return @"
 				<mirorel:info desc='Lists the feeds currently installed in MelmeTro.' treatas='list'>
                     " + InfoHelper.NamespaceInfo + InfoHelper.ListFeedsNamespaceInfo + @"
                     <input name=recurse desc='To selectively recurse through sub-directories.' default='false' values='true, false'/>
@@ -25,7 +25,6 @@ namespace MelmeTro.BeldeVio
                     <output name=filename desc='The filename of the script.'/>
                     <output name=infoxml desc='The metadata for the feed.'/>     
                </mirorel:info>";
-			return info;
 		}
 		private string siteURL = null;
 		private string connectorURL = null;

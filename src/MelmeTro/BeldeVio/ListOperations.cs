@@ -120,7 +120,7 @@ namespace MelmeTro.BeldeVio
         }
 		public string Info()
 		{
-			string r = @"
+			return @"
 				<mirorel:info desc='Lists the operations available to the engine or in the specified assembly.' treatas='list'>" + InfoHelper.NamespaceInfo + @"
                     <input name=mask desc='To select the operations listed based on name.' default='*' />
                     <input name=connector desc='To select the operations listed based on connector.' default='*' />
@@ -134,7 +134,6 @@ namespace MelmeTro.BeldeVio
                     <output name=mirorel:library desc='The library that contains this operation.'/>
                     <output name=mirorel:info desc='Info of the operation.'/>
 				</mirorel:info>";
-			return r;
 		}
 	}
 }

@@ -11,9 +11,7 @@ namespace MelmeTro.BeldeVio
     {
         String GetUser()
         {
-            String user = null;
-
-            return user;
+            return null;
         }
 
         public String Info()

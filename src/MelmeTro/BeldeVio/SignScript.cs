@@ -6,7 +6,7 @@ namespace MelmeTro.BeldeVio {
 	  MIRORELContext ctx = null;
 	
 	  public string Info() {
-		string info = "<mirorel:info desc='Adds a digital signature to the MIRORELScript.' treatas='list'>" +
+		return "<mirorel:info desc='Adds a digital signature to the MIRORELScript.' treatas='list'>" +
 	  MelmeTro.Support.InfoHelper.NamespaceInfo +
 	   "<input name=key desc='The key used to be used to sign.' req='true'/>" +
 		"<input name=sigtype desc='The type of the signature.' def='hash-exact'/>" +
@@ -16,7 +16,6 @@ namespace MelmeTro.BeldeVio {
 		"<output name=data desc='The signed script.'/>" +
 		"<output name=hash desc='The hash computed for the script.'/>" +
 		"</mirorel:info>";
-		return info;
 	  }
 
 	  public void Exec(MIRORELContext ctx) {

@@ -8,7 +8,7 @@ namespace MelmeTro.BeldeVio {
 	  MIRORELContext ctx = null;
 	
 	  public string Info() {
-		string info = "<mirorel:info desc='Verifies a digital signature of an MIRORELScript.' treatas='list'>" +
+		return "<mirorel:info desc='Verifies a digital signature of an MIRORELScript.' treatas='list'>" +
 	  MelmeTro.Support.InfoHelper.NamespaceInfo +
 		"<input name=certificate desc='The file containing the certificate to be used for the verification.'/>" +
 		"<input name=file desc='The filename of the script. If data is specified the filename is ignored.'/>" +
@@ -18,7 +18,6 @@ namespace MelmeTro.BeldeVio {
 		"<output name=hash desc='The computed hash of the script.'/>" +
 		"<output name=reason desc='The reason that caused the verification to fail. On success this attribute has no relevance and should be ignored.'/>" +
 		"</mirorel:info>";
-		return info;
 	  }
 
 	  public void Exec(MIRORELContext ctx) {

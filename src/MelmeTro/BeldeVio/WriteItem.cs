@@ -5,7 +5,7 @@ namespace MelmeTro.BeldeVio {
 	public class WriteItem : MIRORELOperation {
 	 
 	  public string Info() {
-		string info = "<mirorel:info desc='Reads an mirorel item from a file.'>" +
+		return "<mirorel:info desc='Reads an mirorel item from a file.'>" +
 	  MelmeTro.Support.InfoHelper.NamespaceInfo +
 		"<input name=file desc='The path of the file to write the item to.' required='true'/>" +
 		"<input name=overwrite desc='Determines whether to overwrite the file if exists.' def='true' />" +
@@ -14,7 +14,6 @@ namespace MelmeTro.BeldeVio {
 	    	"<input name=cardpropertyonly desc='Indicates whether to output vCard pre-defined properties only.' def='false'/>" +
 	    	"<output name=file desc='The path of the file.'/>" +
 		"</mirorel:info>";
-		return info;
 	  }
 
 	  public void Exec(MIRORELContext ctx) {

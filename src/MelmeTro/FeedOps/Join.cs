@@ -406,14 +406,12 @@ namespace MelmeTro.Support
 
         public static MIRORELException CreateException(string msg)
         {
-            MIRORELException ex = new MIRORELException(scope, msg);
-            return ex;
+            return new MIRORELException(scope, msg);
         }
 
         public static MIRORELException CreateExceptionFrom(System.Exception e)
         {
-            MIRORELException ex = CreateException(e.Message);
-            return ex;
+            return CreateException(e.Message);
         }
 
         public static bool IsEmpty(string value)

@@ -16,7 +16,7 @@ namespace MelmeTro.FeedOps
 
         public string Info()
         {
-            string info =  @"<mirorel:info desc='Gets one or more feeds and allows querying their data using SQL.'>" + 
+            return @"<mirorel:info desc='Gets one or more feeds and allows querying their data using SQL.'>" + 
 				Core.FEEDNS + 
 				@"<input name='sql' desc='The SQL query. Use double-quotes, square brackets, or grave accents to quote identifiers that contain special characters. e.g. ""mirorel:name"", [mirorel:name] or `mirorel:name`.' required='true'/>" +
 				@"<input name='feed#' desc='The urls of the feeds o which the SQL query should be executed.'/>" +
@@ -28,7 +28,6 @@ namespace MelmeTro.FeedOps
 				FeedOp.NO_LOCAL + 
 				FeedOp.PARALLEL_SWITCH +
 				@"<output name='*:*' desc='Attributes from the feeds specified.'/></mirorel:info>";
-            return info;
         }
 
         public void Exec(MIRORELContext ctx)

@@ -8,12 +8,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='ABS ( numeric_expression )' desc='Returns the absolute (positive) value of the specified numeric expression.'>"
+			return "<mirorel:info title='ABS ( numeric_expression )' desc='Returns the absolute (positive) value of the specified numeric expression.'>"
 				+ FSQLMATH
 				+ "<input name='numeric_expression' desc='An expression of the exact numeric or approximate numeric data type category, except for the bit data type.' required='true' />"
 				+ "<output desc='The absolute (positive) value of the specified numeric expression.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)
@@ -27,9 +26,7 @@ namespace MelmeTro.Formatters
 			if(!NumericArguments.TryParseDouble(param[0], number))
 				NumericArguments.ThrowInvalidDouble("ABS", param[0]);
 
-			string s=System.Math.Abs(number[0]).ToString();
-			
-			return s;
+			return System.Math.Abs(number[0]).ToString();
 		}
 	}
 }

@@ -7,12 +7,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='ACOS ( float_expression )' desc='Returns the angle, in radians, whose cosine is the specified float expression; also called arccosine.'>"
+			return "<mirorel:info title='ACOS ( float_expression )' desc='Returns the angle, in radians, whose cosine is the specified float expression; also called arccosine.'>"
 				+ FSQLMATH
 				+ "<input name='float_expression' desc='A float number with a value from -1 to 1. Values outside this range return NULL.' req=true />"
 				+ "<output desc='The angle in radians.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)
@@ -30,9 +29,7 @@ namespace MelmeTro.Formatters
 			if( -1 > number[0] || number[0] > 1 )
 				return null;
 
-			string s=Math.Acos(number[0]).ToString();
-			
-			return s;
+			return Math.Acos(number[0]).ToString();
 		}
 	}
 }

@@ -5,12 +5,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='ASCII(character_expression)' desc='Returns the ASCII code value of the leftmost character of a character expression.'>"
+			return "<mirorel:info title='ASCII(character_expression)' desc='Returns the ASCII code value of the leftmost character of a character expression.'>"
 				+ FSQLSTRING
 				+ "<input name='character_expression' desc='A character expression.' req='true' />"
 				+ "<output desc='The ASCII code value of the leftmost character of a character expression.' xs:type='int'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		/// <summary>

@@ -7,12 +7,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='ASIN ( float_expression )' desc='Returns the angle, in radians, whose sine is the specified float expression. This is also called arcsine.'>"
+			return "<mirorel:info title='ASIN ( float_expression )' desc='Returns the angle, in radians, whose sine is the specified float expression. This is also called arcsine.'>"
 				+ FSQLMATH 
 				+ "<input name='float_expression' desc='An expression of a float number with a value from -1 to 1. Values outside this range return NULL.' required='true' />"
 				+ "<output desc='The angle in radians.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)
@@ -25,9 +24,7 @@ namespace MelmeTro.Formatters
 			if(!NumericArguments.TryParseDouble(param[0], number))
 				NumericArguments.ThrowInvalidDouble("ASIN", param[0]);
 
-			string s=Math.Asin(number[0]).ToString();
-			
-			return s;
+			return Math.Asin(number[0]).ToString();
 		}
 	}
 }

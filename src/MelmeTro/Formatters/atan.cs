@@ -7,12 +7,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='ATAN ( float_expression )' desc='Returns the angle in radians whose tangent is a specified float expression. This is also called arctangent.'>"
+			return "<mirorel:info title='ATAN ( float_expression )' desc='Returns the angle in radians whose tangent is a specified float expression. This is also called arctangent.'>"
 				+ FSQLMATH 
 				+ "<input name='float_expression' desc='An expression of a float.' required='true' />"
 				+ "<output desc='The angle in radians.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)
@@ -25,9 +24,7 @@ namespace MelmeTro.Formatters
 				NumericArguments.ThrowInvalidDouble("ATAN", param[0]);
 
 			// Any finite input is valid; the result lies between -pi/2 and pi/2.
-			string s=Math.Atan(number[0]).ToString();
-			
-			return s;
+			return Math.Atan(number[0]).ToString();
 		}
 	}
 }

@@ -6,13 +6,12 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='ATN2 ( float_expression , float_expression )' desc='Returns the angle, in radians, between the positive x-axis and the ray from the origin to the point (y, x).'>"
+			return "<mirorel:info title='ATN2 ( float_expression , float_expression )' desc='Returns the angle, in radians, between the positive x-axis and the ray from the origin to the point (y, x).'>"
 				+ FSQLMATH
 				+ "<input name='float_expression' desc='The y-coordinate of a point.' required='true' />"
 				+ "<input name='float_expression2' desc='The x-coordinate of a point.' required='true' />"
 				+ "<output desc='The angle in radians.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='CEILING ( numeric_expression )' desc='Returns the smallest integer greater than, or equal to, the specified numeric expression.'>"
+			return "<mirorel:info title='CEILING ( numeric_expression )' desc='Returns the smallest integer greater than, or equal to, the specified numeric expression.'>"
 				+ FSQLMATH
 				+ "<input name='numeric_expression' desc='An expression of the exact numeric or approximate numeric data type category.' required='true' />"
 				+ "<output desc='The smallest integer not below the expression.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -6,14 +6,13 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='CHARINDEX ( expressionToFind , expressionToSearch [ , start_location ] )' desc='Searches for one character expression inside a second character expression, ignoring case.'>"
+			return "<mirorel:info title='CHARINDEX ( expressionToFind , expressionToSearch [ , start_location ] )' desc='Searches for one character expression inside a second character expression, ignoring case.'>"
 				+ FSQLSTRING
 				+ "<input name='expressionToFind' desc='The character expression to find.' required='true' />"
 				+ "<input name='expressionToSearch' desc='The character expression to search.' required='true' />"
 				+ "<input name='start_location' desc='The 1-based position at which the search starts.' required='false' />"
 				+ "<output desc='The 1-based position of the first match; 0 when it is not found.' xs:type='int'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -6,11 +6,10 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='CURRENT_TIMESTAMP' desc='Returns the current system timestamp as a datetime value, in local time; the same as GETDATE.'>"
+			return "<mirorel:info title='CURRENT_TIMESTAMP' desc='Returns the current system timestamp as a datetime value, in local time; the same as GETDATE.'>"
 				+ FSQLDATE
 				+ "<output desc='The current date and time.' xs:type='datetime'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

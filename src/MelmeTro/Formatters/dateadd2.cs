@@ -6,14 +6,13 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='DATEADD ( datepart , number , date )' desc='Adds a number (a signed integer) to a datepart of an input date, and returns a modified date/time value.'>"
+			return "<mirorel:info title='DATEADD ( datepart , number , date )' desc='Adds a number (a signed integer) to a datepart of an input date, and returns a modified date/time value.'>"
 				+ FSQLDATE
 				+ "<input name='datepart' desc='The part: year, quarter, month, dayofyear, day, week, weekday, hour, minute, second, millisecond, microsecond, nanosecond, iso_week, or an abbreviation such as yy or mm.' required='true' />"
 				+ "<input name='number' desc='The number of parts to add; it may be negative.' required='true' />"
 				+ "<input name='date' desc='The date or time to add to.' required='true' />"
 				+ "<output desc='The modified date and time.' xs:type='datetime'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

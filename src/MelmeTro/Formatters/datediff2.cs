@@ -6,14 +6,13 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='DATEDIFF ( datepart , startdate , enddate )' desc='Returns the count of the specified datepart boundaries crossed between the specified startdate and enddate.'>"
+			return "<mirorel:info title='DATEDIFF ( datepart , startdate , enddate )' desc='Returns the count of the specified datepart boundaries crossed between the specified startdate and enddate.'>"
 				+ FSQLDATE
 				+ "<input name='datepart' desc='The part: year, quarter, month, dayofyear, day, week, weekday, hour, minute, second, millisecond, microsecond, nanosecond, iso_week, or an abbreviation such as yy or mm.' required='true' />"
 				+ "<input name='startdate' desc='The start date or time.' required='true' />"
 				+ "<input name='enddate' desc='The end date or time.' required='true' />"
 				+ "<output desc='The number of boundaries crossed; negative when enddate is earlier.' xs:type='int'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

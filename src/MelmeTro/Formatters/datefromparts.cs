@@ -6,14 +6,13 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='DATEFROMPARTS ( year , month , day )' desc='Returns a date value that maps to the specified year, month and day values.'>"
+			return "<mirorel:info title='DATEFROMPARTS ( year , month , day )' desc='Returns a date value that maps to the specified year, month and day values.'>"
 				+ FSQLDATE
 				+ "<input name='year' desc='The year part.' required='true' />"
 				+ "<input name='month' desc='The month part.' required='true' />"
 				+ "<input name='day' desc='The day part.' required='true' />"
 				+ "<output desc='The value built from the parts.' xs:type='date'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

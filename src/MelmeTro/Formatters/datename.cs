@@ -7,13 +7,12 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='DATENAME ( datepart , date )' desc='Returns a character string representing the specified datepart of the specified date.'>"
+			return "<mirorel:info title='DATENAME ( datepart , date )' desc='Returns a character string representing the specified datepart of the specified date.'>"
 				+ FSQLDATE
 				+ "<input name='datepart' desc='The part: year, quarter, month, dayofyear, day, week, weekday, hour, minute, second, millisecond, or an abbreviation such as yy or mm.' required='true' />"
 				+ "<input name='date' desc='An expression that resolves to a date or time value.' required='true' />"
 				+ "<output desc='The English name of the month or weekday, else the number of the part.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

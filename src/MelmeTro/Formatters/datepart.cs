@@ -6,13 +6,12 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='DATEPART ( datepart , date )' desc='Returns an integer representing the specified datepart of the specified date.'>"
+			return "<mirorel:info title='DATEPART ( datepart , date )' desc='Returns an integer representing the specified datepart of the specified date.'>"
 				+ FSQLDATE
 				+ "<input name='datepart' desc='The part: year, quarter, month, dayofyear, day, week, weekday, hour, minute, second, millisecond, microsecond, nanosecond, iso_week, or an abbreviation such as yy or mm.' required='true' />"
 				+ "<input name='date' desc='An expression that resolves to a date or time value.' required='true' />"
 				+ "<output desc='The part; weekday 1 is Sunday.' xs:type='int'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

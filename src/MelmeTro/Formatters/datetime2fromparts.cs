@@ -6,7 +6,7 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='DATETIME2FROMPARTS ( year , month , day , hour , minute , seconds , fractions , precision )' desc='Returns a datetime2 value for the specified date and time arguments, with the specified precision.'>"
+			return "<mirorel:info title='DATETIME2FROMPARTS ( year , month , day , hour , minute , seconds , fractions , precision )' desc='Returns a datetime2 value for the specified date and time arguments, with the specified precision.'>"
 				+ FSQLDATE
 				+ "<input name='year' desc='The year part.' required='true' />"
 				+ "<input name='month' desc='The month part.' required='true' />"
@@ -18,7 +18,6 @@ namespace MelmeTro.Formatters
 				+ "<input name='precision' desc='The number of fraction digits, from 0 to 7.' required='true' />"
 				+ "<output desc='The value built from the parts.' xs:type='datetime'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -6,7 +6,7 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='DATETIMEFROMPARTS ( year , month , day , hour , minute , seconds , milliseconds )' desc='Returns a datetime value for the specified date and time arguments.'>"
+			return "<mirorel:info title='DATETIMEFROMPARTS ( year , month , day , hour , minute , seconds , milliseconds )' desc='Returns a datetime value for the specified date and time arguments.'>"
 				+ FSQLDATE
 				+ "<input name='year' desc='The year part.' required='true' />"
 				+ "<input name='month' desc='The month part.' required='true' />"
@@ -17,7 +17,6 @@ namespace MelmeTro.Formatters
 				+ "<input name='milliseconds' desc='The milliseconds part.' required='true' />"
 				+ "<output desc='The value built from the parts.' xs:type='datetime'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

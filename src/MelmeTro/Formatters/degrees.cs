@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='DEGREES ( numeric_expression )' desc='Returns the corresponding angle in degrees for an angle specified in radians.'>"
+			return "<mirorel:info title='DEGREES ( numeric_expression )' desc='Returns the corresponding angle in degrees for an angle specified in radians.'>"
 				+ FSQLMATH
 				+ "<input name='numeric_expression' desc='An angle in radians.' required='true' />"
 				+ "<output desc='The angle in degrees.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='EOMONTH ( start_date [ , month_to_add ] )' desc='Returns the last day of the month containing a specified date, with an optional offset.'>"
+			return "<mirorel:info title='EOMONTH ( start_date [ , month_to_add ] )' desc='Returns the last day of the month containing a specified date, with an optional offset.'>"
 				+ FSQLDATE
 				+ "<input name='month_to_add' desc='The number of months to add to start_date first.' required='false' />"
 				+ "<output desc='The last day of the month.' xs:type='date'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public eomonth() : base("EOMONTH", 0, 1)

@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='EXP ( float_expression )' desc='Returns the exponential value of the specified float expression.'>"
+			return "<mirorel:info title='EXP ( float_expression )' desc='Returns the exponential value of the specified float expression.'>"
 				+ FSQLMATH
 				+ "<input name='float_expression' desc='The power to raise e to.' required='true' />"
 				+ "<output desc='e raised to the expression.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -9,13 +9,12 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='EXPR ( expression [ , value ]* )' desc='Evaluates an expression over the values that follow it; a NULL value gives NULL.'>"
+			return "<mirorel:info title='EXPR ( expression [ , value ]* )' desc='Evaluates an expression over the values that follow it; a NULL value gives NULL.'>"
 				+ FSQLMATH
 				+ "<input name='expression' desc='An arithmetic expression (+, -, *, /, %, comparisons, parentheses) in which @p1, @p2, ... stand for the values.' required='true' />"
 				+ "<input name='*' desc='The values of @p1, @p2, ...; numbers are used as numbers, other text as strings.' required='false' />"
 				+ "<output desc='The value of the expression.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

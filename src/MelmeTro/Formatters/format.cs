@@ -7,13 +7,12 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='FORMAT ( value , format [ , culture ] )' desc='Returns a value formatted with the specified format and optional culture; the value is read as a number, else as a date.'>"
+			return "<mirorel:info title='FORMAT ( value , format [ , culture ] )' desc='Returns a value formatted with the specified format and optional culture; the value is read as a number, else as a date.'>"
 				+ FSQLSTRING
 				+ "<input name='format' desc='A .NET format string, standard or custom.' required='true' />"
 				+ "<input name='culture' desc='A culture name such as en-US; the current culture by default.' required='false' />"
 				+ "<output desc='The formatted value; NULL for a value that is neither a number nor a date.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public format() : base("FORMAT", 1, 2)

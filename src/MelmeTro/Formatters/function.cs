@@ -28,8 +28,7 @@ namespace MelmeTro.Formatters
 			}
 			string[] arguments = new string[0];			
 			arguments = (string[]) args.ToArray(typeof(string));
-			string result = Format(arguments);
-			return result;
+			return Format(arguments);
 		}
 	}
 }

@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='ISDATE ( expression )' desc='Returns 1 if the expression is a valid date or time value; otherwise, 0.'>"
+			return "<mirorel:info title='ISDATE ( expression )' desc='Returns 1 if the expression is a valid date or time value; otherwise, 0.'>"
 				+ FSQLDATE
 				+ "<input name='expression' desc='A character string to test.' required='true' />"
 				+ "<output desc='1 for a valid date, else 0.' xs:type='int'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

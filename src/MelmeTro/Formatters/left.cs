@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='LEFT ( character_expression , integer_expression )' desc='Returns the left part of a character string with the specified number of characters.'>"
+			return "<mirorel:info title='LEFT ( character_expression , integer_expression )' desc='Returns the left part of a character string with the specified number of characters.'>"
 				+ FSQLSTRING
 				+ "<input name='integer_expression' desc='The number of characters to return.' required='true' />"
 				+ "<output desc='The leftmost characters.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public left() : base("LEFT", 1, 1)

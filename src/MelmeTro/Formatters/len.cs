@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='LEN ( string_expression )' desc='Returns the number of characters of the specified string expression, excluding trailing spaces.'>"
+			return "<mirorel:info title='LEN ( string_expression )' desc='Returns the number of characters of the specified string expression, excluding trailing spaces.'>"
 				+ FSQLSTRING
 				+ "<input name='string_expression' desc='The string expression to measure.' required='true' />"
 				+ "<output desc='The number of characters.' xs:type='int'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

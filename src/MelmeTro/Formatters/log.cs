@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='LOG ( float_expression [ , base ] )' desc='Returns the natural logarithm of the specified float expression, or its logarithm to the given base.'>"
+			return "<mirorel:info title='LOG ( float_expression [ , base ] )' desc='Returns the natural logarithm of the specified float expression, or its logarithm to the given base.'>"
 				+ FSQLMATH
 				+ "<input name='base' desc='The base of the logarithm; e by default.' required='false' />"
 				+ "<output desc='The logarithm.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public log() : base("LOG", 0, 1)

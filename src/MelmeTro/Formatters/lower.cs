@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='LOWER ( character_expression )' desc='Returns a character expression after converting uppercase character data to lowercase.'>"
+			return "<mirorel:info title='LOWER ( character_expression )' desc='Returns a character expression after converting uppercase character data to lowercase.'>"
 				+ FSQLSTRING
 				+ "<input name='character_expression' desc='An expression of character data.' required='true' />"
 				+ "<output desc='The expression in lowercase.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

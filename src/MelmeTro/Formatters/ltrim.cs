@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='LTRIM ( character_expression )' desc='Returns a character expression after it removes leading blanks.'>"
+			return "<mirorel:info title='LTRIM ( character_expression )' desc='Returns a character expression after it removes leading blanks.'>"
 				+ FSQLSTRING
 				+ "<input name='character_expression' desc='An expression of character data.' required='true' />"
 				+ "<output desc='The expression without leading spaces.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='MONTH ( date )' desc='Returns an integer that represents the month of the specified date.'>"
+			return "<mirorel:info title='MONTH ( date )' desc='Returns an integer that represents the month of the specified date.'>"
 				+ FSQLDATE
 				+ "<input name='date' desc='An expression that resolves to a date or time value.' required='true' />"
 				+ "<output desc='The month.' xs:type='int'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

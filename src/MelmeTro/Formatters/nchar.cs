@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='NCHAR ( integer_expression )' desc='Returns the Unicode character with the specified integer code.'>"
+			return "<mirorel:info title='NCHAR ( integer_expression )' desc='Returns the Unicode character with the specified integer code.'>"
 				+ FSQLSTRING
 				+ "<input name='integer_expression' desc='An integer from 0 through 65535.' required='true' />"
 				+ "<output desc='The character; NULL for a code outside 0 to 65535.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

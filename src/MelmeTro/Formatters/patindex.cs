@@ -8,13 +8,12 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='PATINDEX ( %pattern% , expression )' desc='Returns the starting position of the first occurrence of a pattern in a specified expression, ignoring case.'>"
+			return "<mirorel:info title='PATINDEX ( %pattern% , expression )' desc='Returns the starting position of the first occurrence of a pattern in a specified expression, ignoring case.'>"
 				+ FSQLSTRING
 				+ "<input name='pattern' desc='A LIKE pattern: % is any string, _ one character, [ ] a set of characters.' required='true' />"
 				+ "<input name='expression' desc='The character expression to search.' required='true' />"
 				+ "<output desc='The 1-based position of the first match; 0 when it is not found.' xs:type='int'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

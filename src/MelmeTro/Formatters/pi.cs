@@ -6,11 +6,10 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='PI ( )' desc='Returns the constant value of PI.'>"
+			return "<mirorel:info title='PI ( )' desc='Returns the constant value of PI.'>"
 				+ FSQLMATH
 				+ "<output desc='The value of PI.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

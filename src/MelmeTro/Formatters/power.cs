@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='POWER ( float_expression , y )' desc='Returns the value of the specified expression to the specified power.'>"
+			return "<mirorel:info title='POWER ( float_expression , y )' desc='Returns the value of the specified expression to the specified power.'>"
 				+ FSQLMATH
 				+ "<input name='y' desc='The power to which to raise float_expression.' required='true' />"
 				+ "<output desc='float_expression raised to the power y.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public power() : base("POWER", 1, 1)

@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='QUOTENAME ( character_string [ , quote_character ] )' desc='Returns a Unicode string with the delimiters added to make the input string a valid delimited identifier.'>"
+			return "<mirorel:info title='QUOTENAME ( character_string [ , quote_character ] )' desc='Returns a Unicode string with the delimiters added to make the input string a valid delimited identifier.'>"
 				+ FSQLSTRING
 				+ "<input name='quote_character' desc='A one-character string to use as the delimiter: a single quote, a double quote, a bracket, a parenthesis, an angle bracket, a brace or a backtick; [ by default.' required='false' />"
 				+ "<output desc='The delimited string; NULL for a string over 128 characters or an unknown delimiter.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		// A delimiter in QUOTES opens with the character at the same place in OPENS and closes

@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='RADIANS ( numeric_expression )' desc='Returns radians when a numeric expression, in degrees, is entered.'>"
+			return "<mirorel:info title='RADIANS ( numeric_expression )' desc='Returns radians when a numeric expression, in degrees, is entered.'>"
 				+ FSQLMATH
 				+ "<input name='numeric_expression' desc='An angle in degrees.' required='true' />"
 				+ "<output desc='The angle in radians.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

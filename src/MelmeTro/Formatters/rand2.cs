@@ -6,11 +6,10 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='RAND ( [ seed ] )' desc='Returns a pseudo-random float value from 0 through 1, exclusive; the optional integer seed starts a repeatable sequence.'>"
+			return "<mirorel:info title='RAND ( [ seed ] )' desc='Returns a pseudo-random float value from 0 through 1, exclusive; the optional integer seed starts a repeatable sequence.'>"
 				+ FSQLMATH
 				+ "<output desc='A value from 0 up to but not including 1.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		private static Random random = new Random();

@@ -7,13 +7,12 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='REPLACE ( string_expression , string_pattern , string_replacement )' desc='Replaces all occurrences of a specified string value with another string value.'>"
+			return "<mirorel:info title='REPLACE ( string_expression , string_pattern , string_replacement )' desc='Replaces all occurrences of a specified string value with another string value.'>"
 				+ FSQLSTRING
 				+ "<input name='string_pattern' desc='The substring to find; case is ignored.' required='true' />"
 				+ "<input name='string_replacement' desc='The replacement string.' required='true' />"
 				+ "<output desc='The string with every occurrence replaced.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public replace() : base("REPLACE", 2, 2)

@@ -7,12 +7,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='REPLICATE ( string_expression , integer_expression )' desc='Repeats a string value a specified number of times.'>"
+			return "<mirorel:info title='REPLICATE ( string_expression , integer_expression )' desc='Repeats a string value a specified number of times.'>"
 				+ FSQLSTRING
 				+ "<input name='integer_expression' desc='The number of times to repeat the string.' required='true' />"
 				+ "<output desc='The repeated string; NULL for a negative count.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public replicate() : base("REPLICATE", 1, 1)

@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='REVERSE ( string_expression )' desc='Returns the reverse order of a string value.'>"
+			return "<mirorel:info title='REVERSE ( string_expression )' desc='Returns the reverse order of a string value.'>"
 				+ FSQLSTRING
 				+ "<input name='string_expression' desc='An expression of a string.' required='true' />"
 				+ "<output desc='The characters in reverse order.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

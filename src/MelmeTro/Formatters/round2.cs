@@ -6,13 +6,12 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='ROUND ( numeric_expression , length [ , function ] )' desc='Returns a numeric value, rounded (half away from zero) or truncated to the specified length or precision.'>"
+			return "<mirorel:info title='ROUND ( numeric_expression , length [ , function ] )' desc='Returns a numeric value, rounded (half away from zero) or truncated to the specified length or precision.'>"
 				+ FSQLMATH
 				+ "<input name='length' desc='The precision: decimal places when positive, places left of the decimal point when negative.' required='true' />"
 				+ "<input name='function' desc='When not 0, the value is truncated instead of rounded.' required='false' />"
 				+ "<output desc='The rounded value.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public round2() : base("ROUND", 1, 2)

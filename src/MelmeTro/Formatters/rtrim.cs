@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='RTRIM ( character_expression )' desc='Returns a character string after truncating all trailing spaces.'>"
+			return "<mirorel:info title='RTRIM ( character_expression )' desc='Returns a character string after truncating all trailing spaces.'>"
 				+ FSQLSTRING
 				+ "<input name='character_expression' desc='An expression of character data.' required='true' />"
 				+ "<output desc='The expression without trailing spaces.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='SIGN ( numeric_expression )' desc='Returns the positive (+1), zero (0), or negative (-1) sign of the specified expression.'>"
+			return "<mirorel:info title='SIGN ( numeric_expression )' desc='Returns the positive (+1), zero (0), or negative (-1) sign of the specified expression.'>"
 				+ FSQLMATH
 				+ "<input name='numeric_expression' desc='An expression of the exact numeric or approximate numeric data type category.' required='true' />"
 				+ "<output desc='1, 0 or -1.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='SIN ( float_expression )' desc='Returns the trigonometric sine of the specified angle, in radians.'>"
+			return "<mirorel:info title='SIN ( float_expression )' desc='Returns the trigonometric sine of the specified angle, in radians.'>"
 				+ FSQLMATH
 				+ "<input name='float_expression' desc='An angle in radians.' required='true' />"
 				+ "<output desc='The sine.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -6,7 +6,7 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='SMALLDATETIMEFROMPARTS ( year , month , day , hour , minute )' desc='Returns a smalldatetime value for the specified date and time.'>"
+			return "<mirorel:info title='SMALLDATETIMEFROMPARTS ( year , month , day , hour , minute )' desc='Returns a smalldatetime value for the specified date and time.'>"
 				+ FSQLDATE
 				+ "<input name='year' desc='The year part.' required='true' />"
 				+ "<input name='month' desc='The month part.' required='true' />"
@@ -15,7 +15,6 @@ namespace MelmeTro.Formatters
 				+ "<input name='minute' desc='The minute part.' required='true' />"
 				+ "<output desc='The value built from the parts.' xs:type='datetime'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

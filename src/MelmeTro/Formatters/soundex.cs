@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='SOUNDEX ( character_expression )' desc='Returns a four-character code to evaluate the similarity of two strings.'>"
+			return "<mirorel:info title='SOUNDEX ( character_expression )' desc='Returns a four-character code to evaluate the similarity of two strings.'>"
 				+ FSQLSTRING
 				+ "<input name='character_expression' desc='An alphanumeric expression of character data.' required='true' />"
 				+ "<output desc='The first letter followed by three digits.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		// Codes of A to Z; 0 marks vowels and the letters H, W and Y, which are not coded.

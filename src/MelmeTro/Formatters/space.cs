@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='SPACE ( integer_expression )' desc='Returns a string of repeated spaces.'>"
+			return "<mirorel:info title='SPACE ( integer_expression )' desc='Returns a string of repeated spaces.'>"
 				+ FSQLSTRING
 				+ "<input name='integer_expression' desc='A positive integer that indicates the number of spaces.' required='true' />"
 				+ "<output desc='The spaces; NULL for a negative count.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

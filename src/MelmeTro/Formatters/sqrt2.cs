@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='SQRT ( float_expression )' desc='Returns the square root of the specified float value.'>"
+			return "<mirorel:info title='SQRT ( float_expression )' desc='Returns the square root of the specified float value.'>"
 				+ FSQLMATH
 				+ "<input name='float_expression' desc='An expression of type float, not negative.' required='true' />"
 				+ "<output desc='The square root.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='SQUARE ( float_expression )' desc='Returns the square of the specified float value.'>"
+			return "<mirorel:info title='SQUARE ( float_expression )' desc='Returns the square of the specified float value.'>"
 				+ FSQLMATH
 				+ "<input name='float_expression' desc='An expression of type float.' required='true' />"
 				+ "<output desc='The square.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

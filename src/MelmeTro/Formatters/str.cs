@@ -7,13 +7,12 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='STR ( float_expression [ , length [ , decimal ] ] )' desc='Returns character data converted from numeric data, right-justified to the specified length.'>"
+			return "<mirorel:info title='STR ( float_expression [ , length [ , decimal ] ] )' desc='Returns character data converted from numeric data, right-justified to the specified length.'>"
 				+ FSQLSTRING
 				+ "<input name='length' desc='The total length, including the decimal point, sign, digits and spaces; 10 by default.' required='false' />"
 				+ "<input name='decimal' desc='The number of places to the right of the decimal point, at most 15; 0 by default.' required='false' />"
 				+ "<output desc='The number as text; asterisks when it does not fit the length.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public str() : base("STR", 0, 2)

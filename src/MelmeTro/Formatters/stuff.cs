@@ -6,14 +6,13 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='STUFF ( character_expression , start , length , replaceWith_expression )' desc='Deletes a specified length of characters in the first string at the start position and then inserts the second string into the first string at the start position.'>"
+			return "<mirorel:info title='STUFF ( character_expression , start , length , replaceWith_expression )' desc='Deletes a specified length of characters in the first string at the start position and then inserts the second string into the first string at the start position.'>"
 				+ FSQLSTRING
 				+ "<input name='start' desc='The 1-based position at which deletion and insertion start.' required='true' />"
 				+ "<input name='length' desc='The number of characters to delete.' required='true' />"
 				+ "<input name='replaceWith_expression' desc='The characters to insert at start.' required='true' />"
 				+ "<output desc='The changed string; NULL for a start outside the string or a negative length.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public stuff() : base("STUFF", 3, 3)

@@ -6,13 +6,12 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='SUBSTRING ( expression , start , length )' desc='Returns part of a character expression.'>"
+			return "<mirorel:info title='SUBSTRING ( expression , start , length )' desc='Returns part of a character expression.'>"
 				+ FSQLSTRING
 				+ "<input name='start' desc='The 1-based position of the first character to return; it may be below 1.' required='true' />"
 				+ "<input name='length' desc='The number of characters to return, counted from start.' required='true' />"
 				+ "<output desc='The characters from start to start + length - 1 that lie in the expression.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public substring() : base("SUBSTRING", 2, 2)

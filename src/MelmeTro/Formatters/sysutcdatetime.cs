@@ -6,11 +6,10 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='SYSUTCDATETIME ( )' desc='Returns the current system timestamp as a datetime2(7) value, in UTC.'>"
+			return "<mirorel:info title='SYSUTCDATETIME ( )' desc='Returns the current system timestamp as a datetime2(7) value, in UTC.'>"
 				+ FSQLDATE
 				+ "<output desc='The current date and time.' xs:type='datetime'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='TAN ( float_expression )' desc='Returns the tangent of the input expression.'>"
+			return "<mirorel:info title='TAN ( float_expression )' desc='Returns the tangent of the input expression.'>"
 				+ FSQLMATH
 				+ "<input name='float_expression' desc='An angle in radians.' required='true' />"
 				+ "<output desc='The tangent.' xs:type='double'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -6,7 +6,7 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='TIMEFROMPARTS ( hour , minute , seconds , fractions , precision )' desc='Returns a time value for the specified time and with the specified precision.'>"
+			return "<mirorel:info title='TIMEFROMPARTS ( hour , minute , seconds , fractions , precision )' desc='Returns a time value for the specified time and with the specified precision.'>"
 				+ FSQLDATE
 				+ "<input name='hour' desc='The hour part.' required='true' />"
 				+ "<input name='minute' desc='The minute part.' required='true' />"
@@ -15,7 +15,6 @@ namespace MelmeTro.Formatters
 				+ "<input name='precision' desc='The number of fraction digits, from 0 to 7.' required='true' />"
 				+ "<output desc='The value built from the parts.' xs:type='time'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

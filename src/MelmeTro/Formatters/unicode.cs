@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='UNICODE ( ncharacter_expression )' desc='Returns the integer value, as defined by the Unicode standard, for the first character of the input expression.'>"
+			return "<mirorel:info title='UNICODE ( ncharacter_expression )' desc='Returns the integer value, as defined by the Unicode standard, for the first character of the input expression.'>"
 				+ FSQLSTRING
 				+ "<input name='ncharacter_expression' desc='A character expression.' required='true' />"
 				+ "<output desc='The code of the first character; NULL for an empty expression.' xs:type='int'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -6,12 +6,11 @@ namespace MelmeTro.Formatters
 	{
 		public string Info()
 		{
-			string s="<mirorel:info title='UPPER ( character_expression )' desc='Returns a character expression with lowercase character data converted to uppercase.'>"
+			return "<mirorel:info title='UPPER ( character_expression )' desc='Returns a character expression with lowercase character data converted to uppercase.'>"
 				+ FSQLSTRING
 				+ "<input name='character_expression' desc='An expression of character data.' required='true' />"
 				+ "<output desc='The expression in uppercase.' xs:type='string'/>"
 				+ "</mirorel:info>";
-			return s;
 		}
 
 		public override string Format(string[] param)

@@ -19,8 +19,7 @@ namespace MelmeTro.Support {
         /// returns true.
         /// </summary>
         protected internal bool IsBusy() {
-            bool busy = OperationState == 2 || OperationState == 3;
-            return busy;
+            return OperationState == 2 || OperationState == 3;
         }
 
         protected internal int GetAttributeFlags(FilePath path, bool isDirectory) { return ComputeAttributeFlags(path, isDirectory, true); }
@@ -52,8 +51,7 @@ namespace MelmeTro.Support {
             System.IO.FileAttributes.System);
             if (!skip) { flags |= 4; }
 
-            int result = flags;
-            return result;
+            return flags;
         }
 
         /// <summary>
@@ -153,8 +151,7 @@ namespace MelmeTro.Support {
             StreamOutput = value;
         }
         public bool IsStreamOutput() {
-            bool result = StreamOutput;
-            return result;
+            return StreamOutput;
         }
         protected internal void SetEncodingName(string name) {
             TextEncodingName = name;
@@ -168,8 +165,7 @@ namespace MelmeTro.Support {
             ArchivePath = path;
         }
         public string GetArchivePath() {
-            string path = ArchivePath;
-            return path;
+            return ArchivePath;
         }
         public virtual void Abort() {
             AbortRequested = true;
@@ -632,8 +628,7 @@ namespace MelmeTro.Support {
             return;
         }
         protected internal string ToNativePath(string name) {
-            string path = name.Replace('/', DirectorySeparator);
-            return path;
+            return name.Replace('/', DirectorySeparator);
         }
 
         /// <summary>
@@ -645,8 +640,7 @@ namespace MelmeTro.Support {
             if (!noColon) {
                 path = StringUtil.Substring(path, colon + 1);
             }
-            string name = path.Replace(DirectorySeparator, '/');
-            return name;
+            return path.Replace(DirectorySeparator, '/');
         }
         /// <summary>
         /// The root separator is kept. "/x" gives "/" and "C:\\x" gives "C:\\", so a drive root is
@@ -655,32 +649,26 @@ namespace MelmeTro.Support {
         protected internal string GetDirectoryPart(string path) {
             int separator = FindLastSeparator(path);
             if (separator == 0) {
-                string result = StringUtil.Substring(path, 0, 1);
-                return result;
+                return StringUtil.Substring(path, 0, 1);
             }
 
             if (separator == -1) {
-                string result = "";
-                return result;
+                return "";
             }
             if (separator > 1 && path[separator - 1] == ':') {
-                string result = StringUtil.Substring(path, 0, separator + 1);
-                return result;
+                return StringUtil.Substring(path, 0, separator + 1);
             }
 
-            string directory = StringUtil.Substring(path, 0, separator);
-            return directory;
+            return StringUtil.Substring(path, 0, separator);
         }
 
         protected internal string GetFileNamePart(string path) {
             int separator = FindLastSeparator(path);
             if (separator == -1) {
-                string result = path;
-                return result;
+                return path;
             }
 
-            string name = StringUtil.Substring(path, separator + 1);
-            return name;
+            return StringUtil.Substring(path, separator + 1);
         }
 
         /// <summary>

@@ -17,14 +17,12 @@ namespace MelmeTro.Support
 
         protected internal override string ItemElementName()
         {
-            string result = "entry";
-            return result;
+            return "entry";
         }
 
         protected internal override string NamespacePrefix()
         {
-            string result = "atom";
-            return result;
+            return "atom";
         }
 
         protected internal override void WriteItemContent(StreamWriter writer)

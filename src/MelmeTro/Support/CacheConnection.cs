@@ -101,8 +101,7 @@ namespace MelmeTro.Support {
 		}
 
 		public string GetPseudoColumns() {
-			string res = GetOption("PseudoColumns");
-			return res;
+			return GetOption("PseudoColumns");
 		}
 
 		/// <summary>
@@ -227,8 +226,7 @@ namespace MelmeTro.Support {
 		}
 		
 		public string GetOption(string name) {
-			string res = options.Get(name.ToLower());
-			return res;
+			return options.Get(name.ToLower());
 		}
 
 		public void LoadSubSettings() {
@@ -416,20 +414,16 @@ namespace MelmeTro.Support {
 			return result;
 		}
 		public bool IsCacheLocationSetByUser() {
-			bool setByUser = ToBool(GetOption("cacheLocationSetByUser"));
-			return setByUser;
+			return ToBool(GetOption("cacheLocationSetByUser"));
 		}
 		public bool IsCacheConnectionSetByUser() {
-			bool setByUser = ToBool(GetOption("cacheConnectionSetByUser"));
-			return setByUser;
+			return ToBool(GetOption("cacheConnectionSetByUser"));
 		}
 		public bool IsOffline() {
-			bool offline = ToBool(GetOption("offline"));
-			return offline;
+			return ToBool(GetOption("offline"));
 		}
 		internal ItemList<MIRORELItem> GetTableItems(string name) {
-			ItemList<MIRORELItem> items = GetItems(name);
-			return items;
+			return GetItems(name);
 		}
 		public int GetVerbosity() {
 			// The verbosity is 1 when it is missing, empty or not parseable.
@@ -552,23 +546,20 @@ namespace MelmeTro.Support {
 			return ret;
 		}
 		public ItemList<MIRORELItem> GetTableList() {
-			ItemList<MIRORELItem> items = GetMirorelItemsByMethod(FetchMode.Procedure);
-			return items;
+			return GetMirorelItemsByMethod(FetchMode.Procedure);
 		}
 
 		public ItemList<MIRORELItem> GetMirorelItemsForPath(string name, bool schema) {
 			AttributeMap parameters = new AttributeMap();
 			parameters.Put("@info", "1");
 			string path = GetMirorelFileName(name, schema);
-			ItemList<MIRORELItem> res = ItemFactory.ToItemList(ExecuteRequest(path, parameters, 1, ExecutionFlags.Info));
-			return res;
+			return ItemFactory.ToItemList(ExecuteRequest(path, parameters, 1, ExecutionFlags.Info));
 		}
 
 		public ItemList<MIRORELItem> GetInfoItems(string path) {
 			AttributeMap parameters = new AttributeMap();
 			parameters.Put("@info", "1");
-			ItemList<MIRORELItem> res = ItemFactory.ToItemList(ExecuteRequest(path, parameters, 1, ExecutionFlags.Info));
-			return res;
+			return ItemFactory.ToItemList(ExecuteRequest(path, parameters, 1, ExecutionFlags.Info));
 		}
 		
 		public string ResolveScriptPath(string name, bool schema, bool[] usesDataScript) {
@@ -1143,8 +1134,7 @@ namespace MelmeTro.Support {
 			return files;
 		}
 		public ItemList<MIRORELItem> GetItems(string name) {
-			ItemList<MIRORELItem> res = GetCachedItemsByMode(name, CacheManager.SchemaKind.Procedure);
-			return res;
+			return GetCachedItemsByMode(name, CacheManager.SchemaKind.Procedure);
 		}
 		public ItemList<MIRORELItem> GetItemsByMode(string name, int mode) {
 			CacheManager.SchemaKind kind = CacheManager.SchemaKind.Procedure;
@@ -1152,8 +1142,7 @@ namespace MelmeTro.Support {
 				kind = CacheManager.SchemaKind.Procedure;
 			else if(mode == 1)
 				kind = CacheManager.SchemaKind.Table;
-			ItemList<MIRORELItem> items = GetCachedItemsByMode(name, kind);
-			return items;
+			return GetCachedItemsByMode(name, kind);
 		}
 		
 		public ItemList<MIRORELItem> GetCachedItemsByMode(string name, CacheManager.SchemaKind kind) {
@@ -1510,8 +1499,7 @@ namespace MelmeTro.Support {
 			return ret;
 		}
 		public ItemList<MIRORELItem> GetQueryCacheItems() {
-			ItemList<MIRORELItem> items = queryCacheItems;
-			return items;
+			return queryCacheItems;
 		}
 		public ItemList<MIRORELItem> LoadCachedRecords(CommandResult result) {
 			ItemList<MIRORELItem> ret = new ItemList<MIRORELItem>();
@@ -1540,8 +1528,7 @@ namespace MelmeTro.Support {
 		}
 		
 		internal CommandResult CreateQueryScope(Statement statement, ItemList<ColumnSpec> parameters) {
-			CommandResult result = cacheManager.Execute(statement, parameters);
-			return result;
+			return cacheManager.Execute(statement, parameters);
 		}
 		
 		internal void EnsureCacheSource() {
@@ -1660,12 +1647,10 @@ namespace MelmeTro.Support {
 			return ret;
 		}
 		public bool IsQueryPassthrough() {
-			bool passthrough = ToBool(GetOption("QueryPassthrough"));
-			return passthrough;
+			return ToBool(GetOption("QueryPassthrough"));
 		}
 		public bool IsAutoCache() {
-			bool autoCache = ToBool(GetOption("AutoCache"));
-			return autoCache;
+			return ToBool(GetOption("AutoCache"));
 		}
 		public bool IsInitialized() {
 			return initialized;

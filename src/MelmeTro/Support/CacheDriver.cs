@@ -191,8 +191,7 @@ namespace MelmeTro.Support
         private DbType GetDbType(string typeName)
         {
             Type type = ParameterLookup.ToSystemType(typeName);
-            DbType dbType = ParameterLookup.ToDbType(type);
-            return dbType;
+            return ParameterLookup.ToDbType(type);
         }
 
         /// <summary>
@@ -217,8 +216,7 @@ namespace MelmeTro.Support
 
             session.Execute();
 
-            int affected = session.GetRecordsAffected();
-            return affected;
+            return session.GetRecordsAffected();
         }
 
         private void PrepareReader(string command, CommandBehavior behavior, ItemList<QueryParameter> parameters)
@@ -529,8 +527,7 @@ namespace MelmeTro.Support
 
         public string GetCatalogName()
         {
-            string catalog = session.GetProviderName();
-            return catalog;
+            return session.GetProviderName();
         }
 
         /// <summary>
@@ -541,16 +538,14 @@ namespace MelmeTro.Support
             column--;
 
             DataRow schemaRow = row.GetSchemaTable().Rows[column];
-            bool result = (bool)schemaRow["IsExpression"];
-            return result;
+            return (bool)schemaRow["IsExpression"];
         }
 
         private object GetValue(SchemaTable row, int column)
         {
             column--;
 
-            object value = row.GetValue(column);
-            return value;
+            return row.GetValue(column);
         }
 
         private string GetColumnName(SchemaTable row, int column)
@@ -558,14 +553,12 @@ namespace MelmeTro.Support
             column--;
 
             DataRow schemaRow = row.GetSchemaTable().Rows[column];
-            string name = (string)schemaRow["ColumnName"];
-            return name;
+            return (string)schemaRow["ColumnName"];
         }
 
         private int GetColumnCount(SchemaTable row)
         {
-            int count = row.GetSchemaTable().Rows.Count;
-            return count;
+            return row.GetSchemaTable().Rows.Count;
         }
 
         private bool IsKeyColumn(SchemaTable row, int column)
@@ -573,8 +566,7 @@ namespace MelmeTro.Support
             column--;
 
             DataRow schemaRow = row.GetSchemaTable().Rows[column];
-            bool isKey = (bool)schemaRow["IsKey"];
-            return isKey;
+            return (bool)schemaRow["IsKey"];
         }
 
         private DbType GetColumnDbType(SchemaTable row, int column)
@@ -583,8 +575,7 @@ namespace MelmeTro.Support
 
             DataRow schemaRow = row.GetSchemaTable().Rows[column];
             Type type = (Type)schemaRow["DataType"];
-            DbType dbType = ParameterLookup.ToDbType(type);
-            return dbType;
+            return ParameterLookup.ToDbType(type);
         }
 
         /// <summary>
@@ -837,8 +828,7 @@ namespace MelmeTro.Support
         private string ParameterName(string name)
         {
             string prefix = session.GetParameterPrefix();
-            string result = prefix + name;
-            return result;
+            return prefix + name;
         }
 
         /// <summary>

@@ -116,8 +116,7 @@ namespace MelmeTro.Support {
             return this.BuildCommand(behavior, parameters, rows);
         }
         private CommandResult BuildCommand(int behavior, ItemList<ColumnSpec> commandParameters, int[] rows) {
-            CommandResult result = commandBuilder.BuildCommand(behavior, commandParameters, rows);
-            return result;
+            return commandBuilder.BuildCommand(behavior, commandParameters, rows);
         }
         /// <summary>
         /// Wraps the reader so each row read is also written to the index at IndexLocation. The
@@ -283,8 +282,7 @@ namespace MelmeTro.Support {
             select.TableAlias = query.AsCacheStatement().TableAlias;
             select.Columns.Add(new Column("*"));
             select.Where = query.AsCacheStatement().Where;
-            Statement result = Statement.FromStatement((TableSpec)select);
-            return result;
+            return Statement.FromStatement((TableSpec)select);
         }
         private bool IsCacheStatement(Statement query) {
             bool result;
@@ -381,8 +379,7 @@ namespace MelmeTro.Support {
             int[] rows = new int[1];
             // writeCache is false, so only the cache driver is filled and the connection's cache
             // writer is bypassed.
-            CommandResult result = this.CacheTable(cache, cacheStatement, parameters != null ? parameters : new ItemList<ColumnSpec>(), rows, false);
-            return result;
+            return this.CacheTable(cache, cacheStatement, parameters != null ? parameters : new ItemList<ColumnSpec>(), rows, false);
         }
         /// <summary>
         /// Reads from the offline or auto cache, or from the secondaryDriver that an earlier cache
@@ -447,16 +444,13 @@ namespace MelmeTro.Support {
         /// Only SELECT, METAQUERY and MEMORYQUERY statements produce rows.
         /// </summary>
         private bool ReturnsRows(Statement query) {
-            bool result = query.AsSelectStatement() != null || query.AsMetaStatement() != null || query.AsMemoryStatement() != null;
-            return result;
+            return query.AsSelectStatement() != null || query.AsMetaStatement() != null || query.AsMemoryStatement() != null;
         }
         private string ToTableName(string cacheName) {
-            string result = SchemaHelper.FromCacheName(cacheName);
-            return result;
+            return SchemaHelper.FromCacheName(cacheName);
         }
         private CommandResult ExecuteSystemQuery() {
-            var result = connection.CreateQueryScope(statement, parameters);
-            return result;
+            return connection.CreateQueryScope(statement, parameters);
         }
         /// <summary>
         /// A select whose table name starts with "sys_", in any case, counts as a system table.

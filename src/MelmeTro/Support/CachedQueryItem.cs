@@ -62,8 +62,7 @@ namespace MelmeTro.Support {
 
     public string[] ListAttrs() {
       var attrs = QueryItem.Create().ListAttrs();
-      string[] result = attrs.ToTypedArray(typeof(String));
-      return result;
+      return attrs.ToTypedArray(typeof(String));
       }
 
     ///<summary>Returns the name of the source this item came from.</summary>

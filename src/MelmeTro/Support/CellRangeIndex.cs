@@ -76,8 +76,7 @@ namespace MelmeTro.Support
 				}
 			}
 
-			ItemList<Cell> result = cells;
-			return result;
+			return cells;
 		}
 
 		/// <summary>
@@ -85,8 +84,7 @@ namespace MelmeTro.Support
 		/// </summary>
 		public MyHashtable<Cell, ItemList<CellRange>> GetIndex()
 		{
-			MyHashtable<Cell, ItemList<CellRange>> index = cellRanges;
-			return index;
+			return cellRanges;
 		}
 	}
 }

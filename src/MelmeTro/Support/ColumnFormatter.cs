@@ -22,8 +22,7 @@ namespace MelmeTro.Support
 
 		public override string Format(MelmeTro.MIRORELItem item, IdentityFunction function, string[] values, string[] parameters)
 		{
-            string result = this.Formatter.Format(values, parameters);
-			return result;
+            return this.Formatter.Format(values, parameters);
 		}
 
 		private void LoadDescriptor()

@@ -14,12 +14,10 @@ namespace MelmeTro.Support {
             this.function = function;
         }
         public BaseFormatter GetFormatter() {
-            BaseFormatter formatter = registry.GetFunction(function.name);
-            return formatter;
+            return registry.GetFunction(function.name);
         }
         public string Evaluate(MelmeTro.MIRORELItem item) {
-            string result = ComputedColumn.Evaluate(function, item, registry);
-            return result;
+            return ComputedColumn.Evaluate(function, item, registry);
         }
         /// <summary>
         /// Evaluates nested calls depth-first. Column arguments become the item's attribute values

@@ -82,8 +82,7 @@ namespace MelmeTro.Support
 
         internal static Exception WrapException(Exception error)
         {
-            Exception exception = error;
-            return exception;
+            return error;
         }
     }
 }

@@ -13,8 +13,7 @@ namespace MelmeTro.Support {
         /// Creates a session for the given provider and connection string.
         /// </summary>
         public static DbSession CreateSession(string driver, string connectionString) {
-            DbSession session = new DbSession(driver, connectionString);
-            return session;
+            return new DbSession(driver, connectionString);
         }
 
         /// <summary>

@@ -487,9 +487,7 @@ namespace MelmeTro.Support {
             // Throws when the session has not been opened.
             this.CleanupPrior();
 
-            String[] tables = this.dialect.GetTableNames(connection);
-
-            return tables;
+            return this.dialect.GetTableNames(connection);
         }
 
         /// <summary>

@@ -107,16 +107,14 @@ namespace MelmeTro.Support {
             if (!missing) {
                 letters += "R";
             }
-            string result = letters;
-            return result;
+            return letters;
         }
 
         /// <summary>
         /// Reports the ExtractFilesOnly setting.
         /// </summary>
         public bool IsExtractFilesOnly() {
-            bool result = extractFilesOnly;
-            return result;
+            return extractFilesOnly;
         }
         public void SetExtractFilesOnly(bool value) {
             extractFilesOnly = value;
@@ -135,8 +133,7 @@ namespace MelmeTro.Support {
         /// Reports the RecurseSubdirectories setting.
         /// </summary>
         public bool GetRecurseSubdirectories() {
-            bool result = RecurseSubdirectories;
-            return result;
+            return RecurseSubdirectories;
         }
         public virtual void SetBaseDirectory(string path) {
             this.BaseDirectory = ToNativePath(path);
@@ -626,8 +623,7 @@ namespace MelmeTro.Support {
         }
 
         protected internal bool IsDirectory(string path) {
-            bool result = new FilePath(path).IsDirectory();
-            return result;
+            return new FilePath(path).IsDirectory();
         }
 
         private bool IsWithinBaseDirectory(string path) {

@@ -46,14 +46,12 @@ namespace MelmeTro.Support
     {
         public string Info()
         {
-            string info = 
-                "<mirorel:info desc='Gets the column descriptor for the table specified. Uses the internal cache if applicable.'>" +
+            return "<mirorel:info desc='Gets the column descriptor for the table specified. Uses the internal cache if applicable.'>" +
                 "<ns prefix='ado' name='http://www.vendor.example/ns?AdoOps/'/>" +
                 "<input name='" + CacheConnection.ConnectionObjectOption + "' desc='The hashcode of the connection object to use.' req='true'/>" +
                 "<input name=query:table desc='The table for which to list columns.' req='true'/>" +
                 "<input name=sysresults desc='Should the listing be as exactly as it is from sys_tablecolumns scripts?' value='TRUE, FALSE' def='TRUE'/>" +
-                "<output name='*:*' desc='The data from sys_tablecolumns.'/></mirorel:info>";         
-            return info;
+                "<output name='*:*' desc='The data from sys_tablecolumns.'/></mirorel:info>";
         }
 
         /// <summary>

@@ -8,8 +8,7 @@ namespace MelmeTro.Support {
     //Generate a "random" string(Hash code)
     static public string NewId() {
       // Only a 32-bit hash of a GUID, as hex, so two ids can collide.
-      string randomHashcode = System.Guid.NewGuid().GetHashCode().ToString("x");
-      return randomHashcode;
+      return System.Guid.NewGuid().GetHashCode().ToString("x");
       }
     #endregion
     }

@@ -13,8 +13,7 @@ namespace MelmeTro.Support {
             IItemAttributes item = new IItemAttributes(data);
             // Both new items and copies get the same SetPersistent(true) setting.
             item.SetPersistent(true);
-            MIRORELItem result = item;
-            return result;
+            return item;
         }
 
 		public static MIRORELItem CloneItem(MIRORELItem source) {
@@ -25,8 +24,7 @@ namespace MelmeTro.Support {
 
 			IItemAttributes item = new IItemAttributes(data);
 			item.SetPersistent(true);
-			MIRORELItem result = item;
-			return result;
+			return item;
 		}
 
 		public static ItemList<MIRORELItem> ToItemList(StringList list)
@@ -38,8 +36,7 @@ namespace MelmeTro.Support {
 				items.Add((MIRORELItem)list.GetAt(i));
 			}
 
-			ItemList<MIRORELItem> result = items;
-			return result;
+			return items;
 		}
 	} // End of class ItemFactory.
 } // End of namespace MelmeTro.Support.

@@ -86,8 +86,7 @@ namespace MelmeTro.Support
 
         internal MelmeTro.MIRORELContext GetContext()
         {
-            MelmeTro.MIRORELContext ret_Value = context;
-            return ret_Value;
+            return context;
         }
         protected internal void EnsureContext()
         {

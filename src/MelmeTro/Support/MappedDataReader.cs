@@ -477,8 +477,7 @@ namespace MelmeTro.Support
         public override bool HasRows()
         {
             // Throws after Close, because Close sets items to null.
-            bool hasRows = items.Count > 0;
-            return hasRows;
+            return items.Count > 0;
         }
     }
 }

@@ -8,8 +8,7 @@ namespace MelmeTro.Support
     {
         public static StateHandle GetNullState()
         {
-            StateHandle eGlobalSettings = null;
-            return eGlobalSettings;
+            return null;
         }
     }
 }

@@ -21,8 +21,7 @@ namespace MelmeTro.Support
         public String GetSetting(String name)
         {
             Hashtable profile = this.LoadSettings();
-            String value = (String) profile[name.ToLower()];
-            return value;
+            return (String) profile[name.ToLower()];
         }
 
         public Hashtable LoadSettings()

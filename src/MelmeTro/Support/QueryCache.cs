@@ -65,14 +65,12 @@ namespace MelmeTro.Support {
       while (it.HasMoreElements()) {
         names.Add((string) it.NextElement());
         }
-      string[] result = names.ToTypedArray(typeof(string));
-      return result;
+      return names.ToTypedArray(typeof(string));
       }
 
     public CacheEntry GetEntry(string name) {
       // Names are stored in lowercase, so lookups are case-insensitive.
-      var entry = this.entries.Get(name.ToLower());
-      return entry;
+      return this.entries.Get(name.ToLower());
       }
     ///<summary>Returns the cached rows for a statement, or null when the cache cannot serve it.</summary>
     public DataReader Query(CacheRequest request, SelectQuery select, int lifetime) {
@@ -90,13 +88,11 @@ namespace MelmeTro.Support {
     private bool CanCache(SelectQuery select) {
       // Only an unfiltered "SELECT *" qualifies, so the cached table always holds the whole source
       // table.
-      var result = select.Columns.Size() == 1 && "*".Equals(select.Columns.Get(0).name) && select.Where == null;
-      return result;
+      return select.Columns.Size() == 1 && "*".Equals(select.Columns.Get(0).name) && select.Where == null;
       }
     ///<summary>Checks in memory to see if the cache has a copy</summary> 
     private bool HasEntry(string name) {
-      var result = this.entries.ContainsKey(name.ToLower());
-      return result;
+      return this.entries.ContainsKey(name.ToLower());
       }
 
     ///<summary>Inserts items from a connection into the cache</summary>
@@ -154,9 +150,8 @@ namespace MelmeTro.Support {
               var schema = reader.GetSchemaTable();
               var rows = this.ReadItems(reader);
               if (rows != null) {
-                var result = new MappedDataReader(rows, schema,
+                return new MappedDataReader(rows, schema,
                                   select, request.connection);
-                return result;
                 }
               } catch (System.Exception) {
                 // A failed read drops the table so a stale or partial copy is not served again.

@@ -197,8 +197,7 @@ namespace MelmeTro.Support
 
 		internal static CommandResult ExecuteQuery(CacheConnection connection, String query, ItemList<ColumnSpec> parameters, int queryType)
 		{
-			CommandResult result = ExecuteQueryWithKeys(connection, query, parameters, queryType, null);
-            return result;
+			return ExecuteQueryWithKeys(connection, query, parameters, queryType, null);
 		}
 
 		internal static CommandResult ExecuteQueryWithKeys(CacheConnection connection, String query, ItemList<ColumnSpec> parameters, int queryType, StringList keyColumns)

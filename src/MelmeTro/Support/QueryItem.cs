@@ -169,8 +169,7 @@ namespace MelmeTro.Support
         }
         public override string GetAttr(string name, SourceBinding binding)
         {
-            string result = this.GetSqlAttribute(name, binding);
-            return result;
+            return this.GetSqlAttribute(name, binding);
         }
 		/// <summary>
 		/// Any exception gives an empty string. Names are matched case-insensitively, and an

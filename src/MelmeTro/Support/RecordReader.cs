@@ -204,8 +204,7 @@ namespace MelmeTro.Support {
             }
 
             // Every generated column has the type string, whatever the source data holds.
-            MIRORELItem column = SchemaHelper.BuildColumnItem(table, name, size, ordinal, "string", false, true, (string)null, "", "", ""); //$NON-NLS-1$ //$NON-NLS-2$
-            return column;
+            return SchemaHelper.BuildColumnItem(table, name, size, ordinal, "string", false, true, (string)null, "", "", "");
         }
 
         private MIRORELItem FindMetadata(String name) {
@@ -243,13 +242,11 @@ namespace MelmeTro.Support {
         public override System.Collections.Generic.List<MIRORELItem> GetItems() {
             // The cast works only while ItemList is a List<MIRORELItem>. The live list is returned, so
             // callers that change it also change this reader.
-            System.Collections.Generic.List<MIRORELItem> items = columns;
-            return items;
+            return columns;
         }
 
         public override System.Data.DataTable ToDataTable() {
-            System.Data.DataTable table = ColumnFlags.ToSchemaTable((System.Collections.Generic.List<MIRORELItem>)columns);
-            return table;
+            return ColumnFlags.ToSchemaTable((System.Collections.Generic.List<MIRORELItem>)columns);
         }
 
         //////////////////////////////////////////////////////////////////////////////////////////////////////////////////////
@@ -345,8 +342,7 @@ namespace MelmeTro.Support {
         //////////////////////////////////////////////////////////////////////////////////////////////////////////////////////
 
         public override bool HasRows() {
-            bool hasRows = rows.Size() > 0;
-            return hasRows;
+            return rows.Size() > 0;
         }
     }
 

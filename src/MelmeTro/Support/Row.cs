@@ -124,8 +124,7 @@ namespace MelmeTro.Support
 
 		public Cell CellAt(int index)
 		{
-			Cell cell = this.cells[index];
-			return cell;
+			return this.cells[index];
 		}
 
 		public bool IsBlank()
@@ -150,8 +149,7 @@ namespace MelmeTro.Support
 
 		public int CellCount()
 		{
-			int count = this.cells.Count;
-			return count;
+			return this.cells.Count;
 		}
 
 		public void SetAttributes(XmlElement attributes)
@@ -182,8 +180,7 @@ namespace MelmeTro.Support
 				builder.AppendRaw(cell.ToXml());
 			}
 			builder.EndElement();
-			string xml = builder.ToString();
-			return xml;
+			return builder.ToString();
 		}
 	}
 }

@@ -32,8 +32,7 @@ namespace MelmeTro.Support
         }
         public string[] GetHeaders()
         {
-            string[] columnNamesRef = m_columnNames;
-            return columnNamesRef;
+            return m_columnNames;
         }
         public void SetCellKinds(MelmeTro.ExcelOps.calc.CellKind[] typeCodes)
         {
@@ -43,8 +42,7 @@ namespace MelmeTro.Support
         }
         public MelmeTro.ExcelOps.calc.CellKind[] GetCellKinds()
         {
-            MelmeTro.ExcelOps.calc.CellKind[] typeCodesRef = m_typeCodes;
-            return typeCodesRef;
+            return m_typeCodes;
         }
         public object[] GetRow(int i)
         {

@@ -20,14 +20,12 @@ namespace MelmeTro.Support
 
         protected internal override string ItemElementName()
         {
-            string result = "item";
-            return result;
+            return "item";
         }
 
         protected internal override string NamespacePrefix()
         {
-            string result = "rss";
-            return result;
+            return "rss";
         }
 
         protected internal override void WriteItemContent(StreamWriter writer)

@@ -31,8 +31,7 @@ namespace MelmeTro.Support {
         }
 
         public override String ProviderName() {
-            String result = this.provider;
-            return result;
+            return this.provider;
         }
 
         /**
@@ -41,9 +40,7 @@ namespace MelmeTro.Support {
          */
         public override String DateTimeType() {
             
-            String result = dateTimeTypeName;
-        
-            return result;
+            return dateTimeTypeName;
         }
 
         /**
@@ -53,9 +50,7 @@ namespace MelmeTro.Support {
     	 */
         public override String FloatType() {
             
-            String result = floatTypeName;
-        
-            return result;
+            return floatTypeName;
         }
 
         /**
@@ -65,9 +60,7 @@ namespace MelmeTro.Support {
          */
         public override String DecimalType() {
             
-            String result = decimalTypeName;
-
-            return result;
+            return decimalTypeName;
 
         }
 
@@ -78,19 +71,15 @@ namespace MelmeTro.Support {
          */
         public override String BigIntType() {
 
-            String result = bigIntTypeName;
-
-            return result;
+            return bigIntTypeName;
         }
 
         public override String IntType() {
-            String result = intTypeName;
-            return result;
+            return intTypeName;
         }
 
         public override String TinyIntType() {
-            String result = tinyIntTypeName;
-            return result;
+            return tinyIntTypeName;
         }
 
         /**
@@ -99,16 +88,13 @@ namespace MelmeTro.Support {
          */
         public override String TimeType() {
             
-            String result = timeTypeName;
-        
-            return result;
+            return timeTypeName;
         }
 
         public override String GetStringType(int size) {
             // The size is appended in parentheses, e.g. varchar with size 2000 gives
             // "varchar(2000)".
-            String result = stringTypeName + "(" + size + ")";
-            return result;
+            return stringTypeName + "(" + size + ")";
         }
         
         private String GetQuoteSymbol(DbConnection cnn) {
@@ -231,8 +217,7 @@ namespace MelmeTro.Support {
         }
 
         public override String IdentifierQuote() {
-            String result = quoteSymbol;
-            return result;
+            return quoteSymbol;
         }
     }
 

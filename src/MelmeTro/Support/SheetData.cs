@@ -119,15 +119,13 @@ namespace MelmeTro.Support
 
 				// With no rows yet, the new row is empty, so the cell can be appended directly.
 				newRow = this.GetOrAddRow(rowIndex, true);
-				Cell added = newRow.AddCell(column);
-				return added;
+				return newRow.AddCell(column);
 			}
 
 			row = this.GetOrAddRow(rowIndex, create);
 			if (row != null)
 			{
-				Cell cell = row.GetOrAddCell(column, create);
-				return cell;
+				return row.GetOrAddCell(column, create);
 			}
 
 			return null;
@@ -255,14 +253,12 @@ namespace MelmeTro.Support
 
 		public Row GetRow(int index)
 		{
-			Row row = this.rows[index];
-			return row;
+			return this.rows[index];
 		}
 
 		public int RowCount()
 		{
-			int count = this.rows.Count;
-			return count;
+			return this.rows.Count;
 		}
 
 		public string ToXml()
@@ -273,8 +269,7 @@ namespace MelmeTro.Support
 				buffer.Append(row.ToXml());
 			}
 
-			string xml = buffer.ToText();
-			return xml;
+			return buffer.ToText();
 		}
 	}
 }

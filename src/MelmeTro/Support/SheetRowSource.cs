@@ -68,8 +68,7 @@ namespace MelmeTro.Support
         }
         public Worksheet GetSheet()
         {
-            Worksheet sheet = m_sheet;
-            return sheet;
+            return m_sheet;
         }
         private void DetectColumnKinds()
         {
@@ -374,8 +373,7 @@ namespace MelmeTro.Support
         }
         public CellRange GetRange()
         {
-            CellRange boundsRef = bounds;
-            return boundsRef;
+            return bounds;
         }
         public void SetRangeKind(HeaderLocation excelQueryHeaders)
         {
@@ -383,13 +381,11 @@ namespace MelmeTro.Support
         }
         public HeaderLocation GetRangeKind()
         {
-            HeaderLocation excelQueryHeadersRef = excelQueryHeaders;
-            return excelQueryHeadersRef;
+            return excelQueryHeaders;
         }
         public int GetLastRow()
         {
-            int lastRowRef = m_lastRow;
-            return lastRowRef;
+            return m_lastRow;
         }
         public void SetLastRow(int lastRow)
         {
@@ -409,8 +405,7 @@ namespace MelmeTro.Support
         }
         public string GetName()
         {
-            string nameRef = m_name;
-            return nameRef;
+            return m_name;
         }
         public void SetName(string name)
         {
@@ -418,8 +413,7 @@ namespace MelmeTro.Support
         }
         public bool HasName()
         {
-            bool hasName = m_name != null && m_name.Length > 0;
-            return hasName;
+            return m_name != null && m_name.Length > 0;
         }
     }
 }

@@ -40,8 +40,7 @@ namespace MelmeTro.Support
 
         public virtual string IdentifierQuote()
         {
-			string quote = "\"";
-			return quote;
+			return "\"";
         }
 
 		/// <summary>
@@ -106,26 +105,22 @@ namespace MelmeTro.Support
 			}
 
 			connection.ConnectionString = connectionString;
-			System.Data.Common.DbConnection result = connection;
-		return result;
+			return connection;
 		}
 
 		public virtual Boolean SupportsNamedParameters()
 		{
-			bool supported = false;
-			return supported;
+			return false;
 		}
 
 		public virtual object CoerceValue(object value, DbType type)
 		{
-			object result = value;
-			return result;
+			return value;
 		}
 
 		public virtual String ParameterPrefix()
 		{
-			string prefix = "@";
-			return prefix;
+			return "@";
 		}
 
 		protected internal String TableNameColumn = "TABLE_NAME";
@@ -209,44 +204,37 @@ namespace MelmeTro.Support
 
         public override String DateTimeType()
         {
-			string type = "datetime2";
-			return type;
+			return "datetime2";
         }
 
 		public override String FloatType()
 		{
-			string type = "float";
-			return type;
+			return "float";
 		}
 
 		public override String BigIntType()
 		{
-			string type = "bigint";
-			return type;
+			return "bigint";
 		}
 
 		public override String DecimalType()
 		{
-			string type = "decimal";
-			return type;
+			return "decimal";
 		}
 
 		public override String TimeType()
 		{
-			string type = "time";
-			return type;
+			return "time";
 		}
 
 		public override String IntType()
 		{
-			string type = "int";
-			return type;
+			return "int";
 		}
 
 		public override String TinyIntType()
 		{
-			string type = "tinyint";
-			return type;
+			return "tinyint";
 		}
 
 		public override String GetStringType(int length)
@@ -267,8 +255,7 @@ namespace MelmeTro.Support
 
 		public override String ProviderName()
 		{
-			string provider = SqlServerProvider;
-			return provider;
+			return SqlServerProvider;
 		}
 
 		/// <summary>
@@ -276,8 +263,7 @@ namespace MelmeTro.Support
 		/// </summary>
 		public override string IdentifierQuote()
 		{
-			string quote = "[";
-			return quote;
+			return "[";
 		}
 
 		public override Object CoerceValue(Object value, System.Data.DbType type)
@@ -306,8 +292,7 @@ namespace MelmeTro.Support
 					}
                     break;
 			}
-			object coerced = result;
-			return coerced;
+			return result;
 		}
 	}
 
@@ -320,50 +305,42 @@ namespace MelmeTro.Support
         }
         public override String ProviderName()
         {
-            string provider = MySqlProvider;
-            return provider;
+            return MySqlProvider;
         }
 
         public override String DateTimeType()
         {
-			string type = "datetime";
-			return type;
+			return "datetime";
         }
 
 		public override String TimeType()
 		{
-			string type = "time";
-			return type;
+			return "time";
 		}
 
         public override String FloatType()
         {
-			string type = "double";
-			return type;
+			return "double";
         }
 
         public override String DecimalType()
         {
-			string type = "decimal";
-			return type;
+			return "decimal";
         }
 
         public override String BigIntType()
         {
-			string type = "bigint";
-			return type;
+			return "bigint";
         }
 
         public override String IntType()
         {
-			string type = "int";
-			return type;
+			return "int";
         }
 
         public override String TinyIntType()
         {
-			string type = "tinyint";
-			return type;
+			return "tinyint";
         }
 
         public override String GetStringType(int length)
@@ -383,8 +360,7 @@ namespace MelmeTro.Support
 
 		public override String IdentifierQuote()
         {
-			string quote = "`";
-			return quote;
+			return "`";
         }
     }
 
@@ -394,44 +370,37 @@ namespace MelmeTro.Support
 
         public override String DateTimeType()
 		{
-			string type = "DATE";
-			return type;
+			return "DATE";
 		}
 
 		public override String TimeType()
 		{
-			string type = "DATE";
-			return type;
+			return "DATE";
 		}
 
 		public override String FloatType()
 		{
-			string type = "Number";
-			return type;
+			return "Number";
 		}
 
 		public override String DecimalType()
 		{
-			string type = "decimal";
-			return type;
+			return "decimal";
 		}
 
 		public override String BigIntType()
 		{
-			string type = "Number";
-			return type;
+			return "Number";
 		}
 
 		public override String IntType()
 		{
-			string type = "Number";
-			return type;
+			return "Number";
 		}
 
 		public override String TinyIntType()
 		{
-			string type = "Number";
-			return type;
+			return "Number";
 		}
 
 		public override String GetStringType(int length)
@@ -454,20 +423,17 @@ namespace MelmeTro.Support
 		/// </summary>
 		public override String ParameterPrefix()
 		{
-			string prefix = ":";
-			return prefix;
+			return ":";
 		}
 
 		public override Boolean SupportsNamedParameters()
 		{
-			bool supported = true;
-			return supported;
+			return true;
 		}
 
         public override String ProviderName()
         {
-			string provider = OracleProvider;
-            return provider;
+			return OracleProvider;
         }
     }
 
@@ -484,8 +450,7 @@ namespace MelmeTro.Support
 
         public override String ProviderName()
         {
-            string provider = SqliteProvider;
-            return provider;
+            return SqliteProvider;
         }
 
         public override object CoerceValue(object value, DbType type)
@@ -515,44 +480,37 @@ namespace MelmeTro.Support
 
         public override String TimeType()
         {
-			string type = "datetime";
-			return type;
+			return "datetime";
 		}
 
         public override String DateTimeType()
         {
-			string type = "datetime";
-			return type;
+			return "datetime";
         }
 
         public override String FloatType()
         {
-			string type = "double";
-			return type;
+			return "double";
         }
 
         public override String DecimalType()
         {
-			string type = "decimal";
-			return type;
+			return "decimal";
         }
 
         public override String BigIntType()
         {
-			string type = "bigint";
-			return type;
+			return "bigint";
         }
 
         public override String IntType()
         {
-			string type = "integer";
-			return type;
+			return "integer";
         }
 
         public override String TinyIntType()
         {
-			string type = "tinyint";
-			return type;
+			return "tinyint";
         }
 
         /// <summary>
@@ -560,14 +518,12 @@ namespace MelmeTro.Support
         /// </summary>
         public override String GetStringType(int length)
         {
-			string type = "nvarchar(" + length + ")";
-			return type;
+			return "nvarchar(" + length + ")";
         }
 
 		public override String IdentifierQuote()
         {
-			string quote = "[";
-			return quote;
+			return "[";
         }
     }
 }

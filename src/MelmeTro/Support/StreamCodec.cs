@@ -72,8 +72,7 @@ namespace MelmeTro.Support
 			BitWriter.AlignToByte();
 			BitWriter.WriteBits(0x00, 16);
 			BitWriter.WriteBits(0xFFFF, 16);
-			int written = BitWriter.Flush(buffer, offset, count);
-			return written;
+			return BitWriter.Flush(buffer, offset, count);
 		}
 
 		/// <summary>

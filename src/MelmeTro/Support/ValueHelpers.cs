@@ -6,8 +6,7 @@ namespace MelmeTro.Support
 	{
 		public static bool IsNullOrEmpty(String value)
 		{
-            bool empty = value == null || !(value.Length > 0);
-			return empty;
+            return value == null || !(value.Length > 0);
 		}
 
 		/// <summary>

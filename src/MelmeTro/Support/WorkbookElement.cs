@@ -14,8 +14,7 @@ namespace MelmeTro.Support
 		/// </summary>
 		public int GetOrder()
 		{
-			int order = GetOrder(Tag);
-			return order;
+			return GetOrder(Tag);
 		}
 
 		/// <summary>
@@ -27,13 +26,11 @@ namespace MelmeTro.Support
 			{
 				if (WorkbookElement.elementOrder[i].Equals(tag))
 				{
-					int order = i;
-					return order;
+					return i;
 				}
 			}
 
-			int notFound = -1;
-			return notFound;
+			return -1;
 		}
 
 		public static new WorkbookElement CreateWithText(string tag, string text)
@@ -41,8 +38,7 @@ namespace MelmeTro.Support
 			WorkbookElement element = new WorkbookElement();
 			element.Tag = tag;
 			element.Text = text;
-			WorkbookElement result = element;
-			return result;
+			return element;
 		}
 
 		public static WorkbookElement CreateEmptyElement(string tag)
@@ -50,8 +46,7 @@ namespace MelmeTro.Support
 			WorkbookElement element = new WorkbookElement();
 			element.Tag = tag;
 			element.Attributes = new ItemList<XmlAttribute>();
-			WorkbookElement result = element;
-			return result;
+			return element;
 		}
 	}
 }

@@ -123,8 +123,7 @@ namespace MelmeTro.Support
 
 		public string GetName()
 		{
-			string result = name;
-			return result;
+			return name;
 		}
 
 		public void SetName(string name)
@@ -140,8 +139,7 @@ namespace MelmeTro.Support
 
 		public Workbook GetWorkbook()
 		{
-			Workbook result = workbook;
-			return result;
+			return workbook;
 		}
 
 		public void ParseSheetXml(string xml)
@@ -190,8 +188,7 @@ namespace MelmeTro.Support
 			}
 
 			builder.EndElement();
-			string xml = builder.ToString();
-			return xml;
+			return builder.ToString();
 		}
 
 		public void SaveWorkbook()
@@ -209,14 +206,12 @@ namespace MelmeTro.Support
 			int[] row = new int[1];
 			int[] column = new int[1];
 			CellAddress.ParseReference(reference, row, column);
-			Cell cell = sheetData.GetOrAddCell(row[0], column[0], true);
-			return cell;
+			return sheetData.GetOrAddCell(row[0], column[0], true);
 		}
 
 		internal SheetData GetRowData()
 		{
-			SheetData result = sheetData;
-			return result;
+			return sheetData;
 		}
 
 		internal void StopReading()
@@ -234,8 +229,7 @@ namespace MelmeTro.Support
 
 		internal int GetStyleIndex()
 		{
-			int result = this.styleIndex;
-			return result;
+			return this.styleIndex;
 		}
 
 		internal void SetStyleIndex(int index)
@@ -250,8 +244,7 @@ namespace MelmeTro.Support
 
 		internal string GetRelationshipId()
 		{
-			string result = relationshipId;
-			return result;
+			return relationshipId;
 		}
 
 		/// <summary>
@@ -278,8 +271,7 @@ namespace MelmeTro.Support
 				}
 			}
 
-			int result = minColumn;
-			return result;
+			return minColumn;
 		}
 
 		public int GetMaxColumn()
@@ -303,8 +295,7 @@ namespace MelmeTro.Support
 				}
 			}
 
-			int result = maxColumn;
-			return result;
+			return maxColumn;
 		}
 
 		/// <summary>
@@ -325,8 +316,7 @@ namespace MelmeTro.Support
 				break;
 			}
 
-			int result = minRow;
-			return result;
+			return minRow;
 		}
 
 		public int GetMaxRow()
@@ -344,8 +334,7 @@ namespace MelmeTro.Support
 				break;
 			}
 
-			int result = maxRow;
-			return result;
+			return maxRow;
 		}
 
 		/// <summary>

@@ -10,8 +10,7 @@ namespace MelmeTro.Support
 		public override string ToString()
 		{
 			// The value is inserted between quotes exactly as stored.
-			string text = this.Name + "=\"" + this.Value + "\"";
-			return text;
+			return this.Name + "=\"" + this.Value + "\"";
 		}
 	}
 }

@@ -20,8 +20,7 @@ namespace MelmeTro.Support
 			XmlElement element = new XmlElement();
 			element.Tag = tag;
 			element.Text = text;
-			XmlElement result = element;
-			return result;
+			return element;
 		}
 
 		public static XmlElement CreateWithAttributes(string tag)
@@ -29,8 +28,7 @@ namespace MelmeTro.Support
 			XmlElement element = new XmlElement();
 			element.Tag = tag;
 			element.Attributes = new ItemList<XmlAttribute>();
-			XmlElement result = element;
-			return result;
+			return element;
 		}
 
 		public void ReadAttributes(EXMLp parser)
@@ -131,8 +129,7 @@ namespace MelmeTro.Support
 				buffer.Append(">");
 			}
 
-			string xml = buffer.ToText();
-			return xml;
+			return buffer.ToText();
 		}
 	}
 }

@@ -135,14 +135,12 @@ namespace MelmeTro.Support
 
         protected internal virtual bool IsContentElement(string name)
         {
-            bool result = false;
-            return result;
+            return false;
         }
 
         protected internal virtual string NamespacePrefix()
         {
-            string result = "";
-            return result;
+            return "";
         }
 
         protected internal virtual void WriteElement(StringAccumulator buffer, string name, string value)
@@ -279,8 +277,7 @@ namespace MelmeTro.Support
 
         protected internal virtual string ItemElementName()
         {
-            string result = "mirorel:item";
-            return result;
+            return "mirorel:item";
         }
 
         private static string ReadEntity(string text, int index, out int next)

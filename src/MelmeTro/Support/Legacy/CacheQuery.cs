@@ -27,8 +27,7 @@ namespace MelmeTro.Support.Legacy
         protected internal override TableSpec Clone()
         {
             // Unlike the other query types, the truncate flag is carried into the copy.
-            TableSpec copy = new CacheQuery(this.Truncate);
-            return copy;
+            return new CacheQuery(this.Truncate);
         }
 
         public override string ToSql()
@@ -47,8 +46,7 @@ namespace MelmeTro.Support.Legacy
                 Where.AppendSql(sql);
             }
 
-            string result = sql.ToString();
-            return result;
+            return sql.ToString();
         }
         public void ParseTruncateOption(ExpressionWriter parser)
         {

@@ -21,8 +21,7 @@ namespace MelmeTro.Support.Legacy
 
         protected internal override TableSpec Clone()
         {
-            TableSpec copy = new DeleteQuery();
-            return copy;
+            return new DeleteQuery();
         }
 
         public override string ToSql()
@@ -36,8 +35,7 @@ namespace MelmeTro.Support.Legacy
                 this.AppendWhere(sql);
             }
 
-            string result = sql.ToString();
-            return result;
+            return sql.ToString();
         }
         public void ParseDeleteFrom(ExpressionWriter parser)
         {

@@ -22,14 +22,12 @@ namespace MelmeTro.Support.Legacy
 
 		public override string ToSql()
 		{
-			string sql = "METAQUERY " + ExpressionWriter.FormatToken(new NameToken(this.Name, ValueKind.String));
-			return sql;
+			return "METAQUERY " + ExpressionWriter.FormatToken(new NameToken(this.Name, ValueKind.String));
 		}
 
 		protected internal override TableSpec Clone()
 		{
-            TableSpec copy = new MetaQuery() { Name = this.Name };
-			return copy;
+            return new MetaQuery() { Name = this.Name };
         }
 	}
 
@@ -61,14 +59,12 @@ namespace MelmeTro.Support.Legacy
 
         public override string ToSql()
         {
-            string sql = "MEMORYQUERY " + ExpressionWriter.FormatToken(new NameToken(TableAlias, ValueKind.Identifier)) + " " + ExpressionWriter.FormatToken(new NameToken(this.Source, ValueKind.String));
-            return sql;
+            return "MEMORYQUERY " + ExpressionWriter.FormatToken(new NameToken(TableAlias, ValueKind.Identifier)) + " " + ExpressionWriter.FormatToken(new NameToken(this.Source, ValueKind.String));
         }
 
         protected internal override TableSpec Clone()
         {
-            TableSpec copy = new MemoryQuery(TableAlias, this.Source);
-            return copy;
+            return new MemoryQuery(TableAlias, this.Source);
         }
 
     }
@@ -92,14 +88,12 @@ namespace MelmeTro.Support.Legacy
 
         public override string ToSql()
         {
-            string sql = "LOADMEMORYQUERY " + ExpressionWriter.FormatToken(new NameToken(this.Name, ValueKind.String));
-            return sql;
+            return "LOADMEMORYQUERY " + ExpressionWriter.FormatToken(new NameToken(this.Name, ValueKind.String));
         }
 
         protected internal override TableSpec Clone()
         {
-            TableSpec copy = new LoadMemoryQuery() { Name = this.Name };
-            return copy;
+            return new LoadMemoryQuery() { Name = this.Name };
         }
     }
 }

@@ -30,8 +30,7 @@ namespace MelmeTro.Support.Legacy
 
         protected internal override TableSpec Clone()
         {
-            TableSpec copy = new InsertQuery();
-            return copy;
+            return new InsertQuery();
         }
 
         public override string ToSql()
@@ -81,8 +80,7 @@ namespace MelmeTro.Support.Legacy
                 sql.Append(")");
             }
 	
-            string result = sql.ToString();
-            return result;
+            return sql.ToString();
         }
         public void ParseInsertInto(ExpressionWriter parser)
         {

@@ -23,8 +23,7 @@ namespace MelmeTro.Support.Legacy
 
         protected internal override TableSpec Clone()
         {
-            TableSpec copy = new UpdateQuery();
-            return copy;
+            return new UpdateQuery();
         }
 
         public override string ToSql()
@@ -53,8 +52,7 @@ namespace MelmeTro.Support.Legacy
                 AppendWhere(sql);
             }
 	
-            string result = sql.ToString();
-            return result;
+            return sql.ToString();
         }
 
         public void ParseUpdateTable(ExpressionWriter parser)

@@ -32,13 +32,11 @@ namespace MelmeTro.Support.LegacyTokens {
 
 		public Boolean IsEmpty() {
 			// Uses the Equals override below, so any identifier with empty text counts as empty.
-			Boolean result = Equals(NameToken.Empty);
-			return result;
+			return Equals(NameToken.Empty);
 		}
 
 		public override string ToString() {
-			String result = this.Text;
-			return result;
+			return this.Text;
 		}
 
 		public Boolean MatchesKeyword(String keyword) {
@@ -50,8 +48,7 @@ namespace MelmeTro.Support.LegacyTokens {
 				return false;
 			}
 
-			Boolean result = StringUtil.EqualsIgnoreCase(this.Text, keyword);
-			return result;
+			return StringUtil.EqualsIgnoreCase(this.Text, keyword);
 		}
 
 		public Boolean MatchesOperator(String op) {
@@ -63,24 +60,21 @@ namespace MelmeTro.Support.LegacyTokens {
 				return false;
 			}
 
-			Boolean result = StringUtil.EqualsIgnoreCase(this.Text, op);
-			return result;
+			return StringUtil.EqualsIgnoreCase(this.Text, op);
 		}
 
 		public override Boolean Equals(Object other) {
 			if (other is NameToken) {
 				NameToken token = (NameToken)other;
 				// The non-short-circuit & means both the text and the kind must match.
-				Boolean result = StringUtil.EqualsIgnoreCase(this.Text, token.Text) & token.Kind == this.Kind;
-				return result; 
+				return StringUtil.EqualsIgnoreCase(this.Text, token.Text) & token.Kind == this.Kind; 
 			}
 
 			// A string compares by text only and ignores the kind. The matching GetHashCode is not
 			// overridden.
 			if (other is String) {
 				String text = (String)other;
-				Boolean matches = StringUtil.EqualsIgnoreCase(this.Text, text);
-				return matches;
+				return StringUtil.EqualsIgnoreCase(this.Text, text);
 			}
 
 			return false;
@@ -88,8 +82,7 @@ namespace MelmeTro.Support.LegacyTokens {
 
 		public Boolean IsPlaceholder() {
 			// Placeholders are ? and identifiers that start with @.
-			Boolean result = Equals(NameToken.Unknown) || (this.Kind == ValueKind.Identifier && this.Text.StartsWith("@")); //$NON-NLS-1$
-			return result;
+			return Equals(NameToken.Unknown) || (this.Kind == ValueKind.Identifier && this.Text.StartsWith("@"));
 		}
 	}
 } // End of namespace MelmeTro.Support.

@@ -108,8 +108,7 @@ namespace System.Data.MelmeTro.Excel
   
     private static Object Validate() 
     {
-      Object providerInfo = null;
-      return providerInfo;
+      return null;
     }
   
     /// <summary>Try and validate the license, but just ignore any exceptions raised during validation.</summary>

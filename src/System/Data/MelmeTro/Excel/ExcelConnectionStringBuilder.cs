@@ -69,8 +69,7 @@ namespace System.Data.MelmeTro.Excel {
         /// </remarks>
         public new string ConnectionString {
             get {
-                var connectionString = base.ConnectionString;
-                return connectionString;
+                return base.ConnectionString;
             }
             set {
                 // Null and empty are treated the same here. Either one replaces the whole
@@ -94,8 +93,7 @@ namespace System.Data.MelmeTro.Excel {
         public string GetDefaultConnectionString() {
             // With Offline at its default of false, this yields "Offline=False". The bool is
             // formatted by String.Format, so the case matches what SetValue stores.
-            var connectionString = String.Format("Offline={0}", Offline);
-            return connectionString;
+            return String.Format("Offline={0}", Offline);
         }
 
         /// <summary>
@@ -110,8 +108,7 @@ namespace System.Data.MelmeTro.Excel {
             // The getter reads the cached field, not the base dictionary. After a direct
             // ConnectionString assignment, the field can differ from the text in the string.
             get {
-              var allowFormula = this.allowFormula;
-              return allowFormula;
+              return this.allowFormula;
             }
             set {
               // The field is written before SetValue, so a read made from inside SetValue already
@@ -133,8 +130,7 @@ namespace System.Data.MelmeTro.Excel {
         [Category("Caching")]
         public bool AutoCache {
             get {
-              var autoCache = this.autoCache;
-              return autoCache;
+              return this.autoCache;
             }
             set {
               this.autoCache = value;
@@ -152,8 +148,7 @@ namespace System.Data.MelmeTro.Excel {
         [Description(@"Indicates whether to auto discover the column data types.")]
         public bool AutoDiscoverColumnType {
             get {
-              var autoDiscoverColumnType = this.autoDiscoverColumnType;
-              return autoDiscoverColumnType;
+              return this.autoDiscoverColumnType;
             }
             set {
               this.autoDiscoverColumnType = value;
@@ -171,8 +166,7 @@ namespace System.Data.MelmeTro.Excel {
         [DefaultValue("")]
         public string CacheLocation {
             get {
-              var cacheLocation = this.cacheLocation;
-              return cacheLocation;
+              return this.cacheLocation;
             }
             set {
               // The value is stored as text in the connection string. A null value is written as
@@ -192,8 +186,7 @@ namespace System.Data.MelmeTro.Excel {
         [Description(@"Indicates how to output the empty cells. The possible values are: EmptyAsNull, NullAsEmpty, AsIs.")]
         public string EmptyTextMode {
             get {
-              var emptyTextMode = this.emptyTextMode;
-              return emptyTextMode;
+              return this.emptyTextMode;
             }
             set {
               // The setter accepts any text. The listed values EmptyTextMode, NullAsEmpty and AsIs
@@ -214,8 +207,7 @@ namespace System.Data.MelmeTro.Excel {
         [Category("Data")]
         public string ExcelFile {
             get {
-              var excelFile = this.excelFile;
-              return excelFile;
+              return this.excelFile;
             }
             set {
               // Stored under the key "Excel File". The joined form "ExcelFile" also reads and
@@ -235,8 +227,7 @@ namespace System.Data.MelmeTro.Excel {
         [Description(@"Indicates whether the first row should be used as column headers.")]
         public bool Header {
             get {
-              var header = this.header;
-              return header;
+              return this.header;
             }
             set {
               this.header = value;
@@ -254,8 +245,7 @@ namespace System.Data.MelmeTro.Excel {
         [Description(@"Indicates whether to ignore errors that occurred during the calculation.")]
         public bool IgnoreCalcError {
             get {
-              var ignoreCalcError = this.ignoreCalcError;
-              return ignoreCalcError;
+              return this.ignoreCalcError;
             }
             set {
               this.ignoreCalcError = value;
@@ -273,8 +263,7 @@ namespace System.Data.MelmeTro.Excel {
         [Description(@"A path to the directory that contains the schema files defining tables, views, and stored procedures for the RSSBus ADO.NET Provider for Excel.")]
         public string Location {
             get {
-              var location = this.location;
-              return location;
+              return this.location;
             }
             set {
               this.location = value;
@@ -292,8 +281,7 @@ namespace System.Data.MelmeTro.Excel {
         [Description(@"A path to the log file.")]
         public string Logfile {
             get {
-              var logfile = this.logfile;
-              return logfile;
+              return this.logfile;
             }
             set {
               this.logfile = value;
@@ -311,8 +299,7 @@ namespace System.Data.MelmeTro.Excel {
         [DefaultValue(false)]
         public bool Offline {
             get {
-              var offline = this.offline;
-              return offline;
+              return this.offline;
             }
             set {
               this.offline = value;
@@ -332,8 +319,7 @@ namespace System.Data.MelmeTro.Excel {
         [Description(@"Indicates whether the data in Excel is laid out horizontally or vertically.")]
         public string Orientation {
             get {
-              var orientation = this.orientation;
-              return orientation;
+              return this.orientation;
             }
             set {
               // The setter accepts any text. Clear and Remove restore "Vertical".
@@ -352,8 +338,7 @@ namespace System.Data.MelmeTro.Excel {
         [DefaultValue("")]
         public string Other {
             get {
-              var other = this.other;
-              return other;
+              return this.other;
             }
             set {
               this.other = value;
@@ -371,8 +356,7 @@ namespace System.Data.MelmeTro.Excel {
         [Category("")]
         public string PseudoColumns {
             get {
-              var pseudoColumns = this.pseudoColumns;
-              return pseudoColumns;
+              return this.pseudoColumns;
             }
             set {
               this.pseudoColumns = value;
@@ -390,8 +374,7 @@ namespace System.Data.MelmeTro.Excel {
         [DisplayName(@"Recalculate")]
         public bool Recalculate {
             get {
-              var recalculate = this.recalculate;
-              return recalculate;
+              return this.recalculate;
             }
             set {
               this.recalculate = value;
@@ -409,8 +392,7 @@ namespace System.Data.MelmeTro.Excel {
         [Category("")]
         public string RTK {
             get {
-              var rtk = this.rtk;
-              return rtk;
+              return this.rtk;
             }
             set {
               // The value is written into the connection string as plain text, like every other
@@ -430,8 +412,7 @@ namespace System.Data.MelmeTro.Excel {
         [DefaultValue("")]
         public string Tables {
             get {
-              var tables = this.tables;
-              return tables;
+              return this.tables;
             }
             set {
               // The value is kept as one comma-separated string, for example "TableA,TableB". It
@@ -451,8 +432,7 @@ namespace System.Data.MelmeTro.Excel {
         [Description(@"The verbosity level for the logging.")]
         public string Verbosity {
             get {
-              var verbosity = this.verbosity;
-              return verbosity;
+              return this.verbosity;
             }
             set {
               // Verbosity is kept as text, and its default is the string "1", not a number.
@@ -471,8 +451,7 @@ namespace System.Data.MelmeTro.Excel {
         [Description(@"The version of the Excel file being used. This value may be AUTO, 95, 97-2003, 2007.")]
         public string Version {
             get {
-              var version = this.version;
-              return version;
+              return this.version;
             }
             set {
               // The setter accepts any text. Clear and Remove restore "AUTO".
@@ -639,8 +618,7 @@ namespace System.Data.MelmeTro.Excel {
         /// the key exactly as the caller passed it.
         /// </summary>
         private Exception ExcelException(string key) {
-            ArgumentException ex = new ArgumentException(string.Format("Keyword not supported '{0}'", key));
-            return ex;
+            return new ArgumentException(string.Format("Keyword not supported '{0}'", key));
         }
 
         // Set a property, but do not perform validation.
