@@ -123,9 +123,9 @@ namespace MelmeTro.FeedOps
 
 				// Push matched items to output, do this in the order of matchcount.
 				MIRORELItemSorter sorter =
-					new MIRORELItemSorter(new string[]{"feed:matchcount"},new bool[]{false},new int[]{4});
-				// The sorter is built with false for feed:matchcount, so items with more matches
-				// presumably come first; the 4 is passed as is to the sorter.
+					new MIRORELItemSorter(new string[]{"feed:matchcount"},new bool[]{false},new int[]{MIRORELItemSorter.NUMBER});
+				// The sorter sorts feed:matchcount as a number, not ascending, so items with more
+				// matches come first.
 				items.Sort(sorter);
 				for (int j=0; j< items.Count; j++)
 				{

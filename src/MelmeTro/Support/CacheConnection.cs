@@ -528,7 +528,7 @@ namespace MelmeTro.Support {
 				// A missing column size defaults to 2000, and the description defaults to the
 				// column name. Positions are numbered from 0 over the kept columns only.
 				if(colsize == null || colsize.Length <= 0)
-					colsize = "2000";
+					colsize = SchemaHelper.DefaultLength;
 				string scale = param.GetAttr("info:scale");
 				
 				MIRORELItem column = SchemaHelper.BuildColumnItem(table, name, colsize, ordinal++, datatype, iskey, isreadonly, isnullable, descr, properties, scale);
@@ -1195,7 +1195,7 @@ namespace MelmeTro.Support {
 			int position = 0;
 			for(int i = 0; i < items.Size(); ++i) {
 				MIRORELItem item = items.Get(i);
-				string size = "2000";
+				string size = SchemaHelper.DefaultLength;
 				if(item.GetAttr(SchemaHelper.ColumnSizeAttr) != null)
 					size = item.GetAttr(SchemaHelper.ColumnSizeAttr);
 				string scale = item.GetAttr(SchemaHelper.DecimalDigitsKey);

@@ -1,12 +1,13 @@
 namespace MelmeTro.Support {
     using System;
+    using System.Data;
     internal class CacheRequest {
         public Statement statement;
         public CommandBuilder commandBuilder;
         public CacheConnection connection;
         public int commandBehavior;
         public ItemList<ColumnSpec> parameters = new ItemList<ColumnSpec>();
-        public int commandType = 1;
+        public int commandType = (int)CommandType.Text;
         public int[] rowsAffected = new int[] { -1 };
         /// <summary>
         /// Runs one statement and stores the result as the connection's cache item holder. The
@@ -26,7 +27,7 @@ namespace MelmeTro.Support {
             // A statement that returns no rows, run as text and not as an offline passthrough, has
             // its reader closed with Close() and replaced by an EmptyResult carrying only the
             // affected-row count.
-            if(!(ReturnsRows(statement) || commandType != 1 || connection.IsOffline() && connection.IsQueryPassthrough())) {
+            if(!(ReturnsRows(statement) || commandType != (int)CommandType.Text || connection.IsOffline() && connection.IsQueryPassthrough())) {
                 result.Close();
                 result = new EmptyResult(rowsAffected[0]);
             }
@@ -42,7 +43,7 @@ namespace MelmeTro.Support {
             // The count starts at 0 here, which overrides the -1 set in Execute unless a later
             // path sets it again.
             rows[0] = 0;
-            if(commandType == 1) {
+            if(commandType == (int)CommandType.Text) {
                 if(statement.AsMetaStatement() != null)
                     return this.ExecuteSourceQuery();
                 else if(statement.AsMemoryStatement() != null)
@@ -459,7 +460,7 @@ namespace MelmeTro.Support {
             bool result;
             if(query.AsSelectStatement() != null) {
                 string tableName = query.AsSelectStatement().TableAlias.ToLower();
-                result = tableName.StartsWith("sys_");
+                result = tableName.StartsWith(SchemaHelper.SysPrefix);
             }
             else {
                 result = false;

@@ -1,13 +1,14 @@
 namespace MelmeTro.Support
 {
     using System;
+    using System.Data;
 
     internal class CommandBuilder
     {
         private Statement statement;
         private CacheConnection connection = null;
         private int timeout = 60;
-        private int commandType = 1;
+        private int commandType = (int)CommandType.Text;
         private string target = null;
         private int parameterIndex = 1;
         /// <summary>
@@ -94,11 +95,11 @@ namespace MelmeTro.Support
                 name = SchemaHelper.FromCacheName(name);
             }
             string scriptPath = this.target;
-            bool isTextCommand = this.commandType == 1;
+            bool isTextCommand = this.commandType == (int)CommandType.Text;
             bool[] usesDataScript = new bool[1];
             // For command type 4 the request is sent without INCREMENT when no table item's meta
             // table name matches the target.
-            if (this.commandType == 4)
+            if (this.commandType == (int)CommandType.StoredProcedure)
             {
                 ItemList<MelmeTro.MIRORELItem> tables = connection.GetMirorelItemsByMethod(FetchMode.Table);
                 bool notListed = true;
@@ -130,7 +131,7 @@ namespace MelmeTro.Support
             StringList rows = null;
             AttributeMap values = null;
             int method = 0;
-            if (this.commandType == 4)
+            if (this.commandType == (int)CommandType.StoredProcedure)
             {
                 values = this.GetParameterValues(parameters);
             }
@@ -582,7 +583,7 @@ namespace MelmeTro.Support
         private ItemList<string> GetColumnNames()
         {
             ItemList<string> list = new ItemList<string>();
-            if (this.commandType == 1)
+            if (this.commandType == (int)CommandType.Text)
             {
                 SelectQuery select = this.statement.AsSelectStatement();
                 if (select != null)
@@ -617,7 +618,7 @@ namespace MelmeTro.Support
         /// </summary>
         private string GetTarget()
         {
-            if (this.commandType == 1)
+            if (this.commandType == (int)CommandType.Text)
             {
                 return this.statement.Statement.TableAlias;
             }

@@ -692,7 +692,7 @@ namespace MelmeTro.Support
                                     string mapped = context.GetInput(mapping);
                                     if (mapped != null && attribute.ToLower().CompareTo(mapped.ToLower()) == 0)
                                     {
-                                        string column = StringUtil.Substring(mapping, 4);
+                                        string column = StringUtil.Substring(mapping, "map:".Length);
                                         columnMap.Put(column, attribute);
                                         break;
                                     }

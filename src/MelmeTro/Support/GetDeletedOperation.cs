@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 
 namespace MelmeTro.Support
 {
@@ -23,7 +24,7 @@ namespace MelmeTro.Support
                 connection.Initialize();
 
                 ItemList<ColumnSpec> parameters = QueryHelper.BuildParameters(context);
-                CommandResult reader = QueryHelper.ExecuteQuery(connection, "getdeleted", parameters, 4);
+                CommandResult reader = QueryHelper.ExecuteQuery(connection, "getdeleted", parameters, (int)CommandType.StoredProcedure);
 
                 string table = context.GetInput("param:table");
                 connection.WriteCacheBegin(table, connection.GetTableItems(table), false);

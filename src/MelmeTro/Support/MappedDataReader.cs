@@ -388,7 +388,7 @@ namespace MelmeTro.Support
             }
             // When ExecutionFlags.ReadByColumnName is set, tables not starting with "sys_" are read
             // by the column name itself rather than the base name.
-            if (ExecutionFlags.ReadByColumnName && definition != null && !definition.TableAlias.StartsWith("sys_"))
+            if (ExecutionFlags.ReadByColumnName && definition != null && !definition.TableAlias.StartsWith(SchemaHelper.SysPrefix))
             {
                 baseName = columnName;
             }

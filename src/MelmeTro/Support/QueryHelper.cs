@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using MelmeTro;
 
 namespace MelmeTro.Support
@@ -217,7 +218,7 @@ namespace MelmeTro.Support
 				// Type 1 is a SELECT; Statement.CreateRaw is used only when the connection is both
 				// passthrough and offline, and otherwise the SQL goes through Statement.Parse. Type 4
 				// always uses CreateRaw and also sets the command type.
-				if (queryType == 1)
+				if (queryType == (int)CommandType.Text)
 				{
 					if (request.connection.IsQueryPassthrough() && request.connection.IsOffline())
 					{
@@ -228,9 +229,9 @@ namespace MelmeTro.Support
 						statement = Statement.Parse(query);
 					}
 				}
-				else if (queryType == 4)
+				else if (queryType == (int)CommandType.StoredProcedure)
 				{
-					request.commandBuilder.SetCommandType(4);
+					request.commandBuilder.SetCommandType((int)CommandType.StoredProcedure);
 					statement = Statement.CreateRaw(query);
 				}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using MelmeTro;
 
 namespace MelmeTro.Support {
@@ -35,7 +36,7 @@ namespace MelmeTro.Support {
 				}
 				else
 				{
-					reader = QueryHelper.ExecuteQuery(connection, query, parameters, 1);
+					reader = QueryHelper.ExecuteQuery(connection, query, parameters, (int)CommandType.Text);
 				}
 
 				QueryHelper.WriteResultWithMeta(reader, context, keyColumns);

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using MelmeTro;
 
 namespace MelmeTro.Support {
@@ -14,7 +15,7 @@ namespace MelmeTro.Support {
         connection.Initialize();
         string query = context.GetInput("query");
         var paramValues = QueryHelper.BuildParameters(context);
-        queryResult = QueryHelper.ExecuteQuery(connection, query, paramValues, 1);
+        queryResult = QueryHelper.ExecuteQuery(connection, query, paramValues, (int)CommandType.Text);
         // Zero is reported when the result carries no affected-row count.
         int rows = 0;
         if (queryResult is CountResult) {

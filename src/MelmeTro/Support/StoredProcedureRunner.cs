@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using MelmeTro;
 
 namespace MelmeTro.Support {
@@ -14,7 +15,7 @@ namespace MelmeTro.Support {
         string procedureName = context.GetInput("procedure");
         var paramValues = QueryHelper.BuildParameters(context);
         // Each result row is written out to the context as an item.
-        var result = QueryHelper.ExecuteQuery(connection, procedureName, paramValues, 4);
+        var result = QueryHelper.ExecuteQuery(connection, procedureName, paramValues, (int)CommandType.StoredProcedure);
         QueryHelper.WriteRows(result, context);
         return;
         } catch (Exception ex) {

@@ -82,8 +82,8 @@ namespace System.Data.MelmeTro.Excel
       Statement statement;
       if (commandType == CommandType.StoredProcedure)
       {
-        request.commandType = 4;
-        request.commandBuilder.SetCommandType(4);
+        request.commandType = (int)CommandType.StoredProcedure;
+        request.commandBuilder.SetCommandType((int)CommandType.StoredProcedure);
         statement = Statement.CreateRaw(commandText);
       }
       else

@@ -337,7 +337,7 @@ namespace System.Data.MelmeTro.Excel
       get
       {
         // Only Closed (0) and Open (1) are ever reported.
-        return (ConnectionState)(ConnectionEngine.IsInitialized () ? 1 : 0);
+        return ConnectionEngine.IsInitialized () ? ConnectionState.Open : ConnectionState.Closed;
       }
     }
 
