@@ -4,7 +4,8 @@ using Xunit;
 
 namespace MelmeTro.Tests
 {
-    // The statement parser as 001's callers reach it: Statement.B (QueryStatement.B) and its 001 names.
+    // The statement parser as the provider reaches it: Statement.Parse (QueryStatement.Parse) and the
+    // provider's names.
     public class ParserTests
     {
         [Fact]

@@ -3,7 +3,7 @@ global using ColumnSpec = SqlQueryBuilder.QueryParameter;
 namespace SqlQueryBuilder
 {
     /// <summary>
-    /// 001's name for a statement parameter (ColumnSpec): name, value and type name.
+    /// The provider's name for a statement parameter (ColumnSpec): name, value and type name.
     /// </summary>
     public partial class QueryParameter
     {

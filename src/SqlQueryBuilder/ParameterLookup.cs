@@ -9,7 +9,7 @@ using MelmeTro.Support;
 namespace SqlQueryBuilder
 {
     /// <summary>
-    /// 001's name for the type mapper (ParameterLookup): type names, DbTypes, text values and
+    /// The provider's name for the type mapper (ParameterLookup): type names, DbTypes, text values and
     /// parameter lookups.
     /// </summary>
     public partial class DbTypeMapper

@@ -1,4 +1,4 @@
-// 001's names for collections and helpers that exist once under another name.
+// The provider's names for collections and helpers that exist once under another name.
 global using StringAccumulator = SqlQueryBuilder.TextBuffer;
 global using TextBuffer = SqlQueryBuilder.TextBuffer;
 global using EntryEnumerator = MelmeTro.Support.KeyEnumerator;

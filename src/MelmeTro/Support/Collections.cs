@@ -6,14 +6,14 @@ using SqlQueryBuilder;
 namespace MelmeTro.Support
 {
     /// <summary>
-    /// A list of objects (002's ValueList, an ArrayList).
+    /// A list of objects (the parser's ValueList, an ArrayList).
     /// </summary>
     public class ObjectList : ValueList
     {
     }
 
     /// <summary>
-    /// Walks a snapshot of a map's keys (002's ListEnumerator).
+    /// Walks a snapshot of a map's keys (the parser's ListEnumerator).
     /// </summary>
     public class KeyEnumerator : ListEnumerator
     {
@@ -27,7 +27,7 @@ namespace MelmeTro.Support
     }
 
     /// <summary>
-    /// A map of named objects (002's KeyedTable, a Hashtable).
+    /// A map of named objects (the parser's KeyedTable, a Hashtable).
     /// </summary>
     public class AttributeMap : KeyedTable
     {
@@ -37,7 +37,7 @@ namespace MelmeTro.Support
     }
 
     /// <summary>
-    /// A typed map (002's TypedTable, a Hashtable): a missing key gives default(V).
+    /// A typed map (the parser's TypedTable, a Hashtable): a missing key gives default(V).
     /// </summary>
     public class CellKindMap<K, V> : TypedTable<K, V>
     {

@@ -1,4 +1,5 @@
-// 001's names for the statement parser's types: 001 and 002 hold one parser, and 002's runs.
+// The provider's names for the statement parser's types: Support/Legacy holds a second copy of
+// the parser, and this one runs.
 global using StringUtil = MelmeTro.Support.StringUtil;
 global using StringList = SqlQueryBuilder.ValueList;
 global using TableSpec = SqlQueryBuilder.SelectCore;

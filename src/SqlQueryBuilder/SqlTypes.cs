@@ -22,7 +22,7 @@ namespace SqlQueryBuilder
     }
 
     /// <summary>
-    /// 001 names a parsed column value Constant and a literal select item SPECIAL_VALUE.
+    /// The provider names a parsed column value Constant and a literal select item SPECIAL_VALUE.
     /// </summary>
     public enum ColumnKind
     {
