@@ -41,8 +41,8 @@ namespace MelmeTro.BeldeVio
 			OperationDescriptor descriptor = new OperationDescriptor(opname);
 			EngineState state = ((ContextAccess)ctx).GetEngineState();
 
-			// fType is compared lowercased to entry.B ("Attribute", "Item", "Feed"). A null
-			// entry.B throws here.
+			// formatterType is compared lowercased to entry.Kind ("Attribute", "Item", "Feed"). A
+			// null entry.Kind throws here.
 			if ( formatterType != "all" && formatterType != entry.Kind.ToLower() )
 				return;
 

@@ -632,7 +632,7 @@ namespace MelmeTro.BeldeVio
                 if ((index = names.IndexOf("platforms")) != -1)
 					oInfo.Platforms = (string) values.Get( index );
 
-				// The comparison is with the empty string only. A null W passes the check, and
+				// The comparison is with the empty string only. A null Library passes the check, and
 				// null is not a valid SortedList key.
 				if ( oInfo.Library != "" )
 					libraries[oInfo.Library] = oInfo;

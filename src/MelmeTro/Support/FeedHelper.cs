@@ -51,7 +51,8 @@ namespace MelmeTro.Support
             return result;
         }
 
-        // Hooks for a hosted platform: locally PB() (hosted) is false, IsInPushMode() is true and Init/A do nothing.
+        // Hooks for a hosted platform: locally IsHosted() is false, IsInPushMode() is true and
+        // Init/InitHosted do nothing.
         public static bool IsInPushMode() { return true; }
 
         public static bool IsHosted() { return false; }

@@ -81,7 +81,7 @@ namespace MelmeTro.Support {
         }
         /// <summary>
         /// CONCATENATE and CONCAT share one formatter. Aggregates are added only for the names
-        /// listed in ExecutionFlags.dbq, matched case-insensitively.
+        /// listed in ExecutionFlags.AggregateFunctions, matched case-insensitively.
         /// </summary>
         static FunctionRegistry() {
             builtInFunctions.Put("ASCII", new ColumnFormatter("ASCII", asciiFunction));
