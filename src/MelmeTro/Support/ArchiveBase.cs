@@ -224,7 +224,7 @@ namespace MelmeTro.Support {
                     probe.Close();
                 }
                 catch (System.IO.IOException error) {
-                    this.ReportError("Unable to write file: " + ArchiveException.GetMessage(error),
+                    this.ReportError("Unable to write file: " + ArchiveException.Describe(error),
                     112, index, names[0]);
                     return false;
                 }

@@ -23,11 +23,6 @@ namespace MelmeTro.Support
 			return code;
 		}
 
-		public static string GetMessage(Exception error)
-		{
-			return error.Message;
-		}
-
 		public static string Describe(Exception error)
 		{
 			return error.Message;

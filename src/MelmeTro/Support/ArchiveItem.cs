@@ -37,38 +37,29 @@ namespace MelmeTro.Support
 
 		public string GetArchiveName() { return archiveName; }
 		public void SetArchiveName(string value) { archiveName = value; }
-		public string GetEntryName() { return archiveName; }
-		public void SetEntryName(string value) { archiveName = value; }
 
 		public string GetFilePath() { return filePath; }
 		public void SetFilePath(string value) { filePath = value; }
-		public string GetLocalPath() { return filePath; }
-		public void SetLocalPath(string value) { filePath = value; }
 
 		public DataStream GetStream() { return stream; }
-		public DataStream GetDataStream() { return stream; }
 
 		public int GetExternalAttributes() { return externalAttributes; }
 		public void SetExternalAttributes(int value) { externalAttributes = value; }
 
 		public int GetAttributeFlags() { return attributeFlags; }
 		public void SetAttributeFlags(int value) { attributeFlags = value; }
-		public int GetAttributes() { return attributeFlags; }
 
 		public DateTime GetModified() { return modified; }
 		public void SetModified(DateTime value) { modified = value; }
 
 		public long GetCompressedSize() { return compressedSize; }
 		public void SetCompressedSize(long value) { compressedSize = value; }
-		public void SetCompressedLength(long value) { compressedSize = value; }
 
 		public long GetSize() { return size; }
 		public void SetSize(long value) { size = value; }
-		public long GetUncompressedSize() { return size; }
 
 		public long GetCrc() { return crc; }
 		public void SetCrc(long value) { crc = value; }
-		public void SetChecksum(long value) { crc = value; }
 
 		public string GetPassword() { return password; }
 		public void SetPassword(string value) { password = value ?? ""; }

@@ -35,8 +35,8 @@ namespace MelmeTro.Support {
         protected internal void ResetItemCrcAndSize() {
             int index = 0;
             while (index < Items.Count) {
-                Items.Get(index).SetCompressedLength(-1L);
-                Items.Get(index).SetChecksum(-1L);
+                Items.Get(index).SetCompressedSize(-1L);
+                Items.Get(index).SetCrc(-1L);
                 index++;
             }
         }
@@ -235,17 +235,17 @@ namespace MelmeTro.Support {
         // needs to be compressed or encrypted
         protected internal bool ShouldSkipItem(int index) {
             bool condition;
-            condition = !Items.Get(index).GetLocalPath().Equals("");
+            condition = !Items.Get(index).GetFilePath().Equals("");
             if (!condition) {
                 return false;
             }
-            condition = (ExcludedAttributes & Items.Get(index).GetAttributes()) == 0;
+            condition = (ExcludedAttributes & Items.Get(index).GetAttributeFlags()) == 0;
             if (!condition) {
                 return true;
             }
             condition = ArchivePath.Equals("");
             if (!condition) {
-                string itemPath = (new FilePath(Items.Get(index).GetLocalPath())).GetFullPath();
+                string itemPath = (new FilePath(Items.Get(index).GetFilePath())).GetFullPath();
                 string archivePath = (new FilePath(ArchivePath)).GetFullPath();
                 condition = !itemPath.Equals(archivePath);
                 if (!condition) {
@@ -253,14 +253,14 @@ namespace MelmeTro.Support {
                 }
             }
 
-            return this.MatchesPatternList(Items.Get(index).GetLocalPath(), this.ExcludedFiles, true);
+            return this.MatchesPatternList(Items.Get(index).GetFilePath(), this.ExcludedFiles, true);
         }
 
         // Checks to see if file is valid to open
         protected internal bool CheckInputFile(string file, int index) {
-            bool condition = Items.Get(index).GetDataStream() == null;
+            bool condition = Items.Get(index).GetStream() == null;
             if (!condition) {
-                condition = !(Items.Get(index).GetEntryName().Length == 0);
+                condition = !(Items.Get(index).GetArchiveName().Length == 0);
                 if (!condition) {
                     throw new ArchiveException(124, "Must specify a compressed name when using the InputStream functionality.");
                 }
@@ -309,9 +309,9 @@ namespace MelmeTro.Support {
 
             int index = 0;
             while (index < Items.Count) {
-                condition = !Items.Get(index).GetEntryName().Equals("");
+                condition = !Items.Get(index).GetArchiveName().Equals("");
                 if (!condition) {
-                    Items.Get(index).SetEntryName(GetFileNamePart(Items.Get(index).GetLocalPath()));
+                    Items.Get(index).SetArchiveName(GetFileNamePart(Items.Get(index).GetFilePath()));
                 }
                 // Files to be added
                 bool skip = ShouldSkipItem(index);
@@ -320,12 +320,12 @@ namespace MelmeTro.Support {
                 SelectedItems[index] = !skip;
                 condition = skip;
                 if (!condition) {
-                    condition = Items.Get(index).GetDataStream() == null;
+                    condition = Items.Get(index).GetStream() == null;
                     if (!condition) {
-                        TotalBytes += Items.Get(index).GetDataStream().GetIntLength();
+                        TotalBytes += Items.Get(index).GetStream().GetIntLength();
                     }
                     else {
-                        TotalBytes += Items.Get(index).GetUncompressedSize();
+                        TotalBytes += Items.Get(index).GetSize();
                     }
                 }
                 index++;
@@ -352,7 +352,7 @@ namespace MelmeTro.Support {
                     continue;
                 }
 
-                condition = (Items.Get(index).GetAttributes() & ExcludedAttributes) == 0;
+                condition = (Items.Get(index).GetAttributeFlags() & ExcludedAttributes) == 0;
                 if (!condition) {
                     index++;
                     continue;
@@ -362,7 +362,7 @@ namespace MelmeTro.Support {
                 try {
                     condition = !IsExtractFilesOnly();
                     if (!condition) {
-                        Items.Get(index).SetLocalPath(GetFileNamePart(Items.Get(index).GetLocalPath()));
+                        Items.Get(index).SetFilePath(GetFileNamePart(Items.Get(index).GetFilePath()));
                     }
                     WriteItem(index);
                 }
@@ -370,7 +370,7 @@ namespace MelmeTro.Support {
                     // The state is set to ready while the error is reported, so the callback can
                     // query state. It is then set back to adding.
                     OperationState = 1;
-                    ReportError(error.Message, error.GetCode(), index, Items.Get(index).GetLocalPath());
+                    ReportError(error.Message, error.GetCode(), index, Items.Get(index).GetFilePath());
                     OperationState = 3;
                 }
 
@@ -420,8 +420,8 @@ namespace MelmeTro.Support {
                         bool[] selected = SelectedItems;
                         int slot = index;
                         bool match;
-                        if (this.MatchesPatternList(Items.Get(index).GetEntryName(), patterns, false)) {
-                            match = !this.MatchesPatternList(Items.Get(index).GetEntryName(), this.ExcludedFiles, false);
+                        if (this.MatchesPatternList(Items.Get(index).GetArchiveName(), patterns, false)) {
+                            match = !this.MatchesPatternList(Items.Get(index).GetArchiveName(), this.ExcludedFiles, false);
                         }
                         else {
                             match = false;
@@ -429,7 +429,7 @@ namespace MelmeTro.Support {
                         selected[slot] = match;
                         condition = !SelectedItems[index];
                         if (!condition) {
-                            TotalBytes = TotalBytes + Items.Get(index).GetUncompressedSize();
+                            TotalBytes = TotalBytes + Items.Get(index).GetSize();
                         }
                         index = index + 1;
                     }
@@ -437,7 +437,7 @@ namespace MelmeTro.Support {
                 else {
                     index = 0;
                     while (index < Items.Count) {
-                        TotalBytes = TotalBytes + Items.Get(index).GetUncompressedSize();
+                        TotalBytes = TotalBytes + Items.Get(index).GetSize();
                         index = index + 1;
                     }
                 }
