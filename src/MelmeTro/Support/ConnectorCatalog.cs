@@ -38,8 +38,8 @@ namespace MelmeTro.Support
     }
 
     /// <summary>
-    /// The description of a connector library, from its assembly attributes; ModulePrefixes holds its
-    /// module prefixes (namespaces of its operations).
+    /// The description of a connector library, from its assembly attributes; ModulePrefixes holds
+    /// its module prefixes (namespaces of its operations).
     /// </summary>
     public class ConnectorInfo
     {
